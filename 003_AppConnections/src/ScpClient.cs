@@ -1,0 +1,1085 @@
+using System;
+using System.IO;
+
+namespace App.Connections {
+  internal sealed class ScpClient : SshClient {
+    public ScpClient(object owner, object context) : base(owner, context) {
+      if (owner is TransferEvents) {
+        events = (TransferEvents)owner;
+      }
+      Y(true);
+      ((IProtocolChannel)this).v(true);
+      Y("UTF-8");
+      // Both sizes match the 262144-byte spacing of yields in SendFileData.
+      EI(262144);
+      Ek(262144);
+    }
+
+    override public void SetEventTarget(object target) {
+      if (target is TransferEvents) {
+        events = (TransferEvents)target;
+      }
+      base.SetEventTarget(target);
+    }
+
+    public void RunAction(int actionCode) {
+      ExecuteAction(actionCode);
+    }
+
+    public void SetLocalFile(string value) {
+      localFile = value;
+    }
+
+    public string Reset() {
+      return localFile;
+    }
+
+    public string GetRemotePath() {
+      return remotePath;
+    }
+    public void SetRemotePath(string value) {
+      remotePath = value;
+    }
+
+    public void SetServerCaKey(string value) {
+      remoteFile = value;
+    }
+
+    public string GetRemoteFile() {
+      return remoteFile;
+    }
+
+    public bool GetPassword() {
+      return overwrite;
+    }
+    public void SetOverwrite(bool value) {
+      overwrite = value;
+    }
+
+    public string GetHostKey() {
+      return fileMode;
+    }
+    public void SetFileMode(string value) {
+      // Null is stored as "" so the "C" header can always be built.
+      fileMode = (value != null) ? value : "";
+    }
+
+    public void StartDownload() {
+      ExecuteAction(3);
+    }
+
+    public void SendGroupKeyExchangeInit() {
+      ExecuteAction(4);
+    }
+
+    public override void Abort() {
+      ExecuteAction(0);
+    }
+
+    protected internal override void PerformConnect() {
+      ExecuteAction(1);
+    }
+
+    public void SetDownloadStream(TransferStream stream) {
+      downloadStream = stream;
+    }
+
+    public void SetUploadStream(TransferStream stream) {
+      uploadStream = stream;
+    }
+
+    protected internal override string HandleOption(OptionReader option) {
+      if (option.w("RecursiveMode")) {
+        if (!option.q()) {
+          return "" + recursiveMode;
+        }
+        recursiveMode = option.j();
+      }
+      else if (option.w("DirectoryPermissions")) {
+        if (!option.q()) {
+          return directoryMode;
+        }
+        directoryMode = option.s();
+      }
+      else if (option.w("IgnoreWarning")) {
+        if (!option.q()) {
+          return "" + ignoreWarning;
+        }
+        ignoreWarning = option.j();
+      }
+      else if (option.w("ServerResponseWindow")) {
+        if (!option.q()) return "" + serverResponseWindow;
+        serverResponseWindow = option.L();
+      }
+      else if (option.w("LastModifiedTime") && option.q()) {
+        return FormatTime(lastModifiedTime);
+      }
+      else if (option.w("LastAccessedTime") && option.q()) {
+        return FormatTime(lastAccessedTime);
+      }
+      else if (option.w("PreserveFileTime")) {
+        if (!option.q()) return "" + preserveFileTime;
+        preserveFileTime = option.j();
+      }
+      else {
+        return base.HandleOption(option);
+      }
+      return "";
+    }
+
+    /// <summary>
+    /// This only marks the interrupt and signals the lock; the running transfer sees the flag in
+    /// CheckInterrupted. The wait is skipped when called from the thread that holds the session
+    /// lock, to avoid waiting on itself.
+    /// </summary>
+    internal override void AbortAndWait() {
+      lock (((SessionState)this).q) {
+        if (interrupted) return;
+        interrupted = true;
+        if (((IProtocolChannel)this).k() == SessionLock.j()) return;
+        SessionLock.k(((SessionState)this).q);
+      }
+      while (IsTransferring()) sH();
+    }
+
+    private bool IsTransferring() {
+      lock (((SessionState)this).q) {
+        return (action == 3 || action == 4);
+      }
+    }
+
+    private void CheckInterrupted() {
+      lock (((SessionState)this).q) {
+        if (interrupted) {
+          throw new ScpException(301, "Interrupted.");
+        }
+      }
+    }
+
+    /// <summary>
+    /// serverResponseWindow is in milliseconds split into 20-unit steps. The default 20 gives one
+    /// step, 100 gives five, and values below 20 give none.
+    /// </summary>
+    private void WaitResponseWindow() {
+      for (int i = 0; i < (serverResponseWindow / 20); i++) sH();
+    }
+
+    /// <summary>
+    /// Only one action runs at a time. Action 0 aborts instead of queuing. Actions 3 and 4 connect
+    /// first if needed. The previous action is restored in finally, so IsTransferring turns false
+    /// even on failure.
+    /// </summary>
+    private void ExecuteAction(int actionCode) {
+      int previous;
+      lock (((SessionState)this).q) {
+        if (actionCode == 0) {
+          AbortAndWait();
+          return;
+        }
+        if (action != 0) {
+          throw new ScpException(143, "Busy performing current action.");
+        }
+        switch (actionCode) {
+          case 1:
+          case 2:
+            break;
+          default:
+            if (!Cd()) {
+              RunAction(1);
+            }
+            break;
+        }
+        previous = action;
+        action = actionCode;
+        interrupted = false;
+      }
+      Ck();
+      try {
+        switch (actionCode) {
+          case 1:
+            CloseChannel();
+            base.PerformConnect();
+            Ck();
+            break;
+          case 3:
+            DoDownload();
+            break;
+          case 4:
+            DoUpload();
+            break;
+        }
+      }
+      catch (ScpException e) {
+        l(e);
+      }
+      finally {
+        ((ChannelBase)this).w();
+        lock (((SessionState)this).q) {
+          action = previous;
+          V();
+        }
+      }
+    }
+
+    private void StartCommand(string arguments) {
+      CloseChannel();
+      channel = lz("session");
+      string command = (("scp " + (arguments)));
+      OnStatus(("SCP command: " + (command)));
+      StartChannelService(channel, "exec", command);
+      channelOpen = true;
+    }
+
+    private void FinishCommand() {
+      CloseChannel();
+    }
+
+    /// <summary>
+    /// Each subfolder is sent as "D&lt;mode&gt; 0 name", its contents, then "E". Subfolders are
+    /// skipped unless RecursiveMode is set. The mask applies only to files. A disconnect (1001)
+    /// aborts everything; other per-item errors are reported and the loop moves on.
+    /// </summary>
+    private void UploadDirectory(string mask, string localDir, string remoteDir) {
+      if (localDir.Equals("")) localDir = ".";
+      LocalPath directory = null;
+      try {
+        directory = new LocalPath(localDir).H();
+      }
+      catch (System.IO.IOException e) {
+        string msg = "Cannot open LocalFile: " + ScpException.p(e);
+        OnError(303, msg, localDir, "", remoteDir);
+        return;
+      }
+      string[] local_list = directory.W();
+      if (null == local_list) return;
+      int item_index;
+      for (item_index = 0; item_index < local_list.Length; item_index++) {
+        string item = (local_list[item_index]);
+        CheckInterrupted();
+        gS(1);
+        string local_path = ((AppendSeparator(localDir, localSeparator)) + (item));
+        string remote_path = ((AppendSeparator(remoteDir, '/')) + (item));
+        try {
+          LocalPath file_item = new LocalPath(local_path);
+          if (file_item.c()) {
+            if (recursiveMode) {
+              // The array lets an OnStartTransfer handler change the directory mode before it is
+              // sent.
+              var data = new string[] { directoryMode };
+              OnStartTransfer(0, local_path, "", remote_path, data);
+              string line = ("D" + (data[0]) + " 0 " + (QuotePath(item)) + "\n");
+              L(channel, CertificateEncoding.YB(line));
+              UploadDirectory(mask, local_path, remote_path);
+              line = ("E\n");
+              L(channel, CertificateEncoding.YB(line));
+              OnEndTransfer(0, local_path, "", remote_path);
+            }
+          }
+          else if (MaskMatcher.j(item, mask, '/' != localSeparator)) {
+            UploadFile(local_path, remote_path);
+          }
+        }
+        catch (ScpException e) {
+          if (1001 == (e.R())) {
+            throw e;
+          }
+          OnError(e.R(), e.m(), local_path, item, remoteDir);
+        }
+      }
+    }
+
+    private void UploadFile(string localPath, string remotePath) {
+      LocalPath file = new LocalPath(localPath);
+      if (!file.L()) {
+        throw new ScpException(305, (("Could not open file \"" + (localPath)) + "\"."));
+      }
+      TransferStream stream = null;
+      try {
+        stream = new LocalFileReader(localPath);
+      }
+      catch (System.IO.IOException e) {
+        string msg = "Cannot open LocalFile: " + ScpException.p(e);
+        throw new ScpException(303, msg);
+      }
+      try {
+        UpdateFileTimes(localPath, true);
+        SendFileData(stream, localPath, GetFileName(remotePath), GetDirectory(remotePath), file.p());
+      }
+      finally {
+        try {
+          stream.W();
+        }
+        catch (System.IO.IOException) {
+        }
+      }
+    }
+
+    /// <summary>
+    /// Order on the wire: an optional "T&lt;mtime&gt; 0 &lt;atime&gt; 0" line, then "C&lt;mode&gt;
+    /// &lt;size&gt; &lt;name&gt;", each needing an empty ack, then the raw bytes, then a single
+    /// zero byte. For example, "C0600 1234 a.txt\n".
+    /// </summary>
+    private void SendFileData(TransferStream source, string localPath, string remoteName, string remoteDir, long size) {
+      // The mode is passed in an array so an OnStartTransfer handler can replace it before the
+      // header is built.
+      string[] modes = new string[] { fileMode };
+      OnStartTransfer(0, localPath, remoteName, remoteDir, modes);
+      if (preserveFileTime) {
+        string tline = "T" + lastModifiedTime + " 0 " + lastAccessedTime + " 0" + '\n';
+        L(channel, CertificateEncoding.YB(tline));
+        string time_ack = ReadResponse();
+        if (!IsEmpty(time_ack)) {
+          throw new ScpException(1103, ("SCP protocol error. " + (time_ack) + "."));
+        }
+      }
+      string line = ("C" + (modes[0]) + " " + (size) + " " + (QuotePath(remoteName)) + "\n");
+      L(channel, CertificateEncoding.YB(line));
+      string ack = ReadResponse();
+      if (!IsEmpty(ack)) {
+        throw new ScpException(1103, ("SCP protocol error. " + (ack) + "."));
+      }
+      try {
+        long start_point = 0;
+        WaitResponseWindow();
+        ((IProtocolChannel)this).p(0);
+        // The loop stops after size bytes, even if the source holds more, or when the source
+        // reports a negative count.
+        while (start_point < size) {
+          if (!Cd()) {
+            string msg = "Encountered error while waiting for packet: server disconnected.";
+            throw new ScpException(1001, msg);
+          }
+          CheckPendingResponse();
+          CheckInterrupted();
+          V();
+          byte[] chunk_buffer = new byte[1024];
+          int qty_read = source.S(chunk_buffer, 0, chunk_buffer.Length);
+          if (qty_read < 0) {
+            break;
+          }
+          u(channel, chunk_buffer, 0, qty_read);
+          ((IProtocolChannel)this).p(0);
+          start_point += qty_read;
+          // With 1024-byte reads, this yields once every 256 chunks (256 KiB), matching the 262144
+          // set in the constructor.
+          if (0 == start_point % 262144) sH();
+
+          byte[] data = (CertificateEncoding.h(chunk_buffer, 0, qty_read));
+          int percent_done = (0 == size)
+                ? -1
+                : (int)(((double)(start_point) / (double)(size)) * 100d)
+                ;
+          OnTransfer(0, localPath, remoteName, remoteDir, start_point, percent_done, data);
+        }
+        OnEndTransfer(0, localPath, remoteName, remoteDir);
+        L(channel, ackPacket);
+        ReadResponse();
+      }
+      catch (System.IO.IOException e) {
+        string msg = ("Cannot read file: " + ScpException.p(e));
+        throw new ScpException(305, msg);
+      }
+      catch (ScpException e) {
+        ReadResponse(true);
+        throw e;
+      }
+    }
+
+    /// <summary>
+    /// The remote command is "scp -t[p][r] target". A wildcard LocalFile is split into a folder and
+    /// a mask, and an existing local directory is sent with the mask "*". In both cases the remote
+    /// target becomes the folder of RemotePath/RemoteFile.
+    /// </summary>
+    private void DoUpload() {
+      lock (((SessionState)this).q) {
+        if (IsEmpty(remoteFile) && IsEmpty(remotePath)) {
+          const string msg = "You must set RemoteFile or RemotePath before attempting a download or upload.";
+          throw new ScpException(1101, msg);
+        }
+        if (uploadStream == null && IsEmpty(localFile)) {
+          const string msg = "You must set LocalFile or UploadStream before attempting to upload.";
+          throw new ScpException(1101, msg);
+        }
+
+        string tmp_remote_path = (AppendSeparator(remotePath, '/')) + (remoteFile);
+        bool uploading_from_disk = false;
+        string recursive_arg = ("-t" + (preserveFileTime ? "p" : "") + ((recursiveMode) ? "r " : " "));
+        try {
+          if (uploadStream != null) {
+            StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
+            try {
+              long data_size = 0;
+              try {
+                // If the stream cannot report its length, 0 is sent as the size, so no data bytes
+                // are transferred.
+                data_size = uploadStream.y();
+              }
+              catch (System.IO.IOException) {
+              }
+              UpdateFileTimes("", true);
+              SendFileData(uploadStream, "", GetFileName(tmp_remote_path), GetDirectory(tmp_remote_path), data_size);
+            }
+            finally {
+              if (kr) {
+                try {
+                  uploadStream.W();
+                }
+                catch (System.IO.IOException) {
+                }
+              }
+            }
+          }
+          else {
+            string local_path = "", remote_path = "*";
+            if (HasWildcard(localFile)) {
+              uploading_from_disk = true;
+              local_path = GetDirectory(localFile);
+              remote_path = GetFileName(localFile);
+            }
+            else {
+              LocalPath file_item = new LocalPath(localFile);
+              if (file_item.c()) {
+                uploading_from_disk = true;
+                local_path = localFile;
+              }
+            }
+            if (uploading_from_disk) {
+              tmp_remote_path = GetDirectory(tmp_remote_path);
+              StartCommand(recursive_arg + (QuotePath(AppendSeparator(tmp_remote_path, '/'))));
+              UploadDirectory(remote_path, local_path, tmp_remote_path);
+            }
+            else {
+              StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
+              UploadFile(localFile, tmp_remote_path);
+            }
+          }
+        }
+        finally {
+          FinishCommand();
+        }
+      }
+    }
+
+    /// <summary>
+    /// The remote command is "scp -f[p][r] path". The loop reads one header per pass until the
+    /// channel closes. The server sends "D" and "E" to enter and leave directories, "T" before a
+    /// file to give times, and "C" before file data.
+    /// </summary>
+    private void DoDownload() {
+      lock (((SessionState)this).q) {
+        if (downloadStream == null && IsEmpty(localFile)) {
+          const string msg = "You must set LocalFile or DownloadStream before attempting to download.";
+          throw new ScpException(1101, msg);
+        }
+        if (IsEmpty(remoteFile) && IsEmpty(remotePath)) {
+          const string msg = "You must set RemoteFile or RemotePath before attempting a download or upload.";
+          throw new ScpException(1101, msg);
+        }
+
+        string tmp_remote_path = ((AppendSeparator(remotePath, '/')) + (remoteFile));
+        // A wildcard remote path can match several files, so it is handled like a recursive
+        // transfer locally even though "r" is only sent when RecursiveMode is set.
+        bool recursive_mode = recursiveMode || HasWildcard(tmp_remote_path);
+        string recursive_arg = ("-f" + (preserveFileTime ? "p" : "") + (recursiveMode ? "r " : " "));
+        StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
+        HandleError(((SessionState)this).p, "", "", "", false);
+        // The first ack tells the server to start sending headers.
+        L(channel, ackPacket);
+        try {
+          StringList dir_traversal_list = new StringList();
+          do {
+            // Per-entry state is reset so a skipped or failed entry leaves nothing behind for the
+            // next.
+            currentLocalPath = "";
+            currentRemoteFile = "";
+            currentRemoteDir = "";
+            fileSize = -1;
+            receiving = false;
+            bytesReceived = 0;
+            ((SessionState)this).p = null;
+            string line = "";
+            while ((IsEmpty(line)) && channelOpen) {
+              try {
+                line = ReadResponse();
+              }
+              catch (ScpException e) {
+                // Warnings (1104) are only reported, not thrown, when IgnoreWarning is on and
+                // several files are expected; otherwise HandleError throws.
+                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.R()))));
+              }
+            }
+            if (!channelOpen) {
+              try {
+                ReadResponse(true);
+              }
+              catch (ScpException e) {
+                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.R()))));
+              }
+              break;
+            }
+
+            HandleError(((SessionState)this).p, "", "", "", false);
+
+            if (line.StartsWith("T")) {
+              Tokenizer split_times = new Tokenizer((CertificateEncoding.t(line, 1)), " ", false);
+              // The times are reset before parsing. The first two non-empty numeric fields become
+              // modified and accessed time; the zero fields after each are skipped because a value
+              // is already set. Fields that fail to parse are ignored.
+              lastModifiedTime = lastAccessedTime = 0;
+              while (split_times.y()) {
+                string next_item = split_times.V();
+                if (next_item.Trim().Length == 0) {
+                  continue;
+                }
+                try {
+                  if (0 == lastModifiedTime) {
+                    lastModifiedTime = Int32.Parse(next_item);
+                  }
+                  else if (0 == lastAccessedTime) {
+                    lastAccessedTime = Int32.Parse(next_item);
+                  }
+                  else {
+                    break;
+                  }
+                }
+                catch (Exception) {
+                }
+              }
+              L(channel, ackPacket);
+            }
+            else if (line.StartsWith("E")) {
+              currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+              currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
+              OnEndTransfer(1, currentLocalPath, "", currentRemoteDir);
+              // Leaving a directory drops the last name pushed by the matching "D" line.
+              dir_traversal_list.H(dir_traversal_list.R() - 1);
+              L(channel, ackPacket);
+            }
+            else {
+              // A header like "C0644 1234 name" splits into the mode "0644", the size 1234 and the
+              // name, which may contain spaces.
+              string header = line.Trim();
+              int idx = header.IndexOf(' ');
+              string modes = CertificateEncoding.j(header, 1, idx);
+              header = CertificateEncoding.t(header, idx + 1);
+              idx = header.IndexOf(' ');
+              long fsize = CertificateEncoding.a(CertificateEncoding.j(header, 0, idx), 10);
+              string fname = CertificateEncoding.t(header, idx + 1);
+              // A name such as "..", or one containing a separator, would place the file outside
+              // the target folder, so it is reported and skipped.
+              if ((line.StartsWith("D") || line.StartsWith("C")) && !IsValidEntryName(fname)) {
+                string msg = ("SCP protocol error. Invalid file name: " + (fname));
+                HandleError(new ScpException(1103, msg), "", "", "", false);
+                continue;
+              }
+              if (line.StartsWith("D")) {
+                dir_traversal_list.Add(fname);
+                currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+                currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
+                directoryMode = modes;
+                OnStartTransfer(1, currentLocalPath, "", currentRemoteDir, new string[] { modes });
+                LocalPath tmp_file = new LocalPath(currentLocalPath);
+                tmp_file.e();
+                L(channel, ackPacket);
+                continue;
+              }
+              else if (line.StartsWith("C")) {
+                currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+                currentRemoteFile = fname;
+                bool local_exists = false;
+                // For a single file, LocalFile is the target path unless it names an existing
+                // directory, in which case the remote name is appended inside it.
+                if (!(recursive_mode)) {
+                  currentLocalPath = localFile;
+                  local_exists = (new LocalPath(currentLocalPath)).c();
+                }
+
+                if (recursive_mode || local_exists) {
+                  currentLocalPath = (BuildPath(localFile, dir_traversal_list, localSeparator)) + (currentRemoteFile);
+                }
+                OnStartTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir, new string[] { modes });
+                fileSize = fsize;
+                fileMode = modes;
+              }
+              else {
+                string msg = ("SCP protocol error. " + (CertificateEncoding.t(line, 1)));
+                HandleError(new ScpException(1103, msg), "", "", "", false);
+                continue;
+              }
+              CheckInterrupted();
+              bool close_data_stream = false;
+              dataStream = downloadStream;
+              if (dataStream == null) {
+                LocalPath thefile = new LocalPath(currentLocalPath);
+                // When overwrite is refused, the server is told with a warning status instead of
+                // an ack, so it skips this file's data.
+                if (!(overwrite) && (thefile.L())) {
+                  string msg = "Cannot download file: LocalFile exists and Overwrite is set to false.";
+                  HandleError(new ScpException(1102, msg), currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode);
+                  SendWarning(msg);
+                  continue;
+                }
+                try {
+                  // The second argument asks the writer not to replace an existing file when
+                  // Overwrite is false.
+                  dataStream = new LocalFileWriter(currentLocalPath, (!(overwrite)));
+                }
+                catch (System.IO.IOException ie) {
+                  string msg = ("Cannot create file: " + ScpException.p(ie));
+                  HandleError(new ScpException(306, msg), "", "", "", recursive_mode);
+                  SendWarning(msg);
+                  continue;
+                }
+                close_data_stream = true;
+              }
+              try {
+                try {
+                  receiving = true;
+                  L(channel, ackPacket);
+                  // Data arrives through OnChannelData. The loop exits when the file is complete,
+                  // a stored error appears, or the server disconnects.
+                  while (receiving && (((SessionState)this).p == null)) {
+                    sH();
+                    if (!Cd()) {
+                      string msg = "Encountered error while waiting for packet: server disconnected.";
+                      throw new ScpException(1001, msg);
+                    }
+                    CheckInterrupted();
+                    if (HandleError(((SessionState)this).p, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
+                      break;
+                    }
+                  }
+                  L(channel, ackPacket);
+                  OnEndTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir);
+                }
+                catch (ScpException e) {
+                  ((SessionState)this).p = e;
+                }
+              }
+              finally {
+                receiving = (false);
+                if (null != dataStream) {
+                  try {
+                    dataStream.l();
+                  }
+                  catch (System.IO.IOException) {
+                  }
+                  if (close_data_stream) {
+                    try {
+                      dataStream.W();
+                    }
+                    catch (System.IO.IOException) {
+                    }
+                  }
+                  dataStream = null;
+                }
+              }
+              UpdateFileTimes(currentLocalPath, false);
+              // Only error 201 ends the whole download here; other stored errors are handled when
+              // the next header is read.
+              if ((((SessionState)this).p) != null && (((SessionState)this).p.R()) == 201) {
+                throw ((SessionState)this).p;
+              }
+            }
+          } while (Cd() && channelOpen);
+          // A caller-supplied stream is only closed when kr is set.
+          if ((downloadStream != null) && (kr)) {
+            try {
+              downloadStream.W();
+            }
+            catch (System.IO.IOException) {
+            }
+          }
+        }
+        finally {
+          FinishCommand();
+        }
+      }
+    }
+
+    private void CloseChannel() {
+      try {
+        if (channel != null) {
+          VV(channel);
+        }
+      }
+      catch (System.Exception) {
+      }
+      finally {
+        channel = null;
+      }
+    }
+
+    private void SendWarning(string message) {
+      PacketBuffer packet = new PacketBuffer();
+      packet.x(1);
+      packet.Y(message);
+      packet.H(SessionState.fn);
+      L(channel, packet.A());
+    }
+
+    private string ReadResponse() {
+      return ReadResponse(false);
+    }
+
+    /// <summary>
+    /// The first buffered byte is a status. 0 is a bare ack: it is consumed and an empty string
+    /// returned. 1 is a warning (1104) and 2 an error (1103), each carrying text up to the
+    /// SessionState.fn terminator. Any other byte starts a header line ("T…", "C…", "D…", "E…"),
+    /// returned without its terminator. With nonBlocking set, one pass is made even if the channel
+    /// is closed, and "" is returned when nothing complete is buffered.
+    /// </summary>
+    private string ReadResponse(bool nonBlocking) {
+      string result = "";
+      while (channelOpen || nonBlocking) {
+        lock (((SessionState)this).q) {
+          sH();
+          if (responseBuffer.l() > 0) {
+            int msg_index = -1;
+            if (0 == responseBuffer.E(0)) {
+              responseBuffer.K(0, 1);
+              return result;
+            }
+            else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
+              msg_index = responseBuffer.i(SessionState.fn);
+              // A status message is only taken once its terminator has arrived, so partial
+              // messages stay buffered for the next pass.
+              if (msg_index > 0) {
+                string msg = CertificateEncoding.YE(responseBuffer.Y(1, msg_index));
+                int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
+                responseBuffer.K(0, msg_index + 1);
+                throw new ScpException(error_code, msg);
+              }
+            }
+            else {
+              msg_index = responseBuffer.i(SessionState.fn);
+              if (msg_index > 0) {
+                result = CertificateEncoding.YE(responseBuffer.Y(0, msg_index));
+                responseBuffer.K(0, msg_index + 1);
+                return result;
+              }
+            }
+          }
+        }
+        if (nonBlocking) return result;
+        if (!Cd()) {
+          string msg = "Encountered error while waiting for packet: server disconnected.";
+          throw new ScpException(1001, msg);
+        }
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// This drains replies that arrive during an upload so a server error aborts the send early.
+    /// Acks and plain lines are discarded; warnings and errors throw just as in ReadResponse.
+    /// </summary>
+    private void CheckPendingResponse() {
+      lock (((SessionState)this).q) {
+        if (responseBuffer.l() > 0) {
+          int msg_index = -1;
+          if (0 == responseBuffer.E(0)) {
+            responseBuffer.K(0, 1);
+          }
+          else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
+            msg_index = responseBuffer.i(SessionState.fn);
+            if (msg_index > 0) {
+              string msg = CertificateEncoding.YE(responseBuffer.Y(1, msg_index));
+              int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
+              responseBuffer.K(0, msg_index + 1);
+              throw new ScpException(error_code, msg);
+            }
+          }
+          else {
+            msg_index = responseBuffer.i(SessionState.fn);
+            if (msg_index > 0) {
+              responseBuffer.K(0, msg_index + 1);
+            }
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Returns true when an error was only reported, letting callers break out of a loop. A null
+    /// error returns false.
+    /// </summary>
+    private bool HandleError(ScpException error, string localPath, string remoteName, string remoteDir, bool reportOnly) {
+      if (error != null) {
+        if (reportOnly) {
+          OnError(error.R(), error.m(), localPath, remoteName, remoteDir);
+        }
+        else {
+          throw error;
+        }
+        return true;
+      }
+      return false;
+    }
+
+    private string FormatTime(int seconds) {
+      // The multiplication is done in long, since seconds * 1000 overflows int for current times.
+      UnixTime time = new UnixTime((seconds * 1000L));
+      return (time.k("MM/dd/yyyy HH:mm:ss"));
+    }
+
+    /// <summary>
+    /// When reading, times come from the local file in whole seconds, or from the current time for
+    /// a stream with no file. Both modified and accessed are set to the same value. When writing,
+    /// only the modified time is applied, and a failure is reported, not thrown.
+    /// </summary>
+    private void UpdateFileTimes(string path, bool reading) {
+      if (reading) {
+        lastModifiedTime = lastAccessedTime = 0;
+        if (preserveFileTime) {
+          if (new LocalPath(path).L()) {
+            LocalPath tf = new LocalPath(path);
+            lastModifiedTime = (int)(tf.B() / 1000);
+            lastAccessedTime = lastModifiedTime;
+          }
+          else {
+            lastModifiedTime = (int)(new UnixTime().U() / 1000);
+            lastAccessedTime = lastModifiedTime;
+          }
+        }
+      }
+      else {
+        try {
+          if (preserveFileTime) {
+            long tmp_time = (lastModifiedTime * (long)1000);
+            new LocalPath(path).O(tmp_time);
+          }
+        }
+        catch (System.Exception) {
+          OnError(1105, ("Failed to set the file time.(file:" + (path) + ")"));
+        }
+      }
+    }
+
+    /// <summary>
+    /// Handles incoming channel data.
+    /// </summary>
+    /// <param name="source">The channel the data arrived on.</param>
+    /// <param name="args">The received data.</param>
+    /// <returns>No explicit return value.</returns>
+    protected internal override void OnChannelData(SshChannel source, DataArgs args) {
+      byte[] b = args.Y();
+      if ((action == 3) && (receiving)) {
+        try {
+          // Only the bytes still owed for the current file are written; anything past fileSize in
+          // this packet is dropped. With fileSize 1000, bytesReceived 900 and a 300-byte packet,
+          // chunk_size is 100.
+          int chunk_size = (int)(Math.Min((fileSize - bytesReceived), b.Length));
+          bytesReceived += chunk_size;
+          if (null != dataStream) {
+            dataStream.N(b, 0, chunk_size);
+          }
+          b = (CertificateEncoding.h(b, 0, chunk_size));
+
+          // A zero-length file reports -1 rather than dividing by zero. Otherwise 250 of 1000
+          // bytes gives 25.
+          int percent_done = (0 == fileSize)
+                ? -1
+                : (int)(((double)(bytesReceived) / (double)(fileSize)) * 100d)
+                ;
+          OnTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir, bytesReceived, percent_done, b);
+          // Clearing receiving ends the wait loop in DoDownload, which then sends the closing ack.
+          if (bytesReceived >= fileSize) {
+            receiving = false;
+          }
+        }
+        catch (System.IO.IOException e) {
+          string emsg = ("Cannot write LocalFile: " + ScpException.p(e));
+          ((SessionState)this).p = new ScpException(304, emsg);
+          receiving = false;
+        }
+      }
+      else if (b.Length > 0) {
+        responseBuffer.H(b);
+      }
+    }
+
+    /// <summary>
+    /// A single zero byte is the protocol's ack and end-of-data marker.
+    /// </summary>
+    private static byte[] ackPacket = new byte[1];
+
+    private static char localSeparator = LocalPath.R();
+
+    private static bool IsEmpty (string value) {
+      return ((value == null) || (value.Length <= 0));
+    }
+
+    /// <summary>
+    /// Rejects empty names, "." and "..", and any name holding a separator of either platform.
+    /// </summary>
+    private static bool IsValidEntryName(string name) {
+      if (IsEmpty(name) || name.Equals(".") || name.Equals("..")) return false;
+      return name.IndexOf('/') < 0 && name.IndexOf('\\') < 0 && name.IndexOf(localSeparator) < 0;
+    }
+
+    /// <summary>
+    /// For example, base "dl" with parts [a, b] and '\' gives "dl\a\b\", which always ends in a
+    /// separator.
+    /// </summary>
+    private static string BuildPath(string basePath, StringList parts, char separator) {
+      basePath = AppendSeparator(basePath, separator);
+      for (int i = 0; i < parts.R(); i++) {
+        basePath = basePath + ((string)(parts.t(i))) + separator;
+      }
+      return basePath;
+    }
+
+    /// <summary>
+    /// An empty path stays empty rather than becoming a root. Either separator already at the end
+    /// is accepted.
+    /// </summary>
+    private static string AppendSeparator(string path, char separator) {
+      if (IsEmpty(path)) {
+        return "";
+      }
+      char last = path[path.Length - 1];
+      if ((last == localSeparator) || (last == '/')) return path;
+      return path + separator;
+    }
+
+    /// <summary>
+    /// Paths are wrapped in quotes only when they contain a space or a backslash and are not
+    /// already quoted.
+    /// </summary>
+    private static string QuotePath(string path) {
+      if (IsEmpty(path)) return path;
+      if (path[0] == '"' && path[path.Length - 1] == '"') return path;
+      if (path.IndexOf(' ') < 0 && path.IndexOf('\\') < 0) return path;
+      return "\"" + path + "\"";
+    }
+
+    public static bool HasWildcard(string path) {
+      for (int i = 0; i < path.Length; i++) {
+        char c = (path[i]);
+        if ((c == '*') || (c == '?') ||
+                (c == '<'))
+          return true;
+      }
+      return false;
+    }
+
+    private static int LastSeparatorIndex(string path) {
+      int backslash = path.LastIndexOf('\\');
+      int slash = path.LastIndexOf('/');
+      if (backslash > slash) slash = backslash;
+      return slash;
+    }
+
+    /// <summary>
+    /// Examples: "/x" gives "/", "C:\x" gives "C:\", "a/b/c" gives "a/b", and "name" gives "".
+    /// </summary>
+    private static string GetDirectory(string path) {
+      int i = LastSeparatorIndex(path);
+      if (0 == i) return CertificateEncoding.j(path, 0, 1);
+      if (-1 == i) return "";
+      if (i > 1 && path[i - 1] == ':') return (CertificateEncoding.j(path, 0, (i + 1)));
+      return (CertificateEncoding.j(path, 0, i));
+    }
+
+    /// <summary>
+    /// Returns everything after the last '/' or '\', or the whole path when there is none.
+    /// </summary>
+    private static string GetFileName(string path) {
+      int i = LastSeparatorIndex(path);
+      if (i == -1) {
+        return path;
+      }
+      return CertificateEncoding.t(path, i + 1);
+    }
+
+    /// <summary>
+    /// Called when the channel reaches the end of its data.
+    /// </summary>
+    /// <param name="source">The channel associated with the event.</param>
+    /// <returns>No explicit return value.</returns>
+    protected internal override void OnChannelEof(SshChannel source) {
+      channelOpen = false;
+    }
+
+    protected internal override void OnChannelClosed(SshChannel source) {
+      channelOpen = false;
+    }
+
+    public override void OnConnected(int statusCode, string description) {
+      if (null != events) {
+        events.FireConnected(statusCode, description);
+      }
+    }
+
+    public override void OnConnectionStatus(string connectionEvent, int statusCode, string description, string detail) {
+      if (null != events) {
+        events.FireConnectionStatus(connectionEvent, statusCode, description);
+      }
+    }
+
+    public override void OnDisconnected(int statusCode, string description) {
+      if (null != events) {
+        events.FireDisconnected(statusCode, description);
+      }
+    }
+
+    public void OnEndTransfer(int direction, string localPath, string remoteName, string remoteDir) {
+      if (null != events) {
+        events.FireEndTransfer(direction, localPath, remoteName, remoteDir);
+      }
+    }
+
+    public override void OnError(int errorCode, string description) {
+      OnError(errorCode, description, "", "", "");
+    }
+
+    public void OnError(int errorCode, string description, string localPath, string remoteName, string remoteDir) {
+      if (null != events) {
+        events.FireError(errorCode, description, localPath, remoteName, remoteDir);
+      }
+    }
+
+    public void OnStartTransfer(int direction, string localPath, string remoteName, string remoteDir, string[] mode) {
+      if (null != events) {
+        events.FireStartTransfer(direction, localPath, remoteName, remoteDir, mode);
+      }
+    }
+
+    public void OnTransfer(int direction, string localPath, string remoteName, string remoteDir, long bytesTransferred, int percentDone, byte[] data) {
+      if (null != events) {
+        events.FireTransfer(direction, localPath, remoteName, remoteDir, bytesTransferred, percentDone, data);
+      }
+    }
+
+    private int action = 0; // current action
+    private SshChannel channel = null; // channel used for the transfer
+    private TransferStream downloadStream = null; // stream to download to
+    private TransferStream dataStream = null; // stream being written during a download
+    private TransferStream uploadStream = null; // stream to upload from
+    private TransferEvents events = null; // event delegation object
+    private string remotePath = ""; // remote dir default
+    private string remoteFile = ""; // remote file default
+    private string localFile = ""; // local file default
+    private bool interrupted = false;
+
+    private long fileSize = -1; // size of the file being downloaded
+    private string currentLocalPath = ""; // local file name/path
+    private string currentRemoteFile = ""; // remote file name
+    private string currentRemoteDir = ""; // remote dir
+    private long bytesReceived = 0; // bytes transferred so far
+    private string fileMode = "0600";
+    private string directoryMode = "0700"; // directory mode
+    private bool overwrite = false; // overwrite
+    private bool receiving = false; // file data is being received
+
+    private PacketBuffer responseBuffer = new PacketBuffer();
+    private bool recursiveMode = false;
+    private bool channelOpen = false;
+    private bool ignoreWarning = true;
+    private int serverResponseWindow = 20;
+    private int lastModifiedTime = 0;
+    private int lastAccessedTime = 0;
+    private bool preserveFileTime = false;
+  }
+}

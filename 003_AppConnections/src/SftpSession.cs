@@ -1,0 +1,1369 @@
+using System;
+using System.Threading;
+using System.Net.Sockets;
+using System.Collections;
+
+
+namespace App.Connections {
+internal sealed class SftpSession : SshServerConnection  {
+    private int maxVersion;
+    private int negotiatedVersion;
+    private ServerHost host = null;
+    protected internal string workingPath = "";
+    private bool sending = false;
+    private byte[] headerBuffer = new byte[4];
+    private int headerLength = 0;
+    private int packetLength = 0;
+    private byte[] packetBuffer = new byte[4096];
+    private int packetOffset = 0;
+    private int readState = 0;
+    private bool dispatching = false;
+    private string languageTag = "";
+    private string responseText = "";
+    private string longName = "";
+    private FileAttributes currentAttributes = null;
+    private byte[] payload = SessionState.E;
+    private string localRoot = "";
+    private Hashtable handles = new Hashtable();
+    private int handleCounter = 0;
+    private string[] extensions = EmptyStrings;
+    private string remoteRoot = "";
+    private string remoteCurrentDirectory = "";
+    private string errorText = "";
+    private bool extensionsSet = false;
+    private bool normalizePaths = false;
+    private bool followSymlinks = true;
+    private int maxRequests = 200;
+    internal SftpSession(object obj, Socket socket, string str) : base(obj, socket, str) { if (!(obj == null ? true : !(obj is ServerHost))) {
+    host = (ServerHost) obj;
+    }
+
+    }
+    public void SetMaxVersion(int value) {
+    maxVersion = value;
+    }
+
+    public int GetNegotiatedVersion() {
+    return negotiatedVersion;
+    }
+
+    public string GetWorkingPath() {
+    return workingPath;
+    }
+
+    public void SetWorkingPath(string value) {
+    workingPath = value;
+    }
+
+    public string GetHandle() {
+    return responseText;
+    }
+
+    public void SetAllowedAuthMethods(string value) {
+    responseText = value;
+    }
+
+    public byte[] GetAllowedAuthMethods() {
+    return payload;
+    }
+
+    public void SetPayload(byte[] value) {
+    this.SetPayloadRange(value, 0, (value != null) ? value.Length : 0);
+    }
+
+    public void SetPayloadRange(byte[] value, int index, int count) {
+    if (!(value == null ? false : !(count == 0))) {
+    payload = SessionState.E;
+    }
+    else {
+    payload = CertificateEncoding.h(value, index, count);
+    }
+    }
+
+    public string[] GetSupportedExtensions() {
+    return extensions;
+    }
+
+    public void SetSupportedExtensions(string[] value) {
+    extensionsSet = true;
+    extensions = (value != null) ? value : EmptyStrings;
+    }
+
+    public string GetHostAddress() {
+    return localRoot;
+    }
+
+    public void SetLocalRoot(string value) {
+    LocalPath localPath;
+    bool skip = value.Length <= 0;
+    if (!skip) {
+    localPath = new LocalPath(value);
+    try {
+    value = localPath.A();
+    skip = !value.EndsWith("\\") && !value.EndsWith("/");
+    if (!skip) {
+    value = CertificateEncoding.j(value, 0, value.Length - 1);
+    }
+    }
+
+    catch (System.IO.IOException ioe) {
+    throw new ScpException(ioe);
+    }
+    }
+
+    localRoot = value;
+    }
+
+    public bool HasLocalRoot() {
+    return localRoot.Length > 0;
+    }
+
+    public bool GetConnectionId() {
+    return normalizePaths;
+    }
+
+    public void SetNormalizePaths(bool value) {
+    normalizePaths = value;
+    }
+
+    public bool GetFollowSymlinks() {
+    return followSymlinks;
+    }
+
+    public void SetFollowSymlinks(bool value) {
+    followSymlinks = value;
+    }
+
+    public string GetRemoteRoot() {
+    return remoteRoot;
+    }
+
+    public void SetRemoteRoot(string value) {
+    remoteRoot = PathUtil.t("/", value, true);
+    }
+
+    private string NextHandleId() {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    return "" + (handleCounter = handleCounter + 1);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    public string GetRemoteCurrentDirectory() {
+    return remoteCurrentDirectory;
+    }
+
+    public void SetRemoteCurrentDirectory(string value) {
+    remoteCurrentDirectory = value;
+    }
+
+    public string GetLocalCurrentDirectory() {
+    return longName;
+    }
+
+    public void SetLocalCurrentDirectory(string value) {
+    longName = value;
+    }
+
+    public int GetMaxRequests() {
+    return maxRequests;
+    }
+
+    public void SetMaxRequests(int value) {
+    maxRequests = value;
+    }
+
+    public string GetErrorText() {
+    return errorText;
+    }
+
+    public void SetErrorText(string value) {
+    errorText = value;
+    }
+
+    private void SendPacket(DataArgs packet) {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    while (sending) {
+    sH();
+    }
+    while (!CanOpenChannel()) {
+    sH();
+    }
+    sending = true;
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    try {
+    packet.T(0, packet.W() - 4);
+    SendChannelData(ResolveCurrentNode(), packet.E(), 0, packet.W());
+    }
+    finally {
+    LogPacket(packet, true);
+    Monitor.Enter(local = q);
+    try {
+    sending = false;
+    SessionLock.k(q);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+    }
+
+    protected internal SshChannel ResolveCurrentNode() {
+    if (!(workingPath == null ? false : !(workingPath.Length == 0))) {
+    return null;
+    }
+    return host.iM(workingPath);
+    }
+
+    protected internal byte ReadPacketType(DataArgs packet) {
+    return packet.d(0);
+    }
+
+    private DataArgs CreatePacket(byte type) {
+    DataArgs packet = new DataArgs();
+    packet.G(0);
+    packet.s(type);
+    return packet;
+    }
+
+    private string[] ReadStringList(DataArgs packet) {
+    int n = 0;
+    int f = packet.f();
+    while (f < packet.W()) {
+    int u = packet.p(f);
+    f = f + 4 + u;
+    n++;
+    }
+    string[] strings = new string[n];
+    for (int i = 0; i < n; i++) {
+    strings[i] = packet.Jp("UTF-8");
+    }
+    return strings;
+    }
+
+    private string GetStatusText(int code) {
+    switch (code) {
+    case 0: {
+        return "OK";
+    }
+
+    case 1: {
+        return "End of file reached.";
+    }
+
+    case 2: {
+        return "File does not exist.";
+    }
+
+    case 3: {
+        return "Permission denied.";
+    }
+
+    case 5: {
+        return "Bad message received.";
+    }
+
+    case 6: {
+        return "No connection.";
+    }
+
+    case 7: {
+        return "Connection lost";
+    }
+
+    case 8: {
+        return "Operation not supported.";
+    }
+
+    case 9: {
+        return "The handle value was invalid.";
+    }
+
+    case 10: {
+        return "The file path does not exist or is invalid.";
+    }
+
+    case 11: {
+        return "File already exists.";
+    }
+
+    case 12: {
+        return "The file is on read-only media, or the media is write protected.";
+    }
+
+    case 13: {
+        return "The requested operation cannot be completed because there is no" +
+    "media available in the drive.";
+    }
+
+    case 14: {
+        return "Out of space.";
+    }
+
+    case 15: {
+        return "Quota exceeded.";
+    }
+
+    case 16: {
+        return "The principal specified is unknown.";
+    }
+
+    case 17: {
+        return "The file could not be opened because it is locked by another" +
+    " process.";
+    }
+
+    case 18: {
+        return "The directory is not empty.";
+    }
+
+    case 19: {
+        return "The specified file is not a directory.";
+    }
+
+    case 20: {
+        return "The filename is not valid.";
+    }
+
+    case 21: {
+        return "Too many symbolic links.";
+    }
+
+    case 22: {
+        return "The file cannot be deleted.";
+    }
+
+    case 23: {
+        return "One of the parameters was invalid.";
+    }
+
+    case 24: {
+        return "The specified file is a directory.";
+    }
+
+    case 25:
+    case 26: {
+        return "The byte range could not be locked.";
+    }
+
+    case 27: {
+        return "An operation was attempted on a file for which a delete" +
+    " operation is pending.";
+    }
+
+    case 28: {
+        return "File is corrupt.";
+    }
+
+    case 29: {
+        return "The specified owner is not valid.";
+    }
+
+    case 30: {
+        return "The specified group is not valid.";
+    }
+
+    case 31: {
+        return "The byte range lock could not be obtained.";
+    }
+    }
+    return "Server error.";
+    }
+
+    private void SendStatus(int requestId, int code) {
+    if (errorText.Length == 0) {
+    errorText = GetStatusText(code);
+    }
+    DataArgs reply = CreatePacket((byte) 101);
+    reply.G(requestId);
+    reply.G(code);
+    reply.W(errorText, "UTF-8");
+    errorText = "";
+    reply.v(languageTag);
+    SendPacket(reply);
+    }
+
+    private void WriteName(DataArgs packet, FileAttributes attributes, string fpath, string name) {
+    packet.W(name, "UTF-8");
+    if (negotiatedVersion <= 3) { // v3 or lower
+        if (fpath.Length > 0) {
+            packet.W(fpath, "UTF-8");
+        } else {
+            string strLong = name;
+            if (attributes != null) {
+            strLong = attributes.n() + " 1";
+            strLong += " " + (((attributes.Kq().Length > 0) ? attributes.Kq() : "0"));
+            strLong += " " + (((attributes.Z().Length > 0) ? attributes.Z() : "0"));
+            strLong += " " + attributes.x();
+            strLong = strLong + " " + UnixTime.R(new DateTime(DateUtil.f(attributes.Kg())), "MMM d HH:mm") + " " + name;
+            }
+            packet.W(strLong, "UTF-8");
+        }
+    }
+
+    if (attributes == null) {
+    attributes = new FileAttributes();
+    }
+    attributes.L(packet, negotiatedVersion);
+    }
+
+    private void NormalizeAttributes(FileAttributes attributes) {
+    attributes.Y(4799);
+    if (negotiatedVersion <= 3) { // v3 or lower
+        if (attributes.A() == 2) {
+            attributes.Px(attributes.Ks() | 16384);
+        }
+        if (attributes.A() == 1) {
+            attributes.Px(attributes.Ks() | 32768);
+        }
+    }
+    }
+
+    private void LogPacket(DataArgs packet, bool outgoing) {
+    if (!By()) return;
+    LogMessage(SftpClient.DescribePacket(packet, outgoing, false));
+    }
+
+    protected internal void DispatchPacket(DataArgs packet) {
+    while (true) {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    if (!dispatching) {
+    dispatching = true;
+    break; }
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    sH();
+    }
+    responseText = "";
+    try {
+    LogPacket(packet, false);
+    switch (ReadPacketType(packet)) {
+    case 1: {
+        HandleInit(packet);
+        break;
+    }
+
+    case 16: {
+        HandleSymlink(packet);
+        break;
+    }
+
+    case 11: {
+        HandleOpenDir(packet);
+        break;
+    }
+
+    case 12: {
+        HandleReadDir(packet);
+        break;
+    }
+
+    case 4: {
+        HandleRemove(packet);
+        break;
+    }
+
+    case 7:
+    case 8:
+    case 17: {
+        HandleStat(packet);
+        break;
+    }
+
+    case 13: {
+        HandleMkdir(packet);
+        break;
+    }
+
+    case 18: {
+        HandleRename(packet);
+        break;
+    }
+
+    case 15: {
+        HandleRmdir(packet);
+        break;
+    }
+
+    case 14: {
+        HandleRealPath(packet);
+        break;
+    }
+
+    case 9:
+    case 10: {
+        HandleFileAttributes(packet);
+        break;
+    }
+
+    case 3: {
+        HandleOpenFile(packet);
+        break;
+    }
+
+    case 5: {
+        HandleRead(packet);
+        break;
+    }
+
+    case 6: {
+        HandleWrite(packet);
+        break;
+    }
+
+    default: {
+        LogMessage("Received unsupported SFTP packet type: " +
+    ReadPacketType(packet) + ".");
+        SendStatus(packet.n(), 8);
+        break;
+    }
+    }
+    }
+    finally {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    dispatching = false;
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+    }
+
+    protected internal void HandleInit(DataArgs packet) {
+    int n = packet.n();
+    if (n <= 0) {
+    n = 1;
+    }
+    negotiatedVersion = (int)Math.Min(n, maxVersion);
+    LogMessage("Negotiated SFTP protocol draft version: " + negotiatedVersion);
+    packet = CreatePacket((byte) 2);
+    packet.G(negotiatedVersion);
+    if (!(host == null ? true : !(negotiatedVersion > 3))) {
+        packet.v("newline");
+        packet.v(host.n());
+    }
+    SendPacket(packet);
+    }
+
+    protected internal void HandleSymlink(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int control = 1;
+    string[] strings = EmptyStrings;
+    if (packet.I() > 0) {
+    control = packet.b();
+    }
+    if (packet.I() > 0) {
+    strings = ReadStringList(packet);
+    }
+    int[] status = new int[1];
+    string[] result = new string[] { "" };
+    currentAttributes = new FileAttributes();
+    ReadLink(utf8, control, strings, result, status);
+    if (status[0] == 0) {
+        ApplyChangedAttributes(result[0], false, 0, currentAttributes, status);
+        if (control == 3 && status[0] != 0) {
+        SendStatus(requestId, 2);
+        } else {
+        DataArgs reply = CreatePacket((byte) 104);
+        reply.G(requestId);
+        reply.G(1);
+        WriteName(reply, currentAttributes, longName, result[0]);
+        SendPacket(reply);
+        }
+    } else {
+        SendStatus(requestId, status[0]);
+    }
+    }
+
+    protected internal void HandleOpenDir(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int[] status = new int[1];
+    string[] handleId = new string[] { "" };
+    ListDirectory(utf8, handleId, status);
+    if (status[0] == 0) {
+        DataArgs reply = CreatePacket((byte) 102);
+        reply.G(requestId);
+        reply.v(handleId[0]);
+        SendPacket(reply);
+    } else {
+        SendStatus(requestId, status[0]);
+    }
+    }
+
+    protected internal void HandleRemove(DataArgs packet) {
+    int requestId = packet.n();
+    string handleId = packet.h();
+    int[] status = new int[1];
+    CloseHandle(handleId, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleReadDir(DataArgs packet) {
+    int requestId = packet.n();
+    string handleId = packet.h();
+    int[] status = new int[1];
+    string[] name = new string[] { "" };
+    FileAttributes[] attributesList = new FileAttributes[maxRequests];
+    string[] names = new string[maxRequests];
+    string[] longNames = new string[maxRequests];
+    int count = maxRequests;
+    int index = 0;
+    while (index < maxRequests) {
+    attributesList[index] = new FileAttributes();
+    ReadDirectoryChunk(handleId, name, attributesList[index], status);
+    names[index] = name[0];
+    longNames[index] = longName;
+    if (status[0] == 1) {
+        count = index;
+        break;
+    } else {
+        index++;
+    }
+    }
+    if (count > 0) {
+    DataArgs reply = CreatePacket((byte) 104);
+    reply.G(requestId);
+    reply.G(count);
+    for (index = 0; index < count; index++) {
+    WriteName(reply, attributesList[index], longNames[index], names[index]);
+    }
+    SendPacket(reply);
+    return;
+    }
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleStat(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int flags = 65535;
+    if (negotiatedVersion > 3) {
+    flags = packet.n();
+    }
+    bool byHandle = ReadPacketType(packet) == 8;
+    int[] status = new int[1];
+    currentAttributes = new FileAttributes();
+    ApplyChangedAttributes(utf8, byHandle, flags, currentAttributes, status);
+    if (status[0] == 0) {
+    DataArgs reply = CreatePacket((byte) 105);
+    reply.G(requestId);
+    currentAttributes.L(reply, negotiatedVersion);
+    SendPacket(reply);
+    return;
+    }
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleFileAttributes(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    bool byHandle = ReadPacketType(packet) == 10;
+    currentAttributes = new FileAttributes(packet, negotiatedVersion);
+    int[] status = new int[1];
+    WriteAttributes(utf8, byHandle, currentAttributes, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleRealPath(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    currentAttributes = new FileAttributes(packet, negotiatedVersion);
+    int[] status = new int[1];
+    CreateDirectory(utf8, currentAttributes, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleRename(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    string utf82 = packet.Jp("UTF-8");
+    int flags = 0;
+    if (negotiatedVersion > 3) {
+    flags = packet.n();
+    }
+    int[] status = new int[1];
+    RenameFile(utf8, utf82, flags, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleMkdir(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int[] status = new int[1];
+    RemoveFile(utf8, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleRmdir(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int[] status = new int[1];
+    DeleteDirectory(utf8, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleOpenFile(DataArgs packet) {
+    int requestId = packet.n();
+    string utf8 = packet.Jp("UTF-8");
+    int access = 0;
+    if (negotiatedVersion >= 5) {
+    access = packet.n();
+    }
+    int flags = packet.n();
+    currentAttributes = new FileAttributes(packet, negotiatedVersion);
+    int[] status = new int[1];
+    string[] handleId = new string[] { "" };
+    OpenFile(utf8, access, flags, currentAttributes, handleId, status);
+    if (status[0] == 0) {
+    DataArgs reply = CreatePacket((byte) 102);
+    reply.G(requestId);
+    reply.v(handleId[0]);
+    SendPacket(reply);
+    return;
+    }
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleRead(DataArgs packet) {
+    int requestId = packet.n();
+    string handleId = packet.h();
+    long offset = packet.X();
+    int length = packet.n();
+    payload = SessionState.E;
+    int[] status = new int[1];
+    ReadFile(handleId, offset, length, status);
+    if (status[0] == 0) {
+    DataArgs reply = CreatePacket((byte) 103);
+    reply.G(requestId);
+    reply.Z(payload);
+    SendPacket(reply);
+    return;
+    }
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal void HandleWrite(DataArgs packet) {
+    int requestId = packet.n();
+    string handleId = packet.h();
+    long offset = packet.X();
+    payload = packet.Y();
+    int[] status = new int[1];
+    WriteFile(handleId, offset, status);
+    SendStatus(requestId, status[0]);
+    }
+
+    protected internal override void NotifyChannelClosed(SshChannel channel) {
+    if (CertificateEncoding.D(workingPath, channel.E())) {
+    workingPath = "";
+    }
+    base.NotifyChannelClosed(channel);
+    }
+
+    protected internal override void SendChannelRequest(SshChannel channel, DataArgs packet) {
+    if (!workingPath.Equals(channel.E())) {
+    base.SendChannelRequest(channel, packet);
+    } else ProcessReceivedBytes(packet.Y());
+    }
+
+    private int CopyBytes(byte[] source, int sourceIndex, byte[] target, int targetIndex, int count) {
+    count = Math.Min(source.Length - sourceIndex, count);
+    ArrayCopy.a(source, sourceIndex, target, targetIndex, count);
+    return count;
+    }
+
+    protected internal void ProcessReceivedBytes(byte[] data) {
+    ReassemblePackets(data);
+    }
+
+    protected internal void ReassemblePackets(byte[] data) {
+    int remaining = data.Length;
+    int position = 0;
+    int chunk = 0;
+    while (remaining > 0) {
+    if (readState == 0) { // wait for header
+        chunk = Math.Min(remaining, 4 - headerLength);
+        position += CopyBytes(data, position, headerBuffer, headerLength, chunk);
+        headerLength = headerLength + chunk;
+        remaining = remaining - chunk;
+        if (headerLength >= 4) {
+        packetLength = CertificateEncoding.E(headerBuffer, 0);
+        if (packetLength > packetBuffer.Length) {
+        this.packetBuffer = new byte[packetLength];
+        }
+        packetOffset = 0;
+        readState = 1;
+        }
+        continue;
+    }
+    chunk = Math.Min(remaining, packetLength - packetOffset);
+    position += CopyBytes(data, position, packetBuffer, packetOffset, chunk);
+    packetOffset = packetOffset + chunk;
+    remaining = remaining - chunk;
+    if (packetOffset == packetLength) {
+        DataArgs packet = new DataArgs(packetBuffer, 0, packetLength);
+        packet.b();
+        headerLength = 0;
+        readState = 0;
+        DispatchPacket(packet);
+    }
+    }
+    }
+
+    private void RegisterHandle(SftpFileHandle fileHandle) {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    fileHandle.v(NextHandleId());
+    SessionLock.c(handles, fileHandle.L(), fileHandle);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    private void AddHandle(SftpFileHandle fileHandle, string id) {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    fileHandle.v(id);
+    SessionLock.c(handles, fileHandle.L(), fileHandle);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal SftpFileHandle FindHandle(string id) {
+    return (SftpFileHandle) SessionLock.K(handles, id);
+    }
+
+    private void RemoveHandle(SftpFileHandle fileHandle) {
+    handles.Remove(fileHandle.L());
+    }
+
+    private void CloseAllHandles() {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    IEnumerator keys = SessionLock.t(handles);
+    try {
+    while (keys.MoveNext()) {
+    string id = (string) keys.Current;
+    SftpFileHandle fileHandle = (SftpFileHandle) SessionLock.K(handles, id);
+    fileHandle.t();
+    }
+    }
+    catch (Exception) {
+    }
+    handles.Clear();
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal string ResolveLocalPath(string path) {
+    if (!PathUtil.x(path)) {
+    path = PathUtil.t(GetRemoteRoot(), path, true);
+    }
+    if (normalizePaths && PathUtil.p(path, GetRemoteRoot())) {
+        path = GetRemoteRoot();
+    }
+    return PathUtil.Y(path);
+    }
+
+    protected internal string ResolveHostPath(string path) {
+    if (!PathUtil.x(path)) {
+    path = PathUtil.t(GetRemoteRoot(), path, true);
+    }
+    if (normalizePaths && PathUtil.p(path, GetRemoteRoot())) {
+        path = GetRemoteRoot();
+    }
+    return PathUtil.j(GetHostAddress(), path);
+    }
+
+    public void ReportException(ScpException error) {
+    if (host != null) {
+    host.a(base.GetConnectionId(), error.R(), error.m());
+    }
+    }
+
+    public override void NotifyError(int code, string message) {
+    CloseAllHandles();
+    base.NotifyError(code, message);
+    }
+
+    protected internal override void DelegateAuthentication(string user, string service, string authMethod, string authData, bool[] accepted, bool[] partial, string[] banner) {
+    string[] rootPath = new string[] { "" };
+    if (host != null) {
+    host.C(base.GetConnectionId(), user, service, authMethod, authData, accepted, partial, banner, rootPath);
+    }
+    if (accepted[0]) {
+    SetRemoteRoot(rootPath[0]);
+    SetRemoteCurrentDirectory(user);
+    }
+    }
+
+    protected internal void ReadLink(string path, int control, string[] composePaths, string[] result, int[] status) {
+    path = ResolveLocalPath(PathUtil.U(path, composePaths));
+    result[0] = path;
+    NotifyStat(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, control, result, status);
+    }
+
+    protected internal void ApplyChangedAttributes(string path, bool byHandle, int flags, FileAttributes attributes, int[] status) {
+    string resolved = null;
+    if (byHandle) {
+    SftpFileHandle fileHandle = FindHandle(path);
+    if (fileHandle == null) {
+        status[0] = 9;
+        return;
+    }
+    resolved = fileHandle.H();
+    } else {
+    resolved = ResolveLocalPath(path);
+    }
+    if (HasLocalRoot()) {
+    try {
+        String hostPath = ResolveHostPath(resolved);
+        if (!PathUtil.J(hostPath, attributes, negotiatedVersion, GetFollowSymlinks())) {
+        status[0] = 2;
+        }
+    }
+    catch (ScpException e) {
+    status[0] = 2;
+    ReportException(e);
+        }
+    }
+    longName = "";
+    NotifyWriteAttributes(base.GetConnectionId(), GetRemoteCurrentDirectory(), resolved, flags, attributes, status);
+    NormalizeAttributes(attributes);
+    }
+
+    protected internal void WriteAttributes(string path, bool byHandle, FileAttributes attributes, int[] status) {
+    string resolved = null;
+    if (byHandle) {
+    SftpFileHandle fileHandle = FindHandle(path);
+    if (fileHandle == null) {
+        status[0] = 9;
+        return;
+    }
+    if (!fileHandle.d()) {
+    fileHandle.m(attributes);
+    return;
+    }
+    resolved = fileHandle.H();
+    } else {
+    resolved = ResolveLocalPath(path);
+    }
+    ApplyLocalAttributes(attributes, status, resolved);
+    NotifySetAttributes(base.GetConnectionId(), GetRemoteCurrentDirectory(), resolved, attributes, status);
+    }
+
+    private void ApplyLocalAttributes(FileAttributes attributes, int[] status, string path) {
+    if (HasLocalRoot()) {
+    try {
+        String hostPath = ResolveHostPath(path);
+        PathUtil.H(hostPath, attributes);
+    }
+    catch (ScpException e) {
+    status[0] = 2;
+    ReportException(e);
+    }
+    catch (Exception e2) {
+    status[0] = 4;
+    String message = e2.Message;
+    ReportException(new ScpException(2003, message));
+        }
+    }
+    }
+
+    protected internal void CreateDirectory(string path, FileAttributes attributes, int[] status) {
+    path = ResolveLocalPath(path);
+    NotifyCreateDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, attributes, status);
+    if (status[0] != 0) return;
+    if (HasLocalRoot()) {
+    String hostPath;
+    try {
+    hostPath = ResolveHostPath(path);
+    new LocalPath(hostPath).e();
+    WriteAttributes(path, false, attributes, status);
+    }
+    catch (Exception e) {
+    String s2 = "Could not create directory \"" +
+    path + "\": " +
+    ScpException.p(e);
+    status[0] = 2;
+    M(2002, s2);
+    }
+    }
+    }
+
+    protected internal void DeleteDirectory(string path, int[] status) {
+    path = ResolveLocalPath(path);
+    NotifyDeleteDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    if (status[0] != 0) return;
+    if (HasLocalRoot()) {
+    try {
+        String hostPath = ResolveHostPath(path);
+        LocalPath localPath = new LocalPath(hostPath);
+        if (!localPath.J()) {
+        status[0] = 22;
+        }
+    }
+    catch (ScpException e) {
+    status[0] = 2;
+    ReportException(e);
+        }
+    }
+    }
+
+    protected internal void ListDirectory(string path, string[] handleId, int[] status) {
+    try {
+    path = ResolveLocalPath(path);
+    SetSupportedExtensions(EmptyStrings);
+    SftpFileHandle fileHandle = new SftpFileHandle(path, true);
+    if (HasLocalRoot()) {
+        String hostPath = ResolveHostPath(path);
+        fileHandle.Y(hostPath);
+        status[0] = fileHandle.v(0, 0, null,
+    negotiatedVersion);
+    } else {
+        fileHandle.b();
+    }
+    extensionsSet = false;
+    NotifyListDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    if (status[0] == 0) {
+    if (extensionsSet) {
+        fileHandle.R(GetSupportedExtensions());
+        fileHandle.b();
+    }
+    RegisterHandle(fileHandle);
+    SetSupportedExtensions(EmptyStrings);
+    handleId[0] = fileHandle.L();
+    }
+    }
+    catch (ScpException e) {
+    status[0] = 4;
+    SetAllowedAuthMethods(e.m());
+    M(e.R(), e.m());
+    }
+    catch (Exception e2) {
+    String str2 = "Could not get directory listing: " +
+    ScpException.p(e2);
+    status[0] = 4;
+    SetAllowedAuthMethods(str2);
+    M(-1, str2);
+        }
+    }
+
+    protected internal void ReadDirectoryChunk(string handleId, string[] names, FileAttributes attributes, int[] status) {
+    SftpFileHandle fileHandle;
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    fileHandle = FindHandle(handleId);
+    if (!(fileHandle == null ? false : fileHandle.f())) {
+        status[0] = 9;
+        return;
+    }
+    if (fileHandle.k(names, attributes, GetFollowSymlinks())) {
+    String entryPath = PathUtil.t(fileHandle.H(), names[0], true);
+    ApplyChangedAttributes(entryPath, false, 0, attributes, status);
+    NormalizeAttributes(attributes);
+    } else {
+        status[0] = 1;
+    }
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal void OpenFile(string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) {
+    SftpFileHandle fileHandle = null;
+    bool existed = true;
+    try {
+    path = ResolveLocalPath(path);
+    fileHandle = new SftpFileHandle(path, false);
+    if (HasLocalRoot()) {
+        String hostPath = ResolveHostPath(path);
+        fileHandle.Y(hostPath);
+        existed = new LocalPath(hostPath).L();
+        status[0] = fileHandle.v(access, flags, attributes, negotiatedVersion);
+        if (status[0] == 0) {
+        handleId[0] = NextHandleId();
+        fileHandle.v(handleId[0]);
+        }
+    } else {
+        fileHandle.b();
+    }
+    NotifyOpenFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, access, flags, attributes, handleId, status);
+    if (status[0] == 0) {
+        if (!CertificateEncoding.Yv(handleId[0])) {
+        AddHandle(fileHandle, handleId[0]);
+        } else {
+        RegisterHandle(fileHandle);
+        handleId[0] = fileHandle.L();
+        }
+    }
+    }
+    catch (ScpException e) {
+    status[0] = 4;
+    SetAllowedAuthMethods(e.m());
+    M(e.R(), e.m());
+    }
+    catch (Exception e2) {
+    String str2 = "Could not open file: " +
+    ScpException.p(e2);
+    SetAllowedAuthMethods(str2);
+    status[0] = 4;
+    M(-1, str2);
+    }
+    finally {
+    if (status[0] != 0 && fileHandle != null) {
+    try {
+    fileHandle.t();
+    LocalPath localPath = new LocalPath(fileHandle.m());
+    if (!existed && localPath.L()) {
+        localPath.J();
+    }
+    }
+    catch (Exception) {
+    }
+    }
+    }
+    }
+
+    protected internal void CloseHandle(string handleId, int[] status) {
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    SftpFileHandle fileHandle = FindHandle(handleId);
+    if (fileHandle == null) {
+        status[0] = 9;
+        return;
+    }
+    fileHandle.t();
+    FileAttributes pending = fileHandle.A();
+    if (pending != null) {
+    ApplyLocalAttributes(pending, status, fileHandle.H());
+    }
+    RemoveHandle(fileHandle);
+    NotifyReadDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), fileHandle.H(), fileHandle.L(), status);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal void ReadFile(string handleId, long offset, int length, int[] status) {
+    SftpFileHandle fileHandle;
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    fileHandle = FindHandle(handleId);
+    if (!(fileHandle == null ? false : !fileHandle.f())) {
+        status[0] = 9;
+        return;
+    }
+    if (length < 0) {
+        status[0] = 23;
+        return;
+    }
+    if (!fileHandle.p()) {
+    if (!fileHandle.I()) {
+        status[0] = 9;
+        return;
+    }
+    try {
+    long available = new System.IO.FileInfo(fileHandle.m()).Length - offset;
+    payload = new byte[(int) Math.Max(0L, Math.Min((long) length, available))];
+    int count = fileHandle.k(payload, offset);
+    if (count == 0) {
+        status[0] = 1;
+    } else {
+    payload = CertificateEncoding.h(payload, 0, count);
+    }
+    }
+    catch (System.IO.IOException e) {
+    String s = "Can't read from file \"" +
+    fileHandle.H() + "\": " +
+    ScpException.p(e);
+    M(305, s);
+    }
+    }
+    NotifyReadFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), handleId, offset, length, status);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal void WriteFile(string handleId, long offset, int[] status) {
+    SftpFileHandle fileHandle;
+    object local;
+    Monitor.Enter(local = q);
+    try {
+    fileHandle = FindHandle(handleId);
+    if (!(fileHandle == null ? false : !fileHandle.f())) {
+        status[0] = 9;
+        return;
+    }
+    if (!fileHandle.p()) {
+    if (!fileHandle.n()) {
+        status[0] = 9;
+        return;
+    }
+    try {
+        fileHandle.L(payload, offset);
+    }
+    catch (System.IO.IOException e) {
+    String s = "Can't write to file \"" +
+    fileHandle.H() + "\": " +
+    ScpException.p(e);
+    M(304, s);
+    status[0] = 4;
+    SetAllowedAuthMethods(s);
+        }
+    }
+    NotifyWriteFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), handleId, offset, status);
+    }
+    finally {
+    Monitor.Exit(local);
+    }
+    }
+
+    protected internal void RenameFile(string path, string newPath, int flags, int[] status) {
+    path = ResolveLocalPath(path);
+    newPath = ResolveLocalPath(newPath);
+    if (HasLocalRoot()) {
+    try {
+        String hostPath = ResolveHostPath(path);
+        String newHostPath = ResolveHostPath(newPath);
+        LocalPath localPath = new LocalPath(hostPath);
+        if (!localPath.s(new LocalPath(newHostPath))) {
+        status[0] = 4;
+        SetAllowedAuthMethods("Cannot rename file \"" +
+    path + "\" to \"" +
+    newPath + "\".");
+        }
+    }
+    catch (ScpException e) {
+    status[0] = 2;
+    ReportException(e);
+        }
+    }
+    NotifyRename(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, newPath, flags, status);
+    }
+
+    protected internal void RemoveFile(string path, int[] status) {
+    path = ResolveLocalPath(path);
+    NotifyRemoveFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    if (status[0] != 0) return;
+    if (HasLocalRoot()) {
+    try {
+        String hostPath = ResolveHostPath(path);
+        LocalPath localPath = new LocalPath(hostPath);
+        if (!localPath.J()) {
+        status[0] = 4;
+        }
+    }
+    catch (ScpException e) {
+    status[0] = 4;
+    SetAllowedAuthMethods(e.m());
+    ReportException(e);
+        }
+    }
+    }
+
+    protected internal void NotifyStat(string connectionId, string currentDirectory, string path, int control, string[] result, int[] status) {
+    if (host != null) {
+    host.X(connectionId, currentDirectory, path, control, result, status);
+    }
+    }
+
+    protected internal void NotifyWriteAttributes(string connectionId, string currentDirectory, string path, int flags, FileAttributes attributes, int[] status) {
+    if (host != null) {
+    host.s(connectionId, currentDirectory, path, flags, attributes, status);
+    }
+    }
+
+    protected internal void NotifySetAttributes(string connectionId, string currentDirectory, string path, FileAttributes attributes, int[] status) {
+    if (host != null) {
+    host.c(connectionId, currentDirectory, path, attributes, status);
+    }
+    }
+
+    protected internal void NotifyCreateDirectory(string connectionId, string currentDirectory, string path, FileAttributes attributes, int[] status) {
+    if (host != null) {
+    host.d(connectionId, currentDirectory, path, attributes, status);
+    }
+    }
+
+    protected internal void NotifyDeleteDirectory(string connectionId, string currentDirectory, string path, int[] status) {
+    if (host != null) {
+    host.G(connectionId, currentDirectory, path, status);
+    }
+    }
+
+    protected internal void NotifyListDirectory(string connectionId, string currentDirectory, string path, int[] status) {
+    if (host != null) {
+    host.f(connectionId, currentDirectory, path, status);
+    }
+    }
+
+    protected internal void NotifyOpenFile(string connectionId, string currentDirectory, string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) {
+    if (host != null) {
+    host.R(connectionId, currentDirectory, path, access, flags, attributes, handleId, status);
+    }
+    }
+
+    protected internal void NotifyReadDirectory(string connectionId, string currentDirectory, string path, string handleId, int[] status) {
+    if (host != null) {
+    host.v(connectionId, currentDirectory, path, handleId, status);
+    }
+    }
+
+    protected internal void NotifyReadFile(string connectionId, string currentDirectory, string handleId, long offset, int length, int[] status) {
+    if (host != null) {
+    host.g(connectionId, currentDirectory, handleId, offset, length, status);
+    }
+    }
+
+    protected internal void NotifyWriteFile(string connectionId, string currentDirectory, string handleId, long offset, int[] status) {
+    if (host != null) {
+    host.f(connectionId, currentDirectory, handleId, offset, status);
+    }
+    }
+
+    protected internal void NotifyRename(string connectionId, string currentDirectory, string path, string newPath, int flags, int[] status) {
+    if (host != null) {
+    host.H(connectionId, currentDirectory, path, newPath, flags, status);
+    }
+    }
+
+    protected internal void NotifyRemoveFile(string connectionId, string currentDirectory, string path, int[] status) {
+    if (host != null) {
+    host.c(connectionId, currentDirectory, path, status);
+    }
+    }
+
+    private static string[] EmptyStrings = new string[0];
+}}

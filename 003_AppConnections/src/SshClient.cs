@@ -1,0 +1,1170 @@
+using System;
+using System.Collections;
+
+//<CODE_CLASS_SSH_CLIENT>
+namespace App.Connections
+{
+  internal class SshClient : PacketTypeHelper {
+    //<CODE_MEMBERS>
+
+    private bool kerberosDelegation = true;
+  
+    private bool allowRejectedSignature = false;
+  
+    private int gssapiMechanisms = 0;
+
+    private bool useNone = true;
+
+    private bool doNotRepeatAuthMethods = true;
+
+    private string kerberosRealm = null;
+
+    private int authenticationType = 2;
+
+    private string acceptedFingerprints = "";
+
+    private string serverCaKey = "";
+
+    private string signedCert = "";
+
+    private string userName = "";
+
+    private string userPassword = "";
+
+    private bool acceptAnyHostKey = false;
+
+    private CertificateEntry trustedHostKey = null;
+
+    private CertificateEntry serverHostKey = null;
+
+    private IAuthEvents authEvents = null;
+
+    private IConnectionEvents connectionEvents = null;
+
+    //</CODE_MEMBERS>
+
+    public SshClient(Object eventarg1, Object eventarg) : 
+        base(eventarg1, null, eventarg) {
+      //<CODE_SETUP_SharedComponent>
+      if (eventarg1 is IConnectionEvents) {
+        this.connectionEvents = (IConnectionEvents)eventarg1;
+      }
+      if (eventarg1 is IAuthEvents) {
+        this.authEvents = (IAuthEvents)eventarg1;
+      }
+      //</CODE_SETUP_SharedComponent>
+
+      //<CODE_SETUP_SSHClient>
+      this.lp("SSH-2.0-IP*Works! SSH Client v9.0");
+      this.zm = 1024;
+      //</CODE_SETUP_SSHClient>
+
+    }
+
+    public override void SetEventTarget(Object eventargs) {
+      //<CODE_GETTHISREFERENCE_SHARED_VIRTUAL>
+      if (eventargs is IConnectionEvents) {
+        this.connectionEvents = (IConnectionEvents)eventargs;
+      }
+
+      if (eventargs is IAuthEvents) {
+        this.authEvents = (IAuthEvents)eventargs;
+      }
+      //</CODE_GETTHISREFERENCE_SHARED_VIRTUAL>
+      base.SetEventTarget(eventargs);
+    }
+
+    public override void ClearEventTargets() { 
+      //<CODE_SHARED_DISPOSE_VIRTUAL>
+      this.connectionEvents = null;
+      this.authEvents = null;
+      //</CODE_SHARED_DISPOSE_VIRTUAL>
+      base.ClearEventTargets();
+    }
+
+    public CertificateEntry GetHostKey() {
+      return trustedHostKey;
+    }
+
+    public bool IsHostKeyTrusted() {
+      return acceptAnyHostKey;
+    }
+
+    public string GetUsername() {
+      return userName;
+    }
+
+    public string GetPassword() {
+      return this.userPassword;
+    }
+
+    public int GetAuthenticationType() {
+      return authenticationType;
+    }
+
+    public int GetGssapiMechanisms() {
+      return gssapiMechanisms;
+    }
+
+    public string GetServerCaKey() {
+      return serverCaKey;
+    }
+
+    public void SetHostKey(CertificateEntry newValue) {
+      trustedHostKey = newValue;
+    }
+
+    public void SetHostKeyTrusted(bool newValue) {
+      acceptAnyHostKey = newValue;
+    }
+
+    public void SetUsername(string newValue) {
+      userName = newValue;
+    }
+
+    public void SetPassword(string newValue) {
+      userPassword = newValue;
+    }
+
+    public void SetAuthenticationType(int newValue) {
+      authenticationType = newValue;
+    }
+
+    public void SetGssapiMechanisms(int newValue) {
+      gssapiMechanisms = newValue;
+    }
+
+    public void SetServerCaKey(string newValue) {
+      serverCaKey = newValue;
+
+      string[] supportedAlgs = m();
+      StringList al = new StringList();
+      if (!CertificateEncoding.Yv(newValue)) al.Add("ssh-rsa-cert-v01@openssh.com");
+      for(int i = 0; i < supportedAlgs.Length; i ++) {
+        string sa = supportedAlgs[i];
+        if(!CertificateEncoding.D(sa, "ssh-rsa-cert-v01@openssh.com")) al.Add(supportedAlgs[i]);
+      }
+
+      supportedAlgs = new string[al.R()];
+      for(int i = 0; i < al.R(); ++i) supportedAlgs[i] = (string)al.t(i);
+
+      lk(supportedAlgs);
+    }
+
+    protected internal override string HandleOption(OptionReader prop) {
+      //<CODE_SETTABLE_SharedComponent>
+
+      if (prop.w("UseNone")) {
+        if (!prop.q()) {
+          return "" + useNone;
+        } else {
+          useNone = (prop.j());
+        }
+      }
+      else if (prop.w("AcceptAnyServerCert") || prop.w("SSHAcceptAnyServerHostKey")) {
+        if (!prop.q()) {
+          return "" + acceptAnyHostKey;
+        } else {
+          SetHostKeyTrusted(prop.j());
+        }
+      }
+      else if (prop.w("SSHAcceptServerHostKeyFingerPrint")) {
+        if (!prop.q()) {
+          return acceptedFingerprints;
+        } else {
+          acceptedFingerprints = prop.s();
+        }
+      }
+      else if (prop.w("SSHAcceptServerCAKey")) {
+        if (!prop.q()) {
+          return GetServerCaKey();
+        } else {
+          SetServerCaKey(prop.s());
+        }
+      }
+      else if (prop.w("DoNotRepeatAuthMethods")) {
+        if (!prop.q()) {
+          return "" + doNotRepeatAuthMethods;
+        } else {
+          doNotRepeatAuthMethods = prop.j();
+        }
+      }
+      //</CODE_SETTABLE_SharedComponent>
+
+      //<CODE_SETTABLE_SSHClient>
+
+      else if (prop.w("ClientSSHVersion") || prop.w("ClientSSHVersionString")) {
+        if (!prop.q()) {
+          return base.n();
+        } else {
+          lp(prop.s());
+        }
+      }
+      else if (prop.w("KerberosRealm")) {
+        if (!prop.q()) {
+          return kerberosRealm;
+        } else {
+          kerberosRealm = prop.m();
+        }
+      }
+      else if (prop.w("KerberosDelegation")) {
+        if (!prop.q()) {
+          return "" + kerberosDelegation;
+        } else {
+          kerberosDelegation = prop.j();
+        }
+      }
+      else if (prop.w("GSSAPIMechanisms")) {
+        if (!prop.q()) {
+          return "" + GetGssapiMechanisms();
+        } else {
+          SetGssapiMechanisms(prop.L());
+        }
+      }
+      else if (prop.w("KerberosCacheCredentials")) {
+        if (!prop.q()) {
+          return "" + GssapiContext.f();
+        } else {
+          GssapiContext.j(prop.j());
+        }
+      }
+      else if (prop.w("KerberosCacheExpiration")) {
+        if (!prop.q()) {
+          return "" + GssapiContext.A();
+        } else {
+          GssapiContext.U(prop.L());
+        }
+      }
+      else if (prop.w("KerberosReleaseCachedCredentials")) {
+        GssapiContext.L();
+      }
+      else if (prop.w("PreferredDHGroupBits")) {
+        if (!prop.q()) {
+          return "" + zm;
+        } else {
+          zm = KexUtil.A(prop.L());
+        }
+      }
+      else if (prop.w("AllowRejectedSignature")) {
+        if (!prop.q()) {
+          return "" + allowRejectedSignature;
+        } else {
+          allowRejectedSignature = prop.j();
+        }
+      }
+      else if (prop.w("UpdateTerminalSize") && !prop.q()) {
+        string attrs = prop.s();
+        string[] attrsa = CertificateEncoding.s(attrs, ",");
+        if(attrsa.Length == 4)  {
+          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.Yr(attrsa[1]), (int)CertificateEncoding.Yr(attrsa[2]), j(attrsa[3], "true") == 0);
+        }
+      }
+      else if (prop.w("SignedSSHCert")) {
+        if (!prop.q()) {
+          return "" + this.signedCert;
+        } else {
+          this.signedCert = prop.s();
+        }
+      }
+      //</CODE_SETTABLE_SSHClient>
+      else {
+        return base.HandleOption(prop);
+      }
+  
+      return "";
+    }
+  
+    //<CODE_LIVE>
+
+    public void ConnectAs(string host, int port) {
+      lock(((SessionState)this).q) {
+        try {
+          this.k(host);
+          this.n(port);
+          this.ChangeConnection(true);
+        }
+        finally {
+          ((PacketTypeHelper)this).w();
+        }
+      }
+    }
+
+    public void ChangeConnection(bool newValue) {
+      lock(((SessionState)this).q) {
+        if (newValue) {
+          if (Cd()) {
+            String exceptionMessage = "Already connected. If you want to reconnect, close the current connection first.";
+            throw new ScpException(104, exceptionMessage);
+          }
+
+          try {
+            this.PerformConnect();
+          }
+          catch (System.Exception _ex) {
+            this.A(false);
+            if (_ex is ScpException) {
+              throw new ScpException(_ex);
+            }
+            String exceptionMessage = "SSH connection failed: " + ScpException.p(_ex);
+            throw new ScpException(_ex, 1036, exceptionMessage);
+          }
+        }
+        else if (Cd()) {
+          yr.Clear();
+          this.A(false);
+        }
+      } // lock
+    }
+
+    protected internal override void PerformConnect() {
+      this.Ck();
+      this.serverHostKey = null;
+      this.d(SessionState.fo);
+      base.I(true);
+      this.c(true, true);
+      base.PerformConnect();
+      this.AuthenticateUser("ssh-connection");
+      ((PacketTypeHelper)this).w();
+    }
+
+    public void Disconnect() {
+      this.ChangeConnection(false);
+    }
+
+    public void Reset() {
+      this.BI();
+    }
+
+    //</CODE_LIVE>
+
+    public string FormatValue(string shell) {
+      SshChannel c = vi(shell, null);
+      return "" + c.O();
+    }
+
+    public string FormatValueWith(string command, int pty, string term, int dpyWindow) {
+      SshChannel c = f(command, pty, term, dpyWindow);
+      return "" + c.O();
+    }
+
+    public void OpenTerminal(string host, string term, int row, int col, bool pixel, string modes) {
+      this.OpenPseudoTerminal(VW(host), term, row, col, pixel, modes);
+    }
+
+    public void RequestService(string host, string service, string subSystemName) {
+      this.StartChannelService(VW(host), service, subSystemName);
+    }
+
+    protected internal override void UseDefaultPort() {
+      this.G(22);
+    }
+
+    protected internal override string ChooseAlgorithms(string[] serverVersions, string[] clientVersions) {
+      return PacketTypeHelper.vu(serverVersions, clientVersions);
+    }
+
+    //<CODE_CALLBACKS>
+    public override void SetExchangeValue(BigNumber o) {
+      this.U = o;
+    }
+
+    public override void SetSharedSecret(BigNumber o) {
+      this.zl = o;
+    }
+
+    public override void ComputeKeyHash() {
+      this.zk = this.zl.W(this.T, this.zi);
+    }
+
+    public override void SetSessionId(string m) {
+      this.zs = m;
+    }
+
+    public override void SetVersionString(string m) {
+      this.zt = m;
+    }
+
+    public override string GetVersionString() {
+      return this.zt;
+    }
+
+    public override void SetClientKeyInit(byte[] m) {
+      this.zu = m;
+    }
+
+    public override void SetServerKeyInit(byte[] m) {
+      this.zv = m;
+    }
+
+    protected internal override void StartKeyExchange(DataArgs m) {
+      base.StartKeyExchange(m);
+      if (KexUtil.U(yj)) { // group-exchange method.
+        SendGroupKeyExchangeInit();
+      }
+      else { // normal method of exchange
+        this.Bc();
+        this.OnStatus("Sending Diffie-Hellman key exchange initialization request.");
+        DataArgs i = PacketTypeHelper.lo(30);
+        i.Z(BL().t());
+        this.f(i, true);
+      }
+    }
+
+    protected internal void SendGroupKeyExchangeInit() {
+      this.OnStatus("Sending Diffie-Hellman Group key exchange initialization request.");
+      DataArgs i = PacketTypeHelper.lo(34);
+      i.G(1024);
+      i.G(this.zm);
+      i.G(8192);
+      this.f(i, true);
+    }
+
+    protected internal void ProcessGroupParameters(DataArgs m) { // process second group exchange message
+      this.zi = new BigNumber(1, m.Y());
+      this.zj = new BigNumber(1, m.Y());
+      int bitSize = this.zi.b();
+      try {
+        if (yj.Equals(KexUtil.l)) {
+          this.zp = CryptoHelper.A("SHA256");
+        }
+        else {
+          this.zp = CryptoHelper.A("SHA1");
+        }
+      }
+      catch (System.Security.Cryptography.CryptographicException _ex) {
+        String exceptionMessage="Cannot set diffie-hellman group: " + ScpException.p(_ex);
+        throw new ScpException(1034, exceptionMessage);
+      }
+      this.lJ(new BigNumber(CryptoHelper.W(bitSize / 8)));
+      this.OnStatus("Sending Diffie-Hellman group exchange init message. " 
+        + "Server selected safe prime with order of " + bitSize + " bits.");
+    
+      DataArgs j = PacketTypeHelper.lo(32);
+      j.Z(this.U.t());
+      this.f(j, true);
+    }
+
+    protected internal void VerifyKeyExchangeReply(DataArgs m) {
+      this.OnStatus("Verifying server's Diffie-Hellman key exchange response.");
+      byte[] rhb = m.Y();
+      this.lh(rhb);
+      byte[] hostKey = rhb;
+      byte[] caKey = SessionState.E;
+      bool bAllowRejectedSignature = false;
+      if(CertificateEncoding.D(B, "ssh-rsa-cert-v01@openssh.com")) {
+        Hashtable cva = ParseSignedHostKey(rhb);
+        hostKey = (byte[])SessionLock.K(cva, "HostKey");
+        caKey = (byte[])SessionLock.K(cva, "CAKey");
+        bAllowRejectedSignature = CertificateEncoding.D("true", (string)SessionLock.K(cva, "Result"));
+      
+      }
+
+      if (this.serverHostKey == null) {
+        this.serverHostKey = new CertificateEntry(10, hostKey, "", "");
+        bool[] accept = new bool[]{this.acceptAnyHostKey};
+        if (this.trustedHostKey != null) {
+          PublicKey rhfCertHash = this.trustedHostKey.jK();
+          PublicKey rhfServerCertHash = this.serverHostKey.jK();
+          if (rhfCertHash != null && rhfServerCertHash != null) {
+            accept[0] = rhfCertHash.Equals(rhfServerCertHash);
+          }
+        }
+    
+        byte[] uHostKeyFp = CertificateEncoding.h(8, CertificateEncoding.h(6, hostKey));
+        String hostKeyFp = "";
+        int i = 0;
+        while (i < uHostKeyFp.Length) {
+          hostKeyFp += (char)uHostKeyFp[i++];
+          hostKeyFp += (char)uHostKeyFp[i++];
+          if (i < uHostKeyFp.Length) {
+            hostKeyFp += ":";
+          }
+        }
+        if ((object) this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
+          String[] fprint_list = CertificateEncoding.o(this.acceptedFingerprints, ",", true, false);
+          for(i = 0; fprint_list != null && i < fprint_list.Length; ++i) {
+            accept[0] |= CertificateEncoding.D(hostKeyFp, fprint_list[i]);
+          }
+        }
+    
+        // check host CA key
+        if (!accept[0] && bAllowRejectedSignature != false && caKey.Length > 0 && !CertificateEncoding.Yv(this.serverCaKey)) {
+          if (CertificateEncoding.m(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
+        }
+        this.VerifyServerAuthentication(rhb, hostKeyFp, B, accept);
+        if (!accept[0]) {
+          String exceptionMessage = "Server's host key has been rejected by user.";
+          throw new ScpException(1030, exceptionMessage);
+        }
+      }
+      else {
+        this.OnStatus("Verifying that server's host key matches original.");
+          
+        CertificateEntry newCert = new CertificateEntry(10,hostKey, "", "");
+        PublicKey receivedHash = newCert.jK();
+        PublicKey originalHash = this.serverHostKey.jK();
+        bool identicalHash = false;
+    
+        if (receivedHash != null && originalHash != null) {
+          identicalHash = receivedHash.Equals(originalHash);
+        }
+       
+        if (!identicalHash) {
+          String exceptionMessage = "Server's host key was different during key renegotiation.";
+          throw new ScpException(1030, exceptionMessage);
+        }
+        else {
+          this.OnStatus("Verified server's host key matched original.");
+        }
+      }
+    
+      this.SetSharedSecret(new BigNumber(1, m.Y()));
+      byte[] rawSig = m.Y();
+      this.Bm();
+      String serverSigAlgName = B.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : B;
+      if (!this.q(this.serverHostKey, serverSigAlgName, rawSig, this.Bh())) {
+        String exceptionMessage = "Cannot verify server host key.";
+        throw new ScpException(1031, exceptionMessage);
+      }
+    
+      this.OnStatus("Diffie-Hellman key exchange complete. Calculating key sets.");
+    
+      this.BV();
+    
+      if (!this.yz) {
+        this.SendNewKeys(); // send new key to SSH host
+      }
+    }
+
+    protected internal override void SendNewKeys() {
+      this.OnStatus("Sending new key packet to server. Setting client keys.");
+      this.f(PacketTypeHelper.lo(21), true);
+      this.k(this.zy, this.zz, this.b, this.aaa, this.aab, this.aae);
+    }
+
+    protected internal override void ReceiveNewKeys() {
+      this.OnStatus("Received new key packet from server. Setting server keys.");
+      this.y(this.aaf, this.aah, this.aag, this.aai, this.aaj, this.aak);
+    }
+
+    protected internal void AuthenticateUser(string serviceName) {
+      this.Vg("ssh-userauth");
+      this.OnStatus("Authenticating user for service \"" + serviceName + "\".");
+      DataArgs ui = PacketTypeHelper.lo(50);
+      ui.W(this.userName, "UTF-8");
+      ui.W(serviceName, "US-ASCII");
+      if (useNone) {
+        ui.W("none", "US-ASCII"); 
+      }
+      else {
+        ui.v("");
+        ui.H(false);
+      }
+    
+      this.OnStatus("Requesting user's authentication mechanism list from SSH host.");
+      DataArgs rb1 = this.vv(ui, new byte[]{52, 51});
+      String authMechs = "";
+      if (PacketTypeHelper.Vs(rb1) != 52) {
+        authMechs = rb1.h();
+      }
+      bool[] bAlreadyTried = {true, false, false, false, false, false, false};
+      while (PacketTypeHelper.Vs(rb1) != 52) {
+        string[] authList = CertificateEncoding.s(authMechs, ",");
+        string activeMechanism = "Anonymous";
+    
+        ui = PacketTypeHelper.lo(50);
+        ui.W(this.userName, "UTF-8");
+        ui.W(serviceName, "US-ASCII");
+        if (this.GetAuthenticationType() == 6) {
+          this.OnStatus("Attempting custom authentication.");
+          while (true) {
+            string[] customMethods = {this.lX(rb1.k())};
+            this.RequestCustomAuth(customMethods);
+            ui = new DataArgs();
+            ui.G(0);     
+            ui.i(0);
+            ui.t(this.lF(customMethods[0]));
+            rb1 = this.vv(ui, SessionState.E);
+            if (PacketTypeHelper.Vs(rb1) == 52 || PacketTypeHelper.Vs(rb1) == 51) break;
+          }
+        }
+       
+        else if (CertificateEncoding.G(authList, "publickey") && BS() != 0 && !bAlreadyTried[3]) {
+          activeMechanism = "Public key";
+          this.OnStatus("Attempting public key authentication.");
+          byte[] pbkey = SessionState.E;
+          string signAlgName = "";
+          if (!CertificateEncoding.Yv(this.signedCert)) {
+            string[] out_signAlg = new String[1];
+            pbkey = ParseSignedCert(this.signedCert, out_signAlg);
+            signAlgName = out_signAlg[0];
+            if(pbkey.Length == 0) this.OnStatus("Failed to parse 'SignedSSHCert': \"" + signedCert + "\".");
+          } else {
+            pbkey = this.BP();
+            if (BS() == 1) {
+              signAlgName = "ssh-rsa";
+            }
+            else {
+              signAlgName = "ssh-dss";
+            }
+          }
+          ui.W("publickey", "US-ASCII");
+          ui.H(false);
+          ui.v(signAlgName);
+          ui.Z(pbkey);
+          rb1 = this.vv(ui, new byte[]{60, 51 , 52});
+          if (PacketTypeHelper.Vs(rb1) == 60) {
+            // Create the payload which will be sent along with 
+            // SSH_MSG_USERAUTH_REQUEST in order to get a signature.
+            ui = PacketTypeHelper.lo(50);
+            ui.W(this.userName, "UTF-8");
+            ui.W(serviceName, "US-ASCII");
+            ui.W("publickey", "US-ASCII");
+            ui.H(true);
+            ui.v(signAlgName);
+            ui.Z(pbkey);
+    
+            DataArgs q = new DataArgs();
+            q.Z(this.BR());
+            q.t(ui.O(5));
+            this.O(ui, q.k());
+            rb1 = this.vv(ui, new byte[]{52, 51});
+            if (PacketTypeHelper.Vs(rb1) == 51 && this.allowRejectedSignature) {
+              rb1 = PacketTypeHelper.lo(52);
+            }  
+          }
+          if (doNotRepeatAuthMethods) {
+            bAlreadyTried[3] = true;
+          }
+        }
+        // gssapi-with-mic auth
+        else if (SessionState.c && CertificateEncoding.G(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
+          activeMechanism = "GSS-API with MIC";
+          this.OnStatus("Attempting GSS-API with MIC authentication.");
+          ui.W("gssapi-with-mic", "US-ASCII");
+          GssapiContext serverHash = new GssapiContext();
+          try {
+            String[] mechs = KexUtil.s(this.GetGssapiMechanisms());
+            ui.G(mechs.Length);
+            for (int i = 0; i < mechs.Length; i++) {
+              GssBuffer mech = new GssBuffer();
+              mech.d(mechs[i]);
+              ui.Z(mech.Oj());
+            }
+            rb1 = this.vv(ui, new byte[]{60, 51});
+            if (PacketTypeHelper.Vs(rb1) == 60) {
+              bool validated = true;
+              String realm = this.kerberosRealm;
+              serverHash.c(KexUtil.v(rb1.Y()));
+              validated = serverHash.c();
+              bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
+              if (validated && (realm == null || realm.Length == 0) && (base.p() == null || base.p().Length == 0 || useCustomTickets)) {
+                this.OnStatus("Looking up default Kerberos Realm.");
+                realm = serverHash.d(null);
+              }
+              if (realm != null && realm.Length > 0) { 
+                this.OnStatus("Using Kerberos Realm '" + realm + "'.");
+              }
+              if (useCustomTickets) { 
+                serverHash.R(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
+              }
+              String host = base.p();
+              if (validated && (host == null || host.Length == 0)) {
+                host = "host/" + base.E() + "@" + realm;
+              }
+              if (validated) {
+                this.OnStatus("Acquiring client Kerberos credentials with service principal '" + host + "'.");
+              }
+              DataArgs uip = new DataArgs();
+              uip.Z(this.BR());
+              uip.s(50);
+              uip.W(this.userName, "UTF-8");
+              uip.W(serviceName, "US-ASCII");
+              uip.v("gssapi-with-mic");
+              serverHash.k(host, false);
+              byte[] nextSequence = null, mic = null;
+              bool bMoreWork = true;
+              while (bMoreWork) { 
+                this.OnStatus("Calling InitializeSecurityContext." + ((nextSequence != null) ? " Server Token has " + nextSequence.Length + " bytes." : ""));
+                bMoreWork = serverHash.l(host, kerberosDelegation, false, nextSequence, out mic);
+                if (bMoreWork) {
+                  ui = PacketTypeHelper.lo(61);
+                  ui.Z(mic);
+                  rb1 = this.vv(ui, new byte[]{61, 51});
+                  if (PacketTypeHelper.Vs(rb1) != 61) {
+                    this.OnStatus("GSSAPI-WITH-MIC authentication failed - invalid server response");
+                    break;
+                  }
+                  nextSequence = rb1.Y();
+                }
+              }
+              if (mic != null && mic.Length > 0) {
+                ui = PacketTypeHelper.lo(61);
+                ui.Z(mic);
+                this.lT(ui);
+              }
+              this.OnStatus("Authenticating with username '" + serverHash.j() + "'.");
+              this.OnStatus("Signing GSSAPI MIC packet.");
+              byte[] mic1 = serverHash.Y(uip.k());
+              ui = PacketTypeHelper.lo(66);
+              ui.Z(mic1);
+              rb1 = this.vv(ui, new byte[]{52, 51, 64});
+            }
+          }
+          finally {
+            serverHash.E();
+          }
+          if (doNotRepeatAuthMethods) {
+            bAlreadyTried[5] = true;
+          }
+        }
+        // Password authentication
+        else if (CertificateEncoding.G(authList, "password") &&
+            (object)this.userPassword != null &&
+            this.userPassword.Length > 0 && 
+            !bAlreadyTried[2]) {
+          activeMechanism = "Password";
+          this.OnStatus("Attempting password authentication.");
+          ui.W("password", "US-ASCII");
+          ui.H(false);
+          ui.W(this.userPassword, "UTF-8");
+          rb1 = this.vv(ui, new byte[]{52, 51, 60});
+          if (PacketTypeHelper.Vs(rb1) == 60) {
+            this.OnStatus("SSHHost has requested that the user change their password.");
+    
+            // The SSH Host has requested the user change their password.
+            String[] password = {""}; 
+            RequestKeyboardInteractive("", "Please enter a new password.", "New password: ", password, true);
+            if (password[0] == null) {
+              // No event handler indicated, attempt empty string
+              password[0] = "";
+            }
+            this.OnStatus("Requesting new user password.");
+            ui = PacketTypeHelper.lo(50);
+            ui.W(this.userName, "UTF-8");
+            ui.W(serviceName, "US-ASCII");
+            ui.W("password", "US-ASCII");
+            ui.H(true);
+            ui.W(this.userPassword, "UTF-8");
+            ui.W(password[0], "UTF-8");
+            
+            rb1 = this.vv(ui, new byte[]{52, 51});
+            if (PacketTypeHelper.Vs(rb1) != 51) {
+              this.userPassword = password[0];
+            }
+          }
+          if (doNotRepeatAuthMethods) {
+            bAlreadyTried[2] = true;
+          }
+        }
+        // Keyboard-interactive auth.
+        else if (CertificateEncoding.G(authList, "keyboard-interactive") &&
+            !bAlreadyTried[4]) {
+          activeMechanism = "Keyboard-Interactive";
+          this.OnStatus("Attempting keyboard-interactive authentication.");
+          ui.W("keyboard-interactive", "US-ASCII");
+          ui.v("");
+          ui.v("");
+          rb1 = this.vv(ui, new byte[]{52, 60, 51});
+          while (PacketTypeHelper.Vs(rb1) == 60) {
+            String name = rb1.h();
+            String instructions = rb1.h();
+            rb1.h();
+            int numPrompts = rb1.n();
+            String[] password = {""}; 
+            ui = PacketTypeHelper.lo(61);
+            ui.G(numPrompts);
+            if (numPrompts == 0) {
+              RequestKeyboardInteractive(name, instructions, "", password, false);
+            } else {
+              for (int i = 0; i < numPrompts; i++) {
+                String prompt = rb1.h();
+                bool echo = rb1.V();
+                RequestKeyboardInteractive(name, instructions, prompt, password, echo);
+                if (password[0] == null) {
+                  // No event handler indicated, attempt empty string
+                  password[0] = "";
+                }
+                ui.v(password[0]);
+              }
+            }      
+              
+            rb1 = this.vv(ui, new byte[]{52, 60, 51});
+          }
+          if (doNotRepeatAuthMethods) {
+            bAlreadyTried[4] = true;
+          }
+        }
+        else {
+          string exceptionMessage = "Cannot authenticate with provided credentials. " 
+              + "The following authentication methods are available for this user: " 
+              + authMechs + ".";
+          throw new ScpException(1032, exceptionMessage);
+        }
+
+        // Check to see if the authentication succeeded.
+        if (PacketTypeHelper.Vs(rb1) == 51) {
+          authMechs = rb1.h();
+          bool rbValidated = rb1.V();
+          if (!rbValidated) {
+            String exceptionMessage = activeMechanism + " authentication failed. "
+                + "The following authentication methods are available for this user: "
+                + authMechs + ".";
+            throw new ScpException(1032, exceptionMessage);
+          }
+        }
+    
+        this.OnStatus(activeMechanism + " authentication succeeded.");
+      }
+    
+      if (this.aak.Equals("zlib@openssh.com")) this.BW();
+      this.OnStatus("Successfully authenticated user for service \"" + serviceName + "\".");
+    }
+
+    protected internal void OpenPseudoTerminal(SshChannel c, string terminalType, int row, int col, bool pixel, string terminalModes) {
+      int channel = c.O();
+      this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channel + "].");
+      DataArgs rh = PacketTypeHelper.lo(98);
+      rh.G(c.n());
+      rh.v("pty-req");
+      rh.H(true);
+      rh.v(terminalType);
+      rh.G(pixel ? 0 : col);
+      rh.G(pixel ? 0 : row);
+      rh.G(pixel ? col : 0);
+      rh.G(pixel ? row : 0);
+      rh.v(terminalModes);
+      DataArgs ri = this.vv(rh, new byte[]{99, 100});
+      if (PacketTypeHelper.Vs(ri) == 100) {
+        String exceptionMessage = "Could not open " + terminalType + " terminal for channel [" + channel + "].";
+        throw new ScpException(1033, exceptionMessage);
+      }
+      this.OnStatus("Successfully opened " + terminalType + " terminal for channel [" + channel + "].");
+    }
+
+    protected internal void UpdateTerminalSize(SshChannel c, int row, int col, bool pixel) {
+      int channel = c.O();
+      this.OnStatus("Attempting to update terminal size for channel [" + channel + "].");
+      DataArgs rh = PacketTypeHelper.lo(98);
+      rh.G(c.n());
+      rh.v("window-change");
+      rh.H(false);
+      rh.G(pixel ? 0 : col);
+      rh.G(pixel ? 0 : row);
+      rh.G(pixel ? col : 0);
+      rh.G(pixel ? row : 0);
+        
+      this.lT(rh);
+      this.OnStatus("Successfully update terminal size for channel [" + channel + "].");
+    }
+
+    protected internal void StartChannelService(SshChannel c, string service, string subSysName) {
+      string subService = "";
+      if (CertificateEncoding.D(service, "subsystem") && subSysName != null && subSysName.Length > 0) {
+        subService = subService + subSysName + " ";
+      }
+      subService += service;
+      
+      int channel = c.O();
+      this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channel + "].");
+      DataArgs rh = PacketTypeHelper.lo(98);
+      rh.G(c.n());
+      rh.v(service);
+      rh.H(true);
+      if (subSysName != null && subSysName.Length > 0) {
+        rh.W(subSysName, this.b());
+      }
+
+      DataArgs ri = this.vv(rh, new byte[]{99, 100});
+      if (PacketTypeHelper.Vs(ri) == 100) {
+        String exceptionMessage = "Channel request failed: could not start \"" + subService + "\".";
+        throw new ScpException(1033, exceptionMessage);
+      }
+      this.OnStatus("Successfully started service \"" + subService + "\" on channel [" + channel + "].");
+    }
+
+    protected internal override bool HandleMessage(DataArgs m) {
+      if (this.yw != 4) {
+        return this.HandleKeyExchangeMessage(m);
+      }
+      else {
+        switch (PacketTypeHelper.Vs(m)) {
+    
+        case 53 : { // SSH_MSG_USERAUTH_BANNER
+            this.OnStatus("Userauth banner: " + m.Jp("UTF-8"));
+          }
+          break;
+        case 64 : { // SSH_MSG_USERAUTH_GSSAPI_ERROR
+            //process and throw an exception with the error
+            string exceptionMessage = "(" + m.n() + "." + m.n() + ") " + m.Jp("UTF-8");
+            this.OnError(1032, exceptionMessage);
+          }
+          break;
+        default : 
+          {
+            return base.HandleMessage(m);
+          }
+        }
+        return true;
+      }
+    }
+
+    protected internal byte[] ParseSignedCert(string cert, string[] arrOut_signAlg) {
+      try {
+        if(CertificateEncoding.Yv(cert)) return SessionState.E;
+        String[] infl = CertificateEncoding.o(cert, " ", true, false);
+        if(infl.Length != 3) return SessionState.E;
+        if(arrOut_signAlg != null && arrOut_signAlg.Length > 0) arrOut_signAlg[0] = infl[0]; //send back the cert header
+        return CertificateEncoding.t(infl[1]);
+      }
+      catch (System.Exception) {
+          return SessionState.E;
+      }
+    }
+
+    private string FormatTimestamp(long j) {
+      UnixTime calSSH = (new UnixTime("19700101000000+00:00")).c((int)j);
+      return calSSH.E("yyyy-MM-dd HH:mm:ss");
+    }
+
+    protected internal Hashtable ParseSignedHostKey(byte[] rhb) {
+      Hashtable r = new Hashtable();
+      SessionLock.c(r, "HostKey", (byte[])rhb);
+      SessionLock.c(r, "CAKey", SessionState.E);
+      SessionLock.c(r, "Result", "True"); 
+      try {
+        DataArgs reader;
+        string certType;
+        byte[] nonce;
+        byte[] exponent;
+        byte[] modulus;
+        byte[] serial;
+        long certKind;
+        string keyId;
+        byte[] principals;
+        
+        long validAfter;
+        long validBefore;
+        byte[] criticalOptions;
+        byte[] extensions;
+        byte[] reserved;
+        byte[] caKeyBlob;
+        DataArgs caKeyReader;
+        string caKeyType;
+        byte[] caExponent;
+        byte[] caModulus;
+        byte[] signatureBlob;
+        reader = new DataArgs(rhb);
+        certType = reader.h();
+        nonce = reader.Y();
+        exponent = reader.Y();
+        modulus = reader.Y();
+        serial = reader.Jd(8);
+        certKind = reader.n();
+        keyId = reader.h();
+        principals = reader.Y();
+        validAfter = reader.X();
+        validBefore = reader.X();
+        criticalOptions = reader.Y();
+        extensions = reader.Y();
+        reserved = reader.Y();
+        caKeyBlob = reader.Y();
+        caKeyReader = new DataArgs(caKeyBlob);
+        caKeyType = caKeyReader.h();
+        caExponent = caKeyReader.Y();
+        caModulus = caKeyReader.Y();
+        
+        long now = CertificateEncoding.Y();
+        if(now < validAfter || now > validBefore) {
+          this.OnStatus("The server host key is expired." + "(valid after: " + FormatTimestamp(validAfter)
+                  + "  valid before: " + FormatTimestamp(validBefore) + ").");
+          SessionLock.c(r, "Result", "False"); 
+        }
+        else {
+          
+          int signedLength;
+          byte[] signedData;
+          signedLength = reader.f();
+          reader.o();
+          signedData = reader.Jd(signedLength);
+          signatureBlob = reader.Y();
+          caKeyReader = new DataArgs(signatureBlob);
+          string signatureType;
+          byte[] signature;
+          signatureType = caKeyReader.h();
+          signature = caKeyReader.Y();
+          if (!CryptoHelper.A(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, "SHA1")) {
+            this.OnStatus("Failed to verify signed host key.");
+            SessionLock.c(r, "Result", "False"); 
+          }
+        }
+        
+        // create host key in ssh-rsa format
+      
+        caKeyReader = new DataArgs();
+        caKeyReader.v("ssh-rsa");
+        caKeyReader.Z(exponent);
+        caKeyReader.Z(modulus);
+      
+        SessionLock.c(r, "HostKey", caKeyReader.k());
+        SessionLock.c(r, "CAKey", caKeyBlob);
+
+      }
+      catch (System.Exception e) {
+        this.OnStatus("Failed to parse signed host key: " + ScpException.p(e));
+        SessionLock.c(r, "Result", "False"); 
+      }
+    
+      return r;
+    }
+
+    private bool HandleKeyExchangeMessage(DataArgs m) {
+      if (KexUtil.U(yj)) {
+        switch (PacketTypeHelper.Vs(m)) {
+        case 31 : {
+            if (this.yw != 1) {
+              String exceptionMessage = "Received unexpected message SSH_MSG_KEX_DH_GEX_GROUP from server.";
+              throw new ScpException(13003, exceptionMessage);
+            }
+            this.ProcessGroupParameters(m);
+            this.yw = 2;
+          }
+          break;
+        case 33 : {
+            if (this.yw != 2) {
+              String exceptionMessage = 
+                "Received unexpected message SSH_MSG_KEX_DH_GEX_REPLY from server.";
+              throw new ScpException(13003, exceptionMessage);
+            }
+            this.VerifyKeyExchangeReply(m);
+            this.yw = 3;
+          }
+          break;
+        case 32 :
+        default : 
+          {
+            return base.HandleMessage(m);
+          }
+        }
+      }
+      else {
+        switch (PacketTypeHelper.Vs(m)) {
+        case 31 : {
+            if (this.yw != 1) {
+              String exceptionMessage = 
+                "Received unexpected message SSH_MSG_KEXDH_REPLY from server.";
+              throw new ScpException(13003, exceptionMessage);
+            }
+            this.VerifyKeyExchangeReply(m);
+            this.yw = 3;
+            break;
+          }
+        default : {
+            return base.HandleMessage(m);
+          }
+        }
+      }
+      return true;
+    }
+
+    // EXTERNAL INTERFACES AND SINGLE-CHANNEL CALL HANDLERS
+    public override void OnConnected(int statusCode, String description) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireConnected(statusCode, description);
+      }
+    }
+  
+    public override void OnConnectionStatus(string message, int messageType, string logLevel, string logType) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireConnectionStatus(message, messageType, logLevel);
+      }
+    }
+
+    public override void OnDisconnected(int statusCode, String description) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireDisconnected(statusCode, description);
+      }
+    
+      // clean up any active channels
+      Hashtable channels = this.Bu();
+      IEnumerator en = SessionLock.t(channels);
+      while (en.MoveNext()) {
+        String channelKey = (String)en.Current;
+        channels.Remove(channelKey);
+      }
+    
+    }
+  
+    public override void OnError(int errorCode, String description) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireError(errorCode, description);
+      }
+    }
+  
+    protected internal override void OnChannelOpened(SshChannel c) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelOpened("" + c.O());
+      }
+    }
+      
+    protected internal override void OnChannelClosed(SshChannel c) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelClosed("" + c.O());
+      }
+    }
+      
+    protected internal override void OnChannelEof(SshChannel c) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelEOF("" + c.O());
+      }
+    }
+  
+    protected internal override void OnChannelData(SshChannel c, DataArgs rh) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelData(c.E(), rh.Y());
+      }
+    }
+  
+    protected internal override void OnChannelRequest(SshChannel c, string requestType, DataArgs rh, bool[] processed) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelRequest(c.E(), requestType, rh.k(), processed);
+      }
+    }
+  
+    protected internal override void OnChannelRequested(SshChannel c, string requestType, DataArgs rh) {
+      if (this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelRequested(c.E(), requestType, rh.k());
+      }
+    }
+      
+    protected internal virtual void RequestCustomAuth(string[] customMethods) {
+      if (this.authEvents != null) {
+        this.authEvents.FireSSHCustomAuth(customMethods);
+      }
+    }
+  
+    protected internal virtual void VerifyServerAuthentication(byte[] hostKey, string hostKeyFingerprint, string serverPublicKeyAlgorithm, bool[] accept) {
+      if (this.authEvents != null) {
+        this.authEvents.FireSSHServerAuthentication(hostKey, hostKeyFingerprint, serverPublicKeyAlgorithm, accept);
+      }
+    }
+    protected internal override void OnStatus(string message) {
+      if (this.authEvents != null) {
+        this.authEvents.FireSSHStatus(message);
+      }
+    }
+  
+    protected internal virtual void RequestKeyboardInteractive(string name, string instructions, string prompt, string[] password, bool echo) {
+      if (this.authEvents != null) {
+        this.authEvents.FireSSHKeyboardInteractive(name, instructions, prompt, password, echo);
+      }
+    }
+  
+    protected internal override void OnChannelOpenRequest(string channelType, string remoteChannel, byte[] info, bool[] accept) {
+      if(this.connectionEvents != null) {
+        this.connectionEvents.FireSSHChannelOpenRequest(channelType, remoteChannel, info, accept);
+      }
+    }
+  } // SSH_CLIENT
+  //</CODE_CLASS_SSH_CLIENT>
+} // App.Connections

@@ -1,0 +1,979 @@
+using System;
+using System.Threading;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+
+
+namespace App.Connections
+{
+	internal class SshServerConnection : PacketTypeHelper, ICloneable
+	{
+		private SshServerHost server = null;
+		
+		protected internal string ConnectionId = null;
+		// The number of authentication attempts to allow
+		private int maxAuthAttempts = 3;
+		private int sequence = 0;
+		private string clientVersion = "";
+		private string allowedAuthMethods = "";
+		private string pendingMessage = "";
+		
+		// constructor, sets beginning state info (i.e. socket)
+		internal SshServerConnection(object owner, Socket socket, string id) : base (owner, socket, id)
+		{
+			if (owner is SshServerHost)
+				server = (SshServerHost)owner;
+			
+			ConnectionId = id;
+		}
+		
+		/// <summary>
+		/// Returns the ID of this SSHConnection.
+		/// </summary>
+		public string GetConnectionId()
+		{
+			return ConnectionId;
+		}
+		
+		/// <summary>
+		/// Returns the remote IP of this SSHConnection.
+		/// </summary>
+		public string GetPeerName()
+		{
+			return gy();
+		}
+		
+		public int GetSequence()
+		{
+			return sequence;
+		}
+		
+		public void SetSequence(int value)
+		{
+			sequence = value;
+		}
+		
+		/// <summary>
+		/// Returns the allowed authentication methods.
+		/// </summary>
+		public string GetAllowedAuthMethods()
+		{
+			return allowedAuthMethods;
+		}
+		
+		/// <summary>
+		/// Sets the allowed authentication methods.
+		/// </summary>
+		public void SetAllowedAuthMethods(string value)
+		{
+			allowedAuthMethods = value;
+		}
+		
+		public string GetClientVersion()
+		{
+			return clientVersion;
+		}
+
+		public void SetClientVersion(string value)
+		{
+			clientVersion = value;
+		}
+
+		public string GetPendingMessage()
+		{
+			return pendingMessage;
+		}
+		
+		public void SetPendingMessage(string value)
+		{
+			pendingMessage = value;
+		}
+		
+		/// <summary>
+		/// Sets the maximum number of authentication attempts.
+		/// </summary>
+		public void SetMaxAuthAttempts(int value)
+		{
+			maxAuthAttempts = value;
+		}
+		
+		/// <summary>
+		/// Sets the Timeout property in the SSHConnection.
+		/// </summary>
+		public override void SetTimeout(int value)
+		{
+			if (value <= 0)
+				throw new SshException(202, "Timeout must be a positive value.");
+			base.SetTimeout(value);
+		}
+		
+		// Client thread
+		override protected internal void PerformHandshake()
+		{
+			string message;
+			try
+			{
+				A(true);
+				base.PerformHandshake();
+				// Service the requests from the client.
+				lock (((SessionBase)this).q)
+				{
+					AuthenticateClient();
+				}
+				
+				w();
+			}
+			catch (Exception e)
+			{
+				message = "SSH handshake failed: "+SshException.p(e);
+				LogMessage(message);
+				try
+				{
+					c(false, false);
+				}
+				catch (SshException) { }
+			}
+		}
+		
+		override public void SetSharedSecret(BigNumber value)
+		{
+			zl = value;
+		}
+		override public void SetKeyExchange(BigNumber value)
+		{
+			base.U = value;
+		}
+		override public void ComputeSharedSecret()
+		{
+			zk = base.U.W(base.T, zi);
+		}
+		override public void SetHostBanner(string value)
+		{
+			zt = value;
+		}
+		override public void SetServerVersion(string value)
+		{
+			zs = value;
+		}
+		override public string GetServerVersion()
+		{
+			return zs;
+		}
+		override public void SetSessionId(byte[] value)
+		{
+			zv = value;
+		}
+		override public void SetExchangeHash(byte[] value)
+		{
+			zu = value;
+		}
+		public string GetHostAddress()
+		{
+			return server.A();
+		}
+		public ObjectList GetAuthPrompts()
+		{
+			return server.pB();
+		}
+		override protected internal string NegotiateAlgorithm(string[] supported, string[] requested)
+		{
+			return PacketTypeHelper.vu(requested, supported);
+		}
+		
+		override protected internal void ProcessKeyExchangeInit(SftpPacket packet)
+		{
+			base.ProcessKeyExchangeInit(packet);
+			if (!KexUtil.U(yj))
+				Bc();
+		}
+		protected internal void HandleGroupExchangeRequest(SftpPacket packet, bool oldRequest)
+		{
+			int groupIndex = -1;
+			int i, bits;
+			if(oldRequest)
+			{
+				zo = true;
+				X = 1024;
+			}
+			else
+			{
+				zo = false;
+				X = packet.n();
+			}
+			zm = packet.n();
+			if(oldRequest)
+			{
+				zn = 8192;
+			}
+			else
+			{
+				zn = packet.n();
+			}
+			
+			LogMessage("Received Diffie-Hellman group exchange request ("+X+"<"+zm+"<"+zn+").");
+            
+			// Picks the first group in KexUtil.R whose size is at least the client's preferred
+			// size; R is assumed to be ordered from smallest to largest.
+			for (i = 0; i < KexUtil.R.Length; i++)
+			{
+				if (KexUtil.R[i] >= zm)
+				{
+					groupIndex = i;
+					break;
+				}
+			}
+			// When no group is large enough, a preferred size below 1024 falls back to the first
+			// group and anything else to the last. For example, a request for 16384 gets the last
+			// entry.
+			if (groupIndex < 0)
+			{
+				if (zm < 1024)
+				{
+					groupIndex = 0;
+				}
+				else
+				{
+					groupIndex = KexUtil.R.Length - 1;
+				}
+			}
+			zi = new BigNumber(KexUtil.acj[groupIndex], 16);
+			// The generator is always 2, whichever prime was chosen.
+			zj = new BigNumber("2", 10);
+			bits = zi.b();
+			// Each call builds a new random exponent sized from the chosen prime: a 2048-bit prime
+			// gives 2048 / 8 = 256 random bytes.
+			InitializeGroupExchange(zi.b());
+			
+			LogMessage("Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of "+bits+" bits.");
+			
+			packet = PacketTypeHelper.lo(31);
+			packet.Z(zi.t());
+			packet.Z(zj.t());
+			f(packet, true);
+		}
+		
+		protected internal void InitializeGroupExchange(int bits)
+		{
+			try
+			{
+				// The hash follows the negotiated exchange algorithm: SHA-256 when it matches
+				// KexUtil.l, otherwise SHA-1.
+				if (yj.Equals(KexUtil.l))
+				{
+					zp = CryptoHelper.A("SHA256");
+				}
+				else
+				{
+					zp = CryptoHelper.A("SHA1");
+				}
+
+				lJ(new BigNumber(CryptoHelper.W(bits / 8)));
+			}
+			catch (CryptographicException e)
+			{
+				string message = "Cannot set diffie-hellman group: "+SshException.p(e);
+				throw new SshException(1006, message);
+			}
+		}
+		protected internal void HandleDhKeyExchange(SftpPacket packet)
+		{
+			byte messageType;
+			byte[] hostKey;
+			SftpPacket reply;
+			string message;
+			hostKey = BP();
+			// 31 is the reply type for plain Diffie-Hellman; group exchange answers with 33
+			// instead, so the reply type changes in the try block below.
+			messageType = (byte)31;
+			lh(hostKey);
+			// The client's public value is read as a positive number (sign 1), so a leading high
+			// bit in its bytes is not taken as negative.
+			SetKeyExchange(new BigNumber(1, packet.Y()));
+			Bm();
+			
+			try
+			{
+				if (KexUtil.U(yj))
+					messageType = (byte)33;
+				
+				reply = PacketTypeHelper.lo(messageType);
+				reply.Z(hostKey);
+				reply.Z(BK().t());
+				O(reply, Bh());
+				
+				LogMessage("Sending Diffie-Hellman key exchange reply.");
+				
+				f(reply, true);
+			
+				LogMessage("Diffie-Hellman key exchange complete.");
+                
+				BV();
+				
+				// New keys are sent here only when yz is not set; otherwise they are sent at some
+				// other point in the exchange.
+				if (!yz)
+				{
+					SendNewKeys();
+				}
+			}
+			catch (Exception e)
+			{
+				message = "Diffie-Hellman key exchange failed: "+SshException.p(e);
+				throw new SshException(1000, message);
+			}
+		}
+		override protected internal void OnNewKeysReceived()
+		{
+			LogMessage("Received new key packet from client. Setting client keys.");
+			this.y(zy, zz, base.b, aaa, aab, aae);
+		}
+		
+		override protected internal void SendNewKeys()
+		{
+			LogMessage("Sending new key packet to client. Setting server keys.");
+			f(PacketTypeHelper.lo(21), true);
+			k(aaf, aah, aag, aai, aaj, aak);
+		}
+		
+		override public SshChannel CreateChannel(string channelType)
+		{
+			int id = ys;
+			// Find an open channel id.
+			while(!(ChannelRegistry.K(yr, ""+id) == null))
+			{
+				id = (id+1)%100;
+				if(id == ys)
+				{
+					throw new SshException(1020, "No channels available.");
+				}
+			}
+			ys = id;
+			string localId = ""+ys;
+			string channelId = ConnectionId+"."+localId;
+			LogMessage("Attempting to open \""+channelType+"\" channel ["+channelId+"].");
+			SshChannel channel = new SshChannel(this, channelType, channelId);
+			channel.U(ys, BT(), BB());
+			ChannelRegistry.c(yr, localId, channel);
+			return channel;
+		}
+		override protected internal void HandleChannelOpen(SftpPacket packet)
+		{
+			// Same search as in CreateChannel. Here a full table does not throw; the open is
+			// refused with reason code 4, so the client gets an answer and the connection stays
+			// up.
+			int id = ys;
+			bool noChannels = false;
+			while(!(ChannelRegistry.K(yr, ""+id) == null))
+			{
+				id = (id+1)%100;
+				if(id == ys)
+				{
+					noChannels = true;
+					break;
+				}
+			}
+			ys = id;
+			
+			string localId = ""+ys;
+			string channelId = ConnectionId+"."+localId;
+			string channelType = packet.h();
+			int senderChannel = packet.n();
+			// The window size is read as a 32-bit int and then widened, so a value of 2^31 or more
+			// arrives as a negative number.
+			long windowSize = packet.n();
+			int maxPacketSize = packet.n();
+			// Everything after the standard fields is passed on unparsed as type-specific data; it
+			// can be empty.
+			byte[] extraData = packet.m(packet.f(), packet.W()-packet.f());
+			// Stays false unless ValidateChannelOpen sets it, so a full channel table or a silent
+			// handler both lead to a refusal.
+			bool[] accept = new bool[1];
+			if (!noChannels)
+				ValidateChannelOpen(channelId, channelType, extraData, accept);
+			if (!accept[0])
+			{
+				packet = PacketTypeHelper.lo(92);
+				packet.G(senderChannel);
+				if (noChannels)
+				{
+					packet.G(4);
+					packet.v("No channels available.");
+				}
+				else
+				{
+					packet.G(2);
+					packet.v("Connection denied by software.");
+				}
+				packet.v("");
+			}
+			else
+			{
+				SshChannel channel = new SshChannel(this, channelType, channelId);
+	  			// Channels opened by the client get a 1 MiB (0x100000) window and a 16 KiB
+	  			// (0x4000) maximum packet size.
+	  			channel.U(ys, 0x100000, 0x4000);
+				channel.h(senderChannel, windowSize, maxPacketSize);
+				ChannelRegistry.c(yr, localId, channel);
+				packet = PacketTypeHelper.lo(91);
+				packet.G(channel.n());
+				packet.G(channel.O());
+				packet.G(channel.G());
+				packet.G(channel.p());
+				OnChannelOpened(channel);
+			}
+			lT(packet);
+		}
+		
+		private void HandleServiceRequest(SftpPacket packet)
+		{
+			string service = packet.h();
+			bool[] accept = new bool[1];			
+			server.J(ConnectionId, service, accept);
+			if(accept[0])
+			{
+				SftpPacket reply = PacketTypeHelper.lo(6);
+				reply.v(service);
+				lT(reply);
+			}
+			else this.s(7, "Service \""+service+"\" is not available.");
+		}
+		
+		private void AuthenticateClient()
+		{
+			int attempts = 0;
+			while(true)
+			{
+				SftpPacket request = li(50);
+				string user = request.h();
+				string service = request.h();
+				string method = request.h().ToLower();
+				// The allowed methods go in a one-element array so the authentication handler can
+				// change the list that is sent back in the failure reply.
+				string[] methods = new string[]{GetAllowedAuthMethods()};
+				bool[] success = new bool[1];
+				bool[] partial = new bool[1];
+				
+				// A "none" request is offered to the handler first. If it is not accepted, the
+				// failure reply lists the allowed methods, and the client's next request is
+				// processed in the same pass.
+				if (StringUtil.D(method, "none"))
+				{
+					CheckCredentials(user, service, method, "", success, partial, methods);
+					if (!success[0])
+					{
+						SendAuthFailure(methods, false);
+						request = li(50);
+						user = request.h();
+						service = request.h();
+						// This method name is not lower-cased, unlike the one read above.
+						method = request.h();
+					}
+				}
+				if(!StringUtil.D(method, "none"))
+				{
+					string[] allowed = StringUtil.s(methods[0], ",");
+					bool flag = false;
+					// A method the server does not allow is refused without calling the handler,
+					// and success stays false.
+					if(!StringUtil.G(allowed, method))
+					{
+						SendAuthFailure(methods, false);
+					}
+					else
+					{
+						if(StringUtil.D(method, "password"))
+						{
+							// For a password request this flag is read only to move past it; its
+							// value is never used.
+							flag = request.V();
+							CheckCredentials(user, service, method, request.h(), success, partial, methods);
+						}
+						else if(StringUtil.D(method, "publickey"))
+						{
+							flag = request.V();
+							string algorithm = request.h();
+							byte[] keyBlob = request.Y();
+							// The key is passed to the handler as text converted from the client's
+							// key blob, not as the raw bytes.
+							string publicKey = StringUtil.YI(StringUtil.q(keyBlob, "SSH2 PUBLIC KEY", 4));
+							
+							CheckCredentials(user, service, method, publicKey, success, partial, methods);
+							if(success[0])
+							{
+								// When the client only asks whether a key is acceptable, the
+								// server answers and waits for the signed request, then reads it
+								// from the start.
+								if(!flag)
+								{
+									// Get the full client request to sign against.
+									SftpPacket keyOk = PacketTypeHelper.lo(60);
+									keyOk.v(algorithm);
+									keyOk.Z(keyBlob);
+									request = vg(keyOk, 50);
+									user = request.h();
+									service = request.h();
+									method = request.h().ToLower();
+									flag = request.V();
+									algorithm = request.h();
+									keyBlob = request.Y();
+								}
+							
+								if(flag)
+								{
+									HostKeyInfo key = new HostKeyInfo(10, keyBlob, "", "*");
+									SftpPacket signedData = new SftpPacket();
+									// The signed data is the session identifier followed by the
+									// request, up to the current read position. That position has
+									// to sit just before the signature, so the signature is read
+									// only after this.
+									signedData.Z(BR());
+									signedData.t(request.m(0, request.f()));
+									byte[] data = signedData.k();
+									byte[] signature = request.Y();
+									success[0] = q(key, algorithm, signature, data);
+								}
+								else
+								{
+									success[0] = false;
+								}
+							}
+						}
+						else if(StringUtil.D(method, "keyboard-interactive"))
+						{
+							SftpPacket infoRequest = PacketTypeHelper.lo(60);
+							infoRequest.W("", "UTF-8");
+							infoRequest.W(this.GetHostAddress(), "UTF-8");
+							infoRequest.v("");
+							ObjectList prompts = GetAuthPrompts();
+							infoRequest.G(prompts.R());
+							int i;
+							for(i = 0; i < prompts.R(); i++)
+							{
+								AuthPrompt prompt = (AuthPrompt)prompts.t(i);
+								infoRequest.W(prompt.b(), "UTF-8");
+								infoRequest.H(prompt.A());
+							}
+							request = vg(infoRequest, 61);
+							int responseCount = request.n();
+							for(i = 0; i < responseCount; i++)
+							{
+								string response = request.Jp("UTF-8");
+								// Each answer is checked on its own under the method name
+								// "keyboard-interactive-N", where N starts at 1, and checking
+								// stops at the first rejected answer. A final check with an empty
+								// credential is made only when every answer passed.
+								CheckCredentials(user, service, "keyboard-interactive-"+(i+1), response, success, partial, methods);
+								if(!success[0])
+								{
+									break;
+								}
+							}
+							if(success[0])
+							{
+								CheckCredentials(user, service, "keyboard-interactive", "", success, partial, methods);
+							}
+						}
+						else if(SessionBase.c && StringUtil.D(method, "gssapi-with-mic"))
+						{
+							AuthenticateGssapi(user, service, request, success, partial, methods);
+						}
+					}
+				}
+			
+				if(success[0])
+				{
+					lT(PacketTypeHelper.lo(52));
+					if(aae.Equals("zlib@openssh.com")) BW();
+					break;
+				}
+				SendAuthFailure(methods, partial[0]);
+				// A limit of zero or less means no limit. With the default of 3, the third failure
+				// disconnects the client and throws.
+				if(maxAuthAttempts > 0 && ++attempts >= maxAuthAttempts)
+				{
+					this.s(11, "The maximum number of authentication attempts has been reached.");
+					throw new SshException(1300, "Could not authenticate client.");
+				}
+			}
+		}
+
+		private void AuthenticateGssapi(string user,
+			string service,
+			SftpPacket packet,
+			bool[] success,
+			bool[] partial,
+			string[] methods)
+		{
+			string mechanism = KexUtil.E(packet, this.GetSequence());
+			GssapiContext context = new GssapiContext();
+			context.c(mechanism);
+			
+			this.LogMessage("Starting GSSAPI authentication for user "+user+" using "+mechanism+".");
+				
+			// Build server response.
+			SftpPacket response = PacketTypeHelper.lo(60);
+			string oid;
+			if(context.c())
+			{
+				oid = "1.2.840.113554.1.2.2";
+			}
+			else
+			{
+				oid = "1.3.6.1.4.1.311.2.2.10";
+			}
+			GssBuffer oidBuffer = new GssBuffer();
+			oidBuffer.d(oid);
+			response.Z(oidBuffer.Oj());
+			
+			string principal;
+			if(context.c())
+			{
+				principal = GetClientVersion();
+			}
+			else
+			{
+ 				principal = "";
+			}
+			
+			bool continueNeeded = true;
+			// Tokens are exchanged until the security context is complete. While more steps are
+			// needed, a token is sent only through the next wait for a reply; the last token is
+			// sent on its own.
+			while(continueNeeded)
+			{
+				packet = vg(response, 61);
+				byte[] inputToken = packet.Y();
+				byte[] outputToken = null;
+				this.LogMessage("Calling AcceptSecurityContext. Client token has "+inputToken.Length+" bytes.");
+				continueNeeded = context.l(principal, false, true, inputToken, out outputToken);
+				if(outputToken != null && outputToken.Length > 0)
+				{
+					response = PacketTypeHelper.lo(61);
+					response.Z(outputToken);
+					if(!continueNeeded) lT(response);
+				}
+			}
+			
+			packet = li(66);
+			SftpPacket micData = new SftpPacket();
+			micData.Z(BR());
+			// The MIC covers the session identifier, message type 50, user name, service and
+			// method name, and this layout has to match what the client signed.
+			micData.s(50);
+			micData.W(user, "UTF-8");
+			micData.W(service, "US-ASCII");
+			micData.v("gssapi-with-mic");
+			
+			this.LogMessage("Processing GSSAPI MIC packet.");
+			
+			context.b(micData.k(), packet.Y());
+			
+			// From here the user name comes from the security context, not from the name the
+			// client sent.
+			user = context.j();
+			
+			this.LogMessage("GSSAPI authentication for user "+user+" was successful.");
+			// The token handle is released in the finally block, even when the handler throws.
+			System.IntPtr token = context.I();
+			try
+			{
+				string handle = token.ToInt64().ToString("X");
+				this.DelegateAuthentication(user, service, "gssapi-with-mic", handle, success, partial, methods);
+			}
+			finally
+			{
+				context.O(token);
+			}
+		}
+		
+		override protected internal bool CanOpenChannel()
+		{
+			return base.CanOpenChannel() && !abj;
+		}
+
+		private void SendAuthFailure(string[] methods, bool partialSuccess)
+		{
+			SftpPacket failure = PacketTypeHelper.lo(51);
+			failure.v(methods[0]);
+			failure.H(partialSuccess);
+			lT(failure);
+		}
+
+		private void CheckCredentials(string user, string service, string method, string credential,
+			bool[] success, bool[] partial, string[] methods)
+		{
+			pendingMessage = "";
+			this.DelegateAuthentication(user, service, method, credential, success, partial, methods);
+			if(pendingMessage.Length > 0)
+			{
+				SftpPacket banner = PacketTypeHelper.lo(53);
+				banner.Z(StringUtil.Yt(pendingMessage));
+				banner.v("us-en");
+				pendingMessage = "";
+				lT(banner);
+			}
+		}
+
+		override protected internal void OnChannelDataReceived(SshChannel channel, int length)
+		{
+			base.OnChannelDataReceived(channel, length);
+			byte[] data;
+			lock(channel)
+			{
+				data = channel.d();
+				L(channel, data);
+			}
+		}
+
+		override protected internal bool HandleMessage(SftpPacket packet)
+		{	
+			// State 4 means key exchange is finished; only then are service and global requests
+			// handled here.
+			if(yw == 4)
+			{
+				int messageType = PacketTypeHelper.Vs(packet);
+				switch(messageType)
+				{
+					case 5:
+						HandleServiceRequest(packet);
+						break;
+					case 80:
+						HandleGlobalRequest(packet);
+						break;
+					default:
+						return base.HandleMessage(packet);
+					
+				}
+				return true;
+			}
+			return HandleKeyExchangeMessage(packet);
+		}
+
+		private bool HandleKeyExchangeMessage(SftpPacket packet)
+		{
+			
+			// If we are currently a server then our first key exchange
+			// packet has likely been dropped. Drop the client's first
+			// key exchange attempt.
+			if(yw == 1 && base.C && PacketTypeHelper.Vs(packet) != 2)
+			{
+				base.C = false;
+				LogMessage("Drop the first key exchanging packet.");
+				return true;
+			}
+			
+			string message;
+			if (KexUtil.U(yj))
+			{
+				switch (PacketTypeHelper.Vs(packet))
+				{
+					case 30:
+						if (yw != 1)
+						{
+							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST_OLD from client.";
+							throw new SshException(13003, message);
+						}
+
+						HandleGroupExchangeRequest(packet, true);
+						yw = 2;
+						break;
+					case 34:
+						if (yw != 1)
+						{
+							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST from client.";
+							throw new SshException(13003, message);
+						}
+						
+						HandleGroupExchangeRequest(packet, false);
+						yw = 2;
+						break;
+					case 32:
+						if (yw != 2)
+						{
+							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_INIT from client.";
+							throw new SshException(13003, message);
+						}
+						
+						HandleDhKeyExchange(packet);
+						yw = 3;
+						break;
+					default:
+						return base.HandleMessage(packet);
+				}
+			}
+			else
+			{
+				switch (PacketTypeHelper.Vs(packet))
+				{
+					case 30:
+						if (yw != 1)
+						{
+							message = "Received unexpected message SSH_MSG_KEXDH_INIT from client.";
+							throw new SshException(13003, message);
+						}
+						LogMessage("Received Diffie-Hellman key exchange initialization request from client.");
+						
+						HandleDhKeyExchange(packet);
+						yw = 3;
+						break;
+					default:
+						return base.HandleMessage(packet);
+				}
+			}
+			return true;
+
+		}
+		
+		// Received a global request. (I.E. tcpip-forward)
+		protected internal void HandleGlobalRequest(SftpPacket packet)
+		{
+			string requestName = packet.h();
+			bool wantReply = packet.V();
+			if(requestName.Equals("tcpip-forward"))
+			{
+				string address = packet.h();
+				int[] port = new int[]{packet.n()};
+				bool[] accept = new bool[1];
+				this.ProcessTcpipForward(address, port, accept);
+			
+				if(accept[0])
+				{
+					if(wantReply)
+					{
+						SftpPacket reply = PacketTypeHelper.lo(81);
+						reply.G(port[0]);
+						lT(reply);
+					}
+					return;
+				}
+			}
+			else if(requestName.Equals("cancel-tcpip-forward"))
+			{
+				string address = packet.h();
+				int port = packet.n();
+				this.CancelTcpipForward(address, port);
+				if(wantReply)
+				{
+					lT(PacketTypeHelper.lo(81));
+				}
+				return;
+			}
+			if(wantReply)
+			{
+				lT(PacketTypeHelper.lo(82));
+			}
+		}
+
+		override protected internal void SendChannelData(SshChannel channel, byte[] buffer, int offset, int length)
+		{
+			int sent = 0;
+			int chunk = 0;
+			// When the remote window is empty or the channel reports R(), the rest of the data is
+			// queued on the channel and the method returns without waiting.
+			while(sent < length)
+			{
+				if(channel.H() == 0 || channel.R())
+				{
+					lock (channel)
+					{
+						channel.n(buffer, offset+sent, length-sent);
+					}
+					return;
+				}
+				lock (((SessionBase)this).q)
+				{
+					// Each chunk is limited by the remote maximum packet size minus 48 bytes for
+					// headers, and by the window space left. Example: a 32768-byte maximum and a
+					// 10000-byte window give Math.Min(32720, 10000) = 10000.
+					chunk = Math.Min(length-sent, channel.I()-48);
+					chunk = (int)Math.Min(chunk, channel.H());
+					SftpPacket data = PacketTypeHelper.lo(94);
+					data.G(channel.n());
+					data.n(buffer, offset+sent, chunk);
+				
+					lT(data);
+					channel.R(chunk);
+				
+					sent += chunk;
+				}
+			}
+		}
+
+		override public void SendDisconnect(int code, string description)
+		{
+			server.G(ConnectionId, code, description);
+		}
+		override public void NotifyError(int code, string description)
+		{
+			if(server != null)
+			{
+				server.s(ConnectionId, code, description);
+			}
+		}
+		
+		protected internal virtual void DelegateAuthentication(string user, string service, string method,
+			string credential, bool[] success, bool[] partial, string[] methods)
+		{
+			server.F(ConnectionId, user, service, method, credential, success, partial, methods);
+		}
+
+		override protected internal void OnChannelOpened(SshChannel channel)
+		{
+			server.b(ConnectionId, channel);
+		}
+
+		override protected internal void NotifyChannelClosed(SshChannel channel)
+		{
+			server.gC(ConnectionId, channel);
+		}
+		override protected internal void SendChannelRequest(SshChannel channel, SftpPacket packet)
+		{
+			server.e(ConnectionId, channel.E(), packet.Y());
+		}
+
+		override protected internal void HandleChannelRequest(SshChannel channel, string requestType, SftpPacket packet, bool[] accept)
+		{
+			server.u(ConnectionId, channel.E(), requestType, packet.k(), accept);
+		}
+
+		override protected internal void SendChannelSignal(SshChannel channel, string name, SftpPacket packet)
+		{
+			server.e(ConnectionId, channel.E(), name, packet.k());
+		}
+		
+		override protected internal void LogMessage(string message)
+		{
+			server.gN(ConnectionId, message);
+		}
+		
+		override protected internal void NotifyChannelEnd(SshChannel channel)
+		{
+			server.gS(ConnectionId, channel.E());
+		}
+
+		override protected internal void ValidateChannelOpen(string channelId, string channelType, byte[] extraData, bool[] accept)
+		{
+			server.a(ConnectionId, channelId, channelType, extraData, accept);
+		}
+
+		public virtual void ProcessTcpipForward(string address, int[] port, bool[] accept)
+		{
+			server.y(ConnectionId, address, port, accept);
+		}
+		
+		public virtual void CancelTcpipForward(string address, int port)
+		{
+			server.d(ConnectionId, address, port);
+		}
+		
+		// ICloneable
+		
+		/// <summary>
+		/// This method is not supported by the SSHConnection.
+		/// </summary>
+		public object Clone()
+		{
+			throw new SshException(702, "Clone is not supported by SSHConnection.");
+		}
+	}
+}
