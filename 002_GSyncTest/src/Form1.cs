@@ -22,6 +22,7 @@ namespace GSyncTest
         {
             // This call is required by the Windows Form Designer.
             InitializeComponent();
+            ServicePointManager.CertificatePolicy = certPolicy;
         }
 
         private XmlDocument settingsXML = new XmlDocument();
@@ -138,6 +139,7 @@ namespace GSyncTest
             txtDelResults.Text = "";
             // <response><folder><delete><event><dataStoreItemID> == the XML edit for deleting
             responseItemsXML.LoadXml("<response><folder><delete><event><dataStoreItemID>" + txtDelInput.Text + "</dataStoreItemID></event></delete></folder></response>");
+            GoogleSync.processResponse(responseItemsXML, txtUserID.Text, txtPassword.Text);
 
             txtDelResults.Text = "done";
         }
@@ -166,6 +168,8 @@ namespace GSyncTest
             object selected = cboCreate.SelectedItem;
             if (Equals(selected, "Single Event"))
             {
+                GoogleSync.createSingleEvent(txtUserID.Text, txtPassword.Text, txtCalendarURL.Text);
+                Interaction.MsgBox("done");
             }
             else if (Equals(selected, "Recurring Event"))
             {
