@@ -72,7 +72,7 @@ namespace App.Connections {
       ExecuteAction(4);
     }
 
-    public override void Abort() {
+    internal override void Abort() {
       ExecuteAction(0);
     }
 
@@ -90,25 +90,25 @@ namespace App.Connections {
 
     protected internal override string HandleOption(OptionReader option) {
       if (option.w("RecursiveMode")) {
-        if (!option.q()) {
+        if (option.q()) {
           return "" + recursiveMode;
         }
         recursiveMode = option.j();
       }
       else if (option.w("DirectoryPermissions")) {
-        if (!option.q()) {
+        if (option.q()) {
           return directoryMode;
         }
         directoryMode = option.s();
       }
       else if (option.w("IgnoreWarning")) {
-        if (!option.q()) {
+        if (option.q()) {
           return "" + ignoreWarning;
         }
         ignoreWarning = option.j();
       }
       else if (option.w("ServerResponseWindow")) {
-        if (!option.q()) return "" + serverResponseWindow;
+        if (option.q()) return "" + serverResponseWindow;
         serverResponseWindow = option.L();
       }
       else if (option.w("LastModifiedTime") && option.q()) {
@@ -118,7 +118,7 @@ namespace App.Connections {
         return FormatTime(lastAccessedTime);
       }
       else if (option.w("PreserveFileTime")) {
-        if (!option.q()) return "" + preserveFileTime;
+        if (option.q()) return "" + preserveFileTime;
         preserveFileTime = option.j();
       }
       else {

@@ -155,35 +155,35 @@ namespace App.Connections
       //<CODE_SETTABLE_SharedComponent>
 
       if (prop.w("UseNone")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + useNone;
         } else {
           useNone = (prop.j());
         }
       }
       else if (prop.w("AcceptAnyServerCert") || prop.w("SSHAcceptAnyServerHostKey")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + acceptAnyHostKey;
         } else {
           SetHostKeyTrusted(prop.j());
         }
       }
       else if (prop.w("SSHAcceptServerHostKeyFingerPrint")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return acceptedFingerprints;
         } else {
           acceptedFingerprints = prop.s();
         }
       }
       else if (prop.w("SSHAcceptServerCAKey")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return GetServerCaKey();
         } else {
           SetServerCaKey(prop.s());
         }
       }
       else if (prop.w("DoNotRepeatAuthMethods")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + doNotRepeatAuthMethods;
         } else {
           doNotRepeatAuthMethods = prop.j();
@@ -194,42 +194,42 @@ namespace App.Connections
       //<CODE_SETTABLE_SSHClient>
 
       else if (prop.w("ClientSSHVersion") || prop.w("ClientSSHVersionString")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return base.n();
         } else {
           lp(prop.s());
         }
       }
       else if (prop.w("KerberosRealm")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return kerberosRealm;
         } else {
           kerberosRealm = prop.m();
         }
       }
       else if (prop.w("KerberosDelegation")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + kerberosDelegation;
         } else {
           kerberosDelegation = prop.j();
         }
       }
       else if (prop.w("GSSAPIMechanisms")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + GetGssapiMechanisms();
         } else {
           SetGssapiMechanisms(prop.L());
         }
       }
       else if (prop.w("KerberosCacheCredentials")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + GssapiContext.f();
         } else {
           GssapiContext.j(prop.j());
         }
       }
       else if (prop.w("KerberosCacheExpiration")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + GssapiContext.A();
         } else {
           GssapiContext.U(prop.L());
@@ -239,14 +239,14 @@ namespace App.Connections
         GssapiContext.L();
       }
       else if (prop.w("PreferredDHGroupBits")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + zm;
         } else {
           zm = KexUtil.A(prop.L());
         }
       }
       else if (prop.w("AllowRejectedSignature")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + allowRejectedSignature;
         } else {
           allowRejectedSignature = prop.j();
@@ -260,7 +260,7 @@ namespace App.Connections
         }
       }
       else if (prop.w("SignedSSHCert")) {
-        if (!prop.q()) {
+        if (prop.q()) {
           return "" + this.signedCert;
         } else {
           this.signedCert = prop.s();

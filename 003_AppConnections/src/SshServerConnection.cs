@@ -2,6 +2,11 @@ using System;
 using System.Threading;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using SftpPacket = App.Connections.DataArgs;
+using SshException = App.Connections.ScpException;
+using SessionBase = App.Connections.SessionState;
+using StringUtil = App.Connections.CertificateEncoding;
+using HostKeyInfo = App.Connections.CertificateEntry;
 
 
 namespace App.Connections

@@ -1,0 +1,24 @@
+using System;
+
+namespace App.Connections.Example {
+  /// <summary>Verb regex: the library's regex helper on the caller's text.</summary>
+  internal static class RegexVerb {
+    internal static int Run(string[] args) {
+      if (args.Length < 4 || (args[1] == "replace" && args.Length < 5)) {
+        Console.Error.WriteLine("usage: regex match|replace [-i] PATTERN INPUT [REPLACEMENT]");
+        return 2;
+      }
+      bool ignoreCase = args[2] == "-i";
+      int at = ignoreCase ? 3 : 2;
+      if (args[1] == "replace") {
+        // The static Replace has no flags, so "-i" is written into the pattern.
+        Console.WriteLine(RegexPattern.Replace(args[at + 1], (ignoreCase ? "(?i)" : "") + args[at], args[at + 2]));
+        return 0;
+      }
+      RegexPattern pattern = new RegexPattern(args[at], ignoreCase ? 4 : 0);
+      bool found = pattern.IsMatch(args[at + 1]);
+      Console.WriteLine(found ? "match" : "no match");
+      return found ? 0 : 1;
+    }
+  }
+}

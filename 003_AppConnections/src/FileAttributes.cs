@@ -1,0 +1,211 @@
+using System;
+using System.Text;
+
+namespace App.Connections {
+  /// <summary>
+  /// SFTP file attributes. The flags are kept in the version 4+ layout: 1 size, 2 uid/gid
+  /// (version 3), 4 permissions, 8 access time, 16 creation time, 32 modification time,
+  /// 64 ACL, 128 owner/group names, 256 subsecond times, 512 bits, 0x80000000 extended pairs.
+  /// Version 3 carries 1, 2, 4 and 8 (access and modification time together) on the wire.
+  /// Times are seconds since 1970.
+  /// </summary>
+  internal sealed class FileAttributes {
+    internal int flags = 0;
+    internal int type = 5;
+    internal long W = 0;
+    internal int uid = 0;
+    internal int gid = 0;
+    internal string owner = "";
+    internal string group = "";
+    internal int permissions = 0;
+    internal long i = 0;
+    internal long afa = 0;
+    internal long E = 0;
+    internal string acl = "";
+    internal int bits = 0;
+    internal string[] extended = new string[0];
+    internal bool v = false;
+
+    internal FileAttributes() {}
+
+    internal FileAttributes(DataArgs packet, int version) {
+      string enc = "UTF-8";
+      int wire = packet.n();
+      if (version <= 3) {
+        flags = wire & 7;
+        if ((wire & 1) != 0) W = packet.X();
+        if ((wire & 2) != 0) {
+          uid = packet.n();
+          gid = packet.n();
+          owner = "" + uid;
+          group = "" + gid;
+        }
+        if ((wire & 4) != 0) permissions = packet.n();
+        if ((wire & 8) != 0) {
+          flags |= 40;
+          i = packet.n() & 0xFFFFFFFFL;
+          E = packet.n() & 0xFFFFFFFFL;
+        }
+        type = TypeOf(permissions);
+      } else {
+        flags = wire & 0x7FFFFFFF;
+        type = packet.b();
+        if ((wire & 1) != 0) W = packet.X();
+        if (version >= 6 && (wire & 0x400) != 0) packet.X();
+        if ((wire & 128) != 0) {
+          owner = packet.Jp(enc);
+          group = packet.Jp(enc);
+        }
+        if ((wire & 4) != 0) permissions = packet.n();
+        if ((wire & 8) != 0) { i = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 16) != 0) { afa = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 32) != 0) { E = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if (version >= 6 && (wire & 0x8000) != 0) { packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 64) != 0) acl = packet.Jp(enc);
+        if ((wire & 512) != 0) { bits = packet.n(); if (version >= 6) packet.n(); }
+        if (version >= 6 && (wire & 0x800) != 0) packet.b();
+        if (version >= 6 && (wire & 0x1000) != 0) packet.Jp(enc);
+        if (version >= 6 && (wire & 0x2000) != 0) packet.n();
+        if (version >= 6 && (wire & 0x4000) != 0) packet.Jp(enc);
+      }
+      if ((wire & unchecked((int)0x80000000)) != 0) {
+        int pairs = packet.n();
+        extended = new string[pairs * 2];
+        for (int k = 0; k < extended.Length; k++) extended[k] = packet.Jp(enc);
+        flags |= unchecked((int)0x80000000);
+      }
+      v = type == 2;
+    }
+
+    private static int TypeOf(int mode) {
+      switch (mode & 0xF000) {
+        case 0x8000: return 1;
+        case 0x4000: return 2;
+        case 0xA000: return 3;
+        case 0: return 5;
+        default: return 4;
+      }
+    }
+
+    /// <summary>
+    /// Writes the attributes in the layout of the given protocol version.
+    /// </summary>
+    internal void L(DataArgs packet, int version) {
+      string enc = "UTF-8";
+      int ext = extended.Length > 1 ? unchecked((int)0x80000000) : 0;
+      if (version <= 3) {
+        int wire = (flags & 7) | ((flags & 40) != 0 ? 8 : 0) | ext;
+        packet.G(wire);
+        if ((wire & 1) != 0) packet.L(W);
+        if ((wire & 2) != 0) {
+          packet.G(Number(owner, uid));
+          packet.G(Number(group, gid));
+        }
+        if ((wire & 4) != 0) packet.G(permissions);
+        if ((wire & 8) != 0) {
+          packet.G((int)(((flags & 8) != 0 ? i : E) & 0xFFFFFFFFL));
+          packet.G((int)(((flags & 32) != 0 ? E : i) & 0xFFFFFFFFL));
+        }
+      } else {
+        int wire = (flags & (1 | 4 | 8 | 16 | 32 | 64 | 128 | 512)) | ext;
+        packet.G(wire);
+        packet.s((byte)type);
+        if ((wire & 1) != 0) packet.L(W);
+        if ((wire & 128) != 0) {
+          packet.W(owner.Length > 0 ? owner : "" + uid, enc);
+          packet.W(group.Length > 0 ? group : "" + gid, enc);
+        }
+        if ((wire & 4) != 0) packet.G(permissions);
+        if ((wire & 8) != 0) packet.L(i);
+        if ((wire & 16) != 0) packet.L(afa);
+        if ((wire & 32) != 0) packet.L(E);
+        if ((wire & 64) != 0) packet.W(acl, enc);
+        if ((wire & 512) != 0) {
+          packet.G(bits);
+          if (version >= 6) packet.G(0);
+        }
+      }
+      if (ext != 0) {
+        packet.G(extended.Length / 2);
+        for (int k = 0; k + 1 < extended.Length; k += 2) {
+          packet.W(extended[k], enc);
+          packet.W(extended[k + 1], enc);
+        }
+      }
+    }
+
+    private static int Number(string text, int fallback) {
+      int value;
+      return int.TryParse(text, out value) ? value : fallback;
+    }
+
+    internal void Y(int value) {
+      flags = value;
+    }
+
+    internal void PY(int value) {
+      type = value;
+      v = value == 2;
+    }
+
+    internal int A() {
+      return type;
+    }
+
+    internal void Px(int value) {
+      permissions = value;
+    }
+
+    internal int Ks() {
+      return permissions;
+    }
+
+    internal string Kq() {
+      return owner;
+    }
+
+    internal string Z() {
+      return group;
+    }
+
+    internal long x() {
+      return W;
+    }
+
+    /// <summary>
+    /// The modification time in milliseconds since 1970.
+    /// </summary>
+    internal long Kg() {
+      return E * 1000L;
+    }
+
+    /// <summary>
+    /// The setters below take milliseconds, as local file times come.
+    /// </summary>
+    internal void PI(long milliseconds) {
+      E = milliseconds / 1000L;
+      flags |= 32;
+    }
+
+    internal void n(long milliseconds) {
+      i = milliseconds / 1000L;
+      flags |= 8;
+    }
+
+    internal void t(long milliseconds) {
+      afa = milliseconds / 1000L;
+      flags |= 16;
+    }
+
+    /// <summary>
+    /// The ls-style permission text, for example "drwxr-xr-x".
+    /// </summary>
+    internal string n() {
+      int t = (permissions & 0xF000) != 0 ? TypeOf(permissions) : type;
+      StringBuilder text = new StringBuilder(t == 2 ? "d" : t == 3 ? "l" : "-");
+      string letters = "rwxrwxrwx";
+      for (int k = 0; k < 9; k++) text.Append((permissions & (256 >> k)) != 0 ? letters[k] : '-');
+      return text.ToString();
+    }
+  }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Text;
+
+namespace App.Connections {
+  /// <summary>
+  /// A growing byte buffer. Incoming data is appended as it arrives and complete messages are
+  /// taken off the front, so a message split across reads is handed on only once whole.
+  /// </summary>
+  internal sealed class PacketBuffer {
+    private byte[] data = new byte[256];
+    private int count = 0;
+
+    internal static bool w(byte[] a, byte[] b) {
+      if (a == b) return true;
+      if (a == null || b == null || a.Length != b.Length) return false;
+      for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
+      return true;
+    }
+
+    private void Grow(int extra) {
+      if (count + extra <= data.Length) return;
+      Array.Resize(ref data, Math.Max(data.Length * 2, count + extra));
+    }
+
+    internal void x(byte value) {
+      Grow(1);
+      data[count++] = value;
+    }
+
+    internal void H(byte[] bytes) {
+      Grow(bytes.Length);
+      Array.Copy(bytes, 0, data, count, bytes.Length);
+      count += bytes.Length;
+    }
+
+    internal void Y(string text) {
+      H(Encoding.UTF8.GetBytes(text));
+    }
+
+    internal int l() {
+      return count;
+    }
+
+    internal int E(int index) {
+      return data[index];
+    }
+
+    /// <summary>
+    /// The bytes from start up to, not including, end.
+    /// </summary>
+    internal byte[] Y(int start, int end) {
+      byte[] part = new byte[end - start];
+      Array.Copy(data, start, part, 0, part.Length);
+      return part;
+    }
+
+    internal void K(int start, int length) {
+      Array.Copy(data, start + length, data, start, count - start - length);
+      count -= length;
+    }
+
+    /// <summary>
+    /// The index where pattern first starts, or -1.
+    /// </summary>
+    internal int i(byte[] pattern) {
+      for (int i = 0; i + pattern.Length <= count; i++) {
+        int k = 0;
+        while (k < pattern.Length && data[i + k] == pattern[k]) k++;
+        if (k == pattern.Length) return i;
+      }
+      return -1;
+    }
+
+    internal byte[] A() {
+      return Y(0, count);
+    }
+  }
+}

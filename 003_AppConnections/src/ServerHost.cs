@@ -1,0 +1,83 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+
+namespace App.Connections {
+  /// <summary>
+  /// The SFTP host on the SSH host: each accepted socket gets an SftpSession working on the host's
+  /// local root. The host itself accepts the "ssh-userauth"/"ssh-connection" services, "session"
+  /// channels and the "sftp" subsystem; the authentication and every file operation go to the sink.
+  /// </summary>
+  internal class ServerHost : SshServerHost {
+    private string localRoot = "";
+    private int maxVersion = 6;
+
+    public ServerHost(HostEvents events) : base(events) {}
+
+    public void SetLocalRoot(string value) { localRoot = value; }
+    public void SetMaxVersion(int value) { maxVersion = value; }
+
+    protected internal override object CreateConnection(Socket socket, string id) {
+      if (GetHostKey() == null) throw new ScpException(1035, "No host key was given.");
+      SftpSession session = new SftpSession(this, socket, id);
+      SetUp(session);
+      session.SetLocalRoot(localRoot);
+      session.SetMaxVersion(maxVersion);
+      return session;
+    }
+
+    internal override void J(string connectionId, string service, bool[] accept) {
+      accept[0] = service == "ssh-userauth" || service == "ssh-connection";
+      base.J(connectionId, service, accept);
+    }
+
+    internal override void a(string connectionId, string channelId, string channelType, byte[] extraData, bool[] accept) {
+      accept[0] = channelType == "session";
+      base.a(connectionId, channelId, channelType, extraData, accept);
+    }
+
+    internal override void u(string connectionId, string channelId, string requestType, byte[] packet, bool[] accept) {
+      string text = Encoding.UTF8.GetString(packet);
+      if (requestType == "subsystem" && text.EndsWith("sftp")) {
+        SftpSession session = (SftpSession)GetConnection(connectionId);
+        if (session != null && session.GetWorkingPath().Length == 0) {
+          session.SetWorkingPath(channelId);
+          accept[0] = true;
+        }
+      }
+      base.u(connectionId, channelId, requestType, packet, accept);
+    }
+
+    /// <summary>The client's end of input on the SFTP channel ends the subsystem: the channel is closed.</summary>
+    internal override void gS(string connectionId, string channelId) {
+      base.gS(connectionId, channelId);
+      SftpSession session = GetConnection(connectionId) as SftpSession;
+      SshChannel channel = iM(channelId);
+      if (session != null && channel != null && session.GetWorkingPath() == channelId) session.VV(channel);
+    }
+
+    private void Sftp(string connectionId, string user, string operation, string path, string otherPath, FileAttributes attributes, int[] status) {
+      if (events != null) events.FireSftpRequest(connectionId, user, operation, path, otherPath, attributes, status);
+    }
+
+    // Called by the SFTP sessions.
+    internal string n() { return "\n"; }
+    internal void a(string connectionId, int errorCode, string description) { s(connectionId, errorCode, description); }
+    internal void C(string connectionId, string user, string service, string method, string credential,
+      bool[] accept, bool[] partial, string[] methods, string[] rootPath) {
+      if (events != null) events.FireUserAuthRequest(connectionId, user, service, method, credential, accept, partial, methods, rootPath);
+    }
+    internal void X(string connectionId, string user, string path, int control, string[] result, int[] status) { Sftp(connectionId, user, "realpath", path, result[0], null, status); }
+    internal void s(string connectionId, string user, string path, int flags, FileAttributes attributes, int[] status) { Sftp(connectionId, user, "stat", path, "", attributes, status); }
+    internal void c(string connectionId, string user, string path, FileAttributes attributes, int[] status) { Sftp(connectionId, user, "setstat", path, "", attributes, status); }
+    internal void d(string connectionId, string user, string path, FileAttributes attributes, int[] status) { Sftp(connectionId, user, "mkdir", path, "", attributes, status); }
+    internal void G(string connectionId, string user, string path, int[] status) { Sftp(connectionId, user, "rmdir", path, "", null, status); }
+    internal void f(string connectionId, string user, string path, int[] status) { Sftp(connectionId, user, "opendir", path, "", null, status); }
+    internal void R(string connectionId, string user, string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) { Sftp(connectionId, user, "open", path, handleId[0], attributes, status); }
+    internal void v(string connectionId, string user, string path, string handleId, int[] status) { Sftp(connectionId, user, "close", path, handleId, null, status); }
+    internal void g(string connectionId, string user, string handleId, long offset, int length, int[] status) { Sftp(connectionId, user, "read", handleId, "" + offset, null, status); }
+    internal void f(string connectionId, string user, string handleId, long offset, int[] status) { Sftp(connectionId, user, "write", handleId, "" + offset, null, status); }
+    internal void H(string connectionId, string user, string path, string newPath, int flags, int[] status) { Sftp(connectionId, user, "rename", path, newPath, null, status); }
+    internal void c(string connectionId, string user, string path, int[] status) { Sftp(connectionId, user, "remove", path, "", null, status); }
+  }
+}

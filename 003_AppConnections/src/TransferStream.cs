@@ -1,0 +1,37 @@
+using System.IO;
+
+namespace App.Connections {
+  /// <summary>
+  /// Base of the data streams a transfer reads from or writes to; a subclass sets stream.
+  /// </summary>
+  internal abstract class TransferStream {
+    protected internal Stream stream;
+
+    /// <summary>Reads up to count bytes into buffer at offset; -1 at the end of the data.</summary>
+    public virtual int S(byte[] buffer, int offset, int count) {
+      if (count == 0) return 0;
+      int read = stream.Read(buffer, offset, count);
+      return read > 0 ? read : -1;
+    }
+
+    /// <summary>Writes count bytes of buffer from offset.</summary>
+    public virtual void N(byte[] buffer, int offset, int count) { stream.Write(buffer, offset, count); }
+
+    /// <summary>Writes all of data.</summary>
+    public void z(byte[] data) { N(data, 0, data.Length); }
+
+    /// <summary>Flushes written data.</summary>
+    public virtual void l() { stream.Flush(); }
+
+    /// <summary>Closes the stream.</summary>
+    public virtual void W() { stream.Close(); }
+
+    /// <summary>The total length of the data.</summary>
+    public virtual long y() { return stream.Length; }
+  }
+
+  /// <summary>Reads from a byte array.</summary>
+  internal sealed class ByteArrayReader : TransferStream {
+    internal ByteArrayReader(byte[] data) { stream = new MemoryStream(data, false); }
+  }
+}
