@@ -131,6 +131,6 @@ namespace DORLEMEXSupport
                 + (string.IsNullOrEmpty(location) ? "" : "\r\nLOCATION:" + escape(location)) + "\r\nCLASS:PUBLIC\r\nSTATUS:CONFIRMED\r\n" + extra + "END:VEVENT\r\n";
         }
 
-        internal static string vcalendar(string vevents) => "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//DORLEMEXSupport//GoogleSync//EN\r\n" + vevents + "END:VCALENDAR\r\n";
+        internal static string vcalendar(string vevents) => "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//GoogleSync//EN\r\n" + vevents + "END:VCALENDAR\r\n";
     }
 }
