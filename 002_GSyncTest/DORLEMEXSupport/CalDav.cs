@@ -12,11 +12,13 @@ namespace DORLEMEXSupport
     // CalDAV (RFC 4791) over HTTP with Basic authentication.
     internal static class CalDav
     {
+        // Sends one HTTP request (Basic authentication unless user is null) and returns the response body.
         internal static string send(string method, string url, string user, string password, string body = null, string depth = null, string contentType = "application/xml; charset=utf-8")
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method;
-            req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+            if (user != null)
+                req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
             if (depth != null)
                 req.Headers["Depth"] = depth;
             if (body != null)

@@ -16,23 +16,14 @@ namespace App.Connections.Example {
     private ExecVerb(string password) { this.password = password; }
 
     internal static int Run(string[] args) {
-      List<string> rest = new List<string>();
-      List<string> options = new List<string>();
-      bool stdin = false;
-      for (int i = 1; i < args.Length; i++) {
-        if (args[i] == "--stdin") stdin = true;
-        else if (args[i] == "-o" && i + 1 < args.Length) options.Add(args[++i]);
-        else rest.Add(args[i]);
-      }
+      List<string> rest = Program.Split(args, out List<string> options);
+      bool stdin = rest.Remove("--stdin");
       if (rest.Count != 5) {
         Console.Error.WriteLine("usage: exec [--stdin] [-o Name=Value]... HOST PORT USER PASSWORD COMMAND");
         return 2;
       }
       SessionCommand command = new SessionCommand(new ExecVerb(rest[3]), null);
-      foreach (string option in options) command.HandleOption(new OptionReader(option));
-      ((SshClient)command).SetUsername(rest[2]);
-      command.SetPassword(rest[3]);
-      command.ConnectAs(rest[0], int.Parse(rest[1]));
+      Program.Connect(command, options, rest[0], rest[1], rest[2], rest[3]);
       if (stdin) {
         MemoryStream input = new MemoryStream();
         Console.OpenStandardInput().CopyTo(input);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace App.Connections.Example {
   /// <summary>The library's example: one verb per job, each doing only the caller's part.</summary>
@@ -24,6 +25,25 @@ namespace App.Connections.Example {
         Console.Error.WriteLine("error " + e.R() + ": " + e.m());
         return 1;
       }
+    }
+
+    /// <summary>The arguments after the verb, without the "-o Name=Value" options, which go to options.</summary>
+    internal static List<string> Split(string[] args, out List<string> options) {
+      List<string> rest = new List<string>();
+      options = new List<string>();
+      for (int i = 1; i < args.Length; i++) {
+        if (args[i] == "-o" && i + 1 < args.Length) options.Add(args[++i]);
+        else rest.Add(args[i]);
+      }
+      return rest;
+    }
+
+    /// <summary>Hands the options to the component, then connects to HOST PORT as USER with PASSWORD.</summary>
+    internal static void Connect(SshClient client, List<string> options, string host, string port, string user, string password) {
+      foreach (string option in options) client.HandleOption(new OptionReader(option));
+      client.SetUsername(user);
+      client.SetPassword(password);
+      client.ConnectAs(host, int.Parse(port));
     }
   }
 }

@@ -13,16 +13,13 @@ namespace App.Connections.Example {
   /// </summary>
   internal sealed class TransferVerbs : TransferEvents, SftpEventListener {
     internal static int Scp(string[] args) {
-      List<string> rest = Split(args, out List<string> options);
+      List<string> rest = Program.Split(args, out List<string> options);
       if (rest.Count != 7 || (rest[0] != "put" && rest[0] != "get")) {
         Console.Error.WriteLine("usage: scp put|get [-o Name=Value]... HOST PORT USER PASSWORD LOCAL REMOTE");
         return 2;
       }
       ScpClient scp = new ScpClient(new TransferVerbs(), null);
-      foreach (string option in options) scp.HandleOption(new OptionReader(option));
-      scp.SetUsername(rest[3]);
-      scp.SetPassword(rest[4]);
-      scp.ConnectAs(rest[1], int.Parse(rest[2]));
+      Program.Connect(scp, options, rest[1], rest[2], rest[3], rest[4]);
       scp.SetLocalFile(rest[5]);
       scp.SetServerCaKey(rest[6]);
       scp.SetOverwrite(true);
@@ -33,7 +30,7 @@ namespace App.Connections.Example {
     }
 
     internal static int Sftp(string[] args) {
-      List<string> rest = Split(args, out List<string> options);
+      List<string> rest = Program.Split(args, out List<string> options);
       string verb = rest.Count > 0 ? rest[0] : "";
       int min = verb == "ls" ? 0 : verb == "put" || verb == "get" || verb == "mv" || verb == "chmod" ? 2 : 1;
       int max = verb == "ls" ? 2 : verb == "put" ? 3 : min, extra = rest.Count - 5;
@@ -43,10 +40,7 @@ namespace App.Connections.Example {
         return 2;
       }
       SftpClient sftp = new SftpClient(new TransferVerbs(), null);
-      foreach (string option in options) sftp.HandleOption(new OptionReader(option));
-      sftp.SetUsername(rest[3]);
-      sftp.SetPassword(rest[4]);
-      sftp.ConnectAs(rest[1], int.Parse(rest[2]));
+      Program.Connect(sftp, options, rest[1], rest[2], rest[3], rest[4]);
       string a = extra > 0 ? rest[5] : "", b = extra > 1 ? rest[6] : "", shown = null;
       switch (verb) {
         case "ls":
@@ -98,16 +92,6 @@ namespace App.Connections.Example {
       }
       sftp.Disconnect();
       return 0;
-    }
-
-    private static List<string> Split(string[] args, out List<string> options) {
-      List<string> rest = new List<string>();
-      options = new List<string>();
-      for (int i = 1; i < args.Length; i++) {
-        if (args[i] == "-o" && i + 1 < args.Length) options.Add(args[++i]);
-        else rest.Add(args[i]);
-      }
-      return rest;
     }
 
     public void FireConnected(int code, string description) {}

@@ -47,10 +47,9 @@ namespace App.Connections {
 				}
 				// A key or certificate file holds at most one certificate.
 				CertificateEntry entry = new CertificateEntry(storeType, store, storePassword, "*");
-				if(entry.GetIssuer().Length > 0 && events != null) {
-					X509Certificate2 c = CertificateEntry.ParseCertificate(entry.GetEncoded());
-					events.FireCertList(c.RawData, c.Subject, c.Issuer, c.SerialNumber, entry.HasPrivateKey());
-				}
+				X509Certificate2 cert = entry.GetCertificate();
+				if(cert != null && cert.Issuer.Length > 0 && events != null)
+					events.FireCertList(cert.RawData, cert.Subject, cert.Issuer, cert.SerialNumber, entry.HasPrivateKey());
 			}
 			catch(Exception e) {
 				if(events != null) events.FireError(280, e.Message);

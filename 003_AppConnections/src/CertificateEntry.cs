@@ -64,6 +64,8 @@ namespace App.Connections {
 		public string GetStorePassword() { return storePassword; }
 		public string GetSubject() { return cert != null ? cert.Subject : comment; }
 		public string GetIssuer() { return cert != null ? cert.Issuer : ""; }
+		/// <summary>The certificate, or null for a bare key.</summary>
+		internal X509Certificate2 GetCertificate() { return cert; }
 
 		public string GetExpirationDate() {
 			return cert != null ? cert.NotAfter.ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
@@ -79,7 +81,7 @@ namespace App.Connections {
 		/// <summary>The public key as one OpenSSH line, "ssh-rsa AAAA... comment".</summary>
 		private string GetSshLine() {
 			byte[] blob = GetSshPublicKey();
-			string line = ReadString(blob, new int[1]) + " " + Convert.ToBase64String(blob);
+			string line = KeyType(blob) + " " + Convert.ToBase64String(blob);
 			return comment.Length > 0 ? line + " " + comment : line;
 		}
 
@@ -208,7 +210,7 @@ namespace App.Connections {
 				for(int i = 0; i + 1 < parts.Length && blob == null; i++) {
 					if(!parts[i].StartsWith("ssh-") && !parts[i].StartsWith("ecdsa-")) continue;
 					blob = Convert.FromBase64String(parts[i + 1]);
-					if(ReadString(blob, new int[1]) != parts[i]) throw new ScpException(275, "SSH public key type does not match its data.");
+					if(KeyType(blob) != parts[i]) throw new ScpException(275, "SSH public key type does not match its data.");
 					comment = string.Join(" ", parts, i + 2, parts.Length - i - 2);
 				}
 			}
@@ -311,16 +313,21 @@ namespace App.Connections {
 					using(ICryptoTransform t = aes.CreateDecryptor()) priv = t.TransformFinalBlock(priv, 0, priv.Length);
 				}
 			}
-			byte[] macData = Concat(SshString(Encoding.ASCII.GetBytes(algorithm)), SshString(Encoding.ASCII.GetBytes(encryption)), SshString(Encoding.UTF8.GetBytes(comment)), SshString(pub), SshString(priv));
-			string computed = BitConverter.ToString(mac.ComputeHash(macData)).Replace("-", "");
+			DataArgs macData = new DataArgs();
+			macData.W(algorithm, "ASCII");
+			macData.W(encryption, "ASCII");
+			macData.v(comment);
+			macData.Z(pub);
+			macData.Z(priv);
+			string computed = BitConverter.ToString(mac.ComputeHash(macData.k())).Replace("-", "");
 			mac.Dispose();
 			if(!string.Equals(computed, fields["Private-MAC"], StringComparison.OrdinalIgnoreCase))
 				throw new ScpException(278, encryption == "none" ? "The PuTTY key file is damaged (MAC mismatch)." : "Wrong password for the PuTTY key file.");
 			publicKey = OpenSshPublicKeyUtilities.ParsePublicKey(pub);
 			RsaKeyParameters rsa = publicKey as RsaKeyParameters;
 			if(rsa == null) throw new ScpException(277, "Unsupported PuTTY key type \"" + algorithm + "\" (RSA keys are read).");
-			int[] at = new int[1];
-			BigInteger d = ReadMpint(priv, at), p = ReadMpint(priv, at), q = ReadMpint(priv, at), iqmp = ReadMpint(priv, at);
+			byte[][] numbers = Strings(priv, 4);
+			BigInteger d = new BigInteger(1, numbers[0]), p = new BigInteger(1, numbers[1]), q = new BigInteger(1, numbers[2]), iqmp = new BigInteger(1, numbers[3]);
 			privateKey = new RsaPrivateCrtKeyParameters(rsa.Modulus, rsa.Exponent, d, p, q, d.Mod(p.Subtract(BigInteger.One)), d.Mod(q.Subtract(BigInteger.One)), iqmp);
 		}
 
@@ -330,26 +337,18 @@ namespace App.Connections {
 			return m.ToArray();
 		}
 
-		private static byte[] SshString(byte[] value) {
-			return Concat(new byte[] { (byte)(value.Length >> 24), (byte)(value.Length >> 16), (byte)(value.Length >> 8), (byte)value.Length }, value);
+		/// <summary>The first count SSH strings of key data.</summary>
+		private static byte[][] Strings(byte[] data, int count) {
+			DataArgs reader = new DataArgs(data);
+			byte[][] values = new byte[count][];
+			try { for(int i = 0; i < count; i++) values[i] = reader.Y(); }
+			catch(ScpException) { throw new ScpException(279, "Truncated key data."); }
+			return values;
 		}
 
-		private static byte[] ReadBytes(byte[] data, int[] at) {
-			if(at[0] + 4 > data.Length) throw new ScpException(279, "Truncated key data.");
-			int length = (data[at[0]] << 24) | (data[at[0] + 1] << 16) | (data[at[0] + 2] << 8) | data[at[0] + 3];
-			if(length < 0 || at[0] + 4 + length > data.Length) throw new ScpException(279, "Truncated key data.");
-			byte[] value = new byte[length];
-			Array.Copy(data, at[0] + 4, value, 0, length);
-			at[0] += 4 + length;
-			return value;
-		}
-
-		private static string ReadString(byte[] data, int[] at) {
-			return Encoding.ASCII.GetString(ReadBytes(data, at));
-		}
-
-		private static BigInteger ReadMpint(byte[] data, int[] at) {
-			return new BigInteger(1, ReadBytes(data, at));
+		/// <summary>The key type name an SSH key blob starts with.</summary>
+		private static string KeyType(byte[] blob) {
+			return Encoding.ASCII.GetString(Strings(blob, 1)[0]);
 		}
 	}
 }

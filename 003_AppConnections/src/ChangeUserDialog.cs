@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Resources;
 using System.Windows.Forms;
 
@@ -12,22 +11,11 @@ namespace App.Connections {
 		private Label userLabel = new Label(), passwordLabel = new Label();
 
 		public ChangeUserDialog() {
-			Button ok = new Button(), cancel = new Button();
 			userLabel.Name = "UserNameLabel"; userLabel.Text = "User name:"; userLabel.SetBounds(12, 15, 80, 20);
 			passwordLabel.Name = "PasswordLabel"; passwordLabel.Text = "Password:"; passwordLabel.SetBounds(12, 43, 80, 20);
 			UserNameTextBox.Name = "UserNameTextBox"; UserNameTextBox.SetBounds(96, 12, 206, 20);
 			PasswordTextBox.Name = "PasswordTextBox"; PasswordTextBox.UseSystemPasswordChar = true; PasswordTextBox.SetBounds(96, 40, 206, 20);
-			ok.Name = "OkButton"; ok.Text = "OK"; ok.DialogResult = DialogResult.OK; ok.SetBounds(146, 74, 75, 23);
-			cancel.Name = "CancelButton"; cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel; cancel.SetBounds(227, 74, 75, 23);
-			Name = "ChangeUserDialog";
-			Text = "Change User";
-			ClientSize = new Size(314, 109);
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-			StartPosition = FormStartPosition.CenterParent;
-			AcceptButton = ok;
-			CancelButton = cancel;
-			Controls.AddRange(new Control[] { userLabel, UserNameTextBox, passwordLabel, PasswordTextBox, ok, cancel });
+			PasswordPromptDialog.Arrange(this, "ChangeUserDialog", "Change User", 74, userLabel, UserNameTextBox, passwordLabel, PasswordTextBox);
 		}
 
 		/// <summary>

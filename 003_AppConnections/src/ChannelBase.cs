@@ -207,14 +207,7 @@ namespace App.Connections {
     }
 
     /// <summary>Position of a byte sequence in the input buffer, or -1.</summary>
-    internal int Ix(byte[] pattern) {
-      for (int i = 0; i + pattern.Length <= Il; i++) {
-        int j = 0;
-        while (j < pattern.Length && Ib[i + j] == pattern[j]) j++;
-        if (j == pattern.Length) return i;
-      }
-      return -1;
-    }
+    internal int Ix(byte[] pattern) { return ArrayCopy.IndexOf(Ib, Il, pattern); }
 
     /// <summary>The event pump: handles buffered input, else waits a little for more.</summary>
     public void sH() {

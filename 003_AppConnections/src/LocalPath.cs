@@ -7,7 +7,6 @@ namespace App.Connections {
   /// the bool answers are false when the disk refuses.
   /// </summary>
   internal sealed class LocalPath {
-    private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private readonly string path;
 
     internal LocalPath(string path) { this.path = path; }
@@ -75,8 +74,8 @@ namespace App.Connections {
       } catch (Exception) { return false; }
     }
 
-    private static long Millis(DateTime utc) { return (long)(utc - Epoch).TotalMilliseconds; }
-    private static DateTime Utc(long millis) { return Epoch.AddMilliseconds(millis); }
+    private static long Millis(DateTime utc) { return (long)(utc - UnixTime.Epoch).TotalMilliseconds; }
+    private static DateTime Utc(long millis) { return UnixTime.Epoch.AddMilliseconds(millis); }
     private FileSystemInfo Info() { return c() ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path); }
 
     /// <summary>The last write time, 0 when nothing exists here.</summary>

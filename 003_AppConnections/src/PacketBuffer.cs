@@ -11,10 +11,7 @@ namespace App.Connections {
     private int count = 0;
 
     internal static bool w(byte[] a, byte[] b) {
-      if (a == b) return true;
-      if (a == null || b == null || a.Length != b.Length) return false;
-      for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
-      return true;
+      return CertificateEncoding.m(a, b);
     }
 
     private void Grow(int extra) {
@@ -63,12 +60,7 @@ namespace App.Connections {
     /// The index where pattern first starts, or -1.
     /// </summary>
     internal int i(byte[] pattern) {
-      for (int i = 0; i + pattern.Length <= count; i++) {
-        int k = 0;
-        while (k < pattern.Length && data[i + k] == pattern[k]) k++;
-        if (k == pattern.Length) return i;
-      }
-      return -1;
+      return ArrayCopy.IndexOf(data, count, pattern);
     }
 
     internal byte[] A() {

@@ -405,7 +405,7 @@ namespace App.Connections {
         firstBlock = Tk(block);
         if (recvCipher != null) recvCipher.X(firstBlock, 0, block);
       }
-      int length = (firstBlock[0] << 24) | (firstBlock[1] << 16) | (firstBlock[2] << 8) | firstBlock[3];
+      int length = CertificateEncoding.E(firstBlock, 0);
       if (length < 5 || length > 262144 + 1024) throw new ScpException(1105, "Invalid packet length " + length + ".");
       int macLength = recvMac == null ? 0 : recvMac.HashSize / 8;
       int rest = 4 + length - block;
@@ -416,10 +416,7 @@ namespace App.Connections {
       if (recvCipher != null) recvCipher.X(packet, block, rest);
       firstBlock = null;
       if (recvMac != null) {
-        byte[] expected = Mac(recvMac, recvSeq, packet, packet.Length), got = Tk(macLength);
-        for (int i = 0; i < macLength; i++) {
-          if (expected[i] != got[i]) throw new ScpException(1105, "Packet MAC check failed.");
-        }
+        if (!CertificateEncoding.m(Mac(recvMac, recvSeq, packet, packet.Length), Tk(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
       }
       recvSeq++;
       DataArgs m = new DataArgs(packet, 5, length - 1 - packet[4]);

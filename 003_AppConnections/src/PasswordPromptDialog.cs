@@ -10,23 +10,32 @@ namespace App.Connections {
 
 		public PasswordPromptDialog() {
 			Label label = new Label();
-			Button ok = new Button(), cancel = new Button();
 			label.Text = "The password is wrong or missing. Password:";
 			label.SetBounds(12, 12, 290, 20);
 			PasswordTextBox.Name = "PasswordTextBox";
 			PasswordTextBox.UseSystemPasswordChar = true;
 			PasswordTextBox.SetBounds(12, 36, 290, 20);
-			ok.Text = "OK"; ok.DialogResult = DialogResult.OK; ok.SetBounds(146, 68, 75, 23);
-			cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel; cancel.SetBounds(227, 68, 75, 23);
-			Name = "PasswordPromptDialog";
-			Text = "Enter Password";
-			ClientSize = new Size(314, 103);
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-			StartPosition = FormStartPosition.CenterParent;
-			AcceptButton = ok;
-			CancelButton = cancel;
-			Controls.AddRange(new Control[] { label, PasswordTextBox, ok, cancel });
+			Arrange(this, "PasswordPromptDialog", "Enter Password", 68, label, PasswordTextBox);
+		}
+
+		/// <summary>
+		/// Lays out a small fixed dialog of the given controls with OK and Cancel at the bottom right,
+		/// their tops at buttonTop.
+		/// </summary>
+		internal static void Arrange(Form dialog, string name, string title, int buttonTop, params Control[] controls) {
+			Button ok = new Button(), cancel = new Button();
+			ok.Name = "OkButton"; ok.Text = "OK"; ok.DialogResult = DialogResult.OK; ok.SetBounds(146, buttonTop, 75, 23);
+			cancel.Name = "CancelButton"; cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel; cancel.SetBounds(227, buttonTop, 75, 23);
+			dialog.Name = name;
+			dialog.Text = title;
+			dialog.ClientSize = new Size(314, buttonTop + 35);
+			dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+			dialog.MaximizeBox = dialog.MinimizeBox = dialog.ShowInTaskbar = false;
+			dialog.StartPosition = FormStartPosition.CenterParent;
+			dialog.AcceptButton = ok;
+			dialog.CancelButton = cancel;
+			dialog.Controls.AddRange(controls);
+			dialog.Controls.AddRange(new Control[] { ok, cancel });
 		}
 
 		/// <summary>Asked again after a wrong password, the old one is selected so typing replaces it.</summary>

@@ -18,10 +18,7 @@ namespace App.Connections {
 
 		public override bool Equals(object obj) {
 			PublicKey other = obj as PublicKey;
-			if(other == null || other.encoded.Length != encoded.Length) return false;
-			for(int i = 0; i < encoded.Length; i++)
-				if(encoded[i] != other.encoded[i]) return false;
-			return true;
+			return other != null && CertificateEncoding.m(encoded, other.encoded);
 		}
 
 		public override int GetHashCode() {

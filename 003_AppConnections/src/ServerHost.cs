@@ -18,7 +18,6 @@ namespace App.Connections {
     public void SetMaxVersion(int value) { maxVersion = value; }
 
     protected internal override object CreateConnection(Socket socket, string id) {
-      if (GetHostKey() == null) throw new ScpException(1035, "No host key was given.");
       SftpSession session = new SftpSession(this, socket, id);
       SetUp(session);
       session.SetLocalRoot(localRoot);

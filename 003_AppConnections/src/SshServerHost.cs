@@ -30,11 +30,11 @@ namespace App.Connections {
     public void AddAuthPrompt(string prompt, bool echo) { authPrompts.Add(new AuthPrompt(prompt, echo)); }
 
     protected internal override object CreateConnection(Socket socket, string id) {
-      if (hostKey == null) throw new ScpException(1035, "No host key was given.");
       return SetUp(new SshServerConnection(this, socket, id));
     }
 
     protected internal SshServerConnection SetUp(SshServerConnection c) {
+      if (hostKey == null) throw new ScpException(1035, "No host key was given.");
       c.SetMaxAuthAttempts(maxAuthAttempts);
       c.SetAllowedAuthMethods(authMethods);
       c.SetPrivateKey(hostKey);

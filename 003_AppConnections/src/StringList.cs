@@ -16,10 +16,5 @@ namespace App.Connections {
   }
 
   /// <summary>A growable list of objects (the server's keyboard-interactive prompts).</summary>
-  internal class ObjectList : ArrayList {
-    /// <summary>The number of items.</summary>
-    public int R() { return Count; }
-    /// <summary>The item at index.</summary>
-    public object t(int index) { return this[index]; }
-  }
+  internal class ObjectList : StringList {}
 }

@@ -7,7 +7,7 @@ namespace App.Connections {
   /// zone with invariant month names.
   /// </summary>
   internal sealed class UnixTime {
-    private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    internal static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private long millis;
 
     /// <summary>Now.</summary>
@@ -50,7 +50,7 @@ namespace App.Connections {
   internal static class DateUtil {
     /// <summary>The local-time .NET ticks of milliseconds since 1970, for new DateTime(ticks).</summary>
     internal static long f(long millis) {
-      return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(millis).ToLocalTime().Ticks;
+      return UnixTime.Epoch.AddMilliseconds(millis).ToLocalTime().Ticks;
     }
   }
 
@@ -58,6 +58,16 @@ namespace App.Connections {
     /// <summary>Copies count items from source at sourceIndex to target at targetIndex.</summary>
     internal static void a(Array source, int sourceIndex, Array target, int targetIndex, int count) {
       Array.Copy(source, sourceIndex, target, targetIndex, count);
+    }
+
+    /// <summary>Where pattern first starts in the first count bytes of data, or -1.</summary>
+    internal static int IndexOf(byte[] data, int count, byte[] pattern) {
+      for (int i = 0; i + pattern.Length <= count; i++) {
+        int k = 0;
+        while (k < pattern.Length && data[i + k] == pattern[k]) k++;
+        if (k == pattern.Length) return i;
+      }
+      return -1;
     }
   }
 }
