@@ -48,7 +48,7 @@ namespace Windu.Tests
         }
 
         [Fact]
-        public void GoWithEmptyOutShowsUtf7TextInViewer()
+        public void GoWithEmptyOutShowsTextInViewer()
         {
             string shown = null;
             Timer timer = new Timer { Interval = 50 };
@@ -61,17 +61,38 @@ namespace Windu.Tests
             using (frmMain f = Form(Encrypt("a+b plain"), ""))
                 f.cmdGo.PerformClick();
             timer.Dispose();
-            Assert.Equal(new UTF7Encoding().GetString(Encoding.ASCII.GetBytes("a+b plain")), shown);
+            Assert.Equal("a+b plain", shown);
         }
 
         [Fact]
-        public void ExistingOutFileIsNotOverwritten()
+        public void ExistingOutFileIsReplaced()
         {
             string outPath = Path.Combine(dir, "out.txt");
-            File.WriteAllText(outPath, "keep");
+            File.WriteAllText(outPath, "an older and longer text");
             using (frmMain f = Form(Encrypt("secret"), outPath))
-                Assert.Throws<IOException>(() => f.cmdGo.PerformClick());
-            Assert.Equal("keep", File.ReadAllText(outPath));
+                f.cmdGo.PerformClick();
+            Assert.Equal("secret", File.ReadAllText(outPath));
+        }
+
+        [Fact]
+        public void MissingInFileIsReportedNotThrown()
+        {
+            string outPath = Path.Combine(dir, "out.txt");
+            bool reported = false;
+            Timer timer = new Timer { Interval = 50 };
+            using (frmMain f = Form(Path.Combine(dir, "missing.enc"), outPath))
+            {
+                timer.Tick += (s, e) => {
+                    foreach (Form open in Application.OpenForms) {
+                        if (open != f) { reported = true; timer.Stop(); open.Close(); return; }
+                    }
+                };
+                timer.Start();
+                f.cmdGo.PerformClick();
+            }
+            timer.Dispose();
+            Assert.True(reported);
+            Assert.False(File.Exists(outPath));
         }
 
         [Fact]

@@ -292,7 +292,14 @@ namespace Windu
 
                 // An empty In file is deleted and the method returns with no message and no
                 // output.
-                System.IO.FileStream myStream = ChangeFile.OpenRead();
+                System.IO.FileStream myStream;
+                try {
+                    myStream = ChangeFile.OpenRead();
+                } catch (Exception ex) {
+                    // A missing or unreadable In file is reported, not thrown.
+                    Interaction.MsgBox(ex.Message, MsgBoxStyle.OkOnly, null);
+                    return;
+                }
                 long lngSize = myStream.Length;
                 if (lngSize == 0) {
                     myStream.Close();
@@ -317,18 +324,17 @@ namespace Windu
                     // An empty Out path means show the result in a viewer instead of writing a
                     // file.
                     Output frmOutput = new Output();
-					// The decrypted bytes are decoded as UTF-7. Plain ASCII passes through, but a
-					// '+' is read as the start of an encoded run.
-					UTF7Encoding enc = new UTF7Encoding();
+					// The decrypted bytes are decoded as UTF-8, so plain ASCII and a '+' pass through.
+					UTF8Encoding enc = new UTF8Encoding();
 					frmOutput.txtOutput.Text = enc.GetString(original);
                     // Keeps the newly assigned text from being shown fully selected.
                     frmOutput.txtOutput.SelectionLength = 0;
                     frmOutput.ShowDialog();
 				}
                 else {
-                    // CreateNew throws if the chosen file already exists, so an existing file is
-                    // never overwritten here.
-                    myStream = new System.IO.FileStream(txtOut.Text, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write);
+                    // Create replaces a file that already exists; the save dialog asks before one is
+                    // chosen.
+                    myStream = new System.IO.FileStream(txtOut.Text, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                     myStream.Write(original, 0, original.Length);
                     myStream.Close();
                 }
