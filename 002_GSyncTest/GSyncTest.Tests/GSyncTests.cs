@@ -32,7 +32,36 @@ public sealed class Servers : IDisposable
             + "<webURL>127.0.0.1/dataexchange</webURL><webPort>" + ExPort + "</webPort><webSSL>false</webSSL><webUserID>webuser</webUserID><webPassword>YOUR_PASSWORD</webPassword><userID>1001</userID></settings>");
         Start("radicale", "--config " + Dir + "/radicale.conf", CalPort);
         Start("python3", "stubs/dataexchange.py " + ExPort + " " + ExchangeFile, ExPort);
-        Start("python3", "stubs/googlelogin.py " + LoginPort + " stubs/users.txt", LoginPort);
+        File.WriteAllText(Path.Combine(Dir, "login-users.txt"), "testuser YOUR_PASSWORD Work\nother other+pass Team\n");
+        Start("python3", "stubs/googlelogin.py " + LoginPort + " " + Dir + "/login-users.txt", LoginPort);
+    }
+
+    // A CONNECT proxy on 127.0.0.1 that tunnels every request to the sign-in stand-in, so the
+    // form's requests to www.google.com:443 reach it; returns its port.
+    public int StartProxy()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        new Thread(() => {
+            while (true)
+            {
+                TcpClient client = l.AcceptTcpClient();
+                new Thread(() => Tunnel(client)) { IsBackground = true }.Start();
+            }
+        }) { IsBackground = true }.Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    void Tunnel(TcpClient client)
+    {
+        NetworkStream from = client.GetStream();
+        string head = "";
+        while (!head.EndsWith("\r\n\r\n")) head += (char)from.ReadByte();
+        NetworkStream to = new TcpClient("127.0.0.1", LoginPort).GetStream();
+        byte[] ok = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+        from.Write(ok, 0, ok.Length);
+        new Thread(() => { try { to.CopyTo(from); } catch (IOException) { } }) { IsBackground = true }.Start();
+        try { from.CopyTo(to); } catch (IOException) { }
     }
 
     static int FreePort()
@@ -176,14 +205,24 @@ public class Form1Tests : IClassFixture<Servers>, IDisposable
         Assert.Contains("\"keep-1\"", File.ReadAllText(s.ExchangeFile));
     }
 
-    // Form1's Authenticate posts ClientLogin through MS_HTTPPost over HTTPS with the form's
-    // certificate policy; here the sign-in stand-in is named by address and port instead of www.google.com.
+    // Form1's Authenticate signs in the form's user over HTTPS with the form's certificate policy and
+    // shows that user's calendar feed; www.google.com:443 is reached through a proxy to the stand-in.
     [Fact]
-    public void AuthenticateSignsInOverHttpsWithTheFormsCertificatePolicy()
+    public void AuthenticateSignsInTheFormsUserAndShowsItsCalendars()
     {
-        Common.u = new Utilities();
-        string reply = Common.u.MS_HTTPPost("127.0.0.1", "Email=testuser&Passwd=YOUR_PASSWORD&source=CompanyA-syncApp-1&service=cl", "/accounts/ClientLogin", (short)s.LoginPort, true);
-        Assert.Matches("SID=.+\nLSID=.+\nAuth=.+", reply);
+        IWebProxy before = WebRequest.DefaultWebProxy;
+        WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", s.StartProxy());
+        try
+        {
+            form.txtUserID.Text = "other";
+            form.txtPassword.Text = "other+pass";
+            Click(form.cmdAuth);
+        }
+        finally
+        {
+            WebRequest.DefaultWebProxy = before;
+        }
+        Assert.Contains("<title>Team</title>", form.txtWatch.Text);
     }
 
     [Fact]

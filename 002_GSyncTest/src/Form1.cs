@@ -123,7 +123,7 @@ namespace GSyncTest
         private void cmdGetEvents_Click(object sender, System.EventArgs e)
         {
             XmlDocument temp = new XmlDocument();
-            temp.LoadXml("<folder><name>Test CalDAV2</name><folderID>" + txtCalendarURL.Text + "</folderID><type>tCalendar</type><lastSync/></folder>");
+            temp.LoadXml("<folder><name>Test CalDAV2</name><folderID>" + System.Security.SecurityElement.Escape(txtCalendarURL.Text) + "</folderID><type>tCalendar</type><lastSync/></folder>");
             txtWatch.Text = GoogleSync.manualGetEvents((XmlElement)temp.SelectSingleNode("folder"), txtUserID.Text, txtPassword.Text);
         }
 
@@ -138,7 +138,7 @@ namespace GSyncTest
             responseItemsXML = new XmlDocument();
             txtDelResults.Text = "";
             // <response><folder><delete><event><dataStoreItemID> == the XML edit for deleting
-            responseItemsXML.LoadXml("<response><folder><delete><event><dataStoreItemID>" + txtDelInput.Text + "</dataStoreItemID></event></delete></folder></response>");
+            responseItemsXML.LoadXml("<response><folder><delete><event><dataStoreItemID>" + System.Security.SecurityElement.Escape(txtDelInput.Text) + "</dataStoreItemID></event></delete></folder></response>");
             GoogleSync.processResponse(responseItemsXML, txtUserID.Text, txtPassword.Text);
 
             txtDelResults.Text = "done";
@@ -194,8 +194,8 @@ namespace GSyncTest
             string source = "CompanyA-exampleApp-1";
             string service = "cl";
 
-            email = "testuser";
-            passwd = "YOUR_PASSWORD";
+            email = txtUserID.Text;
+            passwd = txtPassword.Text;
 
 
             NameValueCollection outgoingQueryString = new NameValueCollection();
@@ -203,7 +203,7 @@ namespace GSyncTest
             encoding = new UTF8Encoding();
             try
             {
-                strPost = ("Email=" + email + "&Passwd=" + passwd + "&source=" + "CompanyA-syncApp-1&service=" + "cl");
+                strPost = ("Email=" + Uri.EscapeDataString(email) + "&Passwd=" + Uri.EscapeDataString(passwd) + "&source=" + "CompanyA-syncApp-1&service=" + "cl");
 
                 Common.u = new Utilities();
                 returnData = Common.u.MS_HTTPPost("www.google.com", strPost, "/accounts/ClientLogin", Conversions.ToShort(443), true);
@@ -241,6 +241,7 @@ namespace GSyncTest
             webResponse = (HttpWebResponse)hRequest.GetResponse();
             if (webResponse.StatusDescription.Contains("Moved Temporarily"))
             {
+                sr.Close();
                 Uri location = new Uri(hRequest.RequestUri, hRequest.GetResponse().Headers["Location"]);
                 hRequest = (HttpWebRequest)WebRequest.Create(location);
                 hRequest.Method = "GET";
@@ -254,6 +255,7 @@ namespace GSyncTest
                 sreply = sr.ReadToEnd();
             }
 
+            txtWatch.Text = sreply;
             st.Close();
             sr.Close();
             hRequest = null;
