@@ -259,6 +259,14 @@ namespace App.Connections.Tests
                 Assert.Contains("O=Test, CN=Keyed", events.Certs);
                 Assert.Equal(Key(6, "key.pem"), new CertificateEntry(0, "My", "", "O=Test, CN=Keyed").jK());
                 Assert.Throws<ScpException>(() => new CertificateEntry(0, "My", "", "CN=Nobody"));
+                // The dialog restores a saved entry of a store that is not the first listed.
+                using (CertSelector form = new CertSelector(false))
+                {
+                    form.Show();
+                    form.Entry = new CertificateEntry(0, "My", "", "O=Test, CN=Keyed");
+                    Assert.Equal("My", Encoding.UTF8.GetString(form.Entry.GetStore()));
+                    Assert.Equal("O=Test, CN=Keyed", form.Entry.GetSubject());
+                }
             }
             finally { store.Remove(cert); store.Close(); }
         }

@@ -86,9 +86,10 @@ namespace App.Connections.Tests {
       return password == null ? Run(tool, "-o BatchMode=yes " + args) : Run("sshpass", "-p " + password + " " + tool + " -o BatchMode=no " + args);
     }
 
-    private SftpClient Library(int port) {
+    private SftpClient Library(int port, params string[] options) {
       SftpClient sftp = new SftpClient(null, null);
       sftp.HandleOption(new OptionReader("SSHAcceptAnyServerHostKey=true"));
+      foreach (string option in options) sftp.HandleOption(new OptionReader(option));
       sftp.SetUsername("tester");
       sftp.SetPassword("secret");
       sftp.ConnectAs("127.0.0.1", port);
@@ -106,6 +107,8 @@ namespace App.Connections.Tests {
       Assert.Contains("Authenticated to 127.0.0.1", output);
       output = Ssh("ssh", port, "wrong", "-o PreferredAuthentications=password");
       Assert.Contains("Permission denied", output);
+      // A first request with no method gets one failure reply, and the password that follows is accepted.
+      Library(port, "UseNone=false").Disconnect();
     }
 
     [Fact]
@@ -124,10 +127,13 @@ namespace App.Connections.Tests {
       Assert.False(Directory.Exists(Path.Combine(root, "e")));
       Assert.False(File.Exists(Path.Combine(dir, "leak.txt")));
 
-      SftpClient sftp = Library(port);
+      DateTime time = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+      File.SetLastWriteTimeUtc(Path.Combine(dir, "up.txt"), time);
+      SftpClient sftp = Library(port, "ProtocolVersion=6", "PreserveFileTime=true");
       sftp.SetLocalFile(Path.Combine(dir, "up.txt"));
       sftp.SetRemoteFile("/d/c.txt");
       sftp.Upload();
+      Assert.Equal(time, File.GetLastWriteTimeUtc(Path.Combine(root, "d", "c.txt")));
       sftp.RenameFile("/d/f.txt");
       sftp.SetRemoteFile("/d/f.txt");
       sftp.SetLocalFile(Path.Combine(dir, "back.txt"));

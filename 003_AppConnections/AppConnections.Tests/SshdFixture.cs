@@ -9,12 +9,13 @@ namespace App.Connections.Tests {
   /// <summary>
   /// Debian's OpenSSH server on 127.0.0.1 with its own config, port, RSA host key and a test user
   /// (password, keyboard-interactive through PAM, and the RSA key in KeyFile; ssh-rsa signatures
-  /// allowed). Needs root (useradd, chpasswd, sshd). Use as an xunit class fixture; Dispose stops it.
+  /// allowed). The host key also has a certificate, valid forever, signed by the CA key in CaKeyFile.
+  /// Needs root (useradd, chpasswd, sshd). Use as an xunit class fixture; Dispose stops it.
   /// </summary>
   public sealed class SshdFixture : IDisposable {
     public readonly string Dir, User = "appconntest", Password = "Test-pass-4812";
     /// <summary>The host key's MD5 fingerprint "aa:bb:..." and the PEM RSA private key of the user.</summary>
-    public readonly string HostKeyFingerprint, KeyFile;
+    public readonly string HostKeyFingerprint, KeyFile, CaKeyFile;
     public readonly int Port;
     private Process sshd;
     private static readonly object UserLock = new object();
@@ -31,11 +32,15 @@ namespace App.Connections.Tests {
       KeyFile = Path.Combine(Dir, "id_rsa");
       Run("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -f " + hostKey);
       Run("ssh-keygen", "-q -t rsa -b 2048 -m PEM -N \"\" -f " + KeyFile);
+      CaKeyFile = Path.Combine(Dir, "ca");
+      Run("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -C ca@test -f " + CaKeyFile);
+      Run("ssh-keygen", "-q -s " + CaKeyFile + " -I host -h " + hostKey + ".pub");
       File.Copy(KeyFile + ".pub", Path.Combine(Dir, "authorized_keys"));
       HostKeyFingerprint = Output("ssh-keygen", "-l -E md5 -f " + hostKey + ".pub").Split(' ')[1].Substring(4);
       Port = FreePort();
       string config = Path.Combine(Dir, "sshd_config");
-      File.WriteAllText(config, "Port " + Port + "\nListenAddress 127.0.0.1\nHostKey " + hostKey
+      File.WriteAllText(config, "Port " + Port + "\nListenAddress 127.0.0.1\nHostKey " + hostKey + "\nHostCertificate " + hostKey + "-cert.pub"
+        + "\nHostKeyAlgorithms +ssh-rsa-cert-v01@openssh.com"
         + "\nPidFile none\nUsePAM yes\nPasswordAuthentication yes\nKbdInteractiveAuthentication yes\n"
         + "PubkeyAuthentication yes\nPubkeyAcceptedAlgorithms +ssh-rsa\nStrictModes no\n"
         + "AuthorizedKeysFile " + Path.Combine(Dir, "authorized_keys") + "\nSubsystem sftp internal-sftp\n");

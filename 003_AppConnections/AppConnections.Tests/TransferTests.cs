@@ -110,6 +110,12 @@ namespace App.Connections.Tests {
       Assert.Equal(1104, e.R());
       Assert.Equal("scp: " + R("none.txt") + ": No such file or directory", e.m());
       Assert.False(File.Exists(L("none.txt")));
+      // So does a local write failure.
+      File.WriteAllBytes(R("big.bin"), data);
+      scp.SetOverwrite(true);
+      scp.SetLocalFile("/dev/full");
+      scp.SetServerCaKey(R("big.bin"));
+      Assert.Equal(304, Assert.Throws<ScpException>(() => scp.StartDownload()).R());
       scp.Disconnect();
     }
 
@@ -127,6 +133,7 @@ namespace App.Connections.Tests {
       sftp.SetRemoteFile("f.bin");
       sftp.Upload();
       Assert.Equal(40000, new FileInfo(R("s/f.bin")).Length);
+      Assert.Equal(new[] { "start 0 f.bin", "end 0 f.bin" }, sink.Log);
       sftp.SetLocalFile(L("full.bin"));
       sftp.SetStartOffset(40000);
       sftp.ResumeUpload();
@@ -166,6 +173,23 @@ namespace App.Connections.Tests {
       Assert.Equal(1103, e.R());
       Assert.Equal("File delete failed [2]: No such file.", e.m());
       sftp.Disconnect();
+    }
+
+    [Fact]
+    public void SftpQueuedUploadsKeepEachFilesTime() {
+      DateTime time = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+      foreach (string name in new[] { "q1.txt", "q2.txt" }) {
+        File.WriteAllText(L(name), name);
+        File.SetLastWriteTimeUtc(L(name), time);
+      }
+      SftpClient sftp = Connect(new SftpClient(new Sink(), null), "PreserveFileTime=true");
+      sftp.EnqueueTransfer(L("q1.txt"), R("q1.txt"));
+      sftp.EnqueueTransfer(L("q2.txt"), R("q2.txt"));
+      sftp.Upload();
+      sftp.Disconnect();
+      Assert.Equal("q2.txt", File.ReadAllText(R("q2.txt")));
+      Assert.Equal(time, File.GetLastWriteTimeUtc(R("q1.txt")));
+      Assert.Equal(time, File.GetLastWriteTimeUtc(R("q2.txt")));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -64,6 +65,25 @@ namespace App.Connections.Tests {
       Assert.Equal("err\n", sink.Err.ToString());
       Assert.Equal(3, command.GetAuthenticationType());
       Assert.Equal(sshd.HostKeyFingerprint, sink.Fingerprint);
+    }
+
+    [Fact]
+    public void HostCertificateSignedByTheAcceptedCaIsAccepted() {
+      string ca = File.ReadAllText(sshd.CaKeyFile + ".pub").Trim();
+      SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + ca);
+      command.ConnectAs("127.0.0.1", sshd.Port);
+      Assert.True(command.Cd());
+      string other = File.ReadAllText(sshd.KeyFile + ".pub").Trim();
+      command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + other);
+      Assert.Equal(1030, Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port)).R());
+    }
+
+    [Fact]
+    public void CommandEndedBySignalReportsTheSignalName() {
+      SessionCommand command = Command(new Sink(), sshd.Password, Accept);
+      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Execute("kill -TERM $$");
+      Assert.Equal("TERM", command.GetExitSignal());
     }
 
     [Fact]

@@ -1152,12 +1152,14 @@ namespace App.Connections
 					{
 						switch(value.GetStoreType())
 						{
-							// if user cert store
+							// if user cert store: choosing its store in the combo box opens and lists it
 							case 0:
+								UserStoreComboBox.SelectedItem = CertificateEncoding.ToText(value.GetStore());
 								SelectCertificate(UserCertificatesList, value);
 								break;
 							// if system cert store
 							case 1:
+								SystemStoreComboBox.SelectedItem = CertificateEncoding.ToText(value.GetStore());
 								SelectCertificate(this.SystemCertificatesList, value);
 								break;
 							// if pfx file

@@ -675,9 +675,9 @@ namespace App.Connections {
                 }
               }
               UpdateFileTimes(currentLocalPath, false);
-              // Only error 201 ends the whole download here; other stored errors are handled when
-              // the next header is read.
-              if ((((SessionState)this).p) != null && (((SessionState)this).p.R()) == 201) {
+              // Error 201 ends the whole download here, and so does any stored error of a single
+              // file; for several files the next header is read.
+              if ((((SessionState)this).p) != null && ((((SessionState)this).p.R()) == 201 || !recursive_mode)) {
                 throw ((SessionState)this).p;
               }
             }

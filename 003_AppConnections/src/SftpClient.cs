@@ -685,7 +685,7 @@ namespace App.Connections {
       object sync;
       System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
       try {
-        return this.currentAction == 3 || this.currentAction == 4 || this.currentAction == 8;
+        return this.currentAction == 3 || this.currentAction == 4 || this.currentAction == 5 || this.currentAction == 8;
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
@@ -1473,7 +1473,16 @@ namespace App.Connections {
             RemoteTransfer transfer = null;
             if (this.currentAction == 3) {
               transfer = this.OpenRemoteFile(queuedRemote, 0L);
-              transfer.x(queuedLocal, overwrite);
+              try {
+                transfer.x(queuedLocal, overwrite);
+              } catch (ScpException e) {
+                try {
+                  CloseRemoteFile(transfer.k());
+                } catch (ScpException) {
+                }
+
+                throw e;
+              }
               RaiseStartTransfer(1, transfer.j(), transfer.m());
             } else {
               long[] fileSize = new long[1];
@@ -1512,9 +1521,9 @@ namespace App.Connections {
       if (NegotiatedVersion < 3) throw new ScpException(1103, "Not supported for SFTP version " + NegotiatedVersion);
       DataArgs request = CreatePacket(19);
       request.W(path, ((SessionState)this).b());
-      DataArgs response = SendAndReceive(request, 104, 5, "Read link.");
+      DataArgs response = SendAndReceive(request, 104, 2, "Read link.");
       // STATUS 2 (no such file) is allowed through so it can become a clearer 1106 message.
-      if (lastStatusCode == 5) {
+      if (lastStatusCode == 2) {
         string message = "Cannot resolve symbol link \"" + path + "\": link target does not exist.";
         throw new ScpException(1106, message);
       }
@@ -1819,13 +1828,13 @@ namespace App.Connections {
             }
           }
         } finally {
-          ThrowIfInterrupted();
           for (int index = 0; index < transfers.R(); index++) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
             if (!transfer.U()) {
               transfer.p();
             }
           }
+          ThrowIfInterrupted();
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -2421,7 +2430,7 @@ namespace App.Connections {
 
                 RaiseError(error.R(), error.m(), transfer.j(), transfer.m());
               } else if (finished) {
-                RaiseEndTransfer(1, transfer.j(), transfer.m());
+                RaiseEndTransfer(0, transfer.j(), transfer.m());
               }
             }
 
@@ -2436,13 +2445,13 @@ namespace App.Connections {
             }
           }
         } finally {
-          ThrowIfInterrupted();
           for (int index = 0; index < transfers.R(); index++) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
             if (!transfer.U()) {
               transfer.p();
             }
           }
+          ThrowIfInterrupted();
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -2670,7 +2679,7 @@ namespace App.Connections {
                   }
                 }
 
-                RaiseEndTransfer(1, transfer.j(), transfer.m());
+                RaiseEndTransfer(0, transfer.j(), transfer.m());
               }
             }
 
@@ -2714,16 +2723,11 @@ namespace App.Connections {
       DataArgs packet = null;
       try {
         string path;
-        // From version 4 on, times are set through the open handle. Earlier versions use a path
-        // built from remotePath and remoteFile.
-        if (NegotiatedVersion >= 4) {
-          packet = CreatePacket(10);
-          packet.Z(transfer.k());
-        } else {
-          path = CombinePath(remotePath, remoteFile);
-          packet = CreatePacket(9);
-          packet.W(path, ((SessionState)this).b());
-        }
+        // The times are set after CLOSE, when the handle is gone, so in every version by the
+        // path of the transferred file.
+        path = CombinePath(remotePath, transfer.m());
+        packet = CreatePacket(9);
+        packet.W(path, ((SessionState)this).b());
 
         FileAttributes times = new FileAttributes();
         LocalPath local = new LocalPath(transfer.j());
@@ -3017,9 +3021,8 @@ namespace App.Connections {
     public void AddDirectoryEntry(DirectoryEntry entry) {
       int index = 0;
       while (index < ignoreEntries.Length) {
-        // Names are compared with the lowercased ignore list. The entry name itself is not
-        // lowercased.
-        if (entry.d.Equals(ignoreEntries[index].ToLower())) {
+        // Names are compared lowercased with the lowercased ignore list.
+        if (entry.d.ToLower().Equals(ignoreEntries[index].ToLower())) {
           return;
         }
 

@@ -34,6 +34,7 @@ internal sealed class SftpSession : SshServerConnection  {
     private bool normalizePaths = false;
     private bool followSymlinks = true;
     private int maxRequests = 200;
+    private const int MaxPacketLength = 262144;
     internal SftpSession(object obj, Socket socket, string str) : base(obj, socket, str) { if (!(obj == null ? true : !(obj is ServerHost))) {
     host = (ServerHost) obj;
     }
@@ -630,7 +631,7 @@ internal sealed class SftpSession : SshServerConnection  {
     ReadDirectoryChunk(handleId, name, attributesList[index], status);
     names[index] = name[0];
     longNames[index] = longName;
-    if (status[0] == 1) {
+    if (status[0] == 1 || status[0] == 9) {
         count = index;
         break;
     } else {
@@ -695,7 +696,8 @@ internal sealed class SftpSession : SshServerConnection  {
     string utf8 = packet.Jp("UTF-8");
     string utf82 = packet.Jp("UTF-8");
     int flags = 0;
-    if (negotiatedVersion > 3) {
+    // The flags came with version 5 and are read only when sent; this library's client sends none.
+    if (negotiatedVersion > 3 && packet.I() > 0) {
     flags = packet.n();
     }
     int[] status = new int[1];
@@ -804,6 +806,9 @@ internal sealed class SftpSession : SshServerConnection  {
         remaining = remaining - chunk;
         if (headerLength >= 4) {
         packetLength = CertificateEncoding.E(headerBuffer, 0);
+        if (packetLength <= 0 || packetLength > MaxPacketLength) {
+        throw new ScpException(1105, "Received invalid packet from client (packet length " + packetLength + ").");
+        }
         if (packetLength > packetBuffer.Length) {
         this.packetBuffer = new byte[packetLength];
         }
@@ -863,14 +868,14 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = q);
     try {
     IEnumerator keys = SessionLock.t(handles);
-    try {
     while (keys.MoveNext()) {
     string id = (string) keys.Current;
     SftpFileHandle fileHandle = (SftpFileHandle) SessionLock.K(handles, id);
+    try {
     fileHandle.t();
     }
-    }
     catch (Exception) {
+    }
     }
     handles.Clear();
     }
@@ -1207,6 +1212,8 @@ internal sealed class SftpSession : SshServerConnection  {
     fileHandle.H() + "\": " +
     ScpException.p(e);
     M(305, s);
+    status[0] = 4;
+    SetAllowedAuthMethods(s);
     }
     }
     NotifyReadFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), handleId, offset, length, status);

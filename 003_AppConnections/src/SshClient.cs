@@ -975,7 +975,8 @@ namespace App.Connections
         caModulus = caKeyReader.Y();
         
         long now = CertificateEncoding.Y();
-        if(now < validAfter || now > validBefore) {
+        // validBefore is unsigned: a certificate valid forever carries 2^64-1.
+        if(now < validAfter || (ulong)now > (ulong)validBefore) {
           this.OnStatus("The server host key is expired." + "(valid after: " + FormatTimestamp(validAfter)
                   + "  valid before: " + FormatTimestamp(validBefore) + ").");
           SessionLock.c(r, "Result", "False"); 
@@ -993,7 +994,7 @@ namespace App.Connections
           byte[] signature;
           signatureType = caKeyReader.h();
           signature = caKeyReader.Y();
-          if (!CryptoHelper.A(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, "SHA1")) {
+          if (!CryptoHelper.A(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.Hn(signatureType))) {
             this.OnStatus("Failed to verify signed host key.");
             SessionLock.c(r, "Result", "False"); 
           }

@@ -383,9 +383,8 @@ namespace App.Connections
 			string channelId = ConnectionId+"."+localId;
 			string channelType = packet.h();
 			int senderChannel = packet.n();
-			// The window size is read as a 32-bit int and then widened, so a value of 2^31 or more
-			// arrives as a negative number.
-			long windowSize = packet.n();
+			// The window size is an unsigned 32-bit value, so 2^31 or more stays positive.
+			long windowSize = (uint)packet.n();
 			int maxPacketSize = packet.n();
 			// Everything after the standard fields is passed on unparsed as type-specific data; it
 			// can be empty.
@@ -479,10 +478,9 @@ namespace App.Connections
 					string[] allowed = StringUtil.s(methods[0], ",");
 					bool flag = false;
 					// A method the server does not allow is refused without calling the handler,
-					// and success stays false.
+					// and success stays false; the one failure reply is sent at the end of the pass.
 					if(!StringUtil.G(allowed, method))
 					{
-						SendAuthFailure(methods, false);
 					}
 					else
 					{
@@ -521,9 +519,14 @@ namespace App.Connections
 									flag = request.V();
 									algorithm = request.h();
 									keyBlob = request.Y();
+									// The signed request may name another user or key, so it is
+									// checked again from a refusal.
+									publicKey = StringUtil.YI(StringUtil.q(keyBlob, "SSH2 PUBLIC KEY", 4));
+									success[0] = false;
+									CheckCredentials(user, service, method, publicKey, success, partial, methods);
 								}
 							
-								if(flag)
+								if(flag && success[0])
 								{
 									HostKeyInfo key = new HostKeyInfo(10, keyBlob, "", "*");
 									SftpPacket signedData = new SftpPacket();

@@ -285,11 +285,11 @@ namespace App.Connections {
                     ExitStatus = args.n();
                 }
                 else if (request.Equals("exit-signal")) {
-                    // The exit-signal payload is read in field order, and only the UTF-8 string is
-                    // kept as ExitSignal; the fields read by h and V are skipped.
-                    args.h();
+                    // The exit-signal payload is read in field order, and only the signal name is
+                    // kept as ExitSignal; the core-dumped flag, message and language are skipped.
+                    this.ExitSignal = args.h();
                     args.V();
-                    this.ExitSignal = args.Jp("UTF-8");
+                    args.Jp("UTF-8");
                     args.h();
                 }
                 else if (BQ() && request.Equals("keepalive@openssh.com")) {
