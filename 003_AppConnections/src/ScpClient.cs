@@ -999,11 +999,12 @@ namespace App.Connections {
     /// <param name="source">The channel associated with the event.</param>
     /// <returns>No explicit return value.</returns>
     protected internal override void OnChannelEof(SshChannel source) {
-      channelOpen = false;
+      // The previous command's channel may end after the next one has started.
+      if (source == channel) channelOpen = false;
     }
 
     protected internal override void OnChannelClosed(SshChannel source) {
-      channelOpen = false;
+      if (source == channel) channelOpen = false;
     }
 
     public override void OnConnected(int statusCode, string description) {
