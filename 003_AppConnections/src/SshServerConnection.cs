@@ -478,9 +478,10 @@ namespace App.Connections
 					string[] allowed = StringUtil.s(methods[0], ",");
 					bool flag = false;
 					// A method the server does not allow is refused without calling the handler,
-					// and success stays false; the one failure reply is sent at the end of the pass.
+					// and success stays false.
 					if(!StringUtil.G(allowed, method))
 					{
+						// Its one failure reply is sent at the end of the pass.
 					}
 					else
 					{
