@@ -95,7 +95,7 @@ namespace App.Connections {
 
     private int realPathControlFlag = 1;
 
-    private const int MaxPacketLength = 262144;
+    internal const int MaxPacketLength = 262144;
 
     private string[] ignoreEntries = new string[0];
 

@@ -34,7 +34,6 @@ internal sealed class SftpSession : SshServerConnection  {
     private bool normalizePaths = false;
     private bool followSymlinks = true;
     private int maxRequests = 200;
-    private const int MaxPacketLength = 262144;
     internal SftpSession(object obj, Socket socket, string str) : base(obj, socket, str) { if (!(obj == null ? true : !(obj is ServerHost))) {
     host = (ServerHost) obj;
     }
@@ -806,7 +805,7 @@ internal sealed class SftpSession : SshServerConnection  {
         remaining = remaining - chunk;
         if (headerLength >= 4) {
         packetLength = CertificateEncoding.E(headerBuffer, 0);
-        if (packetLength <= 0 || packetLength > MaxPacketLength) {
+        if (packetLength <= 0 || packetLength > SftpClient.MaxPacketLength) {
         throw new ScpException(1105, "Received invalid packet from client (packet length " + packetLength + ").");
         }
         if (packetLength > packetBuffer.Length) {
