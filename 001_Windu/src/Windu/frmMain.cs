@@ -288,7 +288,7 @@ namespace Windu
             Crypt myCrypt = new Crypt();
             System.IO.FileInfo ChangeFile = new System.IO.FileInfo(txtIn.Text);
 
-            if (!Microsoft.VisualBasic.Information.IsNothing(ChangeFile)) {
+            if (ChangeFile != null) {
 
                 // An empty In file is deleted and the method returns with no message and no
                 // output.
@@ -306,9 +306,7 @@ namespace Windu
                     ChangeFile.Delete();
                     return;
                 }
-                // The array is exactly the file size; for example, a 1000-byte file gives a
-                // 1000-byte buffer.
-                byte[] myData = new byte[(int)lngSize - 1 + 1];
+                byte[] myData = new byte[lngSize];
                 myStream.Read(myData, 0, (int)lngSize);
                 // The component is unlocked before the algorithm and key are set.
                 myCrypt.UnlockComponent("CHILKAT_UNLOCK_CODE_PLACEHOLDER");
@@ -325,8 +323,7 @@ namespace Windu
                     // file.
                     Output frmOutput = new Output();
 					// The decrypted bytes are decoded as UTF-8, so plain ASCII and a '+' pass through.
-					UTF8Encoding enc = new UTF8Encoding();
-					frmOutput.txtOutput.Text = enc.GetString(original);
+					frmOutput.txtOutput.Text = Encoding.UTF8.GetString(original);
                     // Keeps the newly assigned text from being shown fully selected.
                     frmOutput.txtOutput.SelectionLength = 0;
                     frmOutput.ShowDialog();
@@ -346,7 +343,7 @@ namespace Windu
             try {
                 // A file drop carries an array of paths, and only the first is used. Any failure
                 // is swallowed and txtIn keeps its previous text.
-                string[] s = (string[])(e.Data.GetData("FileDrop", false));
+                string[] s = (string[])e.Data.GetData(DataFormats.FileDrop, false);
                 txtIn.Text = s[0];
             }
             catch (Exception) {
