@@ -79,7 +79,7 @@ namespace GSyncTest
             cmdSync.TabIndex = 0;
             cmdSync.Text = "Sync";
             cmdSync.UseVisualStyleBackColor = true;
-            cmdSync.Click += new System.EventHandler(Button1_Click);
+            cmdSync.Click += new System.EventHandler(cmdSync_Click);
             // 
             // txtWatch
             // 
@@ -222,7 +222,7 @@ namespace GSyncTest
             Button1.TabIndex = 4;
             Button1.Text = "Delete";
             Button1.UseVisualStyleBackColor = true;
-            Button1.Click += new System.EventHandler(Button1_Click_1);
+            Button1.Click += new System.EventHandler(Button1_Click);
             // 
             // Label2
             // 

@@ -64,15 +64,13 @@ namespace GSyncTest
 
 
         private DORLEMEXSupport.Support.Utilities.CertAllPolicy certPolicy = new DORLEMEXSupport.Support.Utilities.CertAllPolicy();
-        private void Button1_Click(object sender, System.EventArgs e)
+        private void cmdSync_Click(object sender, System.EventArgs e)
         {
             txtWatch.Text = "";
-            GoogleSync g = default;
             TextBox watch = txtWatch;
             object app = My.MyProject.Application;
-            g = new GoogleSync(ref watch, ref app);
+            GoogleSync g = new GoogleSync(ref watch, ref app);
             txtWatch = watch;
-            updateStatusMessage Del = new updateStatusMessage(updateWatchArea);
             if (g.loadSettings())
             {
                 object syncData = null;
@@ -132,9 +130,8 @@ namespace GSyncTest
             txtWatch.Text = GoogleSync.manualGetGoogleFolders(txtUserID.Text, txtPassword.Text);
         }
 
-        private void Button1_Click_1(object sender, System.EventArgs e)
+        private void Button1_Click(object sender, System.EventArgs e)
         {
-            responseItemsXML = null;
             responseItemsXML = new XmlDocument();
             txtDelResults.Text = "";
             // <response><folder><delete><event><dataStoreItemID> == the XML edit for deleting
@@ -185,29 +182,16 @@ namespace GSyncTest
 
         private void cmdAuth_Click(object sender, System.EventArgs e)
         {
-            string email = "";
-            string passwd = "";
+            string email = txtUserID.Text;
+            string passwd = txtPassword.Text;
 
-            string returnData = "";
-            string strPost = "";
-            UTF8Encoding encoding = new UTF8Encoding();
-            string source = "CompanyA-exampleApp-1";
-            string service = "cl";
-
-            email = txtUserID.Text;
-            passwd = txtPassword.Text;
-
-
-            NameValueCollection outgoingQueryString = new NameValueCollection();
-
-            encoding = new UTF8Encoding();
             try
             {
-                strPost = ("Email=" + Uri.EscapeDataString(email) + "&Passwd=" + Uri.EscapeDataString(passwd) + "&source=" + "CompanyA-syncApp-1&service=" + "cl");
+                string strPost = "Email=" + Uri.EscapeDataString(email) + "&Passwd=" + Uri.EscapeDataString(passwd) + "&source=" + "CompanyA-syncApp-1&service=" + "cl";
 
                 Common.u = new Utilities();
-                returnData = Common.u.MS_HTTPPost("www.google.com", strPost, "/accounts/ClientLogin", Conversions.ToShort(443), true);
-                getCalendars(returnData.Substring(returnData.ToString().IndexOf("Auth") + 5, returnData.Length - (returnData.IndexOf("Auth") + 5)));
+                string returnData = Common.u.MS_HTTPPost("www.google.com", strPost, "/accounts/ClientLogin", 443, true);
+                getCalendars(returnData.Substring(returnData.IndexOf("Auth") + 5, returnData.Length - (returnData.IndexOf("Auth") + 5)));
                 return;
             }
             catch (Exception ex)
@@ -219,9 +203,6 @@ namespace GSyncTest
         private void getCalendars(string key)
         {
             Stream st;
-            UTF8Encoding encoding = new UTF8Encoding();
-            NameValueCollection outgoingQueryString = new NameValueCollection();
-            encoding = new UTF8Encoding();
             WebHeaderCollection headers = new WebHeaderCollection();
             HttpWebResponse webResponse;
             StreamReader sr;
@@ -258,9 +239,6 @@ namespace GSyncTest
             txtWatch.Text = sreply;
             st.Close();
             sr.Close();
-            hRequest = null;
-            st = null;
-            sr = null;
         }
     }
 }
