@@ -86,7 +86,7 @@ namespace App.Connections.Tests
 
         private string PemOf(string file) { return Squash(File.ReadAllText(k[file])); }
         private static string Squash(string text) { return text.Replace("\r", "").Replace("\n", ""); }
-        private PublicKey Key(int type, string file, string password = "") { return new CertificateEntry(type, k[file], password, "*").jK(); }
+        private PublicKey Key(int type, string file, string password = "") { return new CertificateEntry(type, k[file], password, "*").GetPublicKey(); }
 
         [Fact]
         public void DialogOpensEncryptedPemKeyAndReturnsItOnOk()
@@ -152,7 +152,7 @@ namespace App.Connections.Tests
             Assert.Equal(PemOf("pub.pem"), Squash(new CertificateEntry(6, k["key.pem"], "", "*").GetKeyText()));
             Assert.Equal(key, Key(6, "pkcs1.pem"));
             Assert.Equal(key, Key(6, "enc.pem", "pempass"));
-            Assert.Equal(key, new CertificateEntry(6, File.ReadAllBytes(k["enc.pem"]), "pempass", "*").jK());
+            Assert.Equal(key, new CertificateEntry(6, File.ReadAllBytes(k["enc.pem"]), "pempass", "*").GetPublicKey());
             Assert.Equal(key, Key(6, "p8enc.pem", "pempass"));
             Assert.Equal(key, Key(6, "pub.pem"));
             Assert.Equal(key, Key(6, "cert.pem"));
@@ -173,7 +173,7 @@ namespace App.Connections.Tests
             foreach (string f in new[] { "v2enc.ppk", "v3enc.ppk" })
             {
                 CertificateEntry e = new CertificateEntry(14, k[f], "ppkpass", "*");
-                Assert.Equal(key, e.jK());
+                Assert.Equal(key, e.GetPublicKey());
                 Assert.Equal("ssh key", e.GetSubject());
                 Assert.True(e.HasPrivateKey());
                 Assert.Contains("Wrong password", Assert.Throws<ScpException>(() => Key(14, f, "bad")).Message);
@@ -197,8 +197,8 @@ namespace App.Connections.Tests
             {
                 Assert.Equal("O=Test, CN=Keyed", e.GetSubject());
                 Assert.Equal("O=Test, CN=Keyed", e.GetIssuer());
-                Assert.Equal(key, e.jK());
-                Assert.Equal(key, new CertificateEntry(e.GetEncoded()).jK());
+                Assert.Equal(key, e.GetPublicKey());
+                Assert.Equal(key, new CertificateEntry(e.GetEncoded()).GetPublicKey());
             }
             Assert.Equal(8, new CertificateEntry(k["cert.cer"]).GetStoreType());
             Assert.ThrowsAny<Exception>(() => new CertificateEntry(k["key.pem"]));
@@ -213,12 +213,12 @@ namespace App.Connections.Tests
             byte[] blob = Convert.FromBase64String(line.Split(' ')[1]);
             PublicKey key = Key(13, "id_rsa.pub");
             CertificateEntry pasted = new CertificateEntry(10, Encoding.UTF8.GetBytes("  " + line + "\n"), "", "*");
-            Assert.Equal(key, pasted.jK());
+            Assert.Equal(key, pasted.GetPublicKey());
             Assert.Equal("ssh key", pasted.GetSubject());
             Assert.Equal(line, Encoding.UTF8.GetString(pasted.GetEncoded()));
-            Assert.Equal(key, new CertificateEntry(10, blob, "", "").jK());
+            Assert.Equal(key, new CertificateEntry(10, blob, "", "").GetPublicKey());
             Assert.Equal(key, Key(13, "id_rsa.rfc"));
-            Assert.Equal(key, new CertificateEntry(10, Encoding.ASCII.GetBytes("no-pty " + line), "", "*").jK());
+            Assert.Equal(key, new CertificateEntry(10, Encoding.ASCII.GetBytes("no-pty " + line), "", "*").GetPublicKey());
             Assert.Throws<ScpException>(() => new CertificateEntry(10, Encoding.ASCII.GetBytes(line.Replace("ssh-rsa", "ssh-dss")), "", "*"));
             Assert.Throws<ScpException>(() => new CertificateEntry(10, Encoding.ASCII.GetBytes("ssh-rsa"), "", "*"));
             Assert.ThrowsAny<Exception>(() => new CertificateEntry(10, Encoding.ASCII.GetBytes("ssh-rsa AAAA"), "", "*"));
@@ -257,7 +257,7 @@ namespace App.Connections.Tests
                 backend.SetStore(Encoding.UTF8.GetBytes("My"));
                 backend.ListCertificates();
                 Assert.Contains("O=Test, CN=Keyed", events.Certs);
-                Assert.Equal(Key(6, "key.pem"), new CertificateEntry(0, "My", "", "O=Test, CN=Keyed").jK());
+                Assert.Equal(Key(6, "key.pem"), new CertificateEntry(0, "My", "", "O=Test, CN=Keyed").GetPublicKey());
                 Assert.Throws<ScpException>(() => new CertificateEntry(0, "My", "", "CN=Nobody"));
                 // The dialog restores a saved entry of a store that is not the first listed.
                 using (CertSelector form = new CertSelector(false))

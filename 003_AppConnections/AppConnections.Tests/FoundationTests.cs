@@ -37,19 +37,19 @@ namespace App.Connections.Tests {
 
     [Fact]
     public void SplittingJoiningAndComparing() {
-      Assert.Equal(new[] { "a", "", "b" }, CertificateEncoding.s("a,,b", ","));
-      Assert.Equal(new[] { "53=1", "128=9600" }, CertificateEncoding.U(" 53=1, ,128=9600 ", ",", true));
-      Assert.Empty(CertificateEncoding.U("", ",", true));
-      Assert.Equal(new[] { "ssh-rsa", "AAAA", "me" }, CertificateEncoding.o("ssh-rsa  AAAA me", " ", true, false));
-      Assert.Equal(new[] { " a", "", "b" }, CertificateEncoding.o(" a,,b", ",", false, true));
-      Assert.Equal("a,b", CertificateEncoding.z(new[] { "a", "b" }, ","));
-      Assert.Equal("0644", CertificateEncoding.j("C0644 12 f", 1, 5));
-      Assert.Equal("12 f", CertificateEncoding.t("C0644 12 f", 6));
-      Assert.Equal(255L, CertificateEncoding.a("ff", 16));
-      Assert.True(CertificateEncoding.D("True", "true") && !CertificateEncoding.D(null, ""));
+      Assert.Equal(new[] { "a", "", "b" }, CertificateEncoding.Split("a,,b", ","));
+      Assert.Equal(new[] { "53=1", "128=9600" }, CertificateEncoding.SplitNonEmpty(" 53=1, ,128=9600 ", ",", true));
+      Assert.Empty(CertificateEncoding.SplitNonEmpty("", ",", true));
+      Assert.Equal(new[] { "ssh-rsa", "AAAA", "me" }, CertificateEncoding.Split("ssh-rsa  AAAA me", " ", true, false));
+      Assert.Equal(new[] { " a", "", "b" }, CertificateEncoding.Split(" a,,b", ",", false, true));
+      Assert.Equal("a,b", CertificateEncoding.Join(new[] { "a", "b" }, ","));
+      Assert.Equal("0644", CertificateEncoding.SubstringRange("C0644 12 f", 1, 5));
+      Assert.Equal("12 f", CertificateEncoding.SubstringFrom("C0644 12 f", 6));
+      Assert.Equal(255L, CertificateEncoding.ParseLong("ff", 16));
+      Assert.True(CertificateEncoding.EqualsIgnoreCase("True", "true") && !CertificateEncoding.EqualsIgnoreCase(null, ""));
       Assert.False(CertificateEncoding.AreEqual("CN=a", "cn=a"));
-      Assert.True(CertificateEncoding.G(new[] { "password", "publickey" }, "PublicKey"));
-      Assert.True(CertificateEncoding.Yv(null) && CertificateEncoding.Yv("") && !CertificateEncoding.Yv(" "));
+      Assert.True(CertificateEncoding.ContainsIgnoreCase(new[] { "password", "publickey" }, "PublicKey"));
+      Assert.True(CertificateEncoding.IsNullOrEmpty(null) && CertificateEncoding.IsNullOrEmpty("") && !CertificateEncoding.IsNullOrEmpty(" "));
       Assert.Equal("1|0|2|0|", Tokens(new Tokenizer("1 0  2 0", " ", false)));
       Assert.Equal("a|,|b|", Tokens(new Tokenizer("a,b", ",", true)));
     }
@@ -57,32 +57,32 @@ namespace App.Connections.Tests {
     [Fact]
     public void FingerprintHexAndArmor() {
       byte[] key = Encoding.ASCII.GetBytes("abc");
-      Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Ascii(CertificateEncoding.h(8, CertificateEncoding.h(6, key))));
-      Assert.Equal("1F", CertificateEncoding.Y(0x1F, 1, true));
-      Assert.Equal("00000010", CertificateEncoding.Y(16, 4, false));
-      Assert.Equal(0x01020304, CertificateEncoding.E(new byte[] { 9, 1, 2, 3, 4 }, 1));
+      Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Ascii(CertificateEncoding.Encode(8, CertificateEncoding.Encode(6, key))));
+      Assert.Equal("1F", CertificateEncoding.FormatHex(0x1F, 1, true));
+      Assert.Equal("00000010", CertificateEncoding.FormatHex(16, 4, false));
+      Assert.Equal(0x01020304, CertificateEncoding.ReadInt32BigEndian(new byte[] { 9, 1, 2, 3, 4 }, 1));
       byte[] blob = new byte[100];
       new Random(1).NextBytes(blob);
-      string[] lines = CertificateEncoding.YI(CertificateEncoding.q(blob, "SSH2 PUBLIC KEY", 4)).Split(new[] { "\r\n" }, StringSplitOptions.None);
+      string[] lines = CertificateEncoding.FromLatin1Bytes(CertificateEncoding.Armor(blob, "SSH2 PUBLIC KEY", 4)).Split(new[] { "\r\n" }, StringSplitOptions.None);
       Assert.Equal("---- BEGIN SSH2 PUBLIC KEY ----", lines[0]);
       Assert.Equal("---- END SSH2 PUBLIC KEY ----", lines[lines.Length - 2]);
       Assert.True(lines[1].Length == 64 && lines[lines.Length - 3].Length < 64);
-      Assert.True(CertificateEncoding.m(blob, CertificateEncoding.t(string.Join("", lines, 1, lines.Length - 3))));
-      Assert.Throws<ArgumentException>(() => CertificateEncoding.h(5, key));
+      Assert.True(CertificateEncoding.BytesEqual(blob, CertificateEncoding.FromBase64(string.Join("", lines, 1, lines.Length - 3))));
+      Assert.Throws<ArgumentException>(() => CertificateEncoding.Encode(5, key));
     }
 
     [Fact]
     public void TextAndBytes() {
       char[] all = new char[256];
       for (int i = 0; i < all.Length; i++) all[i] = (char)i;
-      byte[] raw = CertificateEncoding.Yd(new string(all));
+      byte[] raw = CertificateEncoding.ToLatin1Bytes(new string(all));
       Assert.Equal(256, raw.Length);
-      Assert.Equal(new string(all), CertificateEncoding.YI(raw));
+      Assert.Equal(new string(all), CertificateEncoding.FromLatin1Bytes(raw));
       Assert.Equal(new byte[] { 0x61, 0xC3, 0xBC }, CertificateEncoding.ToBytes("a\u00FC"));
-      Assert.Equal("a\u00FC", CertificateEncoding.YE(CertificateEncoding.YB("a\u00FC")));
+      Assert.Equal("a\u00FC", CertificateEncoding.FromUtf8Bytes(CertificateEncoding.ToUtf8Bytes("a\u00FC")));
       Assert.Equal("", CertificateEncoding.ToText(null));
       long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-      Assert.InRange(CertificateEncoding.Y(), now - 2, now + 2);
+      Assert.InRange(CertificateEncoding.GetUnixTimeSeconds(), now - 2, now + 2);
     }
 
     [Fact]
@@ -121,9 +121,9 @@ namespace App.Connections.Tests {
       writer.v("gr\u00FC\u00DFe");
       writer.Z(new BigNumber(1, new byte[] { 0x80 }).t());
       writer.Z(new BigNumber(-1, new byte[] { 0x12, 0x34 }).t());
-      writer.W(CertificateEncoding.z(new[] { "zlib", "none" }, ","), "US-ASCII");
+      writer.W(CertificateEncoding.Join(new[] { "zlib", "none" }, ","), "US-ASCII");
       byte[] wire = writer.k();
-      Assert.Equal(new byte[] { 7, 1, 0x29, 0xb7, 0xf4, 0xaa }, CertificateEncoding.h(wire, 0, 6));
+      Assert.Equal(new byte[] { 7, 1, 0x29, 0xb7, 0xf4, 0xaa }, CertificateEncoding.CopyBytes(wire, 0, 6));
       DataArgs reader = new DataArgs(wire);
       Assert.Equal(7, reader.b());
       Assert.True(reader.V());
@@ -132,7 +132,7 @@ namespace App.Connections.Tests {
       Assert.Equal("gr\u00FC\u00DFe", reader.h());
       Assert.Equal(new byte[] { 0x00, 0x80 }, reader.Y());        // RFC 4251 mpint examples
       Assert.Equal(new byte[] { 0xED, 0xCC }, reader.Y());
-      Assert.Equal(new[] { "zlib", "none" }, CertificateEncoding.s(reader.h(), ","));
+      Assert.Equal(new[] { "zlib", "none" }, CertificateEncoding.Split(reader.h(), ","));
       Assert.Equal(0, reader.I());
       Assert.Equal(1105, Assert.Throws<ScpException>(() => reader.b()).R());
       Assert.Equal(1105, Assert.Throws<ScpException>(() => new DataArgs(new byte[] { 0, 0, 0, 9, 1 }).Y()).R());

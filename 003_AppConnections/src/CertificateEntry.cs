@@ -73,7 +73,7 @@ namespace App.Connections {
 
 		/// <summary>The public key PEM-encoded (SubjectPublicKeyInfo, "PUBLIC KEY"); "" without a key.</summary>
 		public string GetKeyText() {
-			PublicKey key = jK();
+			PublicKey key = GetPublicKey();
 			if(key == null) return "";
 			return "-----BEGIN PUBLIC KEY-----\r\n" + Convert.ToBase64String(key.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\r\n-----END PUBLIC KEY-----";
 		}
@@ -96,7 +96,7 @@ namespace App.Connections {
 			return new byte[0];
 		}
 
-		public PublicKey jK() {
+		public PublicKey GetPublicKey() {
 			if(publicKey == null) return null;
 			return new PublicKey(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(publicKey).GetDerEncoded());
 		}
@@ -134,10 +134,10 @@ namespace App.Connections {
 		internal static X509Certificate2Collection LoadStore(int storeType, byte[] store, string password) {
 			if(storeType == 2) return LoadPfx(PathOf(store), password);
 			X509Certificate2Collection certs = new X509Certificate2Collection();
-			X509Store s = new X509Store(PathOf(store), storeType == 0 ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
-			s.Open(OpenFlags.ReadOnly);
-			try { certs.AddRange(s.Certificates); }
-			finally { s.Close(); }
+			X509Store x509Store = new X509Store(PathOf(store), storeType == 0 ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
+			x509Store.Open(OpenFlags.ReadOnly);
+			try { certs.AddRange(x509Store.Certificates); }
+			finally { x509Store.Close(); }
 			return certs;
 		}
 
@@ -149,7 +149,7 @@ namespace App.Connections {
 		/// </summary>
 		private static X509Certificate2Collection LoadPfx(string path, string password) {
 			Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
-			using(FileStream f = File.OpenRead(path)) pfx.Load(f, password.ToCharArray());
+			using(FileStream file = File.OpenRead(path)) pfx.Load(file, password.ToCharArray());
 			X509Certificate2Collection certs = new X509Certificate2Collection();
 			foreach(string alias in pfx.Aliases) {
 				if(!pfx.IsKeyEntry(alias)) {
@@ -230,17 +230,17 @@ namespace App.Connections {
 		/// </summary>
 		private void ReadPem(string text, string password) {
 			if(text.Contains("-----BEGIN OPENSSH PRIVATE KEY-----")) {
-				Org.BouncyCastle.Utilities.IO.Pem.PemObject o = new Org.BouncyCastle.Utilities.IO.Pem.PemReader(new StringReader(text)).ReadPemObject();
-				privateKey = OpenSshPrivateKeyUtilities.ParsePrivateKeyBlob(o.Content);
+				Org.BouncyCastle.Utilities.IO.Pem.PemObject pemObject = new Org.BouncyCastle.Utilities.IO.Pem.PemReader(new StringReader(text)).ReadPemObject();
+				privateKey = OpenSshPrivateKeyUtilities.ParsePrivateKeyBlob(pemObject.Content);
 			}
 			else {
 				PemReader reader = new PemReader(new StringReader(text), new PemPassword(password));
-				object o;
-				while((o = reader.ReadObject()) != null) {
-					if(o is AsymmetricCipherKeyPair) { privateKey = ((AsymmetricCipherKeyPair)o).Private; publicKey = ((AsymmetricCipherKeyPair)o).Public; }
-					else if(o is AsymmetricKeyParameter && ((AsymmetricKeyParameter)o).IsPrivate) privateKey = (AsymmetricKeyParameter)o;
-					else if(o is AsymmetricKeyParameter) publicKey = (AsymmetricKeyParameter)o;
-					else if(o is Org.BouncyCastle.X509.X509Certificate && cert == null) cert = new X509Certificate2(((Org.BouncyCastle.X509.X509Certificate)o).GetEncoded());
+				object pemObject;
+				while((pemObject = reader.ReadObject()) != null) {
+					if(pemObject is AsymmetricCipherKeyPair) { privateKey = ((AsymmetricCipherKeyPair)pemObject).Private; publicKey = ((AsymmetricCipherKeyPair)pemObject).Public; }
+					else if(pemObject is AsymmetricKeyParameter && ((AsymmetricKeyParameter)pemObject).IsPrivate) privateKey = (AsymmetricKeyParameter)pemObject;
+					else if(pemObject is AsymmetricKeyParameter) publicKey = (AsymmetricKeyParameter)pemObject;
+					else if(pemObject is Org.BouncyCastle.X509.X509Certificate && cert == null) cert = new X509Certificate2(((Org.BouncyCastle.X509.X509Certificate)pemObject).GetEncoded());
 				}
 			}
 			if(publicKey == null && privateKey is RsaPrivateCrtKeyParameters)
@@ -310,7 +310,7 @@ namespace App.Connections {
 				if(priv.Length % 16 != 0) throw new ScpException(277, "Damaged PuTTY key file.");
 				using(Aes aes = Aes.Create()) {
 					aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.None; aes.Key = key; aes.IV = iv;
-					using(ICryptoTransform t = aes.CreateDecryptor()) priv = t.TransformFinalBlock(priv, 0, priv.Length);
+					using(ICryptoTransform decryptor = aes.CreateDecryptor()) priv = decryptor.TransformFinalBlock(priv, 0, priv.Length);
 				}
 			}
 			DataArgs macData = new DataArgs();
@@ -332,9 +332,9 @@ namespace App.Connections {
 		}
 
 		private static byte[] Concat(params byte[][] parts) {
-			MemoryStream m = new MemoryStream();
-			foreach(byte[] part in parts) m.Write(part, 0, part.Length);
-			return m.ToArray();
+			MemoryStream buffer = new MemoryStream();
+			foreach(byte[] part in parts) buffer.Write(part, 0, part.Length);
+			return buffer.ToArray();
 		}
 
 		/// <summary>The first count SSH strings of key data.</summary>

@@ -1106,7 +1106,7 @@ namespace App.Connections
 					if(value != null)
 					{
 						// These store type codes must stay in step with the switch below and with
-						// the codes passed to OpenStore and to the CertificateEntry constructors.
+						// the codes passed to SelectStore and to the CertificateEntry constructors.
 						switch(value.GetStoreType())
 						{
 							//user store
@@ -1168,7 +1168,7 @@ namespace App.Connections
 								// entry can be matched by subject in the rebuilt list.
 								PfxFileTextBox.Text = CertificateEncoding.ToText(value.GetStore());
 								PfxPasswordTextBox.Text = value.GetStorePassword();
-								OpenStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
+								SelectStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
 								ListCertificates(PfxCertificatesList);
 								SelectCertificate(PfxCertificatesList, value);
 								break;
@@ -1245,7 +1245,7 @@ namespace App.Connections
 			storeNames.Clear();
 		}
 
-		private void OpenStore(int storeType, string store, string password)
+		private void SelectStore(int storeType, string store, string password)
 		{
 			// select store so that we can display it's certificates
 			backend.SetStoreType(storeType);
@@ -1256,13 +1256,13 @@ namespace App.Connections
 
 		private void UserStoreComboBox_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			OpenStore(0, (string)((System.Windows.Forms.ComboBox)sender).SelectedItem, "");
+			SelectStore(0, (string)((System.Windows.Forms.ComboBox)sender).SelectedItem, "");
 			ListCertificates(UserCertificatesList);
 		}
 
 		private void SystemStoreComboBox_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			OpenStore(1, (string)((System.Windows.Forms.ComboBox)sender).SelectedItem, "");
+			SelectStore(1, (string)((System.Windows.Forms.ComboBox)sender).SelectedItem, "");
 			ListCertificates(this.SystemCertificatesList);
 		}
 
@@ -1345,13 +1345,13 @@ namespace App.Connections
 		{
 			// The PFX "Open" button is wired to the browse handler, so for PFX files browsing and
 			// opening are a single step.
-			if(sender == (object)PfxOpenButton)
+			if(sender == PfxOpenButton)
 			{
 				if(BrowseForFile(PfxFileTextBox, "PFX Files (*.pfx;*.p12)|*.pfx;*.p12"))
 				{
 					try
 					{
-						OpenStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
+						SelectStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
 						ListCertificates(PfxCertificatesList);
 					}
 					catch(System.Exception)
@@ -1360,11 +1360,11 @@ namespace App.Connections
 					}
 				}
 			}
-			else if(sender == (object)PublicKeyBrowseButton)
+			else if(sender == PublicKeyBrowseButton)
 				BrowseForFile(PublicKeyFileTextBox, "Certificate Files (*.cer;*.der)|*.cer;*.der");
-			else if(sender == (object)this.SshBrowseButton)
+			else if(sender == this.SshBrowseButton)
 				BrowseForFile(this.SshPublicKeyFileTextBox, "SSH Public Key Files (*)|*");
-			else if(sender == (object)PpkBrowseButton)
+			else if(sender == PpkBrowseButton)
 				BrowseForFile(this.PpkFileTextBox, "PuTTY Private Key Files (*.ppk)|*.ppk");
 			else
 			{
@@ -1390,7 +1390,7 @@ namespace App.Connections
 				{
 					if(DialogResult.OK == dialog.ShowDialog(this))
 					{
-						OpenStore(2, PfxFileTextBox.Text, dialog.GetPassword());
+						SelectStore(2, PfxFileTextBox.Text, dialog.GetPassword());
 						ListCertificates(PfxCertificatesList);
 
 						opened = true;
@@ -1552,19 +1552,19 @@ namespace App.Connections
 		{
 			try
 			{
-				if(sender == (object)PemOpenButton)
+				if(sender == PemOpenButton)
 				{
 					ShowPemKey(new CertificateEntry(6, this.PemFileTextBox.Text, PemPasswordTextBox.Text, "*"));
 				}
-				else if(sender == (object)PpkOpenButton)
+				else if(sender == PpkOpenButton)
 				{
 					ShowPpkKey(new CertificateEntry(14, this.PpkFileTextBox.Text, this.PpkPasswordTextBox.Text, "*"));
 				}
-				else if(sender == (object)PublicKeyOpenButton)
+				else if(sender == PublicKeyOpenButton)
 				{
 					ShowPublicKey(new CertificateEntry(PublicKeyFileTextBox.Text));
 				}
-				else if(sender == (object)this.SshOpenButton)
+				else if(sender == this.SshOpenButton)
 				{
 					ShowSshPublicKey(new CertificateEntry(13, this.SshPublicKeyFileTextBox.Text, "", "*"));
 				}
@@ -1599,7 +1599,7 @@ namespace App.Connections
 
 		private void ShowPasswordCheckBox_CheckedChanged(object sender, System.EventArgs e)
 		{
-			if(sender == (object)ShowPasswordCheckBox)
+			if(sender == ShowPasswordCheckBox)
 				PfxPasswordTextBox.UseSystemPasswordChar = !ShowPasswordCheckBox.Checked;
 
 		}

@@ -65,7 +65,7 @@ namespace App.Connections {
     public int f() { return e; }
     public void o() { e = 0; }
     public int I() { return c - e; }
-    public int p(int offset) { return CertificateEncoding.E(a, offset); }
+    public int p(int offset) { return CertificateEncoding.ReadInt32BigEndian(a, offset); }
     public byte d(int offset) { return a[offset]; }
     public byte[] E() { return a; }
     public int W() { return c; }

@@ -11,7 +11,7 @@ namespace App.Connections {
     private int count = 0;
 
     internal static bool w(byte[] a, byte[] b) {
-      return CertificateEncoding.m(a, b);
+      return CertificateEncoding.BytesEqual(a, b);
     }
 
     private void Grow(int extra) {

@@ -108,7 +108,7 @@ namespace App.Connections {
     protected internal virtual string HandleOption(OptionReader prop) {
       if (prop.w("SSHKeyExchangeAlgorithms")) {
         if (prop.q()) return string.Join(",", kexAlgorithms);
-        kexAlgorithms = CertificateEncoding.U(prop.s(), ",", true);
+        kexAlgorithms = CertificateEncoding.SplitNonEmpty(prop.s(), ",", true);
       }
       else if (prop.w("SSHPrivateKeyFile")) {
         // A PEM RSA private key file for public key authentication (a server's host key).
@@ -338,7 +338,7 @@ namespace App.Connections {
       SetExchangeHash(peerInit);
       m.Jd(16);
       string[][] lists = new string[10][];
-      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.U(m.h(), ",", true);
+      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(m.h(), ",", true);
       C = m.V();
       yj = Pick("key exchange", kexAlgorithms, lists[0]);
       B = Pick("host key", hostKeyAlgorithms, lists[1]);
@@ -405,7 +405,7 @@ namespace App.Connections {
         firstBlock = Tk(block);
         if (recvCipher != null) recvCipher.X(firstBlock, 0, block);
       }
-      int length = CertificateEncoding.E(firstBlock, 0);
+      int length = CertificateEncoding.ReadInt32BigEndian(firstBlock, 0);
       if (length < 5 || length > 262144 + 1024) throw new ScpException(1105, "Invalid packet length " + length + ".");
       int macLength = recvMac == null ? 0 : recvMac.HashSize / 8;
       int rest = 4 + length - block;
@@ -416,7 +416,7 @@ namespace App.Connections {
       if (recvCipher != null) recvCipher.X(packet, block, rest);
       firstBlock = null;
       if (recvMac != null) {
-        if (!CertificateEncoding.m(Mac(recvMac, recvSeq, packet, packet.Length), Tk(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
+        if (!CertificateEncoding.BytesEqual(Mac(recvMac, recvSeq, packet, packet.Length), Tk(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
       }
       recvSeq++;
       DataArgs m = new DataArgs(packet, 5, length - 1 - packet[4]);

@@ -18,13 +18,13 @@ namespace App.Connections {
 
 		public override bool Equals(object obj) {
 			PublicKey other = obj as PublicKey;
-			return other != null && CertificateEncoding.m(encoded, other.encoded);
+			return other != null && CertificateEncoding.BytesEqual(encoded, other.encoded);
 		}
 
 		public override int GetHashCode() {
-			int h = encoded.Length;
-			foreach(byte b in encoded) h = h * 31 + b;
-			return h;
+			int hash = encoded.Length;
+			foreach(byte b in encoded) hash = hash * 31 + b;
+			return hash;
 		}
 	}
 }

@@ -268,10 +268,10 @@ namespace App.Connections {
               var data = new string[] { directoryMode };
               OnStartTransfer(0, local_path, "", remote_path, data);
               string line = ("D" + (data[0]) + " 0 " + (QuotePath(item)) + "\n");
-              L(channel, CertificateEncoding.YB(line));
+              L(channel, CertificateEncoding.ToUtf8Bytes(line));
               UploadDirectory(mask, local_path, remote_path);
               line = ("E\n");
-              L(channel, CertificateEncoding.YB(line));
+              L(channel, CertificateEncoding.ToUtf8Bytes(line));
               OnEndTransfer(0, local_path, "", remote_path);
             }
           }
@@ -326,14 +326,14 @@ namespace App.Connections {
       OnStartTransfer(0, localPath, remoteName, remoteDir, modes);
       if (preserveFileTime) {
         string tline = "T" + lastModifiedTime + " 0 " + lastAccessedTime + " 0" + '\n';
-        L(channel, CertificateEncoding.YB(tline));
+        L(channel, CertificateEncoding.ToUtf8Bytes(tline));
         string time_ack = ReadResponse();
         if (!IsEmpty(time_ack)) {
           throw new ScpException(1103, ("SCP protocol error. " + (time_ack) + "."));
         }
       }
       string line = ("C" + (modes[0]) + " " + (size) + " " + (QuotePath(remoteName)) + "\n");
-      L(channel, CertificateEncoding.YB(line));
+      L(channel, CertificateEncoding.ToUtf8Bytes(line));
       string ack = ReadResponse();
       if (!IsEmpty(ack)) {
         throw new ScpException(1103, ("SCP protocol error. " + (ack) + "."));
@@ -364,7 +364,7 @@ namespace App.Connections {
           // set in the constructor.
           if (0 == start_point % 262144) sH();
 
-          byte[] data = (CertificateEncoding.h(chunk_buffer, 0, qty_read));
+          byte[] data = (CertificateEncoding.CopyBytes(chunk_buffer, 0, qty_read));
           int percent_done = (0 == size)
                 ? -1
                 : (int)(((double)(start_point) / (double)(size)) * 100d)
@@ -521,7 +521,7 @@ namespace App.Connections {
             HandleError(((SessionState)this).p, "", "", "", false);
 
             if (line.StartsWith("T")) {
-              Tokenizer split_times = new Tokenizer((CertificateEncoding.t(line, 1)), " ", false);
+              Tokenizer split_times = new Tokenizer((CertificateEncoding.SubstringFrom(line, 1)), " ", false);
               // The times are reset before parsing. The first two non-empty numeric fields become
               // modified and accessed time; the zero fields after each are skipped because a value
               // is already set. Fields that fail to parse are ignored.
@@ -560,11 +560,11 @@ namespace App.Connections {
               // name, which may contain spaces.
               string header = line.Trim();
               int idx = header.IndexOf(' ');
-              string modes = CertificateEncoding.j(header, 1, idx);
-              header = CertificateEncoding.t(header, idx + 1);
+              string modes = CertificateEncoding.SubstringRange(header, 1, idx);
+              header = CertificateEncoding.SubstringFrom(header, idx + 1);
               idx = header.IndexOf(' ');
-              long fsize = CertificateEncoding.a(CertificateEncoding.j(header, 0, idx), 10);
-              string fname = CertificateEncoding.t(header, idx + 1);
+              long fsize = CertificateEncoding.ParseLong(CertificateEncoding.SubstringRange(header, 0, idx), 10);
+              string fname = CertificateEncoding.SubstringFrom(header, idx + 1);
               // A name such as "..", or one containing a separator, would place the file outside
               // the target folder, so it is reported and skipped.
               if ((line.StartsWith("D") || line.StartsWith("C")) && !IsValidEntryName(fname)) {
@@ -602,7 +602,7 @@ namespace App.Connections {
                 fileMode = modes;
               }
               else {
-                string msg = ("SCP protocol error. " + (CertificateEncoding.t(line, 1)));
+                string msg = ("SCP protocol error. " + (CertificateEncoding.SubstringFrom(line, 1)));
                 HandleError(new ScpException(1103, msg), "", "", "", false);
                 continue;
               }
@@ -745,7 +745,7 @@ namespace App.Connections {
               // A status message is only taken once its terminator has arrived, so partial
               // messages stay buffered for the next pass.
               if (msg_index > 0) {
-                string msg = CertificateEncoding.YE(responseBuffer.Y(1, msg_index));
+                string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(1, msg_index));
                 int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
                 responseBuffer.K(0, msg_index + 1);
                 throw new ScpException(error_code, msg);
@@ -754,7 +754,7 @@ namespace App.Connections {
             else {
               msg_index = responseBuffer.i(SessionState.fn);
               if (msg_index > 0) {
-                result = CertificateEncoding.YE(responseBuffer.Y(0, msg_index));
+                result = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(0, msg_index));
                 responseBuffer.K(0, msg_index + 1);
                 return result;
               }
@@ -784,7 +784,7 @@ namespace App.Connections {
           else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
             msg_index = responseBuffer.i(SessionState.fn);
             if (msg_index > 0) {
-              string msg = CertificateEncoding.YE(responseBuffer.Y(1, msg_index));
+              string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(1, msg_index));
               int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
               responseBuffer.K(0, msg_index + 1);
               throw new ScpException(error_code, msg);
@@ -874,7 +874,7 @@ namespace App.Connections {
           if (null != dataStream) {
             dataStream.N(b, 0, chunk_size);
           }
-          b = (CertificateEncoding.h(b, 0, chunk_size));
+          b = (CertificateEncoding.CopyBytes(b, 0, chunk_size));
 
           // A zero-length file reports -1 rather than dividing by zero. Otherwise 250 of 1000
           // bytes gives 25.
@@ -976,10 +976,10 @@ namespace App.Connections {
     /// </summary>
     private static string GetDirectory(string path) {
       int i = LastSeparatorIndex(path);
-      if (0 == i) return CertificateEncoding.j(path, 0, 1);
+      if (0 == i) return CertificateEncoding.SubstringRange(path, 0, 1);
       if (-1 == i) return "";
-      if (i > 1 && path[i - 1] == ':') return (CertificateEncoding.j(path, 0, (i + 1)));
-      return (CertificateEncoding.j(path, 0, i));
+      if (i > 1 && path[i - 1] == ':') return (CertificateEncoding.SubstringRange(path, 0, (i + 1)));
+      return (CertificateEncoding.SubstringRange(path, 0, i));
     }
 
     /// <summary>
@@ -990,7 +990,7 @@ namespace App.Connections {
       if (i == -1) {
         return path;
       }
-      return CertificateEncoding.t(path, i + 1);
+      return CertificateEncoding.SubstringFrom(path, i + 1);
     }
 
     /// <summary>

@@ -178,19 +178,19 @@ namespace App.Connections {
     }
 
     private string GetLocalEol() {
-      return CertificateEncoding.YI(localEol);
+      return CertificateEncoding.FromLatin1Bytes(localEol);
     }
 
     private void SetLocalEol(string value) {
-      localEol = CertificateEncoding.Yd(value);
+      localEol = CertificateEncoding.ToLatin1Bytes(value);
     }
 
     private string GetServerEol() {
-      return CertificateEncoding.YI(serverEol);
+      return CertificateEncoding.FromLatin1Bytes(serverEol);
     }
 
     private void SetServerEol(string value) {
-      serverEol = CertificateEncoding.Yd(value);
+      serverEol = CertificateEncoding.ToLatin1Bytes(value);
     }
 
     public void SetTransferMode(int mode) {
@@ -425,10 +425,10 @@ namespace App.Connections {
         realTimeUploadAgeLimit = option.L();
       } else if (option.w("IgnoreEntries")) {
         if (option.q()) {
-          return CertificateEncoding.z(ignoreEntries, ",");
+          return CertificateEncoding.Join(ignoreEntries, ",");
         }
 
-        ignoreEntries = CertificateEncoding.o(option.s(), ",", true, false);
+        ignoreEntries = CertificateEncoding.Split(option.s(), ",", true, false);
       } else if (option.w("SimultaneousTransferLimit")) {
         if (option.q()) {
           return "" + simultaneousTransferLimit;
@@ -640,13 +640,13 @@ namespace App.Connections {
         int position = 0;
         while (position < paddedLength) {
           text.W("\r\n");
-          text.W(CertificateEncoding.Y(position, 4, true));
+          text.W(CertificateEncoding.FormatHex(position, 4, true));
           text.W("  ");
           ascii.E(0);
           for (int column = 0; column < 16; column++) {
             char shown;
             if (position < dataLength) {
-              text.W(CertificateEncoding.Y(data[offset + position], 1, true));
+              text.W(CertificateEncoding.FormatHex(data[offset + position], 1, true));
               if (data[offset + position] >= 32 && data[offset + position] <= 126) {
                 shown = (char) data[offset + position];
               } else {
@@ -802,7 +802,7 @@ namespace App.Connections {
                 string extensionName = response.h();
                 string extensionData = response.h();
                 if (extensionName.Equals("newline")) {
-                  serverEol = CertificateEncoding.Yd(extensionData);
+                  serverEol = CertificateEncoding.ToLatin1Bytes(extensionData);
                   break;
                 }
               }
@@ -911,7 +911,7 @@ namespace App.Connections {
 
             // Each path component is created in turn, and existing ones are skipped. This works
             // like a recursive mkdir and does not fail on levels that already exist.
-            string[] parts = CertificateEncoding.s(targetPath, KexUtil.ace);
+            string[] parts = CertificateEncoding.Split(targetPath, KexUtil.ace);
             for (int i = 0; i < parts.Length; i++) {
               directory = CombinePath(directory, parts[i]);
               if (!CheckFileExists(directory)) {
@@ -2968,7 +2968,7 @@ namespace App.Connections {
             continue;
           }
 
-          packetLength = CertificateEncoding.E(lengthBuffer, 0);
+          packetLength = CertificateEncoding.ReadInt32BigEndian(lengthBuffer, 0);
           // The length prefix is the SFTP packet length. It is rejected when it is zero, negative,
           // or larger than both the 256 KiB cap and the current buffer. The partial length count
           // is reset before throwing, so the next bytes are read as a fresh length.

@@ -76,7 +76,7 @@ internal sealed class SftpSession : SshServerConnection  {
     payload = SessionState.E;
     }
     else {
-    payload = CertificateEncoding.h(value, index, count);
+    payload = CertificateEncoding.CopyBytes(value, index, count);
     }
     }
 
@@ -102,7 +102,7 @@ internal sealed class SftpSession : SshServerConnection  {
     value = localPath.A();
     skip = !value.EndsWith("\\") && !value.EndsWith("/");
     if (!skip) {
-    value = CertificateEncoding.j(value, 0, value.Length - 1);
+    value = CertificateEncoding.SubstringRange(value, 0, value.Length - 1);
     }
     }
 
@@ -771,7 +771,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal override void NotifyChannelClosed(SshChannel channel) {
-    if (CertificateEncoding.D(workingPath, channel.E())) {
+    if (CertificateEncoding.EqualsIgnoreCase(workingPath, channel.E())) {
     workingPath = "";
     }
     base.NotifyChannelClosed(channel);
@@ -804,7 +804,7 @@ internal sealed class SftpSession : SshServerConnection  {
         headerLength = headerLength + chunk;
         remaining = remaining - chunk;
         if (headerLength >= 4) {
-        packetLength = CertificateEncoding.E(headerBuffer, 0);
+        packetLength = CertificateEncoding.ReadInt32BigEndian(headerBuffer, 0);
         if (packetLength <= 0 || packetLength > SftpClient.MaxPacketLength) {
         throw new ScpException(1105, "Received invalid packet from client (packet length " + packetLength + ").");
         }
@@ -1120,7 +1120,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     NotifyOpenFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, access, flags, attributes, handleId, status);
     if (status[0] == 0) {
-        if (!CertificateEncoding.Yv(handleId[0])) {
+        if (!CertificateEncoding.IsNullOrEmpty(handleId[0])) {
         AddHandle(fileHandle, handleId[0]);
         } else {
         RegisterHandle(fileHandle);
@@ -1203,7 +1203,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (count == 0) {
         status[0] = 1;
     } else {
-    payload = CertificateEncoding.h(payload, 0, count);
+    payload = CertificateEncoding.CopyBytes(payload, 0, count);
     }
     }
     catch (System.IO.IOException e) {

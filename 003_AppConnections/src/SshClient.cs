@@ -139,10 +139,10 @@ namespace App.Connections
 
       string[] supportedAlgs = m();
       StringList al = new StringList();
-      if (!CertificateEncoding.Yv(newValue)) al.Add("ssh-rsa-cert-v01@openssh.com");
+      if (!CertificateEncoding.IsNullOrEmpty(newValue)) al.Add("ssh-rsa-cert-v01@openssh.com");
       for(int i = 0; i < supportedAlgs.Length; i ++) {
         string sa = supportedAlgs[i];
-        if(!CertificateEncoding.D(sa, "ssh-rsa-cert-v01@openssh.com")) al.Add(supportedAlgs[i]);
+        if(!CertificateEncoding.EqualsIgnoreCase(sa, "ssh-rsa-cert-v01@openssh.com")) al.Add(supportedAlgs[i]);
       }
 
       supportedAlgs = new string[al.R()];
@@ -223,20 +223,20 @@ namespace App.Connections
       }
       else if (prop.w("KerberosCacheCredentials")) {
         if (prop.q()) {
-          return "" + GssapiContext.f();
+          return "" + GssapiContext.GetCacheCredentials();
         } else {
-          GssapiContext.j(prop.j());
+          GssapiContext.SetCacheCredentials(prop.j());
         }
       }
       else if (prop.w("KerberosCacheExpiration")) {
         if (prop.q()) {
-          return "" + GssapiContext.A();
+          return "" + GssapiContext.GetCacheExpiration();
         } else {
-          GssapiContext.U(prop.L());
+          GssapiContext.SetCacheExpiration(prop.L());
         }
       }
       else if (prop.w("KerberosReleaseCachedCredentials")) {
-        GssapiContext.L();
+        GssapiContext.ReleaseCachedCredentials();
       }
       else if (prop.w("PreferredDHGroupBits")) {
         if (prop.q()) {
@@ -254,9 +254,9 @@ namespace App.Connections
       }
       else if (prop.w("UpdateTerminalSize") && !prop.q()) {
         string attrs = prop.s();
-        string[] attrsa = CertificateEncoding.s(attrs, ",");
+        string[] attrsa = CertificateEncoding.Split(attrs, ",");
         if(attrsa.Length == 4)  {
-          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.Yr(attrsa[1]), (int)CertificateEncoding.Yr(attrsa[2]), j(attrsa[3], "true") == 0);
+          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), j(attrsa[3], "true") == 0);
         }
       }
       else if (prop.w("SignedSSHCert")) {
@@ -451,11 +451,11 @@ namespace App.Connections
       byte[] hostKey = rhb;
       byte[] caKey = SessionState.E;
       bool bAllowRejectedSignature = false;
-      if(CertificateEncoding.D(B, "ssh-rsa-cert-v01@openssh.com")) {
+      if(CertificateEncoding.EqualsIgnoreCase(B, "ssh-rsa-cert-v01@openssh.com")) {
         Hashtable cva = ParseSignedHostKey(rhb);
         hostKey = (byte[])SessionLock.K(cva, "HostKey");
         caKey = (byte[])SessionLock.K(cva, "CAKey");
-        bAllowRejectedSignature = CertificateEncoding.D("true", (string)SessionLock.K(cva, "Result"));
+        bAllowRejectedSignature = CertificateEncoding.EqualsIgnoreCase("true", (string)SessionLock.K(cva, "Result"));
       
       }
 
@@ -463,14 +463,14 @@ namespace App.Connections
         this.serverHostKey = new CertificateEntry(10, hostKey, "", "");
         bool[] accept = new bool[]{this.acceptAnyHostKey};
         if (this.trustedHostKey != null) {
-          PublicKey rhfCertHash = this.trustedHostKey.jK();
-          PublicKey rhfServerCertHash = this.serverHostKey.jK();
+          PublicKey rhfCertHash = this.trustedHostKey.GetPublicKey();
+          PublicKey rhfServerCertHash = this.serverHostKey.GetPublicKey();
           if (rhfCertHash != null && rhfServerCertHash != null) {
             accept[0] = rhfCertHash.Equals(rhfServerCertHash);
           }
         }
     
-        byte[] uHostKeyFp = CertificateEncoding.h(8, CertificateEncoding.h(6, hostKey));
+        byte[] uHostKeyFp = CertificateEncoding.Encode(8, CertificateEncoding.Encode(6, hostKey));
         String hostKeyFp = "";
         int i = 0;
         while (i < uHostKeyFp.Length) {
@@ -481,15 +481,15 @@ namespace App.Connections
           }
         }
         if ((object) this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
-          String[] fprint_list = CertificateEncoding.o(this.acceptedFingerprints, ",", true, false);
+          String[] fprint_list = CertificateEncoding.Split(this.acceptedFingerprints, ",", true, false);
           for(i = 0; fprint_list != null && i < fprint_list.Length; ++i) {
-            accept[0] |= CertificateEncoding.D(hostKeyFp, fprint_list[i]);
+            accept[0] |= CertificateEncoding.EqualsIgnoreCase(hostKeyFp, fprint_list[i]);
           }
         }
     
         // check host CA key
-        if (!accept[0] && bAllowRejectedSignature != false && caKey.Length > 0 && !CertificateEncoding.Yv(this.serverCaKey)) {
-          if (CertificateEncoding.m(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
+        if (!accept[0] && bAllowRejectedSignature != false && caKey.Length > 0 && !CertificateEncoding.IsNullOrEmpty(this.serverCaKey)) {
+          if (CertificateEncoding.BytesEqual(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
         }
         this.VerifyServerAuthentication(rhb, hostKeyFp, B, accept);
         if (!accept[0]) {
@@ -501,8 +501,8 @@ namespace App.Connections
         this.OnStatus("Verifying that server's host key matches original.");
           
         CertificateEntry newCert = new CertificateEntry(10,hostKey, "", "");
-        PublicKey receivedHash = newCert.jK();
-        PublicKey originalHash = this.serverHostKey.jK();
+        PublicKey receivedHash = newCert.GetPublicKey();
+        PublicKey originalHash = this.serverHostKey.GetPublicKey();
         bool identicalHash = false;
     
         if (receivedHash != null && originalHash != null) {
@@ -569,7 +569,7 @@ namespace App.Connections
       }
       bool[] bAlreadyTried = {true, false, false, false, false, false, false};
       while (PacketTypeHelper.Vs(rb1) != 52) {
-        string[] authList = CertificateEncoding.s(authMechs, ",");
+        string[] authList = CertificateEncoding.Split(authMechs, ",");
         string activeMechanism = "Anonymous";
     
         ui = PacketTypeHelper.lo(50);
@@ -589,12 +589,12 @@ namespace App.Connections
           }
         }
        
-        else if (CertificateEncoding.G(authList, "publickey") && BS() != 0 && !bAlreadyTried[3]) {
+        else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && BS() != 0 && !bAlreadyTried[3]) {
           activeMechanism = "Public key";
           this.OnStatus("Attempting public key authentication.");
           byte[] pbkey = SessionState.E;
           string signAlgName = "";
-          if (!CertificateEncoding.Yv(this.signedCert)) {
+          if (!CertificateEncoding.IsNullOrEmpty(this.signedCert)) {
             string[] out_signAlg = new String[1];
             pbkey = ParseSignedCert(this.signedCert, out_signAlg);
             signAlgName = out_signAlg[0];
@@ -638,7 +638,7 @@ namespace App.Connections
           }
         }
         // gssapi-with-mic auth
-        else if (SessionState.c && CertificateEncoding.G(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
+        else if (SessionState.c && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
           activeMechanism = "GSS-API with MIC";
           this.OnStatus("Attempting GSS-API with MIC authentication.");
           ui.W("gssapi-with-mic", "US-ASCII");
@@ -648,25 +648,25 @@ namespace App.Connections
             ui.G(mechs.Length);
             for (int i = 0; i < mechs.Length; i++) {
               GssBuffer mech = new GssBuffer();
-              mech.d(mechs[i]);
-              ui.Z(mech.Oj());
+              mech.SetOid(mechs[i]);
+              ui.Z(mech.GetEncoded());
             }
             rb1 = this.vv(ui, new byte[]{60, 51});
             if (PacketTypeHelper.Vs(rb1) == 60) {
               bool validated = true;
               String realm = this.kerberosRealm;
-              serverHash.c(KexUtil.v(rb1.Y()));
-              validated = serverHash.c();
+              serverHash.SetMechanism(KexUtil.v(rb1.Y()));
+              validated = serverHash.IsKerberos();
               bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
               if (validated && (realm == null || realm.Length == 0) && (base.p() == null || base.p().Length == 0 || useCustomTickets)) {
                 this.OnStatus("Looking up default Kerberos Realm.");
-                realm = serverHash.d(null);
+                realm = serverHash.GetDefaultRealm(null);
               }
               if (realm != null && realm.Length > 0) { 
                 this.OnStatus("Using Kerberos Realm '" + realm + "'.");
               }
               if (useCustomTickets) { 
-                serverHash.R(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
+                serverHash.SetCredentials(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
               }
               String host = base.p();
               if (validated && (host == null || host.Length == 0)) {
@@ -681,12 +681,12 @@ namespace App.Connections
               uip.W(this.userName, "UTF-8");
               uip.W(serviceName, "US-ASCII");
               uip.v("gssapi-with-mic");
-              serverHash.k(host, false);
+              serverHash.AcquireCredentials(host, false);
               byte[] nextSequence = null, mic = null;
               bool bMoreWork = true;
               while (bMoreWork) { 
                 this.OnStatus("Calling InitializeSecurityContext." + ((nextSequence != null) ? " Server Token has " + nextSequence.Length + " bytes." : ""));
-                bMoreWork = serverHash.l(host, kerberosDelegation, false, nextSequence, out mic);
+                bMoreWork = serverHash.ProcessToken(host, kerberosDelegation, false, nextSequence, out mic);
                 if (bMoreWork) {
                   ui = PacketTypeHelper.lo(61);
                   ui.Z(mic);
@@ -703,23 +703,23 @@ namespace App.Connections
                 ui.Z(mic);
                 this.lT(ui);
               }
-              this.OnStatus("Authenticating with username '" + serverHash.j() + "'.");
+              this.OnStatus("Authenticating with username '" + serverHash.GetUserName() + "'.");
               this.OnStatus("Signing GSSAPI MIC packet.");
-              byte[] mic1 = serverHash.Y(uip.k());
+              byte[] mic1 = serverHash.GetMic(uip.k());
               ui = PacketTypeHelper.lo(66);
               ui.Z(mic1);
               rb1 = this.vv(ui, new byte[]{52, 51, 64});
             }
           }
           finally {
-            serverHash.E();
+            serverHash.Close();
           }
           if (doNotRepeatAuthMethods) {
             bAlreadyTried[5] = true;
           }
         }
         // Password authentication
-        else if (CertificateEncoding.G(authList, "password") &&
+        else if (CertificateEncoding.ContainsIgnoreCase(authList, "password") &&
             (object)this.userPassword != null &&
             this.userPassword.Length > 0 && 
             !bAlreadyTried[2]) {
@@ -758,7 +758,7 @@ namespace App.Connections
           }
         }
         // Keyboard-interactive auth.
-        else if (CertificateEncoding.G(authList, "keyboard-interactive") &&
+        else if (CertificateEncoding.ContainsIgnoreCase(authList, "keyboard-interactive") &&
             !bAlreadyTried[4]) {
           activeMechanism = "Keyboard-Interactive";
           this.OnStatus("Attempting keyboard-interactive authentication.");
@@ -860,7 +860,7 @@ namespace App.Connections
 
     protected internal void StartChannelService(SshChannel c, string service, string subSysName) {
       string subService = "";
-      if (CertificateEncoding.D(service, "subsystem") && subSysName != null && subSysName.Length > 0) {
+      if (CertificateEncoding.EqualsIgnoreCase(service, "subsystem") && subSysName != null && subSysName.Length > 0) {
         subService = subService + subSysName + " ";
       }
       subService += service;
@@ -911,11 +911,11 @@ namespace App.Connections
 
     protected internal byte[] ParseSignedCert(string cert, string[] arrOut_signAlg) {
       try {
-        if(CertificateEncoding.Yv(cert)) return SessionState.E;
-        String[] infl = CertificateEncoding.o(cert, " ", true, false);
+        if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.E;
+        String[] infl = CertificateEncoding.Split(cert, " ", true, false);
         if(infl.Length != 3) return SessionState.E;
         if(arrOut_signAlg != null && arrOut_signAlg.Length > 0) arrOut_signAlg[0] = infl[0]; //send back the cert header
-        return CertificateEncoding.t(infl[1]);
+        return CertificateEncoding.FromBase64(infl[1]);
       }
       catch (System.Exception) {
           return SessionState.E;
@@ -974,7 +974,7 @@ namespace App.Connections
         caExponent = caKeyReader.Y();
         caModulus = caKeyReader.Y();
         
-        long now = CertificateEncoding.Y();
+        long now = CertificateEncoding.GetUnixTimeSeconds();
         // validBefore is unsigned: a certificate valid forever carries 2^64-1.
         if(now < validAfter || (ulong)now > (ulong)validBefore) {
           this.OnStatus("The server host key is expired." + "(valid after: " + FormatTimestamp(validAfter)

@@ -460,7 +460,7 @@ namespace App.Connections
 				// A "none" request is offered to the handler first. If it is not accepted, the
 				// failure reply lists the allowed methods, and the client's next request is
 				// processed in the same pass.
-				if (StringUtil.D(method, "none"))
+				if (StringUtil.EqualsIgnoreCase(method, "none"))
 				{
 					CheckCredentials(user, service, method, "", success, partial, methods);
 					if (!success[0])
@@ -473,33 +473,33 @@ namespace App.Connections
 						method = request.h();
 					}
 				}
-				if(!StringUtil.D(method, "none"))
+				if(!StringUtil.EqualsIgnoreCase(method, "none"))
 				{
-					string[] allowed = StringUtil.s(methods[0], ",");
+					string[] allowed = StringUtil.Split(methods[0], ",");
 					bool flag = false;
 					// A method the server does not allow is refused without calling the handler,
 					// and success stays false.
-					if(!StringUtil.G(allowed, method))
+					if(!StringUtil.ContainsIgnoreCase(allowed, method))
 					{
 						// Its one failure reply is sent at the end of the pass.
 					}
 					else
 					{
-						if(StringUtil.D(method, "password"))
+						if(StringUtil.EqualsIgnoreCase(method, "password"))
 						{
 							// For a password request this flag is read only to move past it; its
 							// value is never used.
 							flag = request.V();
 							CheckCredentials(user, service, method, request.h(), success, partial, methods);
 						}
-						else if(StringUtil.D(method, "publickey"))
+						else if(StringUtil.EqualsIgnoreCase(method, "publickey"))
 						{
 							flag = request.V();
 							string algorithm = request.h();
 							byte[] keyBlob = request.Y();
 							// The key is passed to the handler as text converted from the client's
 							// key blob, not as the raw bytes.
-							string publicKey = StringUtil.YI(StringUtil.q(keyBlob, "SSH2 PUBLIC KEY", 4));
+							string publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
 							
 							CheckCredentials(user, service, method, publicKey, success, partial, methods);
 							if(success[0])
@@ -522,7 +522,7 @@ namespace App.Connections
 									keyBlob = request.Y();
 									// The signed request may name another user or key, so it is
 									// checked again from a refusal.
-									publicKey = StringUtil.YI(StringUtil.q(keyBlob, "SSH2 PUBLIC KEY", 4));
+									publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
 									success[0] = false;
 									CheckCredentials(user, service, method, publicKey, success, partial, methods);
 								}
@@ -547,7 +547,7 @@ namespace App.Connections
 								}
 							}
 						}
-						else if(StringUtil.D(method, "keyboard-interactive"))
+						else if(StringUtil.EqualsIgnoreCase(method, "keyboard-interactive"))
 						{
 							SftpPacket infoRequest = PacketTypeHelper.lo(60);
 							infoRequest.W("", "UTF-8");
@@ -582,7 +582,7 @@ namespace App.Connections
 								CheckCredentials(user, service, "keyboard-interactive", "", success, partial, methods);
 							}
 						}
-						else if(SessionBase.c && StringUtil.D(method, "gssapi-with-mic"))
+						else if(SessionBase.c && StringUtil.EqualsIgnoreCase(method, "gssapi-with-mic"))
 						{
 							AuthenticateGssapi(user, service, request, success, partial, methods);
 						}
@@ -615,14 +615,14 @@ namespace App.Connections
 		{
 			string mechanism = KexUtil.E(packet, this.GetSequence());
 			GssapiContext context = new GssapiContext();
-			context.c(mechanism);
+			context.SetMechanism(mechanism);
 			
 			this.LogMessage("Starting GSSAPI authentication for user "+user+" using "+mechanism+".");
 				
 			// Build server response.
 			SftpPacket response = PacketTypeHelper.lo(60);
 			string oid;
-			if(context.c())
+			if(context.IsKerberos())
 			{
 				oid = "1.2.840.113554.1.2.2";
 			}
@@ -631,11 +631,11 @@ namespace App.Connections
 				oid = "1.3.6.1.4.1.311.2.2.10";
 			}
 			GssBuffer oidBuffer = new GssBuffer();
-			oidBuffer.d(oid);
-			response.Z(oidBuffer.Oj());
+			oidBuffer.SetOid(oid);
+			response.Z(oidBuffer.GetEncoded());
 			
 			string principal;
-			if(context.c())
+			if(context.IsKerberos())
 			{
 				principal = GetClientVersion();
 			}
@@ -654,7 +654,7 @@ namespace App.Connections
 				byte[] inputToken = packet.Y();
 				byte[] outputToken = null;
 				this.LogMessage("Calling AcceptSecurityContext. Client token has "+inputToken.Length+" bytes.");
-				continueNeeded = context.l(principal, false, true, inputToken, out outputToken);
+				continueNeeded = context.ProcessToken(principal, false, true, inputToken, out outputToken);
 				if(outputToken != null && outputToken.Length > 0)
 				{
 					response = PacketTypeHelper.lo(61);
@@ -675,15 +675,15 @@ namespace App.Connections
 			
 			this.LogMessage("Processing GSSAPI MIC packet.");
 			
-			context.b(micData.k(), packet.Y());
+			context.VerifyMic(micData.k(), packet.Y());
 			
 			// From here the user name comes from the security context, not from the name the
 			// client sent.
-			user = context.j();
+			user = context.GetUserName();
 			
 			this.LogMessage("GSSAPI authentication for user "+user+" was successful.");
 			// The token handle is released in the finally block, even when the handler throws.
-			System.IntPtr token = context.I();
+			System.IntPtr token = context.GetTokenHandle();
 			try
 			{
 				string handle = token.ToInt64().ToString("X");
@@ -691,7 +691,7 @@ namespace App.Connections
 			}
 			finally
 			{
-				context.O(token);
+				context.ReleaseTokenHandle(token);
 			}
 		}
 		
@@ -716,7 +716,7 @@ namespace App.Connections
 			if(pendingMessage.Length > 0)
 			{
 				SftpPacket banner = PacketTypeHelper.lo(53);
-				banner.Z(StringUtil.Yt(pendingMessage));
+				banner.Z(StringUtil.GetUtf8Bytes(pendingMessage));
 				banner.v("us-en");
 				pendingMessage = "";
 				lT(banner);

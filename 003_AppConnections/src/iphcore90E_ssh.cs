@@ -88,11 +88,11 @@ namespace App.Connections {
         /// throws from Parse.
         /// </summary>
         public void SetUsername(string value) {
-            string[] pairs = CertificateEncoding.U(value, ",", true);
+            string[] pairs = CertificateEncoding.SplitNonEmpty(value, ",", true);
 
             DataArgs writer = new DataArgs();
             for (int i = 0; i < pairs.Length; i++) {
-              string[] parts = CertificateEncoding.U(pairs[i], "=", true);
+              string[] parts = CertificateEncoding.SplitNonEmpty(pairs[i], "=", true);
               byte opcode = Byte.Parse(parts[0]);
               if (opcode == 0) {
                 break;
@@ -170,9 +170,9 @@ namespace App.Connections {
             }
             else if (option.w("EncodedTerminalModes")) {
               if (option.q()) {
-                return CertificateEncoding.YI(EncodedTerminalModes);
+                return CertificateEncoding.FromLatin1Bytes(EncodedTerminalModes);
               }
-              EncodedTerminalModes = CertificateEncoding.Yd(option.s());
+              EncodedTerminalModes = CertificateEncoding.ToLatin1Bytes(option.s());
             }
             else if (option.w("TerminalWidth")) {
               if (option.q()) {
@@ -200,9 +200,9 @@ namespace App.Connections {
 
         protected internal static string Nul = "\0";
         /// <summary>
-        /// A single NUL character encoded through CertificateEncoding.Yd.
+        /// A single NUL character encoded through CertificateEncoding.ToLatin1Bytes.
         /// </summary>
-        protected internal static byte[] NulBytes = CertificateEncoding.Yd(Nul);
+        protected internal static byte[] NulBytes = CertificateEncoding.ToLatin1Bytes(Nul);
 
         /// <summary>
         /// Clears the previous command text and closed state before a new command runs, so

@@ -12,27 +12,27 @@ namespace App.Connections {
     private string mechanism = "";
     private string user = "";
 
-    internal static bool f() { return cacheCredentials; }
-    internal static void j(bool on) { cacheCredentials = on; }
-    internal static int A() { return cacheExpiration; }
-    internal static void U(int seconds) { cacheExpiration = seconds; }
+    internal static bool GetCacheCredentials() { return cacheCredentials; }
+    internal static void SetCacheCredentials(bool on) { cacheCredentials = on; }
+    internal static int GetCacheExpiration() { return cacheExpiration; }
+    internal static void SetCacheExpiration(int seconds) { cacheExpiration = seconds; }
     /// <summary>Releases cached credentials; none are ever cached without the package.</summary>
-    internal static void L() {}
+    internal static void ReleaseCachedCredentials() {}
 
     /// <summary>Selects the mechanism (dotted OID).</summary>
-    internal void c(string oid) { mechanism = oid ?? ""; }
+    internal void SetMechanism(string oid) { mechanism = oid ?? ""; }
     /// <summary>True for the Kerberos 5 mechanism.</summary>
-    internal bool c() { return mechanism == "1.2.840.113554.1.2.2"; }
-    internal string j() { return user; }
-    internal string d(string host) { throw Missing(); }
-    internal void R(string name, string domain, string password) { user = name; }
-    internal void k(string target, bool server) {}
-    internal bool l(string target, bool delegate_, bool server, byte[] input, out byte[] output) { output = null; throw Missing(); }
-    internal byte[] Y(byte[] data) { throw Missing(); }
-    internal void b(byte[] data, byte[] mic) { throw Missing(); }
-    internal IntPtr I() { return IntPtr.Zero; }
-    internal void O(IntPtr token) {}
-    internal void E() { user = ""; }
+    internal bool IsKerberos() { return mechanism == "1.2.840.113554.1.2.2"; }
+    internal string GetUserName() { return user; }
+    internal string GetDefaultRealm(string host) { throw Missing(); }
+    internal void SetCredentials(string name, string domain, string password) { user = name; }
+    internal void AcquireCredentials(string target, bool server) {}
+    internal bool ProcessToken(string target, bool delegateCredentials, bool server, byte[] input, out byte[] output) { output = null; throw Missing(); }
+    internal byte[] GetMic(byte[] data) { throw Missing(); }
+    internal void VerifyMic(byte[] data, byte[] mic) { throw Missing(); }
+    internal IntPtr GetTokenHandle() { return IntPtr.Zero; }
+    internal void ReleaseTokenHandle(IntPtr token) {}
+    internal void Close() { user = ""; }
 
     private static ScpException Missing() { return new ScpException(1032, "GSS-API sign-in needs a Kerberos security package, which is not available."); }
   }
@@ -41,7 +41,7 @@ namespace App.Connections {
   internal class GssBuffer {
     private byte[] der = new byte[0];
 
-    internal void d(string oid) {
+    internal void SetOid(string oid) {
       string[] parts = oid.Split('.');
       List<byte> body = new List<byte> { (byte)(int.Parse(parts[0]) * 40 + int.Parse(parts[1])) };
       for (int i = 2; i < parts.Length; i++) {
@@ -55,6 +55,6 @@ namespace App.Connections {
       der = body.ToArray();
     }
 
-    internal byte[] Oj() { return der; }
+    internal byte[] GetEncoded() { return der; }
   }
 }

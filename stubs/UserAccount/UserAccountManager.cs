@@ -14,11 +14,11 @@ namespace App.Connections {
 			ProcessStartInfo info = new ProcessStartInfo("id", "-u \"" + userName.Replace("\"", "") + "\"");
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = info.RedirectStandardError = true;
-			using(Process p = Process.Start(info)) {
-				p.StandardOutput.ReadToEnd();
-				p.StandardError.ReadToEnd();
-				p.WaitForExit();
-				if(p.ExitCode != 0) throw new ScpException(1326, "Logon failure: unknown user name \"" + userName + "\".");
+			using(Process process = Process.Start(info)) {
+				process.StandardOutput.ReadToEnd();
+				process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				if(process.ExitCode != 0) throw new ScpException(1326, "Logon failure: unknown user name \"" + userName + "\".");
 			}
 			previous = current;
 			current = userName;
