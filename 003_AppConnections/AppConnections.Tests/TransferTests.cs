@@ -157,7 +157,7 @@ namespace App.Connections.Tests {
       mode.Px(Convert.ToInt32("600", 8));
       sftp.SetRemoteFile("f.bin");
       sftp.SetAttributes(mode);
-      sftp.RefreshListing();
+      sftp.UpdateFileAttributes();
       Assert.Equal("-rw-------", sftp.GetAttributes().n());
       Assert.Equal(data.Length, sftp.GetAttributes().x());
       Assert.False(sftp.GetAttributes().v);

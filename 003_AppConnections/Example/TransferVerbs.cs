@@ -52,7 +52,7 @@ namespace App.Connections.Example {
         case "put":
           sftp.SetLocalFile(a);
           sftp.SetRemoteFile(b);
-          sftp.SetResumeSupport(true);
+          sftp.SetOverwrite(true);
           shown = b;
           if (extra > 2) {
             sftp.SetStartOffset(long.Parse(rest[7]));
@@ -63,7 +63,7 @@ namespace App.Connections.Example {
         case "get":
           sftp.SetRemoteFile(a);
           sftp.SetLocalFile(b);
-          sftp.SetResumeSupport(true);
+          sftp.SetOverwrite(true);
           sftp.Download();
           shown = a;
           break;
@@ -80,7 +80,7 @@ namespace App.Connections.Example {
           mode.Px(Convert.ToInt32(a, 8));
           sftp.SetRemoteFile(b);
           sftp.SetAttributes(mode);
-          sftp.RefreshListing();
+          sftp.UpdateFileAttributes();
           shown = b;
           break;
         case "rmdir": sftp.RemoveDirectory(a); break;

@@ -35,9 +35,9 @@ namespace App.Connections {
 
     private bool ignoreMaskCase = true;
 
-    private TransferStream inputStream = null;
+    private TransferStream downloadStream = null;
 
-    private TransferStream outputStream = null;
+    private TransferStream uploadStream = null;
 
     private long startOffset = 0L;
 
@@ -153,7 +153,7 @@ namespace App.Connections {
       return this.directoryListing;
     }
 
-    public bool GetGssapiMechanisms() {
+    public bool IsIdle() {
       return this.currentAction == 0;
     }
 
@@ -205,11 +205,11 @@ namespace App.Connections {
       return transferMode;
     }
 
-    public void SetResumeSupport(bool value) {
+    public void SetOverwrite(bool value) {
       overwrite = value;
     }
 
-    public bool GetUsername() {
+    public bool GetOverwrite() {
       return overwrite;
     }
 
@@ -217,7 +217,7 @@ namespace App.Connections {
       this.localFile = path;
     }
 
-    public string GetServerCaKey() {
+    public string GetLocalFile() {
       return this.localFile;
     }
 
@@ -307,19 +307,19 @@ namespace App.Connections {
       PerformAction(7);
     }
 
-    public void SetInputStream(TransferStream stream) {
-      inputStream = stream;
+    public void SetDownloadStream(TransferStream stream) {
+      downloadStream = stream;
     }
 
     public void Upload() {
       PerformAction(4);
     }
 
-    public void SetOutputStream(TransferStream stream) {
-      outputStream = stream;
+    public void SetUploadStream(TransferStream stream) {
+      uploadStream = stream;
     }
 
-    public void RefreshListing() {
+    public void UpdateFileAttributes() {
       QueueAction(12);
     }
 
@@ -1553,8 +1553,8 @@ namespace App.Connections {
           first.S.d(maxOutstandingPackets);
           first.S.t(0);
           try {
-            if (inputStream != null) {
-              first.j(inputStream, kr);
+            if (downloadStream != null) {
+              first.j(downloadStream, kr);
             } else {
               first.x(this.localFile, overwrite);
             }
@@ -1859,8 +1859,8 @@ namespace App.Connections {
           throwOnError = true;
           RemoteTransfer first = this.OpenRemoteFile(remoteFile, startOffset);
           try {
-            if (inputStream != null) {
-              first.j(inputStream, kr);
+            if (downloadStream != null) {
+              first.j(downloadStream, kr);
             } else {
               first.x(this.localFile, overwrite);
             }
@@ -2029,7 +2029,7 @@ namespace App.Connections {
           long[] fileSize = new long[1];
           TransferStream source = null;
           try {
-            if (outputStream == null) {
+            if (uploadStream == null) {
               source = RemoteTransfer.H(this.localFile, fileSize, startOffset);
             }
           } catch (ScpException e) {
@@ -2055,8 +2055,8 @@ namespace App.Connections {
           }
 
           try {
-            if (outputStream != null) {
-              first.p("", outputStream, kr);
+            if (uploadStream != null) {
+              first.p("", uploadStream, kr);
             } else {
               first.p(this.localFile, source, true);
               first.U(fileSize[0]);
@@ -2478,7 +2478,7 @@ namespace App.Connections {
           long[] fileSize = new long[1];
           TransferStream source = null;
           try {
-            if (outputStream == null) {
+            if (uploadStream == null) {
               source = RemoteTransfer.H(this.localFile, fileSize, startOffset);
             }
           } catch (ScpException e) {
@@ -2503,9 +2503,9 @@ namespace App.Connections {
               }
             }
 
-            if (outputStream != null && kr) {
+            if (uploadStream != null && kr) {
               try {
-                outputStream.W();
+                uploadStream.W();
               } catch (System.IO.IOException) {
               }
             }
@@ -2514,8 +2514,8 @@ namespace App.Connections {
           }
 
           try {
-            if (outputStream != null) {
-              first.p("", outputStream, kr);
+            if (uploadStream != null) {
+              first.p("", uploadStream, kr);
             } else {
               first.p(this.localFile, source, true);
               first.U(fileSize[0]);
@@ -3065,9 +3065,9 @@ namespace App.Connections {
       }
     }
 
-    public void RaiseTransfer(int direction, string localPath, string remotePathName, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {
+    public void RaiseTransfer(int direction, string localPath, string remotePathName, long bytesTransferred, int percentDone, byte[] data, bool[] cancel) {
       if (listener != null) {
-        listener.FireTransfer(direction, localPath, remotePathName, bytesTransferred, percentDone, text, cancel);
+        listener.FireTransfer(direction, localPath, remotePathName, bytesTransferred, percentDone, data, cancel);
       }
     }
 
