@@ -174,9 +174,9 @@ namespace App.Connections.Tests {
       SftpSession s = new SftpSession(null, null, "1");
       s.SetLocalRoot(root);
       s.SetRemoteRoot("/home");
-      Assert.Equal("/home/a/b", s.ResolveLocalPath("a/./x/../b"));
-      Assert.Equal(Path.Combine(root, "etc", "passwd"), s.ResolveHostPath(s.ResolveLocalPath("/../../etc/passwd")));
-      Assert.Equal(Path.Combine(root, "home", "f"), s.ResolveHostPath(s.ResolveLocalPath("../../../home/f")));
+      Assert.Equal("/home/a/b", s.ResolveRemotePath("a/./x/../b"));
+      Assert.Equal(Path.Combine(root, "etc", "passwd"), s.ResolveHostPath(s.ResolveRemotePath("/../../etc/passwd")));
+      Assert.Equal(Path.Combine(root, "home", "f"), s.ResolveHostPath(s.ResolveRemotePath("../../../home/f")));
     }
 
     [Fact]

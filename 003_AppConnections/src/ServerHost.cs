@@ -39,8 +39,8 @@ namespace App.Connections {
       string text = Encoding.UTF8.GetString(packet);
       if (requestType == "subsystem" && text.EndsWith("sftp")) {
         SftpSession session = (SftpSession)GetConnection(connectionId);
-        if (session != null && session.GetWorkingPath().Length == 0) {
-          session.SetWorkingPath(channelId);
+        if (session != null && session.GetSftpChannelId().Length == 0) {
+          session.SetSftpChannelId(channelId);
           accept[0] = true;
         }
       }
@@ -52,7 +52,7 @@ namespace App.Connections {
       base.gS(connectionId, channelId);
       SftpSession session = GetConnection(connectionId) as SftpSession;
       SshChannel channel = iM(channelId);
-      if (session != null && channel != null && session.GetWorkingPath() == channelId) session.VV(channel);
+      if (session != null && channel != null && session.GetSftpChannelId() == channelId) session.VV(channel);
     }
 
     private void Sftp(string connectionId, string user, string operation, string path, string otherPath, FileAttributes attributes, int[] status) {

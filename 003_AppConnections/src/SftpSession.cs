@@ -9,7 +9,7 @@ internal sealed class SftpSession : SshServerConnection  {
     private int maxVersion;
     private int negotiatedVersion;
     private ServerHost host = null;
-    protected internal string workingPath = "";
+    protected internal string SftpChannelId = "";
     private bool sending = false;
     private byte[] headerBuffer = new byte[4];
     private int headerLength = 0;
@@ -19,23 +19,23 @@ internal sealed class SftpSession : SshServerConnection  {
     private int readState = 0;
     private bool dispatching = false;
     private string languageTag = "";
-    private string responseText = "";
+    private string lastErrorMessage = "";
     private string longName = "";
     private FileAttributes currentAttributes = null;
     private byte[] payload = SessionState.E;
     private string localRoot = "";
     private Hashtable handles = new Hashtable();
     private int handleCounter = 0;
-    private string[] extensions = EmptyStrings;
+    private string[] directoryNames = EmptyStrings;
     private string remoteRoot = "";
-    private string remoteCurrentDirectory = "";
+    private string userName = "";
     private string errorText = "";
-    private bool extensionsSet = false;
-    private bool normalizePaths = false;
+    private bool directoryNamesSet = false;
+    private bool clampToRoot = false;
     private bool followSymlinks = true;
-    private int maxRequests = 200;
-    internal SftpSession(object obj, Socket socket, string str) : base(obj, socket, str) { if (!(obj == null ? true : !(obj is ServerHost))) {
-    host = (ServerHost) obj;
+    private int maxNamesPerReply = 200;
+    internal SftpSession(object owner, Socket socket, string id) : base(owner, socket, id) { if (owner is ServerHost) {
+    host = (ServerHost) owner;
     }
 
     }
@@ -47,23 +47,23 @@ internal sealed class SftpSession : SshServerConnection  {
     return negotiatedVersion;
     }
 
-    public string GetWorkingPath() {
-    return workingPath;
+    public string GetSftpChannelId() {
+    return SftpChannelId;
     }
 
-    public void SetWorkingPath(string value) {
-    workingPath = value;
+    public void SetSftpChannelId(string value) {
+    SftpChannelId = value;
     }
 
-    public string GetHandle() {
-    return responseText;
+    public string GetLastErrorMessage() {
+    return lastErrorMessage;
     }
 
-    public void SetAllowedAuthMethods(string value) {
-    responseText = value;
+    public void SetLastErrorMessage(string value) {
+    lastErrorMessage = value;
     }
 
-    public byte[] GetAllowedAuthMethods() {
+    public byte[] GetPayload() {
     return payload;
     }
 
@@ -80,16 +80,16 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    public string[] GetSupportedExtensions() {
-    return extensions;
+    public string[] GetDirectoryNames() {
+    return directoryNames;
     }
 
-    public void SetSupportedExtensions(string[] value) {
-    extensionsSet = true;
-    extensions = (value != null) ? value : EmptyStrings;
+    public void SetDirectoryNames(string[] value) {
+    directoryNamesSet = true;
+    directoryNames = (value != null) ? value : EmptyStrings;
     }
 
-    public string GetHostAddress() {
+    public string GetLocalRoot() {
     return localRoot;
     }
 
@@ -118,12 +118,12 @@ internal sealed class SftpSession : SshServerConnection  {
     return localRoot.Length > 0;
     }
 
-    public bool GetConnectionId() {
-    return normalizePaths;
+    public bool GetClampToRoot() {
+    return clampToRoot;
     }
 
-    public void SetNormalizePaths(bool value) {
-    normalizePaths = value;
+    public void SetClampToRoot(bool value) {
+    clampToRoot = value;
     }
 
     public bool GetFollowSymlinks() {
@@ -153,28 +153,28 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    public string GetRemoteCurrentDirectory() {
-    return remoteCurrentDirectory;
+    public string GetUserName() {
+    return userName;
     }
 
-    public void SetRemoteCurrentDirectory(string value) {
-    remoteCurrentDirectory = value;
+    public void SetUserName(string value) {
+    userName = value;
     }
 
-    public string GetLocalCurrentDirectory() {
+    public string GetLongName() {
     return longName;
     }
 
-    public void SetLocalCurrentDirectory(string value) {
+    public void SetLongName(string value) {
     longName = value;
     }
 
-    public int GetMaxRequests() {
-    return maxRequests;
+    public int GetMaxNamesPerReply() {
+    return maxNamesPerReply;
     }
 
-    public void SetMaxRequests(int value) {
-    maxRequests = value;
+    public void SetMaxNamesPerReply(int value) {
+    maxNamesPerReply = value;
     }
 
     public string GetErrorText() {
@@ -202,7 +202,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     try {
     packet.T(0, packet.W() - 4);
-    SendChannelData(ResolveCurrentNode(), packet.E(), 0, packet.W());
+    SendChannelData(GetSftpChannel(), packet.E(), 0, packet.W());
     }
     finally {
     LogPacket(packet, true);
@@ -217,11 +217,11 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    protected internal SshChannel ResolveCurrentNode() {
-    if (!(workingPath == null ? false : !(workingPath.Length == 0))) {
+    protected internal SshChannel GetSftpChannel() {
+    if (!(SftpChannelId == null ? false : !(SftpChannelId.Length == 0))) {
     return null;
     }
-    return host.iM(workingPath);
+    return host.iM(SftpChannelId);
     }
 
     protected internal byte ReadPacketType(DataArgs packet) {
@@ -236,15 +236,15 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private string[] ReadStringList(DataArgs packet) {
-    int n = 0;
-    int f = packet.f();
-    while (f < packet.W()) {
-    int u = packet.p(f);
-    f = f + 4 + u;
-    n++;
+    int count = 0;
+    int position = packet.f();
+    while (position < packet.W()) {
+    int length = packet.p(position);
+    position = position + 4 + length;
+    count++;
     }
-    string[] strings = new string[n];
-    for (int i = 0; i < n; i++) {
+    string[] strings = new string[count];
+    for (int i = 0; i < count; i++) {
     strings[i] = packet.Jp("UTF-8");
     }
     return strings;
@@ -383,7 +383,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (errorText.Length == 0) {
     errorText = GetStatusText(code);
     }
-    DataArgs reply = CreatePacket((byte) 101);
+    DataArgs reply = CreatePacket(101);
     reply.G(requestId);
     reply.G(code);
     reply.W(errorText, "UTF-8");
@@ -392,11 +392,11 @@ internal sealed class SftpSession : SshServerConnection  {
     SendPacket(reply);
     }
 
-    private void WriteName(DataArgs packet, FileAttributes attributes, string fpath, string name) {
+    private void WriteName(DataArgs packet, FileAttributes attributes, string longName, string name) {
     packet.W(name, "UTF-8");
     if (negotiatedVersion <= 3) { // v3 or lower
-        if (fpath.Length > 0) {
-            packet.W(fpath, "UTF-8");
+        if (longName.Length > 0) {
+            packet.W(longName, "UTF-8");
         } else {
             string strLong = name;
             if (attributes != null) {
@@ -447,7 +447,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     sH();
     }
-    responseText = "";
+    lastErrorMessage = "";
     try {
     LogPacket(packet, false);
     switch (ReadPacketType(packet)) {
@@ -457,7 +457,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     case 16: {
-        HandleSymlink(packet);
+        HandleRealPathRequest(packet);
         break;
     }
 
@@ -472,7 +472,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     case 4: {
-        HandleRemove(packet);
+        HandleClose(packet);
         break;
     }
 
@@ -484,7 +484,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     case 13: {
-        HandleMkdir(packet);
+        HandleRemoveFile(packet);
         break;
     }
 
@@ -499,7 +499,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     case 14: {
-        HandleRealPath(packet);
+        HandleCreateDirectory(packet);
         break;
     }
 
@@ -545,13 +545,13 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleInit(DataArgs packet) {
-    int n = packet.n();
-    if (n <= 0) {
-    n = 1;
+    int clientVersion = packet.n();
+    if (clientVersion <= 0) {
+    clientVersion = 1;
     }
-    negotiatedVersion = (int)Math.Min(n, maxVersion);
+    negotiatedVersion = Math.Min(clientVersion, maxVersion);
     LogMessage("Negotiated SFTP protocol draft version: " + negotiatedVersion);
-    packet = CreatePacket((byte) 2);
+    packet = CreatePacket(2);
     packet.G(negotiatedVersion);
     if (!(host == null ? true : !(negotiatedVersion > 3))) {
         packet.v("newline");
@@ -560,27 +560,27 @@ internal sealed class SftpSession : SshServerConnection  {
     SendPacket(packet);
     }
 
-    protected internal void HandleSymlink(DataArgs packet) {
+    protected internal void HandleRealPathRequest(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int control = 1;
-    string[] strings = EmptyStrings;
+    string[] composePaths = EmptyStrings;
     if (packet.I() > 0) {
     control = packet.b();
     }
     if (packet.I() > 0) {
-    strings = ReadStringList(packet);
+    composePaths = ReadStringList(packet);
     }
     int[] status = new int[1];
     string[] result = new string[] { "" };
     currentAttributes = new FileAttributes();
-    ReadLink(utf8, control, strings, result, status);
+    GetRealPath(path, control, composePaths, result, status);
     if (status[0] == 0) {
-        ApplyChangedAttributes(result[0], false, 0, currentAttributes, status);
+        ReadAttributes(result[0], false, 0, currentAttributes, status);
         if (control == 3 && status[0] != 0) {
         SendStatus(requestId, 2);
         } else {
-        DataArgs reply = CreatePacket((byte) 104);
+        DataArgs reply = CreatePacket(104);
         reply.G(requestId);
         reply.G(1);
         WriteName(reply, currentAttributes, longName, result[0]);
@@ -593,12 +593,12 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void HandleOpenDir(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int[] status = new int[1];
     string[] handleId = new string[] { "" };
-    ListDirectory(utf8, handleId, status);
+    ListDirectory(path, handleId, status);
     if (status[0] == 0) {
-        DataArgs reply = CreatePacket((byte) 102);
+        DataArgs reply = CreatePacket(102);
         reply.G(requestId);
         reply.v(handleId[0]);
         SendPacket(reply);
@@ -607,7 +607,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    protected internal void HandleRemove(DataArgs packet) {
+    protected internal void HandleClose(DataArgs packet) {
     int requestId = packet.n();
     string handleId = packet.h();
     int[] status = new int[1];
@@ -620,14 +620,14 @@ internal sealed class SftpSession : SshServerConnection  {
     string handleId = packet.h();
     int[] status = new int[1];
     string[] name = new string[] { "" };
-    FileAttributes[] attributesList = new FileAttributes[maxRequests];
-    string[] names = new string[maxRequests];
-    string[] longNames = new string[maxRequests];
-    int count = maxRequests;
+    FileAttributes[] attributesList = new FileAttributes[maxNamesPerReply];
+    string[] names = new string[maxNamesPerReply];
+    string[] longNames = new string[maxNamesPerReply];
+    int count = maxNamesPerReply;
     int index = 0;
-    while (index < maxRequests) {
+    while (index < maxNamesPerReply) {
     attributesList[index] = new FileAttributes();
-    ReadDirectoryChunk(handleId, name, attributesList[index], status);
+    ReadDirectoryEntry(handleId, name, attributesList[index], status);
     names[index] = name[0];
     longNames[index] = longName;
     if (status[0] == 1 || status[0] == 9) {
@@ -638,7 +638,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
     if (count > 0) {
-    DataArgs reply = CreatePacket((byte) 104);
+    DataArgs reply = CreatePacket(104);
     reply.G(requestId);
     reply.G(count);
     for (index = 0; index < count; index++) {
@@ -652,7 +652,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void HandleStat(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int flags = 65535;
     if (negotiatedVersion > 3) {
     flags = packet.n();
@@ -660,9 +660,9 @@ internal sealed class SftpSession : SshServerConnection  {
     bool byHandle = ReadPacketType(packet) == 8;
     int[] status = new int[1];
     currentAttributes = new FileAttributes();
-    ApplyChangedAttributes(utf8, byHandle, flags, currentAttributes, status);
+    ReadAttributes(path, byHandle, flags, currentAttributes, status);
     if (status[0] == 0) {
-    DataArgs reply = CreatePacket((byte) 105);
+    DataArgs reply = CreatePacket(105);
     reply.G(requestId);
     currentAttributes.L(reply, negotiatedVersion);
     SendPacket(reply);
@@ -673,56 +673,56 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void HandleFileAttributes(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     bool byHandle = ReadPacketType(packet) == 10;
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
-    WriteAttributes(utf8, byHandle, currentAttributes, status);
+    WriteAttributes(path, byHandle, currentAttributes, status);
     SendStatus(requestId, status[0]);
     }
 
-    protected internal void HandleRealPath(DataArgs packet) {
+    protected internal void HandleCreateDirectory(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
-    CreateDirectory(utf8, currentAttributes, status);
+    CreateDirectory(path, currentAttributes, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleRename(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
-    string utf82 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
+    string newPath = packet.Jp("UTF-8");
     int flags = 0;
     // The flags came with version 5 and are read only when sent; this library's client sends none.
     if (negotiatedVersion > 3 && packet.I() > 0) {
     flags = packet.n();
     }
     int[] status = new int[1];
-    RenameFile(utf8, utf82, flags, status);
+    RenameFile(path, newPath, flags, status);
     SendStatus(requestId, status[0]);
     }
 
-    protected internal void HandleMkdir(DataArgs packet) {
+    protected internal void HandleRemoveFile(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int[] status = new int[1];
-    RemoveFile(utf8, status);
+    RemoveFile(path, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleRmdir(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int[] status = new int[1];
-    DeleteDirectory(utf8, status);
+    DeleteDirectory(path, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleOpenFile(DataArgs packet) {
     int requestId = packet.n();
-    string utf8 = packet.Jp("UTF-8");
+    string path = packet.Jp("UTF-8");
     int access = 0;
     if (negotiatedVersion >= 5) {
     access = packet.n();
@@ -731,9 +731,9 @@ internal sealed class SftpSession : SshServerConnection  {
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
     string[] handleId = new string[] { "" };
-    OpenFile(utf8, access, flags, currentAttributes, handleId, status);
+    OpenFile(path, access, flags, currentAttributes, handleId, status);
     if (status[0] == 0) {
-    DataArgs reply = CreatePacket((byte) 102);
+    DataArgs reply = CreatePacket(102);
     reply.G(requestId);
     reply.v(handleId[0]);
     SendPacket(reply);
@@ -751,7 +751,7 @@ internal sealed class SftpSession : SshServerConnection  {
     int[] status = new int[1];
     ReadFile(handleId, offset, length, status);
     if (status[0] == 0) {
-    DataArgs reply = CreatePacket((byte) 103);
+    DataArgs reply = CreatePacket(103);
     reply.G(requestId);
     reply.Z(payload);
     SendPacket(reply);
@@ -771,14 +771,14 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal override void NotifyChannelClosed(SshChannel channel) {
-    if (CertificateEncoding.EqualsIgnoreCase(workingPath, channel.E())) {
-    workingPath = "";
+    if (CertificateEncoding.EqualsIgnoreCase(SftpChannelId, channel.E())) {
+    SftpChannelId = "";
     }
     base.NotifyChannelClosed(channel);
     }
 
     protected internal override void SendChannelRequest(SshChannel channel, DataArgs packet) {
-    if (!workingPath.Equals(channel.E())) {
+    if (!SftpChannelId.Equals(channel.E())) {
     base.SendChannelRequest(channel, packet);
     } else ProcessReceivedBytes(packet.Y());
     }
@@ -883,11 +883,11 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    protected internal string ResolveLocalPath(string path) {
+    protected internal string ResolveRemotePath(string path) {
     if (!PathUtil.x(path)) {
     path = PathUtil.t(GetRemoteRoot(), path, true);
     }
-    if (normalizePaths && PathUtil.p(path, GetRemoteRoot())) {
+    if (clampToRoot && PathUtil.p(path, GetRemoteRoot())) {
         path = GetRemoteRoot();
     }
     return PathUtil.Y(path);
@@ -897,10 +897,10 @@ internal sealed class SftpSession : SshServerConnection  {
     if (!PathUtil.x(path)) {
     path = PathUtil.t(GetRemoteRoot(), path, true);
     }
-    if (normalizePaths && PathUtil.p(path, GetRemoteRoot())) {
+    if (clampToRoot && PathUtil.p(path, GetRemoteRoot())) {
         path = GetRemoteRoot();
     }
-    return PathUtil.j(GetHostAddress(), path);
+    return PathUtil.j(GetLocalRoot(), path);
     }
 
     public void ReportException(ScpException error) {
@@ -914,24 +914,24 @@ internal sealed class SftpSession : SshServerConnection  {
     base.NotifyError(code, message);
     }
 
-    protected internal override void DelegateAuthentication(string user, string service, string authMethod, string authData, bool[] accepted, bool[] partial, string[] banner) {
+    protected internal override void DelegateAuthentication(string user, string service, string authMethod, string credential, bool[] accepted, bool[] partial, string[] methods) {
     string[] rootPath = new string[] { "" };
     if (host != null) {
-    host.C(base.GetConnectionId(), user, service, authMethod, authData, accepted, partial, banner, rootPath);
+    host.C(base.GetConnectionId(), user, service, authMethod, credential, accepted, partial, methods, rootPath);
     }
     if (accepted[0]) {
     SetRemoteRoot(rootPath[0]);
-    SetRemoteCurrentDirectory(user);
+    SetUserName(user);
     }
     }
 
-    protected internal void ReadLink(string path, int control, string[] composePaths, string[] result, int[] status) {
-    path = ResolveLocalPath(PathUtil.U(path, composePaths));
+    protected internal void GetRealPath(string path, int control, string[] composePaths, string[] result, int[] status) {
+    path = ResolveRemotePath(PathUtil.U(path, composePaths));
     result[0] = path;
-    NotifyStat(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, control, result, status);
+    NotifyRealPath(base.GetConnectionId(), GetUserName(), path, control, result, status);
     }
 
-    protected internal void ApplyChangedAttributes(string path, bool byHandle, int flags, FileAttributes attributes, int[] status) {
+    protected internal void ReadAttributes(string path, bool byHandle, int flags, FileAttributes attributes, int[] status) {
     string resolved = null;
     if (byHandle) {
     SftpFileHandle fileHandle = FindHandle(path);
@@ -941,7 +941,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     resolved = fileHandle.H();
     } else {
-    resolved = ResolveLocalPath(path);
+    resolved = ResolveRemotePath(path);
     }
     if (HasLocalRoot()) {
     try {
@@ -956,7 +956,7 @@ internal sealed class SftpSession : SshServerConnection  {
         }
     }
     longName = "";
-    NotifyWriteAttributes(base.GetConnectionId(), GetRemoteCurrentDirectory(), resolved, flags, attributes, status);
+    NotifyReadAttributes(base.GetConnectionId(), GetUserName(), resolved, flags, attributes, status);
     NormalizeAttributes(attributes);
     }
 
@@ -974,10 +974,10 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     resolved = fileHandle.H();
     } else {
-    resolved = ResolveLocalPath(path);
+    resolved = ResolveRemotePath(path);
     }
     ApplyLocalAttributes(attributes, status, resolved);
-    NotifySetAttributes(base.GetConnectionId(), GetRemoteCurrentDirectory(), resolved, attributes, status);
+    NotifySetAttributes(base.GetConnectionId(), GetUserName(), resolved, attributes, status);
     }
 
     private void ApplyLocalAttributes(FileAttributes attributes, int[] status, string path) {
@@ -992,15 +992,14 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (Exception e2) {
     status[0] = 4;
-    String message = e2.Message;
-    ReportException(new ScpException(2003, message));
+    ReportException(new ScpException(2003, e2.Message));
         }
     }
     }
 
     protected internal void CreateDirectory(string path, FileAttributes attributes, int[] status) {
-    path = ResolveLocalPath(path);
-    NotifyCreateDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, attributes, status);
+    path = ResolveRemotePath(path);
+    NotifyCreateDirectory(base.GetConnectionId(), GetUserName(), path, attributes, status);
     if (status[0] != 0) return;
     if (HasLocalRoot()) {
     String hostPath;
@@ -1020,8 +1019,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void DeleteDirectory(string path, int[] status) {
-    path = ResolveLocalPath(path);
-    NotifyDeleteDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    path = ResolveRemotePath(path);
+    NotifyDeleteDirectory(base.GetConnectionId(), GetUserName(), path, status);
     if (status[0] != 0) return;
     if (HasLocalRoot()) {
     try {
@@ -1040,8 +1039,8 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void ListDirectory(string path, string[] handleId, int[] status) {
     try {
-    path = ResolveLocalPath(path);
-    SetSupportedExtensions(EmptyStrings);
+    path = ResolveRemotePath(path);
+    SetDirectoryNames(EmptyStrings);
     SftpFileHandle fileHandle = new SftpFileHandle(path, true);
     if (HasLocalRoot()) {
         String hostPath = ResolveHostPath(path);
@@ -1051,33 +1050,33 @@ internal sealed class SftpSession : SshServerConnection  {
     } else {
         fileHandle.b();
     }
-    extensionsSet = false;
-    NotifyListDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    directoryNamesSet = false;
+    NotifyListDirectory(base.GetConnectionId(), GetUserName(), path, status);
     if (status[0] == 0) {
-    if (extensionsSet) {
-        fileHandle.R(GetSupportedExtensions());
+    if (directoryNamesSet) {
+        fileHandle.R(GetDirectoryNames());
         fileHandle.b();
     }
     RegisterHandle(fileHandle);
-    SetSupportedExtensions(EmptyStrings);
+    SetDirectoryNames(EmptyStrings);
     handleId[0] = fileHandle.L();
     }
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetAllowedAuthMethods(e.m());
+    SetLastErrorMessage(e.m());
     M(e.R(), e.m());
     }
     catch (Exception e2) {
     String str2 = "Could not get directory listing: " +
     ScpException.p(e2);
     status[0] = 4;
-    SetAllowedAuthMethods(str2);
+    SetLastErrorMessage(str2);
     M(-1, str2);
         }
     }
 
-    protected internal void ReadDirectoryChunk(string handleId, string[] names, FileAttributes attributes, int[] status) {
+    protected internal void ReadDirectoryEntry(string handleId, string[] name, FileAttributes attributes, int[] status) {
     SftpFileHandle fileHandle;
     object local;
     Monitor.Enter(local = q);
@@ -1087,9 +1086,9 @@ internal sealed class SftpSession : SshServerConnection  {
         status[0] = 9;
         return;
     }
-    if (fileHandle.k(names, attributes, GetFollowSymlinks())) {
-    String entryPath = PathUtil.t(fileHandle.H(), names[0], true);
-    ApplyChangedAttributes(entryPath, false, 0, attributes, status);
+    if (fileHandle.k(name, attributes, GetFollowSymlinks())) {
+    String entryPath = PathUtil.t(fileHandle.H(), name[0], true);
+    ReadAttributes(entryPath, false, 0, attributes, status);
     NormalizeAttributes(attributes);
     } else {
         status[0] = 1;
@@ -1104,7 +1103,7 @@ internal sealed class SftpSession : SshServerConnection  {
     SftpFileHandle fileHandle = null;
     bool existed = true;
     try {
-    path = ResolveLocalPath(path);
+    path = ResolveRemotePath(path);
     fileHandle = new SftpFileHandle(path, false);
     if (HasLocalRoot()) {
         String hostPath = ResolveHostPath(path);
@@ -1118,7 +1117,7 @@ internal sealed class SftpSession : SshServerConnection  {
     } else {
         fileHandle.b();
     }
-    NotifyOpenFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, access, flags, attributes, handleId, status);
+    NotifyOpenFile(base.GetConnectionId(), GetUserName(), path, access, flags, attributes, handleId, status);
     if (status[0] == 0) {
         if (!CertificateEncoding.IsNullOrEmpty(handleId[0])) {
         AddHandle(fileHandle, handleId[0]);
@@ -1130,13 +1129,13 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetAllowedAuthMethods(e.m());
+    SetLastErrorMessage(e.m());
     M(e.R(), e.m());
     }
     catch (Exception e2) {
     String str2 = "Could not open file: " +
     ScpException.p(e2);
-    SetAllowedAuthMethods(str2);
+    SetLastErrorMessage(str2);
     status[0] = 4;
     M(-1, str2);
     }
@@ -1170,7 +1169,7 @@ internal sealed class SftpSession : SshServerConnection  {
     ApplyLocalAttributes(pending, status, fileHandle.H());
     }
     RemoveHandle(fileHandle);
-    NotifyReadDirectory(base.GetConnectionId(), GetRemoteCurrentDirectory(), fileHandle.H(), fileHandle.L(), status);
+    NotifyClose(base.GetConnectionId(), GetUserName(), fileHandle.H(), fileHandle.L(), status);
     }
     finally {
     Monitor.Exit(local);
@@ -1198,7 +1197,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     try {
     long available = new System.IO.FileInfo(fileHandle.m()).Length - offset;
-    payload = new byte[(int) Math.Max(0L, Math.Min((long) length, available))];
+    payload = new byte[(int) Math.Max(0L, Math.Min(length, available))];
     int count = fileHandle.k(payload, offset);
     if (count == 0) {
         status[0] = 1;
@@ -1212,10 +1211,10 @@ internal sealed class SftpSession : SshServerConnection  {
     ScpException.p(e);
     M(305, s);
     status[0] = 4;
-    SetAllowedAuthMethods(s);
+    SetLastErrorMessage(s);
     }
     }
-    NotifyReadFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), handleId, offset, length, status);
+    NotifyReadFile(base.GetConnectionId(), GetUserName(), handleId, offset, length, status);
     }
     finally {
     Monitor.Exit(local);
@@ -1246,10 +1245,10 @@ internal sealed class SftpSession : SshServerConnection  {
     ScpException.p(e);
     M(304, s);
     status[0] = 4;
-    SetAllowedAuthMethods(s);
+    SetLastErrorMessage(s);
         }
     }
-    NotifyWriteFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), handleId, offset, status);
+    NotifyWriteFile(base.GetConnectionId(), GetUserName(), handleId, offset, status);
     }
     finally {
     Monitor.Exit(local);
@@ -1257,8 +1256,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void RenameFile(string path, string newPath, int flags, int[] status) {
-    path = ResolveLocalPath(path);
-    newPath = ResolveLocalPath(newPath);
+    path = ResolveRemotePath(path);
+    newPath = ResolveRemotePath(newPath);
     if (HasLocalRoot()) {
     try {
         String hostPath = ResolveHostPath(path);
@@ -1266,7 +1265,7 @@ internal sealed class SftpSession : SshServerConnection  {
         LocalPath localPath = new LocalPath(hostPath);
         if (!localPath.s(new LocalPath(newHostPath))) {
         status[0] = 4;
-        SetAllowedAuthMethods("Cannot rename file \"" +
+        SetLastErrorMessage("Cannot rename file \"" +
     path + "\" to \"" +
     newPath + "\".");
         }
@@ -1276,12 +1275,12 @@ internal sealed class SftpSession : SshServerConnection  {
     ReportException(e);
         }
     }
-    NotifyRename(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, newPath, flags, status);
+    NotifyRename(base.GetConnectionId(), GetUserName(), path, newPath, flags, status);
     }
 
     protected internal void RemoveFile(string path, int[] status) {
-    path = ResolveLocalPath(path);
-    NotifyRemoveFile(base.GetConnectionId(), GetRemoteCurrentDirectory(), path, status);
+    path = ResolveRemotePath(path);
+    NotifyRemoveFile(base.GetConnectionId(), GetUserName(), path, status);
     if (status[0] != 0) return;
     if (HasLocalRoot()) {
     try {
@@ -1293,81 +1292,81 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetAllowedAuthMethods(e.m());
+    SetLastErrorMessage(e.m());
     ReportException(e);
         }
     }
     }
 
-    protected internal void NotifyStat(string connectionId, string currentDirectory, string path, int control, string[] result, int[] status) {
+    protected internal void NotifyRealPath(string connectionId, string user, string path, int control, string[] result, int[] status) {
     if (host != null) {
-    host.X(connectionId, currentDirectory, path, control, result, status);
+    host.X(connectionId, user, path, control, result, status);
     }
     }
 
-    protected internal void NotifyWriteAttributes(string connectionId, string currentDirectory, string path, int flags, FileAttributes attributes, int[] status) {
+    protected internal void NotifyReadAttributes(string connectionId, string user, string path, int flags, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.s(connectionId, currentDirectory, path, flags, attributes, status);
+    host.s(connectionId, user, path, flags, attributes, status);
     }
     }
 
-    protected internal void NotifySetAttributes(string connectionId, string currentDirectory, string path, FileAttributes attributes, int[] status) {
+    protected internal void NotifySetAttributes(string connectionId, string user, string path, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.c(connectionId, currentDirectory, path, attributes, status);
+    host.c(connectionId, user, path, attributes, status);
     }
     }
 
-    protected internal void NotifyCreateDirectory(string connectionId, string currentDirectory, string path, FileAttributes attributes, int[] status) {
+    protected internal void NotifyCreateDirectory(string connectionId, string user, string path, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.d(connectionId, currentDirectory, path, attributes, status);
+    host.d(connectionId, user, path, attributes, status);
     }
     }
 
-    protected internal void NotifyDeleteDirectory(string connectionId, string currentDirectory, string path, int[] status) {
+    protected internal void NotifyDeleteDirectory(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.G(connectionId, currentDirectory, path, status);
+    host.G(connectionId, user, path, status);
     }
     }
 
-    protected internal void NotifyListDirectory(string connectionId, string currentDirectory, string path, int[] status) {
+    protected internal void NotifyListDirectory(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.f(connectionId, currentDirectory, path, status);
+    host.f(connectionId, user, path, status);
     }
     }
 
-    protected internal void NotifyOpenFile(string connectionId, string currentDirectory, string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) {
+    protected internal void NotifyOpenFile(string connectionId, string user, string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) {
     if (host != null) {
-    host.R(connectionId, currentDirectory, path, access, flags, attributes, handleId, status);
+    host.R(connectionId, user, path, access, flags, attributes, handleId, status);
     }
     }
 
-    protected internal void NotifyReadDirectory(string connectionId, string currentDirectory, string path, string handleId, int[] status) {
+    protected internal void NotifyClose(string connectionId, string user, string path, string handleId, int[] status) {
     if (host != null) {
-    host.v(connectionId, currentDirectory, path, handleId, status);
+    host.v(connectionId, user, path, handleId, status);
     }
     }
 
-    protected internal void NotifyReadFile(string connectionId, string currentDirectory, string handleId, long offset, int length, int[] status) {
+    protected internal void NotifyReadFile(string connectionId, string user, string handleId, long offset, int length, int[] status) {
     if (host != null) {
-    host.g(connectionId, currentDirectory, handleId, offset, length, status);
+    host.g(connectionId, user, handleId, offset, length, status);
     }
     }
 
-    protected internal void NotifyWriteFile(string connectionId, string currentDirectory, string handleId, long offset, int[] status) {
+    protected internal void NotifyWriteFile(string connectionId, string user, string handleId, long offset, int[] status) {
     if (host != null) {
-    host.f(connectionId, currentDirectory, handleId, offset, status);
+    host.f(connectionId, user, handleId, offset, status);
     }
     }
 
-    protected internal void NotifyRename(string connectionId, string currentDirectory, string path, string newPath, int flags, int[] status) {
+    protected internal void NotifyRename(string connectionId, string user, string path, string newPath, int flags, int[] status) {
     if (host != null) {
-    host.H(connectionId, currentDirectory, path, newPath, flags, status);
+    host.H(connectionId, user, path, newPath, flags, status);
     }
     }
 
-    protected internal void NotifyRemoveFile(string connectionId, string currentDirectory, string path, int[] status) {
+    protected internal void NotifyRemoveFile(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.c(connectionId, currentDirectory, path, status);
+    host.c(connectionId, user, path, status);
     }
     }
 

@@ -18,10 +18,10 @@ namespace App.Connections
 		protected internal string ConnectionId = null;
 		// The number of authentication attempts to allow
 		private int maxAuthAttempts = 3;
-		private int sequence = 0;
-		private string clientVersion = "";
+		private int gssapiMechanismIndex = 0;
+		private string servicePrincipal = "";
 		private string allowedAuthMethods = "";
-		private string pendingMessage = "";
+		private string authBanner = "";
 		
 		// constructor, sets beginning state info (i.e. socket)
 		internal SshServerConnection(object owner, Socket socket, string id) : base (owner, socket, id)
@@ -48,14 +48,14 @@ namespace App.Connections
 			return gy();
 		}
 		
-		public int GetSequence()
+		public int GetGssapiMechanismIndex()
 		{
-			return sequence;
+			return gssapiMechanismIndex;
 		}
 		
-		public void SetSequence(int value)
+		public void SetGssapiMechanismIndex(int value)
 		{
-			sequence = value;
+			gssapiMechanismIndex = value;
 		}
 		
 		/// <summary>
@@ -74,24 +74,24 @@ namespace App.Connections
 			allowedAuthMethods = value;
 		}
 		
-		public string GetClientVersion()
+		public string GetServicePrincipal()
 		{
-			return clientVersion;
+			return servicePrincipal;
 		}
 
-		public void SetClientVersion(string value)
+		public void SetServicePrincipal(string value)
 		{
-			clientVersion = value;
+			servicePrincipal = value;
 		}
 
-		public string GetPendingMessage()
+		public string GetAuthBanner()
 		{
-			return pendingMessage;
+			return authBanner;
 		}
 		
-		public void SetPendingMessage(string value)
+		public void SetAuthBanner(string value)
 		{
-			pendingMessage = value;
+			authBanner = value;
 		}
 		
 		/// <summary>
@@ -276,8 +276,7 @@ namespace App.Connections
 			}
 			catch (CryptographicException e)
 			{
-				string message = "Cannot set diffie-hellman group: "+SshException.p(e);
-				throw new SshException(1006, message);
+				throw new SshException(1006, "Cannot set diffie-hellman group: "+SshException.p(e));
 			}
 		}
 		protected internal void HandleDhKeyExchange(SftpPacket packet)
@@ -289,7 +288,7 @@ namespace App.Connections
 			hostKey = BP();
 			// 31 is the reply type for plain Diffie-Hellman; group exchange answers with 33
 			// instead, so the reply type changes in the try block below.
-			messageType = (byte)31;
+			messageType = 31;
 			lh(hostKey);
 			// The client's public value is read as a positive number (sign 1), so a leading high
 			// bit in its bytes is not taken as negative.
@@ -299,7 +298,7 @@ namespace App.Connections
 			try
 			{
 				if (KexUtil.U(yj))
-					messageType = (byte)33;
+					messageType = 33;
 				
 				reply = PacketTypeHelper.lo(messageType);
 				reply.Z(hostKey);
@@ -476,7 +475,7 @@ namespace App.Connections
 				if(!StringUtil.EqualsIgnoreCase(method, "none"))
 				{
 					string[] allowed = StringUtil.Split(methods[0], ",");
-					bool flag = false;
+					bool hasSignature = false;
 					// A method the server does not allow is refused without calling the handler,
 					// and success stays false.
 					if(!StringUtil.ContainsIgnoreCase(allowed, method))
@@ -489,12 +488,12 @@ namespace App.Connections
 						{
 							// For a password request this flag is read only to move past it; its
 							// value is never used.
-							flag = request.V();
+							hasSignature = request.V();
 							CheckCredentials(user, service, method, request.h(), success, partial, methods);
 						}
 						else if(StringUtil.EqualsIgnoreCase(method, "publickey"))
 						{
-							flag = request.V();
+							hasSignature = request.V();
 							string algorithm = request.h();
 							byte[] keyBlob = request.Y();
 							// The key is passed to the handler as text converted from the client's
@@ -507,7 +506,7 @@ namespace App.Connections
 								// When the client only asks whether a key is acceptable, the
 								// server answers and waits for the signed request, then reads it
 								// from the start.
-								if(!flag)
+								if(!hasSignature)
 								{
 									// Get the full client request to sign against.
 									SftpPacket keyOk = PacketTypeHelper.lo(60);
@@ -517,7 +516,7 @@ namespace App.Connections
 									user = request.h();
 									service = request.h();
 									method = request.h().ToLower();
-									flag = request.V();
+									hasSignature = request.V();
 									algorithm = request.h();
 									keyBlob = request.Y();
 									// The signed request may name another user or key, so it is
@@ -527,7 +526,7 @@ namespace App.Connections
 									CheckCredentials(user, service, method, publicKey, success, partial, methods);
 								}
 							
-								if(flag && success[0])
+								if(hasSignature && success[0])
 								{
 									HostKeyInfo key = new HostKeyInfo(10, keyBlob, "", "*");
 									SftpPacket signedData = new SftpPacket();
@@ -613,7 +612,7 @@ namespace App.Connections
 			bool[] partial,
 			string[] methods)
 		{
-			string mechanism = KexUtil.E(packet, this.GetSequence());
+			string mechanism = KexUtil.E(packet, this.GetGssapiMechanismIndex());
 			GssapiContext context = new GssapiContext();
 			context.SetMechanism(mechanism);
 			
@@ -637,7 +636,7 @@ namespace App.Connections
 			string principal;
 			if(context.IsKerberos())
 			{
-				principal = GetClientVersion();
+				principal = GetServicePrincipal();
 			}
 			else
 			{
@@ -711,14 +710,14 @@ namespace App.Connections
 		private void CheckCredentials(string user, string service, string method, string credential,
 			bool[] success, bool[] partial, string[] methods)
 		{
-			pendingMessage = "";
+			authBanner = "";
 			this.DelegateAuthentication(user, service, method, credential, success, partial, methods);
-			if(pendingMessage.Length > 0)
+			if(authBanner.Length > 0)
 			{
 				SftpPacket banner = PacketTypeHelper.lo(53);
-				banner.Z(StringUtil.GetUtf8Bytes(pendingMessage));
+				banner.Z(StringUtil.GetUtf8Bytes(authBanner));
 				banner.v("us-en");
-				pendingMessage = "";
+				authBanner = "";
 				lT(banner);
 			}
 		}
