@@ -211,9 +211,9 @@ namespace App.Connections.Tests {
       Assert.Equal(-1, start.q(UnixTime.H()));
       Assert.Equal(new DateTime(1970, 1, 1, 0, 1, 30, DateTimeKind.Utc).ToLocalTime().Ticks, DateUtil.f(90000));
       Hashtable table = new Hashtable();
-      SessionLock.c(table, "a", 1);
-      SessionLock.c(table, "b", 2);
-      IEnumerator keys = SessionLock.t(table);
+      SessionLock.Set(table, "a", 1);
+      SessionLock.Set(table, "b", 2);
+      IEnumerator keys = SessionLock.GetKeySnapshot(table);
       while (keys.MoveNext()) table.Remove(keys.Current);
       Assert.Empty(table);
     }

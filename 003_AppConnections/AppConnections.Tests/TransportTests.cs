@@ -47,7 +47,7 @@ namespace App.Connections.Tests {
       SessionCommand command = method == "password" ? Command(sink, sshd.Password, Accept)
         : method == "publickey" ? Command(sink, "", Accept, "SSHPrivateKeyFile=" + sshd.KeyFile) : Command(sink, "", Accept);
       command.ConnectAs("127.0.0.1", sshd.Port);
-      Assert.True(command.Cd());
+      Assert.True(command.IsConnected());
       Assert.Equal(method == "keyboard-interactive" ? 1 : 0, sink.Prompts);
       command.Execute("whoami");
       Assert.Equal(sshd.User + "\n", sink.Out.ToString());
@@ -72,7 +72,7 @@ namespace App.Connections.Tests {
       string ca = File.ReadAllText(sshd.CaKeyFile + ".pub").Trim();
       SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + ca);
       command.ConnectAs("127.0.0.1", sshd.Port);
-      Assert.True(command.Cd());
+      Assert.True(command.IsConnected());
       string other = File.ReadAllText(sshd.KeyFile + ".pub").Trim();
       command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + other);
       Assert.Equal(1030, Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port)).R());
@@ -101,7 +101,7 @@ namespace App.Connections.Tests {
       SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerHostKeyFingerPrint=00:11:22:33:44:55:66:77:88:99:aa:bb:cc:dd:ee:ff");
       ScpException e = Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port));
       Assert.Equal(1030, e.R());
-      Assert.False(command.Cd());
+      Assert.False(command.IsConnected());
     }
 
     [Fact]
@@ -119,7 +119,7 @@ namespace App.Connections.Tests {
       ScpException e = Assert.Throws<ScpException>(() => command.Execute("sleep 1; kill -9 $PPID; sleep 10"));
       Assert.Equal(1033, e.R());
       Assert.Contains("server disconnected before the process exited", e.m());
-      Assert.False(command.Cd());
+      Assert.False(command.IsConnected());
     }
   }
 }

@@ -9,7 +9,7 @@ namespace App.Connections {
 	/// </summary>
 	internal sealed class ClientConnection : ChannelBase, ICloneable {
 
-		private ConnectionHost _parent = null;
+		private ConnectionHost host = null;
 		protected internal string connectionId = null;
 
 		/// <summary>
@@ -17,12 +17,12 @@ namespace App.Connections {
 		/// instead, and every override passes connectionId so the host can tell connections apart.
 		/// </summary>
 		internal ClientConnection(ConnectionHost parent, Socket socket, object timeoutmanager, string connectionID) : base(null, socket, timeoutmanager) {
-			_parent = parent;
+			host = parent;
 			connectionId = connectionID;
         }
 
-		public void Forward(TransferStream config) {
-            this.x(config);
+		public void Forward(TransferStream source) {
+            this.SendStream(source);
 		}
 
 		public string GetConnectionId() {
@@ -30,27 +30,27 @@ namespace App.Connections {
 		}
 
 		public string GetLabel() {
-			return gy();
+			return GetRemoteAddress();
 		}
 
-		public override void SendError(int direction, string value) {
-			_parent.G((object)connectionId, direction, value);
+		public override void FireDisconnected(int code, string text) {
+			host.ReportDisconnected(connectionId, code, text);
 		}
 
 		public override void Disconnect() {
-			_parent.d((object)connectionId);
+			host.CloseConnection((object)connectionId);
 		}
 
-		public override void SendData(byte[] buffer, bool higher) {
-			_parent.r(connectionId, buffer, higher);
+		public override void FireDataIn(byte[] data, bool eol) {
+			host.ReportDataIn(connectionId, data, eol);
 		}
 
-		public override void SendText(int direction, string value) {
-			_parent.s(connectionId, direction, value);
+		public override void FireError(int code, string text) {
+			host.ReportError(connectionId, code, text);
 		}
 
-		public override void SendMessage(int direction, string value) {
-			_parent.l(connectionId, direction, value);
+		public override void FireConnected(int code, string text) {
+			host.ReportConnected(connectionId, code, text);
 		}
 
 		/// <summary>

@@ -38,9 +38,9 @@ namespace App.Connections {
 
     /// <summary>Stops listening and closes every connection.</summary>
     public void Stop() {
-      TcpListener l = listener;
+      TcpListener oldListener = listener;
       listener = null;
-      if (l != null) l.Stop();
+      if (oldListener != null) oldListener.Stop();
       foreach (string id in GetConnectionIds()) CloseConnection(id);
     }
 
@@ -57,15 +57,15 @@ namespace App.Connections {
     }
 
     private void AcceptLoop() {
-      TcpListener l = listener;
-      while (l != null && listener == l) {
+      TcpListener activeListener = listener;
+      while (activeListener != null && listener == activeListener) {
         Socket socket;
-        try { socket = l.AcceptSocket(); }
+        try { socket = activeListener.AcceptSocket(); }
         catch (Exception) { break; }
         string id = "" + Interlocked.Increment(ref lastId);
-        Thread t = new Thread(() => Serve(socket, id));
-        t.IsBackground = true;
-        t.Start();
+        Thread thread = new Thread(() => Serve(socket, id));
+        thread.IsBackground = true;
+        thread.Start();
       }
     }
 
@@ -77,7 +77,7 @@ namespace App.Connections {
         RunConnection(connection, id);
       }
       catch (Exception e) {
-        s(id, -1, ScpException.p(e));
+        ReportError(id, -1, ScpException.p(e));
         connections.Remove(id);
         try { socket.Close(); } catch (Exception) {}
       }
@@ -90,18 +90,18 @@ namespace App.Connections {
 
     /// <summary>Reports the connection and runs its event pump on the accepting thread until it closes.</summary>
     protected internal virtual void RunConnection(object connection, string id) {
-      l(id, 0, "Connected.");
+      ReportConnected(id, 0, "Connected.");
       Pump((ChannelBase)connection, id);
     }
 
     protected internal void Pump(ChannelBase connection, string id) {
       try {
-        while (connection.Cd()) connection.sH();
+        while (connection.IsConnected()) connection.DoEvents();
       }
       catch (Exception e) {
         ScpException error = e as ScpException ?? new ScpException(e);
         if (connection is PacketTypeHelper) ((PacketTypeHelper)connection).NotifyError(error.R(), error.m());
-        else s(id, error.R(), error.m());
+        else ReportError(id, error.R(), error.m());
         connection.Close();
       }
       connections.Remove(id);
@@ -109,25 +109,25 @@ namespace App.Connections {
 
     /// <summary>Closes one connection; the close is reported as its disconnection.</summary>
     public void CloseConnection(string connectionId) {
-      ChannelBase c = GetConnection(connectionId) as ChannelBase;
-      if (c != null) c.Close();
+      ChannelBase connection = GetConnection(connectionId) as ChannelBase;
+      if (connection != null) connection.Close();
     }
 
     // Called by the connections.
-    internal void G(object connectionId, int statusCode, string description) {
+    internal void ReportDisconnected(object connectionId, int statusCode, string description) {
       connections.Remove((string)connectionId);
       if (events != null) events.FireDisconnected((string)connectionId, statusCode, description);
     }
-    internal void d(object connectionId) {
+    internal void CloseConnection(object connectionId) {
       CloseConnection((string)connectionId);
     }
-    internal void r(string connectionId, byte[] text, bool eol) {
-      if (events != null) events.FireDataIn(connectionId, text, eol);
+    internal void ReportDataIn(string connectionId, byte[] data, bool eol) {
+      if (events != null) events.FireDataIn(connectionId, data, eol);
     }
-    internal void s(string connectionId, int errorCode, string description) {
+    internal void ReportError(string connectionId, int errorCode, string description) {
       if (events != null) events.FireError(connectionId, errorCode, description);
     }
-    internal void l(string connectionId, int statusCode, string description) {
+    internal void ReportConnected(string connectionId, int statusCode, string description) {
       if (events != null) events.FireConnected(connectionId, statusCode, description);
     }
   }

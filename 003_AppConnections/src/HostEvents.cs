@@ -7,7 +7,7 @@ namespace App.Connections {
   internal class HostEvents {
     // TCP host (ConnectionHost) and every connection of the SSH hosts.
     public virtual void FireConnected(string connectionId, int statusCode, string description) {}
-    public virtual void FireDataIn(string connectionId, byte[] text, bool eol) {}
+    public virtual void FireDataIn(string connectionId, byte[] data, bool eol) {}
     public virtual void FireDisconnected(string connectionId, int statusCode, string description) {}
     public virtual void FireError(string connectionId, int errorCode, string description) {}
     // SSH host (SshServerHost).

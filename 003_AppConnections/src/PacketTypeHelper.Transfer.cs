@@ -30,8 +30,8 @@ namespace App.Connections {
     /// above 0 also wait that many pump rounds for more.
     /// </summary>
     public void gS(int rounds) {
-      V();
-      for (int i = 0; i < rounds; i++) sH();
+      ProcessPendingInput();
+      for (int i = 0; i < rounds; i++) DoEvents();
     }
   }
 }

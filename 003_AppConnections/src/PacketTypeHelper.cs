@@ -76,8 +76,8 @@ namespace App.Connections {
     protected internal virtual void OnNewKeysReceived() {}
     protected internal virtual void PerformConnect() { Hs(); }
     protected internal virtual void PerformHandshake() { Hs(); }
-    protected internal virtual bool IsReady() { return Cd() && !abj; }
-    protected internal virtual bool CanOpenChannel() { return Cd() && !abj; }
+    protected internal virtual bool IsReady() { return IsConnected() && !abj; }
+    protected internal virtual bool CanOpenChannel() { return IsConnected() && !abj; }
 
     // ---- status and channel callbacks (client names, then server names) ----
     protected internal virtual void OnStatus(string message) {}
@@ -100,7 +100,7 @@ namespace App.Connections {
     protected internal virtual void ValidateChannelOpen(string channelId, string channelType, byte[] extraData, bool[] accept) {}
 
     /// <summary>A window adjust from the peer: adds the bytes to the channel's send window.</summary>
-    protected internal virtual void OnChannelDataReceived(SshChannel channel, int length) { channel.Hw((uint)length); }
+    protected internal virtual void OnChannelDataReceived(SshChannel channel, int length) { channel.AddRemoteWindow((uint)length); }
 
     private void Status(string text) { OnStatus(text); LogMessage(text); }
 
@@ -167,7 +167,7 @@ namespace App.Connections {
     public int BB() { return maxPacket; }
     public bool By() { return logPackets; }
     /// <summary>Channel keepalive requests are answered (with failure) while connected.</summary>
-    public bool BQ() { return Cd(); }
+    public bool BQ() { return IsConnected(); }
     public Hashtable Bu() { return yr; }
     /// <summary>Delayed compression is never negotiated (only "none" is offered).</summary>
     public void BW() { throw new ScpException(1034, "zlib@openssh.com compression is not supported."); }
@@ -279,18 +279,18 @@ namespace App.Connections {
     /// <summary>Version exchange and the first key exchange, up to state 4.</summary>
     private void Hs() {
       lp(ownVersion);
-      Wr(Encoding.ASCII.GetBytes(ownVersion + "\r\n"), 0, ownVersion.Length + 2);
+      WriteRaw(Encoding.ASCII.GetBytes(ownVersion + "\r\n"), 0, ownVersion.Length + 2);
       string peer;
       do {
         int at;
-        DateTime end = DateTime.Now.AddSeconds(id > 0 ? id : 3600);
-        while ((at = Ix(fo)) < 0) {
-          if (Rd(200) < 0) throw new ScpException(1001, "Connection closed during the version exchange.");
+        DateTime end = DateTime.Now.AddSeconds(Timeout > 0 ? Timeout : 3600);
+        while ((at = IndexOfInput(fo)) < 0) {
+          if (ReadInput(200) < 0) throw new ScpException(1001, "Connection closed during the version exchange.");
           if (DateTime.Now > end) throw new ScpException(301, "Timeout while waiting for the peer's version.");
         }
-        peer = Encoding.UTF8.GetString(Tk(at + 1)).TrimEnd('\r', '\n');
+        peer = Encoding.UTF8.GetString(TakeInput(at + 1)).TrimEnd('\r', '\n');
       } while (!peer.StartsWith("SSH-"));
-      I(false);
+      SetLineMode(false);
       if (!peer.StartsWith("SSH-2.0-") && !peer.StartsWith("SSH-1.99-")) throw new ScpException(1034, "Unsupported protocol version: " + peer + ".");
       Status("Remote host version: " + peer);
       OnConnectionStatus("RemoteVersion", 0, peer, "");
@@ -362,8 +362,8 @@ namespace App.Connections {
     /// <summary>Sends a packet (the bool marks key exchange packets, which may go while others wait).</summary>
     public void f(DataArgs m, bool kex) {
       if (!kex) {
-        while (abj && Cd()) {
-          if (k() == System.Threading.Thread.CurrentThread || k() == null) Dispatch(Rp());
+        while (abj && IsConnected()) {
+          if (GetPumpThread() == System.Threading.Thread.CurrentThread || GetPumpThread() == null) Dispatch(Rp());
           else lock (q) System.Threading.Monitor.Wait(q, 50);
         }
       }
@@ -381,8 +381,8 @@ namespace App.Connections {
         if (sendMac != null) mac = Mac(sendMac, sendSeq, packet, packet.Length);
         if (sendCipher != null) sendCipher.X(packet, 0, packet.Length);
         sendSeq++;
-        Wr(packet, 0, packet.Length);
-        if (mac != null) Wr(mac, 0, mac.Length);
+        WriteRaw(packet, 0, packet.Length);
+        if (mac != null) WriteRaw(mac, 0, mac.Length);
       }
       if (logPackets) Status("Sent packet type " + Vs(m) + ", " + (m.c - 5) + " bytes.");
     }
@@ -401,22 +401,22 @@ namespace App.Connections {
     private DataArgs Parse() {
       int block = recvCipher == null ? 8 : 16;
       if (firstBlock == null) {
-        if (Il < block) return null;
-        firstBlock = Tk(block);
+        if (InputLength < block) return null;
+        firstBlock = TakeInput(block);
         if (recvCipher != null) recvCipher.X(firstBlock, 0, block);
       }
       int length = CertificateEncoding.ReadInt32BigEndian(firstBlock, 0);
       if (length < 5 || length > 262144 + 1024) throw new ScpException(1105, "Invalid packet length " + length + ".");
       int macLength = recvMac == null ? 0 : recvMac.HashSize / 8;
       int rest = 4 + length - block;
-      if (Il < rest + macLength) return null;
+      if (InputLength < rest + macLength) return null;
       byte[] packet = new byte[4 + length];
       Buffer.BlockCopy(firstBlock, 0, packet, 0, block);
-      Buffer.BlockCopy(Tk(rest), 0, packet, block, rest);
+      Buffer.BlockCopy(TakeInput(rest), 0, packet, block, rest);
       if (recvCipher != null) recvCipher.X(packet, block, rest);
       firstBlock = null;
       if (recvMac != null) {
-        if (!CertificateEncoding.BytesEqual(Mac(recvMac, recvSeq, packet, packet.Length), Tk(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
+        if (!CertificateEncoding.BytesEqual(Mac(recvMac, recvSeq, packet, packet.Length), TakeInput(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
       }
       recvSeq++;
       DataArgs m = new DataArgs(packet, 5, length - 1 - packet[4]);
@@ -431,13 +431,13 @@ namespace App.Connections {
       while (true) {
         DataArgs m = Parse();
         if (m != null) return m;
-        if (Rd(200) < 0 || !Cd()) throw new ScpException(1001, "Encountered error while waiting for packet: server disconnected.");
-        DateTime from = Lt > start ? Lt : start;
-        if (id > 0 && (DateTime.Now - from).TotalSeconds > id) throw new ScpException(301, "Timeout while waiting for packet.");
+        if (ReadInput(200) < 0 || !IsConnected()) throw new ScpException(1001, "Encountered error while waiting for packet: server disconnected.");
+        DateTime from = TimeoutStart > start ? TimeoutStart : start;
+        if (Timeout > 0 && (DateTime.Now - from).TotalSeconds > Timeout) throw new ScpException(301, "Timeout while waiting for packet.");
       }
     }
 
-    internal override bool Dp() {
+    internal override bool DispatchInput() {
       DataArgs m = Parse();
       if (m == null) return false;
       Dispatch(m);
@@ -454,7 +454,7 @@ namespace App.Connections {
         }
       }
       catch (ScpException e) {
-        if (e.R() == 1030 || e.R() == 1031 || e.R() == 1034 || e.R() == 1105 || e.R() == 13003) A(false);
+        if (e.R() == 1030 || e.R() == 1031 || e.R() == 1034 || e.R() == 1105 || e.R() == 13003) SetConnectionState(false);
         throw;
       }
     }
@@ -492,12 +492,12 @@ namespace App.Connections {
         f(d, true);
       }
       catch (ScpException) {}
-      Dn(reason, description);
+      CloseSocket(reason, description);
     }
 
-    public override void A(bool up) {
-      if (!up && Cd() && yw == 4) s(11, "Disconnected by application.");
-      base.A(up);
+    public override void SetConnectionState(bool up) {
+      if (!up && IsConnected() && yw == 4) s(11, "Disconnected by application.");
+      base.SetConnectionState(up);
       if (!up) Rs();
     }
 
@@ -512,24 +512,24 @@ namespace App.Connections {
       yr.Clear();
     }
 
-    internal override void Gone(int code, string text) {
-      base.Gone(code, text);
+    internal override void RaiseDisconnectedEvents(int code, string text) {
+      base.RaiseDisconnectedEvents(code, text);
       SendDisconnect(code, text);
     }
 
-    internal override void Er(int code, string text) {
-      base.Er(code, text);
+    internal override void RaiseErrorEvents(int code, string text) {
+      base.RaiseErrorEvents(code, text);
       NotifyError(code, text);
     }
 
     /// <summary>Closes the connection and clears its state.</summary>
     public void BI() {
-      A(false);
+      SetConnectionState(false);
       Ck();
     }
 
     /// <summary>Closes the connection.</summary>
-    public void gB() { A(false); }
+    public void gB() { SetConnectionState(false); }
 
     // ---- messages ----
     protected internal virtual bool HandleMessage(DataArgs m) {
@@ -539,7 +539,7 @@ namespace App.Connections {
           int reason = m.n();
           string text = m.h();
           Status("Disconnect from peer: " + text);
-          Dn(reason, text);
+          CloseSocket(reason, text);
           return true;
         }
         case 2: case 4: case 7: return true;
@@ -550,7 +550,7 @@ namespace App.Connections {
           OnNewKeysReceived();
           yw = 4;
           abj = false;
-          w();
+          WakeWaiters();
           return true;
         case 80: {
           m.h();
@@ -561,10 +561,10 @@ namespace App.Connections {
         case 90: HandleChannelOpen(m); return true;
       }
       if (Vs(m) < 91 || Vs(m) > 100) return false;
-      c = ChannelRegistry.K(yr, "" + m.n());
+      c = ChannelRegistry.Get(yr, "" + m.n());
       if (c == null) return true;
       switch (Vs(m)) {
-        case 91: c.h(m.n(), (uint)m.n(), m.n()); return true;
+        case 91: c.SetRemoteParameters(m.n(), (uint)m.n(), m.n()); return true;
         case 93: OnChannelDataReceived(c, m.n()); return true;
         case 94: {
           int at = m.e;
@@ -587,7 +587,7 @@ namespace App.Connections {
         case 97:
           c.Closed = true;
           VV(c);
-          yr.Remove("" + c.O());
+          yr.Remove("" + c.GetLocalNumber());
           OnChannelClosed(c);
           NotifyChannelClosed(c);
           return true;
@@ -601,7 +601,7 @@ namespace App.Connections {
           HandleChannelRequest(c, type, m, reply);
           if (wantReply && !c.CloseSent) {
             DataArgs r = lo(reply[0] ? 99 : 100);
-            r.G(c.n());
+            r.G(c.GetRemoteNumber());
             lT(r);
           }
           m.e = at;
@@ -616,12 +616,12 @@ namespace App.Connections {
 
     /// <summary>Counts received channel data against the local window and tops it up at half.</summary>
     private void Ad(SshChannel c, int length) {
-      c.Gw(-length);
-      if (c.G() < BT() / 2 && !c.CloseSent) {
-        int add = BT() - c.G();
-        c.Gw(add);
+      c.AddLocalWindow(-length);
+      if (c.GetLocalWindow() < BT() / 2 && !c.CloseSent) {
+        int add = BT() - c.GetLocalWindow();
+        c.AddLocalWindow(add);
         DataArgs a = lo(93);
-        a.G(c.n());
+        a.G(c.GetRemoteNumber());
         a.G(add);
         lT(a);
       }
@@ -645,12 +645,12 @@ namespace App.Connections {
         return;
       }
       SshChannel c = CreateChannel(type);
-      c.h(sender, peerWindow, peerMax);
+      c.SetRemoteParameters(sender, peerWindow, peerMax);
       DataArgs ok = lo(91);
       ok.G(sender);
-      ok.G(c.O());
-      ok.G(c.G());
-      ok.G(c.p());
+      ok.G(c.GetLocalNumber());
+      ok.G(c.GetLocalWindow());
+      ok.G(c.GetLocalMaxPacket());
       lT(ok);
       OnChannelOpened(c);
     }
@@ -662,30 +662,30 @@ namespace App.Connections {
       while (yr.ContainsKey("" + number)) number++;
       ys = number + 1;
       SshChannel c = new SshChannel(this, channelType, "" + number);
-      c.U(number, BT(), BB());
-      ChannelRegistry.c(yr, "" + number, c);
+      c.SetLocalParameters(number, BT(), BB());
+      ChannelRegistry.Set(yr, "" + number, c);
       return c;
     }
 
     /// <summary>Opens a channel of the given type and waits for the peer's answer.</summary>
     public SshChannel vi(string channelType, byte[] extra) {
       SshChannel c = CreateChannel(channelType);
-      Status("Opening \"" + channelType + "\" channel [" + c.O() + "].");
+      Status("Opening \"" + channelType + "\" channel [" + c.GetLocalNumber() + "].");
       DataArgs o = lo(90);
       o.v(channelType);
-      o.G(c.O());
-      o.G(c.G());
-      o.G(c.p());
+      o.G(c.GetLocalNumber());
+      o.G(c.GetLocalWindow());
+      o.G(c.GetLocalMaxPacket());
       if (extra != null) o.t(extra);
       DataArgs r = vv(o, new byte[] { 91, 92 });
       if (Vs(r) == 92) {
-        yr.Remove("" + c.O());
+        yr.Remove("" + c.GetLocalNumber());
         r.n();
         int reason = r.n();
         throw new ScpException(1033, "Could not open channel (" + reason + "): " + r.h());
       }
       r.n();
-      c.h(r.n(), (uint)r.n(), r.n());
+      c.SetRemoteParameters(r.n(), (uint)r.n(), r.n());
       OnChannelOpened(c);
       return c;
     }
@@ -702,7 +702,7 @@ namespace App.Connections {
 
     /// <summary>The channel with the given local number.</summary>
     public SshChannel VW(string number) {
-      SshChannel c = ChannelRegistry.K(yr, number);
+      SshChannel c = ChannelRegistry.Get(yr, number);
       if (c == null) throw new ScpException(1033, "No such channel: " + number + ".");
       return c;
     }
@@ -713,16 +713,16 @@ namespace App.Connections {
     /// <summary>Sends channel data within the peer's window and packet size, waiting for window when needed.</summary>
     protected internal virtual void SendChannelData(SshChannel c, byte[] data, int offset, int length) {
       while (length > 0) {
-        while (c.H() <= 0) {
-          if (c.Closed || !Cd()) throw new ScpException(1001, "Channel closed while sending.");
+        while (c.GetRemoteWindow() <= 0) {
+          if (c.Closed || !IsConnected()) throw new ScpException(1001, "Channel closed while sending.");
           Dispatch(Rp());
         }
-        int chunk = (int)Math.Min(Math.Min(length, c.H()), Math.Max(c.I() - 64, 1));
+        int chunk = (int)Math.Min(Math.Min(length, c.GetRemoteWindow()), Math.Max(c.GetRemoteMaxPacket() - 64, 1));
         DataArgs d = lo(94);
-        d.G(c.n());
+        d.G(c.GetRemoteNumber());
         d.n(data, offset, chunk);
         lT(d);
-        c.R(chunk);
+        c.UseRemoteWindow(chunk);
         offset += chunk;
         length -= chunk;
       }
@@ -733,16 +733,16 @@ namespace App.Connections {
       if (c.EofSent || c.CloseSent) return;
       c.EofSent = true;
       DataArgs e = lo(96);
-      e.G(c.n());
+      e.G(c.GetRemoteNumber());
       lT(e);
     }
 
     /// <summary>Sends CLOSE on a channel once.</summary>
     public void VV(SshChannel c) {
-      if (c.CloseSent || !Cd()) return;
+      if (c.CloseSent || !IsConnected()) return;
       c.CloseSent = true;
       DataArgs e = lo(97);
-      e.G(c.n());
+      e.G(c.GetRemoteNumber());
       lT(e);
     }
   }

@@ -7,8 +7,8 @@ namespace App.Connections {
       if (owner is TransferEvents) {
         events = (TransferEvents)owner;
       }
-      Y(true);
-      ((IProtocolChannel)this).v(true);
+      SetBlocking(true);
+      ((IProtocolChannel)this).SetThrowErrors(true);
       Y("UTF-8");
       // Both sizes match the 262144-byte spacing of yields in SendFileData.
       EI(262144);
@@ -136,10 +136,10 @@ namespace App.Connections {
       lock (((SessionState)this).q) {
         if (interrupted) return;
         interrupted = true;
-        if (((IProtocolChannel)this).k() == SessionLock.j()) return;
-        SessionLock.k(((SessionState)this).q);
+        if (((IProtocolChannel)this).GetPumpThread() == SessionLock.GetCurrentThread()) return;
+        SessionLock.PulseAll(((SessionState)this).q);
       }
-      while (IsTransferring()) sH();
+      while (IsTransferring()) DoEvents();
     }
 
     private bool IsTransferring() {
@@ -161,7 +161,7 @@ namespace App.Connections {
     /// step, 100 gives five, and values below 20 give none.
     /// </summary>
     private void WaitResponseWindow() {
-      for (int i = 0; i < (serverResponseWindow / 20); i++) sH();
+      for (int i = 0; i < (serverResponseWindow / 20); i++) DoEvents();
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ namespace App.Connections {
           case 2:
             break;
           default:
-            if (!Cd()) {
+            if (!IsConnected()) {
               RunAction(1);
             }
             break;
@@ -210,13 +210,13 @@ namespace App.Connections {
         }
       }
       catch (ScpException e) {
-        l(e);
+        ReportError(e);
       }
       finally {
-        ((ChannelBase)this).w();
+        ((ChannelBase)this).WakeWaiters();
         lock (((SessionState)this).q) {
           action = previous;
-          V();
+          ProcessPendingInput();
         }
       }
     }
@@ -341,28 +341,28 @@ namespace App.Connections {
       try {
         long start_point = 0;
         WaitResponseWindow();
-        ((IProtocolChannel)this).p(0);
+        ((IProtocolChannel)this).RestartTimeout(0);
         // The loop stops after size bytes, even if the source holds more, or when the source
         // reports a negative count.
         while (start_point < size) {
-          if (!Cd()) {
+          if (!IsConnected()) {
             string msg = "Encountered error while waiting for packet: server disconnected.";
             throw new ScpException(1001, msg);
           }
           CheckPendingResponse();
           CheckInterrupted();
-          V();
+          ProcessPendingInput();
           byte[] chunk_buffer = new byte[1024];
           int qty_read = source.S(chunk_buffer, 0, chunk_buffer.Length);
           if (qty_read < 0) {
             break;
           }
           u(channel, chunk_buffer, 0, qty_read);
-          ((IProtocolChannel)this).p(0);
+          ((IProtocolChannel)this).RestartTimeout(0);
           start_point += qty_read;
           // With 1024-byte reads, this yields once every 256 chunks (256 KiB), matching the 262144
           // set in the constructor.
-          if (0 == start_point % 262144) sH();
+          if (0 == start_point % 262144) DoEvents();
 
           byte[] data = (CertificateEncoding.CopyBytes(chunk_buffer, 0, qty_read));
           int percent_done = (0 == size)
@@ -639,8 +639,8 @@ namespace App.Connections {
                   // Data arrives through OnChannelData. The loop exits when the file is complete,
                   // a stored error appears, or the server disconnects.
                   while (receiving && (((SessionState)this).p == null)) {
-                    sH();
-                    if (!Cd()) {
+                    DoEvents();
+                    if (!IsConnected()) {
                       string msg = "Encountered error while waiting for packet: server disconnected.";
                       throw new ScpException(1001, msg);
                     }
@@ -681,7 +681,7 @@ namespace App.Connections {
                 throw ((SessionState)this).p;
               }
             }
-          } while (Cd() && channelOpen);
+          } while (IsConnected() && channelOpen);
           // A caller-supplied stream is only closed when kr is set.
           if ((downloadStream != null) && (kr)) {
             try {
@@ -733,7 +733,7 @@ namespace App.Connections {
       string result = "";
       while (channelOpen || nonBlocking) {
         lock (((SessionState)this).q) {
-          sH();
+          DoEvents();
           if (responseBuffer.l() > 0) {
             int msg_index = -1;
             if (0 == responseBuffer.E(0)) {
@@ -762,7 +762,7 @@ namespace App.Connections {
           }
         }
         if (nonBlocking) return result;
-        if (!Cd()) {
+        if (!IsConnected()) {
           string msg = "Encountered error while waiting for packet: server disconnected.";
           throw new ScpException(1001, msg);
         }

@@ -25,7 +25,7 @@ namespace App.Connections {
     protected internal new ScpException p;
     private string encoding = "UTF-8";
 
-    public SessionState(object owner, Socket socket, object state) : base(owner, socket, state) { q = Lq; }
+    public SessionState(object owner, Socket socket, object state) : base(owner, socket, state) { q = WaitLock; }
 
     /// <summary>The text encoding of names and paths.</summary>
     protected internal string b() { return encoding; }

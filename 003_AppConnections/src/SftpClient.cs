@@ -105,8 +105,8 @@ namespace App.Connections {
       }
 
       lengthBuffer = new byte[4];
-      Y(true);
-      ((IProtocolChannel)this).v(true);
+      SetBlocking(true);
+      ((IProtocolChannel)this).SetThrowErrors(true);
       SetFileBufferSize(32768);
       Y("UTF-8");
       this.EI(262144);
@@ -696,7 +696,7 @@ namespace App.Connections {
     /// down. When idle, the session is torn down at once.
     /// </summary>
     internal override void Abort() {
-      if (!Cd()) {
+      if (!IsConnected()) {
         return;
       }
 
@@ -710,14 +710,14 @@ namespace App.Connections {
         }
 
         interrupted = true;
-        SessionLock.k(((SessionState)this).q);
+        SessionLock.PulseAll(((SessionState)this).q);
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
 
       if (idle) {
         base.Abort();
-        this.c(false, false);
+        this.SetConnected(false, false);
       }
     }
 
@@ -757,7 +757,7 @@ namespace App.Connections {
           default:
             // Actions 1, 2 and 11 skip the automatic connect. Connect is what performs it, and
             // change-directory must work offline, where it only combines paths.
-            if (!Cd()) {
+            if (!IsConnected()) {
               QueueAction(1);
             }
 
@@ -956,7 +956,7 @@ namespace App.Connections {
 
             // Canonicalizing only happens while connected. When offline, the combined path is
             // stored unresolved.
-            if (Cd() && resolveRemotePath) {
+            if (IsConnected() && resolveRemotePath) {
               path = ResolvePath(path);
             }
 
@@ -991,7 +991,7 @@ namespace App.Connections {
             } finally {
               // The handle is closed even if setting the attributes fails. This is skipped when
               // the connection has dropped.
-              if (NegotiatedVersion >= 4 && Cd() && openFile != null) {
+              if (NegotiatedVersion >= 4 && IsConnected() && openFile != null) {
                 CloseRemoteFile(openFile.k());
               }
             }
@@ -1010,9 +1010,9 @@ namespace App.Connections {
 
         }
       } catch (ScpException e) {
-        this.l(e);
+        this.ReportError(e);
       } finally {
-        ((ChannelBase)this).w();
+        ((ChannelBase)this).WakeWaiters();
         System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
         try {
           // After connecting, targetPath is kept. After any other action it is cleared, so a later
@@ -1024,7 +1024,7 @@ namespace App.Connections {
           // The previous action is restored, not set to 0. Nested actions such as
           // connect-before-download return control to the outer action.
           this.currentAction = previousAction;
-          V();
+          ProcessPendingInput();
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1082,7 +1082,7 @@ namespace App.Connections {
         System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
         try {
           this.waiting = false;
-          SessionLock.k(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).q);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1109,12 +1109,12 @@ namespace App.Connections {
         // Only one thread writes to the channel at a time. A packet's bytes are never interleaved
         // with another's.
         while (sending) {
-          sH();
+          DoEvents();
         }
 
         if (!sending) {
           while (!IsReady()) {
-            sH();
+            DoEvents();
           }
         }
 
@@ -1133,13 +1133,13 @@ namespace App.Connections {
           packet.T(5, requestId = requestId + 1);
         }
 
-        sftpChannel.j(packet.E(), 0, packet.W());
+        sftpChannel.SendData(packet.E(), 0, packet.W());
       } finally {
         this.LogPacket(packet, true);
         System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
         try {
           sending = false;
-          SessionLock.k(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).q);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1154,15 +1154,15 @@ namespace App.Connections {
         this.waiting = true;
         try {
           while (receivedPackets.R() == 0) {
-            sH();
-            if (!Cd()) {
+            DoEvents();
+            if (!IsConnected()) {
               message = "Encountered error while waiting for packet: server disconnected.";
               throw new ScpException(1001, message);
             }
           }
         } finally {
           this.waiting = false;
-          SessionLock.k(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).q);
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -1235,8 +1235,8 @@ namespace App.Connections {
 
       // This waits until the channel reports a positive value for H() before the packet is handed
       // back.
-      while (sftpChannel.H() <= 0L) {
-        sH();
+      while (sftpChannel.GetRemoteWindow() <= 0L) {
+        DoEvents();
       }
 
       this.LogPacket(response, false);
@@ -1244,7 +1244,7 @@ namespace App.Connections {
     }
 
     private void CloseHandle(byte[] handle) {
-      if (!Cd()) {
+      if (!IsConnected()) {
         return;
       }
 
@@ -1461,7 +1461,7 @@ namespace App.Connections {
         // Queued entries come in pairs: remote path, then local path. They are only started while
         // fewer than simultaneousTransferLimit transfers are active.
         while (pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
-          if (!Cd()) {
+          if (!IsConnected()) {
             throw new ScpException(32000, "Connection closed unexpectedly.");
           }
 
@@ -1576,7 +1576,7 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      if (!Cd()) {
+      if (!IsConnected()) {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
@@ -1593,7 +1593,7 @@ namespace App.Connections {
               }
 
               while (!interrupted && pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
-                if (!Cd()) {
+                if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
@@ -1619,7 +1619,7 @@ namespace App.Connections {
             }
 
             for (int index = 0; index < transfers.R(); index++) {
-              if (!Cd()) {
+              if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
@@ -1711,7 +1711,7 @@ namespace App.Connections {
                 transfer.S.t(7);
               }
 
-              sH();
+              DoEvents();
               ScpException error = null;
               try {
                 if (receivedPackets.R() > 0) {
@@ -1882,7 +1882,7 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      if (!Cd()) {
+      if (!IsConnected()) {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
@@ -1893,12 +1893,12 @@ namespace App.Connections {
           while (true) {
             bool completed = false;
             for (int index = 0; index < transfers.R(); index++) {
-              if (!Cd()) {
+              if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
-              V();
+              ProcessPendingInput();
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
               if (transfer.U()) {
                 completed = true;
@@ -2078,7 +2078,7 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      if (!Cd()) {
+      if (!IsConnected()) {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
@@ -2096,7 +2096,7 @@ namespace App.Connections {
               }
 
               while (!interrupted && pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
-                if (!Cd()) {
+                if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
@@ -2143,7 +2143,7 @@ namespace App.Connections {
             }
 
             for (int index = 0; index < transfers.R(); index++) {
-              if (!Cd()) {
+              if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
@@ -2313,7 +2313,7 @@ namespace App.Connections {
                 transfer.S.t(9);
               }
 
-              sH();
+              DoEvents();
               try {
                 if (receivedPackets.R() > 0) {
                   int responseId = requestId;
@@ -2538,7 +2538,7 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      if (!Cd()) {
+      if (!IsConnected()) {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
@@ -2549,12 +2549,12 @@ namespace App.Connections {
           while (true) {
             bool completed = false;
             for (int index = 0; index < transfers.R(); index++) {
-              if (!Cd()) {
+              if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
-              V();
+              ProcessPendingInput();
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
               if (transfer.U()) {
                 completed = true;
@@ -2751,7 +2751,7 @@ namespace App.Connections {
         try {
           // This waits on the lock with a zero timeout, giving other threads a chance to set the
           // interrupt flag before it is checked.
-          SessionLock.B(((SessionState)this).q, 0);
+          SessionLock.Wait(((SessionState)this).q, 0);
           if (interrupted) {
             throw new ScpException(301, "Interrupted.");
           }
@@ -2791,7 +2791,7 @@ namespace App.Connections {
     }
 
     public bool CheckFileExists(string path) {
-      if (!Cd()) {
+      if (!IsConnected()) {
         return false;
       } else {
         if (!path.StartsWith(GetPathSeparator())) {
@@ -3002,7 +3002,7 @@ namespace App.Connections {
           receivedPackets.L((object) packet);
           lengthBytesRead = 0;
           readState = 0;
-          SessionLock.k(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).q);
         }
       }
     }
@@ -3015,7 +3015,7 @@ namespace App.Connections {
 
     protected internal override void OnChannelClosed(SshChannel closedChannel) {
       base.OnChannelClosed(closedChannel);
-      this.c(false, false);
+      this.SetConnected(false, false);
     }
 
     public void AddDirectoryEntry(DirectoryEntry entry) {

@@ -190,10 +190,10 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = q);
     try {
     while (sending) {
-    sH();
+    DoEvents();
     }
     while (!CanOpenChannel()) {
-    sH();
+    DoEvents();
     }
     sending = true;
     }
@@ -209,7 +209,7 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = q);
     try {
     sending = false;
-    SessionLock.k(q);
+    SessionLock.PulseAll(q);
     }
     finally {
     Monitor.Exit(local);
@@ -221,7 +221,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (!(SftpChannelId == null ? false : !(SftpChannelId.Length == 0))) {
     return null;
     }
-    return host.iM(SftpChannelId);
+    return host.FindChannel(SftpChannelId);
     }
 
     protected internal byte ReadPacketType(DataArgs packet) {
@@ -445,7 +445,7 @@ internal sealed class SftpSession : SshServerConnection  {
     finally {
     Monitor.Exit(local);
     }
-    sH();
+    DoEvents();
     }
     lastErrorMessage = "";
     try {
@@ -555,7 +555,7 @@ internal sealed class SftpSession : SshServerConnection  {
     packet.G(negotiatedVersion);
     if (!(host == null ? true : !(negotiatedVersion > 3))) {
         packet.v("newline");
-        packet.v(host.n());
+        packet.v(host.GetNewline());
     }
     SendPacket(packet);
     }
@@ -771,14 +771,14 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal override void NotifyChannelClosed(SshChannel channel) {
-    if (CertificateEncoding.EqualsIgnoreCase(SftpChannelId, channel.E())) {
+    if (CertificateEncoding.EqualsIgnoreCase(SftpChannelId, channel.GetId())) {
     SftpChannelId = "";
     }
     base.NotifyChannelClosed(channel);
     }
 
     protected internal override void SendChannelRequest(SshChannel channel, DataArgs packet) {
-    if (!SftpChannelId.Equals(channel.E())) {
+    if (!SftpChannelId.Equals(channel.GetId())) {
     base.SendChannelRequest(channel, packet);
     } else ProcessReceivedBytes(packet.Y());
     }
@@ -835,7 +835,7 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = q);
     try {
     fileHandle.v(NextHandleId());
-    SessionLock.c(handles, fileHandle.L(), fileHandle);
+    SessionLock.Set(handles, fileHandle.L(), fileHandle);
     }
     finally {
     Monitor.Exit(local);
@@ -847,7 +847,7 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = q);
     try {
     fileHandle.v(id);
-    SessionLock.c(handles, fileHandle.L(), fileHandle);
+    SessionLock.Set(handles, fileHandle.L(), fileHandle);
     }
     finally {
     Monitor.Exit(local);
@@ -855,7 +855,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal SftpFileHandle FindHandle(string id) {
-    return (SftpFileHandle) SessionLock.K(handles, id);
+    return (SftpFileHandle) SessionLock.Get(handles, id);
     }
 
     private void RemoveHandle(SftpFileHandle fileHandle) {
@@ -866,10 +866,10 @@ internal sealed class SftpSession : SshServerConnection  {
     object local;
     Monitor.Enter(local = q);
     try {
-    IEnumerator keys = SessionLock.t(handles);
+    IEnumerator keys = SessionLock.GetKeySnapshot(handles);
     while (keys.MoveNext()) {
     string id = (string) keys.Current;
-    SftpFileHandle fileHandle = (SftpFileHandle) SessionLock.K(handles, id);
+    SftpFileHandle fileHandle = (SftpFileHandle) SessionLock.Get(handles, id);
     try {
     fileHandle.t();
     }
@@ -905,7 +905,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     public void ReportException(ScpException error) {
     if (host != null) {
-    host.a(base.GetConnectionId(), error.R(), error.m());
+    host.ReportSessionError(base.GetConnectionId(), error.R(), error.m());
     }
     }
 
@@ -917,7 +917,7 @@ internal sealed class SftpSession : SshServerConnection  {
     protected internal override void DelegateAuthentication(string user, string service, string authMethod, string credential, bool[] accepted, bool[] partial, string[] methods) {
     string[] rootPath = new string[] { "" };
     if (host != null) {
-    host.C(base.GetConnectionId(), user, service, authMethod, credential, accepted, partial, methods, rootPath);
+    host.ReportUserAuthRequest(base.GetConnectionId(), user, service, authMethod, credential, accepted, partial, methods, rootPath);
     }
     if (accepted[0]) {
     SetRemoteRoot(rootPath[0]);
@@ -1300,73 +1300,73 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void NotifyRealPath(string connectionId, string user, string path, int control, string[] result, int[] status) {
     if (host != null) {
-    host.X(connectionId, user, path, control, result, status);
+    host.ReportRealPath(connectionId, user, path, control, result, status);
     }
     }
 
     protected internal void NotifyReadAttributes(string connectionId, string user, string path, int flags, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.s(connectionId, user, path, flags, attributes, status);
+    host.ReportStat(connectionId, user, path, flags, attributes, status);
     }
     }
 
     protected internal void NotifySetAttributes(string connectionId, string user, string path, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.c(connectionId, user, path, attributes, status);
+    host.ReportSetStat(connectionId, user, path, attributes, status);
     }
     }
 
     protected internal void NotifyCreateDirectory(string connectionId, string user, string path, FileAttributes attributes, int[] status) {
     if (host != null) {
-    host.d(connectionId, user, path, attributes, status);
+    host.ReportMakeDirectory(connectionId, user, path, attributes, status);
     }
     }
 
     protected internal void NotifyDeleteDirectory(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.G(connectionId, user, path, status);
+    host.ReportRemoveDirectory(connectionId, user, path, status);
     }
     }
 
     protected internal void NotifyListDirectory(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.f(connectionId, user, path, status);
+    host.ReportOpenDirectory(connectionId, user, path, status);
     }
     }
 
     protected internal void NotifyOpenFile(string connectionId, string user, string path, int access, int flags, FileAttributes attributes, string[] handleId, int[] status) {
     if (host != null) {
-    host.R(connectionId, user, path, access, flags, attributes, handleId, status);
+    host.ReportOpen(connectionId, user, path, access, flags, attributes, handleId, status);
     }
     }
 
     protected internal void NotifyClose(string connectionId, string user, string path, string handleId, int[] status) {
     if (host != null) {
-    host.v(connectionId, user, path, handleId, status);
+    host.ReportClose(connectionId, user, path, handleId, status);
     }
     }
 
     protected internal void NotifyReadFile(string connectionId, string user, string handleId, long offset, int length, int[] status) {
     if (host != null) {
-    host.g(connectionId, user, handleId, offset, length, status);
+    host.ReportRead(connectionId, user, handleId, offset, length, status);
     }
     }
 
     protected internal void NotifyWriteFile(string connectionId, string user, string handleId, long offset, int[] status) {
     if (host != null) {
-    host.f(connectionId, user, handleId, offset, status);
+    host.ReportWrite(connectionId, user, handleId, offset, status);
     }
     }
 
     protected internal void NotifyRename(string connectionId, string user, string path, string newPath, int flags, int[] status) {
     if (host != null) {
-    host.H(connectionId, user, path, newPath, flags, status);
+    host.ReportRename(connectionId, user, path, newPath, flags, status);
     }
     }
 
     protected internal void NotifyRemoveFile(string connectionId, string user, string path, int[] status) {
     if (host != null) {
-    host.c(connectionId, user, path, status);
+    host.ReportRemove(connectionId, user, path, status);
     }
     }
 

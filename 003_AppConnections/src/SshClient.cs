@@ -256,7 +256,7 @@ namespace App.Connections
         string attrs = prop.s();
         string[] attrsa = CertificateEncoding.Split(attrs, ",");
         if(attrsa.Length == 4)  {
-          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), j(attrsa[3], "true") == 0);
+          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), CompareIgnoreCase(attrsa[3], "true") == 0);
         }
       }
       else if (prop.w("SignedSSHCert")) {
@@ -279,12 +279,12 @@ namespace App.Connections
     public void ConnectAs(string host, int port) {
       lock(((SessionState)this).q) {
         try {
-          this.k(host);
-          this.n(port);
+          this.SetHost(host);
+          this.SetPort(port);
           this.ChangeConnection(true);
         }
         finally {
-          ((PacketTypeHelper)this).w();
+          ((PacketTypeHelper)this).WakeWaiters();
         }
       }
     }
@@ -292,7 +292,7 @@ namespace App.Connections
     public void ChangeConnection(bool newValue) {
       lock(((SessionState)this).q) {
         if (newValue) {
-          if (Cd()) {
+          if (IsConnected()) {
             String exceptionMessage = "Already connected. If you want to reconnect, close the current connection first.";
             throw new ScpException(104, exceptionMessage);
           }
@@ -301,7 +301,7 @@ namespace App.Connections
             this.PerformConnect();
           }
           catch (System.Exception _ex) {
-            this.A(false);
+            this.SetConnectionState(false);
             if (_ex is ScpException) {
               throw new ScpException(_ex);
             }
@@ -309,9 +309,9 @@ namespace App.Connections
             throw new ScpException(_ex, 1036, exceptionMessage);
           }
         }
-        else if (Cd()) {
+        else if (IsConnected()) {
           yr.Clear();
-          this.A(false);
+          this.SetConnectionState(false);
         }
       } // lock
     }
@@ -319,12 +319,12 @@ namespace App.Connections
     protected internal override void PerformConnect() {
       this.Ck();
       this.serverHostKey = null;
-      this.d(SessionState.fo);
-      base.I(true);
-      this.c(true, true);
+      this.SetLineTerminator(SessionState.fo);
+      base.SetLineMode(true);
+      this.SetConnected(true, true);
       base.PerformConnect();
       this.AuthenticateUser("ssh-connection");
-      ((PacketTypeHelper)this).w();
+      ((PacketTypeHelper)this).WakeWaiters();
     }
 
     public void Disconnect() {
@@ -339,12 +339,12 @@ namespace App.Connections
 
     public string FormatValue(string shell) {
       SshChannel c = vi(shell, null);
-      return "" + c.O();
+      return "" + c.GetLocalNumber();
     }
 
     public string FormatValueWith(string command, int pty, string term, int dpyWindow) {
       SshChannel c = f(command, pty, term, dpyWindow);
-      return "" + c.O();
+      return "" + c.GetLocalNumber();
     }
 
     public void OpenTerminal(string host, string term, int row, int col, bool pixel, string modes) {
@@ -356,7 +356,7 @@ namespace App.Connections
     }
 
     protected internal override void UseDefaultPort() {
-      this.G(22);
+      this.SetDefaultPort(22);
     }
 
     protected internal override string ChooseAlgorithms(string[] serverVersions, string[] clientVersions) {
@@ -453,9 +453,9 @@ namespace App.Connections
       bool bAllowRejectedSignature = false;
       if(CertificateEncoding.EqualsIgnoreCase(B, "ssh-rsa-cert-v01@openssh.com")) {
         Hashtable cva = ParseSignedHostKey(rhb);
-        hostKey = (byte[])SessionLock.K(cva, "HostKey");
-        caKey = (byte[])SessionLock.K(cva, "CAKey");
-        bAllowRejectedSignature = CertificateEncoding.EqualsIgnoreCase("true", (string)SessionLock.K(cva, "Result"));
+        hostKey = (byte[])SessionLock.Get(cva, "HostKey");
+        caKey = (byte[])SessionLock.Get(cva, "CAKey");
+        bAllowRejectedSignature = CertificateEncoding.EqualsIgnoreCase("true", (string)SessionLock.Get(cva, "Result"));
       
       }
 
@@ -522,7 +522,7 @@ namespace App.Connections
       byte[] rawSig = m.Y();
       this.Bm();
       String serverSigAlgName = B.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : B;
-      if (!this.q(this.serverHostKey, serverSigAlgName, rawSig, this.Bh())) {
+      if (!this.VerifyRsaSignature(this.serverHostKey, serverSigAlgName, rawSig, this.Bh())) {
         String exceptionMessage = "Cannot verify server host key.";
         throw new ScpException(1031, exceptionMessage);
       }
@@ -658,7 +658,7 @@ namespace App.Connections
               serverHash.SetMechanism(KexUtil.v(rb1.Y()));
               validated = serverHash.IsKerberos();
               bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
-              if (validated && (realm == null || realm.Length == 0) && (base.p() == null || base.p().Length == 0 || useCustomTickets)) {
+              if (validated && (realm == null || realm.Length == 0) && (base.GetServicePrincipalName() == null || base.GetServicePrincipalName().Length == 0 || useCustomTickets)) {
                 this.OnStatus("Looking up default Kerberos Realm.");
                 realm = serverHash.GetDefaultRealm(null);
               }
@@ -668,9 +668,9 @@ namespace App.Connections
               if (useCustomTickets) { 
                 serverHash.SetCredentials(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
               }
-              String host = base.p();
+              String host = base.GetServicePrincipalName();
               if (validated && (host == null || host.Length == 0)) {
-                host = "host/" + base.E() + "@" + realm;
+                host = "host/" + base.GetHost() + "@" + realm;
               }
               if (validated) {
                 this.OnStatus("Acquiring client Kerberos credentials with service principal '" + host + "'.");
@@ -822,10 +822,10 @@ namespace App.Connections
     }
 
     protected internal void OpenPseudoTerminal(SshChannel c, string terminalType, int row, int col, bool pixel, string terminalModes) {
-      int channel = c.O();
+      int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.lo(98);
-      rh.G(c.n());
+      rh.G(c.GetRemoteNumber());
       rh.v("pty-req");
       rh.H(true);
       rh.v(terminalType);
@@ -843,10 +843,10 @@ namespace App.Connections
     }
 
     protected internal void UpdateTerminalSize(SshChannel c, int row, int col, bool pixel) {
-      int channel = c.O();
+      int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to update terminal size for channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.lo(98);
-      rh.G(c.n());
+      rh.G(c.GetRemoteNumber());
       rh.v("window-change");
       rh.H(false);
       rh.G(pixel ? 0 : col);
@@ -865,10 +865,10 @@ namespace App.Connections
       }
       subService += service;
       
-      int channel = c.O();
+      int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.lo(98);
-      rh.G(c.n());
+      rh.G(c.GetRemoteNumber());
       rh.v(service);
       rh.H(true);
       if (subSysName != null && subSysName.Length > 0) {
@@ -929,9 +929,9 @@ namespace App.Connections
 
     protected internal Hashtable ParseSignedHostKey(byte[] rhb) {
       Hashtable r = new Hashtable();
-      SessionLock.c(r, "HostKey", (byte[])rhb);
-      SessionLock.c(r, "CAKey", SessionState.E);
-      SessionLock.c(r, "Result", "True"); 
+      SessionLock.Set(r, "HostKey", (byte[])rhb);
+      SessionLock.Set(r, "CAKey", SessionState.E);
+      SessionLock.Set(r, "Result", "True"); 
       try {
         DataArgs reader;
         string certType;
@@ -979,7 +979,7 @@ namespace App.Connections
         if(now < validAfter || (ulong)now > (ulong)validBefore) {
           this.OnStatus("The server host key is expired." + "(valid after: " + FormatTimestamp(validAfter)
                   + "  valid before: " + FormatTimestamp(validBefore) + ").");
-          SessionLock.c(r, "Result", "False"); 
+          SessionLock.Set(r, "Result", "False"); 
         }
         else {
           
@@ -996,7 +996,7 @@ namespace App.Connections
           signature = caKeyReader.Y();
           if (!CryptoHelper.A(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.Hn(signatureType))) {
             this.OnStatus("Failed to verify signed host key.");
-            SessionLock.c(r, "Result", "False"); 
+            SessionLock.Set(r, "Result", "False"); 
           }
         }
         
@@ -1007,13 +1007,13 @@ namespace App.Connections
         caKeyReader.Z(exponent);
         caKeyReader.Z(modulus);
       
-        SessionLock.c(r, "HostKey", caKeyReader.k());
-        SessionLock.c(r, "CAKey", caKeyBlob);
+        SessionLock.Set(r, "HostKey", caKeyReader.k());
+        SessionLock.Set(r, "CAKey", caKeyBlob);
 
       }
       catch (System.Exception e) {
         this.OnStatus("Failed to parse signed host key: " + ScpException.p(e));
-        SessionLock.c(r, "Result", "False"); 
+        SessionLock.Set(r, "Result", "False"); 
       }
     
       return r;
@@ -1088,7 +1088,7 @@ namespace App.Connections
     
       // clean up any active channels
       Hashtable channels = this.Bu();
-      IEnumerator en = SessionLock.t(channels);
+      IEnumerator en = SessionLock.GetKeySnapshot(channels);
       while (en.MoveNext()) {
         String channelKey = (String)en.Current;
         channels.Remove(channelKey);
@@ -1104,37 +1104,37 @@ namespace App.Connections
   
     protected internal override void OnChannelOpened(SshChannel c) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelOpened("" + c.O());
+        this.connectionEvents.FireSSHChannelOpened("" + c.GetLocalNumber());
       }
     }
       
     protected internal override void OnChannelClosed(SshChannel c) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelClosed("" + c.O());
+        this.connectionEvents.FireSSHChannelClosed("" + c.GetLocalNumber());
       }
     }
       
     protected internal override void OnChannelEof(SshChannel c) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelEOF("" + c.O());
+        this.connectionEvents.FireSSHChannelEOF("" + c.GetLocalNumber());
       }
     }
   
     protected internal override void OnChannelData(SshChannel c, DataArgs rh) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelData(c.E(), rh.Y());
+        this.connectionEvents.FireSSHChannelData(c.GetId(), rh.Y());
       }
     }
   
     protected internal override void OnChannelRequest(SshChannel c, string requestType, DataArgs rh, bool[] processed) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequest(c.E(), requestType, rh.k(), processed);
+        this.connectionEvents.FireSSHChannelRequest(c.GetId(), requestType, rh.k(), processed);
       }
     }
   
     protected internal override void OnChannelRequested(SshChannel c, string requestType, DataArgs rh) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequested(c.E(), requestType, rh.k());
+        this.connectionEvents.FireSSHChannelRequested(c.GetId(), requestType, rh.k());
       }
     }
       

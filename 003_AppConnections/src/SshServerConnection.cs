@@ -45,7 +45,7 @@ namespace App.Connections
 		/// </summary>
 		public string GetPeerName()
 		{
-			return gy();
+			return GetRemoteAddress();
 		}
 		
 		public int GetGssapiMechanismIndex()
@@ -118,7 +118,7 @@ namespace App.Connections
 			string message;
 			try
 			{
-				A(true);
+				SetConnectionState(true);
 				base.PerformHandshake();
 				// Service the requests from the client.
 				lock (((SessionBase)this).q)
@@ -126,7 +126,7 @@ namespace App.Connections
 					AuthenticateClient();
 				}
 				
-				w();
+				WakeWaiters();
 			}
 			catch (Exception e)
 			{
@@ -134,7 +134,7 @@ namespace App.Connections
 				LogMessage(message);
 				try
 				{
-					c(false, false);
+					SetConnected(false, false);
 				}
 				catch (SshException) { }
 			}
@@ -174,11 +174,11 @@ namespace App.Connections
 		}
 		public string GetHostAddress()
 		{
-			return server.A();
+			return server.GetListenAddress();
 		}
 		public ObjectList GetAuthPrompts()
 		{
-			return server.pB();
+			return server.GetAuthPrompts();
 		}
 		override protected internal string NegotiateAlgorithm(string[] supported, string[] requested)
 		{
@@ -343,7 +343,7 @@ namespace App.Connections
 		{
 			int id = ys;
 			// Find an open channel id.
-			while(!(ChannelRegistry.K(yr, ""+id) == null))
+			while(!(ChannelRegistry.Get(yr, ""+id) == null))
 			{
 				id = (id+1)%100;
 				if(id == ys)
@@ -356,8 +356,8 @@ namespace App.Connections
 			string channelId = ConnectionId+"."+localId;
 			LogMessage("Attempting to open \""+channelType+"\" channel ["+channelId+"].");
 			SshChannel channel = new SshChannel(this, channelType, channelId);
-			channel.U(ys, BT(), BB());
-			ChannelRegistry.c(yr, localId, channel);
+			channel.SetLocalParameters(ys, BT(), BB());
+			ChannelRegistry.Set(yr, localId, channel);
 			return channel;
 		}
 		override protected internal void HandleChannelOpen(SftpPacket packet)
@@ -367,7 +367,7 @@ namespace App.Connections
 			// up.
 			int id = ys;
 			bool noChannels = false;
-			while(!(ChannelRegistry.K(yr, ""+id) == null))
+			while(!(ChannelRegistry.Get(yr, ""+id) == null))
 			{
 				id = (id+1)%100;
 				if(id == ys)
@@ -414,14 +414,14 @@ namespace App.Connections
 				SshChannel channel = new SshChannel(this, channelType, channelId);
 	  			// Channels opened by the client get a 1 MiB (0x100000) window and a 16 KiB
 	  			// (0x4000) maximum packet size.
-	  			channel.U(ys, 0x100000, 0x4000);
-				channel.h(senderChannel, windowSize, maxPacketSize);
-				ChannelRegistry.c(yr, localId, channel);
+	  			channel.SetLocalParameters(ys, 0x100000, 0x4000);
+				channel.SetRemoteParameters(senderChannel, windowSize, maxPacketSize);
+				ChannelRegistry.Set(yr, localId, channel);
 				packet = PacketTypeHelper.lo(91);
-				packet.G(channel.n());
-				packet.G(channel.O());
-				packet.G(channel.G());
-				packet.G(channel.p());
+				packet.G(channel.GetRemoteNumber());
+				packet.G(channel.GetLocalNumber());
+				packet.G(channel.GetLocalWindow());
+				packet.G(channel.GetLocalMaxPacket());
 				OnChannelOpened(channel);
 			}
 			lT(packet);
@@ -431,7 +431,7 @@ namespace App.Connections
 		{
 			string service = packet.h();
 			bool[] accept = new bool[1];			
-			server.J(ConnectionId, service, accept);
+			server.ReportServiceRequest(ConnectionId, service, accept);
 			if(accept[0])
 			{
 				SftpPacket reply = PacketTypeHelper.lo(6);
@@ -538,7 +538,7 @@ namespace App.Connections
 									signedData.t(request.m(0, request.f()));
 									byte[] data = signedData.k();
 									byte[] signature = request.Y();
-									success[0] = q(key, algorithm, signature, data);
+									success[0] = VerifyRsaSignature(key, algorithm, signature, data);
 								}
 								else
 								{
@@ -728,7 +728,7 @@ namespace App.Connections
 			byte[] data;
 			lock(channel)
 			{
-				data = channel.d();
+				data = channel.TakeQueuedData();
 				L(channel, data);
 			}
 		}
@@ -880,11 +880,11 @@ namespace App.Connections
 			// queued on the channel and the method returns without waiting.
 			while(sent < length)
 			{
-				if(channel.H() == 0 || channel.R())
+				if(channel.GetRemoteWindow() == 0 || channel.HasQueuedData())
 				{
 					lock (channel)
 					{
-						channel.n(buffer, offset+sent, length-sent);
+						channel.QueueData(buffer, offset+sent, length-sent);
 					}
 					return;
 				}
@@ -893,14 +893,14 @@ namespace App.Connections
 					// Each chunk is limited by the remote maximum packet size minus 48 bytes for
 					// headers, and by the window space left. Example: a 32768-byte maximum and a
 					// 10000-byte window give Math.Min(32720, 10000) = 10000.
-					chunk = Math.Min(length-sent, channel.I()-48);
-					chunk = (int)Math.Min(chunk, channel.H());
+					chunk = Math.Min(length-sent, channel.GetRemoteMaxPacket()-48);
+					chunk = (int)Math.Min(chunk, channel.GetRemoteWindow());
 					SftpPacket data = PacketTypeHelper.lo(94);
-					data.G(channel.n());
+					data.G(channel.GetRemoteNumber());
 					data.n(buffer, offset+sent, chunk);
 				
 					lT(data);
-					channel.R(chunk);
+					channel.UseRemoteWindow(chunk);
 				
 					sent += chunk;
 				}
@@ -909,69 +909,69 @@ namespace App.Connections
 
 		override public void SendDisconnect(int code, string description)
 		{
-			server.G(ConnectionId, code, description);
+			server.ReportDisconnected(ConnectionId, code, description);
 		}
 		override public void NotifyError(int code, string description)
 		{
 			if(server != null)
 			{
-				server.s(ConnectionId, code, description);
+				server.ReportError(ConnectionId, code, description);
 			}
 		}
 		
 		protected internal virtual void DelegateAuthentication(string user, string service, string method,
 			string credential, bool[] success, bool[] partial, string[] methods)
 		{
-			server.F(ConnectionId, user, service, method, credential, success, partial, methods);
+			server.ReportUserAuthRequest(ConnectionId, user, service, method, credential, success, partial, methods);
 		}
 
 		override protected internal void OnChannelOpened(SshChannel channel)
 		{
-			server.b(ConnectionId, channel);
+			server.AddChannel(ConnectionId, channel);
 		}
 
 		override protected internal void NotifyChannelClosed(SshChannel channel)
 		{
-			server.gC(ConnectionId, channel);
+			server.RemoveChannel(ConnectionId, channel);
 		}
 		override protected internal void SendChannelRequest(SshChannel channel, SftpPacket packet)
 		{
-			server.e(ConnectionId, channel.E(), packet.Y());
+			server.ReportChannelData(ConnectionId, channel.GetId(), packet.Y());
 		}
 
 		override protected internal void HandleChannelRequest(SshChannel channel, string requestType, SftpPacket packet, bool[] accept)
 		{
-			server.u(ConnectionId, channel.E(), requestType, packet.k(), accept);
+			server.ReportChannelRequest(ConnectionId, channel.GetId(), requestType, packet.k(), accept);
 		}
 
 		override protected internal void SendChannelSignal(SshChannel channel, string name, SftpPacket packet)
 		{
-			server.e(ConnectionId, channel.E(), name, packet.k());
+			server.ReportChannelRequested(ConnectionId, channel.GetId(), name, packet.k());
 		}
 		
 		override protected internal void LogMessage(string message)
 		{
-			server.gN(ConnectionId, message);
+			server.ReportLog(ConnectionId, message);
 		}
 		
 		override protected internal void NotifyChannelEnd(SshChannel channel)
 		{
-			server.gS(ConnectionId, channel.E());
+			server.ReportChannelEof(ConnectionId, channel.GetId());
 		}
 
 		override protected internal void ValidateChannelOpen(string channelId, string channelType, byte[] extraData, bool[] accept)
 		{
-			server.a(ConnectionId, channelId, channelType, extraData, accept);
+			server.ReportChannelOpenRequest(ConnectionId, channelId, channelType, extraData, accept);
 		}
 
 		public virtual void ProcessTcpipForward(string address, int[] port, bool[] accept)
 		{
-			server.y(ConnectionId, address, port, accept);
+			server.ReportTcpipForward(ConnectionId, address, port, accept);
 		}
 		
 		public virtual void CancelTcpipForward(string address, int port)
 		{
-			server.d(ConnectionId, address, port);
+			server.ReportCancelForward(ConnectionId, address, port);
 		}
 		
 		// ICloneable

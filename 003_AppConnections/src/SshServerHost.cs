@@ -33,70 +33,70 @@ namespace App.Connections {
       return SetUp(new SshServerConnection(this, socket, id));
     }
 
-    protected internal SshServerConnection SetUp(SshServerConnection c) {
+    protected internal SshServerConnection SetUp(SshServerConnection connection) {
       if (hostKey == null) throw new ScpException(1035, "No host key was given.");
-      c.SetMaxAuthAttempts(maxAuthAttempts);
-      c.SetAllowedAuthMethods(authMethods);
-      c.SetPrivateKey(hostKey);
-      c.SetServerSide(true);
-      c.lp("SSH-2.0-AppConnections_Server");
-      return c;
+      connection.SetMaxAuthAttempts(maxAuthAttempts);
+      connection.SetAllowedAuthMethods(authMethods);
+      connection.SetPrivateKey(hostKey);
+      connection.SetServerSide(true);
+      connection.lp("SSH-2.0-AppConnections_Server");
+      return connection;
     }
 
     protected internal override void RunConnection(object connection, string id) {
-      SshServerConnection c = (SshServerConnection)connection;
-      l(id, 0, "Connected.");
-      c.PerformHandshake();
-      Pump(c, id);
+      SshServerConnection serverConnection = (SshServerConnection)connection;
+      ReportConnected(id, 0, "Connected.");
+      serverConnection.PerformHandshake();
+      Pump(serverConnection, id);
     }
 
     /// <summary>The channel with this id, or null.</summary>
-    internal SshChannel iM(string channelId) {
+    internal SshChannel FindChannel(string channelId) {
       return (SshChannel)channels[channelId];
     }
 
     // Called by the connections.
-    internal string A() { return GetLocalHost(); }
-    internal ObjectList pB() { return authPrompts; }
-    internal virtual void J(string connectionId, string service, bool[] accept) {
-      SshServerConnection c = GetConnection(connectionId) as SshServerConnection;
-      if (c != null && service == "ssh-userauth") c.SendExtensionInfo();
+    internal string GetListenAddress() { return GetLocalHost(); }
+    internal ObjectList GetAuthPrompts() { return authPrompts; }
+    internal virtual void ReportServiceRequest(string connectionId, string service, bool[] accept) {
+      SshServerConnection connection = GetConnection(connectionId) as SshServerConnection;
+      if (connection != null && service == "ssh-userauth") connection.SendExtensionInfo();
       if (events != null) events.FireServiceRequest(connectionId, service, accept);
     }
-    internal void F(string connectionId, string user, string service, string method, string credential,
+    internal void ReportUserAuthRequest(string connectionId, string user, string service, string method, string credential,
       bool[] success, bool[] partial, string[] methods) {
       if (events != null) events.FireUserAuthRequest(connectionId, user, service, method, credential, success, partial, methods, new string[] { "" });
     }
-    internal void b(string connectionId, SshChannel channel) {
-      channels[channel.E()] = channel;
-      if (events != null) events.FireChannelOpened(connectionId, channel.E());
+    internal void AddChannel(string connectionId, SshChannel channel) {
+      channels[channel.GetId()] = channel;
+      if (events != null) events.FireChannelOpened(connectionId, channel.GetId());
     }
-    internal void gC(string connectionId, SshChannel channel) {
-      channels.Remove(channel.E());
-      if (events != null) events.FireChannelClosed(connectionId, channel.E());
+    internal void RemoveChannel(string connectionId, SshChannel channel) {
+      channels.Remove(channel.GetId());
+      if (events != null) events.FireChannelClosed(connectionId, channel.GetId());
     }
-    internal void e(string connectionId, string channelId, byte[] data) {
+    internal void ReportChannelData(string connectionId, string channelId, byte[] data) {
       if (events != null) events.FireChannelDataIn(connectionId, channelId, data);
     }
-    internal virtual void u(string connectionId, string channelId, string requestType, byte[] packet, bool[] accept) {
+    internal virtual void ReportChannelRequest(string connectionId, string channelId, string requestType, byte[] packet, bool[] accept) {
       if (events != null) events.FireChannelRequest(connectionId, channelId, requestType, packet, accept);
     }
-    internal void e(string connectionId, string channelId, string requestType, byte[] packet) {
+    internal void ReportChannelRequested(string connectionId, string channelId, string requestType, byte[] packet) {
       if (events != null) events.FireChannelRequested(connectionId, channelId, requestType, packet);
     }
-    internal void gN(string connectionId, string message) {
+    internal void ReportLog(string connectionId, string message) {
       if (events != null) events.FireLog(connectionId, message);
     }
-    internal virtual void gS(string connectionId, string channelId) {
+    internal virtual void ReportChannelEof(string connectionId, string channelId) {
       if (events != null) events.FireChannelEof(connectionId, channelId);
     }
-    internal virtual void a(string connectionId, string channelId, string channelType, byte[] extraData, bool[] accept) {
+    internal virtual void ReportChannelOpenRequest(string connectionId, string channelId, string channelType, byte[] extraData, bool[] accept) {
       if (events != null) events.FireChannelOpenRequest(connectionId, channelId, channelType, extraData, accept);
     }
-    internal void y(string connectionId, string address, int[] port, bool[] accept) {
+    internal void ReportTcpipForward(string connectionId, string address, int[] port, bool[] accept) {
       if (events != null) events.FireTcpipForward(connectionId, address, port, accept);
     }
-    internal void d(string connectionId, string address, int port) {
+    internal void ReportCancelForward(string connectionId, string address, int port) {
       if (events != null) events.FireCancelForward(connectionId, address, port);
     }
   }

@@ -119,7 +119,7 @@ namespace App.Connections {
         /// </summary>
         public void WriteStdIn(byte[] data) {
             if (Channel != null) {
-                Channel.j(data, 0, data.Length);
+                Channel.SendData(data, 0, data.Length);
             }
             else {
                 StdInSource = new ByteArrayReader(data);
@@ -131,7 +131,7 @@ namespace App.Connections {
                     int count;
                     byte[] buffer = new byte[16384];
                     while ((count = StdInSource.S(buffer, 0, buffer.Length)) > 0) {
-                        Channel.j(buffer, 0, count);
+                        Channel.SendData(buffer, 0, count);
                     }
                 }
                 catch (System.IO.IOException ex) {
@@ -147,7 +147,7 @@ namespace App.Connections {
 
         public virtual void Write(byte[] data, int offset, int length) {
             if (Channel != null) {
-                Channel.j(data, offset, length);
+                Channel.SendData(data, offset, length);
             }
         }
 
@@ -222,7 +222,7 @@ namespace App.Connections {
             // then calling k on q lets WaitForExit stop looping.
             if (channel == Channel) {
                 Closed = true;
-                SessionLock.k(q);
+                SessionLock.PulseAll(q);
             }
         }
 
@@ -310,8 +310,8 @@ namespace App.Connections {
             if (owner is CommandEvents) {
                 events = (CommandEvents)owner;
             }
-            ((IProtocolChannel)this).Y(true);
-            ((IProtocolChannel)this).v(true);
+            ((IProtocolChannel)this).SetBlocking(true);
+            ((IProtocolChannel)this).SetThrowErrors(true);
         }
 
         public override void SetEventTarget(object target) {
@@ -349,7 +349,7 @@ namespace App.Connections {
             lock (q){
                 // Remembered before connecting, so the finally block disconnects again only if
                 // this call opened the connection and id is positive.
-                bool restoreConnection = !Cd() && id > 0;
+                bool restoreConnection = !IsConnected() && Timeout > 0;
                 if (command != null && command.Length > 0) {
                     try {
                         this.Reset2();
@@ -360,15 +360,15 @@ namespace App.Connections {
                         }
                         this.Output = command;
 
-                        if (!Cd()) {
+                        if (!IsConnected()) {
                             this.ChangeConnection(true);
                         }
-                        while (!Cd()) {
-                            this.sH();
+                        while (!IsConnected()) {
+                            this.DoEvents();
                         }
                         // When id is zero any existing connection state is torn down before the
                         // session channel is opened.
-                        if (id == 0) {
+                        if (Timeout == 0) {
                             ((ChannelBase)this).Disconnect();
                         }
                         Channel = lz("session");
@@ -378,11 +378,11 @@ namespace App.Connections {
                         // after the exec request, so it reaches the running command.
                         this.PumpStdIn();
 
-                        Channel.Cd();
+                        Channel.SendEof();
 
                         // When id is zero the call returns without waiting for the exit, and
                         // ExitStatus and ExitSignal may still hold their reset or earlier values.
-                        if (id > 0) {
+                        if (Timeout > 0) {
                             this.WaitForExit();
                         }
                         return;
@@ -394,17 +394,17 @@ namespace App.Connections {
                         }
                         // Every failure is passed to l as error 1033; a 301 error keeps its own
                         // text without the "Error executing command" prefix.
-                        l(new ScpException(ex, 1033, message));
+                        ReportError(new ScpException(ex, 1033, message));
                         return;
                     }
                     finally {
                         if (restoreConnection) {
                           this.ChangeConnection(false);
                         }
-                        if (id > 0) {
+                        if (Timeout > 0) {
                           ((ChannelBase)this).Disconnect();
                         }
-                        this.V();
+                        this.ProcessPendingInput();
                     }
                 }
             }
@@ -419,8 +419,8 @@ namespace App.Connections {
                 // connection drops first, the channel is dropped and error 1001 is thrown rather
                 // than looping forever.
                 while (!Closed) {
-                    this.sH();
-                    if (!Cd()) {
+                    this.DoEvents();
+                    if (!IsConnected()) {
                         Channel = null;
                         string message = "Command execution failed: server disconnected before the process exited.";
                         throw new ScpException(1001, message);
@@ -428,7 +428,7 @@ namespace App.Connections {
                 }
                 try {
                     if (Channel != null) {
-                        Channel.CX();
+                        Channel.Close();
                     }
                 }
                 catch (ScpException ex) {
