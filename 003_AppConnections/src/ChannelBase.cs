@@ -234,7 +234,7 @@ namespace App.Connections {
       byte[] signature = blob.Y();
       if (used != algorithm && !(algorithm == "ssh-rsa" && used.StartsWith("rsa-sha2-"))) return false;
       RSA rsa = key.GetRsa();
-      return rsa != null && CryptoHelper.A(rsa.ExportParameters(false), signature, data, CryptoHelper.Hn(used));
+      return rsa != null && CryptoHelper.VerifyRsaSignature(rsa.ExportParameters(false), signature, data, CryptoHelper.GetSignatureHashName(used));
     }
   }
 }

@@ -7,7 +7,7 @@ namespace App.Connections {
     private static readonly RandomNumberGenerator Rng = RandomNumberGenerator.Create();
 
     /// <summary>A new hash algorithm by name (SHA1, SHA256, SHA512, MD5).</summary>
-    internal static HashAlgorithm A(string name) {
+    internal static HashAlgorithm CreateHash(string name) {
       switch (name.ToUpperInvariant().Replace("-", "")) {
         case "SHA1": return SHA1.Create();
         case "SHA256": return SHA256.Create();
@@ -18,36 +18,36 @@ namespace App.Connections {
     }
 
     /// <summary>Verifies a PKCS#1 v1.5 RSA signature of data with the named hash.</summary>
-    internal static bool A(RSAParameters key, byte[] signature, byte[] data, string hash) {
+    internal static bool VerifyRsaSignature(RSAParameters key, byte[] signature, byte[] data, string hash) {
       using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
         rsa.ImportParameters(new RSAParameters { Exponent = key.Exponent, Modulus = key.Modulus });
-        byte[] digest = A(hash).ComputeHash(data);
+        byte[] digest = CreateHash(hash).ComputeHash(data);
         return rsa.VerifyHash(digest, CryptoConfig.MapNameToOID(hash.ToUpperInvariant()), signature);
       }
     }
 
     /// <summary>Signs data (PKCS#1 v1.5) with the private key and the named hash.</summary>
-    internal static byte[] Sg(RSAParameters key, byte[] data, string hash) {
+    internal static byte[] SignRsa(RSAParameters key, byte[] data, string hash) {
       using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
         rsa.ImportParameters(key);
-        return rsa.SignHash(A(hash).ComputeHash(data), CryptoConfig.MapNameToOID(hash.ToUpperInvariant()));
+        return rsa.SignHash(CreateHash(hash).ComputeHash(data), CryptoConfig.MapNameToOID(hash.ToUpperInvariant()));
       }
     }
 
     /// <summary>The hash an SSH RSA signature algorithm name uses.</summary>
-    internal static string Hn(string algorithm) {
+    internal static string GetSignatureHashName(string algorithm) {
       return algorithm == "rsa-sha2-512" ? "SHA512" : algorithm == "rsa-sha2-256" ? "SHA256" : "SHA1";
     }
 
     /// <summary>count cryptographically random bytes.</summary>
-    internal static byte[] W(int count) {
-      byte[] r = new byte[count];
-      Rng.GetBytes(r);
-      return r;
+    internal static byte[] GetRandomBytes(int count) {
+      byte[] bytes = new byte[count];
+      Rng.GetBytes(bytes);
+      return bytes;
     }
 
     /// <summary>Key length in bytes of a cipher or MAC name.</summary>
-    internal static int Kl(string name) {
+    internal static int GetKeyLength(string name) {
       switch (name) {
         case "aes128-ctr": return 16;
         case "aes192-ctr": return 24;
@@ -67,9 +67,9 @@ namespace App.Connections {
     }
 
     internal static byte[] Fit(byte[] key, int length) {
-      byte[] r = new byte[length];
-      Buffer.BlockCopy(key, 0, r, 0, Math.Min(length, key.Length));
-      return r;
+      byte[] fitted = new byte[length];
+      Buffer.BlockCopy(key, 0, fitted, 0, Math.Min(length, key.Length));
+      return fitted;
     }
 
     /// <summary>AES in counter mode (RFC 4344): the counter block is encrypted and XORed into the data.</summary>
@@ -82,11 +82,11 @@ namespace App.Connections {
         Aes aes = Aes.Create();
         aes.Mode = CipherMode.ECB;
         aes.Padding = PaddingMode.None;
-        ecb = aes.CreateEncryptor(Fit(key, Kl(name)), null);
+        ecb = aes.CreateEncryptor(Fit(key, GetKeyLength(name)), null);
         counter = Fit(iv, 16);
       }
 
-      internal void X(byte[] data, int offset, int length) {
+      internal void Transform(byte[] data, int offset, int length) {
         for (int i = 0; i < length; i++) {
           if (used == 16) {
             ecb.TransformBlock(counter, 0, 16, stream, 0);

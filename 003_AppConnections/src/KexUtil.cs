@@ -4,12 +4,12 @@ using System.Text;
 namespace App.Connections {
   /// <summary>Key exchange constants and helpers: the MODP groups, method names, GSS-API mechanism ids.</summary>
   internal static class KexUtil {
-    internal const string l = "diffie-hellman-group-exchange-sha256";
-    internal const string ace = "/";
-    /// <summary>The group sizes in bits, smallest first, matching acj.</summary>
-    internal static readonly int[] R = { 1024, 2048, 3072, 4096 };
+    internal const string GroupExchangeSha256 = "diffie-hellman-group-exchange-sha256";
+    internal const string SftpPathSeparator = "/";
+    /// <summary>The group sizes in bits, smallest first, matching GroupPrimes.</summary>
+    internal static readonly int[] GroupSizes = { 1024, 2048, 3072, 4096 };
     /// <summary>The MODP safe primes (RFC 2409 group 2, RFC 3526 groups 14, 15, 16) in hex; generator 2.</summary>
-    internal static readonly string[] acj = {
+    internal static readonly string[] GroupPrimes = {
       "FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DD" +
       "EF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
       "EE386BFB5A899FA5AE9F24117C4B1FE649286651ECE65381FFFFFFFFFFFFFFFF",
@@ -40,20 +40,20 @@ namespace App.Connections {
       "93B4EA988D8FDDC186FFB7DC90A6C08F4DF435C934063199FFFFFFFFFFFFFFFF" };
 
     /// <summary>True for a group-exchange method.</summary>
-    internal static bool U(string method) { return method != null && method.StartsWith("diffie-hellman-group-exchange"); }
+    internal static bool IsGroupExchange(string method) { return method != null && method.StartsWith("diffie-hellman-group-exchange"); }
 
     /// <summary>Keeps a preferred group size within what the exchange allows (1024 to 8192 bits).</summary>
-    internal static int A(int bits) { return Math.Max(1024, Math.Min(8192, bits)); }
+    internal static int ClampGroupBits(int bits) { return Math.Max(1024, Math.Min(8192, bits)); }
 
     /// <summary>The GSS-API mechanism OIDs for a mechanism mask: 1 Kerberos 5, 2 NTLM (SPNEGO); 0 means both.</summary>
-    internal static string[] s(int mask) {
+    internal static string[] GetMechanismOids(int mask) {
       if (mask == 1) return new string[] { "1.2.840.113554.1.2.2" };
       if (mask == 2) return new string[] { "1.3.6.1.4.1.311.2.2.10" };
       return new string[] { "1.2.840.113554.1.2.2", "1.3.6.1.4.1.311.2.2.10" };
     }
 
     /// <summary>The dotted form of a DER-encoded OID (tag 6, length, arcs).</summary>
-    internal static string v(byte[] der) {
+    internal static string DecodeOid(byte[] der) {
       int i = 2;
       StringBuilder text = new StringBuilder();
       text.Append(der[i] / 40).Append('.').Append(der[i] % 40);
@@ -69,11 +69,11 @@ namespace App.Connections {
     /// Reads the mechanism list of a gssapi-with-mic request (count, then DER OIDs) and returns the
     /// one at index (the last one when index is past the end) in dotted form.
     /// </summary>
-    internal static string E(DataArgs request, int index) {
+    internal static string SelectMechanism(DataArgs request, int index) {
       int count = request.n();
       string chosen = "";
       for (int i = 0; i < count; i++) {
-        string mech = v(request.Y());
+        string mech = DecodeOid(request.Y());
         if (i <= index) chosen = mech;
       }
       return chosen;

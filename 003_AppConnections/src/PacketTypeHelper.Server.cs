@@ -4,7 +4,7 @@ namespace App.Connections {
   internal partial class PacketTypeHelper {
     /// <summary>Reports the failure of a single request (for example an SFTP operation on the
     /// server's local root) as a status line; the connection stays up.</summary>
-    protected internal void M(int code, string description) {
+    protected internal void LogError(int code, string description) {
       LogMessage("Error " + code + ": " + description);
     }
 
@@ -12,12 +12,12 @@ namespace App.Connections {
     /// algorithms the server accepts for public keys (RFC 8308); without it OpenSSH's client finds
     /// no RSA algorithm both sides take.</summary>
     protected internal void SendExtensionInfo() {
-      if (zu == null || Encoding.ASCII.GetString(zu).IndexOf("ext-info-c") < 0) return;
-      DataArgs info = lo(7);
+      if (ClientKexInit == null || Encoding.ASCII.GetString(ClientKexInit).IndexOf("ext-info-c") < 0) return;
+      DataArgs info = CreateMessage(7);
       info.G(1);
       info.v("server-sig-algs");
       info.v("rsa-sha2-256,rsa-sha2-512,ssh-rsa");
-      lT(info);
+      WritePacket(info);
     }
   }
 }

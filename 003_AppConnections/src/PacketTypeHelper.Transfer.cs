@@ -6,7 +6,7 @@ namespace App.Connections {
     /// <summary>
     /// Whether a stream the caller hands in for a transfer is closed when the transfer ends.
     /// </summary>
-    protected internal bool kr = true;
+    protected internal bool CloseCallerStreams = true;
 
     /// <summary>
     /// The caller's cancel; a transfer client turns it into an interrupt of its running action.
@@ -29,7 +29,7 @@ namespace App.Connections {
     /// Handles the input already arrived, so replies do not pile up during a long send; rounds
     /// above 0 also wait that many pump rounds for more.
     /// </summary>
-    public void gS(int rounds) {
+    public void ProcessPendingInput(int rounds) {
       ProcessPendingInput();
       for (int i = 0; i < rounds; i++) DoEvents();
     }

@@ -13,30 +13,30 @@ namespace App.Connections {
   /// calls both names, each side overrides its own.
   /// </summary>
   internal partial class PacketTypeHelper : SessionState {
-    // Diffie-Hellman: U own (client) or peer's (server) e, zl = f, T secret exponent, zk = K, zi p, zj g.
-    protected internal BigNumber U, T, zi, zj, zk, zl;
-    protected internal int zm = 2048, zn = 8192, X = 1024, yw, ys;
-    protected internal bool zo, yz, C, abj;
-    protected internal HashAlgorithm zp;
-    // zt = V_C, zs = V_S, zu = I_C, zv = I_S.
-    protected internal string zs, zt;
-    protected internal byte[] zu, zv;
+    // Diffie-Hellman: ClientPublicValue = e (the client's own, or the peer's on a server), ServerPublicValue = f, SecretExponent = x/y, SharedSecret = K, GroupPrime = p, GroupGenerator = g.
+    protected internal BigNumber ClientPublicValue, SecretExponent, GroupPrime, GroupGenerator, SharedSecret, ServerPublicValue;
+    protected internal int PreferredGroupBits = 2048, MaxGroupBits = 8192, MinGroupBits = 1024, KexState, ChannelCounter;
+    protected internal bool OldGroupExchangeRequest, yz, FirstKexPacketFollows, KexInProgress;
+    protected internal HashAlgorithm ExchangeHashAlgorithm;
+    // V_C, V_S (version lines) and I_C, I_S (KEXINIT payloads) of the exchange hash.
+    protected internal string ServerVersionLine, ClientVersionLine;
+    protected internal byte[] ClientKexInit, ServerKexInit;
     /// <summary>Negotiated key exchange and host key algorithms.</summary>
-    protected internal string yj = "", B = "";
-    protected internal Hashtable yr = new Hashtable();
+    protected internal string KexAlgorithm = "", HostKeyAlgorithm = "";
+    protected internal Hashtable Channels = new Hashtable();
     // Client to server: cipher, key, iv, MAC, MAC key, compression; then server to client.
-    protected internal string zy = "none", aaa = "none", aae = "none", aaf = "none", aai = "none", aak = "none";
-    protected internal byte[] zz, aab, aah, aag, aaj;
-    /// <summary>The client to server IV (hides the encoding method b(), as the files read both).</summary>
-    protected internal new byte[] b;
+    protected internal string ClientToServerCipher = "none", ClientToServerMac = "none", ClientToServerCompression = "none", ServerToClientCipher = "none", ServerToClientMac = "none", ServerToClientCompression = "none";
+    protected internal byte[] ClientToServerKey, ClientToServerMacKey, ServerToClientKey, ServerToClientIv, ServerToClientMacKey;
+    /// <summary>The client to server IV.</summary>
+    protected internal byte[] ClientToServerIv;
     /// <summary>The private key the connection signs with: the user key of a client, the host key of a server.</summary>
-    protected internal CertificateEntry zx;
+    protected internal CertificateEntry SigningKey;
     /// <summary>True on the server's side of a connection.</summary>
-    protected internal bool zw;
+    protected internal bool IsServerSide;
 
     private string ownVersion = "SSH-2.0-AppConnections";
     private string[] hostKeyAlgorithms = { "rsa-sha2-256", "rsa-sha2-512", "ssh-rsa" };
-    private string[] kexAlgorithms = { KexUtil.l, "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1" };
+    private string[] kexAlgorithms = { KexUtil.GroupExchangeSha256, "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1" };
     private static readonly string[] Ciphers = { "aes128-ctr", "aes256-ctr" }, Macs = { "hmac-sha2-256", "hmac-sha1" }, None = { "none" };
     private byte[] hostKeyBlob, exchangeHash, sessionId, ownKexInit;
     private int window = 2097152, maxPacket = 32768;
@@ -52,55 +52,55 @@ namespace App.Connections {
     public PacketTypeHelper(object owner, Socket socket, object state) : base(owner, socket, state) {}
 
     // ---- key exchange slots (client name / server name); the base calls both ----
-    public virtual void SetExchangeValue(BigNumber o) {}
-    public virtual void SetKeyExchange(BigNumber value) {}
-    public virtual void SetSharedSecret(BigNumber o) {}
-    public virtual void ComputeKeyHash() {}
+    public virtual void SetClientPublicValue(BigNumber value) {}
+    public virtual void ReceiveClientPublicValue(BigNumber value) {}
+    public virtual void SetServerPublicValue(BigNumber value) {}
+    public virtual void ComputeClientSharedSecret() {}
     public virtual void ComputeSharedSecret() {}
-    public virtual void SetSessionId(string m) {}
-    public virtual void SetHostBanner(string value) {}
-    public virtual void SetVersionString(string m) {}
+    public virtual void SetPeerServerVersion(string version) {}
+    public virtual void SetPeerClientVersion(string value) {}
+    public virtual void SetVersionString(string version) {}
     public virtual void SetServerVersion(string value) {}
     public virtual string GetVersionString() { return null; }
     public virtual string GetServerVersion() { return null; }
-    public virtual void SetClientKeyInit(byte[] m) {}
-    public virtual void SetSessionId(byte[] value) {}
-    public virtual void SetServerKeyInit(byte[] m) {}
-    public virtual void SetExchangeHash(byte[] value) {}
-    protected internal virtual string ChooseAlgorithms(string[] serverVersions, string[] clientVersions) { return null; }
+    public virtual void SetClientKeyInit(byte[] kexInit) {}
+    public virtual void SetOwnServerKexInit(byte[] value) {}
+    public virtual void SetServerKeyInit(byte[] kexInit) {}
+    public virtual void SetPeerClientKexInit(byte[] value) {}
+    protected internal virtual string ChooseAlgorithms(string[] serverAlgorithms, string[] clientAlgorithms) { return null; }
     protected internal virtual string NegotiateAlgorithm(string[] supported, string[] requested) { return null; }
-    protected internal virtual void StartKeyExchange(DataArgs m) {}
+    protected internal virtual void StartKeyExchange(DataArgs packet) {}
     protected internal virtual void ProcessKeyExchangeInit(DataArgs packet) {}
     protected internal virtual void SendNewKeys() {}
     protected internal virtual void ReceiveNewKeys() {}
     protected internal virtual void OnNewKeysReceived() {}
-    protected internal virtual void PerformConnect() { Hs(); }
-    protected internal virtual void PerformHandshake() { Hs(); }
-    protected internal virtual bool IsReady() { return IsConnected() && !abj; }
-    protected internal virtual bool CanOpenChannel() { return IsConnected() && !abj; }
+    protected internal virtual void PerformConnect() { ExchangeVersionAndKeys(); }
+    protected internal virtual void PerformHandshake() { ExchangeVersionAndKeys(); }
+    protected internal virtual bool IsReady() { return IsConnected() && !KexInProgress; }
+    protected internal virtual bool CanOpenChannel() { return IsConnected() && !KexInProgress; }
 
     // ---- status and channel callbacks (client names, then server names) ----
     protected internal virtual void OnStatus(string message) {}
     protected internal virtual void LogMessage(string message) {}
     public virtual void NotifyError(int code, string description) {}
-    public virtual void SendDisconnect(int code, string description) {}
-    protected internal virtual void OnChannelOpened(SshChannel c) {}
-    protected internal virtual void OnChannelClosed(SshChannel c) {}
+    public virtual void NotifyDisconnected(int code, string description) {}
+    protected internal virtual void OnChannelOpened(SshChannel channel) {}
+    protected internal virtual void OnChannelClosed(SshChannel channel) {}
     protected internal virtual void NotifyChannelClosed(SshChannel channel) {}
-    protected internal virtual void OnChannelEof(SshChannel c) {}
+    protected internal virtual void OnChannelEof(SshChannel channel) {}
     protected internal virtual void NotifyChannelEnd(SshChannel channel) {}
-    protected internal virtual void OnChannelData(SshChannel c, DataArgs rh) {}
-    protected internal virtual void SendChannelRequest(SshChannel channel, DataArgs packet) {}
+    protected internal virtual void OnChannelData(SshChannel channel, DataArgs packet) {}
+    protected internal virtual void NotifyChannelData(SshChannel channel, DataArgs packet) {}
     protected internal virtual void OnExtendedData(SshChannel channel, DataArgs args) {}
-    protected internal virtual void OnChannelRequest(SshChannel c, string requestType, DataArgs rh, bool[] processed) {}
+    protected internal virtual void OnChannelRequest(SshChannel channel, string requestType, DataArgs packet, bool[] processed) {}
     protected internal virtual void HandleChannelRequest(SshChannel channel, string requestType, DataArgs packet, bool[] accept) {}
-    protected internal virtual void OnChannelRequested(SshChannel c, string requestType, DataArgs rh) {}
-    protected internal virtual void SendChannelSignal(SshChannel channel, string name, DataArgs packet) {}
+    protected internal virtual void OnChannelRequested(SshChannel channel, string requestType, DataArgs packet) {}
+    protected internal virtual void NotifyChannelRequested(SshChannel channel, string name, DataArgs packet) {}
     protected internal virtual void OnChannelOpenRequest(string channelType, string remoteChannel, byte[] info, bool[] accept) {}
     protected internal virtual void ValidateChannelOpen(string channelId, string channelType, byte[] extraData, bool[] accept) {}
 
     /// <summary>A window adjust from the peer: adds the bytes to the channel's send window.</summary>
-    protected internal virtual void OnChannelDataReceived(SshChannel channel, int length) { channel.AddRemoteWindow((uint)length); }
+    protected internal virtual void OnWindowAdjust(SshChannel channel, int length) { channel.AddRemoteWindow((uint)length); }
 
     private void Status(string text) { OnStatus(text); LogMessage(text); }
 
@@ -112,7 +112,7 @@ namespace App.Connections {
       }
       else if (prop.w("SSHPrivateKeyFile")) {
         // A PEM RSA private key file for public key authentication (a server's host key).
-        if (prop.q()) return zx == null ? "" : CertificateEncoding.ToText(zx.GetStore());
+        if (prop.q()) return SigningKey == null ? "" : CertificateEncoding.ToText(SigningKey.GetStore());
         SetPrivateKey(new CertificateEntry(6, prop.s(), "", "*"));
       }
       else if (prop.w("LogSSHPackets")) {
@@ -122,126 +122,126 @@ namespace App.Connections {
       return "";
     }
 
-    internal void SetPrivateKey(CertificateEntry key) { zx = key; }
-    internal void SetServerSide(bool server) { zw = server; }
+    internal void SetPrivateKey(CertificateEntry key) { SigningKey = key; }
+    internal void SetServerSide(bool server) { IsServerSide = server; }
 
     // ---- small accessors the files call ----
     /// <summary>A new outgoing packet: five header bytes, then the message type.</summary>
-    internal static DataArgs lo(int type) {
-      DataArgs p = new DataArgs();
-      p.G(0);
-      p.s(0);
-      p.s((byte)type);
-      p.Ty = 5;
-      return p;
+    internal static DataArgs CreateMessage(int type) {
+      DataArgs packet = new DataArgs();
+      packet.G(0);
+      packet.s(0);
+      packet.s((byte)type);
+      packet.Ty = 5;
+      return packet;
     }
     /// <summary>A packet's message type.</summary>
-    internal static int Vs(DataArgs m) { return m.a[m.Ty]; }
+    internal static int GetMessageType(DataArgs message) { return message.a[message.Ty]; }
     /// <summary>The first of the client's algorithms that the server also lists, or null.</summary>
-    internal static string vu(string[] server, string[] client) {
+    internal static string FindCommonAlgorithm(string[] server, string[] client) {
       foreach (string c in client) foreach (string s in server) if (c == s) return c;
       return null;
     }
     /// <summary>Sets the own version line (the client's V_C or the server's V_S).</summary>
-    public void lp(string version) {
+    public void SetOwnVersion(string version) {
       ownVersion = version;
       SetVersionString(version);
       SetServerVersion(version);
     }
     /// <summary>The own version line.</summary>
-    public string n() { return ownVersion; }
-    public void lk(string[] algorithms) { hostKeyAlgorithms = algorithms; }
-    public string[] m() { return hostKeyAlgorithms; }
+    public string GetOwnVersion() { return ownVersion; }
+    public void SetHostKeyAlgorithms(string[] algorithms) { hostKeyAlgorithms = algorithms; }
+    public string[] GetHostKeyAlgorithms() { return hostKeyAlgorithms; }
     /// <summary>Sets K_S, the host key blob the exchange hash covers.</summary>
-    public void lh(byte[] blob) { hostKeyBlob = blob; }
-    public BigNumber BK() { return zl; }
-    public BigNumber BL() { return U; }
-    public byte[] Bh() { return exchangeHash; }
-    public byte[] BR() { return sessionId; }
+    public void SetHostKeyBlob(byte[] blob) { hostKeyBlob = blob; }
+    public BigNumber GetServerPublicValue() { return ServerPublicValue; }
+    public BigNumber GetClientPublicValue() { return ClientPublicValue; }
+    public byte[] GetExchangeHash() { return exchangeHash; }
+    public byte[] GetSessionId() { return sessionId; }
     /// <summary>1 when an RSA private key is held, else 0.</summary>
-    public int BS() { return zx != null && zx.HasPrivateKey() ? 1 : 0; }
-    public byte[] BP() { return zx == null ? null : zx.GetSshPublicKey(); }
-    public void EI(int value) { window = value; }
-    public void Ek(int value) { maxPacket = value; }
-    public int BT() { return window; }
-    public int BB() { return maxPacket; }
-    public bool By() { return logPackets; }
+    public int GetPrivateKeyState() { return SigningKey != null && SigningKey.HasPrivateKey() ? 1 : 0; }
+    public byte[] GetPublicKeyBlob() { return SigningKey == null ? null : SigningKey.GetSshPublicKey(); }
+    public void SetWindowSize(int value) { window = value; }
+    public void SetMaxPacketSize(int value) { maxPacket = value; }
+    public int GetWindowSize() { return window; }
+    public int GetMaxPacketSize() { return maxPacket; }
+    public bool IsLoggingPackets() { return logPackets; }
     /// <summary>Channel keepalive requests are answered (with failure) while connected.</summary>
-    public bool BQ() { return IsConnected(); }
-    public Hashtable Bu() { return yr; }
+    public bool CanAnswerKeepalive() { return IsConnected(); }
+    public Hashtable GetChannels() { return Channels; }
     /// <summary>Delayed compression is never negotiated (only "none" is offered).</summary>
-    public void BW() { throw new ScpException(1034, "zlib@openssh.com compression is not supported."); }
-    public string lX(byte[] data) { return BitConverter.ToString(data).Replace("-", ""); }
-    public byte[] lF(string hex) {
-      byte[] r = new byte[hex.Length / 2];
-      for (int i = 0; i < r.Length; i++) r[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-      return r;
+    public void ThrowCompressionNotSupported() { throw new ScpException(1034, "zlib@openssh.com compression is not supported."); }
+    public string ToHex(byte[] data) { return BitConverter.ToString(data).Replace("-", ""); }
+    public byte[] ParseHex(string hex) {
+      byte[] bytes = new byte[hex.Length / 2];
+      for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+      return bytes;
     }
 
     // ---- Diffie-Hellman ----
     /// <summary>Takes the secret exponent and publishes g^x mod p through both sides' slots.</summary>
-    public void lJ(BigNumber x) {
-      T = x;
-      BigNumber pub = zj.W(x, zi);
-      SetExchangeValue(pub);
-      SetSharedSecret(pub);
+    public void SetSecretExponent(BigNumber exponent) {
+      SecretExponent = exponent;
+      BigNumber pub = GroupGenerator.W(exponent, GroupPrime);
+      SetClientPublicValue(pub);
+      SetServerPublicValue(pub);
     }
 
     /// <summary>Sets up group 14 (RFC 3526, 2048 bits) for a plain exchange and a random exponent.</summary>
-    public void Bc() {
-      zi = new BigNumber(KexUtil.acj[1], 16);
-      zj = new BigNumber("2", 10);
-      zp = CryptoHelper.A(yj.EndsWith("sha256") ? "SHA256" : "SHA1");
-      lJ(new BigNumber(CryptoHelper.W(32)));
+    public void InitializeGroup14() {
+      GroupPrime = new BigNumber(KexUtil.GroupPrimes[1], 16);
+      GroupGenerator = new BigNumber("2", 10);
+      ExchangeHashAlgorithm = CryptoHelper.CreateHash(KexAlgorithm.EndsWith("sha256") ? "SHA256" : "SHA1");
+      SetSecretExponent(new BigNumber(CryptoHelper.GetRandomBytes(32)));
     }
 
     /// <summary>Computes K through both sides' slots, then the exchange hash H.</summary>
-    public void Bm() {
-      ComputeKeyHash();
+    public void ComputeExchangeHash() {
+      ComputeClientSharedSecret();
       ComputeSharedSecret();
-      DataArgs h = new DataArgs();
-      h.v(zt);
-      h.v(zs);
-      h.Z(zu);
-      h.Z(zv);
-      h.Z(hostKeyBlob);
-      if (KexUtil.U(yj)) {
-        if (!zo) h.G(X);
-        h.G(zm);
-        if (!zo) h.G(zn);
-        h.Z(zi.t());
-        h.Z(zj.t());
+      DataArgs hashInput = new DataArgs();
+      hashInput.v(ClientVersionLine);
+      hashInput.v(ServerVersionLine);
+      hashInput.Z(ClientKexInit);
+      hashInput.Z(ServerKexInit);
+      hashInput.Z(hostKeyBlob);
+      if (KexUtil.IsGroupExchange(KexAlgorithm)) {
+        if (!OldGroupExchangeRequest) hashInput.G(MinGroupBits);
+        hashInput.G(PreferredGroupBits);
+        if (!OldGroupExchangeRequest) hashInput.G(MaxGroupBits);
+        hashInput.Z(GroupPrime.t());
+        hashInput.Z(GroupGenerator.t());
       }
-      h.Z(U.t());
-      h.Z(zl.t());
-      h.Z(zk.t());
-      exchangeHash = zp.ComputeHash(h.k());
+      hashInput.Z(ClientPublicValue.t());
+      hashInput.Z(ServerPublicValue.t());
+      hashInput.Z(SharedSecret.t());
+      exchangeHash = ExchangeHashAlgorithm.ComputeHash(hashInput.k());
       if (sessionId == null) sessionId = exchangeHash;
     }
 
     /// <summary>Derives the keys of both directions (RFC 4253 section 7.2).</summary>
-    public void BV() {
-      b = Derive('A', 16);
-      aag = Derive('B', 16);
-      zz = Derive('C', CryptoHelper.Kl(zy));
-      aah = Derive('D', CryptoHelper.Kl(aaf));
-      aab = Derive('E', CryptoHelper.Kl(aaa));
-      aaj = Derive('F', CryptoHelper.Kl(aai));
+    public void DeriveKeys() {
+      ClientToServerIv = Derive('A', 16);
+      ServerToClientIv = Derive('B', 16);
+      ClientToServerKey = Derive('C', CryptoHelper.GetKeyLength(ClientToServerCipher));
+      ServerToClientKey = Derive('D', CryptoHelper.GetKeyLength(ServerToClientCipher));
+      ClientToServerMacKey = Derive('E', CryptoHelper.GetKeyLength(ClientToServerMac));
+      ServerToClientMacKey = Derive('F', CryptoHelper.GetKeyLength(ServerToClientMac));
     }
 
     private byte[] Derive(char letter, int length) {
-      DataArgs d = new DataArgs();
-      d.Z(zk.t());
-      d.t(exchangeHash);
-      d.s((byte)letter);
-      d.t(sessionId);
-      byte[] key = zp.ComputeHash(d.k());
+      DataArgs hashInput = new DataArgs();
+      hashInput.Z(SharedSecret.t());
+      hashInput.t(exchangeHash);
+      hashInput.s((byte)letter);
+      hashInput.t(sessionId);
+      byte[] key = ExchangeHashAlgorithm.ComputeHash(hashInput.k());
       while (key.Length < length) {
         DataArgs more = new DataArgs();
-        more.Z(zk.t());
+        more.Z(SharedSecret.t());
         more.t(exchangeHash);
         more.t(key);
-        byte[] next = zp.ComputeHash(more.k());
+        byte[] next = ExchangeHashAlgorithm.ComputeHash(more.k());
         byte[] joined = new byte[key.Length + next.Length];
         Buffer.BlockCopy(key, 0, joined, 0, key.Length);
         Buffer.BlockCopy(next, 0, joined, key.Length, next.Length);
@@ -251,7 +251,7 @@ namespace App.Connections {
     }
 
     /// <summary>Switches outgoing packets to the new cipher and MAC.</summary>
-    public void k(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
+    public void SetOutgoingCipher(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
       lock (sendLock) {
         sendCipher = new CryptoHelper.Ctr(cipher, key, iv);
         sendMac = CryptoHelper.Mac(mac, macKey);
@@ -259,32 +259,32 @@ namespace App.Connections {
     }
 
     /// <summary>Switches incoming packets to the new cipher and MAC.</summary>
-    public void y(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
+    public void SetIncomingCipher(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
       recvCipher = new CryptoHelper.Ctr(cipher, key, iv);
       recvMac = CryptoHelper.Mac(mac, macKey);
     }
 
     /// <summary>Signs data with the held key and adds the signature blob: a server signs H under the
     /// negotiated host key algorithm, a client signs its request with "ssh-rsa".</summary>
-    public void O(DataArgs packet, byte[] data) {
-      string algorithm = zw && B.StartsWith("rsa-sha2-") ? B : "ssh-rsa";
-      RSA rsa = zx.GetRsa();
+    public void AppendSignature(DataArgs packet, byte[] data) {
+      string algorithm = IsServerSide && HostKeyAlgorithm.StartsWith("rsa-sha2-") ? HostKeyAlgorithm : "ssh-rsa";
+      RSA rsa = SigningKey.GetRsa();
       DataArgs sig = new DataArgs();
       sig.v(algorithm);
-      sig.Z(CryptoHelper.Sg(rsa.ExportParameters(true), data, CryptoHelper.Hn(algorithm)));
+      sig.Z(CryptoHelper.SignRsa(rsa.ExportParameters(true), data, CryptoHelper.GetSignatureHashName(algorithm)));
       packet.Z(sig.k());
     }
 
     // ---- handshake ----
     /// <summary>Version exchange and the first key exchange, up to state 4.</summary>
-    private void Hs() {
-      lp(ownVersion);
+    private void ExchangeVersionAndKeys() {
+      SetOwnVersion(ownVersion);
       WriteRaw(Encoding.ASCII.GetBytes(ownVersion + "\r\n"), 0, ownVersion.Length + 2);
       string peer;
       do {
         int at;
         DateTime end = DateTime.Now.AddSeconds(Timeout > 0 ? Timeout : 3600);
-        while ((at = IndexOfInput(fo)) < 0) {
+        while ((at = IndexOfInput(RemoteLineEnd)) < 0) {
           if (ReadInput(200) < 0) throw new ScpException(1001, "Connection closed during the version exchange.");
           if (DateTime.Now > end) throw new ScpException(301, "Timeout while waiting for the peer's version.");
         }
@@ -294,105 +294,105 @@ namespace App.Connections {
       if (!peer.StartsWith("SSH-2.0-") && !peer.StartsWith("SSH-1.99-")) throw new ScpException(1034, "Unsupported protocol version: " + peer + ".");
       Status("Remote host version: " + peer);
       OnConnectionStatus("RemoteVersion", 0, peer, "");
-      SetSessionId(peer);
-      SetHostBanner(peer);
-      yw = 0;
+      SetPeerServerVersion(peer);
+      SetPeerClientVersion(peer);
+      KexState = 0;
       SendKexInit();
-      while (yw != 4) {
-        DataArgs m = Rp();
-        Dispatch(m);
+      while (KexState != 4) {
+        DataArgs message = WaitForPacket();
+        Dispatch(message);
       }
     }
 
     private void SendKexInit() {
-      DataArgs k = lo(20);
-      k.t(CryptoHelper.W(16));
-      k.v(string.Join(",", kexAlgorithms));
-      k.v(string.Join(",", hostKeyAlgorithms));
-      foreach (string[] list in new string[][] { Ciphers, Ciphers, Macs, Macs, None, None }) k.v(string.Join(",", list));
-      k.v("");
-      k.v("");
-      k.H(false);
-      k.G(0);
-      ownKexInit = k.O(5);
+      DataArgs kexInit = CreateMessage(20);
+      kexInit.t(CryptoHelper.GetRandomBytes(16));
+      kexInit.v(string.Join(",", kexAlgorithms));
+      kexInit.v(string.Join(",", hostKeyAlgorithms));
+      foreach (string[] list in new string[][] { Ciphers, Ciphers, Macs, Macs, None, None }) kexInit.v(string.Join(",", list));
+      kexInit.v("");
+      kexInit.v("");
+      kexInit.H(false);
+      kexInit.G(0);
+      ownKexInit = kexInit.O(5);
       SetClientKeyInit(ownKexInit);
-      SetSessionId(ownKexInit);
-      abj = true;
-      f(k, true);
+      SetOwnServerKexInit(ownKexInit);
+      KexInProgress = true;
+      WritePacket(kexInit, true);
     }
 
     private string Pick(string what, string[] own, string[] peer) {
-      string[] server = zw ? own : peer, client = zw ? peer : own;
-      string r = ChooseAlgorithms(server, client) ?? NegotiateAlgorithm(client, server) ?? vu(server, client);
-      if (r == null) throw new ScpException(1034, "No common " + what + " algorithm. Server offers: " + string.Join(",", server) + ".");
-      return r;
+      string[] server = IsServerSide ? own : peer, client = IsServerSide ? peer : own;
+      string chosen = ChooseAlgorithms(server, client) ?? NegotiateAlgorithm(client, server) ?? FindCommonAlgorithm(server, client);
+      if (chosen == null) throw new ScpException(1034, "No common " + what + " algorithm. Server offers: " + string.Join(",", server) + ".");
+      return chosen;
     }
 
-    private void ReceiveKexInit(DataArgs m) {
-      if (yw == 4) {
-        yw = 0;
+    private void ReceiveKexInit(DataArgs message) {
+      if (KexState == 4) {
+        KexState = 0;
         SendKexInit();
       }
-      byte[] peerInit = m.k();
+      byte[] peerInit = message.k();
       SetServerKeyInit(peerInit);
-      SetExchangeHash(peerInit);
-      m.Jd(16);
+      SetPeerClientKexInit(peerInit);
+      message.Jd(16);
       string[][] lists = new string[10][];
-      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(m.h(), ",", true);
-      C = m.V();
-      yj = Pick("key exchange", kexAlgorithms, lists[0]);
-      B = Pick("host key", hostKeyAlgorithms, lists[1]);
-      string encOut = Pick("cipher", Ciphers, lists[zw ? 3 : 2]), encIn = Pick("cipher", Ciphers, lists[zw ? 2 : 3]);
-      string macOut = Pick("MAC", Macs, lists[zw ? 5 : 4]), macIn = Pick("MAC", Macs, lists[zw ? 4 : 5]);
+      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(message.h(), ",", true);
+      FirstKexPacketFollows = message.V();
+      KexAlgorithm = Pick("key exchange", kexAlgorithms, lists[0]);
+      HostKeyAlgorithm = Pick("host key", hostKeyAlgorithms, lists[1]);
+      string encOut = Pick("cipher", Ciphers, lists[IsServerSide ? 3 : 2]), encIn = Pick("cipher", Ciphers, lists[IsServerSide ? 2 : 3]);
+      string macOut = Pick("MAC", Macs, lists[IsServerSide ? 5 : 4]), macIn = Pick("MAC", Macs, lists[IsServerSide ? 4 : 5]);
       Pick("compression", None, lists[6]);
       Pick("compression", None, lists[7]);
-      zy = zw ? encIn : encOut;
-      aaf = zw ? encOut : encIn;
-      aaa = zw ? macIn : macOut;
-      aai = zw ? macOut : macIn;
-      Status("Negotiated " + yj + ", " + B + ", " + zy + "/" + aaf + ", " + aaa + "/" + aai + ".");
-      yw = 1;
-      m.e = 1;
-      StartKeyExchange(m);
-      m.e = 1;
-      ProcessKeyExchangeInit(m);
+      ClientToServerCipher = IsServerSide ? encIn : encOut;
+      ServerToClientCipher = IsServerSide ? encOut : encIn;
+      ClientToServerMac = IsServerSide ? macIn : macOut;
+      ServerToClientMac = IsServerSide ? macOut : macIn;
+      Status("Negotiated " + KexAlgorithm + ", " + HostKeyAlgorithm + ", " + ClientToServerCipher + "/" + ServerToClientCipher + ", " + ClientToServerMac + "/" + ServerToClientMac + ".");
+      KexState = 1;
+      message.e = 1;
+      StartKeyExchange(message);
+      message.e = 1;
+      ProcessKeyExchangeInit(message);
     }
 
     // ---- packets ----
     /// <summary>Sends a packet (the bool marks key exchange packets, which may go while others wait).</summary>
-    public void f(DataArgs m, bool kex) {
+    public void WritePacket(DataArgs message, bool kex) {
       if (!kex) {
-        while (abj && IsConnected()) {
-          if (GetPumpThread() == System.Threading.Thread.CurrentThread || GetPumpThread() == null) Dispatch(Rp());
-          else lock (q) System.Threading.Monitor.Wait(q, 50);
+        while (KexInProgress && IsConnected()) {
+          if (GetPumpThread() == System.Threading.Thread.CurrentThread || GetPumpThread() == null) Dispatch(WaitForPacket());
+          else lock (StateLock) System.Threading.Monitor.Wait(StateLock, 50);
         }
       }
       lock (sendLock) {
-        int payload = m.c - 5, block = sendCipher == null ? 8 : 16;
+        int payload = message.c - 5, block = sendCipher == null ? 8 : 16;
         int pad = block - (5 + payload) % block;
         if (pad < 4) pad += block;
         byte[] packet = new byte[5 + payload + pad];
-        Buffer.BlockCopy(m.a, 5, packet, 5, payload);
-        Buffer.BlockCopy(CryptoHelper.W(pad), 0, packet, 5 + payload, pad);
+        Buffer.BlockCopy(message.a, 5, packet, 5, payload);
+        Buffer.BlockCopy(CryptoHelper.GetRandomBytes(pad), 0, packet, 5 + payload, pad);
         packet[0] = (byte)((packet.Length - 4) >> 24); packet[1] = (byte)((packet.Length - 4) >> 16);
         packet[2] = (byte)((packet.Length - 4) >> 8); packet[3] = (byte)(packet.Length - 4);
         packet[4] = (byte)pad;
         byte[] mac = null;
         if (sendMac != null) mac = Mac(sendMac, sendSeq, packet, packet.Length);
-        if (sendCipher != null) sendCipher.X(packet, 0, packet.Length);
+        if (sendCipher != null) sendCipher.Transform(packet, 0, packet.Length);
         sendSeq++;
         WriteRaw(packet, 0, packet.Length);
         if (mac != null) WriteRaw(mac, 0, mac.Length);
       }
-      if (logPackets) Status("Sent packet type " + Vs(m) + ", " + (m.c - 5) + " bytes.");
+      if (logPackets) Status("Sent packet type " + GetMessageType(message) + ", " + (message.c - 5) + " bytes.");
     }
 
-    public void lT(DataArgs m) { f(m, false); }
+    public void WritePacket(DataArgs message) { WritePacket(message, false); }
 
     private static byte[] Mac(HMAC mac, uint seq, byte[] packet, int length) {
-      byte[] s = { (byte)(seq >> 24), (byte)(seq >> 16), (byte)(seq >> 8), (byte)seq };
+      byte[] sequence = { (byte)(seq >> 24), (byte)(seq >> 16), (byte)(seq >> 8), (byte)seq };
       mac.Initialize();
-      mac.TransformBlock(s, 0, 4, null, 0);
+      mac.TransformBlock(sequence, 0, 4, null, 0);
       mac.TransformFinalBlock(packet, 0, length);
       return mac.Hash;
     }
@@ -403,7 +403,7 @@ namespace App.Connections {
       if (firstBlock == null) {
         if (InputLength < block) return null;
         firstBlock = TakeInput(block);
-        if (recvCipher != null) recvCipher.X(firstBlock, 0, block);
+        if (recvCipher != null) recvCipher.Transform(firstBlock, 0, block);
       }
       int length = CertificateEncoding.ReadInt32BigEndian(firstBlock, 0);
       if (length < 5 || length > 262144 + 1024) throw new ScpException(1105, "Invalid packet length " + length + ".");
@@ -413,24 +413,24 @@ namespace App.Connections {
       byte[] packet = new byte[4 + length];
       Buffer.BlockCopy(firstBlock, 0, packet, 0, block);
       Buffer.BlockCopy(TakeInput(rest), 0, packet, block, rest);
-      if (recvCipher != null) recvCipher.X(packet, block, rest);
+      if (recvCipher != null) recvCipher.Transform(packet, block, rest);
       firstBlock = null;
       if (recvMac != null) {
         if (!CertificateEncoding.BytesEqual(Mac(recvMac, recvSeq, packet, packet.Length), TakeInput(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
       }
       recvSeq++;
-      DataArgs m = new DataArgs(packet, 5, length - 1 - packet[4]);
-      m.e = 1;
-      if (logPackets) Status("Received packet type " + Vs(m) + ", " + m.c + " bytes.");
-      return m;
+      DataArgs message = new DataArgs(packet, 5, length - 1 - packet[4]);
+      message.e = 1;
+      if (logPackets) Status("Received packet type " + GetMessageType(message) + ", " + message.c + " bytes.");
+      return message;
     }
 
     /// <summary>Waits for the next packet; throws on timeout or when the connection is gone.</summary>
-    internal DataArgs Rp() {
+    internal DataArgs WaitForPacket() {
       DateTime start = DateTime.Now;
       while (true) {
-        DataArgs m = Parse();
-        if (m != null) return m;
+        DataArgs message = Parse();
+        if (message != null) return message;
         if (ReadInput(200) < 0 || !IsConnected()) throw new ScpException(1001, "Encountered error while waiting for packet: server disconnected.");
         DateTime from = TimeoutStart > start ? TimeoutStart : start;
         if (Timeout > 0 && (DateTime.Now - from).TotalSeconds > Timeout) throw new ScpException(301, "Timeout while waiting for packet.");
@@ -438,19 +438,19 @@ namespace App.Connections {
     }
 
     internal override bool DispatchInput() {
-      DataArgs m = Parse();
-      if (m == null) return false;
-      Dispatch(m);
+      DataArgs message = Parse();
+      if (message == null) return false;
+      Dispatch(message);
       return true;
     }
 
     /// <summary>Hands a packet to HandleMessage; unknown messages are answered with UNIMPLEMENTED.</summary>
-    private void Dispatch(DataArgs m) {
+    private void Dispatch(DataArgs message) {
       try {
-        if (!HandleMessage(m)) {
-          DataArgs u = lo(3);
-          u.G((int)(recvSeq - 1));
-          lT(u);
+        if (!HandleMessage(message)) {
+          DataArgs unimplemented = CreateMessage(3);
+          unimplemented.G((int)(recvSeq - 1));
+          WritePacket(unimplemented);
         }
       }
       catch (ScpException e) {
@@ -461,60 +461,60 @@ namespace App.Connections {
 
     /// <summary>Reads packets until one of the given types arrives (any type when none are given);
     /// the others are handled on the way.</summary>
-    public DataArgs vv(DataArgs send, byte[] types) {
-      if (send != null) lT(send);
+    public DataArgs SendAndWait(DataArgs send, byte[] types) {
+      if (send != null) WritePacket(send);
       while (true) {
-        DataArgs m = Rp();
-        if (types.Length == 0) return m;
-        if (Array.IndexOf(types, (byte)Vs(m)) >= 0) return m;
-        Dispatch(m);
+        DataArgs message = WaitForPacket();
+        if (types.Length == 0) return message;
+        if (Array.IndexOf(types, (byte)GetMessageType(message)) >= 0) return message;
+        Dispatch(message);
       }
     }
 
-    public DataArgs li(int type) { return vv(null, new byte[] { (byte)type }); }
-    public DataArgs vg(DataArgs send, int type) { return vv(send, new byte[] { (byte)type }); }
+    public DataArgs WaitForMessage(int type) { return SendAndWait(null, new byte[] { (byte)type }); }
+    public DataArgs SendAndWait(DataArgs send, int type) { return SendAndWait(send, new byte[] { (byte)type }); }
 
     /// <summary>Requests a service and waits for its acceptance.</summary>
-    public void Vg(string service) {
+    public void RequestServiceAndWait(string service) {
       Status("Requesting service \"" + service + "\".");
-      DataArgs r = lo(5);
-      r.v(service);
-      vv(r, new byte[] { 6 });
+      DataArgs request = CreateMessage(5);
+      request.v(service);
+      SendAndWait(request, new byte[] { 6 });
     }
 
     /// <summary>Sends DISCONNECT with a reason code and closes.</summary>
-    public void s(int reason, string description) {
+    public void SendDisconnectAndClose(int reason, string description) {
       try {
-        DataArgs d = lo(1);
-        d.G(reason);
-        d.v(description);
-        d.v("");
-        f(d, true);
+        DataArgs disconnect = CreateMessage(1);
+        disconnect.G(reason);
+        disconnect.v(description);
+        disconnect.v("");
+        WritePacket(disconnect, true);
       }
       catch (ScpException) {}
       CloseSocket(reason, description);
     }
 
     public override void SetConnectionState(bool up) {
-      if (!up && IsConnected() && yw == 4) s(11, "Disconnected by application.");
+      if (!up && IsConnected() && KexState == 4) SendDisconnectAndClose(11, "Disconnected by application.");
       base.SetConnectionState(up);
-      if (!up) Rs();
+      if (!up) ResetTransport();
     }
 
-    private void Rs() {
+    private void ResetTransport() {
       sendCipher = recvCipher = null;
       sendMac = recvMac = null;
       sendSeq = recvSeq = 0;
       firstBlock = null;
       sessionId = null;
-      yw = 0;
-      abj = false;
-      yr.Clear();
+      KexState = 0;
+      KexInProgress = false;
+      Channels.Clear();
     }
 
     internal override void RaiseDisconnectedEvents(int code, string text) {
       base.RaiseDisconnectedEvents(code, text);
-      SendDisconnect(code, text);
+      NotifyDisconnected(code, text);
     }
 
     internal override void RaiseErrorEvents(int code, string text) {
@@ -523,91 +523,91 @@ namespace App.Connections {
     }
 
     /// <summary>Closes the connection and clears its state.</summary>
-    public void BI() {
+    public void CloseAndClearError() {
       SetConnectionState(false);
-      Ck();
+      ClearPendingError();
     }
 
     /// <summary>Closes the connection.</summary>
-    public void gB() { SetConnectionState(false); }
+    public void CloseConnection() { SetConnectionState(false); }
 
     // ---- messages ----
-    protected internal virtual bool HandleMessage(DataArgs m) {
-      SshChannel c;
-      switch (Vs(m)) {
+    protected internal virtual bool HandleMessage(DataArgs message) {
+      SshChannel channel;
+      switch (GetMessageType(message)) {
         case 1: {
-          int reason = m.n();
-          string text = m.h();
+          int reason = message.n();
+          string text = message.h();
           Status("Disconnect from peer: " + text);
           CloseSocket(reason, text);
           return true;
         }
         case 2: case 4: case 7: return true;
-        case 3: Status("Peer did not implement packet " + m.n() + "."); return true;
-        case 20: ReceiveKexInit(m); return true;
+        case 3: Status("Peer did not implement packet " + message.n() + "."); return true;
+        case 20: ReceiveKexInit(message); return true;
         case 21:
           ReceiveNewKeys();
           OnNewKeysReceived();
-          yw = 4;
-          abj = false;
+          KexState = 4;
+          KexInProgress = false;
           WakeWaiters();
           return true;
         case 80: {
-          m.h();
-          if (m.V()) lT(lo(82));
+          message.h();
+          if (message.V()) WritePacket(CreateMessage(82));
           return true;
         }
         case 81: case 82: return true;
-        case 90: HandleChannelOpen(m); return true;
+        case 90: HandleChannelOpen(message); return true;
       }
-      if (Vs(m) < 91 || Vs(m) > 100) return false;
-      c = ChannelRegistry.Get(yr, "" + m.n());
-      if (c == null) return true;
-      switch (Vs(m)) {
-        case 91: c.SetRemoteParameters(m.n(), (uint)m.n(), m.n()); return true;
-        case 93: OnChannelDataReceived(c, m.n()); return true;
+      if (GetMessageType(message) < 91 || GetMessageType(message) > 100) return false;
+      channel = ChannelRegistry.Get(Channels, "" + message.n());
+      if (channel == null) return true;
+      switch (GetMessageType(message)) {
+        case 91: channel.SetRemoteParameters(message.n(), (uint)message.n(), message.n()); return true;
+        case 93: OnWindowAdjust(channel, message.n()); return true;
         case 94: {
-          int at = m.e;
-          int length = m.p(at);
-          Ad(c, length);
-          OnChannelData(c, m);
-          m.e = at;
-          SendChannelRequest(c, m);
+          int at = message.e;
+          int length = message.p(at);
+          ConsumeReceiveWindow(channel, length);
+          OnChannelData(channel, message);
+          message.e = at;
+          NotifyChannelData(channel, message);
           return true;
         }
         case 95: {
-          Ad(c, m.p(m.e + 4));
-          OnExtendedData(c, m);
+          ConsumeReceiveWindow(channel, message.p(message.e + 4));
+          OnExtendedData(channel, message);
           return true;
         }
         case 96:
-          OnChannelEof(c);
-          NotifyChannelEnd(c);
+          OnChannelEof(channel);
+          NotifyChannelEnd(channel);
           return true;
         case 97:
-          c.Closed = true;
-          VV(c);
-          yr.Remove("" + c.GetLocalNumber());
-          OnChannelClosed(c);
-          NotifyChannelClosed(c);
+          channel.Closed = true;
+          SendClose(channel);
+          Channels.Remove("" + channel.GetLocalNumber());
+          OnChannelClosed(channel);
+          NotifyChannelClosed(channel);
           return true;
         case 98: {
-          string type = m.h();
-          bool wantReply = m.V();
-          int at = m.e;
+          string type = message.h();
+          bool wantReply = message.V();
+          int at = message.e;
           bool[] reply = { false };
-          OnChannelRequest(c, type, m, reply);
-          m.e = at;
-          HandleChannelRequest(c, type, m, reply);
-          if (wantReply && !c.CloseSent) {
-            DataArgs r = lo(reply[0] ? 99 : 100);
-            r.G(c.GetRemoteNumber());
-            lT(r);
+          OnChannelRequest(channel, type, message, reply);
+          message.e = at;
+          HandleChannelRequest(channel, type, message, reply);
+          if (wantReply && !channel.CloseSent) {
+            DataArgs response = CreateMessage(reply[0] ? 99 : 100);
+            response.G(channel.GetRemoteNumber());
+            WritePacket(response);
           }
-          m.e = at;
-          OnChannelRequested(c, type, m);
-          m.e = at;
-          SendChannelSignal(c, type, m);
+          message.e = at;
+          OnChannelRequested(channel, type, message);
+          message.e = at;
+          NotifyChannelRequested(channel, type, message);
           return true;
         }
       }
@@ -615,15 +615,15 @@ namespace App.Connections {
     }
 
     /// <summary>Counts received channel data against the local window and tops it up at half.</summary>
-    private void Ad(SshChannel c, int length) {
-      c.AddLocalWindow(-length);
-      if (c.GetLocalWindow() < BT() / 2 && !c.CloseSent) {
-        int add = BT() - c.GetLocalWindow();
-        c.AddLocalWindow(add);
-        DataArgs a = lo(93);
-        a.G(c.GetRemoteNumber());
-        a.G(add);
-        lT(a);
+    private void ConsumeReceiveWindow(SshChannel channel, int length) {
+      channel.AddLocalWindow(-length);
+      if (channel.GetLocalWindow() < GetWindowSize() / 2 && !channel.CloseSent) {
+        int add = GetWindowSize() - channel.GetLocalWindow();
+        channel.AddLocalWindow(add);
+        DataArgs adjust = CreateMessage(93);
+        adjust.G(channel.GetRemoteNumber());
+        adjust.G(add);
+        WritePacket(adjust);
       }
     }
 
@@ -636,114 +636,114 @@ namespace App.Connections {
       bool[] accept = { false };
       OnChannelOpenRequest(type, "" + sender, packet.O(packet.f()), accept);
       if (!accept[0]) {
-        DataArgs r = lo(92);
-        r.G(sender);
-        r.G(1);
-        r.v("Channel open refused.");
-        r.v("");
-        lT(r);
+        DataArgs failure = CreateMessage(92);
+        failure.G(sender);
+        failure.G(1);
+        failure.v("Channel open refused.");
+        failure.v("");
+        WritePacket(failure);
         return;
       }
-      SshChannel c = CreateChannel(type);
-      c.SetRemoteParameters(sender, peerWindow, peerMax);
-      DataArgs ok = lo(91);
+      SshChannel channel = CreateChannel(type);
+      channel.SetRemoteParameters(sender, peerWindow, peerMax);
+      DataArgs ok = CreateMessage(91);
       ok.G(sender);
-      ok.G(c.GetLocalNumber());
-      ok.G(c.GetLocalWindow());
-      ok.G(c.GetLocalMaxPacket());
-      lT(ok);
-      OnChannelOpened(c);
+      ok.G(channel.GetLocalNumber());
+      ok.G(channel.GetLocalWindow());
+      ok.G(channel.GetLocalMaxPacket());
+      WritePacket(ok);
+      OnChannelOpened(channel);
     }
 
     // ---- channels ----
     /// <summary>Makes a channel object with a free local number and registers it.</summary>
     public virtual SshChannel CreateChannel(string channelType) {
-      int number = ys;
-      while (yr.ContainsKey("" + number)) number++;
-      ys = number + 1;
-      SshChannel c = new SshChannel(this, channelType, "" + number);
-      c.SetLocalParameters(number, BT(), BB());
-      ChannelRegistry.Set(yr, "" + number, c);
-      return c;
+      int number = ChannelCounter;
+      while (Channels.ContainsKey("" + number)) number++;
+      ChannelCounter = number + 1;
+      SshChannel channel = new SshChannel(this, channelType, "" + number);
+      channel.SetLocalParameters(number, GetWindowSize(), GetMaxPacketSize());
+      ChannelRegistry.Set(Channels, "" + number, channel);
+      return channel;
     }
 
     /// <summary>Opens a channel of the given type and waits for the peer's answer.</summary>
-    public SshChannel vi(string channelType, byte[] extra) {
-      SshChannel c = CreateChannel(channelType);
-      Status("Opening \"" + channelType + "\" channel [" + c.GetLocalNumber() + "].");
-      DataArgs o = lo(90);
-      o.v(channelType);
-      o.G(c.GetLocalNumber());
-      o.G(c.GetLocalWindow());
-      o.G(c.GetLocalMaxPacket());
-      if (extra != null) o.t(extra);
-      DataArgs r = vv(o, new byte[] { 91, 92 });
-      if (Vs(r) == 92) {
-        yr.Remove("" + c.GetLocalNumber());
-        r.n();
-        int reason = r.n();
-        throw new ScpException(1033, "Could not open channel (" + reason + "): " + r.h());
+    public SshChannel OpenChannel(string channelType, byte[] extra) {
+      SshChannel channel = CreateChannel(channelType);
+      Status("Opening \"" + channelType + "\" channel [" + channel.GetLocalNumber() + "].");
+      DataArgs open = CreateMessage(90);
+      open.v(channelType);
+      open.G(channel.GetLocalNumber());
+      open.G(channel.GetLocalWindow());
+      open.G(channel.GetLocalMaxPacket());
+      if (extra != null) open.t(extra);
+      DataArgs reply = SendAndWait(open, new byte[] { 91, 92 });
+      if (GetMessageType(reply) == 92) {
+        Channels.Remove("" + channel.GetLocalNumber());
+        reply.n();
+        int reason = reply.n();
+        throw new ScpException(1033, "Could not open channel (" + reason + "): " + reply.h());
       }
-      r.n();
-      c.SetRemoteParameters(r.n(), (uint)r.n(), r.n());
-      OnChannelOpened(c);
-      return c;
+      reply.n();
+      channel.SetRemoteParameters(reply.n(), (uint)reply.n(), reply.n());
+      OnChannelOpened(channel);
+      return channel;
     }
 
-    public SshChannel lz(string channelType) { return vi(channelType, null); }
+    public SshChannel OpenChannel(string channelType) { return OpenChannel(channelType, null); }
 
     /// <summary>Opens a session channel, with a terminal when pty is nonzero, and runs command in it.</summary>
-    public SshChannel f(string command, int pty, string term, int dpyWindow) {
-      SshChannel c = lz("session");
-      if (pty != 0) ((SshClient)this).OpenPseudoTerminal(c, term, 24, 80, false, "\0");
-      ((SshClient)this).StartChannelService(c, "exec", command);
-      return c;
+    public SshChannel OpenExecChannel(string command, int pty, string term, int dpyWindow) {
+      SshChannel channel = OpenChannel("session");
+      if (pty != 0) ((SshClient)this).OpenPseudoTerminal(channel, term, 24, 80, false, "\0");
+      ((SshClient)this).StartChannelService(channel, "exec", command);
+      return channel;
     }
 
     /// <summary>The channel with the given local number.</summary>
-    public SshChannel VW(string number) {
-      SshChannel c = ChannelRegistry.Get(yr, number);
-      if (c == null) throw new ScpException(1033, "No such channel: " + number + ".");
-      return c;
+    public SshChannel GetChannel(string number) {
+      SshChannel channel = ChannelRegistry.Get(Channels, number);
+      if (channel == null) throw new ScpException(1033, "No such channel: " + number + ".");
+      return channel;
     }
 
-    public new void L(SshChannel c, byte[] data) { SendChannelData(c, data, 0, data.Length); }
-    public void u(SshChannel c, byte[] data, int offset, int length) { SendChannelData(c, data, offset, length); }
+    public void WriteChannelData(SshChannel channel, byte[] data) { SendChannelData(channel, data, 0, data.Length); }
+    public void WriteChannelData(SshChannel channel, byte[] data, int offset, int length) { SendChannelData(channel, data, offset, length); }
 
     /// <summary>Sends channel data within the peer's window and packet size, waiting for window when needed.</summary>
-    protected internal virtual void SendChannelData(SshChannel c, byte[] data, int offset, int length) {
+    protected internal virtual void SendChannelData(SshChannel channel, byte[] data, int offset, int length) {
       while (length > 0) {
-        while (c.GetRemoteWindow() <= 0) {
-          if (c.Closed || !IsConnected()) throw new ScpException(1001, "Channel closed while sending.");
-          Dispatch(Rp());
+        while (channel.GetRemoteWindow() <= 0) {
+          if (channel.Closed || !IsConnected()) throw new ScpException(1001, "Channel closed while sending.");
+          Dispatch(WaitForPacket());
         }
-        int chunk = (int)Math.Min(Math.Min(length, c.GetRemoteWindow()), Math.Max(c.GetRemoteMaxPacket() - 64, 1));
-        DataArgs d = lo(94);
-        d.G(c.GetRemoteNumber());
-        d.n(data, offset, chunk);
-        lT(d);
-        c.UseRemoteWindow(chunk);
+        int chunk = (int)Math.Min(Math.Min(length, channel.GetRemoteWindow()), Math.Max(channel.GetRemoteMaxPacket() - 64, 1));
+        DataArgs dataPacket = CreateMessage(94);
+        dataPacket.G(channel.GetRemoteNumber());
+        dataPacket.n(data, offset, chunk);
+        WritePacket(dataPacket);
+        channel.UseRemoteWindow(chunk);
         offset += chunk;
         length -= chunk;
       }
     }
 
     /// <summary>Sends EOF on a channel once.</summary>
-    internal void Ce(SshChannel c) {
-      if (c.EofSent || c.CloseSent) return;
-      c.EofSent = true;
-      DataArgs e = lo(96);
-      e.G(c.GetRemoteNumber());
-      lT(e);
+    internal void SendEof(SshChannel channel) {
+      if (channel.EofSent || channel.CloseSent) return;
+      channel.EofSent = true;
+      DataArgs eof = CreateMessage(96);
+      eof.G(channel.GetRemoteNumber());
+      WritePacket(eof);
     }
 
     /// <summary>Sends CLOSE on a channel once.</summary>
-    public void VV(SshChannel c) {
-      if (c.CloseSent || !IsConnected()) return;
-      c.CloseSent = true;
-      DataArgs e = lo(97);
-      e.G(c.GetRemoteNumber());
-      lT(e);
+    public void SendClose(SshChannel channel) {
+      if (channel.CloseSent || !IsConnected()) return;
+      channel.CloseSent = true;
+      DataArgs close = CreateMessage(97);
+      close.G(channel.GetRemoteNumber());
+      WritePacket(close);
     }
   }
 }

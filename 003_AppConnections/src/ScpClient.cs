@@ -9,10 +9,10 @@ namespace App.Connections {
       }
       SetBlocking(true);
       ((IProtocolChannel)this).SetThrowErrors(true);
-      Y("UTF-8");
+      SetEncodingName("UTF-8");
       // Both sizes match the 262144-byte spacing of yields in SendFileData.
-      EI(262144);
-      Ek(262144);
+      SetWindowSize(262144);
+      SetMaxPacketSize(262144);
     }
 
     override public void SetEventTarget(object target) {
@@ -133,23 +133,23 @@ namespace App.Connections {
     /// lock, to avoid waiting on itself.
     /// </summary>
     internal override void AbortAndWait() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (interrupted) return;
         interrupted = true;
         if (((IProtocolChannel)this).GetPumpThread() == SessionLock.GetCurrentThread()) return;
-        SessionLock.PulseAll(((SessionState)this).q);
+        SessionLock.PulseAll(((SessionState)this).StateLock);
       }
       while (IsTransferring()) DoEvents();
     }
 
     private bool IsTransferring() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         return (action == 3 || action == 4);
       }
     }
 
     private void CheckInterrupted() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (interrupted) {
           throw new ScpException(301, "Interrupted.");
         }
@@ -171,7 +171,7 @@ namespace App.Connections {
     /// </summary>
     private void ExecuteAction(int actionCode) {
       int previous;
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (actionCode == 0) {
           AbortAndWait();
           return;
@@ -193,13 +193,13 @@ namespace App.Connections {
         action = actionCode;
         interrupted = false;
       }
-      Ck();
+      ClearPendingError();
       try {
         switch (actionCode) {
           case 1:
             CloseChannel();
             base.PerformConnect();
-            Ck();
+            ClearPendingError();
             break;
           case 3:
             DoDownload();
@@ -214,7 +214,7 @@ namespace App.Connections {
       }
       finally {
         ((ChannelBase)this).WakeWaiters();
-        lock (((SessionState)this).q) {
+        lock (((SessionState)this).StateLock) {
           action = previous;
           ProcessPendingInput();
         }
@@ -223,7 +223,7 @@ namespace App.Connections {
 
     private void StartCommand(string arguments) {
       CloseChannel();
-      channel = lz("session");
+      channel = OpenChannel("session");
       string command = (("scp " + (arguments)));
       OnStatus(("SCP command: " + (command)));
       StartChannelService(channel, "exec", command);
@@ -256,7 +256,7 @@ namespace App.Connections {
       for (item_index = 0; item_index < local_list.Length; item_index++) {
         string item = (local_list[item_index]);
         CheckInterrupted();
-        gS(1);
+        ProcessPendingInput(1);
         string local_path = ((AppendSeparator(localDir, localSeparator)) + (item));
         string remote_path = ((AppendSeparator(remoteDir, '/')) + (item));
         try {
@@ -268,10 +268,10 @@ namespace App.Connections {
               var data = new string[] { directoryMode };
               OnStartTransfer(0, local_path, "", remote_path, data);
               string line = ("D" + (data[0]) + " 0 " + (QuotePath(item)) + "\n");
-              L(channel, CertificateEncoding.ToUtf8Bytes(line));
+              WriteChannelData(channel, CertificateEncoding.ToUtf8Bytes(line));
               UploadDirectory(mask, local_path, remote_path);
               line = ("E\n");
-              L(channel, CertificateEncoding.ToUtf8Bytes(line));
+              WriteChannelData(channel, CertificateEncoding.ToUtf8Bytes(line));
               OnEndTransfer(0, local_path, "", remote_path);
             }
           }
@@ -326,14 +326,14 @@ namespace App.Connections {
       OnStartTransfer(0, localPath, remoteName, remoteDir, modes);
       if (preserveFileTime) {
         string tline = "T" + lastModifiedTime + " 0 " + lastAccessedTime + " 0" + '\n';
-        L(channel, CertificateEncoding.ToUtf8Bytes(tline));
+        WriteChannelData(channel, CertificateEncoding.ToUtf8Bytes(tline));
         string time_ack = ReadResponse();
         if (!IsEmpty(time_ack)) {
           throw new ScpException(1103, ("SCP protocol error. " + (time_ack) + "."));
         }
       }
       string line = ("C" + (modes[0]) + " " + (size) + " " + (QuotePath(remoteName)) + "\n");
-      L(channel, CertificateEncoding.ToUtf8Bytes(line));
+      WriteChannelData(channel, CertificateEncoding.ToUtf8Bytes(line));
       string ack = ReadResponse();
       if (!IsEmpty(ack)) {
         throw new ScpException(1103, ("SCP protocol error. " + (ack) + "."));
@@ -357,7 +357,7 @@ namespace App.Connections {
           if (qty_read < 0) {
             break;
           }
-          u(channel, chunk_buffer, 0, qty_read);
+          WriteChannelData(channel, chunk_buffer, 0, qty_read);
           ((IProtocolChannel)this).RestartTimeout(0);
           start_point += qty_read;
           // With 1024-byte reads, this yields once every 256 chunks (256 KiB), matching the 262144
@@ -372,7 +372,7 @@ namespace App.Connections {
           OnTransfer(0, localPath, remoteName, remoteDir, start_point, percent_done, data);
         }
         OnEndTransfer(0, localPath, remoteName, remoteDir);
-        L(channel, ackPacket);
+        WriteChannelData(channel, ackPacket);
         ReadResponse();
       }
       catch (System.IO.IOException e) {
@@ -391,7 +391,7 @@ namespace App.Connections {
     /// target becomes the folder of RemotePath/RemoteFile.
     /// </summary>
     private void DoUpload() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (IsEmpty(remoteFile) && IsEmpty(remotePath)) {
           const string msg = "You must set RemoteFile or RemotePath before attempting a download or upload.";
           throw new ScpException(1101, msg);
@@ -420,7 +420,7 @@ namespace App.Connections {
               SendFileData(uploadStream, "", GetFileName(tmp_remote_path), GetDirectory(tmp_remote_path), data_size);
             }
             finally {
-              if (kr) {
+              if (CloseCallerStreams) {
                 try {
                   uploadStream.W();
                 }
@@ -466,7 +466,7 @@ namespace App.Connections {
     /// file to give times, and "C" before file data.
     /// </summary>
     private void DoDownload() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (downloadStream == null && IsEmpty(localFile)) {
           const string msg = "You must set LocalFile or DownloadStream before attempting to download.";
           throw new ScpException(1101, msg);
@@ -482,9 +482,9 @@ namespace App.Connections {
         bool recursive_mode = recursiveMode || HasWildcard(tmp_remote_path);
         string recursive_arg = ("-f" + (preserveFileTime ? "p" : "") + (recursiveMode ? "r " : " "));
         StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
-        HandleError(((SessionState)this).p, "", "", "", false);
+        HandleError(((SessionState)this).PendingError, "", "", "", false);
         // The first ack tells the server to start sending headers.
-        L(channel, ackPacket);
+        WriteChannelData(channel, ackPacket);
         try {
           StringList dir_traversal_list = new StringList();
           do {
@@ -496,7 +496,7 @@ namespace App.Connections {
             fileSize = -1;
             receiving = false;
             bytesReceived = 0;
-            ((SessionState)this).p = null;
+            ((SessionState)this).PendingError = null;
             string line = "";
             while ((IsEmpty(line)) && channelOpen) {
               try {
@@ -518,7 +518,7 @@ namespace App.Connections {
               break;
             }
 
-            HandleError(((SessionState)this).p, "", "", "", false);
+            HandleError(((SessionState)this).PendingError, "", "", "", false);
 
             if (line.StartsWith("T")) {
               Tokenizer split_times = new Tokenizer((CertificateEncoding.SubstringFrom(line, 1)), " ", false);
@@ -545,7 +545,7 @@ namespace App.Connections {
                 catch (Exception) {
                 }
               }
-              L(channel, ackPacket);
+              WriteChannelData(channel, ackPacket);
             }
             else if (line.StartsWith("E")) {
               currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
@@ -553,7 +553,7 @@ namespace App.Connections {
               OnEndTransfer(1, currentLocalPath, "", currentRemoteDir);
               // Leaving a directory drops the last name pushed by the matching "D" line.
               dir_traversal_list.H(dir_traversal_list.R() - 1);
-              L(channel, ackPacket);
+              WriteChannelData(channel, ackPacket);
             }
             else {
               // A header like "C0644 1234 name" splits into the mode "0644", the size 1234 and the
@@ -580,7 +580,7 @@ namespace App.Connections {
                 OnStartTransfer(1, currentLocalPath, "", currentRemoteDir, new string[] { modes });
                 LocalPath tmp_file = new LocalPath(currentLocalPath);
                 tmp_file.e();
-                L(channel, ackPacket);
+                WriteChannelData(channel, ackPacket);
                 continue;
               }
               else if (line.StartsWith("C")) {
@@ -635,25 +635,25 @@ namespace App.Connections {
               try {
                 try {
                   receiving = true;
-                  L(channel, ackPacket);
+                  WriteChannelData(channel, ackPacket);
                   // Data arrives through OnChannelData. The loop exits when the file is complete,
                   // a stored error appears, or the server disconnects.
-                  while (receiving && (((SessionState)this).p == null)) {
+                  while (receiving && (((SessionState)this).PendingError == null)) {
                     DoEvents();
                     if (!IsConnected()) {
                       string msg = "Encountered error while waiting for packet: server disconnected.";
                       throw new ScpException(1001, msg);
                     }
                     CheckInterrupted();
-                    if (HandleError(((SessionState)this).p, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
+                    if (HandleError(((SessionState)this).PendingError, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
                       break;
                     }
                   }
-                  L(channel, ackPacket);
+                  WriteChannelData(channel, ackPacket);
                   OnEndTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir);
                 }
                 catch (ScpException e) {
-                  ((SessionState)this).p = e;
+                  ((SessionState)this).PendingError = e;
                 }
               }
               finally {
@@ -677,13 +677,13 @@ namespace App.Connections {
               UpdateFileTimes(currentLocalPath, false);
               // Error 201 ends the whole download here, and so does any stored error of a single
               // file; for several files the next header is read.
-              if ((((SessionState)this).p) != null && ((((SessionState)this).p.R()) == 201 || !recursive_mode)) {
-                throw ((SessionState)this).p;
+              if ((((SessionState)this).PendingError) != null && ((((SessionState)this).PendingError.R()) == 201 || !recursive_mode)) {
+                throw ((SessionState)this).PendingError;
               }
             }
           } while (IsConnected() && channelOpen);
           // A caller-supplied stream is only closed when kr is set.
-          if ((downloadStream != null) && (kr)) {
+          if ((downloadStream != null) && (CloseCallerStreams)) {
             try {
               downloadStream.W();
             }
@@ -700,7 +700,7 @@ namespace App.Connections {
     private void CloseChannel() {
       try {
         if (channel != null) {
-          VV(channel);
+          SendClose(channel);
         }
       }
       catch (System.Exception) {
@@ -714,8 +714,8 @@ namespace App.Connections {
       PacketBuffer packet = new PacketBuffer();
       packet.x(1);
       packet.Y(message);
-      packet.H(SessionState.fn);
-      L(channel, packet.A());
+      packet.H(SessionState.ScpLineEnd);
+      WriteChannelData(channel, packet.A());
     }
 
     private string ReadResponse() {
@@ -732,7 +732,7 @@ namespace App.Connections {
     private string ReadResponse(bool nonBlocking) {
       string result = "";
       while (channelOpen || nonBlocking) {
-        lock (((SessionState)this).q) {
+        lock (((SessionState)this).StateLock) {
           DoEvents();
           if (responseBuffer.l() > 0) {
             int msg_index = -1;
@@ -741,7 +741,7 @@ namespace App.Connections {
               return result;
             }
             else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
-              msg_index = responseBuffer.i(SessionState.fn);
+              msg_index = responseBuffer.i(SessionState.ScpLineEnd);
               // A status message is only taken once its terminator has arrived, so partial
               // messages stay buffered for the next pass.
               if (msg_index > 0) {
@@ -752,7 +752,7 @@ namespace App.Connections {
               }
             }
             else {
-              msg_index = responseBuffer.i(SessionState.fn);
+              msg_index = responseBuffer.i(SessionState.ScpLineEnd);
               if (msg_index > 0) {
                 result = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(0, msg_index));
                 responseBuffer.K(0, msg_index + 1);
@@ -775,14 +775,14 @@ namespace App.Connections {
     /// Acks and plain lines are discarded; warnings and errors throw just as in ReadResponse.
     /// </summary>
     private void CheckPendingResponse() {
-      lock (((SessionState)this).q) {
+      lock (((SessionState)this).StateLock) {
         if (responseBuffer.l() > 0) {
           int msg_index = -1;
           if (0 == responseBuffer.E(0)) {
             responseBuffer.K(0, 1);
           }
           else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
-            msg_index = responseBuffer.i(SessionState.fn);
+            msg_index = responseBuffer.i(SessionState.ScpLineEnd);
             if (msg_index > 0) {
               string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(1, msg_index));
               int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
@@ -791,7 +791,7 @@ namespace App.Connections {
             }
           }
           else {
-            msg_index = responseBuffer.i(SessionState.fn);
+            msg_index = responseBuffer.i(SessionState.ScpLineEnd);
             if (msg_index > 0) {
               responseBuffer.K(0, msg_index + 1);
             }
@@ -890,7 +890,7 @@ namespace App.Connections {
         }
         catch (System.IO.IOException e) {
           string emsg = ("Cannot write LocalFile: " + ScpException.p(e));
-          ((SessionState)this).p = new ScpException(304, emsg);
+          ((SessionState)this).PendingError = new ScpException(304, emsg);
           receiving = false;
         }
       }

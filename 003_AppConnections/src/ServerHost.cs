@@ -52,7 +52,7 @@ namespace App.Connections {
       base.ReportChannelEof(connectionId, channelId);
       SftpSession session = GetConnection(connectionId) as SftpSession;
       SshChannel channel = FindChannel(channelId);
-      if (session != null && channel != null && session.GetSftpChannelId() == channelId) session.VV(channel);
+      if (session != null && channel != null && session.GetSftpChannelId() == channelId) session.SendClose(channel);
     }
 
     private void ReportSftpRequest(string connectionId, string user, string operation, string path, string otherPath, FileAttributes attributes, int[] status) {

@@ -59,7 +59,7 @@ namespace App.Connections {
 
     private int requestId = 0;
 
-    private byte[] directoryHandle = SessionState.E;
+    private byte[] directoryHandle = SessionState.EmptyBytes;
 
     private FileAttributes attributes = null;
 
@@ -79,9 +79,9 @@ namespace App.Connections {
 
     private SftpEventListener listener = null;
 
-    private byte[] serverEol = SessionState.fo;
+    private byte[] serverEol = SessionState.RemoteLineEnd;
 
-    private byte[] localEol = SessionState.L;
+    private byte[] localEol = SessionState.LocalLineEnd;
 
     private bool realTimeUpload = false;
 
@@ -108,9 +108,9 @@ namespace App.Connections {
       SetBlocking(true);
       ((IProtocolChannel)this).SetThrowErrors(true);
       SetFileBufferSize(32768);
-      Y("UTF-8");
-      this.EI(262144);
-      this.Ek(262144);
+      SetEncodingName("UTF-8");
+      this.SetWindowSize(262144);
+      this.SetMaxPacketSize(262144);
     }
 
     private string CombinePath(string basePath, string relativePath) {
@@ -129,7 +129,7 @@ namespace App.Connections {
         // Path.Combine uses the local platform separator, so backslashes are switched to the
         // remote separator.
         string combined = System.IO.Path.Combine(basePath, relativePath);
-        return combined.Replace("\\", KexUtil.ace);
+        return combined.Replace("\\", KexUtil.SftpPathSeparator);
       }
     }
 
@@ -240,7 +240,7 @@ namespace App.Connections {
 
     public void ChangeDirectory(string path) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         this.SetTargetPath(path);
         PerformAction(11);
@@ -251,7 +251,7 @@ namespace App.Connections {
 
     public string GetRemotePath() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         return remotePath;
       } finally {
@@ -325,7 +325,7 @@ namespace App.Connections {
 
     public void EnqueueTransfer(string localPath, string remotePathName) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         pendingTransfers.Add((object) remotePathName);
         pendingTransfers.Add((object) localPath);
@@ -336,7 +336,7 @@ namespace App.Connections {
 
     public void ClearPendingTransfers() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         pendingTransfers.Clear();
       } finally {
@@ -670,7 +670,7 @@ namespace App.Connections {
     }
 
     private void LogPacket(DataArgs packet, bool outgoing) {
-      if (!By()) {
+      if (!IsLoggingPackets()) {
         return;
       }
 
@@ -683,7 +683,7 @@ namespace App.Connections {
 
     private bool IsTransferring() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         return this.currentAction == 3 || this.currentAction == 4 || this.currentAction == 5 || this.currentAction == 8;
       } finally {
@@ -702,7 +702,7 @@ namespace App.Connections {
 
       bool idle = !IsTransferring();
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         // A second interrupt does nothing until the next action resets the flag.
         if (interrupted) {
@@ -710,7 +710,7 @@ namespace App.Connections {
         }
 
         interrupted = true;
-        SessionLock.PulseAll(((SessionState)this).q);
+        SessionLock.PulseAll(((SessionState)this).StateLock);
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
@@ -722,10 +722,10 @@ namespace App.Connections {
     }
 
     private string GetPathSeparator() {
-      if (allowBackslash && SessionState.h.Equals("\\")) {
+      if (allowBackslash && SessionState.LocalPathSeparator.Equals("\\")) {
         return "/";
       } else {
-        return SessionState.h;
+        return SessionState.LocalPathSeparator;
       }
     }
 
@@ -736,7 +736,7 @@ namespace App.Connections {
     private void PerformAction(int action) {
       int previousAction = this.currentAction;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         if (action == 0) {
           Abort();
@@ -771,7 +771,7 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      Ck();
+      ClearPendingError();
       try {
         DataArgs request = null;
         DataArgs response = null;
@@ -779,8 +779,8 @@ namespace App.Connections {
         switch (action) {
           case 1:
             base.PerformConnect();
-            Ck();
-            sftpChannel = lz("session");
+            ClearPendingError();
+            sftpChannel = OpenChannel("session");
             try {
               StartChannelService(sftpChannel, "subsystem", "sftp");
             } catch (ScpException) {
@@ -873,7 +873,7 @@ namespace App.Connections {
             }
 
             request = CreatePacket(13);
-            request.W(deletePath, ((SessionState)this).b());
+            request.W(deletePath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "File delete");
             break;
 
@@ -890,8 +890,8 @@ namespace App.Connections {
 
             path = CombinePath(remotePath, remoteFile);
             request = CreatePacket(18);
-            request.W(path, ((SessionState)this).b());
-            request.W(newPath, ((SessionState)this).b());
+            request.W(path, ((SessionState)this).GetEncodingName());
+            request.W(newPath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "File rename");
             break;
 
@@ -903,7 +903,7 @@ namespace App.Connections {
             string directory = null;
             // A leading separator makes each created level start from the root. Otherwise the
             // levels start from remotePath.
-            if (targetPath.StartsWith(KexUtil.ace)) {
+            if (targetPath.StartsWith(KexUtil.SftpPathSeparator)) {
               directory = "/";
             } else {
               directory = remotePath;
@@ -911,12 +911,12 @@ namespace App.Connections {
 
             // Each path component is created in turn, and existing ones are skipped. This works
             // like a recursive mkdir and does not fail on levels that already exist.
-            string[] parts = CertificateEncoding.Split(targetPath, KexUtil.ace);
+            string[] parts = CertificateEncoding.Split(targetPath, KexUtil.SftpPathSeparator);
             for (int i = 0; i < parts.Length; i++) {
               directory = CombinePath(directory, parts[i]);
               if (!CheckFileExists(directory)) {
                 request = CreatePacket(14);
-                request.W(directory, ((SessionState)this).b());
+                request.W(directory, ((SessionState)this).GetEncodingName());
                 request.G(0);
                 // From version 4 on, the attributes carry a type byte after the flags.
                 if (NegotiatedVersion >= 4) {
@@ -931,14 +931,14 @@ namespace App.Connections {
 
           case 10:
             string removePath = "";
-            if (targetPath.StartsWith(KexUtil.ace)) {
+            if (targetPath.StartsWith(KexUtil.SftpPathSeparator)) {
               removePath = targetPath;
             } else {
               removePath = CombinePath(remotePath, targetPath);
             }
 
             request = CreatePacket(15);
-            request.W(removePath, ((SessionState)this).b());
+            request.W(removePath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "Remove directory");
             break;
 
@@ -983,7 +983,7 @@ namespace App.Connections {
               } else {
                 path = CombinePath(remotePath, remoteFile);
                 request = CreatePacket(9);
-                request.W(path, ((SessionState)this).b());
+                request.W(path, ((SessionState)this).GetEncodingName());
               }
 
               attributes.L(request, NegotiatedVersion);
@@ -1013,7 +1013,7 @@ namespace App.Connections {
         this.ReportError(e);
       } finally {
         ((ChannelBase)this).WakeWaiters();
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
         try {
           // After connecting, targetPath is kept. After any other action it is cleared, so a later
           // call never reuses a stale target.
@@ -1037,7 +1037,7 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(17);
-      request.W(path, ((SessionState)this).b());
+      request.W(path, ((SessionState)this).GetEncodingName());
       if (NegotiatedVersion >= 4) {
         request.G(65535);
       }
@@ -1068,7 +1068,7 @@ namespace App.Connections {
     private DataArgs SendAndReceive(DataArgs request, byte expectedType, int allowedStatus, string operation) {
       object sync;
       try {
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
         try {
           this.waiting = true;
           lastStatusCode = 0;
@@ -1079,10 +1079,10 @@ namespace App.Connections {
         SendPacket(request);
         return ReceiveResponse(expectedType, allowedStatus, requestId, operation);
       } finally {
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
         try {
           this.waiting = false;
-          SessionLock.PulseAll(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).StateLock);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1090,21 +1090,21 @@ namespace App.Connections {
     }
 
     private string SendRawPacket(string text) {
-      byte[] raw = lF(text);
+      byte[] raw = ParseHex(text);
       DataArgs request = new DataArgs();
       request.G(0);
       request.t(raw);
       DataArgs response = SendAndReceive(request, 0, -1, "");
-      return lX(response.k());
+      return ToHex(response.k());
     }
 
     protected internal override bool IsReady() {
-      return base.IsReady() && !abj;
+      return base.IsReady() && !KexInProgress;
     }
 
     private void SendPacket(DataArgs packet) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         // Only one thread writes to the channel at a time. A packet's bytes are never interleaved
         // with another's.
@@ -1136,10 +1136,10 @@ namespace App.Connections {
         sftpChannel.SendData(packet.E(), 0, packet.W());
       } finally {
         this.LogPacket(packet, true);
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
         try {
           sending = false;
-          SessionLock.PulseAll(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).StateLock);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1149,7 +1149,7 @@ namespace App.Connections {
     protected internal DataArgs ReceiveResponse(int expectedType, int allowedStatus, int expectedId, string operation) {
       string message;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         this.waiting = true;
         try {
@@ -1162,7 +1162,7 @@ namespace App.Connections {
           }
         } finally {
           this.waiting = false;
-          SessionLock.PulseAll(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).StateLock);
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -1170,7 +1170,7 @@ namespace App.Connections {
 
       DataArgs response = (DataArgs) receivedPackets.Y(0);
       receivedPackets.H(0);
-      int packetType = PacketTypeHelper.Vs(response);
+      int packetType = PacketTypeHelper.GetMessageType(response);
       // VERSION (type 2) has no request id. Every other reply must echo the id of the request
       // being waited on, or the exchange fails with 1105.
       if (packetType != 2) {
@@ -1199,7 +1199,7 @@ namespace App.Connections {
             // Versions above 2 carry an error text in the STATUS packet. Older servers send none,
             // so the text comes from the local StatusMessages table by code.
             if (NegotiatedVersion > 2) {
-              statusText = response.Jp(((SessionState)this).b());
+              statusText = response.Jp(((SessionState)this).GetEncodingName());
             } else {
               statusText = StatusMessages[lastStatusCode];
             }
@@ -1249,7 +1249,7 @@ namespace App.Connections {
       }
 
       // The empty handle marks "nothing open", so no CLOSE is sent for it.
-      if (!PacketBuffer.w(handle, SessionState.E)) {
+      if (!PacketBuffer.w(handle, SessionState.EmptyBytes)) {
         DataArgs request = CreatePacket(4);
         request.Z(handle);
         SendAndReceive(request, 101, 0, "Close file handle");
@@ -1258,14 +1258,14 @@ namespace App.Connections {
 
     private void OpenDirectory(string path) {
       DataArgs request = CreatePacket(11);
-      request.W(path, ((SessionState)this).b());
+      request.W(path, ((SessionState)this).GetEncodingName());
       DataArgs response = SendAndReceive(request, 102, 0, "Open remote directory");
       directoryHandle = response.Y();
     }
 
     private void CloseDirectory() {
       CloseHandle(directoryHandle);
-      directoryHandle = SessionState.E;
+      directoryHandle = SessionState.EmptyBytes;
     }
 
     private void ListDirectory() {
@@ -1283,15 +1283,15 @@ namespace App.Connections {
           DataArgs request = CreatePacket(12);
           request.Z(directoryHandle);
           DataArgs response = SendAndReceive(request, 104, 1, "Read remote directory");
-          if (PacketTypeHelper.Vs(response) == 104) {
+          if (PacketTypeHelper.GetMessageType(response) == 104) {
             int count = response.n();
             for (int i = 0; i < count; i++) {
-              string fileName = response.Jp(((SessionState)this).b());
+              string fileName = response.Jp(((SessionState)this).GetEncodingName());
               string longName = fileName;
               // Versions up to 3 send a long name after each file name. Later versions do not, so
               // there the file name is used twice.
               if (NegotiatedVersion <= 3) {
-                longName = response.Jp(((SessionState)this).b());
+                longName = response.Jp(((SessionState)this).GetEncodingName());
               }
 
               FileAttributes entryAttributes = new FileAttributes(response, NegotiatedVersion);
@@ -1302,7 +1302,7 @@ namespace App.Connections {
                 AddDirectoryEntry(entry);
               }
             }
-          } else if (PacketTypeHelper.Vs(response) == 101) {
+          } else if (PacketTypeHelper.GetMessageType(response) == 101) {
             // Note that this expression is true for every status code.
             done = lastStatusCode != 1 || lastStatusCode != 0;
           }
@@ -1333,7 +1333,7 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(3);
-      request.W(path, ((SessionState)this).b());
+      request.W(path, ((SessionState)this).GetEncodingName());
       int flags = 0;
       switch (this.currentAction) {
         case 3:
@@ -1456,7 +1456,7 @@ namespace App.Connections {
 
     private void StartQueuedTransfers(StringList transfers) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         // Queued entries come in pairs: remote path, then local path. They are only started while
         // fewer than simultaneousTransferLimit transfers are active.
@@ -1520,7 +1520,7 @@ namespace App.Connections {
     private string ReadLink(string path) {
       if (NegotiatedVersion < 3) throw new ScpException(1103, "Not supported for SFTP version " + NegotiatedVersion);
       DataArgs request = CreatePacket(19);
-      request.W(path, ((SessionState)this).b());
+      request.W(path, ((SessionState)this).GetEncodingName());
       DataArgs response = SendAndReceive(request, 104, 2, "Read link.");
       // STATUS 2 (no such file) is allowed through so it can become a clearer 1106 message.
       if (lastStatusCode == 2) {
@@ -1529,7 +1529,7 @@ namespace App.Connections {
       }
 
       response.n();
-      path = response.Jp(((SessionState)this).b());
+      path = response.Jp(((SessionState)this).GetEncodingName());
       return path;
     }
 
@@ -1541,7 +1541,7 @@ namespace App.Connections {
     private void DownloadAsync() {
       StringList transfers = new StringList();
       bool singleFile = false;
-      object sync = ((SessionState)this).q;
+      object sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         if (pendingTransfers.R() <= 0) {
@@ -1554,7 +1554,7 @@ namespace App.Connections {
           first.S.t(0);
           try {
             if (downloadStream != null) {
-              first.j(downloadStream, kr);
+              first.j(downloadStream, CloseCallerStreams);
             } else {
               first.x(this.localFile, overwrite);
             }
@@ -1580,7 +1580,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      sync = ((SessionState)this).q;
+      sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -1650,7 +1650,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.W(path, ((SessionState)this).b());
+                request.W(path, ((SessionState)this).GetEncodingName());
                 if (NegotiatedVersion >= 4) {
                   request.G(65535);
                 }
@@ -1665,7 +1665,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.W(path, ((SessionState)this).b());
+                request.W(path, ((SessionState)this).GetEncodingName());
                 int flags = 0;
                 if (NegotiatedVersion >= 5) {
                   request.G(129);
@@ -1746,7 +1746,7 @@ namespace App.Connections {
                   } else if (transfer.S.f() == 5) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Remote remote file");
                     transfer.S.s(responseId);
-                    if (PacketTypeHelper.Vs(response) == 103) {
+                    if (PacketTypeHelper.GetMessageType(response) == 103) {
                       byte[] data = response.Y();
                       transfer.p(transfer.d() + data.Length);
                       TransferStream output = transfer.A();
@@ -1770,7 +1770,7 @@ namespace App.Connections {
                       if (cancel[0]) {
                         transfer.S.t(6);
                       }
-                    } else if (PacketTypeHelper.Vs(response) == 101) {
+                    } else if (PacketTypeHelper.GetMessageType(response) == 101) {
                       if (lastStatusCode == 1) {
                         transfer.S.t(6);
                       }
@@ -1778,7 +1778,7 @@ namespace App.Connections {
                   } else if (transfer.S.f() == 7) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Close file handle");
                     transfer.S.s(responseId);
-                    if (PacketTypeHelper.Vs(response) == 101 && transfer.S.O() == 0) {
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
                       transfer.S.t(10);
                     }
                   }
@@ -1849,7 +1849,7 @@ namespace App.Connections {
       StringList transfers = new StringList();
       bool throwOnError = false;
       bool singleFile = false;
-      object sync = ((SessionState)this).q;
+      object sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         if (pendingTransfers.R() > 0) {
@@ -1860,7 +1860,7 @@ namespace App.Connections {
           RemoteTransfer first = this.OpenRemoteFile(remoteFile, startOffset);
           try {
             if (downloadStream != null) {
-              first.j(downloadStream, kr);
+              first.j(downloadStream, CloseCallerStreams);
             } else {
               first.x(this.localFile, overwrite);
             }
@@ -1886,7 +1886,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      sync = ((SessionState)this).q;
+      sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -1913,7 +1913,7 @@ namespace App.Connections {
                 request.L(transfer.d());
                 request.G(fileBufferSize);
                 DataArgs response = SendAndReceive(request, 103, 1, "Remote remote file");
-                if (PacketTypeHelper.Vs(response) == 103) {
+                if (PacketTypeHelper.GetMessageType(response) == 103) {
                   byte[] data = response.Y();
                   transfer.p(transfer.d() + data.Length);
                   TransferStream output = transfer.A();
@@ -1935,7 +1935,7 @@ namespace App.Connections {
                   bool[] cancel = new bool[1];
                   RaiseTransfer(1, transfer.j(), transfer.m(), transfer.d(), percent, data, cancel);
                   done = cancel[0];
-                } else if (PacketTypeHelper.Vs(response) == 101) {
+                } else if (PacketTypeHelper.GetMessageType(response) == 101) {
                   done = lastStatusCode == 1;
                 }
               } catch (ScpException e) {
@@ -1986,7 +1986,7 @@ namespace App.Connections {
             }
 
             if (!singleFile) {
-              gS(0);
+              ProcessPendingInput(0);
               StartQueuedTransfers(transfers);
             }
 
@@ -2019,10 +2019,10 @@ namespace App.Connections {
       StringList transfers = new StringList();
       bool throwOnError = false;
       bool singleFile = false;
-      object sync = ((SessionState)this).q;
+      object sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
-        Ck();
+        ClearPendingError();
         if (pendingTransfers.R() <= 0) {
           throwOnError = true;
           singleFile = true;
@@ -2056,7 +2056,7 @@ namespace App.Connections {
 
           try {
             if (uploadStream != null) {
-              first.p("", uploadStream, kr);
+              first.p("", uploadStream, CloseCallerStreams);
             } else {
               first.p(this.localFile, source, true);
               first.U(fileSize[0]);
@@ -2085,7 +2085,7 @@ namespace App.Connections {
       byte[] buffer = new byte[fileBufferSize];
       byte[] sentData = null;
       ScpException error = null;
-      sync = ((SessionState)this).q;
+      sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -2173,7 +2173,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.W(path, ((SessionState)this).b());
+                request.W(path, ((SessionState)this).GetEncodingName());
                 if (NegotiatedVersion >= 4) {
                   request.G(65535);
                 }
@@ -2192,7 +2192,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.W(path, ((SessionState)this).b());
+                request.W(path, ((SessionState)this).GetEncodingName());
                 int flags = 0;
                 if (this.currentAction == 4) {
                   if (NegotiatedVersion >= 5) {
@@ -2398,7 +2398,7 @@ namespace App.Connections {
                   } else if (transfer.S.f() == 7) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Close file handle");
                     transfer.S.s(responseId);
-                    if (PacketTypeHelper.Vs(response) == 101 && transfer.S.O() == 0) {
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
                       if (preserveFileTime && !interrupted) {
                         transfer.S.t(8);
                       } else {
@@ -2408,7 +2408,7 @@ namespace App.Connections {
                   } else if (transfer.S.f() == 9) {
                     DataArgs response = ReceiveResponse(17, 0, responseId, "Set file properties");
                     transfer.S.s(responseId);
-                    if (PacketTypeHelper.Vs(response) == 101 && transfer.S.O() == 0) {
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
                       transfer.S.t(10);
                     }
                   }
@@ -2467,9 +2467,9 @@ namespace App.Connections {
       bool throwOnError = false;
       StringList pendingWrites = null;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
-        Ck();
+        ClearPendingError();
         if (pendingTransfers.R() > 0) {
           StartQueuedTransfers(transfers);
         } else {
@@ -2503,7 +2503,7 @@ namespace App.Connections {
               }
             }
 
-            if (uploadStream != null && kr) {
+            if (uploadStream != null && CloseCallerStreams) {
               try {
                 uploadStream.W();
               } catch (System.IO.IOException) {
@@ -2515,7 +2515,7 @@ namespace App.Connections {
 
           try {
             if (uploadStream != null) {
-              first.p("", uploadStream, kr);
+              first.p("", uploadStream, CloseCallerStreams);
             } else {
               first.p(this.localFile, source, true);
               first.U(fileSize[0]);
@@ -2542,7 +2542,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         try {
           byte[] buffer = new byte[fileBufferSize];
@@ -2602,7 +2602,7 @@ namespace App.Connections {
                     pendingWrites.L((object) requestId);
                     // When more than 200 writes are unacknowledged, the channel is pumped so
                     // replies can arrive before more are sent.
-                    if (pendingWrites.R() > 200) gS(0);
+                    if (pendingWrites.R() > 200) ProcessPendingInput(0);
                     // Replies are paired with pending ids in FIFO order. Only the first write
                     // error is kept, and the entry is always removed.
                     while (receivedPackets.R() > 0) {
@@ -2696,7 +2696,7 @@ namespace App.Connections {
             // Queued transfers are only topped up in multi-file mode. pendingWrites is non-null
             // only for a single direct upload.
             if (pendingWrites == null) {
-              gS(0);
+              ProcessPendingInput(0);
               StartQueuedTransfers(transfers);
             }
 
@@ -2727,7 +2727,7 @@ namespace App.Connections {
         // path of the transferred file.
         path = CombinePath(remotePath, transfer.m());
         packet = CreatePacket(9);
-        packet.W(path, ((SessionState)this).b());
+        packet.W(path, ((SessionState)this).GetEncodingName());
 
         FileAttributes times = new FileAttributes();
         LocalPath local = new LocalPath(transfer.j());
@@ -2747,11 +2747,11 @@ namespace App.Connections {
     private void ThrowIfInterrupted() {
       if (checkInterrupt) {
         object sync;
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).q);
+        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
         try {
           // This waits on the lock with a zero timeout, giving other threads a chance to set the
           // interrupt flag before it is checked.
-          SessionLock.Wait(((SessionState)this).q, 0);
+          SessionLock.Wait(((SessionState)this).StateLock, 0);
           if (interrupted) {
             throw new ScpException(301, "Interrupted.");
           }
@@ -2763,7 +2763,7 @@ namespace App.Connections {
 
     private string ResolvePath(string path) {
       DataArgs request = CreatePacket(16);
-      request.W(path, ((SessionState)this).b());
+      request.W(path, ((SessionState)this).GetEncodingName());
       // The control byte is only appended for the values 2 and 3. Any other value sends a plain
       // REALPATH.
       if (realPathControlFlag == 2 || realPathControlFlag == 3) {
@@ -2777,10 +2777,10 @@ namespace App.Connections {
       }
 
       response.n();
-      path = response.Jp(((SessionState)this).b());
+      path = response.Jp(((SessionState)this).GetEncodingName());
       // The resolved path always ends with a separator, so CombinePath can append names directly.
-      if (!path.EndsWith(KexUtil.ace)) {
-        path = path + KexUtil.ace;
+      if (!path.EndsWith(KexUtil.SftpPathSeparator)) {
+        path = path + KexUtil.SftpPathSeparator;
       }
 
       return path;
@@ -2799,7 +2799,7 @@ namespace App.Connections {
         }
 
         DataArgs request = CreatePacket(17);
-        request.W(path, ((SessionState)this).b());
+        request.W(path, ((SessionState)this).GetEncodingName());
         // Version 4 and later need a flags word. 0 asks for no specific attributes, because only
         // existence matters here.
         if (NegotiatedVersion >= 4) {
@@ -2808,9 +2808,9 @@ namespace App.Connections {
 
         // STATUS 2 (no such file) gives false instead of throwing. Any other error status throws.
         DataArgs response = SendAndReceive(request, 105, 2, "Get file properties");
-        if (PacketTypeHelper.Vs(response) == 101) {
+        if (PacketTypeHelper.GetMessageType(response) == 101) {
           return !(lastStatusCode == 2);
-        } else return PacketTypeHelper.Vs(response) == 105;
+        } else return PacketTypeHelper.GetMessageType(response) == 105;
       }
     }
 
@@ -3002,7 +3002,7 @@ namespace App.Connections {
           receivedPackets.L((object) packet);
           lengthBytesRead = 0;
           readState = 0;
-          SessionLock.PulseAll(((SessionState)this).q);
+          SessionLock.PulseAll(((SessionState)this).StateLock);
         }
       }
     }

@@ -22,7 +22,7 @@ internal sealed class SftpSession : SshServerConnection  {
     private string lastErrorMessage = "";
     private string longName = "";
     private FileAttributes currentAttributes = null;
-    private byte[] payload = SessionState.E;
+    private byte[] payload = SessionState.EmptyBytes;
     private string localRoot = "";
     private Hashtable handles = new Hashtable();
     private int handleCounter = 0;
@@ -73,7 +73,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     public void SetPayloadRange(byte[] value, int index, int count) {
     if (!(value == null ? false : !(count == 0))) {
-    payload = SessionState.E;
+    payload = SessionState.EmptyBytes;
     }
     else {
     payload = CertificateEncoding.CopyBytes(value, index, count);
@@ -144,7 +144,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private string NextHandleId() {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     return "" + (handleCounter = handleCounter + 1);
     }
@@ -187,7 +187,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private void SendPacket(DataArgs packet) {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     while (sending) {
     DoEvents();
@@ -206,10 +206,10 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     finally {
     LogPacket(packet, true);
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     sending = false;
-    SessionLock.PulseAll(q);
+    SessionLock.PulseAll(StateLock);
     }
     finally {
     Monitor.Exit(local);
@@ -429,14 +429,14 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private void LogPacket(DataArgs packet, bool outgoing) {
-    if (!By()) return;
+    if (!IsLoggingPackets()) return;
     LogMessage(SftpClient.DescribePacket(packet, outgoing, false));
     }
 
     protected internal void DispatchPacket(DataArgs packet) {
     while (true) {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     if (!dispatching) {
     dispatching = true;
@@ -534,7 +534,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     finally {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     dispatching = false;
     }
@@ -747,7 +747,7 @@ internal sealed class SftpSession : SshServerConnection  {
     string handleId = packet.h();
     long offset = packet.X();
     int length = packet.n();
-    payload = SessionState.E;
+    payload = SessionState.EmptyBytes;
     int[] status = new int[1];
     ReadFile(handleId, offset, length, status);
     if (status[0] == 0) {
@@ -777,9 +777,9 @@ internal sealed class SftpSession : SshServerConnection  {
     base.NotifyChannelClosed(channel);
     }
 
-    protected internal override void SendChannelRequest(SshChannel channel, DataArgs packet) {
+    protected internal override void NotifyChannelData(SshChannel channel, DataArgs packet) {
     if (!SftpChannelId.Equals(channel.GetId())) {
-    base.SendChannelRequest(channel, packet);
+    base.NotifyChannelData(channel, packet);
     } else ProcessReceivedBytes(packet.Y());
     }
 
@@ -832,7 +832,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private void RegisterHandle(SftpFileHandle fileHandle) {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     fileHandle.v(NextHandleId());
     SessionLock.Set(handles, fileHandle.L(), fileHandle);
@@ -844,7 +844,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private void AddHandle(SftpFileHandle fileHandle, string id) {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     fileHandle.v(id);
     SessionLock.Set(handles, fileHandle.L(), fileHandle);
@@ -864,7 +864,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private void CloseAllHandles() {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     IEnumerator keys = SessionLock.GetKeySnapshot(handles);
     while (keys.MoveNext()) {
@@ -1013,7 +1013,7 @@ internal sealed class SftpSession : SshServerConnection  {
     path + "\": " +
     ScpException.p(e);
     status[0] = 2;
-    M(2002, s2);
+    LogError(2002, s2);
     }
     }
     }
@@ -1065,21 +1065,21 @@ internal sealed class SftpSession : SshServerConnection  {
     catch (ScpException e) {
     status[0] = 4;
     SetLastErrorMessage(e.m());
-    M(e.R(), e.m());
+    LogError(e.R(), e.m());
     }
     catch (Exception e2) {
     String str2 = "Could not get directory listing: " +
     ScpException.p(e2);
     status[0] = 4;
     SetLastErrorMessage(str2);
-    M(-1, str2);
+    LogError(-1, str2);
         }
     }
 
     protected internal void ReadDirectoryEntry(string handleId, string[] name, FileAttributes attributes, int[] status) {
     SftpFileHandle fileHandle;
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
     if (!(fileHandle == null ? false : fileHandle.f())) {
@@ -1130,14 +1130,14 @@ internal sealed class SftpSession : SshServerConnection  {
     catch (ScpException e) {
     status[0] = 4;
     SetLastErrorMessage(e.m());
-    M(e.R(), e.m());
+    LogError(e.R(), e.m());
     }
     catch (Exception e2) {
     String str2 = "Could not open file: " +
     ScpException.p(e2);
     SetLastErrorMessage(str2);
     status[0] = 4;
-    M(-1, str2);
+    LogError(-1, str2);
     }
     finally {
     if (status[0] != 0 && fileHandle != null) {
@@ -1156,7 +1156,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void CloseHandle(string handleId, int[] status) {
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     SftpFileHandle fileHandle = FindHandle(handleId);
     if (fileHandle == null) {
@@ -1179,7 +1179,7 @@ internal sealed class SftpSession : SshServerConnection  {
     protected internal void ReadFile(string handleId, long offset, int length, int[] status) {
     SftpFileHandle fileHandle;
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
     if (!(fileHandle == null ? false : !fileHandle.f())) {
@@ -1209,7 +1209,7 @@ internal sealed class SftpSession : SshServerConnection  {
     String s = "Can't read from file \"" +
     fileHandle.H() + "\": " +
     ScpException.p(e);
-    M(305, s);
+    LogError(305, s);
     status[0] = 4;
     SetLastErrorMessage(s);
     }
@@ -1224,7 +1224,7 @@ internal sealed class SftpSession : SshServerConnection  {
     protected internal void WriteFile(string handleId, long offset, int[] status) {
     SftpFileHandle fileHandle;
     object local;
-    Monitor.Enter(local = q);
+    Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
     if (!(fileHandle == null ? false : !fileHandle.f())) {
@@ -1243,7 +1243,7 @@ internal sealed class SftpSession : SshServerConnection  {
     String s = "Can't write to file \"" +
     fileHandle.H() + "\": " +
     ScpException.p(e);
-    M(304, s);
+    LogError(304, s);
     status[0] = 4;
     SetLastErrorMessage(s);
         }

@@ -49,8 +49,8 @@ namespace App.Connections {
     /// <summary>Sends data on the channel.</summary>
     public void SendData(byte[] data, int offset, int length) { Owner.SendChannelData(this, data, offset, length); }
     /// <summary>Sends EOF.</summary>
-    public void SendEof() { Owner.Ce(this); }
+    public void SendEof() { Owner.SendEof(this); }
     /// <summary>Closes the channel (sends CLOSE once).</summary>
-    public void Close() { Owner.VV(this); }
+    public void Close() { Owner.SendClose(this); }
   }
 }

@@ -55,8 +55,8 @@ namespace App.Connections
       //</CODE_SETUP_SharedComponent>
 
       //<CODE_SETUP_SSHClient>
-      this.lp("SSH-2.0-IP*Works! SSH Client v9.0");
-      this.zm = 1024;
+      this.SetOwnVersion("SSH-2.0-IP*Works! SSH Client v9.0");
+      this.PreferredGroupBits = 1024;
       //</CODE_SETUP_SSHClient>
 
     }
@@ -137,7 +137,7 @@ namespace App.Connections
     public void SetServerCaKey(string newValue) {
       serverCaKey = newValue;
 
-      string[] supportedAlgs = m();
+      string[] supportedAlgs = GetHostKeyAlgorithms();
       StringList al = new StringList();
       if (!CertificateEncoding.IsNullOrEmpty(newValue)) al.Add("ssh-rsa-cert-v01@openssh.com");
       for(int i = 0; i < supportedAlgs.Length; i ++) {
@@ -148,7 +148,7 @@ namespace App.Connections
       supportedAlgs = new string[al.R()];
       for(int i = 0; i < al.R(); ++i) supportedAlgs[i] = (string)al.t(i);
 
-      lk(supportedAlgs);
+      SetHostKeyAlgorithms(supportedAlgs);
     }
 
     protected internal override string HandleOption(OptionReader prop) {
@@ -195,9 +195,9 @@ namespace App.Connections
 
       else if (prop.w("ClientSSHVersion") || prop.w("ClientSSHVersionString")) {
         if (prop.q()) {
-          return base.n();
+          return base.GetOwnVersion();
         } else {
-          lp(prop.s());
+          SetOwnVersion(prop.s());
         }
       }
       else if (prop.w("KerberosRealm")) {
@@ -240,9 +240,9 @@ namespace App.Connections
       }
       else if (prop.w("PreferredDHGroupBits")) {
         if (prop.q()) {
-          return "" + zm;
+          return "" + PreferredGroupBits;
         } else {
-          zm = KexUtil.A(prop.L());
+          PreferredGroupBits = KexUtil.ClampGroupBits(prop.L());
         }
       }
       else if (prop.w("AllowRejectedSignature")) {
@@ -256,7 +256,7 @@ namespace App.Connections
         string attrs = prop.s();
         string[] attrsa = CertificateEncoding.Split(attrs, ",");
         if(attrsa.Length == 4)  {
-          UpdateTerminalSize(VW(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), CompareIgnoreCase(attrsa[3], "true") == 0);
+          UpdateTerminalSize(GetChannel(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), CompareIgnoreCase(attrsa[3], "true") == 0);
         }
       }
       else if (prop.w("SignedSSHCert")) {
@@ -277,7 +277,7 @@ namespace App.Connections
     //<CODE_LIVE>
 
     public void ConnectAs(string host, int port) {
-      lock(((SessionState)this).q) {
+      lock(((SessionState)this).StateLock) {
         try {
           this.SetHost(host);
           this.SetPort(port);
@@ -290,7 +290,7 @@ namespace App.Connections
     }
 
     public void ChangeConnection(bool newValue) {
-      lock(((SessionState)this).q) {
+      lock(((SessionState)this).StateLock) {
         if (newValue) {
           if (IsConnected()) {
             String exceptionMessage = "Already connected. If you want to reconnect, close the current connection first.";
@@ -310,16 +310,16 @@ namespace App.Connections
           }
         }
         else if (IsConnected()) {
-          yr.Clear();
+          Channels.Clear();
           this.SetConnectionState(false);
         }
       } // lock
     }
 
     protected internal override void PerformConnect() {
-      this.Ck();
+      this.ClearPendingError();
       this.serverHostKey = null;
-      this.SetLineTerminator(SessionState.fo);
+      this.SetLineTerminator(SessionState.RemoteLineEnd);
       base.SetLineMode(true);
       this.SetConnected(true, true);
       base.PerformConnect();
@@ -332,27 +332,27 @@ namespace App.Connections
     }
 
     public void Reset() {
-      this.BI();
+      this.CloseAndClearError();
     }
 
     //</CODE_LIVE>
 
     public string FormatValue(string shell) {
-      SshChannel c = vi(shell, null);
+      SshChannel c = OpenChannel(shell, null);
       return "" + c.GetLocalNumber();
     }
 
     public string FormatValueWith(string command, int pty, string term, int dpyWindow) {
-      SshChannel c = f(command, pty, term, dpyWindow);
+      SshChannel c = OpenExecChannel(command, pty, term, dpyWindow);
       return "" + c.GetLocalNumber();
     }
 
     public void OpenTerminal(string host, string term, int row, int col, bool pixel, string modes) {
-      this.OpenPseudoTerminal(VW(host), term, row, col, pixel, modes);
+      this.OpenPseudoTerminal(GetChannel(host), term, row, col, pixel, modes);
     }
 
     public void RequestService(string host, string service, string subSystemName) {
-      this.StartChannelService(VW(host), service, subSystemName);
+      this.StartChannelService(GetChannel(host), service, subSystemName);
     }
 
     protected internal override void UseDefaultPort() {
@@ -360,98 +360,98 @@ namespace App.Connections
     }
 
     protected internal override string ChooseAlgorithms(string[] serverVersions, string[] clientVersions) {
-      return PacketTypeHelper.vu(serverVersions, clientVersions);
+      return PacketTypeHelper.FindCommonAlgorithm(serverVersions, clientVersions);
     }
 
     //<CODE_CALLBACKS>
-    public override void SetExchangeValue(BigNumber o) {
-      this.U = o;
+    public override void SetClientPublicValue(BigNumber o) {
+      this.ClientPublicValue = o;
     }
 
-    public override void SetSharedSecret(BigNumber o) {
-      this.zl = o;
+    public override void SetServerPublicValue(BigNumber o) {
+      this.ServerPublicValue = o;
     }
 
-    public override void ComputeKeyHash() {
-      this.zk = this.zl.W(this.T, this.zi);
+    public override void ComputeClientSharedSecret() {
+      this.SharedSecret = this.ServerPublicValue.W(this.SecretExponent, this.GroupPrime);
     }
 
-    public override void SetSessionId(string m) {
-      this.zs = m;
+    public override void SetPeerServerVersion(string m) {
+      this.ServerVersionLine = m;
     }
 
     public override void SetVersionString(string m) {
-      this.zt = m;
+      this.ClientVersionLine = m;
     }
 
     public override string GetVersionString() {
-      return this.zt;
+      return this.ClientVersionLine;
     }
 
     public override void SetClientKeyInit(byte[] m) {
-      this.zu = m;
+      this.ClientKexInit = m;
     }
 
     public override void SetServerKeyInit(byte[] m) {
-      this.zv = m;
+      this.ServerKexInit = m;
     }
 
     protected internal override void StartKeyExchange(DataArgs m) {
       base.StartKeyExchange(m);
-      if (KexUtil.U(yj)) { // group-exchange method.
+      if (KexUtil.IsGroupExchange(KexAlgorithm)) { // group-exchange method.
         SendGroupKeyExchangeInit();
       }
       else { // normal method of exchange
-        this.Bc();
+        this.InitializeGroup14();
         this.OnStatus("Sending Diffie-Hellman key exchange initialization request.");
-        DataArgs i = PacketTypeHelper.lo(30);
-        i.Z(BL().t());
-        this.f(i, true);
+        DataArgs i = PacketTypeHelper.CreateMessage(30);
+        i.Z(GetClientPublicValue().t());
+        this.WritePacket(i, true);
       }
     }
 
     protected internal void SendGroupKeyExchangeInit() {
       this.OnStatus("Sending Diffie-Hellman Group key exchange initialization request.");
-      DataArgs i = PacketTypeHelper.lo(34);
+      DataArgs i = PacketTypeHelper.CreateMessage(34);
       i.G(1024);
-      i.G(this.zm);
+      i.G(this.PreferredGroupBits);
       i.G(8192);
-      this.f(i, true);
+      this.WritePacket(i, true);
     }
 
     protected internal void ProcessGroupParameters(DataArgs m) { // process second group exchange message
-      this.zi = new BigNumber(1, m.Y());
-      this.zj = new BigNumber(1, m.Y());
-      int bitSize = this.zi.b();
+      this.GroupPrime = new BigNumber(1, m.Y());
+      this.GroupGenerator = new BigNumber(1, m.Y());
+      int bitSize = this.GroupPrime.b();
       try {
-        if (yj.Equals(KexUtil.l)) {
-          this.zp = CryptoHelper.A("SHA256");
+        if (KexAlgorithm.Equals(KexUtil.GroupExchangeSha256)) {
+          this.ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA256");
         }
         else {
-          this.zp = CryptoHelper.A("SHA1");
+          this.ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA1");
         }
       }
       catch (System.Security.Cryptography.CryptographicException _ex) {
         String exceptionMessage="Cannot set diffie-hellman group: " + ScpException.p(_ex);
         throw new ScpException(1034, exceptionMessage);
       }
-      this.lJ(new BigNumber(CryptoHelper.W(bitSize / 8)));
+      this.SetSecretExponent(new BigNumber(CryptoHelper.GetRandomBytes(bitSize / 8)));
       this.OnStatus("Sending Diffie-Hellman group exchange init message. " 
         + "Server selected safe prime with order of " + bitSize + " bits.");
     
-      DataArgs j = PacketTypeHelper.lo(32);
-      j.Z(this.U.t());
-      this.f(j, true);
+      DataArgs j = PacketTypeHelper.CreateMessage(32);
+      j.Z(this.ClientPublicValue.t());
+      this.WritePacket(j, true);
     }
 
     protected internal void VerifyKeyExchangeReply(DataArgs m) {
       this.OnStatus("Verifying server's Diffie-Hellman key exchange response.");
       byte[] rhb = m.Y();
-      this.lh(rhb);
+      this.SetHostKeyBlob(rhb);
       byte[] hostKey = rhb;
-      byte[] caKey = SessionState.E;
+      byte[] caKey = SessionState.EmptyBytes;
       bool bAllowRejectedSignature = false;
-      if(CertificateEncoding.EqualsIgnoreCase(B, "ssh-rsa-cert-v01@openssh.com")) {
+      if(CertificateEncoding.EqualsIgnoreCase(HostKeyAlgorithm, "ssh-rsa-cert-v01@openssh.com")) {
         Hashtable cva = ParseSignedHostKey(rhb);
         hostKey = (byte[])SessionLock.Get(cva, "HostKey");
         caKey = (byte[])SessionLock.Get(cva, "CAKey");
@@ -491,7 +491,7 @@ namespace App.Connections
         if (!accept[0] && bAllowRejectedSignature != false && caKey.Length > 0 && !CertificateEncoding.IsNullOrEmpty(this.serverCaKey)) {
           if (CertificateEncoding.BytesEqual(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
         }
-        this.VerifyServerAuthentication(rhb, hostKeyFp, B, accept);
+        this.VerifyServerAuthentication(rhb, hostKeyFp, HostKeyAlgorithm, accept);
         if (!accept[0]) {
           String exceptionMessage = "Server's host key has been rejected by user.";
           throw new ScpException(1030, exceptionMessage);
@@ -518,18 +518,18 @@ namespace App.Connections
         }
       }
     
-      this.SetSharedSecret(new BigNumber(1, m.Y()));
+      this.SetServerPublicValue(new BigNumber(1, m.Y()));
       byte[] rawSig = m.Y();
-      this.Bm();
-      String serverSigAlgName = B.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : B;
-      if (!this.VerifyRsaSignature(this.serverHostKey, serverSigAlgName, rawSig, this.Bh())) {
+      this.ComputeExchangeHash();
+      String serverSigAlgName = HostKeyAlgorithm.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : HostKeyAlgorithm;
+      if (!this.VerifyRsaSignature(this.serverHostKey, serverSigAlgName, rawSig, this.GetExchangeHash())) {
         String exceptionMessage = "Cannot verify server host key.";
         throw new ScpException(1031, exceptionMessage);
       }
     
       this.OnStatus("Diffie-Hellman key exchange complete. Calculating key sets.");
     
-      this.BV();
+      this.DeriveKeys();
     
       if (!this.yz) {
         this.SendNewKeys(); // send new key to SSH host
@@ -538,19 +538,19 @@ namespace App.Connections
 
     protected internal override void SendNewKeys() {
       this.OnStatus("Sending new key packet to server. Setting client keys.");
-      this.f(PacketTypeHelper.lo(21), true);
-      this.k(this.zy, this.zz, this.b, this.aaa, this.aab, this.aae);
+      this.WritePacket(PacketTypeHelper.CreateMessage(21), true);
+      this.SetOutgoingCipher(this.ClientToServerCipher, this.ClientToServerKey, this.ClientToServerIv, this.ClientToServerMac, this.ClientToServerMacKey, this.ClientToServerCompression);
     }
 
     protected internal override void ReceiveNewKeys() {
       this.OnStatus("Received new key packet from server. Setting server keys.");
-      this.y(this.aaf, this.aah, this.aag, this.aai, this.aaj, this.aak);
+      this.SetIncomingCipher(this.ServerToClientCipher, this.ServerToClientKey, this.ServerToClientIv, this.ServerToClientMac, this.ServerToClientMacKey, this.ServerToClientCompression);
     }
 
     protected internal void AuthenticateUser(string serviceName) {
-      this.Vg("ssh-userauth");
+      this.RequestServiceAndWait("ssh-userauth");
       this.OnStatus("Authenticating user for service \"" + serviceName + "\".");
-      DataArgs ui = PacketTypeHelper.lo(50);
+      DataArgs ui = PacketTypeHelper.CreateMessage(50);
       ui.W(this.userName, "UTF-8");
       ui.W(serviceName, "US-ASCII");
       if (useNone) {
@@ -562,37 +562,37 @@ namespace App.Connections
       }
     
       this.OnStatus("Requesting user's authentication mechanism list from SSH host.");
-      DataArgs rb1 = this.vv(ui, new byte[]{52, 51});
+      DataArgs rb1 = this.SendAndWait(ui, new byte[]{52, 51});
       String authMechs = "";
-      if (PacketTypeHelper.Vs(rb1) != 52) {
+      if (PacketTypeHelper.GetMessageType(rb1) != 52) {
         authMechs = rb1.h();
       }
       bool[] bAlreadyTried = {true, false, false, false, false, false, false};
-      while (PacketTypeHelper.Vs(rb1) != 52) {
+      while (PacketTypeHelper.GetMessageType(rb1) != 52) {
         string[] authList = CertificateEncoding.Split(authMechs, ",");
         string activeMechanism = "Anonymous";
     
-        ui = PacketTypeHelper.lo(50);
+        ui = PacketTypeHelper.CreateMessage(50);
         ui.W(this.userName, "UTF-8");
         ui.W(serviceName, "US-ASCII");
         if (this.GetAuthenticationType() == 6) {
           this.OnStatus("Attempting custom authentication.");
           while (true) {
-            string[] customMethods = {this.lX(rb1.k())};
+            string[] customMethods = {this.ToHex(rb1.k())};
             this.RequestCustomAuth(customMethods);
             ui = new DataArgs();
             ui.G(0);     
             ui.i(0);
-            ui.t(this.lF(customMethods[0]));
-            rb1 = this.vv(ui, SessionState.E);
-            if (PacketTypeHelper.Vs(rb1) == 52 || PacketTypeHelper.Vs(rb1) == 51) break;
+            ui.t(this.ParseHex(customMethods[0]));
+            rb1 = this.SendAndWait(ui, SessionState.EmptyBytes);
+            if (PacketTypeHelper.GetMessageType(rb1) == 52 || PacketTypeHelper.GetMessageType(rb1) == 51) break;
           }
         }
        
-        else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && BS() != 0 && !bAlreadyTried[3]) {
+        else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && GetPrivateKeyState() != 0 && !bAlreadyTried[3]) {
           activeMechanism = "Public key";
           this.OnStatus("Attempting public key authentication.");
-          byte[] pbkey = SessionState.E;
+          byte[] pbkey = SessionState.EmptyBytes;
           string signAlgName = "";
           if (!CertificateEncoding.IsNullOrEmpty(this.signedCert)) {
             string[] out_signAlg = new String[1];
@@ -600,8 +600,8 @@ namespace App.Connections
             signAlgName = out_signAlg[0];
             if(pbkey.Length == 0) this.OnStatus("Failed to parse 'SignedSSHCert': \"" + signedCert + "\".");
           } else {
-            pbkey = this.BP();
-            if (BS() == 1) {
+            pbkey = this.GetPublicKeyBlob();
+            if (GetPrivateKeyState() == 1) {
               signAlgName = "ssh-rsa";
             }
             else {
@@ -612,11 +612,11 @@ namespace App.Connections
           ui.H(false);
           ui.v(signAlgName);
           ui.Z(pbkey);
-          rb1 = this.vv(ui, new byte[]{60, 51 , 52});
-          if (PacketTypeHelper.Vs(rb1) == 60) {
+          rb1 = this.SendAndWait(ui, new byte[]{60, 51 , 52});
+          if (PacketTypeHelper.GetMessageType(rb1) == 60) {
             // Create the payload which will be sent along with 
             // SSH_MSG_USERAUTH_REQUEST in order to get a signature.
-            ui = PacketTypeHelper.lo(50);
+            ui = PacketTypeHelper.CreateMessage(50);
             ui.W(this.userName, "UTF-8");
             ui.W(serviceName, "US-ASCII");
             ui.W("publickey", "US-ASCII");
@@ -625,12 +625,12 @@ namespace App.Connections
             ui.Z(pbkey);
     
             DataArgs q = new DataArgs();
-            q.Z(this.BR());
+            q.Z(this.GetSessionId());
             q.t(ui.O(5));
-            this.O(ui, q.k());
-            rb1 = this.vv(ui, new byte[]{52, 51});
-            if (PacketTypeHelper.Vs(rb1) == 51 && this.allowRejectedSignature) {
-              rb1 = PacketTypeHelper.lo(52);
+            this.AppendSignature(ui, q.k());
+            rb1 = this.SendAndWait(ui, new byte[]{52, 51});
+            if (PacketTypeHelper.GetMessageType(rb1) == 51 && this.allowRejectedSignature) {
+              rb1 = PacketTypeHelper.CreateMessage(52);
             }  
           }
           if (doNotRepeatAuthMethods) {
@@ -638,24 +638,24 @@ namespace App.Connections
           }
         }
         // gssapi-with-mic auth
-        else if (SessionState.c && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
+        else if (SessionState.GssapiAvailable && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
           activeMechanism = "GSS-API with MIC";
           this.OnStatus("Attempting GSS-API with MIC authentication.");
           ui.W("gssapi-with-mic", "US-ASCII");
           GssapiContext serverHash = new GssapiContext();
           try {
-            String[] mechs = KexUtil.s(this.GetGssapiMechanisms());
+            String[] mechs = KexUtil.GetMechanismOids(this.GetGssapiMechanisms());
             ui.G(mechs.Length);
             for (int i = 0; i < mechs.Length; i++) {
               GssBuffer mech = new GssBuffer();
               mech.SetOid(mechs[i]);
               ui.Z(mech.GetEncoded());
             }
-            rb1 = this.vv(ui, new byte[]{60, 51});
-            if (PacketTypeHelper.Vs(rb1) == 60) {
+            rb1 = this.SendAndWait(ui, new byte[]{60, 51});
+            if (PacketTypeHelper.GetMessageType(rb1) == 60) {
               bool validated = true;
               String realm = this.kerberosRealm;
-              serverHash.SetMechanism(KexUtil.v(rb1.Y()));
+              serverHash.SetMechanism(KexUtil.DecodeOid(rb1.Y()));
               validated = serverHash.IsKerberos();
               bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
               if (validated && (realm == null || realm.Length == 0) && (base.GetServicePrincipalName() == null || base.GetServicePrincipalName().Length == 0 || useCustomTickets)) {
@@ -676,7 +676,7 @@ namespace App.Connections
                 this.OnStatus("Acquiring client Kerberos credentials with service principal '" + host + "'.");
               }
               DataArgs uip = new DataArgs();
-              uip.Z(this.BR());
+              uip.Z(this.GetSessionId());
               uip.s(50);
               uip.W(this.userName, "UTF-8");
               uip.W(serviceName, "US-ASCII");
@@ -688,10 +688,10 @@ namespace App.Connections
                 this.OnStatus("Calling InitializeSecurityContext." + ((nextSequence != null) ? " Server Token has " + nextSequence.Length + " bytes." : ""));
                 bMoreWork = serverHash.ProcessToken(host, kerberosDelegation, false, nextSequence, out mic);
                 if (bMoreWork) {
-                  ui = PacketTypeHelper.lo(61);
+                  ui = PacketTypeHelper.CreateMessage(61);
                   ui.Z(mic);
-                  rb1 = this.vv(ui, new byte[]{61, 51});
-                  if (PacketTypeHelper.Vs(rb1) != 61) {
+                  rb1 = this.SendAndWait(ui, new byte[]{61, 51});
+                  if (PacketTypeHelper.GetMessageType(rb1) != 61) {
                     this.OnStatus("GSSAPI-WITH-MIC authentication failed - invalid server response");
                     break;
                   }
@@ -699,16 +699,16 @@ namespace App.Connections
                 }
               }
               if (mic != null && mic.Length > 0) {
-                ui = PacketTypeHelper.lo(61);
+                ui = PacketTypeHelper.CreateMessage(61);
                 ui.Z(mic);
-                this.lT(ui);
+                this.WritePacket(ui);
               }
               this.OnStatus("Authenticating with username '" + serverHash.GetUserName() + "'.");
               this.OnStatus("Signing GSSAPI MIC packet.");
               byte[] mic1 = serverHash.GetMic(uip.k());
-              ui = PacketTypeHelper.lo(66);
+              ui = PacketTypeHelper.CreateMessage(66);
               ui.Z(mic1);
-              rb1 = this.vv(ui, new byte[]{52, 51, 64});
+              rb1 = this.SendAndWait(ui, new byte[]{52, 51, 64});
             }
           }
           finally {
@@ -728,8 +728,8 @@ namespace App.Connections
           ui.W("password", "US-ASCII");
           ui.H(false);
           ui.W(this.userPassword, "UTF-8");
-          rb1 = this.vv(ui, new byte[]{52, 51, 60});
-          if (PacketTypeHelper.Vs(rb1) == 60) {
+          rb1 = this.SendAndWait(ui, new byte[]{52, 51, 60});
+          if (PacketTypeHelper.GetMessageType(rb1) == 60) {
             this.OnStatus("SSHHost has requested that the user change their password.");
     
             // The SSH Host has requested the user change their password.
@@ -740,7 +740,7 @@ namespace App.Connections
               password[0] = "";
             }
             this.OnStatus("Requesting new user password.");
-            ui = PacketTypeHelper.lo(50);
+            ui = PacketTypeHelper.CreateMessage(50);
             ui.W(this.userName, "UTF-8");
             ui.W(serviceName, "US-ASCII");
             ui.W("password", "US-ASCII");
@@ -748,8 +748,8 @@ namespace App.Connections
             ui.W(this.userPassword, "UTF-8");
             ui.W(password[0], "UTF-8");
             
-            rb1 = this.vv(ui, new byte[]{52, 51});
-            if (PacketTypeHelper.Vs(rb1) != 51) {
+            rb1 = this.SendAndWait(ui, new byte[]{52, 51});
+            if (PacketTypeHelper.GetMessageType(rb1) != 51) {
               this.userPassword = password[0];
             }
           }
@@ -765,14 +765,14 @@ namespace App.Connections
           ui.W("keyboard-interactive", "US-ASCII");
           ui.v("");
           ui.v("");
-          rb1 = this.vv(ui, new byte[]{52, 60, 51});
-          while (PacketTypeHelper.Vs(rb1) == 60) {
+          rb1 = this.SendAndWait(ui, new byte[]{52, 60, 51});
+          while (PacketTypeHelper.GetMessageType(rb1) == 60) {
             String name = rb1.h();
             String instructions = rb1.h();
             rb1.h();
             int numPrompts = rb1.n();
             String[] password = {""}; 
-            ui = PacketTypeHelper.lo(61);
+            ui = PacketTypeHelper.CreateMessage(61);
             ui.G(numPrompts);
             if (numPrompts == 0) {
               RequestKeyboardInteractive(name, instructions, "", password, false);
@@ -789,7 +789,7 @@ namespace App.Connections
               }
             }      
               
-            rb1 = this.vv(ui, new byte[]{52, 60, 51});
+            rb1 = this.SendAndWait(ui, new byte[]{52, 60, 51});
           }
           if (doNotRepeatAuthMethods) {
             bAlreadyTried[4] = true;
@@ -803,7 +803,7 @@ namespace App.Connections
         }
 
         // Check to see if the authentication succeeded.
-        if (PacketTypeHelper.Vs(rb1) == 51) {
+        if (PacketTypeHelper.GetMessageType(rb1) == 51) {
           authMechs = rb1.h();
           bool rbValidated = rb1.V();
           if (!rbValidated) {
@@ -817,14 +817,14 @@ namespace App.Connections
         this.OnStatus(activeMechanism + " authentication succeeded.");
       }
     
-      if (this.aak.Equals("zlib@openssh.com")) this.BW();
+      if (this.ServerToClientCompression.Equals("zlib@openssh.com")) this.ThrowCompressionNotSupported();
       this.OnStatus("Successfully authenticated user for service \"" + serviceName + "\".");
     }
 
     protected internal void OpenPseudoTerminal(SshChannel c, string terminalType, int row, int col, bool pixel, string terminalModes) {
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.lo(98);
+      DataArgs rh = PacketTypeHelper.CreateMessage(98);
       rh.G(c.GetRemoteNumber());
       rh.v("pty-req");
       rh.H(true);
@@ -834,8 +834,8 @@ namespace App.Connections
       rh.G(pixel ? col : 0);
       rh.G(pixel ? row : 0);
       rh.v(terminalModes);
-      DataArgs ri = this.vv(rh, new byte[]{99, 100});
-      if (PacketTypeHelper.Vs(ri) == 100) {
+      DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
+      if (PacketTypeHelper.GetMessageType(ri) == 100) {
         String exceptionMessage = "Could not open " + terminalType + " terminal for channel [" + channel + "].";
         throw new ScpException(1033, exceptionMessage);
       }
@@ -845,7 +845,7 @@ namespace App.Connections
     protected internal void UpdateTerminalSize(SshChannel c, int row, int col, bool pixel) {
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to update terminal size for channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.lo(98);
+      DataArgs rh = PacketTypeHelper.CreateMessage(98);
       rh.G(c.GetRemoteNumber());
       rh.v("window-change");
       rh.H(false);
@@ -854,7 +854,7 @@ namespace App.Connections
       rh.G(pixel ? col : 0);
       rh.G(pixel ? row : 0);
         
-      this.lT(rh);
+      this.WritePacket(rh);
       this.OnStatus("Successfully update terminal size for channel [" + channel + "].");
     }
 
@@ -867,16 +867,16 @@ namespace App.Connections
       
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.lo(98);
+      DataArgs rh = PacketTypeHelper.CreateMessage(98);
       rh.G(c.GetRemoteNumber());
       rh.v(service);
       rh.H(true);
       if (subSysName != null && subSysName.Length > 0) {
-        rh.W(subSysName, this.b());
+        rh.W(subSysName, this.GetEncodingName());
       }
 
-      DataArgs ri = this.vv(rh, new byte[]{99, 100});
-      if (PacketTypeHelper.Vs(ri) == 100) {
+      DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
+      if (PacketTypeHelper.GetMessageType(ri) == 100) {
         String exceptionMessage = "Channel request failed: could not start \"" + subService + "\".";
         throw new ScpException(1033, exceptionMessage);
       }
@@ -884,11 +884,11 @@ namespace App.Connections
     }
 
     protected internal override bool HandleMessage(DataArgs m) {
-      if (this.yw != 4) {
+      if (this.KexState != 4) {
         return this.HandleKeyExchangeMessage(m);
       }
       else {
-        switch (PacketTypeHelper.Vs(m)) {
+        switch (PacketTypeHelper.GetMessageType(m)) {
     
         case 53 : { // SSH_MSG_USERAUTH_BANNER
             this.OnStatus("Userauth banner: " + m.Jp("UTF-8"));
@@ -911,14 +911,14 @@ namespace App.Connections
 
     protected internal byte[] ParseSignedCert(string cert, string[] arrOut_signAlg) {
       try {
-        if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.E;
+        if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.EmptyBytes;
         String[] infl = CertificateEncoding.Split(cert, " ", true, false);
-        if(infl.Length != 3) return SessionState.E;
+        if(infl.Length != 3) return SessionState.EmptyBytes;
         if(arrOut_signAlg != null && arrOut_signAlg.Length > 0) arrOut_signAlg[0] = infl[0]; //send back the cert header
         return CertificateEncoding.FromBase64(infl[1]);
       }
       catch (System.Exception) {
-          return SessionState.E;
+          return SessionState.EmptyBytes;
       }
     }
 
@@ -930,7 +930,7 @@ namespace App.Connections
     protected internal Hashtable ParseSignedHostKey(byte[] rhb) {
       Hashtable r = new Hashtable();
       SessionLock.Set(r, "HostKey", (byte[])rhb);
-      SessionLock.Set(r, "CAKey", SessionState.E);
+      SessionLock.Set(r, "CAKey", SessionState.EmptyBytes);
       SessionLock.Set(r, "Result", "True"); 
       try {
         DataArgs reader;
@@ -994,7 +994,7 @@ namespace App.Connections
           byte[] signature;
           signatureType = caKeyReader.h();
           signature = caKeyReader.Y();
-          if (!CryptoHelper.A(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.Hn(signatureType))) {
+          if (!CryptoHelper.VerifyRsaSignature(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.GetSignatureHashName(signatureType))) {
             this.OnStatus("Failed to verify signed host key.");
             SessionLock.Set(r, "Result", "False"); 
           }
@@ -1020,25 +1020,25 @@ namespace App.Connections
     }
 
     private bool HandleKeyExchangeMessage(DataArgs m) {
-      if (KexUtil.U(yj)) {
-        switch (PacketTypeHelper.Vs(m)) {
+      if (KexUtil.IsGroupExchange(KexAlgorithm)) {
+        switch (PacketTypeHelper.GetMessageType(m)) {
         case 31 : {
-            if (this.yw != 1) {
+            if (this.KexState != 1) {
               String exceptionMessage = "Received unexpected message SSH_MSG_KEX_DH_GEX_GROUP from server.";
               throw new ScpException(13003, exceptionMessage);
             }
             this.ProcessGroupParameters(m);
-            this.yw = 2;
+            this.KexState = 2;
           }
           break;
         case 33 : {
-            if (this.yw != 2) {
+            if (this.KexState != 2) {
               String exceptionMessage = 
                 "Received unexpected message SSH_MSG_KEX_DH_GEX_REPLY from server.";
               throw new ScpException(13003, exceptionMessage);
             }
             this.VerifyKeyExchangeReply(m);
-            this.yw = 3;
+            this.KexState = 3;
           }
           break;
         case 32 :
@@ -1049,15 +1049,15 @@ namespace App.Connections
         }
       }
       else {
-        switch (PacketTypeHelper.Vs(m)) {
+        switch (PacketTypeHelper.GetMessageType(m)) {
         case 31 : {
-            if (this.yw != 1) {
+            if (this.KexState != 1) {
               String exceptionMessage = 
                 "Received unexpected message SSH_MSG_KEXDH_REPLY from server.";
               throw new ScpException(13003, exceptionMessage);
             }
             this.VerifyKeyExchangeReply(m);
-            this.yw = 3;
+            this.KexState = 3;
             break;
           }
         default : {
@@ -1087,7 +1087,7 @@ namespace App.Connections
       }
     
       // clean up any active channels
-      Hashtable channels = this.Bu();
+      Hashtable channels = this.GetChannels();
       IEnumerator en = SessionLock.GetKeySnapshot(channels);
       while (en.MoveNext()) {
         String channelKey = (String)en.Current;

@@ -121,7 +121,7 @@ namespace App.Connections
 				SetConnectionState(true);
 				base.PerformHandshake();
 				// Service the requests from the client.
-				lock (((SessionBase)this).q)
+				lock (((SessionBase)this).StateLock)
 				{
 					AuthenticateClient();
 				}
@@ -140,37 +140,37 @@ namespace App.Connections
 			}
 		}
 		
-		override public void SetSharedSecret(BigNumber value)
+		override public void SetServerPublicValue(BigNumber value)
 		{
-			zl = value;
+			ServerPublicValue = value;
 		}
-		override public void SetKeyExchange(BigNumber value)
+		override public void ReceiveClientPublicValue(BigNumber value)
 		{
-			base.U = value;
+			base.ClientPublicValue = value;
 		}
 		override public void ComputeSharedSecret()
 		{
-			zk = base.U.W(base.T, zi);
+			SharedSecret = base.ClientPublicValue.W(base.SecretExponent, GroupPrime);
 		}
-		override public void SetHostBanner(string value)
+		override public void SetPeerClientVersion(string value)
 		{
-			zt = value;
+			ClientVersionLine = value;
 		}
 		override public void SetServerVersion(string value)
 		{
-			zs = value;
+			ServerVersionLine = value;
 		}
 		override public string GetServerVersion()
 		{
-			return zs;
+			return ServerVersionLine;
 		}
-		override public void SetSessionId(byte[] value)
+		override public void SetOwnServerKexInit(byte[] value)
 		{
-			zv = value;
+			ServerKexInit = value;
 		}
-		override public void SetExchangeHash(byte[] value)
+		override public void SetPeerClientKexInit(byte[] value)
 		{
-			zu = value;
+			ClientKexInit = value;
 		}
 		public string GetHostAddress()
 		{
@@ -182,14 +182,14 @@ namespace App.Connections
 		}
 		override protected internal string NegotiateAlgorithm(string[] supported, string[] requested)
 		{
-			return PacketTypeHelper.vu(requested, supported);
+			return PacketTypeHelper.FindCommonAlgorithm(requested, supported);
 		}
 		
 		override protected internal void ProcessKeyExchangeInit(SftpPacket packet)
 		{
 			base.ProcessKeyExchangeInit(packet);
-			if (!KexUtil.U(yj))
-				Bc();
+			if (!KexUtil.IsGroupExchange(KexAlgorithm))
+				InitializeGroup14();
 		}
 		protected internal void HandleGroupExchangeRequest(SftpPacket packet, bool oldRequest)
 		{
@@ -197,31 +197,31 @@ namespace App.Connections
 			int i, bits;
 			if(oldRequest)
 			{
-				zo = true;
-				X = 1024;
+				OldGroupExchangeRequest = true;
+				MinGroupBits = 1024;
 			}
 			else
 			{
-				zo = false;
-				X = packet.n();
+				OldGroupExchangeRequest = false;
+				MinGroupBits = packet.n();
 			}
-			zm = packet.n();
+			PreferredGroupBits = packet.n();
 			if(oldRequest)
 			{
-				zn = 8192;
+				MaxGroupBits = 8192;
 			}
 			else
 			{
-				zn = packet.n();
+				MaxGroupBits = packet.n();
 			}
 			
-			LogMessage("Received Diffie-Hellman group exchange request ("+X+"<"+zm+"<"+zn+").");
+			LogMessage("Received Diffie-Hellman group exchange request ("+MinGroupBits+"<"+PreferredGroupBits+"<"+MaxGroupBits+").");
             
 			// Picks the first group in KexUtil.R whose size is at least the client's preferred
 			// size; R is assumed to be ordered from smallest to largest.
-			for (i = 0; i < KexUtil.R.Length; i++)
+			for (i = 0; i < KexUtil.GroupSizes.Length; i++)
 			{
-				if (KexUtil.R[i] >= zm)
+				if (KexUtil.GroupSizes[i] >= PreferredGroupBits)
 				{
 					groupIndex = i;
 					break;
@@ -232,29 +232,29 @@ namespace App.Connections
 			// entry.
 			if (groupIndex < 0)
 			{
-				if (zm < 1024)
+				if (PreferredGroupBits < 1024)
 				{
 					groupIndex = 0;
 				}
 				else
 				{
-					groupIndex = KexUtil.R.Length - 1;
+					groupIndex = KexUtil.GroupSizes.Length - 1;
 				}
 			}
-			zi = new BigNumber(KexUtil.acj[groupIndex], 16);
+			GroupPrime = new BigNumber(KexUtil.GroupPrimes[groupIndex], 16);
 			// The generator is always 2, whichever prime was chosen.
-			zj = new BigNumber("2", 10);
-			bits = zi.b();
+			GroupGenerator = new BigNumber("2", 10);
+			bits = GroupPrime.b();
 			// Each call builds a new random exponent sized from the chosen prime: a 2048-bit prime
 			// gives 2048 / 8 = 256 random bytes.
-			InitializeGroupExchange(zi.b());
+			InitializeGroupExchange(GroupPrime.b());
 			
 			LogMessage("Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of "+bits+" bits.");
 			
-			packet = PacketTypeHelper.lo(31);
-			packet.Z(zi.t());
-			packet.Z(zj.t());
-			f(packet, true);
+			packet = PacketTypeHelper.CreateMessage(31);
+			packet.Z(GroupPrime.t());
+			packet.Z(GroupGenerator.t());
+			WritePacket(packet, true);
 		}
 		
 		protected internal void InitializeGroupExchange(int bits)
@@ -263,16 +263,16 @@ namespace App.Connections
 			{
 				// The hash follows the negotiated exchange algorithm: SHA-256 when it matches
 				// KexUtil.l, otherwise SHA-1.
-				if (yj.Equals(KexUtil.l))
+				if (KexAlgorithm.Equals(KexUtil.GroupExchangeSha256))
 				{
-					zp = CryptoHelper.A("SHA256");
+					ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA256");
 				}
 				else
 				{
-					zp = CryptoHelper.A("SHA1");
+					ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA1");
 				}
 
-				lJ(new BigNumber(CryptoHelper.W(bits / 8)));
+				SetSecretExponent(new BigNumber(CryptoHelper.GetRandomBytes(bits / 8)));
 			}
 			catch (CryptographicException e)
 			{
@@ -285,33 +285,33 @@ namespace App.Connections
 			byte[] hostKey;
 			SftpPacket reply;
 			string message;
-			hostKey = BP();
+			hostKey = GetPublicKeyBlob();
 			// 31 is the reply type for plain Diffie-Hellman; group exchange answers with 33
 			// instead, so the reply type changes in the try block below.
 			messageType = 31;
-			lh(hostKey);
+			SetHostKeyBlob(hostKey);
 			// The client's public value is read as a positive number (sign 1), so a leading high
 			// bit in its bytes is not taken as negative.
-			SetKeyExchange(new BigNumber(1, packet.Y()));
-			Bm();
+			ReceiveClientPublicValue(new BigNumber(1, packet.Y()));
+			ComputeExchangeHash();
 			
 			try
 			{
-				if (KexUtil.U(yj))
+				if (KexUtil.IsGroupExchange(KexAlgorithm))
 					messageType = 33;
 				
-				reply = PacketTypeHelper.lo(messageType);
+				reply = PacketTypeHelper.CreateMessage(messageType);
 				reply.Z(hostKey);
-				reply.Z(BK().t());
-				O(reply, Bh());
+				reply.Z(GetServerPublicValue().t());
+				AppendSignature(reply, GetExchangeHash());
 				
 				LogMessage("Sending Diffie-Hellman key exchange reply.");
 				
-				f(reply, true);
+				WritePacket(reply, true);
 			
 				LogMessage("Diffie-Hellman key exchange complete.");
                 
-				BV();
+				DeriveKeys();
 				
 				// New keys are sent here only when yz is not set; otherwise they are sent at some
 				// other point in the exchange.
@@ -329,35 +329,35 @@ namespace App.Connections
 		override protected internal void OnNewKeysReceived()
 		{
 			LogMessage("Received new key packet from client. Setting client keys.");
-			this.y(zy, zz, base.b, aaa, aab, aae);
+			this.SetIncomingCipher(ClientToServerCipher, ClientToServerKey, base.ClientToServerIv, ClientToServerMac, ClientToServerMacKey, ClientToServerCompression);
 		}
 		
 		override protected internal void SendNewKeys()
 		{
 			LogMessage("Sending new key packet to client. Setting server keys.");
-			f(PacketTypeHelper.lo(21), true);
-			k(aaf, aah, aag, aai, aaj, aak);
+			WritePacket(PacketTypeHelper.CreateMessage(21), true);
+			SetOutgoingCipher(ServerToClientCipher, ServerToClientKey, ServerToClientIv, ServerToClientMac, ServerToClientMacKey, ServerToClientCompression);
 		}
 		
 		override public SshChannel CreateChannel(string channelType)
 		{
-			int id = ys;
+			int id = ChannelCounter;
 			// Find an open channel id.
-			while(!(ChannelRegistry.Get(yr, ""+id) == null))
+			while(!(ChannelRegistry.Get(Channels, ""+id) == null))
 			{
 				id = (id+1)%100;
-				if(id == ys)
+				if(id == ChannelCounter)
 				{
 					throw new SshException(1020, "No channels available.");
 				}
 			}
-			ys = id;
-			string localId = ""+ys;
+			ChannelCounter = id;
+			string localId = ""+ChannelCounter;
 			string channelId = ConnectionId+"."+localId;
 			LogMessage("Attempting to open \""+channelType+"\" channel ["+channelId+"].");
 			SshChannel channel = new SshChannel(this, channelType, channelId);
-			channel.SetLocalParameters(ys, BT(), BB());
-			ChannelRegistry.Set(yr, localId, channel);
+			channel.SetLocalParameters(ChannelCounter, GetWindowSize(), GetMaxPacketSize());
+			ChannelRegistry.Set(Channels, localId, channel);
 			return channel;
 		}
 		override protected internal void HandleChannelOpen(SftpPacket packet)
@@ -365,20 +365,20 @@ namespace App.Connections
 			// Same search as in CreateChannel. Here a full table does not throw; the open is
 			// refused with reason code 4, so the client gets an answer and the connection stays
 			// up.
-			int id = ys;
+			int id = ChannelCounter;
 			bool noChannels = false;
-			while(!(ChannelRegistry.Get(yr, ""+id) == null))
+			while(!(ChannelRegistry.Get(Channels, ""+id) == null))
 			{
 				id = (id+1)%100;
-				if(id == ys)
+				if(id == ChannelCounter)
 				{
 					noChannels = true;
 					break;
 				}
 			}
-			ys = id;
+			ChannelCounter = id;
 			
-			string localId = ""+ys;
+			string localId = ""+ChannelCounter;
 			string channelId = ConnectionId+"."+localId;
 			string channelType = packet.h();
 			int senderChannel = packet.n();
@@ -395,7 +395,7 @@ namespace App.Connections
 				ValidateChannelOpen(channelId, channelType, extraData, accept);
 			if (!accept[0])
 			{
-				packet = PacketTypeHelper.lo(92);
+				packet = PacketTypeHelper.CreateMessage(92);
 				packet.G(senderChannel);
 				if (noChannels)
 				{
@@ -414,17 +414,17 @@ namespace App.Connections
 				SshChannel channel = new SshChannel(this, channelType, channelId);
 	  			// Channels opened by the client get a 1 MiB (0x100000) window and a 16 KiB
 	  			// (0x4000) maximum packet size.
-	  			channel.SetLocalParameters(ys, 0x100000, 0x4000);
+	  			channel.SetLocalParameters(ChannelCounter, 0x100000, 0x4000);
 				channel.SetRemoteParameters(senderChannel, windowSize, maxPacketSize);
-				ChannelRegistry.Set(yr, localId, channel);
-				packet = PacketTypeHelper.lo(91);
+				ChannelRegistry.Set(Channels, localId, channel);
+				packet = PacketTypeHelper.CreateMessage(91);
 				packet.G(channel.GetRemoteNumber());
 				packet.G(channel.GetLocalNumber());
 				packet.G(channel.GetLocalWindow());
 				packet.G(channel.GetLocalMaxPacket());
 				OnChannelOpened(channel);
 			}
-			lT(packet);
+			WritePacket(packet);
 		}
 		
 		private void HandleServiceRequest(SftpPacket packet)
@@ -434,11 +434,11 @@ namespace App.Connections
 			server.ReportServiceRequest(ConnectionId, service, accept);
 			if(accept[0])
 			{
-				SftpPacket reply = PacketTypeHelper.lo(6);
+				SftpPacket reply = PacketTypeHelper.CreateMessage(6);
 				reply.v(service);
-				lT(reply);
+				WritePacket(reply);
 			}
-			else this.s(7, "Service \""+service+"\" is not available.");
+			else this.SendDisconnectAndClose(7, "Service \""+service+"\" is not available.");
 		}
 		
 		private void AuthenticateClient()
@@ -446,7 +446,7 @@ namespace App.Connections
 			int attempts = 0;
 			while(true)
 			{
-				SftpPacket request = li(50);
+				SftpPacket request = WaitForMessage(50);
 				string user = request.h();
 				string service = request.h();
 				string method = request.h().ToLower();
@@ -465,7 +465,7 @@ namespace App.Connections
 					if (!success[0])
 					{
 						SendAuthFailure(methods, false);
-						request = li(50);
+						request = WaitForMessage(50);
 						user = request.h();
 						service = request.h();
 						// This method name is not lower-cased, unlike the one read above.
@@ -509,10 +509,10 @@ namespace App.Connections
 								if(!hasSignature)
 								{
 									// Get the full client request to sign against.
-									SftpPacket keyOk = PacketTypeHelper.lo(60);
+									SftpPacket keyOk = PacketTypeHelper.CreateMessage(60);
 									keyOk.v(algorithm);
 									keyOk.Z(keyBlob);
-									request = vg(keyOk, 50);
+									request = SendAndWait(keyOk, 50);
 									user = request.h();
 									service = request.h();
 									method = request.h().ToLower();
@@ -534,7 +534,7 @@ namespace App.Connections
 									// request, up to the current read position. That position has
 									// to sit just before the signature, so the signature is read
 									// only after this.
-									signedData.Z(BR());
+									signedData.Z(GetSessionId());
 									signedData.t(request.m(0, request.f()));
 									byte[] data = signedData.k();
 									byte[] signature = request.Y();
@@ -548,7 +548,7 @@ namespace App.Connections
 						}
 						else if(StringUtil.EqualsIgnoreCase(method, "keyboard-interactive"))
 						{
-							SftpPacket infoRequest = PacketTypeHelper.lo(60);
+							SftpPacket infoRequest = PacketTypeHelper.CreateMessage(60);
 							infoRequest.W("", "UTF-8");
 							infoRequest.W(this.GetHostAddress(), "UTF-8");
 							infoRequest.v("");
@@ -561,7 +561,7 @@ namespace App.Connections
 								infoRequest.W(prompt.b(), "UTF-8");
 								infoRequest.H(prompt.A());
 							}
-							request = vg(infoRequest, 61);
+							request = SendAndWait(infoRequest, 61);
 							int responseCount = request.n();
 							for(i = 0; i < responseCount; i++)
 							{
@@ -581,7 +581,7 @@ namespace App.Connections
 								CheckCredentials(user, service, "keyboard-interactive", "", success, partial, methods);
 							}
 						}
-						else if(SessionBase.c && StringUtil.EqualsIgnoreCase(method, "gssapi-with-mic"))
+						else if(SessionBase.GssapiAvailable && StringUtil.EqualsIgnoreCase(method, "gssapi-with-mic"))
 						{
 							AuthenticateGssapi(user, service, request, success, partial, methods);
 						}
@@ -590,8 +590,8 @@ namespace App.Connections
 			
 				if(success[0])
 				{
-					lT(PacketTypeHelper.lo(52));
-					if(aae.Equals("zlib@openssh.com")) BW();
+					WritePacket(PacketTypeHelper.CreateMessage(52));
+					if(ClientToServerCompression.Equals("zlib@openssh.com")) ThrowCompressionNotSupported();
 					break;
 				}
 				SendAuthFailure(methods, partial[0]);
@@ -599,7 +599,7 @@ namespace App.Connections
 				// disconnects the client and throws.
 				if(maxAuthAttempts > 0 && ++attempts >= maxAuthAttempts)
 				{
-					this.s(11, "The maximum number of authentication attempts has been reached.");
+					this.SendDisconnectAndClose(11, "The maximum number of authentication attempts has been reached.");
 					throw new SshException(1300, "Could not authenticate client.");
 				}
 			}
@@ -612,14 +612,14 @@ namespace App.Connections
 			bool[] partial,
 			string[] methods)
 		{
-			string mechanism = KexUtil.E(packet, this.GetGssapiMechanismIndex());
+			string mechanism = KexUtil.SelectMechanism(packet, this.GetGssapiMechanismIndex());
 			GssapiContext context = new GssapiContext();
 			context.SetMechanism(mechanism);
 			
 			this.LogMessage("Starting GSSAPI authentication for user "+user+" using "+mechanism+".");
 				
 			// Build server response.
-			SftpPacket response = PacketTypeHelper.lo(60);
+			SftpPacket response = PacketTypeHelper.CreateMessage(60);
 			string oid;
 			if(context.IsKerberos())
 			{
@@ -649,22 +649,22 @@ namespace App.Connections
 			// sent on its own.
 			while(continueNeeded)
 			{
-				packet = vg(response, 61);
+				packet = SendAndWait(response, 61);
 				byte[] inputToken = packet.Y();
 				byte[] outputToken = null;
 				this.LogMessage("Calling AcceptSecurityContext. Client token has "+inputToken.Length+" bytes.");
 				continueNeeded = context.ProcessToken(principal, false, true, inputToken, out outputToken);
 				if(outputToken != null && outputToken.Length > 0)
 				{
-					response = PacketTypeHelper.lo(61);
+					response = PacketTypeHelper.CreateMessage(61);
 					response.Z(outputToken);
-					if(!continueNeeded) lT(response);
+					if(!continueNeeded) WritePacket(response);
 				}
 			}
 			
-			packet = li(66);
+			packet = WaitForMessage(66);
 			SftpPacket micData = new SftpPacket();
-			micData.Z(BR());
+			micData.Z(GetSessionId());
 			// The MIC covers the session identifier, message type 50, user name, service and
 			// method name, and this layout has to match what the client signed.
 			micData.s(50);
@@ -696,15 +696,15 @@ namespace App.Connections
 		
 		override protected internal bool CanOpenChannel()
 		{
-			return base.CanOpenChannel() && !abj;
+			return base.CanOpenChannel() && !KexInProgress;
 		}
 
 		private void SendAuthFailure(string[] methods, bool partialSuccess)
 		{
-			SftpPacket failure = PacketTypeHelper.lo(51);
+			SftpPacket failure = PacketTypeHelper.CreateMessage(51);
 			failure.v(methods[0]);
 			failure.H(partialSuccess);
-			lT(failure);
+			WritePacket(failure);
 		}
 
 		private void CheckCredentials(string user, string service, string method, string credential,
@@ -714,22 +714,22 @@ namespace App.Connections
 			this.DelegateAuthentication(user, service, method, credential, success, partial, methods);
 			if(authBanner.Length > 0)
 			{
-				SftpPacket banner = PacketTypeHelper.lo(53);
+				SftpPacket banner = PacketTypeHelper.CreateMessage(53);
 				banner.Z(StringUtil.GetUtf8Bytes(authBanner));
 				banner.v("us-en");
 				authBanner = "";
-				lT(banner);
+				WritePacket(banner);
 			}
 		}
 
-		override protected internal void OnChannelDataReceived(SshChannel channel, int length)
+		override protected internal void OnWindowAdjust(SshChannel channel, int length)
 		{
-			base.OnChannelDataReceived(channel, length);
+			base.OnWindowAdjust(channel, length);
 			byte[] data;
 			lock(channel)
 			{
 				data = channel.TakeQueuedData();
-				L(channel, data);
+				WriteChannelData(channel, data);
 			}
 		}
 
@@ -737,9 +737,9 @@ namespace App.Connections
 		{	
 			// State 4 means key exchange is finished; only then are service and global requests
 			// handled here.
-			if(yw == 4)
+			if(KexState == 4)
 			{
-				int messageType = PacketTypeHelper.Vs(packet);
+				int messageType = PacketTypeHelper.GetMessageType(packet);
 				switch(messageType)
 				{
 					case 5:
@@ -763,47 +763,47 @@ namespace App.Connections
 			// If we are currently a server then our first key exchange
 			// packet has likely been dropped. Drop the client's first
 			// key exchange attempt.
-			if(yw == 1 && base.C && PacketTypeHelper.Vs(packet) != 2)
+			if(KexState == 1 && base.FirstKexPacketFollows && PacketTypeHelper.GetMessageType(packet) != 2)
 			{
-				base.C = false;
+				base.FirstKexPacketFollows = false;
 				LogMessage("Drop the first key exchanging packet.");
 				return true;
 			}
 			
 			string message;
-			if (KexUtil.U(yj))
+			if (KexUtil.IsGroupExchange(KexAlgorithm))
 			{
-				switch (PacketTypeHelper.Vs(packet))
+				switch (PacketTypeHelper.GetMessageType(packet))
 				{
 					case 30:
-						if (yw != 1)
+						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST_OLD from client.";
 							throw new SshException(13003, message);
 						}
 
 						HandleGroupExchangeRequest(packet, true);
-						yw = 2;
+						KexState = 2;
 						break;
 					case 34:
-						if (yw != 1)
+						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST from client.";
 							throw new SshException(13003, message);
 						}
 						
 						HandleGroupExchangeRequest(packet, false);
-						yw = 2;
+						KexState = 2;
 						break;
 					case 32:
-						if (yw != 2)
+						if (KexState != 2)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_INIT from client.";
 							throw new SshException(13003, message);
 						}
 						
 						HandleDhKeyExchange(packet);
-						yw = 3;
+						KexState = 3;
 						break;
 					default:
 						return base.HandleMessage(packet);
@@ -811,10 +811,10 @@ namespace App.Connections
 			}
 			else
 			{
-				switch (PacketTypeHelper.Vs(packet))
+				switch (PacketTypeHelper.GetMessageType(packet))
 				{
 					case 30:
-						if (yw != 1)
+						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEXDH_INIT from client.";
 							throw new SshException(13003, message);
@@ -822,7 +822,7 @@ namespace App.Connections
 						LogMessage("Received Diffie-Hellman key exchange initialization request from client.");
 						
 						HandleDhKeyExchange(packet);
-						yw = 3;
+						KexState = 3;
 						break;
 					default:
 						return base.HandleMessage(packet);
@@ -848,9 +848,9 @@ namespace App.Connections
 				{
 					if(wantReply)
 					{
-						SftpPacket reply = PacketTypeHelper.lo(81);
+						SftpPacket reply = PacketTypeHelper.CreateMessage(81);
 						reply.G(port[0]);
-						lT(reply);
+						WritePacket(reply);
 					}
 					return;
 				}
@@ -862,13 +862,13 @@ namespace App.Connections
 				this.CancelTcpipForward(address, port);
 				if(wantReply)
 				{
-					lT(PacketTypeHelper.lo(81));
+					WritePacket(PacketTypeHelper.CreateMessage(81));
 				}
 				return;
 			}
 			if(wantReply)
 			{
-				lT(PacketTypeHelper.lo(82));
+				WritePacket(PacketTypeHelper.CreateMessage(82));
 			}
 		}
 
@@ -888,18 +888,18 @@ namespace App.Connections
 					}
 					return;
 				}
-				lock (((SessionBase)this).q)
+				lock (((SessionBase)this).StateLock)
 				{
 					// Each chunk is limited by the remote maximum packet size minus 48 bytes for
 					// headers, and by the window space left. Example: a 32768-byte maximum and a
 					// 10000-byte window give Math.Min(32720, 10000) = 10000.
 					chunk = Math.Min(length-sent, channel.GetRemoteMaxPacket()-48);
 					chunk = (int)Math.Min(chunk, channel.GetRemoteWindow());
-					SftpPacket data = PacketTypeHelper.lo(94);
+					SftpPacket data = PacketTypeHelper.CreateMessage(94);
 					data.G(channel.GetRemoteNumber());
 					data.n(buffer, offset+sent, chunk);
 				
-					lT(data);
+					WritePacket(data);
 					channel.UseRemoteWindow(chunk);
 				
 					sent += chunk;
@@ -907,7 +907,7 @@ namespace App.Connections
 			}
 		}
 
-		override public void SendDisconnect(int code, string description)
+		override public void NotifyDisconnected(int code, string description)
 		{
 			server.ReportDisconnected(ConnectionId, code, description);
 		}
@@ -934,7 +934,7 @@ namespace App.Connections
 		{
 			server.RemoveChannel(ConnectionId, channel);
 		}
-		override protected internal void SendChannelRequest(SshChannel channel, SftpPacket packet)
+		override protected internal void NotifyChannelData(SshChannel channel, SftpPacket packet)
 		{
 			server.ReportChannelData(ConnectionId, channel.GetId(), packet.Y());
 		}
@@ -944,7 +944,7 @@ namespace App.Connections
 			server.ReportChannelRequest(ConnectionId, channel.GetId(), requestType, packet.k(), accept);
 		}
 
-		override protected internal void SendChannelSignal(SshChannel channel, string name, SftpPacket packet)
+		override protected internal void NotifyChannelRequested(SshChannel channel, string name, SftpPacket packet)
 		{
 			server.ReportChannelRequested(ConnectionId, channel.GetId(), name, packet.k());
 		}

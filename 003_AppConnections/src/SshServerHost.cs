@@ -39,7 +39,7 @@ namespace App.Connections {
       connection.SetAllowedAuthMethods(authMethods);
       connection.SetPrivateKey(hostKey);
       connection.SetServerSide(true);
-      connection.lp("SSH-2.0-AppConnections_Server");
+      connection.SetOwnVersion("SSH-2.0-AppConnections_Server");
       return connection;
     }
 

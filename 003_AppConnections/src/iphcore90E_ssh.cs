@@ -7,7 +7,7 @@ using System.Security;
 namespace App.Connections {
     internal abstract class ChannelCommandBase : SshClient   {
         public override void Close() {
-            gB();
+            CloseConnection();
         }
 
         public abstract void Execute(string command);
@@ -211,7 +211,7 @@ namespace App.Connections {
         public void Reset2() {
             this.Output = "";
             Closed = false;
-            Ck();
+            ClearPendingError();
         }
 
         /*
@@ -222,7 +222,7 @@ namespace App.Connections {
             // then calling k on q lets WaitForExit stop looping.
             if (channel == Channel) {
                 Closed = true;
-                SessionLock.PulseAll(q);
+                SessionLock.PulseAll(StateLock);
             }
         }
 
@@ -292,7 +292,7 @@ namespace App.Connections {
                     args.Jp("UTF-8");
                     args.h();
                 }
-                else if (BQ() && request.Equals("keepalive@openssh.com")) {
+                else if (CanAnswerKeepalive() && request.Equals("keepalive@openssh.com")) {
                     reply[0] = false;
                     return;
                 }
@@ -346,7 +346,7 @@ namespace App.Connections {
         }
 
         public override void Execute(string command) {
-            lock (q){
+            lock (StateLock){
                 // Remembered before connecting, so the finally block disconnects again only if
                 // this call opened the connection and id is positive.
                 bool restoreConnection = !IsConnected() && Timeout > 0;
@@ -371,7 +371,7 @@ namespace App.Connections {
                         if (Timeout == 0) {
                             ((ChannelBase)this).Disconnect();
                         }
-                        Channel = lz("session");
+                        Channel = OpenChannel("session");
                         this.StartChannelService(Channel, "exec", this.Output);
 
                         // Input queued by WriteStdIn before the channel existed is sent only now,
@@ -414,7 +414,7 @@ namespace App.Connections {
         ** Wait for the execution to exit. Await its clearance.
         */
         private void WaitForExit() {
-            lock (q){
+            lock (StateLock){
                 // Each sH pass processes incoming events until OnChannelClosed sets Closed; if the
                 // connection drops first, the channel is dropped and error 1001 is thrown rather
                 // than looping forever.
