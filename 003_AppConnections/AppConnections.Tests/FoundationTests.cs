@@ -172,16 +172,16 @@ namespace App.Connections.Tests {
 
     [Fact]
     public void RemotePathsStayUnderRoot() {
-      Assert.Equal("/a/c", PathUtil.Y("/a/./b/../c/"));
-      Assert.Equal("/x", PathUtil.Y("/../x"));
-      Assert.Equal("../x", PathUtil.Y("a/../../x"));
-      Assert.True(PathUtil.p("/r/../x", "/r"));
-      Assert.True(PathUtil.p("/rx", "/r"));
-      Assert.False(PathUtil.p("/r/a", "/r"));
-      Assert.Equal("/r/a/b", PathUtil.t("/r/", "a/./b", true));
-      Assert.Equal("/abs", PathUtil.t("/r", "/abs", true));
-      Assert.Equal("/c/d", PathUtil.U("/a", new[] { "b", "/c", "d" }));
-      Assert.Equal(Path.Combine("root", "a", "b"), PathUtil.j("root", "/a/../a/b"));
+      Assert.Equal("/a/c", PathUtil.Normalize("/a/./b/../c/"));
+      Assert.Equal("/x", PathUtil.Normalize("/../x"));
+      Assert.Equal("../x", PathUtil.Normalize("a/../../x"));
+      Assert.True(PathUtil.IsOutsideRoot("/r/../x", "/r"));
+      Assert.True(PathUtil.IsOutsideRoot("/rx", "/r"));
+      Assert.False(PathUtil.IsOutsideRoot("/r/a", "/r"));
+      Assert.Equal("/r/a/b", PathUtil.Combine("/r/", "a/./b", true));
+      Assert.Equal("/abs", PathUtil.Combine("/r", "/abs", true));
+      Assert.Equal("/c/d", PathUtil.CombineAll("/a", new[] { "b", "/c", "d" }));
+      Assert.Equal(Path.Combine("root", "a", "b"), PathUtil.GetLocalPath("root", "/a/../a/b"));
     }
 
     [Fact]
@@ -190,26 +190,26 @@ namespace App.Connections.Tests {
       try {
         FileAttributes set = new FileAttributes();
         set.flags = 1 | 32;
-        set.W = 3;
-        set.E = 86400;
-        PathUtil.H(path, set);
+        set.size = 3;
+        set.modifyTime = 86400;
+        PathUtil.WriteAttributes(path, set);
         FileAttributes read = new FileAttributes();
-        Assert.True(PathUtil.J(path, read, 3, true));
-        Assert.Equal(3L, read.W);
-        Assert.Equal(86400L, read.E);
+        Assert.True(PathUtil.ReadAttributes(path, read, 3, true));
+        Assert.Equal(3L, read.size);
+        Assert.Equal(86400L, read.modifyTime);
         Assert.Equal(1, read.type);
-        Assert.Equal(86400000L, new LocalPath(path).B());
-        Assert.False(PathUtil.J(path + ".none", read, 3, true));
+        Assert.Equal(86400000L, new LocalPath(path).GetLastWriteTime());
+        Assert.False(PathUtil.ReadAttributes(path + ".none", read, 3, true));
       } finally { File.Delete(path); }
     }
 
     [Fact]
     public void TimesAndTables() {
-      UnixTime start = new UnixTime("19700101000000+00:00").c(90);
-      Assert.Equal(90000L, start.U());
-      Assert.Equal(1, new UnixTime().q(start));
-      Assert.Equal(-1, start.q(UnixTime.H()));
-      Assert.Equal(new DateTime(1970, 1, 1, 0, 1, 30, DateTimeKind.Utc).ToLocalTime().Ticks, DateUtil.f(90000));
+      UnixTime start = new UnixTime("19700101000000+00:00").AddSeconds(90);
+      Assert.Equal(90000L, start.GetMillis());
+      Assert.Equal(1, new UnixTime().CompareTo(start));
+      Assert.Equal(-1, start.CompareTo(UnixTime.Now()));
+      Assert.Equal(new DateTime(1970, 1, 1, 0, 1, 30, DateTimeKind.Utc).ToLocalTime().Ticks, DateUtil.ToLocalTicks(90000));
       Hashtable table = new Hashtable();
       SessionLock.Set(table, "a", 1);
       SessionLock.Set(table, "b", 2);

@@ -150,17 +150,17 @@ namespace App.Connections.Tests {
       sftp.ListRemoteDirectory();
       Assert.Equal(new[] { "f.bin 150000", "start 1 " + R("s") + "/", "t dir" },
         sink.Log.Where(s => !s.StartsWith(".") && !s.StartsWith("end")).OrderBy(s => s));
-      Assert.Contains("f.bin", sftp.GetDirectoryListing().Cast<DirectoryEntry>().Select(d => d.d));
+      Assert.Contains("f.bin", sftp.GetDirectoryListing().Cast<DirectoryEntry>().Select(d => d.FileName));
 
       FileAttributes mode = new FileAttributes();
-      mode.Y(4);
-      mode.Px(Convert.ToInt32("600", 8));
+      mode.SetFlags(4);
+      mode.SetPermissions(Convert.ToInt32("600", 8));
       sftp.SetRemoteFile("f.bin");
       sftp.SetAttributes(mode);
       sftp.UpdateFileAttributes();
-      Assert.Equal("-rw-------", sftp.GetAttributes().n());
-      Assert.Equal(data.Length, sftp.GetAttributes().x());
-      Assert.False(sftp.GetAttributes().v);
+      Assert.Equal("-rw-------", sftp.GetAttributes().GetPermissionText());
+      Assert.Equal(data.Length, sftp.GetAttributes().GetSize());
+      Assert.False(sftp.GetAttributes().isDirectory);
 
       sftp.RenameFile("g.bin");
       Assert.True(File.Exists(R("s/g.bin")));

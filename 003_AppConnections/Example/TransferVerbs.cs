@@ -76,8 +76,8 @@ namespace App.Connections.Example {
         case "mkdir": sftp.MakeDirectory(a); shown = a; break;
         case "chmod":
           FileAttributes mode = new FileAttributes();
-          mode.Y(4);
-          mode.Px(Convert.ToInt32(a, 8));
+          mode.SetFlags(4);
+          mode.SetPermissions(Convert.ToInt32(a, 8));
           sftp.SetRemoteFile(b);
           sftp.SetAttributes(mode);
           sftp.UpdateFileAttributes();
@@ -88,7 +88,7 @@ namespace App.Connections.Example {
       if (shown != null) {
         sftp.SetRemoteFile(shown);
         FileAttributes attributes = sftp.GetAttributes();
-        Console.WriteLine("remote " + attributes.n() + " " + attributes.x() + " bytes");
+        Console.WriteLine("remote " + attributes.GetPermissionText() + " " + attributes.GetSize() + " bytes");
       }
       sftp.Disconnect();
       return 0;

@@ -12,19 +12,19 @@ namespace App.Connections {
   internal sealed class FileAttributes {
     internal int flags = 0;
     internal int type = 5;
-    internal long W = 0;
+    internal long size = 0;
     internal int uid = 0;
     internal int gid = 0;
     internal string owner = "";
     internal string group = "";
     internal int permissions = 0;
-    internal long i = 0;
-    internal long afa = 0;
-    internal long E = 0;
+    internal long accessTime = 0;
+    internal long createTime = 0;
+    internal long modifyTime = 0;
     internal string acl = "";
     internal int bits = 0;
     internal string[] extended = new string[0];
-    internal bool v = false;
+    internal bool isDirectory = false;
 
     internal FileAttributes() {}
 
@@ -33,7 +33,7 @@ namespace App.Connections {
       int wire = packet.n();
       if (version <= 3) {
         flags = wire & 7;
-        if ((wire & 1) != 0) W = packet.X();
+        if ((wire & 1) != 0) size = packet.X();
         if ((wire & 2) != 0) {
           uid = packet.n();
           gid = packet.n();
@@ -43,23 +43,23 @@ namespace App.Connections {
         if ((wire & 4) != 0) permissions = packet.n();
         if ((wire & 8) != 0) {
           flags |= 40;
-          i = packet.n() & 0xFFFFFFFFL;
-          E = packet.n() & 0xFFFFFFFFL;
+          accessTime = packet.n() & 0xFFFFFFFFL;
+          modifyTime = packet.n() & 0xFFFFFFFFL;
         }
         type = TypeOf(permissions);
       } else {
         flags = wire & 0x7FFFFFFF;
         type = packet.b();
-        if ((wire & 1) != 0) W = packet.X();
+        if ((wire & 1) != 0) size = packet.X();
         if (version >= 6 && (wire & 0x400) != 0) packet.X();
         if ((wire & 128) != 0) {
           owner = packet.Jp(enc);
           group = packet.Jp(enc);
         }
         if ((wire & 4) != 0) permissions = packet.n();
-        if ((wire & 8) != 0) { i = packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if ((wire & 16) != 0) { afa = packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if ((wire & 32) != 0) { E = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 8) != 0) { accessTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 16) != 0) { createTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
+        if ((wire & 32) != 0) { modifyTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
         if (version >= 6 && (wire & 0x8000) != 0) { packet.X(); if ((wire & 256) != 0) packet.n(); }
         if ((wire & 64) != 0) acl = packet.Jp(enc);
         if ((wire & 512) != 0) { bits = packet.n(); if (version >= 6) packet.n(); }
@@ -74,7 +74,7 @@ namespace App.Connections {
         for (int k = 0; k < extended.Length; k++) extended[k] = packet.Jp(enc);
         flags |= unchecked((int)0x80000000);
       }
-      v = type == 2;
+      isDirectory = type == 2;
     }
 
     private static int TypeOf(int mode) {
@@ -90,35 +90,35 @@ namespace App.Connections {
     /// <summary>
     /// Writes the attributes in the layout of the given protocol version.
     /// </summary>
-    internal void L(DataArgs packet, int version) {
+    internal void Write(DataArgs packet, int version) {
       string enc = "UTF-8";
       int ext = extended.Length > 1 ? unchecked((int)0x80000000) : 0;
       if (version <= 3) {
         int wire = (flags & 7) | ((flags & 40) != 0 ? 8 : 0) | ext;
         packet.G(wire);
-        if ((wire & 1) != 0) packet.L(W);
+        if ((wire & 1) != 0) packet.L(size);
         if ((wire & 2) != 0) {
           packet.G(Number(owner, uid));
           packet.G(Number(group, gid));
         }
         if ((wire & 4) != 0) packet.G(permissions);
         if ((wire & 8) != 0) {
-          packet.G((int)(((flags & 8) != 0 ? i : E) & 0xFFFFFFFFL));
-          packet.G((int)(((flags & 32) != 0 ? E : i) & 0xFFFFFFFFL));
+          packet.G((int)(((flags & 8) != 0 ? accessTime : modifyTime) & 0xFFFFFFFFL));
+          packet.G((int)(((flags & 32) != 0 ? modifyTime : accessTime) & 0xFFFFFFFFL));
         }
       } else {
         int wire = (flags & (1 | 4 | 8 | 16 | 32 | 64 | 128 | 512)) | ext;
         packet.G(wire);
         packet.s((byte)type);
-        if ((wire & 1) != 0) packet.L(W);
+        if ((wire & 1) != 0) packet.L(size);
         if ((wire & 128) != 0) {
           packet.W(owner.Length > 0 ? owner : "" + uid, enc);
           packet.W(group.Length > 0 ? group : "" + gid, enc);
         }
         if ((wire & 4) != 0) packet.G(permissions);
-        if ((wire & 8) != 0) packet.L(i);
-        if ((wire & 16) != 0) packet.L(afa);
-        if ((wire & 32) != 0) packet.L(E);
+        if ((wire & 8) != 0) packet.L(accessTime);
+        if ((wire & 16) != 0) packet.L(createTime);
+        if ((wire & 32) != 0) packet.L(modifyTime);
         if ((wire & 64) != 0) packet.W(acl, enc);
         if ((wire & 512) != 0) {
           packet.G(bits);
@@ -139,70 +139,70 @@ namespace App.Connections {
       return int.TryParse(text, out value) ? value : fallback;
     }
 
-    internal void Y(int value) {
+    internal void SetFlags(int value) {
       flags = value;
     }
 
-    internal void PY(int value) {
+    internal void SetFileType(int value) {
       type = value;
-      v = value == 2;
+      isDirectory = value == 2;
     }
 
-    internal int A() {
+    internal int GetFileType() {
       return type;
     }
 
-    internal void Px(int value) {
+    internal void SetPermissions(int value) {
       permissions = value;
     }
 
-    internal int Ks() {
+    internal int GetPermissions() {
       return permissions;
     }
 
-    internal string Kq() {
+    internal string GetOwner() {
       return owner;
     }
 
-    internal string Z() {
+    internal string GetGroup() {
       return group;
     }
 
-    internal long x() {
-      return W;
+    internal long GetSize() {
+      return size;
     }
 
     /// <summary>
     /// The modification time in milliseconds since 1970.
     /// </summary>
-    internal long Kg() {
-      return E * 1000L;
+    internal long GetModifyTimeMillis() {
+      return modifyTime * 1000L;
     }
 
     /// <summary>
     /// The setters below take milliseconds, as local file times come.
     /// </summary>
-    internal void PI(long milliseconds) {
-      E = milliseconds / 1000L;
+    internal void SetModifyTimeMillis(long milliseconds) {
+      modifyTime = milliseconds / 1000L;
       flags |= 32;
     }
 
-    internal void n(long milliseconds) {
-      i = milliseconds / 1000L;
+    internal void SetAccessTimeMillis(long milliseconds) {
+      accessTime = milliseconds / 1000L;
       flags |= 8;
     }
 
-    internal void t(long milliseconds) {
-      afa = milliseconds / 1000L;
+    internal void SetCreateTimeMillis(long milliseconds) {
+      createTime = milliseconds / 1000L;
       flags |= 16;
     }
 
     /// <summary>
     /// The ls-style permission text, for example "drwxr-xr-x".
     /// </summary>
-    internal string n() {
-      int t = (permissions & 0xF000) != 0 ? TypeOf(permissions) : type;
-      StringBuilder text = new StringBuilder(t == 2 ? "d" : t == 3 ? "l" : "-");
+    internal string GetPermissionText() {
+      int fileType = (permissions & 0xF000) != 0 ? TypeOf(permissions) : type;
+      StringBuilder text = new StringBuilder(fileType == 2 ? "d" : fileType == 3 ? "l" : "-");
       string letters = "rwxrwxrwx";
       for (int k = 0; k < 9; k++) text.Append((permissions & (256 >> k)) != 0 ? letters[k] : '-');
       return text.ToString();

@@ -16,20 +16,20 @@ namespace App.Connections {
     }
 
     /// <summary>The local path separator.</summary>
-    internal static char R() { return Path.DirectorySeparatorChar; }
+    internal static char GetSeparator() { return Path.DirectorySeparatorChar; }
 
     /// <summary>The full path.</summary>
-    internal string A() {
+    internal string GetFullPath() {
       try { return Path.GetFullPath(path); }
       catch (Exception e) { throw new IOException(e.Message, e); }
     }
 
     /// <summary>This path made full.</summary>
-    internal LocalPath H() { return new LocalPath(A()); }
+    internal LocalPath ToFullPath() { return new LocalPath(GetFullPath()); }
 
     /// <summary>The names in this folder, sorted; null when it is no folder.</summary>
-    internal string[] W() {
-      if (!c()) return null;
+    internal string[] GetNames() {
+      if (!IsDirectory()) return null;
       try {
         string[] names = Directory.GetFileSystemEntries(path);
         for (int i = 0; i < names.Length; i++) names[i] = Path.GetFileName(names[i]);
@@ -39,22 +39,22 @@ namespace App.Connections {
     }
 
     /// <summary>True for an existing folder.</summary>
-    internal bool c() { return Directory.Exists(path); }
+    internal bool IsDirectory() { return Directory.Exists(path); }
 
     /// <summary>True when a file or folder exists here.</summary>
-    internal bool L() { return File.Exists(path) || Directory.Exists(path); }
+    internal bool Exists() { return File.Exists(path) || Directory.Exists(path); }
 
     /// <summary>The file's length, 0 when there is none.</summary>
-    internal long p() { return File.Exists(path) ? new FileInfo(path).Length : 0L; }
+    internal long GetLength() { return File.Exists(path) ? new FileInfo(path).Length : 0L; }
 
     /// <summary>Creates the folder with any missing parents; true when it was created now.</summary>
-    internal bool e() {
-      if (L()) return false;
+    internal bool CreateDirectory() {
+      if (Exists()) return false;
       try { Directory.CreateDirectory(path); return true; } catch (Exception) { return false; }
     }
 
     /// <summary>Deletes the file or empty folder.</summary>
-    internal bool J() {
+    internal bool Delete() {
       try {
         if (Directory.Exists(path)) Directory.Delete(path);
         else if (File.Exists(path)) File.Delete(path);
@@ -64,9 +64,9 @@ namespace App.Connections {
     }
 
     /// <summary>Renames (moves) to target, which must not exist.</summary>
-    internal bool s(LocalPath target) {
+    internal bool MoveTo(LocalPath target) {
       try {
-        if (target.L()) return false;
+        if (target.Exists()) return false;
         if (Directory.Exists(path)) Directory.Move(path, target.path);
         else if (File.Exists(path)) File.Move(path, target.path);
         else return false;
@@ -76,17 +76,17 @@ namespace App.Connections {
 
     private static long Millis(DateTime utc) { return (long)(utc - UnixTime.Epoch).TotalMilliseconds; }
     private static DateTime Utc(long millis) { return UnixTime.Epoch.AddMilliseconds(millis); }
-    private FileSystemInfo Info() { return c() ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path); }
+    private FileSystemInfo Info() { return IsDirectory() ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path); }
 
     /// <summary>The last write time, 0 when nothing exists here.</summary>
-    internal long B() { return L() ? Millis(Info().LastWriteTimeUtc) : 0L; }
+    internal long GetLastWriteTime() { return Exists() ? Millis(Info().LastWriteTimeUtc) : 0L; }
     /// <summary>The last access time, 0 when nothing exists here.</summary>
-    internal long Y() { return L() ? Millis(Info().LastAccessTimeUtc) : 0L; }
+    internal long GetLastAccessTime() { return Exists() ? Millis(Info().LastAccessTimeUtc) : 0L; }
     /// <summary>The creation time, 0 when nothing exists here.</summary>
-    internal long t() { return L() ? Millis(Info().CreationTimeUtc) : 0L; }
+    internal long GetCreationTime() { return Exists() ? Millis(Info().CreationTimeUtc) : 0L; }
 
-    internal void O(long millis) { Info().LastWriteTimeUtc = Utc(millis); }
-    internal void b(long millis) { Info().LastAccessTimeUtc = Utc(millis); }
-    internal void j(long millis) { Info().CreationTimeUtc = Utc(millis); }
+    internal void SetLastWriteTime(long millis) { Info().LastWriteTimeUtc = Utc(millis); }
+    internal void SetLastAccessTime(long millis) { Info().LastAccessTimeUtc = Utc(millis); }
+    internal void SetCreationTime(long millis) { Info().CreationTimeUtc = Utc(millis); }
   }
 }

@@ -8,25 +8,25 @@ namespace App.Connections {
   /// </summary>
   internal static class PathUtil {
     /// <summary>True for a path that starts at the root ("/...").</summary>
-    internal static bool x(string path) { return path != null && path.StartsWith("/"); }
+    internal static bool IsAbsolute(string path) { return path != null && path.StartsWith("/"); }
 
     /// <summary>
     /// path taken from basePath: an absolute path stays, a relative one is appended with one '/'
-    /// between; normalize resolves "." and ".." (see Y).
+    /// between; normalize resolves "." and ".." (see Normalize).
     /// </summary>
-    internal static string t(string basePath, string path, bool normalize) {
+    internal static string Combine(string basePath, string path, bool normalize) {
       if (path == null) path = "";
-      string result = x(path) || basePath == null || basePath.Length == 0 ? path
+      string result = IsAbsolute(path) || basePath == null || basePath.Length == 0 ? path
         : path.Length == 0 ? basePath : basePath.TrimEnd('/') + "/" + path;
-      return normalize ? Y(result) : result;
+      return normalize ? Normalize(result) : result;
     }
 
     /// <summary>
     /// The path without empty, "." and ".." parts: "/a/./b/../c/" gives "/a/c"; ".." at the root
     /// stays at the root; a relative path keeps its leading "..".
     /// </summary>
-    internal static string Y(string path) {
-      bool absolute = x(path);
+    internal static string Normalize(string path) {
+      bool absolute = IsAbsolute(path);
       List<string> parts = new List<string>();
       foreach (string part in path.Split('/')) {
         if (part.Length == 0 || part == ".") continue;
@@ -40,22 +40,22 @@ namespace App.Connections {
     }
 
     /// <summary>True when path (resolved) lies outside root, so it must not be served.</summary>
-    internal static bool p(string path, string root) {
-      string full = Y(path), top = Y(root);
-      if (top == "/") return !x(full);
+    internal static bool IsOutsideRoot(string path, string root) {
+      string full = Normalize(path), top = Normalize(root);
+      if (top == "/") return !IsAbsolute(full);
       return !(full == top || full.StartsWith(top + "/"));
     }
 
     /// <summary>The local file of a remote path under the local root folder.</summary>
-    internal static string j(string localRoot, string path) {
-      string relative = Y(path).TrimStart('/');
+    internal static string GetLocalPath(string localRoot, string path) {
+      string relative = Normalize(path).TrimStart('/');
       if (relative == ".." || relative.StartsWith("../")) throw new ScpException(2003, "Path is outside the root: " + path);
       return Path.Combine(localRoot, relative.Replace('/', Path.DirectorySeparatorChar));
     }
 
     /// <summary>The path with each compose path applied in turn (SFTP realpath): absolute ones replace it.</summary>
-    internal static string U(string path, string[] composePaths) {
-      if (composePaths != null) foreach (string part in composePaths) path = t(path, part, false);
+    internal static string CombineAll(string path, string[] composePaths) {
+      if (composePaths != null) foreach (string part in composePaths) path = Combine(path, part, false);
       return path;
     }
 
@@ -63,21 +63,21 @@ namespace App.Connections {
     /// Fills attributes from the local file: size, type, permissions and times. False when it does
     /// not exist; a symbolic link is described itself unless follow is set.
     /// </summary>
-    internal static bool J(string hostPath, FileAttributes attributes, int version, bool follow) {
+    internal static bool ReadAttributes(string hostPath, FileAttributes attributes, int version, bool follow) {
       try {
         FileSystemInfo info = Directory.Exists(hostPath) ? (FileSystemInfo)new DirectoryInfo(hostPath) : new FileInfo(hostPath);
         if (!info.Exists) return false;
         bool link = !follow && (info.Attributes & System.IO.FileAttributes.ReparsePoint) != 0;
         bool folder = info is DirectoryInfo;
         bool readOnly = (info.Attributes & System.IO.FileAttributes.ReadOnly) != 0;
-        attributes.Y(1 | 4);
-        attributes.W = folder ? 0L : ((FileInfo)info).Length;
-        attributes.PY(link ? 3 : folder ? 2 : 1);
-        attributes.Px(link ? 0xA1FF : folder ? 0x41ED : readOnly ? 0x8124 : 0x81A4);
+        attributes.SetFlags(1 | 4);
+        attributes.size = folder ? 0L : ((FileInfo)info).Length;
+        attributes.SetFileType(link ? 3 : folder ? 2 : 1);
+        attributes.SetPermissions(link ? 0xA1FF : folder ? 0x41ED : readOnly ? 0x8124 : 0x81A4);
         LocalPath local = new LocalPath(hostPath);
-        attributes.PI(local.B());
-        attributes.n(local.Y());
-        if (version > 3) attributes.t(local.t());
+        attributes.SetModifyTimeMillis(local.GetLastWriteTime());
+        attributes.SetAccessTimeMillis(local.GetLastAccessTime());
+        if (version > 3) attributes.SetCreateTimeMillis(local.GetCreationTime());
         return true;
       } catch (Exception e) {
         throw new ScpException(e, 2003, "Cannot read attributes of \"" + hostPath + "\": " + ScpException.p(e));
@@ -88,21 +88,21 @@ namespace App.Connections {
     /// Applies the attributes whose flags are set to the local file: size (cuts or extends a file),
     /// permissions (read-only when the owner may not write) and times.
     /// </summary>
-    internal static void H(string hostPath, FileAttributes attributes) {
+    internal static void WriteAttributes(string hostPath, FileAttributes attributes) {
       LocalPath local = new LocalPath(hostPath);
-      if (!local.L()) throw new ScpException(2003, "No such file: " + hostPath);
+      if (!local.Exists()) throw new ScpException(2003, "No such file: " + hostPath);
       bool file = File.Exists(hostPath);
       if ((attributes.flags & 1) != 0 && file) {
-        using (FileStream stream = new FileStream(hostPath, FileMode.Open, FileAccess.Write)) stream.SetLength(attributes.W);
+        using (FileStream stream = new FileStream(hostPath, FileMode.Open, FileAccess.Write)) stream.SetLength(attributes.size);
       }
       if ((attributes.flags & 4) != 0 && file) {
         System.IO.FileAttributes current = File.GetAttributes(hostPath);
-        File.SetAttributes(hostPath, (attributes.Ks() & 0x80) != 0 ? current & ~System.IO.FileAttributes.ReadOnly
+        File.SetAttributes(hostPath, (attributes.GetPermissions() & 0x80) != 0 ? current & ~System.IO.FileAttributes.ReadOnly
           : current | System.IO.FileAttributes.ReadOnly);
       }
-      if ((attributes.flags & 32) != 0) local.O(attributes.E * 1000L);
-      if ((attributes.flags & 8) != 0) local.b(attributes.i * 1000L);
-      if ((attributes.flags & 16) != 0) local.j(attributes.afa * 1000L);
+      if ((attributes.flags & 32) != 0) local.SetLastWriteTime(attributes.modifyTime * 1000L);
+      if ((attributes.flags & 8) != 0) local.SetLastAccessTime(attributes.accessTime * 1000L);
+      if ((attributes.flags & 16) != 0) local.SetCreationTime(attributes.createTime * 1000L);
     }
   }
 }

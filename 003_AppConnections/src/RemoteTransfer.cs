@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace App.Connections {
   /// <summary>
   /// One SFTP file transfer: the remote handle, the local stream, the offset reached and the
-  /// request pipeline state S. Remote times are kept in seconds and handed out in milliseconds
+  /// request pipeline State. Remote times are kept in seconds and handed out in milliseconds
   /// for the local file.
   /// </summary>
   internal sealed class RemoteTransfer {
@@ -16,20 +16,20 @@ namespace App.Connections {
       private int step = 0;
       private int limit = 1;
       private readonly List<int> outstanding = new List<int>();
-      internal FileAttributes aen = null;
+      internal FileAttributes RemoteAttributes = null;
 
-      internal void d(int maxOutstanding) { limit = maxOutstanding; }
-      internal void t(int value) { step = value; }
-      internal int f() { return step; }
+      internal void SetLimit(int maxOutstanding) { limit = maxOutstanding; }
+      internal void SetStep(int value) { step = value; }
+      internal int GetStep() { return step; }
       /// <summary>True while as many requests wait as allowed, so no new one is sent.</summary>
-      internal bool q() { return outstanding.Count >= limit; }
-      internal void k(int requestId) { outstanding.Add(requestId); }
-      internal void s(int requestId) { outstanding.Remove(requestId); }
-      internal int O() { return outstanding.Count; }
-      internal int j() { return outstanding.Count > 0 ? outstanding[0] : int.MaxValue; }
+      internal bool IsFull() { return outstanding.Count >= limit; }
+      internal void AddRequest(int requestId) { outstanding.Add(requestId); }
+      internal void RemoveRequest(int requestId) { outstanding.Remove(requestId); }
+      internal int GetOutstandingCount() { return outstanding.Count; }
+      internal int GetOldestRequestId() { return outstanding.Count > 0 ? outstanding[0] : int.MaxValue; }
     }
 
-    internal Pipeline S = new Pipeline();
+    internal Pipeline State = new Pipeline();
     private string remotePath;
     private string localPath = "";
     private byte[] handle;
@@ -49,7 +49,7 @@ namespace App.Connections {
     /// <summary>
     /// Opens a local file for upload from byte start; size[0] gets the bytes left to send.
     /// </summary>
-    internal static TransferStream H(string path, long[] size, long start) {
+    internal static TransferStream OpenUploadFile(string path, long[] size, long start) {
       try {
         LocalFileReader reader = new LocalFileReader(path, start);
         size[0] = Math.Max(0L, reader.y() - start);
@@ -59,34 +59,34 @@ namespace App.Connections {
       }
     }
 
-    internal string m() { return remotePath; }
-    internal void t(string value) { remotePath = value; }
-    internal string j() { return localPath; }
-    internal void v(string value) { localPath = value; }
-    internal byte[] k() { return handle; }
-    internal void j(byte[] value) { handle = value; }
-    internal long d() { return offset; }
-    internal void p(long value) { offset = value; }
-    internal long L() { return size; }
-    internal void U(long value) { size = value; }
-    internal long E() { return sent; }
-    internal void w(long value) { sent = value; }
-    internal void b(long seconds) { modified = seconds; }
-    internal long b() { return modified * 1000L; }
-    internal void H(long seconds) { accessed = seconds; }
-    internal long f() { return accessed * 1000L; }
-    internal void G(long seconds) { created = seconds; }
-    internal long n() { return created * 1000L; }
-    internal UnixTime c() { return deadline; }
-    internal void O(UnixTime value) { deadline = value; }
-    internal TransferStream A() { return output; }
-    internal TransferStream q() { return input; }
-    internal bool U() { return closed; }
+    internal string GetRemotePath() { return remotePath; }
+    internal void SetRemotePath(string value) { remotePath = value; }
+    internal string GetLocalPath() { return localPath; }
+    internal void SetLocalPath(string value) { localPath = value; }
+    internal byte[] GetHandle() { return handle; }
+    internal void SetHandle(byte[] value) { handle = value; }
+    internal long GetOffset() { return offset; }
+    internal void SetOffset(long value) { offset = value; }
+    internal long GetSize() { return size; }
+    internal void SetSize(long value) { size = value; }
+    internal long GetSent() { return sent; }
+    internal void SetSent(long value) { sent = value; }
+    internal void SetModifiedSeconds(long seconds) { modified = seconds; }
+    internal long GetModifiedMillis() { return modified * 1000L; }
+    internal void SetAccessedSeconds(long seconds) { accessed = seconds; }
+    internal long GetAccessedMillis() { return accessed * 1000L; }
+    internal void SetCreatedSeconds(long seconds) { created = seconds; }
+    internal long GetCreatedMillis() { return created * 1000L; }
+    internal UnixTime GetDeadline() { return deadline; }
+    internal void SetDeadline(UnixTime value) { deadline = value; }
+    internal TransferStream GetOutput() { return output; }
+    internal TransferStream GetInput() { return input; }
+    internal bool IsClosed() { return closed; }
 
     /// <summary>
     /// Sets the stream a download is written to.
     /// </summary>
-    internal void j(TransferStream stream, bool closeAfter) {
+    internal void SetOutput(TransferStream stream, bool closeAfter) {
       output = stream;
       closeOutput = closeAfter;
     }
@@ -95,13 +95,13 @@ namespace App.Connections {
     /// Opens the local file a download is written to. A download resumed at a nonzero offset
     /// appends; otherwise an existing file is only replaced when overwrite is set.
     /// </summary>
-    internal void x(string path, bool overwrite) {
+    internal void OpenOutputFile(string path, bool overwrite) {
       localPath = path;
-      if (offset == 0L && !overwrite && new LocalPath(path).L()) {
+      if (offset == 0L && !overwrite && new LocalPath(path).Exists()) {
         throw new ScpException(1102, "Cannot download file: LocalFile exists and Overwrite is set to false.");
       }
       try {
-        j(new LocalFileWriter(path, offset > 0L), true);
+        SetOutput(new LocalFileWriter(path, offset > 0L), true);
       } catch (System.IO.IOException e) {
         throw new ScpException(306, "Cannot create file: " + ScpException.p(e));
       }
@@ -110,7 +110,7 @@ namespace App.Connections {
     /// <summary>
     /// Sets the stream an upload is read from.
     /// </summary>
-    internal void p(string path, TransferStream stream, bool closeAfter) {
+    internal void SetInput(string path, TransferStream stream, bool closeAfter) {
       localPath = path;
       input = stream;
       closeInput = closeAfter;
@@ -119,7 +119,7 @@ namespace App.Connections {
     /// <summary>
     /// Ends the transfer: flushes the output and closes the streams it owns.
     /// </summary>
-    internal void p() {
+    internal void Close() {
       if (closed) return;
       closed = true;
       try {

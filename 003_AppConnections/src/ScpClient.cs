@@ -243,14 +243,14 @@ namespace App.Connections {
       if (localDir.Equals("")) localDir = ".";
       LocalPath directory = null;
       try {
-        directory = new LocalPath(localDir).H();
+        directory = new LocalPath(localDir).ToFullPath();
       }
       catch (System.IO.IOException e) {
         string msg = "Cannot open LocalFile: " + ScpException.p(e);
         OnError(303, msg, localDir, "", remoteDir);
         return;
       }
-      string[] local_list = directory.W();
+      string[] local_list = directory.GetNames();
       if (null == local_list) return;
       int item_index;
       for (item_index = 0; item_index < local_list.Length; item_index++) {
@@ -261,7 +261,7 @@ namespace App.Connections {
         string remote_path = ((AppendSeparator(remoteDir, '/')) + (item));
         try {
           LocalPath file_item = new LocalPath(local_path);
-          if (file_item.c()) {
+          if (file_item.IsDirectory()) {
             if (recursiveMode) {
               // The array lets an OnStartTransfer handler change the directory mode before it is
               // sent.
@@ -290,7 +290,7 @@ namespace App.Connections {
 
     private void UploadFile(string localPath, string remotePath) {
       LocalPath file = new LocalPath(localPath);
-      if (!file.L()) {
+      if (!file.Exists()) {
         throw new ScpException(305, (("Could not open file \"" + (localPath)) + "\"."));
       }
       TransferStream stream = null;
@@ -303,7 +303,7 @@ namespace App.Connections {
       }
       try {
         UpdateFileTimes(localPath, true);
-        SendFileData(stream, localPath, GetFileName(remotePath), GetDirectory(remotePath), file.p());
+        SendFileData(stream, localPath, GetFileName(remotePath), GetDirectory(remotePath), file.GetLength());
       }
       finally {
         try {
@@ -438,7 +438,7 @@ namespace App.Connections {
             }
             else {
               LocalPath file_item = new LocalPath(localFile);
-              if (file_item.c()) {
+              if (file_item.IsDirectory()) {
                 uploading_from_disk = true;
                 local_path = localFile;
               }
@@ -579,7 +579,7 @@ namespace App.Connections {
                 directoryMode = modes;
                 OnStartTransfer(1, currentLocalPath, "", currentRemoteDir, new string[] { modes });
                 LocalPath tmp_file = new LocalPath(currentLocalPath);
-                tmp_file.e();
+                tmp_file.CreateDirectory();
                 WriteChannelData(channel, ackPacket);
                 continue;
               }
@@ -591,7 +591,7 @@ namespace App.Connections {
                 // directory, in which case the remote name is appended inside it.
                 if (!(recursive_mode)) {
                   currentLocalPath = localFile;
-                  local_exists = (new LocalPath(currentLocalPath)).c();
+                  local_exists = (new LocalPath(currentLocalPath)).IsDirectory();
                 }
 
                 if (recursive_mode || local_exists) {
@@ -613,7 +613,7 @@ namespace App.Connections {
                 LocalPath thefile = new LocalPath(currentLocalPath);
                 // When overwrite is refused, the server is told with a warning status instead of
                 // an ack, so it skips this file's data.
-                if (!(overwrite) && (thefile.L())) {
+                if (!(overwrite) && (thefile.Exists())) {
                   string msg = "Cannot download file: LocalFile exists and Overwrite is set to false.";
                   HandleError(new ScpException(1102, msg), currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode);
                   SendWarning(msg);
@@ -820,7 +820,7 @@ namespace App.Connections {
     private string FormatTime(int seconds) {
       // The multiplication is done in long, since seconds * 1000 overflows int for current times.
       UnixTime time = new UnixTime((seconds * 1000L));
-      return (time.k("MM/dd/yyyy HH:mm:ss"));
+      return (time.ToString("MM/dd/yyyy HH:mm:ss"));
     }
 
     /// <summary>
@@ -832,13 +832,13 @@ namespace App.Connections {
       if (reading) {
         lastModifiedTime = lastAccessedTime = 0;
         if (preserveFileTime) {
-          if (new LocalPath(path).L()) {
+          if (new LocalPath(path).Exists()) {
             LocalPath tf = new LocalPath(path);
-            lastModifiedTime = (int)(tf.B() / 1000);
+            lastModifiedTime = (int)(tf.GetLastWriteTime() / 1000);
             lastAccessedTime = lastModifiedTime;
           }
           else {
-            lastModifiedTime = (int)(new UnixTime().U() / 1000);
+            lastModifiedTime = (int)(new UnixTime().GetMillis() / 1000);
             lastAccessedTime = lastModifiedTime;
           }
         }
@@ -847,7 +847,7 @@ namespace App.Connections {
         try {
           if (preserveFileTime) {
             long tmp_time = (lastModifiedTime * (long)1000);
-            new LocalPath(path).O(tmp_time);
+            new LocalPath(path).SetLastWriteTime(tmp_time);
           }
         }
         catch (System.Exception) {
@@ -904,7 +904,7 @@ namespace App.Connections {
     /// </summary>
     private static byte[] ackPacket = new byte[1];
 
-    private static char localSeparator = LocalPath.R();
+    private static char localSeparator = LocalPath.GetSeparator();
 
     private static bool IsEmpty (string value) {
       return ((value == null) || (value.Length <= 0));

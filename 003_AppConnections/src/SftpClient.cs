@@ -979,20 +979,20 @@ namespace App.Connections {
 
               if (openFile != null) {
                 request = CreatePacket(10);
-                request.Z(openFile.k());
+                request.Z(openFile.GetHandle());
               } else {
                 path = CombinePath(remotePath, remoteFile);
                 request = CreatePacket(9);
                 request.W(path, ((SessionState)this).GetEncodingName());
               }
 
-              attributes.L(request, NegotiatedVersion);
+              attributes.Write(request, NegotiatedVersion);
               SendAndReceive(request, 101, 0, "Set file properties");
             } finally {
               // The handle is closed even if setting the attributes fails. This is skipped when
               // the connection has dropped.
               if (NegotiatedVersion >= 4 && IsConnected() && openFile != null) {
-                CloseRemoteFile(openFile.k());
+                CloseRemoteFile(openFile.GetHandle());
               }
             }
 
@@ -1295,7 +1295,7 @@ namespace App.Connections {
               }
 
               FileAttributes entryAttributes = new FileAttributes(response, NegotiatedVersion);
-              DirectoryEntry entry = new DirectoryEntry(longName, fileName, entryAttributes.v, entryAttributes.W, FormatFileTime(entryAttributes.E, "MM/dd/yyyy HH:mm:ss"));
+              DirectoryEntry entry = new DirectoryEntry(longName, fileName, entryAttributes.isDirectory, entryAttributes.size, FormatFileTime(entryAttributes.modifyTime, "MM/dd/yyyy HH:mm:ss"));
               // An empty RemoteFile lists everything. Otherwise RemoteFile acts as a name mask,
               // with case sensitivity set by ignoreMaskCase.
               if (remoteFile == null || remoteFile.Length == 0 || MaskMatcher.j(fileName, remoteFile, ignoreMaskCase)) {
@@ -1429,22 +1429,22 @@ namespace App.Connections {
       request.G(flags);
       // OPEN must carry an attributes block, even one that is practically empty.
       FileAttributes openAttributes = new FileAttributes();
-      openAttributes.PY(1);
-      openAttributes.Y(0);
-      openAttributes.L(request, NegotiatedVersion);
+      openAttributes.SetFileType(1);
+      openAttributes.SetFlags(0);
+      openAttributes.Write(request, NegotiatedVersion);
       DataArgs response = SendAndReceive(request, 102, 0, "Open remote file");
       RemoteTransfer transfer = new RemoteTransfer(remoteName, response.Y());
       if (this.currentAction == 5 && existing != null) {
-        transfer.p(existing.W);
+        transfer.SetOffset(existing.size);
       } else {
-        transfer.p(offset);
+        transfer.SetOffset(offset);
       }
 
       if (existing != null) {
-        transfer.U(existing.W);
-        transfer.b(existing.E);
-        transfer.H(existing.i);
-        transfer.G(existing.afa);
+        transfer.SetSize(existing.size);
+        transfer.SetModifiedSeconds(existing.modifyTime);
+        transfer.SetAccessedSeconds(existing.accessTime);
+        transfer.SetCreatedSeconds(existing.createTime);
       }
 
       return transfer;
@@ -1474,25 +1474,25 @@ namespace App.Connections {
             if (this.currentAction == 3) {
               transfer = this.OpenRemoteFile(queuedRemote, 0L);
               try {
-                transfer.x(queuedLocal, overwrite);
+                transfer.OpenOutputFile(queuedLocal, overwrite);
               } catch (ScpException e) {
                 try {
-                  CloseRemoteFile(transfer.k());
+                  CloseRemoteFile(transfer.GetHandle());
                 } catch (ScpException) {
                 }
 
                 throw e;
               }
-              RaiseStartTransfer(1, transfer.j(), transfer.m());
+              RaiseStartTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath());
             } else {
               long[] fileSize = new long[1];
               TransferStream source = null;
               try {
-                source = RemoteTransfer.H(queuedLocal, fileSize, 0L);
+                source = RemoteTransfer.OpenUploadFile(queuedLocal, fileSize, 0L);
                 transfer = this.OpenRemoteFile(queuedRemote, 0L);
-                transfer.p(queuedLocal, source, true);
-                transfer.U(fileSize[0]);
-                RaiseStartTransfer(0, transfer.j(), transfer.m());
+                transfer.SetInput(queuedLocal, source, true);
+                transfer.SetSize(fileSize[0]);
+                RaiseStartTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath());
               } catch (ScpException e) {
                 if (source != null) {
                   try {
@@ -1547,20 +1547,20 @@ namespace App.Connections {
         if (pendingTransfers.R() <= 0) {
           singleFile = true;
           RemoteTransfer first = new RemoteTransfer(remoteFile, null);
-          first.p(startOffset);
-          first.v(this.localFile);
-          first.t(remoteFile);
-          first.S.d(maxOutstandingPackets);
-          first.S.t(0);
+          first.SetOffset(startOffset);
+          first.SetLocalPath(this.localFile);
+          first.SetRemotePath(remoteFile);
+          first.State.SetLimit(maxOutstandingPackets);
+          first.State.SetStep(0);
           try {
             if (downloadStream != null) {
-              first.j(downloadStream, CloseCallerStreams);
+              first.SetOutput(downloadStream, CloseCallerStreams);
             } else {
-              first.x(this.localFile, overwrite);
+              first.OpenOutputFile(this.localFile, overwrite);
             }
           } catch (ScpException e) {
             try {
-              first.p();
+              first.Close();
             } catch (ScpException) {
             }
 
@@ -1568,7 +1568,7 @@ namespace App.Connections {
           }
 
           transfers.Add((object) first);
-          RaiseStartTransfer(1, first.j(), first.m());
+          RaiseStartTransfer(1, first.GetLocalPath(), first.GetRemotePath());
           // The start offset only applies to the first file, so it is reset once used.
           startOffset = 0L;
         }
@@ -1603,12 +1603,12 @@ namespace App.Connections {
                 pendingTransfers.H(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
-                  queued.v(queuedLocal);
-                  queued.t(queuedRemote);
-                  queued.S.d(maxOutstandingPackets);
-                  queued.S.t(0);
-                  queued.x(queuedLocal, overwrite);
-                  RaiseStartTransfer(1, queued.j(), queued.m());
+                  queued.SetLocalPath(queuedLocal);
+                  queued.SetRemotePath(queuedRemote);
+                  queued.State.SetLimit(maxOutstandingPackets);
+                  queued.State.SetStep(0);
+                  queued.OpenOutputFile(queuedLocal, overwrite);
+                  RaiseStartTransfer(1, queued.GetLocalPath(), queued.GetRemotePath());
                   if (queued != null) {
                     transfers.Add((object) queued);
                   }
@@ -1624,29 +1624,29 @@ namespace App.Connections {
               }
 
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-              if (transfer.U()) {
-                transfer.S.t(1);
+              if (transfer.IsClosed()) {
+                transfer.State.SetStep(1);
                 continue;
               }
 
               // On interrupt, transfers that have an open handle (states 4–5) move on to closing
               // it. Those not yet opened finish at once.
-              if (interrupted && !transfer.S.q()) {
-                if (3 < transfer.S.f() && transfer.S.f() < 6) {
-                  transfer.S.t(6);
-                } else if (transfer.S.f() <= 3) {
-                  transfer.S.t(10);
+              if (interrupted && !transfer.State.IsFull()) {
+                if (3 < transfer.State.GetStep() && transfer.State.GetStep() < 6) {
+                  transfer.State.SetStep(6);
+                } else if (transfer.State.GetStep() <= 3) {
+                  transfer.State.SetStep(10);
                 }
               }
 
-              if (transfer.S.f() == 0 && !transfer.S.q()) {
-                if (transfer.m().Length == 0) {
+              if (transfer.State.GetStep() == 0 && !transfer.State.IsFull()) {
+                if (transfer.GetRemotePath().Length == 0) {
                   throw new ScpException(1107, "You must set RemoteFile before attempting a download or upload.");
                 }
 
-                string path = transfer.m();
+                string path = transfer.GetRemotePath();
                 if (!path.StartsWith(GetPathSeparator())) {
-                  path = CombinePath(remotePath, transfer.m());
+                  path = CombinePath(remotePath, transfer.GetRemotePath());
                 }
 
                 DataArgs request = CreatePacket(17);
@@ -1656,12 +1656,12 @@ namespace App.Connections {
                 }
 
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(2);
-              } else if (transfer.S.f() == 3 && !transfer.S.q()) {
-                string path = transfer.m();
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(2);
+              } else if (transfer.State.GetStep() == 3 && !transfer.State.IsFull()) {
+                string path = transfer.GetRemotePath();
                 if (!path.StartsWith(GetPathSeparator())) {
-                  path = CombinePath(remotePath, transfer.m());
+                  path = CombinePath(remotePath, transfer.GetRemotePath());
                 }
 
                 DataArgs request = CreatePacket(3);
@@ -1687,28 +1687,28 @@ namespace App.Connections {
 
                 request.G(flags);
                 FileAttributes openAttributes = new FileAttributes();
-                openAttributes.PY(1);
-                openAttributes.Y(0);
-                openAttributes.L(request, NegotiatedVersion);
+                openAttributes.SetFileType(1);
+                openAttributes.SetFlags(0);
+                openAttributes.Write(request, NegotiatedVersion);
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(4);
-              } else if (transfer.S.f() == 5 && !transfer.S.q()) {
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(4);
+              } else if (transfer.State.GetStep() == 5 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(5);
-                request.Z(transfer.k());
+                request.Z(transfer.GetHandle());
                 // The read offset is the data received so far plus outstanding reads times the
                 // chunk size. For example, 65536 received, 2 outstanding and a 32768 chunk give
                 // offset 131072.
-                request.L(transfer.d() + transfer.S.O() * fileBufferSize);
+                request.L(transfer.GetOffset() + transfer.State.GetOutstandingCount() * fileBufferSize);
                 request.G(fileBufferSize);
                 SendPacket(request);
-                transfer.S.k(requestId);
-              } else if (transfer.S.f() == 6 && !transfer.S.q()) {
+                transfer.State.AddRequest(requestId);
+              } else if (transfer.State.GetStep() == 6 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(4);
-                request.Z(transfer.k());
+                request.Z(transfer.GetHandle());
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(7);
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(7);
               }
 
               DoEvents();
@@ -1720,36 +1720,36 @@ namespace App.Connections {
                   // id. Replies arrive in request order, so the smallest id is matched first.
                   for (int candidateIndex = 0; candidateIndex < transfers.R(); candidateIndex++) {
                     RemoteTransfer candidate = (RemoteTransfer) transfers.t(candidateIndex);
-                    if (candidate.S.O() > 0 && candidate.S.j() < responseId) {
+                    if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
-                      responseId = candidate.S.j();
+                      responseId = candidate.State.GetOldestRequestId();
                     }
                   }
 
-                  if (transfer.S.f() == 2) {
+                  if (transfer.State.GetStep() == 2) {
                     DataArgs response = ReceiveResponse(105, 0, responseId, "Get file properties");
-                    transfer.S.aen = new FileAttributes(response, NegotiatedVersion);
-                    transfer.S.s(responseId);
-                    transfer.S.t(3);
-                  } else if (transfer.S.f() == 4) {
+                    transfer.State.RemoteAttributes = new FileAttributes(response, NegotiatedVersion);
+                    transfer.State.RemoveRequest(responseId);
+                    transfer.State.SetStep(3);
+                  } else if (transfer.State.GetStep() == 4) {
                     DataArgs response = ReceiveResponse(102, 0, responseId, "Open remote file");
-                    transfer.j(response.Y());
-                    if (transfer.S.aen != null) {
-                      transfer.U(transfer.S.aen.W);
-                      transfer.b(transfer.S.aen.E);
-                      transfer.H(transfer.S.aen.i);
-                      transfer.G(transfer.S.aen.afa);
+                    transfer.SetHandle(response.Y());
+                    if (transfer.State.RemoteAttributes != null) {
+                      transfer.SetSize(transfer.State.RemoteAttributes.size);
+                      transfer.SetModifiedSeconds(transfer.State.RemoteAttributes.modifyTime);
+                      transfer.SetAccessedSeconds(transfer.State.RemoteAttributes.accessTime);
+                      transfer.SetCreatedSeconds(transfer.State.RemoteAttributes.createTime);
                     }
 
-                    transfer.S.s(responseId);
-                    transfer.S.t(5);
-                  } else if (transfer.S.f() == 5) {
+                    transfer.State.RemoveRequest(responseId);
+                    transfer.State.SetStep(5);
+                  } else if (transfer.State.GetStep() == 5) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Remote remote file");
-                    transfer.S.s(responseId);
+                    transfer.State.RemoveRequest(responseId);
                     if (PacketTypeHelper.GetMessageType(response) == 103) {
                       byte[] data = response.Y();
-                      transfer.p(transfer.d() + data.Length);
-                      TransferStream output = transfer.A();
+                      transfer.SetOffset(transfer.GetOffset() + data.Length);
+                      TransferStream output = transfer.GetOutput();
                       if (output != null) {
                         if (transferMode == 1 && NeedsEolConversion()) {
                           WriteConvertedEol(output, data, serverEol, localEol);
@@ -1759,27 +1759,27 @@ namespace App.Connections {
                       }
 
                       int percent;
-                      if (transfer.L() == 0L) {
+                      if (transfer.GetSize() == 0L) {
                         percent = -1;
                       } else {
-                        percent = (int) ((double) transfer.d() / (double) transfer.L() * 100d);
+                        percent = (int) ((double) transfer.GetOffset() / (double) transfer.GetSize() * 100d);
                       }
 
                       bool[] cancel = new bool[1];
-                      RaiseTransfer(1, transfer.j(), transfer.m(), transfer.d(), percent, data, cancel);
+                      RaiseTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath(), transfer.GetOffset(), percent, data, cancel);
                       if (cancel[0]) {
-                        transfer.S.t(6);
+                        transfer.State.SetStep(6);
                       }
                     } else if (PacketTypeHelper.GetMessageType(response) == 101) {
                       if (lastStatusCode == 1) {
-                        transfer.S.t(6);
+                        transfer.State.SetStep(6);
                       }
                     }
-                  } else if (transfer.S.f() == 7) {
+                  } else if (transfer.State.GetStep() == 7) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Close file handle");
-                    transfer.S.s(responseId);
-                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
-                      transfer.S.t(10);
+                    transfer.State.RemoveRequest(responseId);
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.State.GetOutstandingCount() == 0) {
+                      transfer.State.SetStep(10);
                     }
                   }
                 }
@@ -1790,12 +1790,12 @@ namespace App.Connections {
               }
 
               bool finished = false;
-              if (transfer.S.f() == 10 || error != null) {
-                transfer.p();
+              if (transfer.State.GetStep() == 10 || error != null) {
+                transfer.Close();
                 // When a status error (1103) occurs, the partially written local file is deleted.
                 if (error != null && error.R() == 1103) {
-                  LocalPath partialFile = new LocalPath(transfer.j());
-                  partialFile.J();
+                  LocalPath partialFile = new LocalPath(transfer.GetLocalPath());
+                  partialFile.Delete();
                 }
 
                 finished = true;
@@ -1808,11 +1808,11 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.j(), transfer.m());
+                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (finished) {
-                RaiseEndTransfer(1, transfer.j(), transfer.m());
+                RaiseEndTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath());
                 if (preserveFileTime) {
-                  this.SetLocalFileTimes(transfer.j(), transfer.b(), transfer.f(), transfer.n());
+                  this.SetLocalFileTimes(transfer.GetLocalPath(), transfer.GetModifiedMillis(), transfer.GetAccessedMillis(), transfer.GetCreatedMillis());
                 }
               }
             }
@@ -1820,7 +1820,7 @@ namespace App.Connections {
             int position = 0;
             while (position < transfers.R()) {
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
-              if (transfer.U() || transfer.S.f() == 10 || transfer.S.f() == 1) {
+              if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
                 transfers.H(position);
               } else {
                 position = position + 1;
@@ -1830,8 +1830,8 @@ namespace App.Connections {
         } finally {
           for (int index = 0; index < transfers.R(); index++) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-            if (!transfer.U()) {
-              transfer.p();
+            if (!transfer.IsClosed()) {
+              transfer.Close();
             }
           }
           ThrowIfInterrupted();
@@ -1860,14 +1860,14 @@ namespace App.Connections {
           RemoteTransfer first = this.OpenRemoteFile(remoteFile, startOffset);
           try {
             if (downloadStream != null) {
-              first.j(downloadStream, CloseCallerStreams);
+              first.SetOutput(downloadStream, CloseCallerStreams);
             } else {
-              first.x(this.localFile, overwrite);
+              first.OpenOutputFile(this.localFile, overwrite);
             }
           } catch (ScpException e) {
             try {
-              first.p();
-              CloseRemoteFile(first.k());
+              first.Close();
+              CloseRemoteFile(first.GetHandle());
             } catch (ScpException) {
             }
 
@@ -1875,7 +1875,7 @@ namespace App.Connections {
           }
 
           transfers.Add((object) first);
-          RaiseStartTransfer(1, first.j(), first.m());
+          RaiseStartTransfer(1, first.GetLocalPath(), first.GetRemotePath());
           startOffset = 0L;
         }
       } finally {
@@ -1900,7 +1900,7 @@ namespace App.Connections {
               ThrowIfInterrupted();
               ProcessPendingInput();
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-              if (transfer.U()) {
+              if (transfer.IsClosed()) {
                 completed = true;
                 continue;
               }
@@ -1909,14 +1909,14 @@ namespace App.Connections {
               bool done = false;
               try {
                 DataArgs request = CreatePacket(5);
-                request.Z(transfer.k());
-                request.L(transfer.d());
+                request.Z(transfer.GetHandle());
+                request.L(transfer.GetOffset());
                 request.G(fileBufferSize);
                 DataArgs response = SendAndReceive(request, 103, 1, "Remote remote file");
                 if (PacketTypeHelper.GetMessageType(response) == 103) {
                   byte[] data = response.Y();
-                  transfer.p(transfer.d() + data.Length);
-                  TransferStream output = transfer.A();
+                  transfer.SetOffset(transfer.GetOffset() + data.Length);
+                  TransferStream output = transfer.GetOutput();
                   if (output != null) {
                     if (transferMode == 1 && NeedsEolConversion()) {
                       WriteConvertedEol(output, data, serverEol, localEol);
@@ -1926,14 +1926,14 @@ namespace App.Connections {
                   }
 
                   int percent;
-                  if (transfer.L() == 0L) {
+                  if (transfer.GetSize() == 0L) {
                     percent = -1;
                   } else {
-                    percent = (int) ((double) transfer.d() / (double) transfer.L() * 100d);
+                    percent = (int) ((double) transfer.GetOffset() / (double) transfer.GetSize() * 100d);
                   }
 
                   bool[] cancel = new bool[1];
-                  RaiseTransfer(1, transfer.j(), transfer.m(), transfer.d(), percent, data, cancel);
+                  RaiseTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath(), transfer.GetOffset(), percent, data, cancel);
                   done = cancel[0];
                 } else if (PacketTypeHelper.GetMessageType(response) == 101) {
                   done = lastStatusCode == 1;
@@ -1946,16 +1946,16 @@ namespace App.Connections {
 
               if (done || error != null) {
                 completed = true;
-                transfer.p();
+                transfer.Close();
                 // The remote handle is not closed after error 201.
                 if (!(error != null && error.R() == 201)) {
                   try {
-                    CloseRemoteFile(transfer.k());
+                    CloseRemoteFile(transfer.GetHandle());
                   } catch (ScpException closeError) {
                     if (error == null) {
                       error = closeError;
                     } else {
-                      RaiseError(closeError.R(), "Failed to close remote file: " + closeError.m(), transfer.j(), transfer.m());
+                      RaiseError(closeError.R(), "Failed to close remote file: " + closeError.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
                     }
                   }
                 }
@@ -1966,11 +1966,11 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.j(), transfer.m());
+                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (done) {
-                RaiseEndTransfer(1, transfer.j(), transfer.m());
+                RaiseEndTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath());
                 if (preserveFileTime) {
-                  this.SetLocalFileTimes(transfer.j(), transfer.b(), transfer.f(), transfer.n());
+                  this.SetLocalFileTimes(transfer.GetLocalPath(), transfer.GetModifiedMillis(), transfer.GetAccessedMillis(), transfer.GetCreatedMillis());
                 }
               }
             }
@@ -1978,7 +1978,7 @@ namespace App.Connections {
             int position = 0;
             while (completed && position < transfers.R()) {
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
-              if (transfer.U()) {
+              if (transfer.IsClosed()) {
                 transfers.H(position);
               } else {
                 position = position + 1;
@@ -2001,8 +2001,8 @@ namespace App.Connections {
         } finally {
           for (int index = 0; index < transfers.R(); index++) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-            if (!transfer.U()) {
-              transfer.p();
+            if (!transfer.IsClosed()) {
+              transfer.Close();
             }
           }
         }
@@ -2030,7 +2030,7 @@ namespace App.Connections {
           TransferStream source = null;
           try {
             if (uploadStream == null) {
-              source = RemoteTransfer.H(this.localFile, fileSize, startOffset);
+              source = RemoteTransfer.OpenUploadFile(this.localFile, fileSize, startOffset);
             }
           } catch (ScpException e) {
             if (source != null) {
@@ -2044,27 +2044,27 @@ namespace App.Connections {
           }
 
           RemoteTransfer first = new RemoteTransfer(remoteFile, null);
-          first.p(startOffset);
-          first.v(this.localFile);
-          first.t(remoteFile);
-          first.S.d(maxOutstandingPackets);
+          first.SetOffset(startOffset);
+          first.SetLocalPath(this.localFile);
+          first.SetRemotePath(remoteFile);
+          first.State.SetLimit(maxOutstandingPackets);
           if (this.currentAction == 4) {
-            first.S.t(3);
+            first.State.SetStep(3);
           } else if (this.currentAction == 5) {
-            first.S.t(0);
+            first.State.SetStep(0);
           }
 
           try {
             if (uploadStream != null) {
-              first.p("", uploadStream, CloseCallerStreams);
+              first.SetInput("", uploadStream, CloseCallerStreams);
             } else {
-              first.p(this.localFile, source, true);
-              first.U(fileSize[0]);
+              first.SetInput(this.localFile, source, true);
+              first.SetSize(fileSize[0]);
             }
           } catch (ScpException e) {
             try {
-              first.p();
-              CloseRemoteFile(first.k());
+              first.Close();
+              CloseRemoteFile(first.GetHandle());
             } catch (ScpException) {
             }
 
@@ -2072,7 +2072,7 @@ namespace App.Connections {
           }
 
           transfers.Add((object) first);
-          RaiseStartTransfer(0, first.j(), first.m());
+          RaiseStartTransfer(0, first.GetLocalPath(), first.GetRemotePath());
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -2106,22 +2106,22 @@ namespace App.Connections {
                 pendingTransfers.H(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
-                  queued.v(queuedLocal);
-                  queued.t(queuedRemote);
-                  queued.S.d(maxOutstandingPackets);
+                  queued.SetLocalPath(queuedLocal);
+                  queued.SetRemotePath(queuedRemote);
+                  queued.State.SetLimit(maxOutstandingPackets);
                   if (this.currentAction == 4) {
-                    queued.S.t(3);
+                    queued.State.SetStep(3);
                   } else if (this.currentAction == 5) {
-                    queued.S.t(0);
+                    queued.State.SetStep(0);
                   }
 
                   long[] queuedSize = new long[1];
                   TransferStream queuedSource = null;
                   try {
-                    queuedSource = RemoteTransfer.H(queuedLocal, queuedSize, 0L);
-                    queued.p(queuedLocal, queuedSource, true);
-                    queued.U(queuedSize[0]);
-                    RaiseStartTransfer(0, queued.j(), queued.m());
+                    queuedSource = RemoteTransfer.OpenUploadFile(queuedLocal, queuedSize, 0L);
+                    queued.SetInput(queuedLocal, queuedSource, true);
+                    queued.SetSize(queuedSize[0]);
+                    RaiseStartTransfer(0, queued.GetLocalPath(), queued.GetRemotePath());
                   } catch (ScpException e) {
                     if (queuedSource != null) {
                       try {
@@ -2148,28 +2148,28 @@ namespace App.Connections {
               }
 
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-              if (transfer.U()) {
-                transfer.S.t(1);
+              if (transfer.IsClosed()) {
+                transfer.State.SetStep(1);
                 continue;
               }
 
               error = null;
-              if (interrupted && !transfer.S.q()) {
-                if (3 < transfer.S.f() && transfer.S.f() < 6) {
-                  transfer.S.t(6);
-                } else if (transfer.S.f() <= 3) {
-                  transfer.S.t(10);
+              if (interrupted && !transfer.State.IsFull()) {
+                if (3 < transfer.State.GetStep() && transfer.State.GetStep() < 6) {
+                  transfer.State.SetStep(6);
+                } else if (transfer.State.GetStep() <= 3) {
+                  transfer.State.SetStep(10);
                 }
               }
 
-              if (transfer.S.f() == 0 && !transfer.S.q()) {
-                if (transfer.m().Length == 0) {
+              if (transfer.State.GetStep() == 0 && !transfer.State.IsFull()) {
+                if (transfer.GetRemotePath().Length == 0) {
                   throw new ScpException(1107, "You must set RemoteFile before attempting a download or upload.");
                 }
 
-                string path = transfer.m();
+                string path = transfer.GetRemotePath();
                 if (!path.StartsWith(GetPathSeparator())) {
-                  path = CombinePath(remotePath, transfer.m());
+                  path = CombinePath(remotePath, transfer.GetRemotePath());
                 }
 
                 DataArgs request = CreatePacket(17);
@@ -2179,16 +2179,16 @@ namespace App.Connections {
                 }
 
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(2);
-              } else if (transfer.S.f() == 3 && !transfer.S.q()) {
-                if (transfer.m().Length == 0) {
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(2);
+              } else if (transfer.State.GetStep() == 3 && !transfer.State.IsFull()) {
+                if (transfer.GetRemotePath().Length == 0) {
                   throw new ScpException(1107, "You must set RemoteFile before attempting a download or upload.");
                 }
 
-                string path = transfer.m();
+                string path = transfer.GetRemotePath();
                 if (!path.StartsWith(GetPathSeparator())) {
-                  path = CombinePath(remotePath, transfer.m());
+                  path = CombinePath(remotePath, transfer.GetRemotePath());
                 }
 
                 DataArgs request = CreatePacket(3);
@@ -2243,34 +2243,34 @@ namespace App.Connections {
 
                 request.G(flags);
                 FileAttributes openAttributes = new FileAttributes();
-                openAttributes.PY(1);
-                openAttributes.Y(0);
-                openAttributes.L(request, NegotiatedVersion);
+                openAttributes.SetFileType(1);
+                openAttributes.SetFlags(0);
+                openAttributes.Write(request, NegotiatedVersion);
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(4);
-              } else if (transfer.S.f() == 5 && !transfer.S.q()) {
-                if (realTimeUpload && transfer.c() == null) {
-                  transfer.O(new UnixTime().c(realTimeUploadAgeLimit));
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(4);
+              } else if (transfer.State.GetStep() == 5 && !transfer.State.IsFull()) {
+                if (realTimeUpload && transfer.GetDeadline() == null) {
+                  transfer.SetDeadline(new UnixTime().AddSeconds(realTimeUploadAgeLimit));
                 }
 
                 try {
-                  int read = transfer.q().S(buffer, 0, buffer.Length);
+                  int read = transfer.GetInput().S(buffer, 0, buffer.Length);
                   if (read <= 0) {
                     // In real-time upload mode, an empty read before the age limit expires means
                     // waiting for more local data, not EOF.
-                    if (realTimeUpload && transfer.c().q(UnixTime.H()) > 0) {
+                    if (realTimeUpload && transfer.GetDeadline().CompareTo(UnixTime.Now()) > 0) {
                       continue;
                     }
 
                     // CLOSE is only sent once every outstanding WRITE has been acknowledged.
-                    if (transfer.S.O() == 0) {
-                      transfer.S.t(6);
+                    if (transfer.State.GetOutstandingCount() == 0) {
+                      transfer.State.SetStep(6);
                     }
                   } else {
                     DataArgs request = CreatePacket(6);
-                    request.Z(transfer.k());
-                    request.L(transfer.d());
+                    request.Z(transfer.GetHandle());
+                    request.L(transfer.GetOffset());
                     if (transferMode == 1 && NeedsEolConversion()) {
                       int originalLength = read;
                       // Converting line endings changes the size of the chunk. The expected total
@@ -2280,37 +2280,37 @@ namespace App.Connections {
                       read = sentData.Length;
                       request.n(sentData, 0, read);
                       if (!realTimeUpload) {
-                        transfer.U(transfer.L() + (read - originalLength));
+                        transfer.SetSize(transfer.GetSize() + (read - originalLength));
                       }
                     } else {
                       request.n(buffer, 0, read);
                       sentData = new byte[read];
-                      ArrayCopy.a(buffer, 0, sentData, 0, read);
+                      ArrayCopy.Copy(buffer, 0, sentData, 0, read);
                     }
 
                     SendPacket(request);
-                    transfer.S.k(requestId);
+                    transfer.State.AddRequest(requestId);
                     // The offset moves ahead by the bytes actually sent, after conversion, because
                     // the remote file offset counts server-side bytes.
-                    transfer.p(transfer.d() + read);
-                    transfer.w(transfer.E() + read);
+                    transfer.SetOffset(transfer.GetOffset() + read);
+                    transfer.SetSent(transfer.GetSent() + read);
                   }
                 } catch (ScpException e) {
                   error = e;
                 } catch (System.IO.IOException e) {
                   error = new ScpException(305, "Cannot read LocalFile: " + ScpException.p(e));
                 }
-              } else if (transfer.S.f() == 6 && !transfer.S.q()) {
+              } else if (transfer.State.GetStep() == 6 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(4);
-                request.Z(transfer.k());
+                request.Z(transfer.GetHandle());
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(7);
-              } else if (transfer.S.f() == 8 && !transfer.S.q()) {
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(7);
+              } else if (transfer.State.GetStep() == 8 && !transfer.State.IsFull()) {
                 DataArgs request = CreateSetTimesPacket(transfer);
                 SendPacket(request);
-                transfer.S.k(requestId);
-                transfer.S.t(9);
+                transfer.State.AddRequest(requestId);
+                transfer.State.SetStep(9);
               }
 
               DoEvents();
@@ -2319,24 +2319,24 @@ namespace App.Connections {
                   int responseId = requestId;
                   for (int candidateIndex = 0; candidateIndex < transfers.R(); candidateIndex++) {
                     RemoteTransfer candidate = (RemoteTransfer) transfers.t(candidateIndex);
-                    if (candidate.S.O() > 0 && candidate.S.j() < responseId) {
+                    if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
-                      responseId = candidate.S.j();
+                      responseId = candidate.State.GetOldestRequestId();
                     }
                   }
 
-                  if (transfer.S.f() == 2) {
+                  if (transfer.State.GetStep() == 2) {
                     // A failed STAT is ignored, because the file may not exist yet for a new
                     // upload.
                     try {
                       DataArgs response = ReceiveResponse(105, 0, responseId, "Get file properties");
-                      transfer.S.aen = new FileAttributes(response, NegotiatedVersion);
+                      transfer.State.RemoteAttributes = new FileAttributes(response, NegotiatedVersion);
                     } catch (ScpException) {
                     }
 
-                    transfer.S.s(responseId);
-                    transfer.S.t(3);
-                  } else if (transfer.S.f() == 4) {
+                    transfer.State.RemoveRequest(responseId);
+                    transfer.State.SetStep(3);
+                  } else if (transfer.State.GetStep() == 4) {
                     DataArgs response = null;
                     if (singleFile) {
                       response = ReceiveResponse(102, 0, responseId, "Open remote file");
@@ -2344,72 +2344,72 @@ namespace App.Connections {
                       try {
                         response = ReceiveResponse(102, 0, responseId, "Open remote file");
                       } catch (ScpException openError) {
-                        if (transfer.q() != null) {
+                        if (transfer.GetInput() != null) {
                           try {
-                            transfer.q().W();
+                            transfer.GetInput().W();
                           } catch (System.IO.IOException) {
                           }
                         }
 
-                        transfer.S.s(responseId);
-                        transfer.S.t(10);
-                        RaiseError(openError.R(), openError.m(), transfer.j(), transfer.m());
+                        transfer.State.RemoveRequest(responseId);
+                        transfer.State.SetStep(10);
+                        RaiseError(openError.R(), openError.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
                         continue;
                       }
                     }
 
                     if (error == null) {
-                      transfer.j(response.Y());
-                      if (this.currentAction == 5 && transfer.S.aen != null) {
-                        transfer.p(transfer.S.aen.W);
+                      transfer.SetHandle(response.Y());
+                      if (this.currentAction == 5 && transfer.State.RemoteAttributes != null) {
+                        transfer.SetOffset(transfer.State.RemoteAttributes.size);
                       }
 
-                      if (transfer.S.aen != null) {
-                        transfer.U(transfer.S.aen.W);
+                      if (transfer.State.RemoteAttributes != null) {
+                        transfer.SetSize(transfer.State.RemoteAttributes.size);
                       }
 
-                      transfer.S.t(5);
+                      transfer.State.SetStep(5);
                     }
 
                     // The start offset only applies to the first opened file.
                     startOffset = 0L;
-                    transfer.S.s(responseId);
-                  } else if (transfer.S.f() == 5) {
+                    transfer.State.RemoveRequest(responseId);
+                  } else if (transfer.State.GetStep() == 5) {
                     ReceiveResponse(101, 0, responseId, "Write remote file");
-                    transfer.S.s(responseId);
+                    transfer.State.RemoveRequest(responseId);
                     int percent;
                     // The percentage is -1 when the total size is unknown or keeps growing, as in
                     // real-time upload.
-                    if (transfer.L() == 0L || realTimeUpload) {
+                    if (transfer.GetSize() == 0L || realTimeUpload) {
                       percent = -1;
                     } else {
-                      percent = (int) ((double) transfer.E() / (double) transfer.L() * 100d);
+                      percent = (int) ((double) transfer.GetSent() / (double) transfer.GetSize() * 100d);
                     }
 
                     bool[] cancel = new bool[1];
-                    RaiseTransfer(0, transfer.j(), transfer.m(), transfer.E(), percent, sentData, cancel);
+                    RaiseTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath(), transfer.GetSent(), percent, sentData, cancel);
                     if (cancel[0]) {
-                      transfer.S.t(6);
+                      transfer.State.SetStep(6);
                     }
 
                     if (realTimeUpload) {
-                      transfer.O(new UnixTime().c(realTimeUploadAgeLimit));
+                      transfer.SetDeadline(new UnixTime().AddSeconds(realTimeUploadAgeLimit));
                     }
-                  } else if (transfer.S.f() == 7) {
+                  } else if (transfer.State.GetStep() == 7) {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Close file handle");
-                    transfer.S.s(responseId);
-                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
+                    transfer.State.RemoveRequest(responseId);
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.State.GetOutstandingCount() == 0) {
                       if (preserveFileTime && !interrupted) {
-                        transfer.S.t(8);
+                        transfer.State.SetStep(8);
                       } else {
-                        transfer.S.t(10);
+                        transfer.State.SetStep(10);
                       }
                     }
-                  } else if (transfer.S.f() == 9) {
+                  } else if (transfer.State.GetStep() == 9) {
                     DataArgs response = ReceiveResponse(17, 0, responseId, "Set file properties");
-                    transfer.S.s(responseId);
-                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.S.O() == 0) {
-                      transfer.S.t(10);
+                    transfer.State.RemoveRequest(responseId);
+                    if (PacketTypeHelper.GetMessageType(response) == 101 && transfer.State.GetOutstandingCount() == 0) {
+                      transfer.State.SetStep(10);
                     }
                   }
                 }
@@ -2418,8 +2418,8 @@ namespace App.Connections {
               }
 
               bool finished = false;
-              if (transfer.S.f() == 10 || error != null) {
-                transfer.p();
+              if (transfer.State.GetStep() == 10 || error != null) {
+                transfer.Close();
                 finished = true;
               }
 
@@ -2428,16 +2428,16 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.j(), transfer.m());
+                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (finished) {
-                RaiseEndTransfer(0, transfer.j(), transfer.m());
+                RaiseEndTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath());
               }
             }
 
             int position = 0;
             while (position < transfers.R()) {
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
-              if (transfer.U() || transfer.S.f() == 10 || transfer.S.f() == 1) {
+              if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
                 transfers.H(position);
               } else {
                 position = position + 1;
@@ -2447,8 +2447,8 @@ namespace App.Connections {
         } finally {
           for (int index = 0; index < transfers.R(); index++) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-            if (!transfer.U()) {
-              transfer.p();
+            if (!transfer.IsClosed()) {
+              transfer.Close();
             }
           }
           ThrowIfInterrupted();
@@ -2479,7 +2479,7 @@ namespace App.Connections {
           TransferStream source = null;
           try {
             if (uploadStream == null) {
-              source = RemoteTransfer.H(this.localFile, fileSize, startOffset);
+              source = RemoteTransfer.OpenUploadFile(this.localFile, fileSize, startOffset);
             }
           } catch (ScpException e) {
             if (source != null) {
@@ -2515,15 +2515,15 @@ namespace App.Connections {
 
           try {
             if (uploadStream != null) {
-              first.p("", uploadStream, CloseCallerStreams);
+              first.SetInput("", uploadStream, CloseCallerStreams);
             } else {
-              first.p(this.localFile, source, true);
-              first.U(fileSize[0]);
+              first.SetInput(this.localFile, source, true);
+              first.SetSize(fileSize[0]);
             }
           } catch (ScpException e) {
             try {
-              first.p();
-              CloseRemoteFile(first.k());
+              first.Close();
+              CloseRemoteFile(first.GetHandle());
             } catch (ScpException) {
             }
 
@@ -2531,7 +2531,7 @@ namespace App.Connections {
           }
 
           transfers.Add((object) first);
-          RaiseStartTransfer(0, first.j(), first.m());
+          RaiseStartTransfer(0, first.GetLocalPath(), first.GetRemotePath());
           startOffset = 0L;
         }
       } finally {
@@ -2556,22 +2556,22 @@ namespace App.Connections {
               ThrowIfInterrupted();
               ProcessPendingInput();
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-              if (transfer.U()) {
+              if (transfer.IsClosed()) {
                 completed = true;
                 continue;
               }
 
-              if (realTimeUpload && transfer.c() == null) {
-                transfer.O(new UnixTime().c(realTimeUploadAgeLimit));
+              if (realTimeUpload && transfer.GetDeadline() == null) {
+                transfer.SetDeadline(new UnixTime().AddSeconds(realTimeUploadAgeLimit));
               }
 
               ScpException error = null;
               bool done = false;
               byte[] sentData = null;
               try {
-                int read = transfer.q().S(buffer, 0, buffer.Length);
+                int read = transfer.GetInput().S(buffer, 0, buffer.Length);
                 if (read <= 0) {
-                  if (realTimeUpload && transfer.c().q(UnixTime.H()) > 0) {
+                  if (realTimeUpload && transfer.GetDeadline().CompareTo(UnixTime.Now()) > 0) {
                     continue;
                   }
 
@@ -2580,18 +2580,18 @@ namespace App.Connections {
 
                 if (!done) {
                   DataArgs request = CreatePacket(6);
-                  request.Z(transfer.k());
-                  request.L(transfer.d());
+                  request.Z(transfer.GetHandle());
+                  request.L(transfer.GetOffset());
                   if (transferMode == 1 && NeedsEolConversion()) {
                     int originalLength = read;
                     sentData = ConvertEol(buffer, localEol, serverEol, read);
                     read = sentData.Length;
                     request.n(sentData, 0, read);
-                    if (!realTimeUpload) transfer.U(transfer.L() + (read - originalLength));
+                    if (!realTimeUpload) transfer.SetSize(transfer.GetSize() + (read - originalLength));
                   } else {
                     request.n(buffer, 0, read);
                     sentData = new byte[read];
-                    ArrayCopy.a(buffer, 0, sentData, 0, read);
+                    ArrayCopy.Copy(buffer, 0, sentData, 0, read);
                   }
 
                   lastStatusCode = 0;
@@ -2620,14 +2620,14 @@ namespace App.Connections {
                     }
                   }
 
-                  transfer.p(transfer.d() + read);
-                  transfer.w(transfer.E() + read);
-                  int percent = !(transfer.L() == 0L || realTimeUpload) ? (int) ((double) transfer.E() / (double) transfer.L() * 100d) : -1;
+                  transfer.SetOffset(transfer.GetOffset() + read);
+                  transfer.SetSent(transfer.GetSent() + read);
+                  int percent = !(transfer.GetSize() == 0L || realTimeUpload) ? (int) ((double) transfer.GetSent() / (double) transfer.GetSize() * 100d) : -1;
                   bool[] cancel = new bool[1];
-                  RaiseTransfer(0, transfer.j(), transfer.m(), transfer.E(), percent, sentData, cancel);
+                  RaiseTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath(), transfer.GetSent(), percent, sentData, cancel);
                   done = cancel[0];
                   if (realTimeUpload) {
-                    transfer.O(new UnixTime().c(realTimeUploadAgeLimit));
+                    transfer.SetDeadline(new UnixTime().AddSeconds(realTimeUploadAgeLimit));
                   }
                 }
               } catch (ScpException e) {
@@ -2638,7 +2638,7 @@ namespace App.Connections {
 
               if (done || error != null) {
                 completed = true;
-                transfer.p();
+                transfer.Close();
                 try {
                   // All outstanding write replies are drained before CLOSE, so no late status
                   // arrives for a closed handle.
@@ -2657,7 +2657,7 @@ namespace App.Connections {
                   }
 
                   pendingWrites = null;
-                  CloseRemoteFile(transfer.k());
+                  CloseRemoteFile(transfer.GetHandle());
                 } catch (ScpException closeError) {
                   error = closeError;
                 }
@@ -2668,7 +2668,7 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.j(), transfer.m());
+                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (done) {
                 if (preserveFileTime) {
                   try {
@@ -2679,14 +2679,14 @@ namespace App.Connections {
                   }
                 }
 
-                RaiseEndTransfer(0, transfer.j(), transfer.m());
+                RaiseEndTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath());
               }
             }
 
             int position = 0;
             while (completed && position < transfers.R()) {
               RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
-              if (transfer.U()) {
+              if (transfer.IsClosed()) {
                 transfers.H(position);
               } else {
                 position++;
@@ -2707,8 +2707,8 @@ namespace App.Connections {
           int index = 0;
           while (index < transfers.R()) {
             RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
-            if (!transfer.U()) {
-              transfer.p();
+            if (!transfer.IsClosed()) {
+              transfer.Close();
             }
 
             index = index + 1;
@@ -2725,18 +2725,18 @@ namespace App.Connections {
         string path;
         // The times are set after CLOSE, when the handle is gone, so in every version by the
         // path of the transferred file.
-        path = CombinePath(remotePath, transfer.m());
+        path = CombinePath(remotePath, transfer.GetRemotePath());
         packet = CreatePacket(9);
         packet.W(path, ((SessionState)this).GetEncodingName());
 
         FileAttributes times = new FileAttributes();
-        LocalPath local = new LocalPath(transfer.j());
+        LocalPath local = new LocalPath(transfer.GetLocalPath());
         // The attribute flags ask for the time fields, filled from the local file.
-        times.Y(56);
-        times.PI(local.B());
-        times.n(local.Y());
-        times.t(local.t());
-        times.L(packet, NegotiatedVersion);
+        times.SetFlags(56);
+        times.SetModifyTimeMillis(local.GetLastWriteTime());
+        times.SetAccessTimeMillis(local.GetLastAccessTime());
+        times.SetCreateTimeMillis(local.GetCreationTime());
+        times.Write(packet, NegotiatedVersion);
       } catch (System.Exception e) {
         OnError(1100, "Failed to set remote file times. (" + ScpException.p(e) + ")");
       }
@@ -2829,19 +2829,19 @@ namespace App.Connections {
     private string FormatFileTime(long seconds, string format) {
       UnixTime now = new UnixTime();
       // Seconds are counted from the Unix epoch in UTC.
-      UnixTime fileTime = new UnixTime("19700101000000+00:00").p(seconds);
+      UnixTime fileTime = new UnixTime("19700101000000+00:00").AddSeconds(seconds);
       if (fileTimeFormat.Length > 0) {
-        return fileTime.E(fileTimeFormat);
+        return fileTime.Format(fileTimeFormat);
       } else {
         if (format != null && format.Length > 0) {
-          return fileTime.E(format);
+          return fileTime.Format(format);
         } else {
           // Times in the past show the year, and future times show the clock, following ls-style
           // formatting.
-          if (fileTime.A() < now.A()) {
-            return fileTime.E("MMM dd  yyyy");
+          if (fileTime.GetTime() < now.GetTime()) {
+            return fileTime.Format("MMM dd  yyyy");
           } else {
-            return fileTime.E("MMM dd HH:mm");
+            return fileTime.Format("MMM dd HH:mm");
           }
         }
       }
@@ -2908,7 +2908,7 @@ namespace App.Connections {
       }
 
       byte[] converted = new byte[count + growth];
-      ArrayCopy.a(result.A(), 0, converted, 0, converted.Length);
+      ArrayCopy.Copy(result.A(), 0, converted, 0, converted.Length);
       return converted;
     }
 
@@ -2923,7 +2923,7 @@ namespace App.Connections {
       LocalPath file = new LocalPath(path);
       if (modified > 0L) {
         try {
-          file.O(modified);
+          file.SetLastWriteTime(modified);
         } catch (System.Exception) {
           OnError(1100, "Failed to set last modified time. (file: " + path + ")");
         }
@@ -2931,7 +2931,7 @@ namespace App.Connections {
 
       if (accessed > 0L) {
         try {
-          file.b(accessed);
+          file.SetLastAccessTime(accessed);
         } catch (System.Exception) {
           OnError(1100, "Failed to set last accessed time. (file: " + path + ")");
         }
@@ -2939,7 +2939,7 @@ namespace App.Connections {
 
       if (created > 0L) {
         try {
-          file.j(created);
+          file.SetCreationTime(created);
         } catch (System.Exception) {
           OnError(1100, "Failed to set creation time. (file: " + path + ")");
         }
@@ -3022,7 +3022,7 @@ namespace App.Connections {
       int index = 0;
       while (index < ignoreEntries.Length) {
         // Names are compared lowercased with the lowercased ignore list.
-        if (entry.d.ToLower().Equals(ignoreEntries[index].ToLower())) {
+        if (entry.FileName.ToLower().Equals(ignoreEntries[index].ToLower())) {
           return;
         }
 
@@ -3034,7 +3034,7 @@ namespace App.Connections {
         return;
       }
 
-      listener.FireDirList(entry.v, entry.d, entry.O, entry.R, entry.nc);
+      listener.FireDirList(entry.LongName, entry.FileName, entry.IsDirectory, entry.Size, entry.FileTime);
     }
 
     public override void OnDisconnected(int code, string description) {

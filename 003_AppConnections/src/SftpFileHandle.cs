@@ -3,9 +3,9 @@ using System.IO;
 
 namespace App.Connections {
   /// <summary>
-  /// A file or directory opened by a client of the SFTP server. H() is the path the client
-  /// sees, m() the local file behind it. A handle with no local file (p()) only carries its
-  /// id and, for directories, the names given to R().
+  /// A file or directory opened by a client of the SFTP server. GetPath() is the path the client
+  /// sees, GetHostPath() the local file behind it. A handle with no local file (IsVirtual()) only carries its
+  /// id and, for directories, the names given to SetNames().
   /// </summary>
   internal sealed class SftpFileHandle {
     private readonly string path;
@@ -24,28 +24,28 @@ namespace App.Connections {
       directory = isDirectory;
     }
 
-    internal string H() { return path; }
-    internal string m() { return hostPath; }
-    internal void Y(string value) { hostPath = value; }
-    internal string L() { return id; }
-    internal void v(string value) { id = value; }
-    internal bool f() { return directory; }
-    internal bool p() { return virtualHandle; }
-    internal void b() { virtualHandle = true; }
-    internal bool I() { return readable; }
-    internal bool n() { return writable; }
-    internal FileAttributes A() { return pending; }
-    internal void m(FileAttributes value) { pending = value; }
+    internal string GetPath() { return path; }
+    internal string GetHostPath() { return hostPath; }
+    internal void SetHostPath(string value) { hostPath = value; }
+    internal string GetId() { return id; }
+    internal void SetId(string value) { id = value; }
+    internal bool IsDirectory() { return directory; }
+    internal bool IsVirtual() { return virtualHandle; }
+    internal void SetVirtual() { virtualHandle = true; }
+    internal bool CanRead() { return readable; }
+    internal bool CanWrite() { return writable; }
+    internal FileAttributes GetPendingAttributes() { return pending; }
+    internal void SetPendingAttributes(FileAttributes value) { pending = value; }
 
     /// <summary>
     /// True when attributes can be set at once; on an open file they wait for the close.
     /// </summary>
-    internal bool d() { return directory || file == null; }
+    internal bool CanSetAttributesNow() { return directory || file == null; }
 
     /// <summary>
     /// Sets the names a directory handle lists.
     /// </summary>
-    internal void R(string[] value) {
+    internal void SetNames(string[] value) {
       names = value ?? new string[0];
       next = 0;
     }
@@ -56,13 +56,13 @@ namespace App.Connections {
     /// Version 5 and later send an access mask and a disposition in flags; earlier versions
     /// send 1 read, 2 write, 4 append, 8 create, 16 truncate, 32 exclusive.
     /// </summary>
-    internal int v(int access, int flags, FileAttributes attributes, int version) {
+    internal int Open(int access, int flags, FileAttributes attributes, int version) {
       try {
         if (directory) {
           if (!Directory.Exists(hostPath)) return 2;
           string[] entries = Directory.GetFileSystemEntries(hostPath);
           for (int k = 0; k < entries.Length; k++) entries[k] = Path.GetFileName(entries[k]);
-          R(entries);
+          SetNames(entries);
           return 0;
         }
         FileMode mode;
@@ -100,7 +100,7 @@ namespace App.Connections {
     /// <summary>
     /// The next directory name, or false when all were given.
     /// </summary>
-    internal bool k(string[] name, FileAttributes attributes, bool followLinks) {
+    internal bool ReadNextName(string[] name, FileAttributes attributes, bool followLinks) {
       if (next >= names.Length) return false;
       name[0] = names[next++];
       return true;
@@ -109,7 +109,7 @@ namespace App.Connections {
     /// <summary>
     /// Reads up to buffer.Length bytes at offset; 0 at the end of the file.
     /// </summary>
-    internal int k(byte[] buffer, long offset) {
+    internal int Read(byte[] buffer, long offset) {
       file.Seek(offset, SeekOrigin.Begin);
       int total = 0, read;
       while (total < buffer.Length && (read = file.Read(buffer, total, buffer.Length - total)) > 0) total += read;
@@ -119,13 +119,13 @@ namespace App.Connections {
     /// <summary>
     /// Writes at offset, or at the end for a file opened to append.
     /// </summary>
-    internal void L(byte[] data, long offset) {
+    internal void Write(byte[] data, long offset) {
       if (append) file.Seek(0, SeekOrigin.End);
       else file.Seek(offset, SeekOrigin.Begin);
       file.Write(data, 0, data.Length);
     }
 
-    internal void t() {
+    internal void Close() {
       if (file != null) {
         file.Close();
         file = null;

@@ -99,7 +99,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (!skip) {
     localPath = new LocalPath(value);
     try {
-    value = localPath.A();
+    value = localPath.GetFullPath();
     skip = !value.EndsWith("\\") && !value.EndsWith("/");
     if (!skip) {
     value = CertificateEncoding.SubstringRange(value, 0, value.Length - 1);
@@ -139,7 +139,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     public void SetRemoteRoot(string value) {
-    remoteRoot = PathUtil.t("/", value, true);
+    remoteRoot = PathUtil.Combine("/", value, true);
     }
 
     private string NextHandleId() {
@@ -400,11 +400,11 @@ internal sealed class SftpSession : SshServerConnection  {
         } else {
             string strLong = name;
             if (attributes != null) {
-            strLong = attributes.n() + " 1";
-            strLong += " " + (((attributes.Kq().Length > 0) ? attributes.Kq() : "0"));
-            strLong += " " + (((attributes.Z().Length > 0) ? attributes.Z() : "0"));
-            strLong += " " + attributes.x();
-            strLong = strLong + " " + UnixTime.R(new DateTime(DateUtil.f(attributes.Kg())), "MMM d HH:mm") + " " + name;
+            strLong = attributes.GetPermissionText() + " 1";
+            strLong += " " + (((attributes.GetOwner().Length > 0) ? attributes.GetOwner() : "0"));
+            strLong += " " + (((attributes.GetGroup().Length > 0) ? attributes.GetGroup() : "0"));
+            strLong += " " + attributes.GetSize();
+            strLong = strLong + " " + UnixTime.FormatDate(new DateTime(DateUtil.ToLocalTicks(attributes.GetModifyTimeMillis())), "MMM d HH:mm") + " " + name;
             }
             packet.W(strLong, "UTF-8");
         }
@@ -413,17 +413,17 @@ internal sealed class SftpSession : SshServerConnection  {
     if (attributes == null) {
     attributes = new FileAttributes();
     }
-    attributes.L(packet, negotiatedVersion);
+    attributes.Write(packet, negotiatedVersion);
     }
 
     private void NormalizeAttributes(FileAttributes attributes) {
-    attributes.Y(4799);
+    attributes.SetFlags(4799);
     if (negotiatedVersion <= 3) { // v3 or lower
-        if (attributes.A() == 2) {
-            attributes.Px(attributes.Ks() | 16384);
+        if (attributes.GetFileType() == 2) {
+            attributes.SetPermissions(attributes.GetPermissions() | 16384);
         }
-        if (attributes.A() == 1) {
-            attributes.Px(attributes.Ks() | 32768);
+        if (attributes.GetFileType() == 1) {
+            attributes.SetPermissions(attributes.GetPermissions() | 32768);
         }
     }
     }
@@ -664,7 +664,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (status[0] == 0) {
     DataArgs reply = CreatePacket(105);
     reply.G(requestId);
-    currentAttributes.L(reply, negotiatedVersion);
+    currentAttributes.Write(reply, negotiatedVersion);
     SendPacket(reply);
     return;
     }
@@ -785,7 +785,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private int CopyBytes(byte[] source, int sourceIndex, byte[] target, int targetIndex, int count) {
     count = Math.Min(source.Length - sourceIndex, count);
-    ArrayCopy.a(source, sourceIndex, target, targetIndex, count);
+    ArrayCopy.Copy(source, sourceIndex, target, targetIndex, count);
     return count;
     }
 
@@ -834,8 +834,8 @@ internal sealed class SftpSession : SshServerConnection  {
     object local;
     Monitor.Enter(local = StateLock);
     try {
-    fileHandle.v(NextHandleId());
-    SessionLock.Set(handles, fileHandle.L(), fileHandle);
+    fileHandle.SetId(NextHandleId());
+    SessionLock.Set(handles, fileHandle.GetId(), fileHandle);
     }
     finally {
     Monitor.Exit(local);
@@ -846,8 +846,8 @@ internal sealed class SftpSession : SshServerConnection  {
     object local;
     Monitor.Enter(local = StateLock);
     try {
-    fileHandle.v(id);
-    SessionLock.Set(handles, fileHandle.L(), fileHandle);
+    fileHandle.SetId(id);
+    SessionLock.Set(handles, fileHandle.GetId(), fileHandle);
     }
     finally {
     Monitor.Exit(local);
@@ -859,7 +859,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private void RemoveHandle(SftpFileHandle fileHandle) {
-    handles.Remove(fileHandle.L());
+    handles.Remove(fileHandle.GetId());
     }
 
     private void CloseAllHandles() {
@@ -871,7 +871,7 @@ internal sealed class SftpSession : SshServerConnection  {
     string id = (string) keys.Current;
     SftpFileHandle fileHandle = (SftpFileHandle) SessionLock.Get(handles, id);
     try {
-    fileHandle.t();
+    fileHandle.Close();
     }
     catch (Exception) {
     }
@@ -884,23 +884,23 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal string ResolveRemotePath(string path) {
-    if (!PathUtil.x(path)) {
-    path = PathUtil.t(GetRemoteRoot(), path, true);
+    if (!PathUtil.IsAbsolute(path)) {
+    path = PathUtil.Combine(GetRemoteRoot(), path, true);
     }
-    if (clampToRoot && PathUtil.p(path, GetRemoteRoot())) {
+    if (clampToRoot && PathUtil.IsOutsideRoot(path, GetRemoteRoot())) {
         path = GetRemoteRoot();
     }
-    return PathUtil.Y(path);
+    return PathUtil.Normalize(path);
     }
 
     protected internal string ResolveHostPath(string path) {
-    if (!PathUtil.x(path)) {
-    path = PathUtil.t(GetRemoteRoot(), path, true);
+    if (!PathUtil.IsAbsolute(path)) {
+    path = PathUtil.Combine(GetRemoteRoot(), path, true);
     }
-    if (clampToRoot && PathUtil.p(path, GetRemoteRoot())) {
+    if (clampToRoot && PathUtil.IsOutsideRoot(path, GetRemoteRoot())) {
         path = GetRemoteRoot();
     }
-    return PathUtil.j(GetLocalRoot(), path);
+    return PathUtil.GetLocalPath(GetLocalRoot(), path);
     }
 
     public void ReportException(ScpException error) {
@@ -926,7 +926,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void GetRealPath(string path, int control, string[] composePaths, string[] result, int[] status) {
-    path = ResolveRemotePath(PathUtil.U(path, composePaths));
+    path = ResolveRemotePath(PathUtil.CombineAll(path, composePaths));
     result[0] = path;
     NotifyRealPath(base.GetConnectionId(), GetUserName(), path, control, result, status);
     }
@@ -939,14 +939,14 @@ internal sealed class SftpSession : SshServerConnection  {
         status[0] = 9;
         return;
     }
-    resolved = fileHandle.H();
+    resolved = fileHandle.GetPath();
     } else {
     resolved = ResolveRemotePath(path);
     }
     if (HasLocalRoot()) {
     try {
         String hostPath = ResolveHostPath(resolved);
-        if (!PathUtil.J(hostPath, attributes, negotiatedVersion, GetFollowSymlinks())) {
+        if (!PathUtil.ReadAttributes(hostPath, attributes, negotiatedVersion, GetFollowSymlinks())) {
         status[0] = 2;
         }
     }
@@ -968,11 +968,11 @@ internal sealed class SftpSession : SshServerConnection  {
         status[0] = 9;
         return;
     }
-    if (!fileHandle.d()) {
-    fileHandle.m(attributes);
+    if (!fileHandle.CanSetAttributesNow()) {
+    fileHandle.SetPendingAttributes(attributes);
     return;
     }
-    resolved = fileHandle.H();
+    resolved = fileHandle.GetPath();
     } else {
     resolved = ResolveRemotePath(path);
     }
@@ -984,7 +984,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (HasLocalRoot()) {
     try {
         String hostPath = ResolveHostPath(path);
-        PathUtil.H(hostPath, attributes);
+        PathUtil.WriteAttributes(hostPath, attributes);
     }
     catch (ScpException e) {
     status[0] = 2;
@@ -1005,7 +1005,7 @@ internal sealed class SftpSession : SshServerConnection  {
     String hostPath;
     try {
     hostPath = ResolveHostPath(path);
-    new LocalPath(hostPath).e();
+    new LocalPath(hostPath).CreateDirectory();
     WriteAttributes(path, false, attributes, status);
     }
     catch (Exception e) {
@@ -1026,7 +1026,7 @@ internal sealed class SftpSession : SshServerConnection  {
     try {
         String hostPath = ResolveHostPath(path);
         LocalPath localPath = new LocalPath(hostPath);
-        if (!localPath.J()) {
+        if (!localPath.Delete()) {
         status[0] = 22;
         }
     }
@@ -1044,22 +1044,22 @@ internal sealed class SftpSession : SshServerConnection  {
     SftpFileHandle fileHandle = new SftpFileHandle(path, true);
     if (HasLocalRoot()) {
         String hostPath = ResolveHostPath(path);
-        fileHandle.Y(hostPath);
-        status[0] = fileHandle.v(0, 0, null,
+        fileHandle.SetHostPath(hostPath);
+        status[0] = fileHandle.Open(0, 0, null,
     negotiatedVersion);
     } else {
-        fileHandle.b();
+        fileHandle.SetVirtual();
     }
     directoryNamesSet = false;
     NotifyListDirectory(base.GetConnectionId(), GetUserName(), path, status);
     if (status[0] == 0) {
     if (directoryNamesSet) {
-        fileHandle.R(GetDirectoryNames());
-        fileHandle.b();
+        fileHandle.SetNames(GetDirectoryNames());
+        fileHandle.SetVirtual();
     }
     RegisterHandle(fileHandle);
     SetDirectoryNames(EmptyStrings);
-    handleId[0] = fileHandle.L();
+    handleId[0] = fileHandle.GetId();
     }
     }
     catch (ScpException e) {
@@ -1082,12 +1082,12 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : fileHandle.f())) {
+    if (!(fileHandle == null ? false : fileHandle.IsDirectory())) {
         status[0] = 9;
         return;
     }
-    if (fileHandle.k(name, attributes, GetFollowSymlinks())) {
-    String entryPath = PathUtil.t(fileHandle.H(), name[0], true);
+    if (fileHandle.ReadNextName(name, attributes, GetFollowSymlinks())) {
+    String entryPath = PathUtil.Combine(fileHandle.GetPath(), name[0], true);
     ReadAttributes(entryPath, false, 0, attributes, status);
     NormalizeAttributes(attributes);
     } else {
@@ -1107,15 +1107,15 @@ internal sealed class SftpSession : SshServerConnection  {
     fileHandle = new SftpFileHandle(path, false);
     if (HasLocalRoot()) {
         String hostPath = ResolveHostPath(path);
-        fileHandle.Y(hostPath);
-        existed = new LocalPath(hostPath).L();
-        status[0] = fileHandle.v(access, flags, attributes, negotiatedVersion);
+        fileHandle.SetHostPath(hostPath);
+        existed = new LocalPath(hostPath).Exists();
+        status[0] = fileHandle.Open(access, flags, attributes, negotiatedVersion);
         if (status[0] == 0) {
         handleId[0] = NextHandleId();
-        fileHandle.v(handleId[0]);
+        fileHandle.SetId(handleId[0]);
         }
     } else {
-        fileHandle.b();
+        fileHandle.SetVirtual();
     }
     NotifyOpenFile(base.GetConnectionId(), GetUserName(), path, access, flags, attributes, handleId, status);
     if (status[0] == 0) {
@@ -1123,7 +1123,7 @@ internal sealed class SftpSession : SshServerConnection  {
         AddHandle(fileHandle, handleId[0]);
         } else {
         RegisterHandle(fileHandle);
-        handleId[0] = fileHandle.L();
+        handleId[0] = fileHandle.GetId();
         }
     }
     }
@@ -1142,10 +1142,10 @@ internal sealed class SftpSession : SshServerConnection  {
     finally {
     if (status[0] != 0 && fileHandle != null) {
     try {
-    fileHandle.t();
-    LocalPath localPath = new LocalPath(fileHandle.m());
-    if (!existed && localPath.L()) {
-        localPath.J();
+    fileHandle.Close();
+    LocalPath localPath = new LocalPath(fileHandle.GetHostPath());
+    if (!existed && localPath.Exists()) {
+        localPath.Delete();
     }
     }
     catch (Exception) {
@@ -1163,13 +1163,13 @@ internal sealed class SftpSession : SshServerConnection  {
         status[0] = 9;
         return;
     }
-    fileHandle.t();
-    FileAttributes pending = fileHandle.A();
+    fileHandle.Close();
+    FileAttributes pending = fileHandle.GetPendingAttributes();
     if (pending != null) {
-    ApplyLocalAttributes(pending, status, fileHandle.H());
+    ApplyLocalAttributes(pending, status, fileHandle.GetPath());
     }
     RemoveHandle(fileHandle);
-    NotifyClose(base.GetConnectionId(), GetUserName(), fileHandle.H(), fileHandle.L(), status);
+    NotifyClose(base.GetConnectionId(), GetUserName(), fileHandle.GetPath(), fileHandle.GetId(), status);
     }
     finally {
     Monitor.Exit(local);
@@ -1182,7 +1182,7 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : !fileHandle.f())) {
+    if (!(fileHandle == null ? false : !fileHandle.IsDirectory())) {
         status[0] = 9;
         return;
     }
@@ -1190,15 +1190,15 @@ internal sealed class SftpSession : SshServerConnection  {
         status[0] = 23;
         return;
     }
-    if (!fileHandle.p()) {
-    if (!fileHandle.I()) {
+    if (!fileHandle.IsVirtual()) {
+    if (!fileHandle.CanRead()) {
         status[0] = 9;
         return;
     }
     try {
-    long available = new System.IO.FileInfo(fileHandle.m()).Length - offset;
+    long available = new System.IO.FileInfo(fileHandle.GetHostPath()).Length - offset;
     payload = new byte[(int) Math.Max(0L, Math.Min(length, available))];
-    int count = fileHandle.k(payload, offset);
+    int count = fileHandle.Read(payload, offset);
     if (count == 0) {
         status[0] = 1;
     } else {
@@ -1207,7 +1207,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (System.IO.IOException e) {
     String s = "Can't read from file \"" +
-    fileHandle.H() + "\": " +
+    fileHandle.GetPath() + "\": " +
     ScpException.p(e);
     LogError(305, s);
     status[0] = 4;
@@ -1227,21 +1227,21 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Enter(local = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : !fileHandle.f())) {
+    if (!(fileHandle == null ? false : !fileHandle.IsDirectory())) {
         status[0] = 9;
         return;
     }
-    if (!fileHandle.p()) {
-    if (!fileHandle.n()) {
+    if (!fileHandle.IsVirtual()) {
+    if (!fileHandle.CanWrite()) {
         status[0] = 9;
         return;
     }
     try {
-        fileHandle.L(payload, offset);
+        fileHandle.Write(payload, offset);
     }
     catch (System.IO.IOException e) {
     String s = "Can't write to file \"" +
-    fileHandle.H() + "\": " +
+    fileHandle.GetPath() + "\": " +
     ScpException.p(e);
     LogError(304, s);
     status[0] = 4;
@@ -1263,7 +1263,7 @@ internal sealed class SftpSession : SshServerConnection  {
         String hostPath = ResolveHostPath(path);
         String newHostPath = ResolveHostPath(newPath);
         LocalPath localPath = new LocalPath(hostPath);
-        if (!localPath.s(new LocalPath(newHostPath))) {
+        if (!localPath.MoveTo(new LocalPath(newHostPath))) {
         status[0] = 4;
         SetLastErrorMessage("Cannot rename file \"" +
     path + "\" to \"" +
@@ -1286,7 +1286,7 @@ internal sealed class SftpSession : SshServerConnection  {
     try {
         String hostPath = ResolveHostPath(path);
         LocalPath localPath = new LocalPath(hostPath);
-        if (!localPath.J()) {
+        if (!localPath.Delete()) {
         status[0] = 4;
         }
     }

@@ -923,8 +923,8 @@ namespace App.Connections
     }
 
     private string FormatTimestamp(long j) {
-      UnixTime calSSH = (new UnixTime("19700101000000+00:00")).c((int)j);
-      return calSSH.E("yyyy-MM-dd HH:mm:ss");
+      UnixTime calSSH = (new UnixTime("19700101000000+00:00")).AddSeconds((int)j);
+      return calSSH.Format("yyyy-MM-dd HH:mm:ss");
     }
 
     protected internal Hashtable ParseSignedHostKey(byte[] rhb) {

@@ -23,40 +23,40 @@ namespace App.Connections {
     }
 
     /// <summary>Now.</summary>
-    internal static UnixTime H() { return new UnixTime(); }
+    internal static UnixTime Now() { return new UnixTime(); }
 
     /// <summary>Formats time by a date pattern.</summary>
-    internal static string R(DateTime time, string pattern) { return time.ToString(pattern, CultureInfo.InvariantCulture); }
+    internal static string FormatDate(DateTime time, string pattern) { return time.ToString(pattern, CultureInfo.InvariantCulture); }
 
     /// <summary>Milliseconds since 1970.</summary>
-    internal long U() { return millis; }
+    internal long GetMillis() { return millis; }
     /// <summary>Milliseconds since 1970.</summary>
-    internal long A() { return millis; }
+    internal long GetTime() { return millis; }
 
     /// <summary>Moves this time by seconds; returns this.</summary>
-    internal UnixTime c(int seconds) { return p(seconds); }
+    internal UnixTime AddSeconds(int seconds) { return AddSeconds((long)seconds); }
     /// <summary>Moves this time by seconds; returns this.</summary>
-    internal UnixTime p(long seconds) { millis += seconds * 1000L; return this; }
+    internal UnixTime AddSeconds(long seconds) { millis += seconds * 1000L; return this; }
 
     /// <summary>Negative, zero or positive as this is before, at or after other.</summary>
-    internal int q(UnixTime other) { return millis.CompareTo(other.millis); }
+    internal int CompareTo(UnixTime other) { return millis.CompareTo(other.millis); }
 
     /// <summary>This time in the local zone formatted by a date pattern.</summary>
-    internal string E(string pattern) { return R((Epoch.AddMilliseconds(millis)).ToLocalTime(), pattern); }
+    internal string Format(string pattern) { return FormatDate((Epoch.AddMilliseconds(millis)).ToLocalTime(), pattern); }
     /// <summary>This time in the local zone formatted by a date pattern.</summary>
-    internal string k(string pattern) { return E(pattern); }
+    internal string ToString(string pattern) { return Format(pattern); }
   }
 
   internal static class DateUtil {
     /// <summary>The local-time .NET ticks of milliseconds since 1970, for new DateTime(ticks).</summary>
-    internal static long f(long millis) {
+    internal static long ToLocalTicks(long millis) {
       return UnixTime.Epoch.AddMilliseconds(millis).ToLocalTime().Ticks;
     }
   }
 
   internal static class ArrayCopy {
     /// <summary>Copies count items from source at sourceIndex to target at targetIndex.</summary>
-    internal static void a(Array source, int sourceIndex, Array target, int targetIndex, int count) {
+    internal static void Copy(Array source, int sourceIndex, Array target, int targetIndex, int count) {
       Array.Copy(source, sourceIndex, target, targetIndex, count);
     }
 
