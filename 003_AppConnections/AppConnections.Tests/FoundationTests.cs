@@ -10,7 +10,7 @@ namespace App.Connections.Tests {
 
     private static string Tokens(Tokenizer tokens) {
       StringBuilder seen = new StringBuilder();
-      while (tokens.y()) seen.Append(tokens.V()).Append('|');
+      while (tokens.HasMoreTokens()) seen.Append(tokens.NextToken()).Append('|');
       return seen.ToString();
     }
 
@@ -18,7 +18,7 @@ namespace App.Connections.Tests {
     public void RegexPatternMatchesAndReplaces() {
       Assert.True(new RegexPattern("b+").IsMatch("abbc"));
       Assert.False(new RegexPattern("x").IsMatch("abbc"));
-      Assert.True(new RegexPattern(@"\d+").Matches("a1b22").J());
+      Assert.True(new RegexPattern(@"\d+").Matches("a1b22").HasMatches());
       Assert.Equal("a#b#", RegexPattern.Replace("a1b22", @"\d+", "#"));
       Assert.Equal("smith john", RegexPattern.Replace("john smith", @"(\w+) (\w+)", "$2 $1"));
       string input = "no digits";
@@ -88,12 +88,12 @@ namespace App.Connections.Tests {
     [Fact]
     public void OptionQueryOrSet() {
       OptionReader query = new OptionReader("UseNone");
-      Assert.True(query.q() && query.w("usenone"));
+      Assert.True(query.IsQuery() && query.HasName("usenone"));
       OptionReader set = new OptionReader("StartByte = 5000000000");
-      Assert.False(set.q());
-      Assert.True(set.w("StartByte") && set.c() == 5000000000L);
-      Assert.True(new OptionReader("A=TRUE").j() && new OptionReader("A=1").j() && !new OptionReader("A=no").j());
-      Assert.Null(new OptionReader("KerberosRealm=").m());
+      Assert.False(set.IsQuery());
+      Assert.True(set.HasName("StartByte") && set.GetInt64() == 5000000000L);
+      Assert.True(new OptionReader("A=TRUE").GetBoolean() && new OptionReader("A=1").GetBoolean() && !new OptionReader("A=no").GetBoolean());
+      Assert.Null(new OptionReader("KerberosRealm=").GetValueOrNull());
     }
 
     [Fact]
@@ -114,39 +114,39 @@ namespace App.Connections.Tests {
     [Fact]
     public void WireFormatRoundTripAndErrors() {
       DataArgs writer = new DataArgs();
-      writer.s(7);
-      writer.H(true);
-      writer.G(0x29b7f4aa);
-      writer.L(-2L);
-      writer.v("gr\u00FC\u00DFe");
-      writer.Z(new BigNumber(1, new byte[] { 0x80 }).t());
-      writer.Z(new BigNumber(-1, new byte[] { 0x12, 0x34 }).t());
-      writer.W(CertificateEncoding.Join(new[] { "zlib", "none" }, ","), "US-ASCII");
-      byte[] wire = writer.k();
+      writer.WriteByte(7);
+      writer.WriteBoolean(true);
+      writer.WriteUInt32(0x29b7f4aa);
+      writer.WriteUInt64(-2L);
+      writer.WriteString("gr\u00FC\u00DFe");
+      writer.WriteString(new BigNumber(1, new byte[] { 0x80 }).ToByteArray());
+      writer.WriteString(new BigNumber(-1, new byte[] { 0x12, 0x34 }).ToByteArray());
+      writer.WriteString(CertificateEncoding.Join(new[] { "zlib", "none" }, ","), "US-ASCII");
+      byte[] wire = writer.ToArray();
       Assert.Equal(new byte[] { 7, 1, 0x29, 0xb7, 0xf4, 0xaa }, CertificateEncoding.CopyBytes(wire, 0, 6));
       DataArgs reader = new DataArgs(wire);
-      Assert.Equal(7, reader.b());
-      Assert.True(reader.V());
-      Assert.Equal(0x29b7f4aa, reader.n());
-      Assert.Equal(-2L, reader.X());
-      Assert.Equal("gr\u00FC\u00DFe", reader.h());
-      Assert.Equal(new byte[] { 0x00, 0x80 }, reader.Y());        // RFC 4251 mpint examples
-      Assert.Equal(new byte[] { 0xED, 0xCC }, reader.Y());
-      Assert.Equal(new[] { "zlib", "none" }, CertificateEncoding.Split(reader.h(), ","));
-      Assert.Equal(0, reader.I());
-      Assert.Equal(1105, Assert.Throws<ScpException>(() => reader.b()).R());
-      Assert.Equal(1105, Assert.Throws<ScpException>(() => new DataArgs(new byte[] { 0, 0, 0, 9, 1 }).Y()).R());
-      Assert.Equal(1105, Assert.Throws<ScpException>(() => new DataArgs(new byte[] { 0, 0 }).n()).R());
+      Assert.Equal(7, reader.ReadByte());
+      Assert.True(reader.ReadBoolean());
+      Assert.Equal(0x29b7f4aa, reader.ReadUInt32());
+      Assert.Equal(-2L, reader.ReadUInt64());
+      Assert.Equal("gr\u00FC\u00DFe", reader.ReadString());
+      Assert.Equal(new byte[] { 0x00, 0x80 }, reader.ReadStringBytes());        // RFC 4251 mpint examples
+      Assert.Equal(new byte[] { 0xED, 0xCC }, reader.ReadStringBytes());
+      Assert.Equal(new[] { "zlib", "none" }, CertificateEncoding.Split(reader.ReadString(), ","));
+      Assert.Equal(0, reader.GetRemaining());
+      Assert.Equal(1105, Assert.Throws<ScpException>(() => reader.ReadByte()).GetCode());
+      Assert.Equal(1105, Assert.Throws<ScpException>(() => new DataArgs(new byte[] { 0, 0, 0, 9, 1 }).ReadStringBytes()).GetCode());
+      Assert.Equal(1105, Assert.Throws<ScpException>(() => new DataArgs(new byte[] { 0, 0 }).ReadUInt32()).GetCode());
     }
 
     [Fact]
     public void ErrorsKeepCodeAndText() {
       ScpException inner = new ScpException(1033, "failed");
       ScpException wrapped = new ScpException(inner);
-      Assert.Equal(1033, wrapped.R());
-      Assert.Equal("failed", wrapped.m());
-      Assert.Equal(-1, new ScpException(new IOException("disk")).R());
-      Assert.Equal("disk", ScpException.p(new IOException("disk")));
+      Assert.Equal(1033, wrapped.GetCode());
+      Assert.Equal("failed", wrapped.GetMessage());
+      Assert.Equal(-1, new ScpException(new IOException("disk")).GetCode());
+      Assert.Equal("disk", ScpException.GetErrorText(new IOException("disk")));
     }
 
     [Fact]
@@ -154,19 +154,19 @@ namespace App.Connections.Tests {
       string path = Path.GetTempFileName();
       try {
         TransferStream writer = new LocalFileWriter(path);
-        writer.z(Encoding.ASCII.GetBytes("hello"));
-        writer.W();
+        writer.Write(Encoding.ASCII.GetBytes("hello"));
+        writer.Close();
         writer = new LocalFileWriter(path, true);
-        writer.N(Encoding.ASCII.GetBytes(" world!"), 0, 6);
-        writer.W();
+        writer.Write(Encoding.ASCII.GetBytes(" world!"), 0, 6);
+        writer.Close();
         TransferStream reader = new LocalFileReader(path, 6);
         byte[] buffer = new byte[16];
-        Assert.Equal(11L, reader.y());
-        Assert.Equal(5, reader.S(buffer, 0, buffer.Length));
-        Assert.Equal(-1, reader.S(buffer, 0, buffer.Length));
-        reader.W();
+        Assert.Equal(11L, reader.GetLength());
+        Assert.Equal(5, reader.Read(buffer, 0, buffer.Length));
+        Assert.Equal(-1, reader.Read(buffer, 0, buffer.Length));
+        reader.Close();
         Assert.Throws<IOException>(() => new LocalFileWriter(Path.Combine(path, "x")));
-        Assert.Equal(-1, new ByteArrayReader(new byte[0]).S(buffer, 0, 4));
+        Assert.Equal(-1, new ByteArrayReader(new byte[0]).Read(buffer, 0, 4));
       } finally { File.Delete(path); }
     }
 
@@ -221,8 +221,8 @@ namespace App.Connections.Tests {
     [Fact]
     public void TerminalEscapesDropped() {
       DataTransform transform = new DataTransform();
-      string text = Encoding.ASCII.GetString(transform.k(Encoding.ASCII.GetBytes("a\u001b[3")))
-        + Encoding.ASCII.GetString(transform.k(Encoding.ASCII.GetBytes("1mb\u001b]0;title\u0007c\u001b(Bd")));
+      string text = Encoding.ASCII.GetString(transform.StripEscapeSequences(Encoding.ASCII.GetBytes("a\u001b[3")))
+        + Encoding.ASCII.GetString(transform.StripEscapeSequences(Encoding.ASCII.GetBytes("1mb\u001b]0;title\u0007c\u001b(Bd")));
       Assert.Equal("abcd", text);
     }
   }

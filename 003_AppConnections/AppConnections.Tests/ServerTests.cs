@@ -159,7 +159,7 @@ namespace App.Connections.Tests {
         net.Write(Encoding.ASCII.GetBytes("hello"), 0, 5);
         Assert.True(sink.WaitFor("data 1 hello"));
         ClientConnection c = (ClientConnection)h.GetConnection("1");
-        Assert.Equal(702, Assert.Throws<ScpException>(() => c.Clone()).R());
+        Assert.Equal(702, Assert.Throws<ScpException>(() => c.Clone()).GetCode());
         File.WriteAllText(Path.Combine(dir, "fwd.txt"), "forwarded");
         c.Forward(new LocalFileReader(Path.Combine(dir, "fwd.txt")));
         byte[] buffer = new byte[9];
@@ -193,10 +193,10 @@ namespace App.Connections.Tests {
       SftpClient sftp = Library(StartSftp(3));
       sftp.SetRemoteFile("/nofile");
       sftp.SetLocalFile(Path.Combine(dir, "x"));
-      Assert.Contains("[2]", Assert.Throws<ScpException>(() => sftp.Download()).m());
-      Assert.Contains("[4]", Assert.Throws<ScpException>(() => sftp.DeleteFile("/nofile")).m());
-      Assert.Contains("[4]", Assert.Throws<ScpException>(() => sftp.RenameFile("/other")).m());
-      Assert.Contains("[22]", Assert.Throws<ScpException>(() => sftp.RemoveDirectory("/nodir")).m());
+      Assert.Contains("[2]", Assert.Throws<ScpException>(() => sftp.Download()).GetMessage());
+      Assert.Contains("[4]", Assert.Throws<ScpException>(() => sftp.DeleteFile("/nofile")).GetMessage());
+      Assert.Contains("[4]", Assert.Throws<ScpException>(() => sftp.RenameFile("/other")).GetMessage());
+      Assert.Contains("[22]", Assert.Throws<ScpException>(() => sftp.RemoveDirectory("/nodir")).GetMessage());
       sftp.Disconnect();
     }
   }

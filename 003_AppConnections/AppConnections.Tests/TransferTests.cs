@@ -107,15 +107,15 @@ namespace App.Connections.Tests {
       scp.SetLocalFile(L("none.txt"));
       scp.SetServerCaKey(R("none.txt"));
       ScpException e = Assert.Throws<ScpException>(() => scp.StartDownload());
-      Assert.Equal(1104, e.R());
-      Assert.Equal("scp: " + R("none.txt") + ": No such file or directory", e.m());
+      Assert.Equal(1104, e.GetCode());
+      Assert.Equal("scp: " + R("none.txt") + ": No such file or directory", e.GetMessage());
       Assert.False(File.Exists(L("none.txt")));
       // So does a local write failure.
       File.WriteAllBytes(R("big.bin"), data);
       scp.SetOverwrite(true);
       scp.SetLocalFile("/dev/full");
       scp.SetServerCaKey(R("big.bin"));
-      Assert.Equal(304, Assert.Throws<ScpException>(() => scp.StartDownload()).R());
+      Assert.Equal(304, Assert.Throws<ScpException>(() => scp.StartDownload()).GetCode());
       scp.Disconnect();
     }
 
@@ -170,8 +170,8 @@ namespace App.Connections.Tests {
       Assert.False(Directory.Exists(R("s/t")));
 
       ScpException e = Assert.Throws<ScpException>(() => sftp.DeleteFile("g.bin"));
-      Assert.Equal(1103, e.R());
-      Assert.Equal("File delete failed [2]: No such file.", e.m());
+      Assert.Equal(1103, e.GetCode());
+      Assert.Equal("File delete failed [2]: No such file.", e.GetMessage());
       sftp.Disconnect();
     }
 
@@ -213,29 +213,29 @@ namespace App.Connections.Tests {
       SftpClient sftp = Connect(new SftpClient(new Sink(), null));
       sftp.SetLocalFile(L("missing.txt"));
       sftp.SetRemoteFile(R("up.txt"));
-      Assert.Equal(303, Assert.Throws<ScpException>(() => sftp.Upload()).R());
+      Assert.Equal(303, Assert.Throws<ScpException>(() => sftp.Upload()).GetCode());
       Assert.False(File.Exists(R("up.txt")));
       sftp.SetLocalFile(L("there.txt"));
       sftp.SetRemoteFile(R("r.txt"));
-      Assert.Equal(1102, Assert.Throws<ScpException>(() => sftp.Download()).R());
+      Assert.Equal(1102, Assert.Throws<ScpException>(() => sftp.Download()).GetCode());
       Assert.Equal("keep", File.ReadAllText(L("there.txt")));
       sftp.Disconnect();
     }
 
     private static DataArgs Chunk(byte[] bytes, int offset, int count) {
       DataArgs chunk = new DataArgs();
-      chunk.n(bytes, offset, count);
+      chunk.WriteString(bytes, offset, count);
       return chunk;
     }
 
     [Fact]
     public void SftpPacketsSplitAcrossReadsAreReassembled() {
       DataArgs first = new DataArgs(), second = new DataArgs();
-      first.G(0); first.s(101); first.G(1); first.G(2); first.v("No such file"); first.v("en");
-      second.G(0); second.s(101); second.G(2); second.G(4); second.v("Failure"); second.v("");
-      first.T(0, first.W() - 4);
-      second.T(0, second.W() - 4);
-      byte[] stream = first.k().Concat(second.k()).ToArray();
+      first.WriteUInt32(0); first.WriteByte(101); first.WriteUInt32(1); first.WriteUInt32(2); first.WriteString("No such file"); first.WriteString("en");
+      second.WriteUInt32(0); second.WriteByte(101); second.WriteUInt32(2); second.WriteUInt32(4); second.WriteString("Failure"); second.WriteString("");
+      first.SetUInt32At(0, first.GetLength() - 4);
+      second.SetUInt32At(0, second.GetLength() - 4);
+      byte[] stream = first.ToArray().Concat(second.ToArray()).ToArray();
       SftpClient sftp = new SftpClient(null, null);
       sftp.NegotiatedVersion = 3;
       // Pieces of 1, 2, 3, ... bytes: lengths and bodies arrive in parts.
@@ -243,13 +243,13 @@ namespace App.Connections.Tests {
         sftp.OnChannelData(null, Chunk(stream, at, Math.Min(size, stream.Length - at)));
       }
       ScpException e = Assert.Throws<ScpException>(() => sftp.ReceiveResponse(101, 0, 1, "File delete"));
-      Assert.Equal("File delete failed [2]: No such file.", e.m());
+      Assert.Equal("File delete failed [2]: No such file.", e.GetMessage());
       e = Assert.Throws<ScpException>(() => sftp.ReceiveResponse(101, 0, 3, "Read"));
-      Assert.Equal(1105, e.R());
-      Assert.Contains("expected response id 3; received 2", e.m());
+      Assert.Equal(1105, e.GetCode());
+      Assert.Contains("expected response id 3; received 2", e.GetMessage());
 
       e = Assert.Throws<ScpException>(() => sftp.OnChannelData(null, Chunk(new byte[4], 0, 4)));
-      Assert.Equal(1105, e.R());
+      Assert.Equal(1105, e.GetCode());
     }
 
     [Theory]
@@ -264,7 +264,7 @@ namespace App.Connections.Tests {
     [InlineData("README.TXT", "*.txt", false, false)]
     [InlineData("README.TXT", "*.txt", true, true)]
     public void FileMasksMatchWildcards(string name, string mask, bool ignoreCase, bool matches) {
-      Assert.Equal(matches, MaskMatcher.j(name, mask, ignoreCase));
+      Assert.Equal(matches, MaskMatcher.IsMatch(name, mask, ignoreCase));
     }
   }
 }

@@ -75,7 +75,7 @@ namespace App.Connections.Tests {
       Assert.True(command.IsConnected());
       string other = File.ReadAllText(sshd.KeyFile + ".pub").Trim();
       command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + other);
-      Assert.Equal(1030, Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port)).R());
+      Assert.Equal(1030, Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port)).GetCode());
     }
 
     [Fact]
@@ -100,7 +100,7 @@ namespace App.Connections.Tests {
     public void UnknownHostKeyIsRejected() {
       SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerHostKeyFingerPrint=00:11:22:33:44:55:66:77:88:99:aa:bb:cc:dd:ee:ff");
       ScpException e = Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port));
-      Assert.Equal(1030, e.R());
+      Assert.Equal(1030, e.GetCode());
       Assert.False(command.IsConnected());
     }
 
@@ -108,8 +108,8 @@ namespace App.Connections.Tests {
     public void WrongPasswordFailsWithTheServersMethods() {
       SessionCommand command = Command(new Sink(), "wrong", Accept);
       ScpException e = Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port));
-      Assert.Equal(1032, e.R());
-      Assert.Contains("publickey,password,keyboard-interactive", e.m());
+      Assert.Equal(1032, e.GetCode());
+      Assert.Contains("publickey,password,keyboard-interactive", e.GetMessage());
     }
 
     [Fact]
@@ -117,8 +117,8 @@ namespace App.Connections.Tests {
       SessionCommand command = Command(new Sink(), sshd.Password, Accept);
       command.ConnectAs("127.0.0.1", sshd.Port);
       ScpException e = Assert.Throws<ScpException>(() => command.Execute("sleep 1; kill -9 $PPID; sleep 10"));
-      Assert.Equal(1033, e.R());
-      Assert.Contains("server disconnected before the process exited", e.m());
+      Assert.Equal(1033, e.GetCode());
+      Assert.Contains("server disconnected before the process exited", e.GetMessage());
       Assert.False(command.IsConnected());
     }
   }

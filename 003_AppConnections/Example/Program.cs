@@ -22,7 +22,7 @@ namespace App.Connections.Example {
         }
       }
       catch (ScpException e) {
-        Console.Error.WriteLine("error " + e.R() + ": " + e.m());
+        Console.Error.WriteLine("error " + e.GetCode() + ": " + e.GetMessage());
         return 1;
       }
     }

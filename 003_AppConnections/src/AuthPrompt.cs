@@ -4,7 +4,7 @@ namespace App.Connections {
     private string prompt;
     private bool echo;
     public AuthPrompt(string prompt, bool echo) { this.prompt = prompt; this.echo = echo; }
-    public string b() { return prompt; }
-    public bool A() { return echo; }
+    public string GetPrompt() { return prompt; }
+    public bool GetEcho() { return echo; }
   }
 }

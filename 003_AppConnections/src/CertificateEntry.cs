@@ -314,12 +314,12 @@ namespace App.Connections {
 				}
 			}
 			DataArgs macData = new DataArgs();
-			macData.W(algorithm, "ASCII");
-			macData.W(encryption, "ASCII");
-			macData.v(comment);
-			macData.Z(pub);
-			macData.Z(priv);
-			string computed = BitConverter.ToString(mac.ComputeHash(macData.k())).Replace("-", "");
+			macData.WriteString(algorithm, "ASCII");
+			macData.WriteString(encryption, "ASCII");
+			macData.WriteString(comment);
+			macData.WriteString(pub);
+			macData.WriteString(priv);
+			string computed = BitConverter.ToString(mac.ComputeHash(macData.ToArray())).Replace("-", "");
 			mac.Dispose();
 			if(!string.Equals(computed, fields["Private-MAC"], StringComparison.OrdinalIgnoreCase))
 				throw new ScpException(278, encryption == "none" ? "The PuTTY key file is damaged (MAC mismatch)." : "Wrong password for the PuTTY key file.");
@@ -341,7 +341,7 @@ namespace App.Connections {
 		private static byte[][] Strings(byte[] data, int count) {
 			DataArgs reader = new DataArgs(data);
 			byte[][] values = new byte[count][];
-			try { for(int i = 0; i < count; i++) values[i] = reader.Y(); }
+			try { for(int i = 0; i < count; i++) values[i] = reader.ReadStringBytes(); }
 			catch(ScpException) { throw new ScpException(279, "Truncated key data."); }
 			return values;
 		}

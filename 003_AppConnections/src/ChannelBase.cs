@@ -77,7 +77,7 @@ namespace App.Connections {
     /// <summary>Reports an error: thrown when SetThrowErrors(true) was set, otherwise passed to OnError.</summary>
     public void ReportError(ScpException e) {
       if (throwErrors) throw e;
-      RaiseErrorEvents(e.R(), e.m());
+      RaiseErrorEvents(e.GetCode(), e.GetMessage());
     }
 
     /// <summary>Reports an error to the error callbacks.</summary>
@@ -188,7 +188,7 @@ namespace App.Connections {
     public void SendStream(TransferStream source) {
       byte[] buffer = new byte[16384];
       int n;
-      while ((n = source.S(buffer, 0, buffer.Length)) > 0) WriteRaw(buffer, 0, n);
+      while ((n = source.Read(buffer, 0, buffer.Length)) > 0) WriteRaw(buffer, 0, n);
     }
 
     /// <summary>Hands buffered input on; true when something was handled.</summary>
@@ -230,8 +230,8 @@ namespace App.Connections {
     /// <summary>Checks an RSA signature blob (string algorithm, string signature) over data with key.</summary>
     protected internal bool VerifyRsaSignature(CertificateEntry key, string algorithm, byte[] signatureBlob, byte[] data) {
       DataArgs blob = new DataArgs(signatureBlob);
-      string used = blob.h();
-      byte[] signature = blob.Y();
+      string used = blob.ReadString();
+      byte[] signature = blob.ReadStringBytes();
       if (used != algorithm && !(algorithm == "ssh-rsa" && used.StartsWith("rsa-sha2-"))) return false;
       RSA rsa = key.GetRsa();
       return rsa != null && CryptoHelper.VerifyRsaSignature(rsa.ExportParameters(false), signature, data, CryptoHelper.GetSignatureHashName(used));

@@ -77,7 +77,7 @@ namespace App.Connections {
         RunConnection(connection, id);
       }
       catch (Exception e) {
-        ReportError(id, -1, ScpException.p(e));
+        ReportError(id, -1, ScpException.GetErrorText(e));
         connections.Remove(id);
         try { socket.Close(); } catch (Exception) {}
       }
@@ -100,8 +100,8 @@ namespace App.Connections {
       }
       catch (Exception e) {
         ScpException error = e as ScpException ?? new ScpException(e);
-        if (connection is PacketTypeHelper) ((PacketTypeHelper)connection).NotifyError(error.R(), error.m());
-        else ReportError(id, error.R(), error.m());
+        if (connection is PacketTypeHelper) ((PacketTypeHelper)connection).NotifyError(error.GetCode(), error.GetMessage());
+        else ReportError(id, error.GetCode(), error.GetMessage());
         connection.Close();
       }
       connections.Remove(id);

@@ -8,69 +8,69 @@ namespace App.Connections {
   /// (length, padding length) before the message type; received packets start at the type byte.
   /// </summary>
   internal class DataArgs {
-    internal byte[] a;
-    internal int c;
-    internal int e;
-    internal int Ty;
+    internal byte[] Bytes;
+    internal int Length;
+    internal int Position;
+    internal int TypeOffset;
 
-    public DataArgs() { a = new byte[64]; }
+    public DataArgs() { Bytes = new byte[64]; }
     public DataArgs(byte[] data) : this(data, 0, data.Length) {}
     public DataArgs(byte[] data, int offset, int length) {
-      a = new byte[Math.Max(length, 16)];
-      Buffer.BlockCopy(data, offset, a, 0, length);
-      c = length;
+      Bytes = new byte[Math.Max(length, 16)];
+      Buffer.BlockCopy(data, offset, Bytes, 0, length);
+      Length = length;
     }
 
-    private void Need(int n) {
-      if (c + n > a.Length) Array.Resize(ref a, Math.Max(a.Length * 2, c + n));
+    private void EnsureCapacity(int count) {
+      if (Length + count > Bytes.Length) Array.Resize(ref Bytes, Math.Max(Bytes.Length * 2, Length + count));
     }
 
-    private void Has(int n) {
-      if (n < 0 || e + n > c) throw new ScpException(1105, "Malformed packet: " + n + " bytes wanted at " + e + " of " + c + ".");
+    private void EnsureAvailable(int count) {
+      if (count < 0 || Position + count > Length) throw new ScpException(1105, "Malformed packet: " + count + " bytes wanted at " + Position + " of " + Length + ".");
     }
 
-    private static Encoding Enc(string name) {
+    private static Encoding GetEncoding(string name) {
       return name == null ? Encoding.UTF8 : Encoding.GetEncoding(name);
     }
 
     // writing
-    public void s(byte v) { Need(1); a[c++] = v; }
-    public void i(int v) { s((byte)v); }
-    public void H(bool v) { s((byte)(v ? 1 : 0)); }
-    public void G(int v) { Need(4); T(c, v); c += 4; }
-    public void L(long v) { G((int)(v >> 32)); G((int)v); }
-    public void t(byte[] raw) { n(raw, 0, raw.Length, false); }
-    public void Z(byte[] data) { n(data, 0, data.Length); }
-    public void n(byte[] data, int offset, int length) { G(length); n(data, offset, length, false); }
-    private void n(byte[] data, int offset, int length, bool unused) { Need(length); Buffer.BlockCopy(data, offset, a, c, length); c += length; }
-    public void v(string text) { W(text, "UTF-8"); }
-    public void W(string text, string encoding) { Z(Enc(encoding).GetBytes(text ?? "")); }
+    public void WriteByte(byte value) { EnsureCapacity(1); Bytes[Length++] = value; }
+    public void WriteLowByte(int value) { WriteByte((byte)value); }
+    public void WriteBoolean(bool value) { WriteByte((byte)(value ? 1 : 0)); }
+    public void WriteUInt32(int value) { EnsureCapacity(4); SetUInt32At(Length, value); Length += 4; }
+    public void WriteUInt64(long value) { WriteUInt32((int)(value >> 32)); WriteUInt32((int)value); }
+    public void WriteBytes(byte[] raw) { WriteBytes(raw, 0, raw.Length, false); }
+    public void WriteString(byte[] data) { WriteString(data, 0, data.Length); }
+    public void WriteString(byte[] data, int offset, int length) { WriteUInt32(length); WriteBytes(data, offset, length, false); }
+    private void WriteBytes(byte[] data, int offset, int length, bool unused) { EnsureCapacity(length); Buffer.BlockCopy(data, offset, Bytes, Length, length); Length += length; }
+    public void WriteString(string text) { WriteString(text, "UTF-8"); }
+    public void WriteString(string text, string encoding) { WriteString(GetEncoding(encoding).GetBytes(text ?? "")); }
     /// <summary>Writes the 32-bit value at an absolute offset without moving anything.</summary>
-    public void T(int offset, int v) {
-      a[offset] = (byte)(v >> 24); a[offset + 1] = (byte)(v >> 16); a[offset + 2] = (byte)(v >> 8); a[offset + 3] = (byte)v;
+    public void SetUInt32At(int offset, int value) {
+      Bytes[offset] = (byte)(value >> 24); Bytes[offset + 1] = (byte)(value >> 16); Bytes[offset + 2] = (byte)(value >> 8); Bytes[offset + 3] = (byte)value;
     }
 
     // reading
-    public byte b() { Has(1); return a[e++]; }
-    public bool V() { return b() != 0; }
-    public int n() { Has(4); int v = p(e); e += 4; return v; }
-    public long X() { long hi = (uint)n(); return (hi << 32) | (uint)n(); }
-    public byte[] Y() { return Jd(n()); }
-    public string h() { return Jp("UTF-8"); }
-    public string Jp(string encoding) { return Enc(encoding).GetString(Y()); }
-    public byte[] Jd(int count) { Has(count); byte[] r = m(e, count); e += count; return r; }
-    public void V(byte[] target, int offset, int count) { Has(count); Buffer.BlockCopy(a, e, target, offset, count); e += count; }
+    public byte ReadByte() { EnsureAvailable(1); return Bytes[Position++]; }
+    public bool ReadBoolean() { return ReadByte() != 0; }
+    public int ReadUInt32() { EnsureAvailable(4); int value = GetUInt32At(Position); Position += 4; return value; }
+    public long ReadUInt64() { long hi = (uint)ReadUInt32(); return (hi << 32) | (uint)ReadUInt32(); }
+    public byte[] ReadStringBytes() { return ReadBytes(ReadUInt32()); }
+    public string ReadString() { return ReadString("UTF-8"); }
+    public string ReadString(string encoding) { return GetEncoding(encoding).GetString(ReadStringBytes()); }
+    public byte[] ReadBytes(int count) { EnsureAvailable(count); byte[] bytes = GetBytes(Position, count); Position += count; return bytes; }
+    public void ReadBytes(byte[] target, int offset, int count) { EnsureAvailable(count); Buffer.BlockCopy(Bytes, Position, target, offset, count); Position += count; }
 
     // positions and views
-    public int f() { return e; }
-    public void o() { e = 0; }
-    public int I() { return c - e; }
-    public int p(int offset) { return CertificateEncoding.ReadInt32BigEndian(a, offset); }
-    public byte d(int offset) { return a[offset]; }
-    public byte[] E() { return a; }
-    public int W() { return c; }
-    public byte[] k() { return m(0, c); }
-    public byte[] m(int offset, int length) { byte[] r = new byte[length]; Buffer.BlockCopy(a, offset, r, 0, length); return r; }
-    public byte[] O(int offset) { return m(offset, c - offset); }
+    public int GetPosition() { return Position; }
+    public void Rewind() { Position = 0; }
+    public int GetRemaining() { return Length - Position; }
+    public int GetUInt32At(int offset) { return CertificateEncoding.ReadInt32BigEndian(Bytes, offset); }
+    public byte GetByteAt(int offset) { return Bytes[offset]; }
+    public byte[] GetBuffer() { return Bytes; }
+    public int GetLength() { return Length; }
+    public byte[] ToArray() { return GetBytes(0, Length); }
+    public byte[] GetBytes(int offset, int length) { byte[] bytes = new byte[length]; Buffer.BlockCopy(Bytes, offset, bytes, 0, length); return bytes; }
+    public byte[] GetBytes(int offset) { return GetBytes(offset, Length - offset); }
   }
 }

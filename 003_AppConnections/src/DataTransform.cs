@@ -10,7 +10,7 @@ namespace App.Connections {
     // 0 text, 1 after ESC, 2 inside CSI, 3 inside OSC, 4 ESC inside OSC, 5 after an intermediate
     private int state = 0;
 
-    internal byte[] k(byte[] data) {
+    internal byte[] StripEscapeSequences(byte[] data) {
       MemoryStream text = new MemoryStream(data.Length);
       foreach (byte b in data) {
         switch (state) {
@@ -18,7 +18,7 @@ namespace App.Connections {
             if (b == 27) state = 1; else text.WriteByte(b);
             break;
           case 1:
-            state = b == (byte)'[' ? 2 : b == (byte)']' ? 3 : b >= 0x20 && b <= 0x2F ? 5 : 0;
+            state = b == '[' ? 2 : b == ']' ? 3 : b >= 0x20 && b <= 0x2F ? 5 : 0;
             break;
           case 2:
             if (b >= 0x40 && b <= 0x7E) state = 0;
@@ -27,7 +27,7 @@ namespace App.Connections {
             if (b == 7) state = 0; else if (b == 27) state = 4;
             break;
           case 4:
-            state = b == (byte)'\\' ? 0 : 3;
+            state = b == '\\' ? 0 : 3;
             break;
           default:
             if (b >= 0x30) state = 0;

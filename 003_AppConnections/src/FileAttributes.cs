@@ -30,48 +30,48 @@ namespace App.Connections {
 
     internal FileAttributes(DataArgs packet, int version) {
       string enc = "UTF-8";
-      int wire = packet.n();
+      int wire = packet.ReadUInt32();
       if (version <= 3) {
         flags = wire & 7;
-        if ((wire & 1) != 0) size = packet.X();
+        if ((wire & 1) != 0) size = packet.ReadUInt64();
         if ((wire & 2) != 0) {
-          uid = packet.n();
-          gid = packet.n();
+          uid = packet.ReadUInt32();
+          gid = packet.ReadUInt32();
           owner = "" + uid;
           group = "" + gid;
         }
-        if ((wire & 4) != 0) permissions = packet.n();
+        if ((wire & 4) != 0) permissions = packet.ReadUInt32();
         if ((wire & 8) != 0) {
           flags |= 40;
-          accessTime = packet.n() & 0xFFFFFFFFL;
-          modifyTime = packet.n() & 0xFFFFFFFFL;
+          accessTime = packet.ReadUInt32() & 0xFFFFFFFFL;
+          modifyTime = packet.ReadUInt32() & 0xFFFFFFFFL;
         }
         type = TypeOf(permissions);
       } else {
         flags = wire & 0x7FFFFFFF;
-        type = packet.b();
-        if ((wire & 1) != 0) size = packet.X();
-        if (version >= 6 && (wire & 0x400) != 0) packet.X();
+        type = packet.ReadByte();
+        if ((wire & 1) != 0) size = packet.ReadUInt64();
+        if (version >= 6 && (wire & 0x400) != 0) packet.ReadUInt64();
         if ((wire & 128) != 0) {
-          owner = packet.Jp(enc);
-          group = packet.Jp(enc);
+          owner = packet.ReadString(enc);
+          group = packet.ReadString(enc);
         }
-        if ((wire & 4) != 0) permissions = packet.n();
-        if ((wire & 8) != 0) { accessTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if ((wire & 16) != 0) { createTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if ((wire & 32) != 0) { modifyTime = packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if (version >= 6 && (wire & 0x8000) != 0) { packet.X(); if ((wire & 256) != 0) packet.n(); }
-        if ((wire & 64) != 0) acl = packet.Jp(enc);
-        if ((wire & 512) != 0) { bits = packet.n(); if (version >= 6) packet.n(); }
-        if (version >= 6 && (wire & 0x800) != 0) packet.b();
-        if (version >= 6 && (wire & 0x1000) != 0) packet.Jp(enc);
-        if (version >= 6 && (wire & 0x2000) != 0) packet.n();
-        if (version >= 6 && (wire & 0x4000) != 0) packet.Jp(enc);
+        if ((wire & 4) != 0) permissions = packet.ReadUInt32();
+        if ((wire & 8) != 0) { accessTime = packet.ReadUInt64(); if ((wire & 256) != 0) packet.ReadUInt32(); }
+        if ((wire & 16) != 0) { createTime = packet.ReadUInt64(); if ((wire & 256) != 0) packet.ReadUInt32(); }
+        if ((wire & 32) != 0) { modifyTime = packet.ReadUInt64(); if ((wire & 256) != 0) packet.ReadUInt32(); }
+        if (version >= 6 && (wire & 0x8000) != 0) { packet.ReadUInt64(); if ((wire & 256) != 0) packet.ReadUInt32(); }
+        if ((wire & 64) != 0) acl = packet.ReadString(enc);
+        if ((wire & 512) != 0) { bits = packet.ReadUInt32(); if (version >= 6) packet.ReadUInt32(); }
+        if (version >= 6 && (wire & 0x800) != 0) packet.ReadByte();
+        if (version >= 6 && (wire & 0x1000) != 0) packet.ReadString(enc);
+        if (version >= 6 && (wire & 0x2000) != 0) packet.ReadUInt32();
+        if (version >= 6 && (wire & 0x4000) != 0) packet.ReadString(enc);
       }
       if ((wire & unchecked((int)0x80000000)) != 0) {
-        int pairs = packet.n();
+        int pairs = packet.ReadUInt32();
         extended = new string[pairs * 2];
-        for (int k = 0; k < extended.Length; k++) extended[k] = packet.Jp(enc);
+        for (int k = 0; k < extended.Length; k++) extended[k] = packet.ReadString(enc);
         flags |= unchecked((int)0x80000000);
       }
       isDirectory = type == 2;
@@ -95,41 +95,41 @@ namespace App.Connections {
       int ext = extended.Length > 1 ? unchecked((int)0x80000000) : 0;
       if (version <= 3) {
         int wire = (flags & 7) | ((flags & 40) != 0 ? 8 : 0) | ext;
-        packet.G(wire);
-        if ((wire & 1) != 0) packet.L(size);
+        packet.WriteUInt32(wire);
+        if ((wire & 1) != 0) packet.WriteUInt64(size);
         if ((wire & 2) != 0) {
-          packet.G(Number(owner, uid));
-          packet.G(Number(group, gid));
+          packet.WriteUInt32(Number(owner, uid));
+          packet.WriteUInt32(Number(group, gid));
         }
-        if ((wire & 4) != 0) packet.G(permissions);
+        if ((wire & 4) != 0) packet.WriteUInt32(permissions);
         if ((wire & 8) != 0) {
-          packet.G((int)(((flags & 8) != 0 ? accessTime : modifyTime) & 0xFFFFFFFFL));
-          packet.G((int)(((flags & 32) != 0 ? modifyTime : accessTime) & 0xFFFFFFFFL));
+          packet.WriteUInt32((int)(((flags & 8) != 0 ? accessTime : modifyTime) & 0xFFFFFFFFL));
+          packet.WriteUInt32((int)(((flags & 32) != 0 ? modifyTime : accessTime) & 0xFFFFFFFFL));
         }
       } else {
         int wire = (flags & (1 | 4 | 8 | 16 | 32 | 64 | 128 | 512)) | ext;
-        packet.G(wire);
-        packet.s((byte)type);
-        if ((wire & 1) != 0) packet.L(size);
+        packet.WriteUInt32(wire);
+        packet.WriteByte((byte)type);
+        if ((wire & 1) != 0) packet.WriteUInt64(size);
         if ((wire & 128) != 0) {
-          packet.W(owner.Length > 0 ? owner : "" + uid, enc);
-          packet.W(group.Length > 0 ? group : "" + gid, enc);
+          packet.WriteString(owner.Length > 0 ? owner : "" + uid, enc);
+          packet.WriteString(group.Length > 0 ? group : "" + gid, enc);
         }
-        if ((wire & 4) != 0) packet.G(permissions);
-        if ((wire & 8) != 0) packet.L(accessTime);
-        if ((wire & 16) != 0) packet.L(createTime);
-        if ((wire & 32) != 0) packet.L(modifyTime);
-        if ((wire & 64) != 0) packet.W(acl, enc);
+        if ((wire & 4) != 0) packet.WriteUInt32(permissions);
+        if ((wire & 8) != 0) packet.WriteUInt64(accessTime);
+        if ((wire & 16) != 0) packet.WriteUInt64(createTime);
+        if ((wire & 32) != 0) packet.WriteUInt64(modifyTime);
+        if ((wire & 64) != 0) packet.WriteString(acl, enc);
         if ((wire & 512) != 0) {
-          packet.G(bits);
-          if (version >= 6) packet.G(0);
+          packet.WriteUInt32(bits);
+          if (version >= 6) packet.WriteUInt32(0);
         }
       }
       if (ext != 0) {
-        packet.G(extended.Length / 2);
+        packet.WriteUInt32(extended.Length / 2);
         for (int k = 0; k + 1 < extended.Length; k += 2) {
-          packet.W(extended[k], enc);
-          packet.W(extended[k + 1], enc);
+          packet.WriteString(extended[k], enc);
+          packet.WriteString(extended[k + 1], enc);
         }
       }
     }

@@ -70,10 +70,10 @@ namespace App.Connections {
     /// one at index (the last one when index is past the end) in dotted form.
     /// </summary>
     internal static string SelectMechanism(DataArgs request, int index) {
-      int count = request.n();
+      int count = request.ReadUInt32();
       string chosen = "";
       for (int i = 0; i < count; i++) {
-        string mech = DecodeOid(request.Y());
+        string mech = DecodeOid(request.ReadStringBytes());
         if (i <= index) chosen = mech;
       }
       return chosen;

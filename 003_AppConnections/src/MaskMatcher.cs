@@ -3,30 +3,30 @@ namespace App.Connections {
   /// File name masks: '*' matches any run of characters (also none), '?' exactly one.
   /// </summary>
   internal static class MaskMatcher {
-    internal static bool j(string name, string mask, bool ignoreCase) {
+    internal static bool IsMatch(string name, string mask, bool ignoreCase) {
       if (ignoreCase) {
         name = name.ToLowerInvariant();
         mask = mask.ToLowerInvariant();
       }
-      int n = 0, m = 0, starMask = -1, starName = 0;
-      while (n < name.Length) {
-        if (m < mask.Length && (mask[m] == '?' || mask[m] == name[n])) {
-          n++;
-          m++;
-        } else if (m < mask.Length && mask[m] == '*') {
+      int nameIndex = 0, maskIndex = 0, starMask = -1, starName = 0;
+      while (nameIndex < name.Length) {
+        if (maskIndex < mask.Length && (mask[maskIndex] == '?' || mask[maskIndex] == name[nameIndex])) {
+          nameIndex++;
+          maskIndex++;
+        } else if (maskIndex < mask.Length && mask[maskIndex] == '*') {
           // Remember the star and first let it match nothing; on a later mismatch it takes one
           // more character.
-          starMask = m++;
-          starName = n;
+          starMask = maskIndex++;
+          starName = nameIndex;
         } else if (starMask >= 0) {
-          m = starMask + 1;
-          n = ++starName;
+          maskIndex = starMask + 1;
+          nameIndex = ++starName;
         } else {
           return false;
         }
       }
-      while (m < mask.Length && mask[m] == '*') m++;
-      return m == mask.Length;
+      while (maskIndex < mask.Length && mask[maskIndex] == '*') maskIndex++;
+      return maskIndex == mask.Length;
     }
   }
 }

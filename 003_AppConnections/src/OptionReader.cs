@@ -19,25 +19,25 @@ namespace App.Connections {
     }
 
     /// <summary>True when the setting's name is name (ignoring case).</summary>
-    internal bool w(string name) { return string.Equals(this.name, name, StringComparison.OrdinalIgnoreCase); }
+    internal bool HasName(string name) { return string.Equals(this.name, name, StringComparison.OrdinalIgnoreCase); }
 
     /// <summary>True when the setting asks for the value rather than setting it.</summary>
-    internal bool q() { return query; }
+    internal bool IsQuery() { return query; }
 
     /// <summary>The value.</summary>
-    internal string s() { return value; }
+    internal string GetValue() { return value; }
 
     /// <summary>The value, or null when it is empty.</summary>
-    internal string m() { return value.Length > 0 ? value : null; }
+    internal string GetValueOrNull() { return value.Length > 0 ? value : null; }
 
     /// <summary>The value as a whole number.</summary>
-    internal int L() { return int.Parse(value); }
+    internal int GetInt32() { return int.Parse(value); }
 
     /// <summary>The value as a long whole number.</summary>
-    internal long c() { return long.Parse(value); }
+    internal long GetInt64() { return long.Parse(value); }
 
     /// <summary>The value as a flag: "true" (any case) or a nonzero number is true.</summary>
-    internal bool j() {
+    internal bool GetBoolean() {
       int number;
       return value.Equals("true", StringComparison.OrdinalIgnoreCase) || (int.TryParse(value, out number) && number != 0);
     }

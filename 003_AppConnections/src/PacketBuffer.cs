@@ -10,8 +10,8 @@ namespace App.Connections {
     private byte[] data = new byte[256];
     private int count = 0;
 
-    internal static bool w(byte[] a, byte[] b) {
-      return CertificateEncoding.BytesEqual(a, b);
+    internal static bool BytesEqual(byte[] first, byte[] second) {
+      return CertificateEncoding.BytesEqual(first, second);
     }
 
     private void Grow(int extra) {
@@ -19,39 +19,39 @@ namespace App.Connections {
       Array.Resize(ref data, Math.Max(data.Length * 2, count + extra));
     }
 
-    internal void x(byte value) {
+    internal void Append(byte value) {
       Grow(1);
       data[count++] = value;
     }
 
-    internal void H(byte[] bytes) {
+    internal void Append(byte[] bytes) {
       Grow(bytes.Length);
       Array.Copy(bytes, 0, data, count, bytes.Length);
       count += bytes.Length;
     }
 
-    internal void Y(string text) {
-      H(Encoding.UTF8.GetBytes(text));
+    internal void Append(string text) {
+      Append(Encoding.UTF8.GetBytes(text));
     }
 
-    internal int l() {
+    internal int GetCount() {
       return count;
     }
 
-    internal int E(int index) {
+    internal int GetByteAt(int index) {
       return data[index];
     }
 
     /// <summary>
     /// The bytes from start up to, not including, end.
     /// </summary>
-    internal byte[] Y(int start, int end) {
+    internal byte[] GetRange(int start, int end) {
       byte[] part = new byte[end - start];
       Array.Copy(data, start, part, 0, part.Length);
       return part;
     }
 
-    internal void K(int start, int length) {
+    internal void Remove(int start, int length) {
       Array.Copy(data, start + length, data, start, count - start - length);
       count -= length;
     }
@@ -59,12 +59,12 @@ namespace App.Connections {
     /// <summary>
     /// The index where pattern first starts, or -1.
     /// </summary>
-    internal int i(byte[] pattern) {
+    internal int IndexOf(byte[] pattern) {
       return ArrayCopy.IndexOf(data, count, pattern);
     }
 
-    internal byte[] A() {
-      return Y(0, count);
+    internal byte[] ToArray() {
+      return GetRange(0, count);
     }
   }
 }

@@ -14,9 +14,9 @@ namespace App.Connections {
     protected internal void SendExtensionInfo() {
       if (ClientKexInit == null || Encoding.ASCII.GetString(ClientKexInit).IndexOf("ext-info-c") < 0) return;
       DataArgs info = CreateMessage(7);
-      info.G(1);
-      info.v("server-sig-algs");
-      info.v("rsa-sha2-256,rsa-sha2-512,ssh-rsa");
+      info.WriteUInt32(1);
+      info.WriteString("server-sig-algs");
+      info.WriteString("rsa-sha2-256,rsa-sha2-512,ssh-rsa");
       WritePacket(info);
     }
   }

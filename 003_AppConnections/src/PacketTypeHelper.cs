@@ -106,18 +106,18 @@ namespace App.Connections {
 
     // ---- options ----
     protected internal virtual string HandleOption(OptionReader prop) {
-      if (prop.w("SSHKeyExchangeAlgorithms")) {
-        if (prop.q()) return string.Join(",", kexAlgorithms);
-        kexAlgorithms = CertificateEncoding.SplitNonEmpty(prop.s(), ",", true);
+      if (prop.HasName("SSHKeyExchangeAlgorithms")) {
+        if (prop.IsQuery()) return string.Join(",", kexAlgorithms);
+        kexAlgorithms = CertificateEncoding.SplitNonEmpty(prop.GetValue(), ",", true);
       }
-      else if (prop.w("SSHPrivateKeyFile")) {
+      else if (prop.HasName("SSHPrivateKeyFile")) {
         // A PEM RSA private key file for public key authentication (a server's host key).
-        if (prop.q()) return SigningKey == null ? "" : CertificateEncoding.ToText(SigningKey.GetStore());
-        SetPrivateKey(new CertificateEntry(6, prop.s(), "", "*"));
+        if (prop.IsQuery()) return SigningKey == null ? "" : CertificateEncoding.ToText(SigningKey.GetStore());
+        SetPrivateKey(new CertificateEntry(6, prop.GetValue(), "", "*"));
       }
-      else if (prop.w("LogSSHPackets")) {
-        if (prop.q()) return "" + logPackets;
-        logPackets = prop.j();
+      else if (prop.HasName("LogSSHPackets")) {
+        if (prop.IsQuery()) return "" + logPackets;
+        logPackets = prop.GetBoolean();
       }
       return "";
     }
@@ -129,14 +129,14 @@ namespace App.Connections {
     /// <summary>A new outgoing packet: five header bytes, then the message type.</summary>
     internal static DataArgs CreateMessage(int type) {
       DataArgs packet = new DataArgs();
-      packet.G(0);
-      packet.s(0);
-      packet.s((byte)type);
-      packet.Ty = 5;
+      packet.WriteUInt32(0);
+      packet.WriteByte(0);
+      packet.WriteByte((byte)type);
+      packet.TypeOffset = 5;
       return packet;
     }
     /// <summary>A packet's message type.</summary>
-    internal static int GetMessageType(DataArgs message) { return message.a[message.Ty]; }
+    internal static int GetMessageType(DataArgs message) { return message.Bytes[message.TypeOffset]; }
     /// <summary>The first of the client's algorithms that the server also lists, or null.</summary>
     internal static string FindCommonAlgorithm(string[] server, string[] client) {
       foreach (string c in client) foreach (string s in server) if (c == s) return c;
@@ -182,7 +182,7 @@ namespace App.Connections {
     /// <summary>Takes the secret exponent and publishes g^x mod p through both sides' slots.</summary>
     public void SetSecretExponent(BigNumber exponent) {
       SecretExponent = exponent;
-      BigNumber pub = GroupGenerator.W(exponent, GroupPrime);
+      BigNumber pub = GroupGenerator.ModPow(exponent, GroupPrime);
       SetClientPublicValue(pub);
       SetServerPublicValue(pub);
     }
@@ -200,22 +200,22 @@ namespace App.Connections {
       ComputeClientSharedSecret();
       ComputeSharedSecret();
       DataArgs hashInput = new DataArgs();
-      hashInput.v(ClientVersionLine);
-      hashInput.v(ServerVersionLine);
-      hashInput.Z(ClientKexInit);
-      hashInput.Z(ServerKexInit);
-      hashInput.Z(hostKeyBlob);
+      hashInput.WriteString(ClientVersionLine);
+      hashInput.WriteString(ServerVersionLine);
+      hashInput.WriteString(ClientKexInit);
+      hashInput.WriteString(ServerKexInit);
+      hashInput.WriteString(hostKeyBlob);
       if (KexUtil.IsGroupExchange(KexAlgorithm)) {
-        if (!OldGroupExchangeRequest) hashInput.G(MinGroupBits);
-        hashInput.G(PreferredGroupBits);
-        if (!OldGroupExchangeRequest) hashInput.G(MaxGroupBits);
-        hashInput.Z(GroupPrime.t());
-        hashInput.Z(GroupGenerator.t());
+        if (!OldGroupExchangeRequest) hashInput.WriteUInt32(MinGroupBits);
+        hashInput.WriteUInt32(PreferredGroupBits);
+        if (!OldGroupExchangeRequest) hashInput.WriteUInt32(MaxGroupBits);
+        hashInput.WriteString(GroupPrime.ToByteArray());
+        hashInput.WriteString(GroupGenerator.ToByteArray());
       }
-      hashInput.Z(ClientPublicValue.t());
-      hashInput.Z(ServerPublicValue.t());
-      hashInput.Z(SharedSecret.t());
-      exchangeHash = ExchangeHashAlgorithm.ComputeHash(hashInput.k());
+      hashInput.WriteString(ClientPublicValue.ToByteArray());
+      hashInput.WriteString(ServerPublicValue.ToByteArray());
+      hashInput.WriteString(SharedSecret.ToByteArray());
+      exchangeHash = ExchangeHashAlgorithm.ComputeHash(hashInput.ToArray());
       if (sessionId == null) sessionId = exchangeHash;
     }
 
@@ -231,17 +231,17 @@ namespace App.Connections {
 
     private byte[] Derive(char letter, int length) {
       DataArgs hashInput = new DataArgs();
-      hashInput.Z(SharedSecret.t());
-      hashInput.t(exchangeHash);
-      hashInput.s((byte)letter);
-      hashInput.t(sessionId);
-      byte[] key = ExchangeHashAlgorithm.ComputeHash(hashInput.k());
+      hashInput.WriteString(SharedSecret.ToByteArray());
+      hashInput.WriteBytes(exchangeHash);
+      hashInput.WriteByte((byte)letter);
+      hashInput.WriteBytes(sessionId);
+      byte[] key = ExchangeHashAlgorithm.ComputeHash(hashInput.ToArray());
       while (key.Length < length) {
         DataArgs more = new DataArgs();
-        more.Z(SharedSecret.t());
-        more.t(exchangeHash);
-        more.t(key);
-        byte[] next = ExchangeHashAlgorithm.ComputeHash(more.k());
+        more.WriteString(SharedSecret.ToByteArray());
+        more.WriteBytes(exchangeHash);
+        more.WriteBytes(key);
+        byte[] next = ExchangeHashAlgorithm.ComputeHash(more.ToArray());
         byte[] joined = new byte[key.Length + next.Length];
         Buffer.BlockCopy(key, 0, joined, 0, key.Length);
         Buffer.BlockCopy(next, 0, joined, key.Length, next.Length);
@@ -270,9 +270,9 @@ namespace App.Connections {
       string algorithm = IsServerSide && HostKeyAlgorithm.StartsWith("rsa-sha2-") ? HostKeyAlgorithm : "ssh-rsa";
       RSA rsa = SigningKey.GetRsa();
       DataArgs sig = new DataArgs();
-      sig.v(algorithm);
-      sig.Z(CryptoHelper.SignRsa(rsa.ExportParameters(true), data, CryptoHelper.GetSignatureHashName(algorithm)));
-      packet.Z(sig.k());
+      sig.WriteString(algorithm);
+      sig.WriteString(CryptoHelper.SignRsa(rsa.ExportParameters(true), data, CryptoHelper.GetSignatureHashName(algorithm)));
+      packet.WriteString(sig.ToArray());
     }
 
     // ---- handshake ----
@@ -306,15 +306,15 @@ namespace App.Connections {
 
     private void SendKexInit() {
       DataArgs kexInit = CreateMessage(20);
-      kexInit.t(CryptoHelper.GetRandomBytes(16));
-      kexInit.v(string.Join(",", kexAlgorithms));
-      kexInit.v(string.Join(",", hostKeyAlgorithms));
-      foreach (string[] list in new string[][] { Ciphers, Ciphers, Macs, Macs, None, None }) kexInit.v(string.Join(",", list));
-      kexInit.v("");
-      kexInit.v("");
-      kexInit.H(false);
-      kexInit.G(0);
-      ownKexInit = kexInit.O(5);
+      kexInit.WriteBytes(CryptoHelper.GetRandomBytes(16));
+      kexInit.WriteString(string.Join(",", kexAlgorithms));
+      kexInit.WriteString(string.Join(",", hostKeyAlgorithms));
+      foreach (string[] list in new string[][] { Ciphers, Ciphers, Macs, Macs, None, None }) kexInit.WriteString(string.Join(",", list));
+      kexInit.WriteString("");
+      kexInit.WriteString("");
+      kexInit.WriteBoolean(false);
+      kexInit.WriteUInt32(0);
+      ownKexInit = kexInit.GetBytes(5);
       SetClientKeyInit(ownKexInit);
       SetOwnServerKexInit(ownKexInit);
       KexInProgress = true;
@@ -333,13 +333,13 @@ namespace App.Connections {
         KexState = 0;
         SendKexInit();
       }
-      byte[] peerInit = message.k();
+      byte[] peerInit = message.ToArray();
       SetServerKeyInit(peerInit);
       SetPeerClientKexInit(peerInit);
-      message.Jd(16);
+      message.ReadBytes(16);
       string[][] lists = new string[10][];
-      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(message.h(), ",", true);
-      FirstKexPacketFollows = message.V();
+      for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(message.ReadString(), ",", true);
+      FirstKexPacketFollows = message.ReadBoolean();
       KexAlgorithm = Pick("key exchange", kexAlgorithms, lists[0]);
       HostKeyAlgorithm = Pick("host key", hostKeyAlgorithms, lists[1]);
       string encOut = Pick("cipher", Ciphers, lists[IsServerSide ? 3 : 2]), encIn = Pick("cipher", Ciphers, lists[IsServerSide ? 2 : 3]);
@@ -352,9 +352,9 @@ namespace App.Connections {
       ServerToClientMac = IsServerSide ? macOut : macIn;
       Status("Negotiated " + KexAlgorithm + ", " + HostKeyAlgorithm + ", " + ClientToServerCipher + "/" + ServerToClientCipher + ", " + ClientToServerMac + "/" + ServerToClientMac + ".");
       KexState = 1;
-      message.e = 1;
+      message.Position = 1;
       StartKeyExchange(message);
-      message.e = 1;
+      message.Position = 1;
       ProcessKeyExchangeInit(message);
     }
 
@@ -368,11 +368,11 @@ namespace App.Connections {
         }
       }
       lock (sendLock) {
-        int payload = message.c - 5, block = sendCipher == null ? 8 : 16;
+        int payload = message.Length - 5, block = sendCipher == null ? 8 : 16;
         int pad = block - (5 + payload) % block;
         if (pad < 4) pad += block;
         byte[] packet = new byte[5 + payload + pad];
-        Buffer.BlockCopy(message.a, 5, packet, 5, payload);
+        Buffer.BlockCopy(message.Bytes, 5, packet, 5, payload);
         Buffer.BlockCopy(CryptoHelper.GetRandomBytes(pad), 0, packet, 5 + payload, pad);
         packet[0] = (byte)((packet.Length - 4) >> 24); packet[1] = (byte)((packet.Length - 4) >> 16);
         packet[2] = (byte)((packet.Length - 4) >> 8); packet[3] = (byte)(packet.Length - 4);
@@ -384,7 +384,7 @@ namespace App.Connections {
         WriteRaw(packet, 0, packet.Length);
         if (mac != null) WriteRaw(mac, 0, mac.Length);
       }
-      if (logPackets) Status("Sent packet type " + GetMessageType(message) + ", " + (message.c - 5) + " bytes.");
+      if (logPackets) Status("Sent packet type " + GetMessageType(message) + ", " + (message.Length - 5) + " bytes.");
     }
 
     public void WritePacket(DataArgs message) { WritePacket(message, false); }
@@ -420,8 +420,8 @@ namespace App.Connections {
       }
       recvSeq++;
       DataArgs message = new DataArgs(packet, 5, length - 1 - packet[4]);
-      message.e = 1;
-      if (logPackets) Status("Received packet type " + GetMessageType(message) + ", " + message.c + " bytes.");
+      message.Position = 1;
+      if (logPackets) Status("Received packet type " + GetMessageType(message) + ", " + message.Length + " bytes.");
       return message;
     }
 
@@ -449,12 +449,12 @@ namespace App.Connections {
       try {
         if (!HandleMessage(message)) {
           DataArgs unimplemented = CreateMessage(3);
-          unimplemented.G((int)(recvSeq - 1));
+          unimplemented.WriteUInt32((int)(recvSeq - 1));
           WritePacket(unimplemented);
         }
       }
       catch (ScpException e) {
-        if (e.R() == 1030 || e.R() == 1031 || e.R() == 1034 || e.R() == 1105 || e.R() == 13003) SetConnectionState(false);
+        if (e.GetCode() == 1030 || e.GetCode() == 1031 || e.GetCode() == 1034 || e.GetCode() == 1105 || e.GetCode() == 13003) SetConnectionState(false);
         throw;
       }
     }
@@ -478,7 +478,7 @@ namespace App.Connections {
     public void RequestServiceAndWait(string service) {
       Status("Requesting service \"" + service + "\".");
       DataArgs request = CreateMessage(5);
-      request.v(service);
+      request.WriteString(service);
       SendAndWait(request, new byte[] { 6 });
     }
 
@@ -486,9 +486,9 @@ namespace App.Connections {
     public void SendDisconnectAndClose(int reason, string description) {
       try {
         DataArgs disconnect = CreateMessage(1);
-        disconnect.G(reason);
-        disconnect.v(description);
-        disconnect.v("");
+        disconnect.WriteUInt32(reason);
+        disconnect.WriteString(description);
+        disconnect.WriteString("");
         WritePacket(disconnect, true);
       }
       catch (ScpException) {}
@@ -536,14 +536,14 @@ namespace App.Connections {
       SshChannel channel;
       switch (GetMessageType(message)) {
         case 1: {
-          int reason = message.n();
-          string text = message.h();
+          int reason = message.ReadUInt32();
+          string text = message.ReadString();
           Status("Disconnect from peer: " + text);
           CloseSocket(reason, text);
           return true;
         }
         case 2: case 4: case 7: return true;
-        case 3: Status("Peer did not implement packet " + message.n() + "."); return true;
+        case 3: Status("Peer did not implement packet " + message.ReadUInt32() + "."); return true;
         case 20: ReceiveKexInit(message); return true;
         case 21:
           ReceiveNewKeys();
@@ -553,30 +553,30 @@ namespace App.Connections {
           WakeWaiters();
           return true;
         case 80: {
-          message.h();
-          if (message.V()) WritePacket(CreateMessage(82));
+          message.ReadString();
+          if (message.ReadBoolean()) WritePacket(CreateMessage(82));
           return true;
         }
         case 81: case 82: return true;
         case 90: HandleChannelOpen(message); return true;
       }
       if (GetMessageType(message) < 91 || GetMessageType(message) > 100) return false;
-      channel = ChannelRegistry.Get(Channels, "" + message.n());
+      channel = ChannelRegistry.Get(Channels, "" + message.ReadUInt32());
       if (channel == null) return true;
       switch (GetMessageType(message)) {
-        case 91: channel.SetRemoteParameters(message.n(), (uint)message.n(), message.n()); return true;
-        case 93: OnWindowAdjust(channel, message.n()); return true;
+        case 91: channel.SetRemoteParameters(message.ReadUInt32(), (uint)message.ReadUInt32(), message.ReadUInt32()); return true;
+        case 93: OnWindowAdjust(channel, message.ReadUInt32()); return true;
         case 94: {
-          int at = message.e;
-          int length = message.p(at);
+          int at = message.Position;
+          int length = message.GetUInt32At(at);
           ConsumeReceiveWindow(channel, length);
           OnChannelData(channel, message);
-          message.e = at;
+          message.Position = at;
           NotifyChannelData(channel, message);
           return true;
         }
         case 95: {
-          ConsumeReceiveWindow(channel, message.p(message.e + 4));
+          ConsumeReceiveWindow(channel, message.GetUInt32At(message.Position + 4));
           OnExtendedData(channel, message);
           return true;
         }
@@ -592,21 +592,21 @@ namespace App.Connections {
           NotifyChannelClosed(channel);
           return true;
         case 98: {
-          string type = message.h();
-          bool wantReply = message.V();
-          int at = message.e;
+          string type = message.ReadString();
+          bool wantReply = message.ReadBoolean();
+          int at = message.Position;
           bool[] reply = { false };
           OnChannelRequest(channel, type, message, reply);
-          message.e = at;
+          message.Position = at;
           HandleChannelRequest(channel, type, message, reply);
           if (wantReply && !channel.CloseSent) {
             DataArgs response = CreateMessage(reply[0] ? 99 : 100);
-            response.G(channel.GetRemoteNumber());
+            response.WriteUInt32(channel.GetRemoteNumber());
             WritePacket(response);
           }
-          message.e = at;
+          message.Position = at;
           OnChannelRequested(channel, type, message);
-          message.e = at;
+          message.Position = at;
           NotifyChannelRequested(channel, type, message);
           return true;
         }
@@ -621,36 +621,36 @@ namespace App.Connections {
         int add = GetWindowSize() - channel.GetLocalWindow();
         channel.AddLocalWindow(add);
         DataArgs adjust = CreateMessage(93);
-        adjust.G(channel.GetRemoteNumber());
-        adjust.G(add);
+        adjust.WriteUInt32(channel.GetRemoteNumber());
+        adjust.WriteUInt32(add);
         WritePacket(adjust);
       }
     }
 
     /// <summary>A channel open request from the peer (the client's side; a server overrides this).</summary>
     protected internal virtual void HandleChannelOpen(DataArgs packet) {
-      string type = packet.h();
-      int sender = packet.n();
-      long peerWindow = (uint)packet.n();
-      int peerMax = packet.n();
+      string type = packet.ReadString();
+      int sender = packet.ReadUInt32();
+      long peerWindow = (uint)packet.ReadUInt32();
+      int peerMax = packet.ReadUInt32();
       bool[] accept = { false };
-      OnChannelOpenRequest(type, "" + sender, packet.O(packet.f()), accept);
+      OnChannelOpenRequest(type, "" + sender, packet.GetBytes(packet.GetPosition()), accept);
       if (!accept[0]) {
         DataArgs failure = CreateMessage(92);
-        failure.G(sender);
-        failure.G(1);
-        failure.v("Channel open refused.");
-        failure.v("");
+        failure.WriteUInt32(sender);
+        failure.WriteUInt32(1);
+        failure.WriteString("Channel open refused.");
+        failure.WriteString("");
         WritePacket(failure);
         return;
       }
       SshChannel channel = CreateChannel(type);
       channel.SetRemoteParameters(sender, peerWindow, peerMax);
       DataArgs ok = CreateMessage(91);
-      ok.G(sender);
-      ok.G(channel.GetLocalNumber());
-      ok.G(channel.GetLocalWindow());
-      ok.G(channel.GetLocalMaxPacket());
+      ok.WriteUInt32(sender);
+      ok.WriteUInt32(channel.GetLocalNumber());
+      ok.WriteUInt32(channel.GetLocalWindow());
+      ok.WriteUInt32(channel.GetLocalMaxPacket());
       WritePacket(ok);
       OnChannelOpened(channel);
     }
@@ -672,20 +672,20 @@ namespace App.Connections {
       SshChannel channel = CreateChannel(channelType);
       Status("Opening \"" + channelType + "\" channel [" + channel.GetLocalNumber() + "].");
       DataArgs open = CreateMessage(90);
-      open.v(channelType);
-      open.G(channel.GetLocalNumber());
-      open.G(channel.GetLocalWindow());
-      open.G(channel.GetLocalMaxPacket());
-      if (extra != null) open.t(extra);
+      open.WriteString(channelType);
+      open.WriteUInt32(channel.GetLocalNumber());
+      open.WriteUInt32(channel.GetLocalWindow());
+      open.WriteUInt32(channel.GetLocalMaxPacket());
+      if (extra != null) open.WriteBytes(extra);
       DataArgs reply = SendAndWait(open, new byte[] { 91, 92 });
       if (GetMessageType(reply) == 92) {
         Channels.Remove("" + channel.GetLocalNumber());
-        reply.n();
-        int reason = reply.n();
-        throw new ScpException(1033, "Could not open channel (" + reason + "): " + reply.h());
+        reply.ReadUInt32();
+        int reason = reply.ReadUInt32();
+        throw new ScpException(1033, "Could not open channel (" + reason + "): " + reply.ReadString());
       }
-      reply.n();
-      channel.SetRemoteParameters(reply.n(), (uint)reply.n(), reply.n());
+      reply.ReadUInt32();
+      channel.SetRemoteParameters(reply.ReadUInt32(), (uint)reply.ReadUInt32(), reply.ReadUInt32());
       OnChannelOpened(channel);
       return channel;
     }
@@ -719,8 +719,8 @@ namespace App.Connections {
         }
         int chunk = (int)Math.Min(Math.Min(length, channel.GetRemoteWindow()), Math.Max(channel.GetRemoteMaxPacket() - 64, 1));
         DataArgs dataPacket = CreateMessage(94);
-        dataPacket.G(channel.GetRemoteNumber());
-        dataPacket.n(data, offset, chunk);
+        dataPacket.WriteUInt32(channel.GetRemoteNumber());
+        dataPacket.WriteString(data, offset, chunk);
         WritePacket(dataPacket);
         channel.UseRemoteWindow(chunk);
         offset += chunk;
@@ -733,7 +733,7 @@ namespace App.Connections {
       if (channel.EofSent || channel.CloseSent) return;
       channel.EofSent = true;
       DataArgs eof = CreateMessage(96);
-      eof.G(channel.GetRemoteNumber());
+      eof.WriteUInt32(channel.GetRemoteNumber());
       WritePacket(eof);
     }
 
@@ -742,7 +742,7 @@ namespace App.Connections {
       if (channel.CloseSent || !IsConnected()) return;
       channel.CloseSent = true;
       DataArgs close = CreateMessage(97);
-      close.G(channel.GetRemoteNumber());
+      close.WriteUInt32(channel.GetRemoteNumber());
       WritePacket(close);
     }
   }

@@ -80,7 +80,7 @@ namespace App.Connections {
         if (version > 3) attributes.SetCreateTimeMillis(local.GetCreationTime());
         return true;
       } catch (Exception e) {
-        throw new ScpException(e, 2003, "Cannot read attributes of \"" + hostPath + "\": " + ScpException.p(e));
+        throw new ScpException(e, 2003, "Cannot read attributes of \"" + hostPath + "\": " + ScpException.GetErrorText(e));
       }
     }
 

@@ -13,10 +13,10 @@ namespace App.Connections {
     }
 
     /// <summary>True when there is at least one match.</summary>
-    internal bool J() { return matches.Count > 0; }
+    internal bool HasMatches() { return matches.Count > 0; }
 
     /// <summary>The input with every match replaced by replacement ($1, ${name} and $$ are expanded).</summary>
-    internal string d(string replacement) {
+    internal string Replace(string replacement) {
       StringBuilder result = new StringBuilder();
       int position = 0;
       foreach (Match match in matches) {

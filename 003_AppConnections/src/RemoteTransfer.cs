@@ -52,10 +52,10 @@ namespace App.Connections {
     internal static TransferStream OpenUploadFile(string path, long[] size, long start) {
       try {
         LocalFileReader reader = new LocalFileReader(path, start);
-        size[0] = Math.Max(0L, reader.y() - start);
+        size[0] = Math.Max(0L, reader.GetLength() - start);
         return reader;
       } catch (System.IO.IOException e) {
-        throw new ScpException(303, "Cannot open LocalFile: " + ScpException.p(e));
+        throw new ScpException(303, "Cannot open LocalFile: " + ScpException.GetErrorText(e));
       }
     }
 
@@ -103,7 +103,7 @@ namespace App.Connections {
       try {
         SetOutput(new LocalFileWriter(path, offset > 0L), true);
       } catch (System.IO.IOException e) {
-        throw new ScpException(306, "Cannot create file: " + ScpException.p(e));
+        throw new ScpException(306, "Cannot create file: " + ScpException.GetErrorText(e));
       }
     }
 
@@ -124,12 +124,12 @@ namespace App.Connections {
       closed = true;
       try {
         if (output != null) {
-          output.l();
-          if (closeOutput) output.W();
+          output.Flush();
+          if (closeOutput) output.Close();
         }
-        if (input != null && closeInput) input.W();
+        if (input != null && closeInput) input.Close();
       } catch (System.IO.IOException e) {
-        throw new ScpException(304, "Cannot close LocalFile: " + ScpException.p(e));
+        throw new ScpException(304, "Cannot close LocalFile: " + ScpException.GetErrorText(e));
       }
     }
   }

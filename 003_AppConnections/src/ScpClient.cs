@@ -89,37 +89,37 @@ namespace App.Connections {
     }
 
     protected internal override string HandleOption(OptionReader option) {
-      if (option.w("RecursiveMode")) {
-        if (option.q()) {
+      if (option.HasName("RecursiveMode")) {
+        if (option.IsQuery()) {
           return "" + recursiveMode;
         }
-        recursiveMode = option.j();
+        recursiveMode = option.GetBoolean();
       }
-      else if (option.w("DirectoryPermissions")) {
-        if (option.q()) {
+      else if (option.HasName("DirectoryPermissions")) {
+        if (option.IsQuery()) {
           return directoryMode;
         }
-        directoryMode = option.s();
+        directoryMode = option.GetValue();
       }
-      else if (option.w("IgnoreWarning")) {
-        if (option.q()) {
+      else if (option.HasName("IgnoreWarning")) {
+        if (option.IsQuery()) {
           return "" + ignoreWarning;
         }
-        ignoreWarning = option.j();
+        ignoreWarning = option.GetBoolean();
       }
-      else if (option.w("ServerResponseWindow")) {
-        if (option.q()) return "" + serverResponseWindow;
-        serverResponseWindow = option.L();
+      else if (option.HasName("ServerResponseWindow")) {
+        if (option.IsQuery()) return "" + serverResponseWindow;
+        serverResponseWindow = option.GetInt32();
       }
-      else if (option.w("LastModifiedTime") && option.q()) {
+      else if (option.HasName("LastModifiedTime") && option.IsQuery()) {
         return FormatTime(lastModifiedTime);
       }
-      else if (option.w("LastAccessedTime") && option.q()) {
+      else if (option.HasName("LastAccessedTime") && option.IsQuery()) {
         return FormatTime(lastAccessedTime);
       }
-      else if (option.w("PreserveFileTime")) {
-        if (option.q()) return "" + preserveFileTime;
-        preserveFileTime = option.j();
+      else if (option.HasName("PreserveFileTime")) {
+        if (option.IsQuery()) return "" + preserveFileTime;
+        preserveFileTime = option.GetBoolean();
       }
       else {
         return base.HandleOption(option);
@@ -246,7 +246,7 @@ namespace App.Connections {
         directory = new LocalPath(localDir).ToFullPath();
       }
       catch (System.IO.IOException e) {
-        string msg = "Cannot open LocalFile: " + ScpException.p(e);
+        string msg = "Cannot open LocalFile: " + ScpException.GetErrorText(e);
         OnError(303, msg, localDir, "", remoteDir);
         return;
       }
@@ -275,15 +275,15 @@ namespace App.Connections {
               OnEndTransfer(0, local_path, "", remote_path);
             }
           }
-          else if (MaskMatcher.j(item, mask, '/' != localSeparator)) {
+          else if (MaskMatcher.IsMatch(item, mask, '/' != localSeparator)) {
             UploadFile(local_path, remote_path);
           }
         }
         catch (ScpException e) {
-          if (1001 == (e.R())) {
+          if (1001 == (e.GetCode())) {
             throw e;
           }
-          OnError(e.R(), e.m(), local_path, item, remoteDir);
+          OnError(e.GetCode(), e.GetMessage(), local_path, item, remoteDir);
         }
       }
     }
@@ -298,7 +298,7 @@ namespace App.Connections {
         stream = new LocalFileReader(localPath);
       }
       catch (System.IO.IOException e) {
-        string msg = "Cannot open LocalFile: " + ScpException.p(e);
+        string msg = "Cannot open LocalFile: " + ScpException.GetErrorText(e);
         throw new ScpException(303, msg);
       }
       try {
@@ -307,7 +307,7 @@ namespace App.Connections {
       }
       finally {
         try {
-          stream.W();
+          stream.Close();
         }
         catch (System.IO.IOException) {
         }
@@ -353,7 +353,7 @@ namespace App.Connections {
           CheckInterrupted();
           ProcessPendingInput();
           byte[] chunk_buffer = new byte[1024];
-          int qty_read = source.S(chunk_buffer, 0, chunk_buffer.Length);
+          int qty_read = source.Read(chunk_buffer, 0, chunk_buffer.Length);
           if (qty_read < 0) {
             break;
           }
@@ -376,7 +376,7 @@ namespace App.Connections {
         ReadResponse();
       }
       catch (System.IO.IOException e) {
-        string msg = ("Cannot read file: " + ScpException.p(e));
+        string msg = ("Cannot read file: " + ScpException.GetErrorText(e));
         throw new ScpException(305, msg);
       }
       catch (ScpException e) {
@@ -412,7 +412,7 @@ namespace App.Connections {
               try {
                 // If the stream cannot report its length, 0 is sent as the size, so no data bytes
                 // are transferred.
-                data_size = uploadStream.y();
+                data_size = uploadStream.GetLength();
               }
               catch (System.IO.IOException) {
               }
@@ -422,7 +422,7 @@ namespace App.Connections {
             finally {
               if (CloseCallerStreams) {
                 try {
-                  uploadStream.W();
+                  uploadStream.Close();
                 }
                 catch (System.IO.IOException) {
                 }
@@ -505,7 +505,7 @@ namespace App.Connections {
               catch (ScpException e) {
                 // Warnings (1104) are only reported, not thrown, when IgnoreWarning is on and
                 // several files are expected; otherwise HandleError throws.
-                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.R()))));
+                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.GetCode()))));
               }
             }
             if (!channelOpen) {
@@ -513,7 +513,7 @@ namespace App.Connections {
                 ReadResponse(true);
               }
               catch (ScpException e) {
-                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.R()))));
+                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.GetCode()))));
               }
               break;
             }
@@ -526,8 +526,8 @@ namespace App.Connections {
               // modified and accessed time; the zero fields after each are skipped because a value
               // is already set. Fields that fail to parse are ignored.
               lastModifiedTime = lastAccessedTime = 0;
-              while (split_times.y()) {
-                string next_item = split_times.V();
+              while (split_times.HasMoreTokens()) {
+                string next_item = split_times.NextToken();
                 if (next_item.Trim().Length == 0) {
                   continue;
                 }
@@ -552,7 +552,7 @@ namespace App.Connections {
               currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
               OnEndTransfer(1, currentLocalPath, "", currentRemoteDir);
               // Leaving a directory drops the last name pushed by the matching "D" line.
-              dir_traversal_list.H(dir_traversal_list.R() - 1);
+              dir_traversal_list.RemoveItemAt(dir_traversal_list.GetCount() - 1);
               WriteChannelData(channel, ackPacket);
             }
             else {
@@ -625,7 +625,7 @@ namespace App.Connections {
                   dataStream = new LocalFileWriter(currentLocalPath, (!(overwrite)));
                 }
                 catch (System.IO.IOException ie) {
-                  string msg = ("Cannot create file: " + ScpException.p(ie));
+                  string msg = ("Cannot create file: " + ScpException.GetErrorText(ie));
                   HandleError(new ScpException(306, msg), "", "", "", recursive_mode);
                   SendWarning(msg);
                   continue;
@@ -660,13 +660,13 @@ namespace App.Connections {
                 receiving = (false);
                 if (null != dataStream) {
                   try {
-                    dataStream.l();
+                    dataStream.Flush();
                   }
                   catch (System.IO.IOException) {
                   }
                   if (close_data_stream) {
                     try {
-                      dataStream.W();
+                      dataStream.Close();
                     }
                     catch (System.IO.IOException) {
                     }
@@ -677,7 +677,7 @@ namespace App.Connections {
               UpdateFileTimes(currentLocalPath, false);
               // Error 201 ends the whole download here, and so does any stored error of a single
               // file; for several files the next header is read.
-              if ((((SessionState)this).PendingError) != null && ((((SessionState)this).PendingError.R()) == 201 || !recursive_mode)) {
+              if ((((SessionState)this).PendingError) != null && ((((SessionState)this).PendingError.GetCode()) == 201 || !recursive_mode)) {
                 throw ((SessionState)this).PendingError;
               }
             }
@@ -685,7 +685,7 @@ namespace App.Connections {
           // A caller-supplied stream is only closed when kr is set.
           if ((downloadStream != null) && (CloseCallerStreams)) {
             try {
-              downloadStream.W();
+              downloadStream.Close();
             }
             catch (System.IO.IOException) {
             }
@@ -712,10 +712,10 @@ namespace App.Connections {
 
     private void SendWarning(string message) {
       PacketBuffer packet = new PacketBuffer();
-      packet.x(1);
-      packet.Y(message);
-      packet.H(SessionState.ScpLineEnd);
-      WriteChannelData(channel, packet.A());
+      packet.Append(1);
+      packet.Append(message);
+      packet.Append(SessionState.ScpLineEnd);
+      WriteChannelData(channel, packet.ToArray());
     }
 
     private string ReadResponse() {
@@ -734,28 +734,28 @@ namespace App.Connections {
       while (channelOpen || nonBlocking) {
         lock (((SessionState)this).StateLock) {
           DoEvents();
-          if (responseBuffer.l() > 0) {
+          if (responseBuffer.GetCount() > 0) {
             int msg_index = -1;
-            if (0 == responseBuffer.E(0)) {
-              responseBuffer.K(0, 1);
+            if (0 == responseBuffer.GetByteAt(0)) {
+              responseBuffer.Remove(0, 1);
               return result;
             }
-            else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
-              msg_index = responseBuffer.i(SessionState.ScpLineEnd);
+            else if (1 == responseBuffer.GetByteAt(0) || 2 == responseBuffer.GetByteAt(0)) {
+              msg_index = responseBuffer.IndexOf(SessionState.ScpLineEnd);
               // A status message is only taken once its terminator has arrived, so partial
               // messages stay buffered for the next pass.
               if (msg_index > 0) {
-                string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(1, msg_index));
-                int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
-                responseBuffer.K(0, msg_index + 1);
+                string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.GetRange(1, msg_index));
+                int error_code = (1 == responseBuffer.GetByteAt(0)) ? 1104 : 1103;
+                responseBuffer.Remove(0, msg_index + 1);
                 throw new ScpException(error_code, msg);
               }
             }
             else {
-              msg_index = responseBuffer.i(SessionState.ScpLineEnd);
+              msg_index = responseBuffer.IndexOf(SessionState.ScpLineEnd);
               if (msg_index > 0) {
-                result = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(0, msg_index));
-                responseBuffer.K(0, msg_index + 1);
+                result = CertificateEncoding.FromUtf8Bytes(responseBuffer.GetRange(0, msg_index));
+                responseBuffer.Remove(0, msg_index + 1);
                 return result;
               }
             }
@@ -776,24 +776,24 @@ namespace App.Connections {
     /// </summary>
     private void CheckPendingResponse() {
       lock (((SessionState)this).StateLock) {
-        if (responseBuffer.l() > 0) {
+        if (responseBuffer.GetCount() > 0) {
           int msg_index = -1;
-          if (0 == responseBuffer.E(0)) {
-            responseBuffer.K(0, 1);
+          if (0 == responseBuffer.GetByteAt(0)) {
+            responseBuffer.Remove(0, 1);
           }
-          else if (1 == responseBuffer.E(0) || 2 == responseBuffer.E(0)) {
-            msg_index = responseBuffer.i(SessionState.ScpLineEnd);
+          else if (1 == responseBuffer.GetByteAt(0) || 2 == responseBuffer.GetByteAt(0)) {
+            msg_index = responseBuffer.IndexOf(SessionState.ScpLineEnd);
             if (msg_index > 0) {
-              string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.Y(1, msg_index));
-              int error_code = (1 == responseBuffer.E(0)) ? 1104 : 1103;
-              responseBuffer.K(0, msg_index + 1);
+              string msg = CertificateEncoding.FromUtf8Bytes(responseBuffer.GetRange(1, msg_index));
+              int error_code = (1 == responseBuffer.GetByteAt(0)) ? 1104 : 1103;
+              responseBuffer.Remove(0, msg_index + 1);
               throw new ScpException(error_code, msg);
             }
           }
           else {
-            msg_index = responseBuffer.i(SessionState.ScpLineEnd);
+            msg_index = responseBuffer.IndexOf(SessionState.ScpLineEnd);
             if (msg_index > 0) {
-              responseBuffer.K(0, msg_index + 1);
+              responseBuffer.Remove(0, msg_index + 1);
             }
           }
         }
@@ -807,7 +807,7 @@ namespace App.Connections {
     private bool HandleError(ScpException error, string localPath, string remoteName, string remoteDir, bool reportOnly) {
       if (error != null) {
         if (reportOnly) {
-          OnError(error.R(), error.m(), localPath, remoteName, remoteDir);
+          OnError(error.GetCode(), error.GetMessage(), localPath, remoteName, remoteDir);
         }
         else {
           throw error;
@@ -863,7 +863,7 @@ namespace App.Connections {
     /// <param name="args">The received data.</param>
     /// <returns>No explicit return value.</returns>
     protected internal override void OnChannelData(SshChannel source, DataArgs args) {
-      byte[] b = args.Y();
+      byte[] b = args.ReadStringBytes();
       if ((action == 3) && (receiving)) {
         try {
           // Only the bytes still owed for the current file are written; anything past fileSize in
@@ -872,7 +872,7 @@ namespace App.Connections {
           int chunk_size = (int)(Math.Min((fileSize - bytesReceived), b.Length));
           bytesReceived += chunk_size;
           if (null != dataStream) {
-            dataStream.N(b, 0, chunk_size);
+            dataStream.Write(b, 0, chunk_size);
           }
           b = (CertificateEncoding.CopyBytes(b, 0, chunk_size));
 
@@ -889,13 +889,13 @@ namespace App.Connections {
           }
         }
         catch (System.IO.IOException e) {
-          string emsg = ("Cannot write LocalFile: " + ScpException.p(e));
+          string emsg = ("Cannot write LocalFile: " + ScpException.GetErrorText(e));
           ((SessionState)this).PendingError = new ScpException(304, emsg);
           receiving = false;
         }
       }
       else if (b.Length > 0) {
-        responseBuffer.H(b);
+        responseBuffer.Append(b);
       }
     }
 
@@ -924,8 +924,8 @@ namespace App.Connections {
     /// </summary>
     private static string BuildPath(string basePath, StringList parts, char separator) {
       basePath = AppendSeparator(basePath, separator);
-      for (int i = 0; i < parts.R(); i++) {
-        basePath = basePath + ((string)(parts.t(i))) + separator;
+      for (int i = 0; i < parts.GetCount(); i++) {
+        basePath = basePath + ((string)(parts.GetItem(i))) + separator;
       }
       return basePath;
     }

@@ -345,132 +345,132 @@ namespace App.Connections {
     }
 
     protected internal override string HandleOption(OptionReader option) {
-      if (option.w("FileTimeFormat")) {
-        if (option.q()) {
+      if (option.HasName("FileTimeFormat")) {
+        if (option.IsQuery()) {
           return fileTimeFormat;
         }
 
-        fileTimeFormat = option.s();
-      } else if (option.w("TransferMode")) {
-        if (option.q()) {
+        fileTimeFormat = option.GetValue();
+      } else if (option.HasName("TransferMode")) {
+        if (option.IsQuery()) {
           return "" + this.GetTransferMode();
         }
 
-        SetTransferMode(option.L());
-      } else if (option.w("DisableRealPath")) {
-        if (option.q()) {
+        SetTransferMode(option.GetInt32());
+      } else if (option.HasName("DisableRealPath")) {
+        if (option.IsQuery()) {
           return "" + !GetResolveRemotePath();
         }
 
-        SetResolveRemotePath(!option.j());
-      } else if (option.w("MaxFileData")) {
-        if (option.q()) {
+        SetResolveRemotePath(!option.GetBoolean());
+      } else if (option.HasName("MaxFileData")) {
+        if (option.IsQuery()) {
           return "" + GetFileBufferSize();
         }
 
-        SetFileBufferSize(option.L());
-      } else if (option.w("ProtocolVersion")) {
-        if (option.q()) {
+        SetFileBufferSize(option.GetInt32());
+      } else if (option.HasName("ProtocolVersion")) {
+        if (option.IsQuery()) {
           return "" + requestedVersion;
         }
 
-        requestedVersion = option.L();
-      } else if (option.w("IgnoreFileMaskCasing")) {
-        if (option.q()) {
+        requestedVersion = option.GetInt32();
+      } else if (option.HasName("IgnoreFileMaskCasing")) {
+        if (option.IsQuery()) {
           return "" + this.IsIgnoringMaskCase();
         }
 
-        SetIgnoreMaskCase(option.j());
-      } else if (option.w("StartByte")) {
-        if (option.q()) {
+        SetIgnoreMaskCase(option.GetBoolean());
+      } else if (option.HasName("StartByte")) {
+        if (option.IsQuery()) {
           return "" + GetStartOffset();
         }
 
-        this.SetStartOffset(option.c());
-      } else if (option.w("ResetRemotePath")) {
-        if (option.q()) {
+        this.SetStartOffset(option.GetInt64());
+      } else if (option.HasName("ResetRemotePath")) {
+        if (option.IsQuery()) {
           return remotePath;
         }
 
-        ResetRemotePath(option.s());
-      } else if (option.w("LocalEOL")) {
-        if (option.q()) {
+        ResetRemotePath(option.GetValue());
+      } else if (option.HasName("LocalEOL")) {
+        if (option.IsQuery()) {
           return "" + this.GetLocalEol();
         }
 
-        SetLocalEol(option.s());
-      } else if (option.w("ServerEOL")) {
-        if (option.q()) {
+        SetLocalEol(option.GetValue());
+      } else if (option.HasName("ServerEOL")) {
+        if (option.IsQuery()) {
           return "" + this.GetServerEol();
         }
 
-        SetServerEol(option.s());
-      } else if (option.w("RealTimeUpload")) {
-        if (option.q()) {
+        SetServerEol(option.GetValue());
+      } else if (option.HasName("RealTimeUpload")) {
+        if (option.IsQuery()) {
           return "" + realTimeUpload;
         }
 
-        realTimeUpload = option.j();
-      } else if (option.w("CheckInterrupt")) {
-        if (option.q()) {
+        realTimeUpload = option.GetBoolean();
+      } else if (option.HasName("CheckInterrupt")) {
+        if (option.IsQuery()) {
           return "" + checkInterrupt;
         }
 
-        checkInterrupt = option.j();
-      } else if (option.w("RealTimeUploadAgeLimit")) {
-        if (option.q()) {
+        checkInterrupt = option.GetBoolean();
+      } else if (option.HasName("RealTimeUploadAgeLimit")) {
+        if (option.IsQuery()) {
           return "" + realTimeUploadAgeLimit;
         }
 
-        realTimeUploadAgeLimit = option.L();
-      } else if (option.w("IgnoreEntries")) {
-        if (option.q()) {
+        realTimeUploadAgeLimit = option.GetInt32();
+      } else if (option.HasName("IgnoreEntries")) {
+        if (option.IsQuery()) {
           return CertificateEncoding.Join(ignoreEntries, ",");
         }
 
-        ignoreEntries = CertificateEncoding.Split(option.s(), ",", true, false);
-      } else if (option.w("SimultaneousTransferLimit")) {
-        if (option.q()) {
+        ignoreEntries = CertificateEncoding.Split(option.GetValue(), ",", true, false);
+      } else if (option.HasName("SimultaneousTransferLimit")) {
+        if (option.IsQuery()) {
           return "" + simultaneousTransferLimit;
         }
 
-        simultaneousTransferLimit = option.L();
-      } else if (option.w("NegotiatedProtocolVersion") && option.q()) {
+        simultaneousTransferLimit = option.GetInt32();
+      } else if (option.HasName("NegotiatedProtocolVersion") && option.IsQuery()) {
         return "" + NegotiatedVersion;
-      } else if (option.w("RealPathControlFlag")) {
-        if (option.q()) {
+      } else if (option.HasName("RealPathControlFlag")) {
+        if (option.IsQuery()) {
           return "" + realPathControlFlag;
         }
 
-        realPathControlFlag = option.L();
-      } else if (option.w("AllowBackslashInName")) {
-        if (option.q()) {
+        realPathControlFlag = option.GetInt32();
+      } else if (option.HasName("AllowBackslashInName")) {
+        if (option.IsQuery()) {
           return "" + allowBackslash;
         }
 
-        allowBackslash = option.j();
-      } else if (option.w("ReadLink") && !option.q()) {
-        return ReadLink(option.s());
-      } else if (option.w("SendSFTPPacket") && !option.q()) {
-        return SendRawPacket(option.s());
-      } else if (option.w("AsyncTransfer")) {
-        if (option.q()) {
+        allowBackslash = option.GetBoolean();
+      } else if (option.HasName("ReadLink") && !option.IsQuery()) {
+        return ReadLink(option.GetValue());
+      } else if (option.HasName("SendSFTPPacket") && !option.IsQuery()) {
+        return SendRawPacket(option.GetValue());
+      } else if (option.HasName("AsyncTransfer")) {
+        if (option.IsQuery()) {
           return "" + asyncTransfer;
         }
 
-        asyncTransfer = option.j();
-      } else if (option.w("PreserveFileTime")) {
-        if (option.q()) {
+        asyncTransfer = option.GetBoolean();
+      } else if (option.HasName("PreserveFileTime")) {
+        if (option.IsQuery()) {
           return "" + preserveFileTime;
         }
 
-        preserveFileTime = option.j();
-      } else if (option.w("MaxOutstandingPackets")) {
-        if (option.q()) {
+        preserveFileTime = option.GetBoolean();
+      } else if (option.HasName("MaxOutstandingPackets")) {
+        if (option.IsQuery()) {
           return "" + maxOutstandingPackets;
         }
 
-        maxOutstandingPackets = option.L();
+        maxOutstandingPackets = option.GetInt32();
       } else {
         return base.HandleOption(option);
       }
@@ -481,15 +481,15 @@ namespace App.Connections {
     public static string DescribePacket(DataArgs packet, bool outgoing, bool includeDump) {
       TextAccumulator text = new TextAccumulator();
       TextAccumulator ascii = new TextAccumulator();
-      text.W("[SFTP] ");
-      text.W(outgoing ? "Outgoing" : "Incoming");
-      text.W(" packet type ");
+      text.Append("[SFTP] ");
+      text.Append(outgoing ? "Outgoing" : "Incoming");
+      text.Append(" packet type ");
       // Outgoing packets still begin with their 4-byte length prefix, so the type byte sits at
       // offset 4.
       int offset = outgoing ? 4 : 0;
       string typeName = "------";
-      text.W("(" + packet.d(offset) + ")");
-      switch (packet.d(offset)) {
+      text.Append("(" + packet.GetByteAt(offset) + ")");
+      switch (packet.GetByteAt(offset)) {
         case 1:
           typeName = "SSH_FXP_INIT";
           break;
@@ -592,81 +592,81 @@ namespace App.Connections {
 
       }
 
-      text.W(typeName);
-      DataArgs reader = new DataArgs(packet.k());
-      reader.Jd(offset);
+      text.Append(typeName);
+      DataArgs reader = new DataArgs(packet.ToArray());
+      reader.ReadBytes(offset);
       long length = 0L;
-      switch (packet.d(offset)) {
+      switch (packet.GetByteAt(offset)) {
         case 5:
-          reader.b();
-          reader.n();
-          reader.h();
-          reader.X();
-          length = reader.n() & 0xFFFFFFFFL;
-          text.W(" (Len=" + length + ")");
+          reader.ReadByte();
+          reader.ReadUInt32();
+          reader.ReadString();
+          reader.ReadUInt64();
+          length = reader.ReadUInt32() & 0xFFFFFFFFL;
+          text.Append(" (Len=" + length + ")");
           break;
 
         case 6:
-          reader.b();
-          reader.n();
-          reader.h();
-          reader.X();
-          length = reader.n() & 0xFFFFFFFFL;
-          text.W(" (Len=" + length + ")");
+          reader.ReadByte();
+          reader.ReadUInt32();
+          reader.ReadString();
+          reader.ReadUInt64();
+          length = reader.ReadUInt32() & 0xFFFFFFFFL;
+          text.Append(" (Len=" + length + ")");
           break;
 
         case 17:
-          reader.b();
-          reader.n();
-          text.W(" (Path=" + reader.Jp("UTF-8") + ")");
+          reader.ReadByte();
+          reader.ReadUInt32();
+          text.Append(" (Path=" + reader.ReadString("UTF-8") + ")");
           break;
 
         case 103:
-          reader.b();
-          reader.n();
-          text.W(" (Len=" + reader.n() + ")");
+          reader.ReadByte();
+          reader.ReadUInt32();
+          text.Append(" (Len=" + reader.ReadUInt32() + ")");
           break;
 
       }
 
       if (includeDump) {
-        byte[] data = packet.E();
-        int dataLength = packet.W() - offset;
+        byte[] data = packet.GetBuffer();
+        int dataLength = packet.GetLength() - offset;
         // The dump is padded to a full 16-byte row. A length that is already a multiple of 16
         // still gets an extra blank row, for example 32 becomes 48.
         int paddedLength = dataLength + (16 - dataLength % 16);
-        text.W(data[offset]);
-        text.W(".");
+        text.Append(data[offset]);
+        text.Append(".");
         int position = 0;
         while (position < paddedLength) {
-          text.W("\r\n");
-          text.W(CertificateEncoding.FormatHex(position, 4, true));
-          text.W("  ");
-          ascii.E(0);
+          text.Append("\r\n");
+          text.Append(CertificateEncoding.FormatHex(position, 4, true));
+          text.Append("  ");
+          ascii.SetLength(0);
           for (int column = 0; column < 16; column++) {
             char shown;
             if (position < dataLength) {
-              text.W(CertificateEncoding.FormatHex(data[offset + position], 1, true));
+              text.Append(CertificateEncoding.FormatHex(data[offset + position], 1, true));
               if (data[offset + position] >= 32 && data[offset + position] <= 126) {
                 shown = (char) data[offset + position];
               } else {
                 shown = (char) 46;
               }
             } else {
-              text.W("  ");
+              text.Append("  ");
               shown = ' ';
             }
 
-            text.W(' ');
-            ascii.W(shown);
+            text.Append(' ');
+            ascii.Append(shown);
             position++;
           }
 
-          text.W("  ").W(ascii.d());
+          text.Append("  ").Append(ascii.GetText());
         }
       }
 
-      return text.d();
+      return text.GetText();
     }
 
     private void LogPacket(DataArgs packet, bool outgoing) {
@@ -789,18 +789,18 @@ namespace App.Connections {
             }
 
             request = CreatePacket(1);
-            request.G(requestedVersion);
+            request.WriteUInt32(requestedVersion);
             response = SendAndReceive(request, 2, 0, "FXP initialization");
-            int serverVersion = response.n();
+            int serverVersion = response.ReadUInt32();
             // The negotiated version is the lower of the two. For example, a request for 3 and a
             // server offer of 6 gives 3.
             NegotiatedVersion = System.Math.Min(requestedVersion, serverVersion);
             // The newline extension is only looked at for versions above 3. It sets the server
             // line ending used by ASCII-mode conversion.
             if (NegotiatedVersion > 3) {
-              while (response.f() < response.W()) {
-                string extensionName = response.h();
-                string extensionData = response.h();
+              while (response.GetPosition() < response.GetLength()) {
+                string extensionName = response.ReadString();
+                string extensionData = response.ReadString();
                 if (extensionName.Equals("newline")) {
                   serverEol = CertificateEncoding.ToLatin1Bytes(extensionData);
                   break;
@@ -817,8 +817,8 @@ namespace App.Connections {
                 remotePath = ResolvePath(remotePath);
                 resolved = true;
               } catch (ScpException resolveError) {
-                string message = "Could not resolve initial remote path \"" + remotePath + "\": " + resolveError.m();
-                OnError(resolveError.R(), message);
+                string message = "Could not resolve initial remote path \"" + remotePath + "\": " + resolveError.GetMessage();
+                OnError(resolveError.GetCode(), message);
               }
 
               if (!resolved) {
@@ -830,8 +830,8 @@ namespace App.Connections {
                     resolved = true;
                   }
                 } catch (ScpException resolveError) {
-                  string message = "Could not resolve initial remote path \".\": " + resolveError.m();
-                  OnError(resolveError.R(), message);
+                  string message = "Could not resolve initial remote path \".\": " + resolveError.GetMessage();
+                  OnError(resolveError.GetCode(), message);
                 }
 
                 if (!resolved) {
@@ -873,7 +873,7 @@ namespace App.Connections {
             }
 
             request = CreatePacket(13);
-            request.W(deletePath, ((SessionState)this).GetEncodingName());
+            request.WriteString(deletePath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "File delete");
             break;
 
@@ -890,8 +890,8 @@ namespace App.Connections {
 
             path = CombinePath(remotePath, remoteFile);
             request = CreatePacket(18);
-            request.W(path, ((SessionState)this).GetEncodingName());
-            request.W(newPath, ((SessionState)this).GetEncodingName());
+            request.WriteString(path, ((SessionState)this).GetEncodingName());
+            request.WriteString(newPath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "File rename");
             break;
 
@@ -916,11 +916,11 @@ namespace App.Connections {
               directory = CombinePath(directory, parts[i]);
               if (!CheckFileExists(directory)) {
                 request = CreatePacket(14);
-                request.W(directory, ((SessionState)this).GetEncodingName());
-                request.G(0);
+                request.WriteString(directory, ((SessionState)this).GetEncodingName());
+                request.WriteUInt32(0);
                 // From version 4 on, the attributes carry a type byte after the flags.
                 if (NegotiatedVersion >= 4) {
-                  request.i(2);
+                  request.WriteLowByte(2);
                 }
 
                 SendAndReceive(request, 101, 0, "Make directory");
@@ -938,7 +938,7 @@ namespace App.Connections {
             }
 
             request = CreatePacket(15);
-            request.W(removePath, ((SessionState)this).GetEncodingName());
+            request.WriteString(removePath, ((SessionState)this).GetEncodingName());
             SendAndReceive(request, 101, 0, "Remove directory");
             break;
 
@@ -979,11 +979,11 @@ namespace App.Connections {
 
               if (openFile != null) {
                 request = CreatePacket(10);
-                request.Z(openFile.GetHandle());
+                request.WriteString(openFile.GetHandle());
               } else {
                 path = CombinePath(remotePath, remoteFile);
                 request = CreatePacket(9);
-                request.W(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, ((SessionState)this).GetEncodingName());
               }
 
               attributes.Write(request, NegotiatedVersion);
@@ -1037,9 +1037,9 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(17);
-      request.W(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, ((SessionState)this).GetEncodingName());
       if (NegotiatedVersion >= 4) {
-        request.G(65535);
+        request.WriteUInt32(65535);
       }
 
       DataArgs response = SendAndReceive(request, 105, 0, "Get file properties");
@@ -1052,10 +1052,10 @@ namespace App.Connections {
     /// </summary>
     private DataArgs CreatePacket(byte type) {
       DataArgs packet = new DataArgs();
-      packet.G(0);
-      packet.s(type);
+      packet.WriteUInt32(0);
+      packet.WriteByte(type);
       if (!(type == 1)) {
-        packet.G(0);
+        packet.WriteUInt32(0);
       }
 
       return packet;
@@ -1092,10 +1092,10 @@ namespace App.Connections {
     private string SendRawPacket(string text) {
       byte[] raw = ParseHex(text);
       DataArgs request = new DataArgs();
-      request.G(0);
-      request.t(raw);
+      request.WriteUInt32(0);
+      request.WriteBytes(raw);
       DataArgs response = SendAndReceive(request, 0, -1, "");
-      return ToHex(response.k());
+      return ToHex(response.ToArray());
     }
 
     protected internal override bool IsReady() {
@@ -1126,14 +1126,14 @@ namespace App.Connections {
       try {
         // The first 4 bytes are filled with the body length last, once the packet is complete. For
         // example, a packet of 13 bytes gets the length 9.
-        packet.T(0, packet.W() - 4);
+        packet.SetUInt32At(0, packet.GetLength() - 4);
         // INIT (type 1) carries no request id. Every other packet gets the next id written at
         // offset 5, and callers read requestId afterwards to match the reply.
-        if (packet.d(4) != 1) {
-          packet.T(5, requestId = requestId + 1);
+        if (packet.GetByteAt(4) != 1) {
+          packet.SetUInt32At(5, requestId = requestId + 1);
         }
 
-        sftpChannel.SendData(packet.E(), 0, packet.W());
+        sftpChannel.SendData(packet.GetBuffer(), 0, packet.GetLength());
       } finally {
         this.LogPacket(packet, true);
         System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
@@ -1153,7 +1153,7 @@ namespace App.Connections {
       try {
         this.waiting = true;
         try {
-          while (receivedPackets.R() == 0) {
+          while (receivedPackets.GetCount() == 0) {
             DoEvents();
             if (!IsConnected()) {
               message = "Encountered error while waiting for packet: server disconnected.";
@@ -1168,13 +1168,13 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      DataArgs response = (DataArgs) receivedPackets.Y(0);
-      receivedPackets.H(0);
+      DataArgs response = (DataArgs) receivedPackets.GetItemAt(0);
+      receivedPackets.RemoveItemAt(0);
       int packetType = PacketTypeHelper.GetMessageType(response);
       // VERSION (type 2) has no request id. Every other reply must echo the id of the request
       // being waited on, or the exchange fails with 1105.
       if (packetType != 2) {
-        lastResponseId = response.n();
+        lastResponseId = response.ReadUInt32();
         if (lastResponseId != expectedId) {
           object[] parts = new object[6];
           parts[0] = operation;
@@ -1193,13 +1193,13 @@ namespace App.Connections {
       // allowedStatus, for example 1 (EOF) while reading.
       if (allowedStatus != -1) {
         if (packetType == 101) {
-          lastStatusCode = response.n();
+          lastStatusCode = response.ReadUInt32();
           if (lastStatusCode != 0 && lastStatusCode != allowedStatus) {
             string statusText = null;
             // Versions above 2 carry an error text in the STATUS packet. Older servers send none,
             // so the text comes from the local StatusMessages table by code.
             if (NegotiatedVersion > 2) {
-              statusText = response.Jp(((SessionState)this).GetEncodingName());
+              statusText = response.ReadString(((SessionState)this).GetEncodingName());
             } else {
               statusText = StatusMessages[lastStatusCode];
             }
@@ -1249,18 +1249,18 @@ namespace App.Connections {
       }
 
       // The empty handle marks "nothing open", so no CLOSE is sent for it.
-      if (!PacketBuffer.w(handle, SessionState.EmptyBytes)) {
+      if (!PacketBuffer.BytesEqual(handle, SessionState.EmptyBytes)) {
         DataArgs request = CreatePacket(4);
-        request.Z(handle);
+        request.WriteString(handle);
         SendAndReceive(request, 101, 0, "Close file handle");
       }
     }
 
     private void OpenDirectory(string path) {
       DataArgs request = CreatePacket(11);
-      request.W(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, ((SessionState)this).GetEncodingName());
       DataArgs response = SendAndReceive(request, 102, 0, "Open remote directory");
-      directoryHandle = response.Y();
+      directoryHandle = response.ReadStringBytes();
     }
 
     private void CloseDirectory() {
@@ -1281,24 +1281,24 @@ namespace App.Connections {
         do {
           ThrowIfInterrupted();
           DataArgs request = CreatePacket(12);
-          request.Z(directoryHandle);
+          request.WriteString(directoryHandle);
           DataArgs response = SendAndReceive(request, 104, 1, "Read remote directory");
           if (PacketTypeHelper.GetMessageType(response) == 104) {
-            int count = response.n();
+            int count = response.ReadUInt32();
             for (int i = 0; i < count; i++) {
-              string fileName = response.Jp(((SessionState)this).GetEncodingName());
+              string fileName = response.ReadString(((SessionState)this).GetEncodingName());
               string longName = fileName;
               // Versions up to 3 send a long name after each file name. Later versions do not, so
               // there the file name is used twice.
               if (NegotiatedVersion <= 3) {
-                longName = response.Jp(((SessionState)this).GetEncodingName());
+                longName = response.ReadString(((SessionState)this).GetEncodingName());
               }
 
               FileAttributes entryAttributes = new FileAttributes(response, NegotiatedVersion);
               DirectoryEntry entry = new DirectoryEntry(longName, fileName, entryAttributes.isDirectory, entryAttributes.size, FormatFileTime(entryAttributes.modifyTime, "MM/dd/yyyy HH:mm:ss"));
               // An empty RemoteFile lists everything. Otherwise RemoteFile acts as a name mask,
               // with case sensitivity set by ignoreMaskCase.
-              if (remoteFile == null || remoteFile.Length == 0 || MaskMatcher.j(fileName, remoteFile, ignoreMaskCase)) {
+              if (remoteFile == null || remoteFile.Length == 0 || MaskMatcher.IsMatch(fileName, remoteFile, ignoreMaskCase)) {
                 AddDirectoryEntry(entry);
               }
             }
@@ -1333,14 +1333,14 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(3);
-      request.W(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, ((SessionState)this).GetEncodingName());
       int flags = 0;
       switch (this.currentAction) {
         case 3:
           // From version 5 on, OPEN carries a desired-access mask before the flags, and the flag
           // meanings change. That is why each case uses two different flag sets.
           if (NegotiatedVersion >= 5) {
-            request.G(129);
+            request.WriteUInt32(129);
           }
 
           if (NegotiatedVersion <= 4) {
@@ -1354,7 +1354,7 @@ namespace App.Connections {
         case 12:
           if (NegotiatedVersion >= 5) {
             int access = 258;
-            request.G(access);
+            request.WriteUInt32(access);
           }
 
           if (NegotiatedVersion <= 4) {
@@ -1372,7 +1372,7 @@ namespace App.Connections {
               access |= 4;
             }
 
-            request.G(access);
+            request.WriteUInt32(access);
           }
 
           // For a fresh upload to an older server (offset 0), the file is created and then either
@@ -1400,7 +1400,7 @@ namespace App.Connections {
 
         case 5:
           if (NegotiatedVersion >= 5) {
-            request.G(262);
+            request.WriteUInt32(262);
           }
 
           if (NegotiatedVersion <= 4) {
@@ -1426,14 +1426,14 @@ namespace App.Connections {
         }
       }
 
-      request.G(flags);
+      request.WriteUInt32(flags);
       // OPEN must carry an attributes block, even one that is practically empty.
       FileAttributes openAttributes = new FileAttributes();
       openAttributes.SetFileType(1);
       openAttributes.SetFlags(0);
       openAttributes.Write(request, NegotiatedVersion);
       DataArgs response = SendAndReceive(request, 102, 0, "Open remote file");
-      RemoteTransfer transfer = new RemoteTransfer(remoteName, response.Y());
+      RemoteTransfer transfer = new RemoteTransfer(remoteName, response.ReadStringBytes());
       if (this.currentAction == 5 && existing != null) {
         transfer.SetOffset(existing.size);
       } else {
@@ -1460,15 +1460,15 @@ namespace App.Connections {
       try {
         // Queued entries come in pairs: remote path, then local path. They are only started while
         // fewer than simultaneousTransferLimit transfers are active.
-        while (pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
+        while (pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
           if (!IsConnected()) {
             throw new ScpException(32000, "Connection closed unexpectedly.");
           }
 
-          string queuedRemote = (string) pendingTransfers.t(0);
-          string queuedLocal = (string) pendingTransfers.t(1);
-          pendingTransfers.H(0);
-          pendingTransfers.H(0);
+          string queuedRemote = (string) pendingTransfers.GetItem(0);
+          string queuedLocal = (string) pendingTransfers.GetItem(1);
+          pendingTransfers.RemoveItemAt(0);
+          pendingTransfers.RemoveItemAt(0);
           try {
             RemoteTransfer transfer = null;
             if (this.currentAction == 3) {
@@ -1496,7 +1496,7 @@ namespace App.Connections {
               } catch (ScpException e) {
                 if (source != null) {
                   try {
-                    source.W();
+                    source.Close();
                   } catch (System.IO.IOException) {
                   }
                 }
@@ -1509,7 +1509,7 @@ namespace App.Connections {
               transfers.Add((object) transfer);
             }
           } catch (ScpException e) {
-            RaiseError(e.R(), e.m(), queuedLocal, queuedRemote);
+            RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
           }
         }
       } finally {
@@ -1520,7 +1520,7 @@ namespace App.Connections {
     private string ReadLink(string path) {
       if (NegotiatedVersion < 3) throw new ScpException(1103, "Not supported for SFTP version " + NegotiatedVersion);
       DataArgs request = CreatePacket(19);
-      request.W(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, ((SessionState)this).GetEncodingName());
       DataArgs response = SendAndReceive(request, 104, 2, "Read link.");
       // STATUS 2 (no such file) is allowed through so it can become a clearer 1106 message.
       if (lastStatusCode == 2) {
@@ -1528,8 +1528,8 @@ namespace App.Connections {
         throw new ScpException(1106, message);
       }
 
-      response.n();
-      path = response.Jp(((SessionState)this).GetEncodingName());
+      response.ReadUInt32();
+      path = response.ReadString(((SessionState)this).GetEncodingName());
       return path;
     }
 
@@ -1544,7 +1544,7 @@ namespace App.Connections {
       object sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
-        if (pendingTransfers.R() <= 0) {
+        if (pendingTransfers.GetCount() <= 0) {
           singleFile = true;
           RemoteTransfer first = new RemoteTransfer(remoteFile, null);
           first.SetOffset(startOffset);
@@ -1584,23 +1584,23 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync);
       try {
         try {
-          while (pendingTransfers.R() > 0 || transfers.R() > 0) {
-            if (pendingTransfers.R() > 0) {
+          while (pendingTransfers.GetCount() > 0 || transfers.GetCount() > 0) {
+            if (pendingTransfers.GetCount() > 0) {
               // After an interrupt, queued files are no longer started, and the loop ends once the
               // active ones have drained.
-              if (interrupted && transfers.R() == 0) {
+              if (interrupted && transfers.GetCount() == 0) {
                 break;
               }
 
-              while (!interrupted && pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
+              while (!interrupted && pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
                 if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
-                string queuedRemote = (string) pendingTransfers.t(0);
-                string queuedLocal = (string) pendingTransfers.t(1);
-                pendingTransfers.H(0);
-                pendingTransfers.H(0);
+                string queuedRemote = (string) pendingTransfers.GetItem(0);
+                string queuedLocal = (string) pendingTransfers.GetItem(1);
+                pendingTransfers.RemoveItemAt(0);
+                pendingTransfers.RemoveItemAt(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
                   queued.SetLocalPath(queuedLocal);
@@ -1613,17 +1613,17 @@ namespace App.Connections {
                     transfers.Add((object) queued);
                   }
                 } catch (ScpException e) {
-                  RaiseError(e.R(), e.m(), queuedLocal, queuedRemote);
+                  RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
                 }
               }
             }
 
-            for (int index = 0; index < transfers.R(); index++) {
+            for (int index = 0; index < transfers.GetCount(); index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
               if (transfer.IsClosed()) {
                 transfer.State.SetStep(1);
                 continue;
@@ -1650,9 +1650,9 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.W(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, ((SessionState)this).GetEncodingName());
                 if (NegotiatedVersion >= 4) {
-                  request.G(65535);
+                  request.WriteUInt32(65535);
                 }
 
                 SendPacket(request);
@@ -1665,10 +1665,10 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.W(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, ((SessionState)this).GetEncodingName());
                 int flags = 0;
                 if (NegotiatedVersion >= 5) {
-                  request.G(129);
+                  request.WriteUInt32(129);
                 }
 
                 if (NegotiatedVersion <= 4) {
@@ -1685,7 +1685,7 @@ namespace App.Connections {
                   }
                 }
 
-                request.G(flags);
+                request.WriteUInt32(flags);
                 FileAttributes openAttributes = new FileAttributes();
                 openAttributes.SetFileType(1);
                 openAttributes.SetFlags(0);
@@ -1695,17 +1695,17 @@ namespace App.Connections {
                 transfer.State.SetStep(4);
               } else if (transfer.State.GetStep() == 5 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(5);
-                request.Z(transfer.GetHandle());
+                request.WriteString(transfer.GetHandle());
                 // The read offset is the data received so far plus outstanding reads times the
                 // chunk size. For example, 65536 received, 2 outstanding and a 32768 chunk give
                 // offset 131072.
-                request.L(transfer.GetOffset() + transfer.State.GetOutstandingCount() * fileBufferSize);
-                request.G(fileBufferSize);
+                request.WriteUInt64(transfer.GetOffset() + transfer.State.GetOutstandingCount() * fileBufferSize);
+                request.WriteUInt32(fileBufferSize);
                 SendPacket(request);
                 transfer.State.AddRequest(requestId);
               } else if (transfer.State.GetStep() == 6 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(4);
-                request.Z(transfer.GetHandle());
+                request.WriteString(transfer.GetHandle());
                 SendPacket(request);
                 transfer.State.AddRequest(requestId);
                 transfer.State.SetStep(7);
@@ -1714,12 +1714,12 @@ namespace App.Connections {
               DoEvents();
               ScpException error = null;
               try {
-                if (receivedPackets.R() > 0) {
+                if (receivedPackets.GetCount() > 0) {
                   int responseId = requestId;
                   // The pending reply belongs to the transfer with the oldest outstanding request
                   // id. Replies arrive in request order, so the smallest id is matched first.
-                  for (int candidateIndex = 0; candidateIndex < transfers.R(); candidateIndex++) {
-                    RemoteTransfer candidate = (RemoteTransfer) transfers.t(candidateIndex);
+                  for (int candidateIndex = 0; candidateIndex < transfers.GetCount(); candidateIndex++) {
+                    RemoteTransfer candidate = (RemoteTransfer) transfers.GetItem(candidateIndex);
                     if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
                       responseId = candidate.State.GetOldestRequestId();
@@ -1733,7 +1733,7 @@ namespace App.Connections {
                     transfer.State.SetStep(3);
                   } else if (transfer.State.GetStep() == 4) {
                     DataArgs response = ReceiveResponse(102, 0, responseId, "Open remote file");
-                    transfer.SetHandle(response.Y());
+                    transfer.SetHandle(response.ReadStringBytes());
                     if (transfer.State.RemoteAttributes != null) {
                       transfer.SetSize(transfer.State.RemoteAttributes.size);
                       transfer.SetModifiedSeconds(transfer.State.RemoteAttributes.modifyTime);
@@ -1747,14 +1747,14 @@ namespace App.Connections {
                     DataArgs response = ReceiveResponse(103, 1, responseId, "Remote remote file");
                     transfer.State.RemoveRequest(responseId);
                     if (PacketTypeHelper.GetMessageType(response) == 103) {
-                      byte[] data = response.Y();
+                      byte[] data = response.ReadStringBytes();
                       transfer.SetOffset(transfer.GetOffset() + data.Length);
                       TransferStream output = transfer.GetOutput();
                       if (output != null) {
                         if (transferMode == 1 && NeedsEolConversion()) {
                           WriteConvertedEol(output, data, serverEol, localEol);
                         } else {
-                          output.z(data);
+                          output.Write(data);
                         }
                       }
 
@@ -1786,14 +1786,14 @@ namespace App.Connections {
               } catch (ScpException e) {
                 error = e;
               } catch (System.IO.IOException e) {
-                error = new ScpException(304, "Cannot write LocalFile: " + ScpException.p(e));
+                error = new ScpException(304, "Cannot write LocalFile: " + ScpException.GetErrorText(e));
               }
 
               bool finished = false;
               if (transfer.State.GetStep() == 10 || error != null) {
                 transfer.Close();
                 // When a status error (1103) occurs, the partially written local file is deleted.
-                if (error != null && error.R() == 1103) {
+                if (error != null && error.GetCode() == 1103) {
                   LocalPath partialFile = new LocalPath(transfer.GetLocalPath());
                   partialFile.Delete();
                 }
@@ -1808,7 +1808,7 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                RaiseError(error.GetCode(), error.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (finished) {
                 RaiseEndTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath());
                 if (preserveFileTime) {
@@ -1818,18 +1818,18 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (position < transfers.R()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
+            while (position < transfers.GetCount()) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
               if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
-                transfers.H(position);
+                transfers.RemoveItemAt(position);
               } else {
                 position = position + 1;
               }
             }
           }
         } finally {
-          for (int index = 0; index < transfers.R(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+          for (int index = 0; index < transfers.GetCount(); index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -1852,7 +1852,7 @@ namespace App.Connections {
       object sync = ((SessionState)this).StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
-        if (pendingTransfers.R() > 0) {
+        if (pendingTransfers.GetCount() > 0) {
           StartQueuedTransfers(transfers);
         } else {
           singleFile = true;
@@ -1892,14 +1892,14 @@ namespace App.Connections {
         try {
           while (true) {
             bool completed = false;
-            for (int index = 0; index < transfers.R(); index++) {
+            for (int index = 0; index < transfers.GetCount(); index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
               ProcessPendingInput();
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
               if (transfer.IsClosed()) {
                 completed = true;
                 continue;
@@ -1909,19 +1909,19 @@ namespace App.Connections {
               bool done = false;
               try {
                 DataArgs request = CreatePacket(5);
-                request.Z(transfer.GetHandle());
-                request.L(transfer.GetOffset());
-                request.G(fileBufferSize);
+                request.WriteString(transfer.GetHandle());
+                request.WriteUInt64(transfer.GetOffset());
+                request.WriteUInt32(fileBufferSize);
                 DataArgs response = SendAndReceive(request, 103, 1, "Remote remote file");
                 if (PacketTypeHelper.GetMessageType(response) == 103) {
-                  byte[] data = response.Y();
+                  byte[] data = response.ReadStringBytes();
                   transfer.SetOffset(transfer.GetOffset() + data.Length);
                   TransferStream output = transfer.GetOutput();
                   if (output != null) {
                     if (transferMode == 1 && NeedsEolConversion()) {
                       WriteConvertedEol(output, data, serverEol, localEol);
                     } else {
-                      output.z(data);
+                      output.Write(data);
                     }
                   }
 
@@ -1941,21 +1941,21 @@ namespace App.Connections {
               } catch (ScpException e) {
                 error = e;
               } catch (System.IO.IOException e) {
-                error = new ScpException(304, "Cannot write LocalFile: " + ScpException.p(e));
+                error = new ScpException(304, "Cannot write LocalFile: " + ScpException.GetErrorText(e));
               }
 
               if (done || error != null) {
                 completed = true;
                 transfer.Close();
                 // The remote handle is not closed after error 201.
-                if (!(error != null && error.R() == 201)) {
+                if (!(error != null && error.GetCode() == 201)) {
                   try {
                     CloseRemoteFile(transfer.GetHandle());
                   } catch (ScpException closeError) {
                     if (error == null) {
                       error = closeError;
                     } else {
-                      RaiseError(closeError.R(), "Failed to close remote file: " + closeError.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                      RaiseError(closeError.GetCode(), "Failed to close remote file: " + closeError.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
                     }
                   }
                 }
@@ -1966,7 +1966,7 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                RaiseError(error.GetCode(), error.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (done) {
                 RaiseEndTransfer(1, transfer.GetLocalPath(), transfer.GetRemotePath());
                 if (preserveFileTime) {
@@ -1976,10 +1976,10 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (completed && position < transfers.R()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
+            while (completed && position < transfers.GetCount()) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
               if (transfer.IsClosed()) {
-                transfers.H(position);
+                transfers.RemoveItemAt(position);
               } else {
                 position = position + 1;
               }
@@ -1990,17 +1990,17 @@ namespace App.Connections {
               StartQueuedTransfers(transfers);
             }
 
-            if (transfers.R() <= 0) {
+            if (transfers.GetCount() <= 0) {
               break;
             }
 
             // The caller only gets an exception while exactly one transfer is active. With more,
             // errors are reported through events.
-            throwOnError = throwOnError && transfers.R() <= 1;
+            throwOnError = throwOnError && transfers.GetCount() <= 1;
           }
         } finally {
-          for (int index = 0; index < transfers.R(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+          for (int index = 0; index < transfers.GetCount(); index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2023,7 +2023,7 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync);
       try {
         ClearPendingError();
-        if (pendingTransfers.R() <= 0) {
+        if (pendingTransfers.GetCount() <= 0) {
           throwOnError = true;
           singleFile = true;
           long[] fileSize = new long[1];
@@ -2035,7 +2035,7 @@ namespace App.Connections {
           } catch (ScpException e) {
             if (source != null) {
               try {
-                source.W();
+                source.Close();
               } catch (System.IO.IOException) {
               }
             }
@@ -2089,21 +2089,21 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync);
       try {
         try {
-          while (pendingTransfers.R() > 0 || transfers.R() > 0) {
-            if (pendingTransfers.R() > 0) {
-              if (interrupted && transfers.R() == 0) {
+          while (pendingTransfers.GetCount() > 0 || transfers.GetCount() > 0) {
+            if (pendingTransfers.GetCount() > 0) {
+              if (interrupted && transfers.GetCount() == 0) {
                 break;
               }
 
-              while (!interrupted && pendingTransfers.R() >= 2 && transfers.R() < simultaneousTransferLimit) {
+              while (!interrupted && pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
                 if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
-                string queuedRemote = (string) pendingTransfers.t(0);
-                string queuedLocal = (string) pendingTransfers.t(1);
-                pendingTransfers.H(0);
-                pendingTransfers.H(0);
+                string queuedRemote = (string) pendingTransfers.GetItem(0);
+                string queuedLocal = (string) pendingTransfers.GetItem(1);
+                pendingTransfers.RemoveItemAt(0);
+                pendingTransfers.RemoveItemAt(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
                   queued.SetLocalPath(queuedLocal);
@@ -2125,7 +2125,7 @@ namespace App.Connections {
                   } catch (ScpException e) {
                     if (queuedSource != null) {
                       try {
-                        queuedSource.W();
+                        queuedSource.Close();
                       } catch (System.IO.IOException) {
                       }
                     }
@@ -2137,17 +2137,17 @@ namespace App.Connections {
                     transfers.Add((object) queued);
                   }
                 } catch (ScpException e) {
-                  RaiseError(e.R(), e.m(), queuedLocal, queuedRemote);
+                  RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
                 }
               }
             }
 
-            for (int index = 0; index < transfers.R(); index++) {
+            for (int index = 0; index < transfers.GetCount(); index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
               if (transfer.IsClosed()) {
                 transfer.State.SetStep(1);
                 continue;
@@ -2173,9 +2173,9 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.W(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, ((SessionState)this).GetEncodingName());
                 if (NegotiatedVersion >= 4) {
-                  request.G(65535);
+                  request.WriteUInt32(65535);
                 }
 
                 SendPacket(request);
@@ -2192,7 +2192,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.W(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, ((SessionState)this).GetEncodingName());
                 int flags = 0;
                 if (this.currentAction == 4) {
                   if (NegotiatedVersion >= 5) {
@@ -2201,7 +2201,7 @@ namespace App.Connections {
                       access = access | 4;
                     }
 
-                    request.G(access);
+                    request.WriteUInt32(access);
                   }
 
                   if (NegotiatedVersion <= 4) {
@@ -2223,7 +2223,7 @@ namespace App.Connections {
                   }
                 } else if (this.currentAction == 5) {
                   if (NegotiatedVersion >= 5) {
-                    request.G(262);
+                    request.WriteUInt32(262);
                   }
 
                   if (NegotiatedVersion <= 4) {
@@ -2241,7 +2241,7 @@ namespace App.Connections {
                   }
                 }
 
-                request.G(flags);
+                request.WriteUInt32(flags);
                 FileAttributes openAttributes = new FileAttributes();
                 openAttributes.SetFileType(1);
                 openAttributes.SetFlags(0);
@@ -2255,7 +2255,7 @@ namespace App.Connections {
                 }
 
                 try {
-                  int read = transfer.GetInput().S(buffer, 0, buffer.Length);
+                  int read = transfer.GetInput().Read(buffer, 0, buffer.Length);
                   if (read <= 0) {
                     // In real-time upload mode, an empty read before the age limit expires means
                     // waiting for more local data, not EOF.
@@ -2269,8 +2269,8 @@ namespace App.Connections {
                     }
                   } else {
                     DataArgs request = CreatePacket(6);
-                    request.Z(transfer.GetHandle());
-                    request.L(transfer.GetOffset());
+                    request.WriteString(transfer.GetHandle());
+                    request.WriteUInt64(transfer.GetOffset());
                     if (transferMode == 1 && NeedsEolConversion()) {
                       int originalLength = read;
                       // Converting line endings changes the size of the chunk. The expected total
@@ -2278,12 +2278,12 @@ namespace App.Connections {
                       // example, 100 bytes with 10 LF→CRLF give 110, so the total grows by 10.
                       sentData = ConvertEol(buffer, localEol, serverEol, read);
                       read = sentData.Length;
-                      request.n(sentData, 0, read);
+                      request.WriteString(sentData, 0, read);
                       if (!realTimeUpload) {
                         transfer.SetSize(transfer.GetSize() + (read - originalLength));
                       }
                     } else {
-                      request.n(buffer, 0, read);
+                      request.WriteString(buffer, 0, read);
                       sentData = new byte[read];
                       ArrayCopy.Copy(buffer, 0, sentData, 0, read);
                     }
@@ -2298,11 +2298,11 @@ namespace App.Connections {
                 } catch (ScpException e) {
                   error = e;
                 } catch (System.IO.IOException e) {
-                  error = new ScpException(305, "Cannot read LocalFile: " + ScpException.p(e));
+                  error = new ScpException(305, "Cannot read LocalFile: " + ScpException.GetErrorText(e));
                 }
               } else if (transfer.State.GetStep() == 6 && !transfer.State.IsFull()) {
                 DataArgs request = CreatePacket(4);
-                request.Z(transfer.GetHandle());
+                request.WriteString(transfer.GetHandle());
                 SendPacket(request);
                 transfer.State.AddRequest(requestId);
                 transfer.State.SetStep(7);
@@ -2315,10 +2315,10 @@ namespace App.Connections {
 
               DoEvents();
               try {
-                if (receivedPackets.R() > 0) {
+                if (receivedPackets.GetCount() > 0) {
                   int responseId = requestId;
-                  for (int candidateIndex = 0; candidateIndex < transfers.R(); candidateIndex++) {
-                    RemoteTransfer candidate = (RemoteTransfer) transfers.t(candidateIndex);
+                  for (int candidateIndex = 0; candidateIndex < transfers.GetCount(); candidateIndex++) {
+                    RemoteTransfer candidate = (RemoteTransfer) transfers.GetItem(candidateIndex);
                     if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
                       responseId = candidate.State.GetOldestRequestId();
@@ -2346,20 +2346,20 @@ namespace App.Connections {
                       } catch (ScpException openError) {
                         if (transfer.GetInput() != null) {
                           try {
-                            transfer.GetInput().W();
+                            transfer.GetInput().Close();
                           } catch (System.IO.IOException) {
                           }
                         }
 
                         transfer.State.RemoveRequest(responseId);
                         transfer.State.SetStep(10);
-                        RaiseError(openError.R(), openError.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                        RaiseError(openError.GetCode(), openError.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
                         continue;
                       }
                     }
 
                     if (error == null) {
-                      transfer.SetHandle(response.Y());
+                      transfer.SetHandle(response.ReadStringBytes());
                       if (this.currentAction == 5 && transfer.State.RemoteAttributes != null) {
                         transfer.SetOffset(transfer.State.RemoteAttributes.size);
                       }
@@ -2428,25 +2428,25 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                RaiseError(error.GetCode(), error.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (finished) {
                 RaiseEndTransfer(0, transfer.GetLocalPath(), transfer.GetRemotePath());
               }
             }
 
             int position = 0;
-            while (position < transfers.R()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
+            while (position < transfers.GetCount()) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
               if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
-                transfers.H(position);
+                transfers.RemoveItemAt(position);
               } else {
                 position = position + 1;
               }
             }
           }
         } finally {
-          for (int index = 0; index < transfers.R(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+          for (int index = 0; index < transfers.GetCount(); index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2470,7 +2470,7 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
       try {
         ClearPendingError();
-        if (pendingTransfers.R() > 0) {
+        if (pendingTransfers.GetCount() > 0) {
           StartQueuedTransfers(transfers);
         } else {
           pendingWrites = new StringList();
@@ -2484,7 +2484,7 @@ namespace App.Connections {
           } catch (ScpException e) {
             if (source != null) {
               try {
-                source.W();
+                source.Close();
               } catch (System.IO.IOException) {
               }
             }
@@ -2498,14 +2498,14 @@ namespace App.Connections {
           } catch (ScpException e) {
             if (source != null) {
               try {
-                source.W();
+                source.Close();
               } catch (System.IO.IOException) {
               }
             }
 
             if (uploadStream != null && CloseCallerStreams) {
               try {
-                uploadStream.W();
+                uploadStream.Close();
               } catch (System.IO.IOException) {
               }
             }
@@ -2548,14 +2548,14 @@ namespace App.Connections {
           byte[] buffer = new byte[fileBufferSize];
           while (true) {
             bool completed = false;
-            for (int index = 0; index < transfers.R(); index++) {
+            for (int index = 0; index < transfers.GetCount(); index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
               ProcessPendingInput();
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
               if (transfer.IsClosed()) {
                 completed = true;
                 continue;
@@ -2569,7 +2569,7 @@ namespace App.Connections {
               bool done = false;
               byte[] sentData = null;
               try {
-                int read = transfer.GetInput().S(buffer, 0, buffer.Length);
+                int read = transfer.GetInput().Read(buffer, 0, buffer.Length);
                 if (read <= 0) {
                   if (realTimeUpload && transfer.GetDeadline().CompareTo(UnixTime.Now()) > 0) {
                     continue;
@@ -2580,16 +2580,16 @@ namespace App.Connections {
 
                 if (!done) {
                   DataArgs request = CreatePacket(6);
-                  request.Z(transfer.GetHandle());
-                  request.L(transfer.GetOffset());
+                  request.WriteString(transfer.GetHandle());
+                  request.WriteUInt64(transfer.GetOffset());
                   if (transferMode == 1 && NeedsEolConversion()) {
                     int originalLength = read;
                     sentData = ConvertEol(buffer, localEol, serverEol, read);
                     read = sentData.Length;
-                    request.n(sentData, 0, read);
+                    request.WriteString(sentData, 0, read);
                     if (!realTimeUpload) transfer.SetSize(transfer.GetSize() + (read - originalLength));
                   } else {
-                    request.n(buffer, 0, read);
+                    request.WriteString(buffer, 0, read);
                     sentData = new byte[read];
                     ArrayCopy.Copy(buffer, 0, sentData, 0, read);
                   }
@@ -2599,23 +2599,23 @@ namespace App.Connections {
                     SendAndReceive(request, 101, 0, "Write remote file");
                   } else {
                     SendPacket(request);
-                    pendingWrites.L((object) requestId);
+                    pendingWrites.Append((object) requestId);
                     // When more than 200 writes are unacknowledged, the channel is pumped so
                     // replies can arrive before more are sent.
-                    if (pendingWrites.R() > 200) ProcessPendingInput(0);
+                    if (pendingWrites.GetCount() > 200) ProcessPendingInput(0);
                     // Replies are paired with pending ids in FIFO order. Only the first write
                     // error is kept, and the entry is always removed.
-                    while (receivedPackets.R() > 0) {
+                    while (receivedPackets.GetCount() > 0) {
                       try {
                         try {
-                          ReceiveResponse(101, 0, (int) pendingWrites.Y(0), "Write remote file");
+                          ReceiveResponse(101, 0, (int) pendingWrites.GetItemAt(0), "Write remote file");
                         } catch (ScpException writeError) {
                           if (error == null) {
                             error = writeError;
                           }
                         }
                       } finally {
-                        pendingWrites.H(0);
+                        pendingWrites.RemoveItemAt(0);
                       }
                     }
                   }
@@ -2633,7 +2633,7 @@ namespace App.Connections {
               } catch (ScpException e) {
                 error = e;
               } catch (System.IO.IOException e) {
-                error = new ScpException(305, "Cannot read LocalFile: " + ScpException.p(e));
+                error = new ScpException(305, "Cannot read LocalFile: " + ScpException.GetErrorText(e));
               }
 
               if (done || error != null) {
@@ -2642,17 +2642,17 @@ namespace App.Connections {
                 try {
                   // All outstanding write replies are drained before CLOSE, so no late status
                   // arrives for a closed handle.
-                  while (pendingWrites != null && pendingWrites.R() > 0) {
+                  while (pendingWrites != null && pendingWrites.GetCount() > 0) {
                     try {
                       try {
-                        ReceiveResponse(101, 0, (int) pendingWrites.Y(0), "Write remote file");
+                        ReceiveResponse(101, 0, (int) pendingWrites.GetItemAt(0), "Write remote file");
                       } catch (ScpException writeError) {
                         if (error == null) {
                           error = writeError;
                         }
                       }
                     } finally {
-                      pendingWrites.H(0);
+                      pendingWrites.RemoveItemAt(0);
                     }
                   }
 
@@ -2668,14 +2668,14 @@ namespace App.Connections {
                   throw error;
                 }
 
-                RaiseError(error.R(), error.m(), transfer.GetLocalPath(), transfer.GetRemotePath());
+                RaiseError(error.GetCode(), error.GetMessage(), transfer.GetLocalPath(), transfer.GetRemotePath());
               } else if (done) {
                 if (preserveFileTime) {
                   try {
                     DataArgs timesRequest = CreateSetTimesPacket(transfer);
                     SendAndReceive(timesRequest, 101, 0, "Set file properties");
                   } catch (System.Exception timesError) {
-                    OnError(1100, "Failed to set remote file times. (" + ScpException.p(timesError) + ")");
+                    OnError(1100, "Failed to set remote file times. (" + ScpException.GetErrorText(timesError) + ")");
                   }
                 }
 
@@ -2684,10 +2684,10 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (completed && position < transfers.R()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.t(position);
+            while (completed && position < transfers.GetCount()) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
               if (transfer.IsClosed()) {
-                transfers.H(position);
+                transfers.RemoveItemAt(position);
               } else {
                 position++;
               }
@@ -2700,13 +2700,13 @@ namespace App.Connections {
               StartQueuedTransfers(transfers);
             }
 
-            if (transfers.R() <= 0) break;
-            throwOnError = throwOnError && !(transfers.R() > 1);
+            if (transfers.GetCount() <= 0) break;
+            throwOnError = throwOnError && !(transfers.GetCount() > 1);
           }
         } finally {
           int index = 0;
-          while (index < transfers.R()) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.t(index);
+          while (index < transfers.GetCount()) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2727,7 +2727,7 @@ namespace App.Connections {
         // path of the transferred file.
         path = CombinePath(remotePath, transfer.GetRemotePath());
         packet = CreatePacket(9);
-        packet.W(path, ((SessionState)this).GetEncodingName());
+        packet.WriteString(path, ((SessionState)this).GetEncodingName());
 
         FileAttributes times = new FileAttributes();
         LocalPath local = new LocalPath(transfer.GetLocalPath());
@@ -2738,7 +2738,7 @@ namespace App.Connections {
         times.SetCreateTimeMillis(local.GetCreationTime());
         times.Write(packet, NegotiatedVersion);
       } catch (System.Exception e) {
-        OnError(1100, "Failed to set remote file times. (" + ScpException.p(e) + ")");
+        OnError(1100, "Failed to set remote file times. (" + ScpException.GetErrorText(e) + ")");
       }
 
       return packet;
@@ -2763,11 +2763,11 @@ namespace App.Connections {
 
     private string ResolvePath(string path) {
       DataArgs request = CreatePacket(16);
-      request.W(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, ((SessionState)this).GetEncodingName());
       // The control byte is only appended for the values 2 and 3. Any other value sends a plain
       // REALPATH.
       if (realPathControlFlag == 2 || realPathControlFlag == 3) {
-        request.s((byte) realPathControlFlag);
+        request.WriteByte((byte) realPathControlFlag);
       }
 
       DataArgs response = SendAndReceive(request, 104, 2, "Canonicalize path");
@@ -2776,8 +2776,8 @@ namespace App.Connections {
         throw new ScpException(1106, message);
       }
 
-      response.n();
-      path = response.Jp(((SessionState)this).GetEncodingName());
+      response.ReadUInt32();
+      path = response.ReadString(((SessionState)this).GetEncodingName());
       // The resolved path always ends with a separator, so CombinePath can append names directly.
       if (!path.EndsWith(KexUtil.SftpPathSeparator)) {
         path = path + KexUtil.SftpPathSeparator;
@@ -2799,11 +2799,11 @@ namespace App.Connections {
         }
 
         DataArgs request = CreatePacket(17);
-        request.W(path, ((SessionState)this).GetEncodingName());
+        request.WriteString(path, ((SessionState)this).GetEncodingName());
         // Version 4 and later need a flags word. 0 asks for no specific attributes, because only
         // existence matters here.
         if (NegotiatedVersion >= 4) {
-          request.G(0);
+          request.WriteUInt32(0);
         }
 
         // STATUS 2 (no such file) gives false instead of throwing. Any other error status throws.
@@ -2864,10 +2864,10 @@ namespace App.Connections {
         }
 
         if (matched) {
-          output.z(replacement);
+          output.Write(replacement);
           position += pattern.Length;
         } else {
-          output.N(data, position, 1);
+          output.Write(data, position, 1);
           position++;
         }
       }
@@ -2896,19 +2896,19 @@ namespace App.Connections {
 
         if (matched) {
           for (int offset = 0; offset < replacement.Length; offset++) {
-            result.x(replacement[offset]);
+            result.Append(replacement[offset]);
           }
 
           growth += replacement.Length - pattern.Length;
           position += pattern.Length;
         } else {
-          result.x(data[position]);
+          result.Append(data[position]);
           position++;
         }
       }
 
       byte[] converted = new byte[count + growth];
-      ArrayCopy.Copy(result.A(), 0, converted, 0, converted.Length);
+      ArrayCopy.Copy(result.ToArray(), 0, converted, 0, converted.Length);
       return converted;
     }
 
@@ -2956,12 +2956,12 @@ namespace App.Connections {
       // A single channel data event can hold part of a packet, exactly one packet, or several
       // packets. The two-state loop below splits the bytes into packets along their 4-byte length
       // prefixes.
-      int remaining = data.n();
+      int remaining = data.ReadUInt32();
       int count = 0;
       while (remaining > 0) {
         if (readState == 0) {
           count = System.Math.Min(remaining, 4 - lengthBytesRead);
-          data.V(lengthBuffer, lengthBytesRead, count);
+          data.ReadBytes(lengthBuffer, lengthBytesRead, count);
           lengthBytesRead += count;
           remaining -= count;
           if (lengthBytesRead < 4) {
@@ -2989,7 +2989,7 @@ namespace App.Connections {
         }
 
         count = System.Math.Min(remaining, packetLength - packetBytesRead);
-        data.V(packetBuffer, packetBytesRead, count);
+        data.ReadBytes(packetBuffer, packetBytesRead, count);
         packetBytesRead += count;
         remaining -= count;
         // A packet is queued only once all packetLength bytes have arrived. The pulse wakes any
@@ -2998,8 +2998,8 @@ namespace App.Connections {
           DataArgs packet = new DataArgs(packetBuffer, 0, packetLength);
           // The packet is read once here, which moves past its type byte. Later reads then start
           // at the request id, the way ReceiveResponse expects.
-          packet.b();
-          receivedPackets.L((object) packet);
+          packet.ReadByte();
+          receivedPackets.Append((object) packet);
           lengthBytesRead = 0;
           readState = 0;
           SessionLock.PulseAll(((SessionState)this).StateLock);
@@ -3029,7 +3029,7 @@ namespace App.Connections {
         ++index;
       }
 
-      this.directoryListing.L((object) entry);
+      this.directoryListing.Append((object) entry);
       if (listener == null) {
         return;
       }

@@ -201,8 +201,8 @@ internal sealed class SftpSession : SshServerConnection  {
     Monitor.Exit(local);
     }
     try {
-    packet.T(0, packet.W() - 4);
-    SendChannelData(GetSftpChannel(), packet.E(), 0, packet.W());
+    packet.SetUInt32At(0, packet.GetLength() - 4);
+    SendChannelData(GetSftpChannel(), packet.GetBuffer(), 0, packet.GetLength());
     }
     finally {
     LogPacket(packet, true);
@@ -225,27 +225,27 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal byte ReadPacketType(DataArgs packet) {
-    return packet.d(0);
+    return packet.GetByteAt(0);
     }
 
     private DataArgs CreatePacket(byte type) {
     DataArgs packet = new DataArgs();
-    packet.G(0);
-    packet.s(type);
+    packet.WriteUInt32(0);
+    packet.WriteByte(type);
     return packet;
     }
 
     private string[] ReadStringList(DataArgs packet) {
     int count = 0;
-    int position = packet.f();
-    while (position < packet.W()) {
-    int length = packet.p(position);
+    int position = packet.GetPosition();
+    while (position < packet.GetLength()) {
+    int length = packet.GetUInt32At(position);
     position = position + 4 + length;
     count++;
     }
     string[] strings = new string[count];
     for (int i = 0; i < count; i++) {
-    strings[i] = packet.Jp("UTF-8");
+    strings[i] = packet.ReadString("UTF-8");
     }
     return strings;
     }
@@ -384,19 +384,19 @@ internal sealed class SftpSession : SshServerConnection  {
     errorText = GetStatusText(code);
     }
     DataArgs reply = CreatePacket(101);
-    reply.G(requestId);
-    reply.G(code);
-    reply.W(errorText, "UTF-8");
+    reply.WriteUInt32(requestId);
+    reply.WriteUInt32(code);
+    reply.WriteString(errorText, "UTF-8");
     errorText = "";
-    reply.v(languageTag);
+    reply.WriteString(languageTag);
     SendPacket(reply);
     }
 
     private void WriteName(DataArgs packet, FileAttributes attributes, string longName, string name) {
-    packet.W(name, "UTF-8");
+    packet.WriteString(name, "UTF-8");
     if (negotiatedVersion <= 3) { // v3 or lower
         if (longName.Length > 0) {
-            packet.W(longName, "UTF-8");
+            packet.WriteString(longName, "UTF-8");
         } else {
             string strLong = name;
             if (attributes != null) {
@@ -406,7 +406,7 @@ internal sealed class SftpSession : SshServerConnection  {
             strLong += " " + attributes.GetSize();
             strLong = strLong + " " + UnixTime.FormatDate(new DateTime(DateUtil.ToLocalTicks(attributes.GetModifyTimeMillis())), "MMM d HH:mm") + " " + name;
             }
-            packet.W(strLong, "UTF-8");
+            packet.WriteString(strLong, "UTF-8");
         }
     }
 
@@ -527,7 +527,7 @@ internal sealed class SftpSession : SshServerConnection  {
     default: {
         LogMessage("Received unsupported SFTP packet type: " +
     ReadPacketType(packet) + ".");
-        SendStatus(packet.n(), 8);
+        SendStatus(packet.ReadUInt32(), 8);
         break;
     }
     }
@@ -545,30 +545,30 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleInit(DataArgs packet) {
-    int clientVersion = packet.n();
+    int clientVersion = packet.ReadUInt32();
     if (clientVersion <= 0) {
     clientVersion = 1;
     }
     negotiatedVersion = Math.Min(clientVersion, maxVersion);
     LogMessage("Negotiated SFTP protocol draft version: " + negotiatedVersion);
     packet = CreatePacket(2);
-    packet.G(negotiatedVersion);
+    packet.WriteUInt32(negotiatedVersion);
     if (!(host == null ? true : !(negotiatedVersion > 3))) {
-        packet.v("newline");
-        packet.v(host.GetNewline());
+        packet.WriteString("newline");
+        packet.WriteString(host.GetNewline());
     }
     SendPacket(packet);
     }
 
     protected internal void HandleRealPathRequest(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int control = 1;
     string[] composePaths = EmptyStrings;
-    if (packet.I() > 0) {
-    control = packet.b();
+    if (packet.GetRemaining() > 0) {
+    control = packet.ReadByte();
     }
-    if (packet.I() > 0) {
+    if (packet.GetRemaining() > 0) {
     composePaths = ReadStringList(packet);
     }
     int[] status = new int[1];
@@ -581,8 +581,8 @@ internal sealed class SftpSession : SshServerConnection  {
         SendStatus(requestId, 2);
         } else {
         DataArgs reply = CreatePacket(104);
-        reply.G(requestId);
-        reply.G(1);
+        reply.WriteUInt32(requestId);
+        reply.WriteUInt32(1);
         WriteName(reply, currentAttributes, longName, result[0]);
         SendPacket(reply);
         }
@@ -592,15 +592,15 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleOpenDir(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int[] status = new int[1];
     string[] handleId = new string[] { "" };
     ListDirectory(path, handleId, status);
     if (status[0] == 0) {
         DataArgs reply = CreatePacket(102);
-        reply.G(requestId);
-        reply.v(handleId[0]);
+        reply.WriteUInt32(requestId);
+        reply.WriteString(handleId[0]);
         SendPacket(reply);
     } else {
         SendStatus(requestId, status[0]);
@@ -608,16 +608,16 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleClose(DataArgs packet) {
-    int requestId = packet.n();
-    string handleId = packet.h();
+    int requestId = packet.ReadUInt32();
+    string handleId = packet.ReadString();
     int[] status = new int[1];
     CloseHandle(handleId, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleReadDir(DataArgs packet) {
-    int requestId = packet.n();
-    string handleId = packet.h();
+    int requestId = packet.ReadUInt32();
+    string handleId = packet.ReadString();
     int[] status = new int[1];
     string[] name = new string[] { "" };
     FileAttributes[] attributesList = new FileAttributes[maxNamesPerReply];
@@ -639,8 +639,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     if (count > 0) {
     DataArgs reply = CreatePacket(104);
-    reply.G(requestId);
-    reply.G(count);
+    reply.WriteUInt32(requestId);
+    reply.WriteUInt32(count);
     for (index = 0; index < count; index++) {
     WriteName(reply, attributesList[index], longNames[index], names[index]);
     }
@@ -651,11 +651,11 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleStat(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int flags = 65535;
     if (negotiatedVersion > 3) {
-    flags = packet.n();
+    flags = packet.ReadUInt32();
     }
     bool byHandle = ReadPacketType(packet) == 8;
     int[] status = new int[1];
@@ -663,7 +663,7 @@ internal sealed class SftpSession : SshServerConnection  {
     ReadAttributes(path, byHandle, flags, currentAttributes, status);
     if (status[0] == 0) {
     DataArgs reply = CreatePacket(105);
-    reply.G(requestId);
+    reply.WriteUInt32(requestId);
     currentAttributes.Write(reply, negotiatedVersion);
     SendPacket(reply);
     return;
@@ -672,8 +672,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleFileAttributes(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     bool byHandle = ReadPacketType(packet) == 10;
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
@@ -682,8 +682,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleCreateDirectory(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
     CreateDirectory(path, currentAttributes, status);
@@ -691,13 +691,13 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleRename(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
-    string newPath = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
+    string newPath = packet.ReadString("UTF-8");
     int flags = 0;
     // The flags came with version 5 and are read only when sent; this library's client sends none.
-    if (negotiatedVersion > 3 && packet.I() > 0) {
-    flags = packet.n();
+    if (negotiatedVersion > 3 && packet.GetRemaining() > 0) {
+    flags = packet.ReadUInt32();
     }
     int[] status = new int[1];
     RenameFile(path, newPath, flags, status);
@@ -705,37 +705,37 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleRemoveFile(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int[] status = new int[1];
     RemoveFile(path, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleRmdir(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int[] status = new int[1];
     DeleteDirectory(path, status);
     SendStatus(requestId, status[0]);
     }
 
     protected internal void HandleOpenFile(DataArgs packet) {
-    int requestId = packet.n();
-    string path = packet.Jp("UTF-8");
+    int requestId = packet.ReadUInt32();
+    string path = packet.ReadString("UTF-8");
     int access = 0;
     if (negotiatedVersion >= 5) {
-    access = packet.n();
+    access = packet.ReadUInt32();
     }
-    int flags = packet.n();
+    int flags = packet.ReadUInt32();
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
     string[] handleId = new string[] { "" };
     OpenFile(path, access, flags, currentAttributes, handleId, status);
     if (status[0] == 0) {
     DataArgs reply = CreatePacket(102);
-    reply.G(requestId);
-    reply.v(handleId[0]);
+    reply.WriteUInt32(requestId);
+    reply.WriteString(handleId[0]);
     SendPacket(reply);
     return;
     }
@@ -743,17 +743,17 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleRead(DataArgs packet) {
-    int requestId = packet.n();
-    string handleId = packet.h();
-    long offset = packet.X();
-    int length = packet.n();
+    int requestId = packet.ReadUInt32();
+    string handleId = packet.ReadString();
+    long offset = packet.ReadUInt64();
+    int length = packet.ReadUInt32();
     payload = SessionState.EmptyBytes;
     int[] status = new int[1];
     ReadFile(handleId, offset, length, status);
     if (status[0] == 0) {
     DataArgs reply = CreatePacket(103);
-    reply.G(requestId);
-    reply.Z(payload);
+    reply.WriteUInt32(requestId);
+    reply.WriteString(payload);
     SendPacket(reply);
     return;
     }
@@ -761,10 +761,10 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void HandleWrite(DataArgs packet) {
-    int requestId = packet.n();
-    string handleId = packet.h();
-    long offset = packet.X();
-    payload = packet.Y();
+    int requestId = packet.ReadUInt32();
+    string handleId = packet.ReadString();
+    long offset = packet.ReadUInt64();
+    payload = packet.ReadStringBytes();
     int[] status = new int[1];
     WriteFile(handleId, offset, status);
     SendStatus(requestId, status[0]);
@@ -780,7 +780,7 @@ internal sealed class SftpSession : SshServerConnection  {
     protected internal override void NotifyChannelData(SshChannel channel, DataArgs packet) {
     if (!SftpChannelId.Equals(channel.GetId())) {
     base.NotifyChannelData(channel, packet);
-    } else ProcessReceivedBytes(packet.Y());
+    } else ProcessReceivedBytes(packet.ReadStringBytes());
     }
 
     private int CopyBytes(byte[] source, int sourceIndex, byte[] target, int targetIndex, int count) {
@@ -822,7 +822,7 @@ internal sealed class SftpSession : SshServerConnection  {
     remaining = remaining - chunk;
     if (packetOffset == packetLength) {
         DataArgs packet = new DataArgs(packetBuffer, 0, packetLength);
-        packet.b();
+        packet.ReadByte();
         headerLength = 0;
         readState = 0;
         DispatchPacket(packet);
@@ -905,7 +905,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     public void ReportException(ScpException error) {
     if (host != null) {
-    host.ReportSessionError(base.GetConnectionId(), error.R(), error.m());
+    host.ReportSessionError(base.GetConnectionId(), error.GetCode(), error.GetMessage());
     }
     }
 
@@ -1011,7 +1011,7 @@ internal sealed class SftpSession : SshServerConnection  {
     catch (Exception e) {
     String s2 = "Could not create directory \"" +
     path + "\": " +
-    ScpException.p(e);
+    ScpException.GetErrorText(e);
     status[0] = 2;
     LogError(2002, s2);
     }
@@ -1064,12 +1064,12 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetLastErrorMessage(e.m());
-    LogError(e.R(), e.m());
+    SetLastErrorMessage(e.GetMessage());
+    LogError(e.GetCode(), e.GetMessage());
     }
     catch (Exception e2) {
     String str2 = "Could not get directory listing: " +
-    ScpException.p(e2);
+    ScpException.GetErrorText(e2);
     status[0] = 4;
     SetLastErrorMessage(str2);
     LogError(-1, str2);
@@ -1129,12 +1129,12 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetLastErrorMessage(e.m());
-    LogError(e.R(), e.m());
+    SetLastErrorMessage(e.GetMessage());
+    LogError(e.GetCode(), e.GetMessage());
     }
     catch (Exception e2) {
     String str2 = "Could not open file: " +
-    ScpException.p(e2);
+    ScpException.GetErrorText(e2);
     SetLastErrorMessage(str2);
     status[0] = 4;
     LogError(-1, str2);
@@ -1208,7 +1208,7 @@ internal sealed class SftpSession : SshServerConnection  {
     catch (System.IO.IOException e) {
     String s = "Can't read from file \"" +
     fileHandle.GetPath() + "\": " +
-    ScpException.p(e);
+    ScpException.GetErrorText(e);
     LogError(305, s);
     status[0] = 4;
     SetLastErrorMessage(s);
@@ -1242,7 +1242,7 @@ internal sealed class SftpSession : SshServerConnection  {
     catch (System.IO.IOException e) {
     String s = "Can't write to file \"" +
     fileHandle.GetPath() + "\": " +
-    ScpException.p(e);
+    ScpException.GetErrorText(e);
     LogError(304, s);
     status[0] = 4;
     SetLastErrorMessage(s);
@@ -1292,7 +1292,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     catch (ScpException e) {
     status[0] = 4;
-    SetLastErrorMessage(e.m());
+    SetLastErrorMessage(e.GetMessage());
     ReportException(e);
         }
     }

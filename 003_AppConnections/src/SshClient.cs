@@ -145,8 +145,8 @@ namespace App.Connections
         if(!CertificateEncoding.EqualsIgnoreCase(sa, "ssh-rsa-cert-v01@openssh.com")) al.Add(supportedAlgs[i]);
       }
 
-      supportedAlgs = new string[al.R()];
-      for(int i = 0; i < al.R(); ++i) supportedAlgs[i] = (string)al.t(i);
+      supportedAlgs = new string[al.GetCount()];
+      for(int i = 0; i < al.GetCount(); ++i) supportedAlgs[i] = (string)al.GetItem(i);
 
       SetHostKeyAlgorithms(supportedAlgs);
     }
@@ -154,116 +154,116 @@ namespace App.Connections
     protected internal override string HandleOption(OptionReader prop) {
       //<CODE_SETTABLE_SharedComponent>
 
-      if (prop.w("UseNone")) {
-        if (prop.q()) {
+      if (prop.HasName("UseNone")) {
+        if (prop.IsQuery()) {
           return "" + useNone;
         } else {
-          useNone = (prop.j());
+          useNone = (prop.GetBoolean());
         }
       }
-      else if (prop.w("AcceptAnyServerCert") || prop.w("SSHAcceptAnyServerHostKey")) {
-        if (prop.q()) {
+      else if (prop.HasName("AcceptAnyServerCert") || prop.HasName("SSHAcceptAnyServerHostKey")) {
+        if (prop.IsQuery()) {
           return "" + acceptAnyHostKey;
         } else {
-          SetHostKeyTrusted(prop.j());
+          SetHostKeyTrusted(prop.GetBoolean());
         }
       }
-      else if (prop.w("SSHAcceptServerHostKeyFingerPrint")) {
-        if (prop.q()) {
+      else if (prop.HasName("SSHAcceptServerHostKeyFingerPrint")) {
+        if (prop.IsQuery()) {
           return acceptedFingerprints;
         } else {
-          acceptedFingerprints = prop.s();
+          acceptedFingerprints = prop.GetValue();
         }
       }
-      else if (prop.w("SSHAcceptServerCAKey")) {
-        if (prop.q()) {
+      else if (prop.HasName("SSHAcceptServerCAKey")) {
+        if (prop.IsQuery()) {
           return GetServerCaKey();
         } else {
-          SetServerCaKey(prop.s());
+          SetServerCaKey(prop.GetValue());
         }
       }
-      else if (prop.w("DoNotRepeatAuthMethods")) {
-        if (prop.q()) {
+      else if (prop.HasName("DoNotRepeatAuthMethods")) {
+        if (prop.IsQuery()) {
           return "" + doNotRepeatAuthMethods;
         } else {
-          doNotRepeatAuthMethods = prop.j();
+          doNotRepeatAuthMethods = prop.GetBoolean();
         }
       }
       //</CODE_SETTABLE_SharedComponent>
 
       //<CODE_SETTABLE_SSHClient>
 
-      else if (prop.w("ClientSSHVersion") || prop.w("ClientSSHVersionString")) {
-        if (prop.q()) {
+      else if (prop.HasName("ClientSSHVersion") || prop.HasName("ClientSSHVersionString")) {
+        if (prop.IsQuery()) {
           return base.GetOwnVersion();
         } else {
-          SetOwnVersion(prop.s());
+          SetOwnVersion(prop.GetValue());
         }
       }
-      else if (prop.w("KerberosRealm")) {
-        if (prop.q()) {
+      else if (prop.HasName("KerberosRealm")) {
+        if (prop.IsQuery()) {
           return kerberosRealm;
         } else {
-          kerberosRealm = prop.m();
+          kerberosRealm = prop.GetValueOrNull();
         }
       }
-      else if (prop.w("KerberosDelegation")) {
-        if (prop.q()) {
+      else if (prop.HasName("KerberosDelegation")) {
+        if (prop.IsQuery()) {
           return "" + kerberosDelegation;
         } else {
-          kerberosDelegation = prop.j();
+          kerberosDelegation = prop.GetBoolean();
         }
       }
-      else if (prop.w("GSSAPIMechanisms")) {
-        if (prop.q()) {
+      else if (prop.HasName("GSSAPIMechanisms")) {
+        if (prop.IsQuery()) {
           return "" + GetGssapiMechanisms();
         } else {
-          SetGssapiMechanisms(prop.L());
+          SetGssapiMechanisms(prop.GetInt32());
         }
       }
-      else if (prop.w("KerberosCacheCredentials")) {
-        if (prop.q()) {
+      else if (prop.HasName("KerberosCacheCredentials")) {
+        if (prop.IsQuery()) {
           return "" + GssapiContext.GetCacheCredentials();
         } else {
-          GssapiContext.SetCacheCredentials(prop.j());
+          GssapiContext.SetCacheCredentials(prop.GetBoolean());
         }
       }
-      else if (prop.w("KerberosCacheExpiration")) {
-        if (prop.q()) {
+      else if (prop.HasName("KerberosCacheExpiration")) {
+        if (prop.IsQuery()) {
           return "" + GssapiContext.GetCacheExpiration();
         } else {
-          GssapiContext.SetCacheExpiration(prop.L());
+          GssapiContext.SetCacheExpiration(prop.GetInt32());
         }
       }
-      else if (prop.w("KerberosReleaseCachedCredentials")) {
+      else if (prop.HasName("KerberosReleaseCachedCredentials")) {
         GssapiContext.ReleaseCachedCredentials();
       }
-      else if (prop.w("PreferredDHGroupBits")) {
-        if (prop.q()) {
+      else if (prop.HasName("PreferredDHGroupBits")) {
+        if (prop.IsQuery()) {
           return "" + PreferredGroupBits;
         } else {
-          PreferredGroupBits = KexUtil.ClampGroupBits(prop.L());
+          PreferredGroupBits = KexUtil.ClampGroupBits(prop.GetInt32());
         }
       }
-      else if (prop.w("AllowRejectedSignature")) {
-        if (prop.q()) {
+      else if (prop.HasName("AllowRejectedSignature")) {
+        if (prop.IsQuery()) {
           return "" + allowRejectedSignature;
         } else {
-          allowRejectedSignature = prop.j();
+          allowRejectedSignature = prop.GetBoolean();
         }
       }
-      else if (prop.w("UpdateTerminalSize") && !prop.q()) {
-        string attrs = prop.s();
+      else if (prop.HasName("UpdateTerminalSize") && !prop.IsQuery()) {
+        string attrs = prop.GetValue();
         string[] attrsa = CertificateEncoding.Split(attrs, ",");
         if(attrsa.Length == 4)  {
           UpdateTerminalSize(GetChannel(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), CompareIgnoreCase(attrsa[3], "true") == 0);
         }
       }
-      else if (prop.w("SignedSSHCert")) {
-        if (prop.q()) {
+      else if (prop.HasName("SignedSSHCert")) {
+        if (prop.IsQuery()) {
           return "" + this.signedCert;
         } else {
-          this.signedCert = prop.s();
+          this.signedCert = prop.GetValue();
         }
       }
       //</CODE_SETTABLE_SSHClient>
@@ -305,7 +305,7 @@ namespace App.Connections
             if (_ex is ScpException) {
               throw new ScpException(_ex);
             }
-            String exceptionMessage = "SSH connection failed: " + ScpException.p(_ex);
+            String exceptionMessage = "SSH connection failed: " + ScpException.GetErrorText(_ex);
             throw new ScpException(_ex, 1036, exceptionMessage);
           }
         }
@@ -373,7 +373,7 @@ namespace App.Connections
     }
 
     public override void ComputeClientSharedSecret() {
-      this.SharedSecret = this.ServerPublicValue.W(this.SecretExponent, this.GroupPrime);
+      this.SharedSecret = this.ServerPublicValue.ModPow(this.SecretExponent, this.GroupPrime);
     }
 
     public override void SetPeerServerVersion(string m) {
@@ -405,7 +405,7 @@ namespace App.Connections
         this.InitializeGroup14();
         this.OnStatus("Sending Diffie-Hellman key exchange initialization request.");
         DataArgs i = PacketTypeHelper.CreateMessage(30);
-        i.Z(GetClientPublicValue().t());
+        i.WriteString(GetClientPublicValue().ToByteArray());
         this.WritePacket(i, true);
       }
     }
@@ -413,16 +413,16 @@ namespace App.Connections
     protected internal void SendGroupKeyExchangeInit() {
       this.OnStatus("Sending Diffie-Hellman Group key exchange initialization request.");
       DataArgs i = PacketTypeHelper.CreateMessage(34);
-      i.G(1024);
-      i.G(this.PreferredGroupBits);
-      i.G(8192);
+      i.WriteUInt32(1024);
+      i.WriteUInt32(this.PreferredGroupBits);
+      i.WriteUInt32(8192);
       this.WritePacket(i, true);
     }
 
     protected internal void ProcessGroupParameters(DataArgs m) { // process second group exchange message
-      this.GroupPrime = new BigNumber(1, m.Y());
-      this.GroupGenerator = new BigNumber(1, m.Y());
-      int bitSize = this.GroupPrime.b();
+      this.GroupPrime = new BigNumber(1, m.ReadStringBytes());
+      this.GroupGenerator = new BigNumber(1, m.ReadStringBytes());
+      int bitSize = this.GroupPrime.GetBitLength();
       try {
         if (KexAlgorithm.Equals(KexUtil.GroupExchangeSha256)) {
           this.ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA256");
@@ -432,7 +432,7 @@ namespace App.Connections
         }
       }
       catch (System.Security.Cryptography.CryptographicException _ex) {
-        String exceptionMessage="Cannot set diffie-hellman group: " + ScpException.p(_ex);
+        String exceptionMessage="Cannot set diffie-hellman group: " + ScpException.GetErrorText(_ex);
         throw new ScpException(1034, exceptionMessage);
       }
       this.SetSecretExponent(new BigNumber(CryptoHelper.GetRandomBytes(bitSize / 8)));
@@ -440,13 +440,13 @@ namespace App.Connections
         + "Server selected safe prime with order of " + bitSize + " bits.");
     
       DataArgs j = PacketTypeHelper.CreateMessage(32);
-      j.Z(this.ClientPublicValue.t());
+      j.WriteString(this.ClientPublicValue.ToByteArray());
       this.WritePacket(j, true);
     }
 
     protected internal void VerifyKeyExchangeReply(DataArgs m) {
       this.OnStatus("Verifying server's Diffie-Hellman key exchange response.");
-      byte[] rhb = m.Y();
+      byte[] rhb = m.ReadStringBytes();
       this.SetHostKeyBlob(rhb);
       byte[] hostKey = rhb;
       byte[] caKey = SessionState.EmptyBytes;
@@ -518,8 +518,8 @@ namespace App.Connections
         }
       }
     
-      this.SetServerPublicValue(new BigNumber(1, m.Y()));
-      byte[] rawSig = m.Y();
+      this.SetServerPublicValue(new BigNumber(1, m.ReadStringBytes()));
+      byte[] rawSig = m.ReadStringBytes();
       this.ComputeExchangeHash();
       String serverSigAlgName = HostKeyAlgorithm.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : HostKeyAlgorithm;
       if (!this.VerifyRsaSignature(this.serverHostKey, serverSigAlgName, rawSig, this.GetExchangeHash())) {
@@ -551,21 +551,21 @@ namespace App.Connections
       this.RequestServiceAndWait("ssh-userauth");
       this.OnStatus("Authenticating user for service \"" + serviceName + "\".");
       DataArgs ui = PacketTypeHelper.CreateMessage(50);
-      ui.W(this.userName, "UTF-8");
-      ui.W(serviceName, "US-ASCII");
+      ui.WriteString(this.userName, "UTF-8");
+      ui.WriteString(serviceName, "US-ASCII");
       if (useNone) {
-        ui.W("none", "US-ASCII"); 
+        ui.WriteString("none", "US-ASCII"); 
       }
       else {
-        ui.v("");
-        ui.H(false);
+        ui.WriteString("");
+        ui.WriteBoolean(false);
       }
     
       this.OnStatus("Requesting user's authentication mechanism list from SSH host.");
       DataArgs rb1 = this.SendAndWait(ui, new byte[]{52, 51});
       String authMechs = "";
       if (PacketTypeHelper.GetMessageType(rb1) != 52) {
-        authMechs = rb1.h();
+        authMechs = rb1.ReadString();
       }
       bool[] bAlreadyTried = {true, false, false, false, false, false, false};
       while (PacketTypeHelper.GetMessageType(rb1) != 52) {
@@ -573,17 +573,17 @@ namespace App.Connections
         string activeMechanism = "Anonymous";
     
         ui = PacketTypeHelper.CreateMessage(50);
-        ui.W(this.userName, "UTF-8");
-        ui.W(serviceName, "US-ASCII");
+        ui.WriteString(this.userName, "UTF-8");
+        ui.WriteString(serviceName, "US-ASCII");
         if (this.GetAuthenticationType() == 6) {
           this.OnStatus("Attempting custom authentication.");
           while (true) {
-            string[] customMethods = {this.ToHex(rb1.k())};
+            string[] customMethods = {this.ToHex(rb1.ToArray())};
             this.RequestCustomAuth(customMethods);
             ui = new DataArgs();
-            ui.G(0);     
-            ui.i(0);
-            ui.t(this.ParseHex(customMethods[0]));
+            ui.WriteUInt32(0);     
+            ui.WriteLowByte(0);
+            ui.WriteBytes(this.ParseHex(customMethods[0]));
             rb1 = this.SendAndWait(ui, SessionState.EmptyBytes);
             if (PacketTypeHelper.GetMessageType(rb1) == 52 || PacketTypeHelper.GetMessageType(rb1) == 51) break;
           }
@@ -608,26 +608,26 @@ namespace App.Connections
               signAlgName = "ssh-dss";
             }
           }
-          ui.W("publickey", "US-ASCII");
-          ui.H(false);
-          ui.v(signAlgName);
-          ui.Z(pbkey);
+          ui.WriteString("publickey", "US-ASCII");
+          ui.WriteBoolean(false);
+          ui.WriteString(signAlgName);
+          ui.WriteString(pbkey);
           rb1 = this.SendAndWait(ui, new byte[]{60, 51 , 52});
           if (PacketTypeHelper.GetMessageType(rb1) == 60) {
             // Create the payload which will be sent along with 
             // SSH_MSG_USERAUTH_REQUEST in order to get a signature.
             ui = PacketTypeHelper.CreateMessage(50);
-            ui.W(this.userName, "UTF-8");
-            ui.W(serviceName, "US-ASCII");
-            ui.W("publickey", "US-ASCII");
-            ui.H(true);
-            ui.v(signAlgName);
-            ui.Z(pbkey);
+            ui.WriteString(this.userName, "UTF-8");
+            ui.WriteString(serviceName, "US-ASCII");
+            ui.WriteString("publickey", "US-ASCII");
+            ui.WriteBoolean(true);
+            ui.WriteString(signAlgName);
+            ui.WriteString(pbkey);
     
             DataArgs q = new DataArgs();
-            q.Z(this.GetSessionId());
-            q.t(ui.O(5));
-            this.AppendSignature(ui, q.k());
+            q.WriteString(this.GetSessionId());
+            q.WriteBytes(ui.GetBytes(5));
+            this.AppendSignature(ui, q.ToArray());
             rb1 = this.SendAndWait(ui, new byte[]{52, 51});
             if (PacketTypeHelper.GetMessageType(rb1) == 51 && this.allowRejectedSignature) {
               rb1 = PacketTypeHelper.CreateMessage(52);
@@ -641,21 +641,21 @@ namespace App.Connections
         else if (SessionState.GssapiAvailable && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
           activeMechanism = "GSS-API with MIC";
           this.OnStatus("Attempting GSS-API with MIC authentication.");
-          ui.W("gssapi-with-mic", "US-ASCII");
+          ui.WriteString("gssapi-with-mic", "US-ASCII");
           GssapiContext serverHash = new GssapiContext();
           try {
             String[] mechs = KexUtil.GetMechanismOids(this.GetGssapiMechanisms());
-            ui.G(mechs.Length);
+            ui.WriteUInt32(mechs.Length);
             for (int i = 0; i < mechs.Length; i++) {
               GssBuffer mech = new GssBuffer();
               mech.SetOid(mechs[i]);
-              ui.Z(mech.GetEncoded());
+              ui.WriteString(mech.GetEncoded());
             }
             rb1 = this.SendAndWait(ui, new byte[]{60, 51});
             if (PacketTypeHelper.GetMessageType(rb1) == 60) {
               bool validated = true;
               String realm = this.kerberosRealm;
-              serverHash.SetMechanism(KexUtil.DecodeOid(rb1.Y()));
+              serverHash.SetMechanism(KexUtil.DecodeOid(rb1.ReadStringBytes()));
               validated = serverHash.IsKerberos();
               bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
               if (validated && (realm == null || realm.Length == 0) && (base.GetServicePrincipalName() == null || base.GetServicePrincipalName().Length == 0 || useCustomTickets)) {
@@ -676,11 +676,11 @@ namespace App.Connections
                 this.OnStatus("Acquiring client Kerberos credentials with service principal '" + host + "'.");
               }
               DataArgs uip = new DataArgs();
-              uip.Z(this.GetSessionId());
-              uip.s(50);
-              uip.W(this.userName, "UTF-8");
-              uip.W(serviceName, "US-ASCII");
-              uip.v("gssapi-with-mic");
+              uip.WriteString(this.GetSessionId());
+              uip.WriteByte(50);
+              uip.WriteString(this.userName, "UTF-8");
+              uip.WriteString(serviceName, "US-ASCII");
+              uip.WriteString("gssapi-with-mic");
               serverHash.AcquireCredentials(host, false);
               byte[] nextSequence = null, mic = null;
               bool bMoreWork = true;
@@ -689,25 +689,25 @@ namespace App.Connections
                 bMoreWork = serverHash.ProcessToken(host, kerberosDelegation, false, nextSequence, out mic);
                 if (bMoreWork) {
                   ui = PacketTypeHelper.CreateMessage(61);
-                  ui.Z(mic);
+                  ui.WriteString(mic);
                   rb1 = this.SendAndWait(ui, new byte[]{61, 51});
                   if (PacketTypeHelper.GetMessageType(rb1) != 61) {
                     this.OnStatus("GSSAPI-WITH-MIC authentication failed - invalid server response");
                     break;
                   }
-                  nextSequence = rb1.Y();
+                  nextSequence = rb1.ReadStringBytes();
                 }
               }
               if (mic != null && mic.Length > 0) {
                 ui = PacketTypeHelper.CreateMessage(61);
-                ui.Z(mic);
+                ui.WriteString(mic);
                 this.WritePacket(ui);
               }
               this.OnStatus("Authenticating with username '" + serverHash.GetUserName() + "'.");
               this.OnStatus("Signing GSSAPI MIC packet.");
-              byte[] mic1 = serverHash.GetMic(uip.k());
+              byte[] mic1 = serverHash.GetMic(uip.ToArray());
               ui = PacketTypeHelper.CreateMessage(66);
-              ui.Z(mic1);
+              ui.WriteString(mic1);
               rb1 = this.SendAndWait(ui, new byte[]{52, 51, 64});
             }
           }
@@ -725,9 +725,9 @@ namespace App.Connections
             !bAlreadyTried[2]) {
           activeMechanism = "Password";
           this.OnStatus("Attempting password authentication.");
-          ui.W("password", "US-ASCII");
-          ui.H(false);
-          ui.W(this.userPassword, "UTF-8");
+          ui.WriteString("password", "US-ASCII");
+          ui.WriteBoolean(false);
+          ui.WriteString(this.userPassword, "UTF-8");
           rb1 = this.SendAndWait(ui, new byte[]{52, 51, 60});
           if (PacketTypeHelper.GetMessageType(rb1) == 60) {
             this.OnStatus("SSHHost has requested that the user change their password.");
@@ -741,12 +741,12 @@ namespace App.Connections
             }
             this.OnStatus("Requesting new user password.");
             ui = PacketTypeHelper.CreateMessage(50);
-            ui.W(this.userName, "UTF-8");
-            ui.W(serviceName, "US-ASCII");
-            ui.W("password", "US-ASCII");
-            ui.H(true);
-            ui.W(this.userPassword, "UTF-8");
-            ui.W(password[0], "UTF-8");
+            ui.WriteString(this.userName, "UTF-8");
+            ui.WriteString(serviceName, "US-ASCII");
+            ui.WriteString("password", "US-ASCII");
+            ui.WriteBoolean(true);
+            ui.WriteString(this.userPassword, "UTF-8");
+            ui.WriteString(password[0], "UTF-8");
             
             rb1 = this.SendAndWait(ui, new byte[]{52, 51});
             if (PacketTypeHelper.GetMessageType(rb1) != 51) {
@@ -762,30 +762,30 @@ namespace App.Connections
             !bAlreadyTried[4]) {
           activeMechanism = "Keyboard-Interactive";
           this.OnStatus("Attempting keyboard-interactive authentication.");
-          ui.W("keyboard-interactive", "US-ASCII");
-          ui.v("");
-          ui.v("");
+          ui.WriteString("keyboard-interactive", "US-ASCII");
+          ui.WriteString("");
+          ui.WriteString("");
           rb1 = this.SendAndWait(ui, new byte[]{52, 60, 51});
           while (PacketTypeHelper.GetMessageType(rb1) == 60) {
-            String name = rb1.h();
-            String instructions = rb1.h();
-            rb1.h();
-            int numPrompts = rb1.n();
+            String name = rb1.ReadString();
+            String instructions = rb1.ReadString();
+            rb1.ReadString();
+            int numPrompts = rb1.ReadUInt32();
             String[] password = {""}; 
             ui = PacketTypeHelper.CreateMessage(61);
-            ui.G(numPrompts);
+            ui.WriteUInt32(numPrompts);
             if (numPrompts == 0) {
               RequestKeyboardInteractive(name, instructions, "", password, false);
             } else {
               for (int i = 0; i < numPrompts; i++) {
-                String prompt = rb1.h();
-                bool echo = rb1.V();
+                String prompt = rb1.ReadString();
+                bool echo = rb1.ReadBoolean();
                 RequestKeyboardInteractive(name, instructions, prompt, password, echo);
                 if (password[0] == null) {
                   // No event handler indicated, attempt empty string
                   password[0] = "";
                 }
-                ui.v(password[0]);
+                ui.WriteString(password[0]);
               }
             }      
               
@@ -804,8 +804,8 @@ namespace App.Connections
 
         // Check to see if the authentication succeeded.
         if (PacketTypeHelper.GetMessageType(rb1) == 51) {
-          authMechs = rb1.h();
-          bool rbValidated = rb1.V();
+          authMechs = rb1.ReadString();
+          bool rbValidated = rb1.ReadBoolean();
           if (!rbValidated) {
             String exceptionMessage = activeMechanism + " authentication failed. "
                 + "The following authentication methods are available for this user: "
@@ -825,15 +825,15 @@ namespace App.Connections
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.G(c.GetRemoteNumber());
-      rh.v("pty-req");
-      rh.H(true);
-      rh.v(terminalType);
-      rh.G(pixel ? 0 : col);
-      rh.G(pixel ? 0 : row);
-      rh.G(pixel ? col : 0);
-      rh.G(pixel ? row : 0);
-      rh.v(terminalModes);
+      rh.WriteUInt32(c.GetRemoteNumber());
+      rh.WriteString("pty-req");
+      rh.WriteBoolean(true);
+      rh.WriteString(terminalType);
+      rh.WriteUInt32(pixel ? 0 : col);
+      rh.WriteUInt32(pixel ? 0 : row);
+      rh.WriteUInt32(pixel ? col : 0);
+      rh.WriteUInt32(pixel ? row : 0);
+      rh.WriteString(terminalModes);
       DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
       if (PacketTypeHelper.GetMessageType(ri) == 100) {
         String exceptionMessage = "Could not open " + terminalType + " terminal for channel [" + channel + "].";
@@ -846,13 +846,13 @@ namespace App.Connections
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to update terminal size for channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.G(c.GetRemoteNumber());
-      rh.v("window-change");
-      rh.H(false);
-      rh.G(pixel ? 0 : col);
-      rh.G(pixel ? 0 : row);
-      rh.G(pixel ? col : 0);
-      rh.G(pixel ? row : 0);
+      rh.WriteUInt32(c.GetRemoteNumber());
+      rh.WriteString("window-change");
+      rh.WriteBoolean(false);
+      rh.WriteUInt32(pixel ? 0 : col);
+      rh.WriteUInt32(pixel ? 0 : row);
+      rh.WriteUInt32(pixel ? col : 0);
+      rh.WriteUInt32(pixel ? row : 0);
         
       this.WritePacket(rh);
       this.OnStatus("Successfully update terminal size for channel [" + channel + "].");
@@ -868,11 +868,11 @@ namespace App.Connections
       int channel = c.GetLocalNumber();
       this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channel + "].");
       DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.G(c.GetRemoteNumber());
-      rh.v(service);
-      rh.H(true);
+      rh.WriteUInt32(c.GetRemoteNumber());
+      rh.WriteString(service);
+      rh.WriteBoolean(true);
       if (subSysName != null && subSysName.Length > 0) {
-        rh.W(subSysName, this.GetEncodingName());
+        rh.WriteString(subSysName, this.GetEncodingName());
       }
 
       DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
@@ -891,12 +891,12 @@ namespace App.Connections
         switch (PacketTypeHelper.GetMessageType(m)) {
     
         case 53 : { // SSH_MSG_USERAUTH_BANNER
-            this.OnStatus("Userauth banner: " + m.Jp("UTF-8"));
+            this.OnStatus("Userauth banner: " + m.ReadString("UTF-8"));
           }
           break;
         case 64 : { // SSH_MSG_USERAUTH_GSSAPI_ERROR
             //process and throw an exception with the error
-            string exceptionMessage = "(" + m.n() + "." + m.n() + ") " + m.Jp("UTF-8");
+            string exceptionMessage = "(" + m.ReadUInt32() + "." + m.ReadUInt32() + ") " + m.ReadString("UTF-8");
             this.OnError(1032, exceptionMessage);
           }
           break;
@@ -955,24 +955,24 @@ namespace App.Connections
         byte[] caModulus;
         byte[] signatureBlob;
         reader = new DataArgs(rhb);
-        certType = reader.h();
-        nonce = reader.Y();
-        exponent = reader.Y();
-        modulus = reader.Y();
-        serial = reader.Jd(8);
-        certKind = reader.n();
-        keyId = reader.h();
-        principals = reader.Y();
-        validAfter = reader.X();
-        validBefore = reader.X();
-        criticalOptions = reader.Y();
-        extensions = reader.Y();
-        reserved = reader.Y();
-        caKeyBlob = reader.Y();
+        certType = reader.ReadString();
+        nonce = reader.ReadStringBytes();
+        exponent = reader.ReadStringBytes();
+        modulus = reader.ReadStringBytes();
+        serial = reader.ReadBytes(8);
+        certKind = reader.ReadUInt32();
+        keyId = reader.ReadString();
+        principals = reader.ReadStringBytes();
+        validAfter = reader.ReadUInt64();
+        validBefore = reader.ReadUInt64();
+        criticalOptions = reader.ReadStringBytes();
+        extensions = reader.ReadStringBytes();
+        reserved = reader.ReadStringBytes();
+        caKeyBlob = reader.ReadStringBytes();
         caKeyReader = new DataArgs(caKeyBlob);
-        caKeyType = caKeyReader.h();
-        caExponent = caKeyReader.Y();
-        caModulus = caKeyReader.Y();
+        caKeyType = caKeyReader.ReadString();
+        caExponent = caKeyReader.ReadStringBytes();
+        caModulus = caKeyReader.ReadStringBytes();
         
         long now = CertificateEncoding.GetUnixTimeSeconds();
         // validBefore is unsigned: a certificate valid forever carries 2^64-1.
@@ -985,15 +985,15 @@ namespace App.Connections
           
           int signedLength;
           byte[] signedData;
-          signedLength = reader.f();
-          reader.o();
-          signedData = reader.Jd(signedLength);
-          signatureBlob = reader.Y();
+          signedLength = reader.GetPosition();
+          reader.Rewind();
+          signedData = reader.ReadBytes(signedLength);
+          signatureBlob = reader.ReadStringBytes();
           caKeyReader = new DataArgs(signatureBlob);
           string signatureType;
           byte[] signature;
-          signatureType = caKeyReader.h();
-          signature = caKeyReader.Y();
+          signatureType = caKeyReader.ReadString();
+          signature = caKeyReader.ReadStringBytes();
           if (!CryptoHelper.VerifyRsaSignature(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.GetSignatureHashName(signatureType))) {
             this.OnStatus("Failed to verify signed host key.");
             SessionLock.Set(r, "Result", "False"); 
@@ -1003,16 +1003,16 @@ namespace App.Connections
         // create host key in ssh-rsa format
       
         caKeyReader = new DataArgs();
-        caKeyReader.v("ssh-rsa");
-        caKeyReader.Z(exponent);
-        caKeyReader.Z(modulus);
+        caKeyReader.WriteString("ssh-rsa");
+        caKeyReader.WriteString(exponent);
+        caKeyReader.WriteString(modulus);
       
-        SessionLock.Set(r, "HostKey", caKeyReader.k());
+        SessionLock.Set(r, "HostKey", caKeyReader.ToArray());
         SessionLock.Set(r, "CAKey", caKeyBlob);
 
       }
       catch (System.Exception e) {
-        this.OnStatus("Failed to parse signed host key: " + ScpException.p(e));
+        this.OnStatus("Failed to parse signed host key: " + ScpException.GetErrorText(e));
         SessionLock.Set(r, "Result", "False"); 
       }
     
@@ -1122,19 +1122,19 @@ namespace App.Connections
   
     protected internal override void OnChannelData(SshChannel c, DataArgs rh) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelData(c.GetId(), rh.Y());
+        this.connectionEvents.FireSSHChannelData(c.GetId(), rh.ReadStringBytes());
       }
     }
   
     protected internal override void OnChannelRequest(SshChannel c, string requestType, DataArgs rh, bool[] processed) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequest(c.GetId(), requestType, rh.k(), processed);
+        this.connectionEvents.FireSSHChannelRequest(c.GetId(), requestType, rh.ToArray(), processed);
       }
     }
   
     protected internal override void OnChannelRequested(SshChannel c, string requestType, DataArgs rh) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequested(c.GetId(), requestType, rh.k());
+        this.connectionEvents.FireSSHChannelRequested(c.GetId(), requestType, rh.ToArray());
       }
     }
       

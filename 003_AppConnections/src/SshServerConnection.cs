@@ -130,7 +130,7 @@ namespace App.Connections
 			}
 			catch (Exception e)
 			{
-				message = "SSH handshake failed: "+SshException.p(e);
+				message = "SSH handshake failed: "+SshException.GetErrorText(e);
 				LogMessage(message);
 				try
 				{
@@ -150,7 +150,7 @@ namespace App.Connections
 		}
 		override public void ComputeSharedSecret()
 		{
-			SharedSecret = base.ClientPublicValue.W(base.SecretExponent, GroupPrime);
+			SharedSecret = base.ClientPublicValue.ModPow(base.SecretExponent, GroupPrime);
 		}
 		override public void SetPeerClientVersion(string value)
 		{
@@ -203,16 +203,16 @@ namespace App.Connections
 			else
 			{
 				OldGroupExchangeRequest = false;
-				MinGroupBits = packet.n();
+				MinGroupBits = packet.ReadUInt32();
 			}
-			PreferredGroupBits = packet.n();
+			PreferredGroupBits = packet.ReadUInt32();
 			if(oldRequest)
 			{
 				MaxGroupBits = 8192;
 			}
 			else
 			{
-				MaxGroupBits = packet.n();
+				MaxGroupBits = packet.ReadUInt32();
 			}
 			
 			LogMessage("Received Diffie-Hellman group exchange request ("+MinGroupBits+"<"+PreferredGroupBits+"<"+MaxGroupBits+").");
@@ -244,16 +244,16 @@ namespace App.Connections
 			GroupPrime = new BigNumber(KexUtil.GroupPrimes[groupIndex], 16);
 			// The generator is always 2, whichever prime was chosen.
 			GroupGenerator = new BigNumber("2", 10);
-			bits = GroupPrime.b();
+			bits = GroupPrime.GetBitLength();
 			// Each call builds a new random exponent sized from the chosen prime: a 2048-bit prime
 			// gives 2048 / 8 = 256 random bytes.
-			InitializeGroupExchange(GroupPrime.b());
+			InitializeGroupExchange(GroupPrime.GetBitLength());
 			
 			LogMessage("Sending Diffie-Hellman group exchange init message. Server selected safe prime with order of "+bits+" bits.");
 			
 			packet = PacketTypeHelper.CreateMessage(31);
-			packet.Z(GroupPrime.t());
-			packet.Z(GroupGenerator.t());
+			packet.WriteString(GroupPrime.ToByteArray());
+			packet.WriteString(GroupGenerator.ToByteArray());
 			WritePacket(packet, true);
 		}
 		
@@ -276,7 +276,7 @@ namespace App.Connections
 			}
 			catch (CryptographicException e)
 			{
-				throw new SshException(1006, "Cannot set diffie-hellman group: "+SshException.p(e));
+				throw new SshException(1006, "Cannot set diffie-hellman group: "+SshException.GetErrorText(e));
 			}
 		}
 		protected internal void HandleDhKeyExchange(SftpPacket packet)
@@ -292,7 +292,7 @@ namespace App.Connections
 			SetHostKeyBlob(hostKey);
 			// The client's public value is read as a positive number (sign 1), so a leading high
 			// bit in its bytes is not taken as negative.
-			ReceiveClientPublicValue(new BigNumber(1, packet.Y()));
+			ReceiveClientPublicValue(new BigNumber(1, packet.ReadStringBytes()));
 			ComputeExchangeHash();
 			
 			try
@@ -301,8 +301,8 @@ namespace App.Connections
 					messageType = 33;
 				
 				reply = PacketTypeHelper.CreateMessage(messageType);
-				reply.Z(hostKey);
-				reply.Z(GetServerPublicValue().t());
+				reply.WriteString(hostKey);
+				reply.WriteString(GetServerPublicValue().ToByteArray());
 				AppendSignature(reply, GetExchangeHash());
 				
 				LogMessage("Sending Diffie-Hellman key exchange reply.");
@@ -322,7 +322,7 @@ namespace App.Connections
 			}
 			catch (Exception e)
 			{
-				message = "Diffie-Hellman key exchange failed: "+SshException.p(e);
+				message = "Diffie-Hellman key exchange failed: "+SshException.GetErrorText(e);
 				throw new SshException(1000, message);
 			}
 		}
@@ -380,14 +380,14 @@ namespace App.Connections
 			
 			string localId = ""+ChannelCounter;
 			string channelId = ConnectionId+"."+localId;
-			string channelType = packet.h();
-			int senderChannel = packet.n();
+			string channelType = packet.ReadString();
+			int senderChannel = packet.ReadUInt32();
 			// The window size is an unsigned 32-bit value, so 2^31 or more stays positive.
-			long windowSize = (uint)packet.n();
-			int maxPacketSize = packet.n();
+			long windowSize = (uint)packet.ReadUInt32();
+			int maxPacketSize = packet.ReadUInt32();
 			// Everything after the standard fields is passed on unparsed as type-specific data; it
 			// can be empty.
-			byte[] extraData = packet.m(packet.f(), packet.W()-packet.f());
+			byte[] extraData = packet.GetBytes(packet.GetPosition(), packet.GetLength()-packet.GetPosition());
 			// Stays false unless ValidateChannelOpen sets it, so a full channel table or a silent
 			// handler both lead to a refusal.
 			bool[] accept = new bool[1];
@@ -396,18 +396,18 @@ namespace App.Connections
 			if (!accept[0])
 			{
 				packet = PacketTypeHelper.CreateMessage(92);
-				packet.G(senderChannel);
+				packet.WriteUInt32(senderChannel);
 				if (noChannels)
 				{
-					packet.G(4);
-					packet.v("No channels available.");
+					packet.WriteUInt32(4);
+					packet.WriteString("No channels available.");
 				}
 				else
 				{
-					packet.G(2);
-					packet.v("Connection denied by software.");
+					packet.WriteUInt32(2);
+					packet.WriteString("Connection denied by software.");
 				}
-				packet.v("");
+				packet.WriteString("");
 			}
 			else
 			{
@@ -418,10 +418,10 @@ namespace App.Connections
 				channel.SetRemoteParameters(senderChannel, windowSize, maxPacketSize);
 				ChannelRegistry.Set(Channels, localId, channel);
 				packet = PacketTypeHelper.CreateMessage(91);
-				packet.G(channel.GetRemoteNumber());
-				packet.G(channel.GetLocalNumber());
-				packet.G(channel.GetLocalWindow());
-				packet.G(channel.GetLocalMaxPacket());
+				packet.WriteUInt32(channel.GetRemoteNumber());
+				packet.WriteUInt32(channel.GetLocalNumber());
+				packet.WriteUInt32(channel.GetLocalWindow());
+				packet.WriteUInt32(channel.GetLocalMaxPacket());
 				OnChannelOpened(channel);
 			}
 			WritePacket(packet);
@@ -429,13 +429,13 @@ namespace App.Connections
 		
 		private void HandleServiceRequest(SftpPacket packet)
 		{
-			string service = packet.h();
+			string service = packet.ReadString();
 			bool[] accept = new bool[1];			
 			server.ReportServiceRequest(ConnectionId, service, accept);
 			if(accept[0])
 			{
 				SftpPacket reply = PacketTypeHelper.CreateMessage(6);
-				reply.v(service);
+				reply.WriteString(service);
 				WritePacket(reply);
 			}
 			else this.SendDisconnectAndClose(7, "Service \""+service+"\" is not available.");
@@ -447,9 +447,9 @@ namespace App.Connections
 			while(true)
 			{
 				SftpPacket request = WaitForMessage(50);
-				string user = request.h();
-				string service = request.h();
-				string method = request.h().ToLower();
+				string user = request.ReadString();
+				string service = request.ReadString();
+				string method = request.ReadString().ToLower();
 				// The allowed methods go in a one-element array so the authentication handler can
 				// change the list that is sent back in the failure reply.
 				string[] methods = new string[]{GetAllowedAuthMethods()};
@@ -466,10 +466,10 @@ namespace App.Connections
 					{
 						SendAuthFailure(methods, false);
 						request = WaitForMessage(50);
-						user = request.h();
-						service = request.h();
+						user = request.ReadString();
+						service = request.ReadString();
 						// This method name is not lower-cased, unlike the one read above.
-						method = request.h();
+						method = request.ReadString();
 					}
 				}
 				if(!StringUtil.EqualsIgnoreCase(method, "none"))
@@ -488,14 +488,14 @@ namespace App.Connections
 						{
 							// For a password request this flag is read only to move past it; its
 							// value is never used.
-							hasSignature = request.V();
-							CheckCredentials(user, service, method, request.h(), success, partial, methods);
+							hasSignature = request.ReadBoolean();
+							CheckCredentials(user, service, method, request.ReadString(), success, partial, methods);
 						}
 						else if(StringUtil.EqualsIgnoreCase(method, "publickey"))
 						{
-							hasSignature = request.V();
-							string algorithm = request.h();
-							byte[] keyBlob = request.Y();
+							hasSignature = request.ReadBoolean();
+							string algorithm = request.ReadString();
+							byte[] keyBlob = request.ReadStringBytes();
 							// The key is passed to the handler as text converted from the client's
 							// key blob, not as the raw bytes.
 							string publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
@@ -510,15 +510,15 @@ namespace App.Connections
 								{
 									// Get the full client request to sign against.
 									SftpPacket keyOk = PacketTypeHelper.CreateMessage(60);
-									keyOk.v(algorithm);
-									keyOk.Z(keyBlob);
+									keyOk.WriteString(algorithm);
+									keyOk.WriteString(keyBlob);
 									request = SendAndWait(keyOk, 50);
-									user = request.h();
-									service = request.h();
-									method = request.h().ToLower();
-									hasSignature = request.V();
-									algorithm = request.h();
-									keyBlob = request.Y();
+									user = request.ReadString();
+									service = request.ReadString();
+									method = request.ReadString().ToLower();
+									hasSignature = request.ReadBoolean();
+									algorithm = request.ReadString();
+									keyBlob = request.ReadStringBytes();
 									// The signed request may name another user or key, so it is
 									// checked again from a refusal.
 									publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
@@ -534,10 +534,10 @@ namespace App.Connections
 									// request, up to the current read position. That position has
 									// to sit just before the signature, so the signature is read
 									// only after this.
-									signedData.Z(GetSessionId());
-									signedData.t(request.m(0, request.f()));
-									byte[] data = signedData.k();
-									byte[] signature = request.Y();
+									signedData.WriteString(GetSessionId());
+									signedData.WriteBytes(request.GetBytes(0, request.GetPosition()));
+									byte[] data = signedData.ToArray();
+									byte[] signature = request.ReadStringBytes();
 									success[0] = VerifyRsaSignature(key, algorithm, signature, data);
 								}
 								else
@@ -549,23 +549,23 @@ namespace App.Connections
 						else if(StringUtil.EqualsIgnoreCase(method, "keyboard-interactive"))
 						{
 							SftpPacket infoRequest = PacketTypeHelper.CreateMessage(60);
-							infoRequest.W("", "UTF-8");
-							infoRequest.W(this.GetHostAddress(), "UTF-8");
-							infoRequest.v("");
+							infoRequest.WriteString("", "UTF-8");
+							infoRequest.WriteString(this.GetHostAddress(), "UTF-8");
+							infoRequest.WriteString("");
 							ObjectList prompts = GetAuthPrompts();
-							infoRequest.G(prompts.R());
+							infoRequest.WriteUInt32(prompts.GetCount());
 							int i;
-							for(i = 0; i < prompts.R(); i++)
+							for(i = 0; i < prompts.GetCount(); i++)
 							{
-								AuthPrompt prompt = (AuthPrompt)prompts.t(i);
-								infoRequest.W(prompt.b(), "UTF-8");
-								infoRequest.H(prompt.A());
+								AuthPrompt prompt = (AuthPrompt)prompts.GetItem(i);
+								infoRequest.WriteString(prompt.GetPrompt(), "UTF-8");
+								infoRequest.WriteBoolean(prompt.GetEcho());
 							}
 							request = SendAndWait(infoRequest, 61);
-							int responseCount = request.n();
+							int responseCount = request.ReadUInt32();
 							for(i = 0; i < responseCount; i++)
 							{
-								string response = request.Jp("UTF-8");
+								string response = request.ReadString("UTF-8");
 								// Each answer is checked on its own under the method name
 								// "keyboard-interactive-N", where N starts at 1, and checking
 								// stops at the first rejected answer. A final check with an empty
@@ -631,7 +631,7 @@ namespace App.Connections
 			}
 			GssBuffer oidBuffer = new GssBuffer();
 			oidBuffer.SetOid(oid);
-			response.Z(oidBuffer.GetEncoded());
+			response.WriteString(oidBuffer.GetEncoded());
 			
 			string principal;
 			if(context.IsKerberos())
@@ -650,31 +650,31 @@ namespace App.Connections
 			while(continueNeeded)
 			{
 				packet = SendAndWait(response, 61);
-				byte[] inputToken = packet.Y();
+				byte[] inputToken = packet.ReadStringBytes();
 				byte[] outputToken = null;
 				this.LogMessage("Calling AcceptSecurityContext. Client token has "+inputToken.Length+" bytes.");
 				continueNeeded = context.ProcessToken(principal, false, true, inputToken, out outputToken);
 				if(outputToken != null && outputToken.Length > 0)
 				{
 					response = PacketTypeHelper.CreateMessage(61);
-					response.Z(outputToken);
+					response.WriteString(outputToken);
 					if(!continueNeeded) WritePacket(response);
 				}
 			}
 			
 			packet = WaitForMessage(66);
 			SftpPacket micData = new SftpPacket();
-			micData.Z(GetSessionId());
+			micData.WriteString(GetSessionId());
 			// The MIC covers the session identifier, message type 50, user name, service and
 			// method name, and this layout has to match what the client signed.
-			micData.s(50);
-			micData.W(user, "UTF-8");
-			micData.W(service, "US-ASCII");
-			micData.v("gssapi-with-mic");
+			micData.WriteByte(50);
+			micData.WriteString(user, "UTF-8");
+			micData.WriteString(service, "US-ASCII");
+			micData.WriteString("gssapi-with-mic");
 			
 			this.LogMessage("Processing GSSAPI MIC packet.");
 			
-			context.VerifyMic(micData.k(), packet.Y());
+			context.VerifyMic(micData.ToArray(), packet.ReadStringBytes());
 			
 			// From here the user name comes from the security context, not from the name the
 			// client sent.
@@ -702,8 +702,8 @@ namespace App.Connections
 		private void SendAuthFailure(string[] methods, bool partialSuccess)
 		{
 			SftpPacket failure = PacketTypeHelper.CreateMessage(51);
-			failure.v(methods[0]);
-			failure.H(partialSuccess);
+			failure.WriteString(methods[0]);
+			failure.WriteBoolean(partialSuccess);
 			WritePacket(failure);
 		}
 
@@ -715,8 +715,8 @@ namespace App.Connections
 			if(authBanner.Length > 0)
 			{
 				SftpPacket banner = PacketTypeHelper.CreateMessage(53);
-				banner.Z(StringUtil.GetUtf8Bytes(authBanner));
-				banner.v("us-en");
+				banner.WriteString(StringUtil.GetUtf8Bytes(authBanner));
+				banner.WriteString("us-en");
 				authBanner = "";
 				WritePacket(banner);
 			}
@@ -835,12 +835,12 @@ namespace App.Connections
 		// Received a global request. (I.E. tcpip-forward)
 		protected internal void HandleGlobalRequest(SftpPacket packet)
 		{
-			string requestName = packet.h();
-			bool wantReply = packet.V();
+			string requestName = packet.ReadString();
+			bool wantReply = packet.ReadBoolean();
 			if(requestName.Equals("tcpip-forward"))
 			{
-				string address = packet.h();
-				int[] port = new int[]{packet.n()};
+				string address = packet.ReadString();
+				int[] port = new int[]{packet.ReadUInt32()};
 				bool[] accept = new bool[1];
 				this.ProcessTcpipForward(address, port, accept);
 			
@@ -849,7 +849,7 @@ namespace App.Connections
 					if(wantReply)
 					{
 						SftpPacket reply = PacketTypeHelper.CreateMessage(81);
-						reply.G(port[0]);
+						reply.WriteUInt32(port[0]);
 						WritePacket(reply);
 					}
 					return;
@@ -857,8 +857,8 @@ namespace App.Connections
 			}
 			else if(requestName.Equals("cancel-tcpip-forward"))
 			{
-				string address = packet.h();
-				int port = packet.n();
+				string address = packet.ReadString();
+				int port = packet.ReadUInt32();
 				this.CancelTcpipForward(address, port);
 				if(wantReply)
 				{
@@ -896,8 +896,8 @@ namespace App.Connections
 					chunk = Math.Min(length-sent, channel.GetRemoteMaxPacket()-48);
 					chunk = (int)Math.Min(chunk, channel.GetRemoteWindow());
 					SftpPacket data = PacketTypeHelper.CreateMessage(94);
-					data.G(channel.GetRemoteNumber());
-					data.n(buffer, offset+sent, chunk);
+					data.WriteUInt32(channel.GetRemoteNumber());
+					data.WriteString(buffer, offset+sent, chunk);
 				
 					WritePacket(data);
 					channel.UseRemoteWindow(chunk);
@@ -936,17 +936,17 @@ namespace App.Connections
 		}
 		override protected internal void NotifyChannelData(SshChannel channel, SftpPacket packet)
 		{
-			server.ReportChannelData(ConnectionId, channel.GetId(), packet.Y());
+			server.ReportChannelData(ConnectionId, channel.GetId(), packet.ReadStringBytes());
 		}
 
 		override protected internal void HandleChannelRequest(SshChannel channel, string requestType, SftpPacket packet, bool[] accept)
 		{
-			server.ReportChannelRequest(ConnectionId, channel.GetId(), requestType, packet.k(), accept);
+			server.ReportChannelRequest(ConnectionId, channel.GetId(), requestType, packet.ToArray(), accept);
 		}
 
 		override protected internal void NotifyChannelRequested(SshChannel channel, string name, SftpPacket packet)
 		{
-			server.ReportChannelRequested(ConnectionId, channel.GetId(), name, packet.k());
+			server.ReportChannelRequested(ConnectionId, channel.GetId(), name, packet.ToArray());
 		}
 		
 		override protected internal void LogMessage(string message)

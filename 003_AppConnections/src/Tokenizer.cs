@@ -22,14 +22,14 @@ namespace App.Connections {
     }
 
     /// <summary>True when another token follows.</summary>
-    internal bool y() {
+    internal bool HasMoreTokens() {
       SkipDelimiters();
       return position < text.Length;
     }
 
     /// <summary>The next token; an InvalidOperationException when there is none.</summary>
-    internal string V() {
-      if (!y()) throw new System.InvalidOperationException("No more tokens.");
+    internal string NextToken() {
+      if (!HasMoreTokens()) throw new System.InvalidOperationException("No more tokens.");
       int start = position;
       if (IsDelimiter(position)) position++;
       else while (position < text.Length && !IsDelimiter(position)) position++;

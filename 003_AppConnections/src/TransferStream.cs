@@ -8,26 +8,26 @@ namespace App.Connections {
     protected internal Stream stream;
 
     /// <summary>Reads up to count bytes into buffer at offset; -1 at the end of the data.</summary>
-    public virtual int S(byte[] buffer, int offset, int count) {
+    public virtual int Read(byte[] buffer, int offset, int count) {
       if (count == 0) return 0;
       int read = stream.Read(buffer, offset, count);
       return read > 0 ? read : -1;
     }
 
     /// <summary>Writes count bytes of buffer from offset.</summary>
-    public virtual void N(byte[] buffer, int offset, int count) { stream.Write(buffer, offset, count); }
+    public virtual void Write(byte[] buffer, int offset, int count) { stream.Write(buffer, offset, count); }
 
     /// <summary>Writes all of data.</summary>
-    public void z(byte[] data) { N(data, 0, data.Length); }
+    public void Write(byte[] data) { Write(data, 0, data.Length); }
 
     /// <summary>Flushes written data.</summary>
-    public virtual void l() { stream.Flush(); }
+    public virtual void Flush() { stream.Flush(); }
 
     /// <summary>Closes the stream.</summary>
-    public virtual void W() { stream.Close(); }
+    public virtual void Close() { stream.Close(); }
 
     /// <summary>The total length of the data.</summary>
-    public virtual long y() { return stream.Length; }
+    public virtual long GetLength() { return stream.Length; }
   }
 
   /// <summary>Reads from a byte array.</summary>

@@ -74,13 +74,13 @@ namespace App.Connections {
             byte opcode;
 
             TextAccumulator builder = new TextAccumulator();
-            for (opcode = 0; (opcode = reader.b()) != 0;) {
-                if (builder.R() > 0) {
-                  builder.W(",");
+            for (opcode = 0; (opcode = reader.ReadByte()) != 0;) {
+                if (builder.GetLength() > 0) {
+                  builder.Append(",");
                 }
-                builder.W(opcode + "=" + reader.n());
+                builder.Append(opcode + "=" + reader.ReadUInt32());
             }
-            return builder.d();
+            return builder.GetText();
         }
         /// <summary>
         /// Parses "opcode=value" pairs, for example "53=1,128=9600", into the encoded form, ending
@@ -97,11 +97,11 @@ namespace App.Connections {
               if (opcode == 0) {
                 break;
               }
-              writer.s(opcode);
-              writer.G(Int32.Parse(parts[1]));
+              writer.WriteByte(opcode);
+              writer.WriteUInt32(Int32.Parse(parts[1]));
             }
-            writer.i(0);
-            EncodedTerminalModes = writer.k();
+            writer.WriteLowByte(0);
+            EncodedTerminalModes = writer.ToArray();
         }
 
 
@@ -130,12 +130,12 @@ namespace App.Connections {
                 try {
                     int count;
                     byte[] buffer = new byte[16384];
-                    while ((count = StdInSource.S(buffer, 0, buffer.Length)) > 0) {
+                    while ((count = StdInSource.Read(buffer, 0, buffer.Length)) > 0) {
                         Channel.SendData(buffer, 0, count);
                     }
                 }
                 catch (System.IO.IOException ex) {
-                    string message = "Could not send std in to executing command: " + ScpException.p(ex);
+                    string message = "Could not send std in to executing command: " + ScpException.GetErrorText(ex);
                     throw new ScpException(ex, 305, message);
                 }
             }
@@ -156,41 +156,41 @@ namespace App.Connections {
         /// string, and options this class does not handle go to the base class.
         /// </summary>
         protected internal override string HandleOption(OptionReader option) {
-            if (option.w("CommandEOL")) {
-              if (option.q()) {
+            if (option.HasName("CommandEOL")) {
+              if (option.IsQuery()) {
                 return CommandEol();
               }
-              CommandEol(option.s());
+              CommandEol(option.GetValue());
             }
-            else if (option.w("TerminalModes")) {
-              if (option.q()) {
+            else if (option.HasName("TerminalModes")) {
+              if (option.IsQuery()) {
                 return SendGroupKeyExchangeInit();
               }
-              SetUsername(option.s());
+              SetUsername(option.GetValue());
             }
-            else if (option.w("EncodedTerminalModes")) {
-              if (option.q()) {
+            else if (option.HasName("EncodedTerminalModes")) {
+              if (option.IsQuery()) {
                 return CertificateEncoding.FromLatin1Bytes(EncodedTerminalModes);
               }
-              EncodedTerminalModes = CertificateEncoding.ToLatin1Bytes(option.s());
+              EncodedTerminalModes = CertificateEncoding.ToLatin1Bytes(option.GetValue());
             }
-            else if (option.w("TerminalWidth")) {
-              if (option.q()) {
+            else if (option.HasName("TerminalWidth")) {
+              if (option.IsQuery()) {
                 return "" + TerminalWidth;
               }
-              TerminalWidth = option.L();
+              TerminalWidth = option.GetInt32();
             }
-            else if (option.w("TerminalHeight")) {
-              if (option.q()) {
+            else if (option.HasName("TerminalHeight")) {
+              if (option.IsQuery()) {
                 return "" + TerminalHeight;
               }
-              TerminalHeight = option.L();
+              TerminalHeight = option.GetInt32();
             }
-            else if (option.w("TerminalUsePixel")) {
-              if (option.q()) {
+            else if (option.HasName("TerminalUsePixel")) {
+              if (option.IsQuery()) {
                 return "" + TerminalUsePixel;
               }
-              TerminalUsePixel = option.j();
+              TerminalUsePixel = option.GetBoolean();
             }
             else {
               return base.HandleOption(option);
@@ -231,43 +231,43 @@ namespace App.Connections {
         */
         protected internal override void OnChannelData(SshChannel channel, DataArgs args) {
             if (channel == Channel) {
-                byte[] data = args.Y();
+                byte[] data = args.ReadStringBytes();
                 if (StdOutStream != null) {
                     try {
                         // The raw bytes go to StdOutStream before the Transform is applied, so the
                         // stream gets untransformed data while ReceiveStdout gets the transformed
                         // data.
-                        StdOutStream.N(data, 0, data.Length);
+                        StdOutStream.Write(data, 0, data.Length);
                     }
                     catch (System.IO.IOException ex) {
-                        OnError(304, "Could not write to StdOutStream: " + ScpException.p(ex));
+                        OnError(304, "Could not write to StdOutStream: " + ScpException.GetErrorText(ex));
                         // After one write failure the stream is dropped, so the error is reported
                         // once and later data still reaches ReceiveStdout.
                         StdOutStream = null;
                     }
                 }
-                if (Transform != null) data = Transform.k(data);
+                if (Transform != null) data = Transform.StripEscapeSequences(data);
                 this.ReceiveStdout(data);
             }
         }
 
         protected internal override void OnExtendedData(SshChannel channel, DataArgs args) {
            if (channel == Channel) {
-                int dataType = args.n();
+                int dataType = args.ReadUInt32();
                 // Only extended data type 1 is routed to stderr; any other type is reported as
                 // error 304 and its bytes are dropped.
                 if (dataType == 1) {
-                  byte[] data = args.Y();
+                  byte[] data = args.ReadStringBytes();
                   if (StdErrStream != null) {
                     try {
-                      StdErrStream.N(data, 0, data.Length);
+                      StdErrStream.Write(data, 0, data.Length);
                     }
                     catch (System.IO.IOException ex) {
-                        OnError(304, "Could not write to StdErrStream: " + ScpException.p(ex));
+                        OnError(304, "Could not write to StdErrStream: " + ScpException.GetErrorText(ex));
                         StdErrStream = null;
                     }
                   }
-                  if (Transform != null) data = Transform.k(data);
+                  if (Transform != null) data = Transform.StripEscapeSequences(data);
                   ReceiveStderr(data);
                 }
                 else {
@@ -282,15 +282,15 @@ namespace App.Connections {
         protected internal override void OnChannelRequest(SshChannel channel, string request, DataArgs args, bool[] reply) {
             if (channel == Channel) {
                 if (request.Equals("exit-status")) {
-                    ExitStatus = args.n();
+                    ExitStatus = args.ReadUInt32();
                 }
                 else if (request.Equals("exit-signal")) {
                     // The exit-signal payload is read in field order, and only the signal name is
                     // kept as ExitSignal; the core-dumped flag, message and language are skipped.
-                    this.ExitSignal = args.h();
-                    args.V();
-                    args.Jp("UTF-8");
-                    args.h();
+                    this.ExitSignal = args.ReadString();
+                    args.ReadBoolean();
+                    args.ReadString("UTF-8");
+                    args.ReadString();
                 }
                 else if (CanAnswerKeepalive() && request.Equals("keepalive@openssh.com")) {
                     reply[0] = false;
@@ -327,10 +327,10 @@ namespace App.Connections {
         }
 
         protected internal override string HandleOption(OptionReader option) {
-            if (option.w("CommandHasExited")) {
+            if (option.HasName("CommandHasExited")) {
                 return "" + Closed;
             }
-            else if (option.w("CloseStdIn")) {
+            else if (option.HasName("CloseStdIn")) {
                 // Waits for the running command to exit, and then disconnects even if the wait
                 // throws.
                 try {
@@ -388,9 +388,9 @@ namespace App.Connections {
                         return;
                     }
                     catch (System.Exception ex) {
-                        string message = "Error executing command: " + ScpException.p(ex);
-                        if (ex is ScpException && ((ScpException)ex).R() == 301) {
-                            message = ScpException.p(ex);
+                        string message = "Error executing command: " + ScpException.GetErrorText(ex);
+                        if (ex is ScpException && ((ScpException)ex).GetCode() == 301) {
+                            message = ScpException.GetErrorText(ex);
                         }
                         // Every failure is passed to l as error 1033; a 301 error keeps its own
                         // text without the "Error executing command" prefix.
@@ -432,7 +432,7 @@ namespace App.Connections {
                     }
                 }
                 catch (ScpException ex) {
-                    OnError(ex.R(), ex.m());
+                    OnError(ex.GetCode(), ex.GetMessage());
                 }
                 finally {
                     // The channel is cleared even when CX fails, so later writes through Write or
