@@ -8,7 +8,7 @@ namespace App.Connections {
         events = (TransferEvents)owner;
       }
       SetBlocking(true);
-      ((IProtocolChannel)this).SetThrowErrors(true);
+      SetThrowErrors(true);
       SetEncodingName("UTF-8");
       // Both sizes match the 262144-byte spacing of yields in SendFileData.
       SetWindowSize(262144);
@@ -133,23 +133,23 @@ namespace App.Connections {
     /// lock, to avoid waiting on itself.
     /// </summary>
     internal override void AbortAndWait() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (interrupted) return;
         interrupted = true;
-        if (((IProtocolChannel)this).GetPumpThread() == SessionLock.GetCurrentThread()) return;
-        SessionLock.PulseAll(((SessionState)this).StateLock);
+        if (GetPumpThread() == SessionLock.GetCurrentThread()) return;
+        SessionLock.PulseAll(StateLock);
       }
       while (IsTransferring()) DoEvents();
     }
 
     private bool IsTransferring() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         return (action == 3 || action == 4);
       }
     }
 
     private void CheckInterrupted() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (interrupted) {
           throw new ScpException(301, "Interrupted.");
         }
@@ -171,7 +171,7 @@ namespace App.Connections {
     /// </summary>
     private void ExecuteAction(int actionCode) {
       int previous;
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (actionCode == 0) {
           AbortAndWait();
           return;
@@ -213,8 +213,8 @@ namespace App.Connections {
         ReportError(e);
       }
       finally {
-        ((ChannelBase)this).WakeWaiters();
-        lock (((SessionState)this).StateLock) {
+        WakeWaiters();
+        lock (StateLock) {
           action = previous;
           ProcessPendingInput();
         }
@@ -341,7 +341,7 @@ namespace App.Connections {
       try {
         long start_point = 0;
         WaitResponseWindow();
-        ((IProtocolChannel)this).RestartTimeout(0);
+        RestartTimeout(0);
         // The loop stops after size bytes, even if the source holds more, or when the source
         // reports a negative count.
         while (start_point < size) {
@@ -358,7 +358,7 @@ namespace App.Connections {
             break;
           }
           WriteChannelData(channel, chunk_buffer, 0, qty_read);
-          ((IProtocolChannel)this).RestartTimeout(0);
+          RestartTimeout(0);
           start_point += qty_read;
           // With 1024-byte reads, this yields once every 256 chunks (256 KiB), matching the 262144
           // set in the constructor.
@@ -391,7 +391,7 @@ namespace App.Connections {
     /// target becomes the folder of RemotePath/RemoteFile.
     /// </summary>
     private void DoUpload() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (IsEmpty(remoteFile) && IsEmpty(remotePath)) {
           const string msg = "You must set RemoteFile or RemotePath before attempting a download or upload.";
           throw new ScpException(1101, msg);
@@ -466,7 +466,7 @@ namespace App.Connections {
     /// file to give times, and "C" before file data.
     /// </summary>
     private void DoDownload() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (downloadStream == null && IsEmpty(localFile)) {
           const string msg = "You must set LocalFile or DownloadStream before attempting to download.";
           throw new ScpException(1101, msg);
@@ -482,7 +482,7 @@ namespace App.Connections {
         bool recursive_mode = recursiveMode || HasWildcard(tmp_remote_path);
         string recursive_arg = ("-f" + (preserveFileTime ? "p" : "") + (recursiveMode ? "r " : " "));
         StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
-        HandleError(((SessionState)this).PendingError, "", "", "", false);
+        HandleError(PendingError, "", "", "", false);
         // The first ack tells the server to start sending headers.
         WriteChannelData(channel, ackPacket);
         try {
@@ -496,7 +496,7 @@ namespace App.Connections {
             fileSize = -1;
             receiving = false;
             bytesReceived = 0;
-            ((SessionState)this).PendingError = null;
+            PendingError = null;
             string line = "";
             while ((IsEmpty(line)) && channelOpen) {
               try {
@@ -518,7 +518,7 @@ namespace App.Connections {
               break;
             }
 
-            HandleError(((SessionState)this).PendingError, "", "", "", false);
+            HandleError(PendingError, "", "", "", false);
 
             if (line.StartsWith("T")) {
               Tokenizer split_times = new Tokenizer((CertificateEncoding.SubstringFrom(line, 1)), " ", false);
@@ -638,14 +638,14 @@ namespace App.Connections {
                   WriteChannelData(channel, ackPacket);
                   // Data arrives through OnChannelData. The loop exits when the file is complete,
                   // a stored error appears, or the server disconnects.
-                  while (receiving && (((SessionState)this).PendingError == null)) {
+                  while (receiving && (PendingError == null)) {
                     DoEvents();
                     if (!IsConnected()) {
                       string msg = "Encountered error while waiting for packet: server disconnected.";
                       throw new ScpException(1001, msg);
                     }
                     CheckInterrupted();
-                    if (HandleError(((SessionState)this).PendingError, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
+                    if (HandleError(PendingError, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
                       break;
                     }
                   }
@@ -653,7 +653,7 @@ namespace App.Connections {
                   OnEndTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir);
                 }
                 catch (ScpException e) {
-                  ((SessionState)this).PendingError = e;
+                  PendingError = e;
                 }
               }
               finally {
@@ -677,8 +677,8 @@ namespace App.Connections {
               UpdateFileTimes(currentLocalPath, false);
               // Error 201 ends the whole download here, and so does any stored error of a single
               // file; for several files the next header is read.
-              if ((((SessionState)this).PendingError) != null && ((((SessionState)this).PendingError.GetCode()) == 201 || !recursive_mode)) {
-                throw ((SessionState)this).PendingError;
+              if ((PendingError) != null && ((PendingError.GetCode()) == 201 || !recursive_mode)) {
+                throw PendingError;
               }
             }
           } while (IsConnected() && channelOpen);
@@ -732,7 +732,7 @@ namespace App.Connections {
     private string ReadResponse(bool nonBlocking) {
       string result = "";
       while (channelOpen || nonBlocking) {
-        lock (((SessionState)this).StateLock) {
+        lock (StateLock) {
           DoEvents();
           if (responseBuffer.GetCount() > 0) {
             int msg_index = -1;
@@ -775,7 +775,7 @@ namespace App.Connections {
     /// Acks and plain lines are discarded; warnings and errors throw just as in ReadResponse.
     /// </summary>
     private void CheckPendingResponse() {
-      lock (((SessionState)this).StateLock) {
+      lock (StateLock) {
         if (responseBuffer.GetCount() > 0) {
           int msg_index = -1;
           if (0 == responseBuffer.GetByteAt(0)) {
@@ -890,7 +890,7 @@ namespace App.Connections {
         }
         catch (System.IO.IOException e) {
           string emsg = ("Cannot write LocalFile: " + ScpException.GetErrorText(e));
-          ((SessionState)this).PendingError = new ScpException(304, emsg);
+          PendingError = new ScpException(304, emsg);
           receiving = false;
         }
       }

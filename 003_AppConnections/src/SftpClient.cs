@@ -106,7 +106,7 @@ namespace App.Connections {
 
       lengthBuffer = new byte[4];
       SetBlocking(true);
-      ((IProtocolChannel)this).SetThrowErrors(true);
+      SetThrowErrors(true);
       SetFileBufferSize(32768);
       SetEncodingName("UTF-8");
       this.SetWindowSize(262144);
@@ -240,7 +240,7 @@ namespace App.Connections {
 
     public void ChangeDirectory(string path) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         this.SetTargetPath(path);
         PerformAction(11);
@@ -251,7 +251,7 @@ namespace App.Connections {
 
     public string GetRemotePath() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         return remotePath;
       } finally {
@@ -325,7 +325,7 @@ namespace App.Connections {
 
     public void EnqueueTransfer(string localPath, string remotePathName) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         pendingTransfers.Add((object) remotePathName);
         pendingTransfers.Add((object) localPath);
@@ -336,7 +336,7 @@ namespace App.Connections {
 
     public void ClearPendingTransfers() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         pendingTransfers.Clear();
       } finally {
@@ -683,7 +683,7 @@ namespace App.Connections {
 
     private bool IsTransferring() {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         return this.currentAction == 3 || this.currentAction == 4 || this.currentAction == 5 || this.currentAction == 8;
       } finally {
@@ -702,7 +702,7 @@ namespace App.Connections {
 
       bool idle = !IsTransferring();
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         // A second interrupt does nothing until the next action resets the flag.
         if (interrupted) {
@@ -710,7 +710,7 @@ namespace App.Connections {
         }
 
         interrupted = true;
-        SessionLock.PulseAll(((SessionState)this).StateLock);
+        SessionLock.PulseAll(StateLock);
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
@@ -736,7 +736,7 @@ namespace App.Connections {
     private void PerformAction(int action) {
       int previousAction = this.currentAction;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         if (action == 0) {
           Abort();
@@ -873,7 +873,7 @@ namespace App.Connections {
             }
 
             request = CreatePacket(13);
-            request.WriteString(deletePath, ((SessionState)this).GetEncodingName());
+            request.WriteString(deletePath, GetEncodingName());
             SendAndReceive(request, 101, 0, "File delete");
             break;
 
@@ -890,8 +890,8 @@ namespace App.Connections {
 
             path = CombinePath(remotePath, remoteFile);
             request = CreatePacket(18);
-            request.WriteString(path, ((SessionState)this).GetEncodingName());
-            request.WriteString(newPath, ((SessionState)this).GetEncodingName());
+            request.WriteString(path, GetEncodingName());
+            request.WriteString(newPath, GetEncodingName());
             SendAndReceive(request, 101, 0, "File rename");
             break;
 
@@ -916,7 +916,7 @@ namespace App.Connections {
               directory = CombinePath(directory, parts[i]);
               if (!CheckFileExists(directory)) {
                 request = CreatePacket(14);
-                request.WriteString(directory, ((SessionState)this).GetEncodingName());
+                request.WriteString(directory, GetEncodingName());
                 request.WriteUInt32(0);
                 // From version 4 on, the attributes carry a type byte after the flags.
                 if (NegotiatedVersion >= 4) {
@@ -938,7 +938,7 @@ namespace App.Connections {
             }
 
             request = CreatePacket(15);
-            request.WriteString(removePath, ((SessionState)this).GetEncodingName());
+            request.WriteString(removePath, GetEncodingName());
             SendAndReceive(request, 101, 0, "Remove directory");
             break;
 
@@ -983,7 +983,7 @@ namespace App.Connections {
               } else {
                 path = CombinePath(remotePath, remoteFile);
                 request = CreatePacket(9);
-                request.WriteString(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, GetEncodingName());
               }
 
               attributes.Write(request, NegotiatedVersion);
@@ -1012,8 +1012,8 @@ namespace App.Connections {
       } catch (ScpException e) {
         this.ReportError(e);
       } finally {
-        ((ChannelBase)this).WakeWaiters();
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+        WakeWaiters();
+        System.Threading.Monitor.Enter(sync = StateLock);
         try {
           // After connecting, targetPath is kept. After any other action it is cleared, so a later
           // call never reuses a stale target.
@@ -1037,7 +1037,7 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(17);
-      request.WriteString(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, GetEncodingName());
       if (NegotiatedVersion >= 4) {
         request.WriteUInt32(65535);
       }
@@ -1068,7 +1068,7 @@ namespace App.Connections {
     private DataArgs SendAndReceive(DataArgs request, byte expectedType, int allowedStatus, string operation) {
       object sync;
       try {
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+        System.Threading.Monitor.Enter(sync = StateLock);
         try {
           this.waiting = true;
           lastStatusCode = 0;
@@ -1079,10 +1079,10 @@ namespace App.Connections {
         SendPacket(request);
         return ReceiveResponse(expectedType, allowedStatus, requestId, operation);
       } finally {
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+        System.Threading.Monitor.Enter(sync = StateLock);
         try {
           this.waiting = false;
-          SessionLock.PulseAll(((SessionState)this).StateLock);
+          SessionLock.PulseAll(StateLock);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1104,7 +1104,7 @@ namespace App.Connections {
 
     private void SendPacket(DataArgs packet) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         // Only one thread writes to the channel at a time. A packet's bytes are never interleaved
         // with another's.
@@ -1136,10 +1136,10 @@ namespace App.Connections {
         sftpChannel.SendData(packet.GetBuffer(), 0, packet.GetLength());
       } finally {
         this.LogPacket(packet, true);
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+        System.Threading.Monitor.Enter(sync = StateLock);
         try {
           sending = false;
-          SessionLock.PulseAll(((SessionState)this).StateLock);
+          SessionLock.PulseAll(StateLock);
         } finally {
           System.Threading.Monitor.Exit(sync);
         }
@@ -1149,7 +1149,7 @@ namespace App.Connections {
     protected internal DataArgs ReceiveResponse(int expectedType, int allowedStatus, int expectedId, string operation) {
       string message;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         this.waiting = true;
         try {
@@ -1162,7 +1162,7 @@ namespace App.Connections {
           }
         } finally {
           this.waiting = false;
-          SessionLock.PulseAll(((SessionState)this).StateLock);
+          SessionLock.PulseAll(StateLock);
         }
       } finally {
         System.Threading.Monitor.Exit(sync);
@@ -1199,7 +1199,7 @@ namespace App.Connections {
             // Versions above 2 carry an error text in the STATUS packet. Older servers send none,
             // so the text comes from the local StatusMessages table by code.
             if (NegotiatedVersion > 2) {
-              statusText = response.ReadString(((SessionState)this).GetEncodingName());
+              statusText = response.ReadString(GetEncodingName());
             } else {
               statusText = StatusMessages[lastStatusCode];
             }
@@ -1258,7 +1258,7 @@ namespace App.Connections {
 
     private void OpenDirectory(string path) {
       DataArgs request = CreatePacket(11);
-      request.WriteString(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, GetEncodingName());
       DataArgs response = SendAndReceive(request, 102, 0, "Open remote directory");
       directoryHandle = response.ReadStringBytes();
     }
@@ -1286,12 +1286,12 @@ namespace App.Connections {
           if (PacketTypeHelper.GetMessageType(response) == 104) {
             int count = response.ReadUInt32();
             for (int i = 0; i < count; i++) {
-              string fileName = response.ReadString(((SessionState)this).GetEncodingName());
+              string fileName = response.ReadString(GetEncodingName());
               string longName = fileName;
               // Versions up to 3 send a long name after each file name. Later versions do not, so
               // there the file name is used twice.
               if (NegotiatedVersion <= 3) {
-                longName = response.ReadString(((SessionState)this).GetEncodingName());
+                longName = response.ReadString(GetEncodingName());
               }
 
               FileAttributes entryAttributes = new FileAttributes(response, NegotiatedVersion);
@@ -1333,7 +1333,7 @@ namespace App.Connections {
       }
 
       DataArgs request = CreatePacket(3);
-      request.WriteString(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, GetEncodingName());
       int flags = 0;
       switch (this.currentAction) {
         case 3:
@@ -1456,7 +1456,7 @@ namespace App.Connections {
 
     private void StartQueuedTransfers(StringList transfers) {
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         // Queued entries come in pairs: remote path, then local path. They are only started while
         // fewer than simultaneousTransferLimit transfers are active.
@@ -1520,7 +1520,7 @@ namespace App.Connections {
     private string ReadLink(string path) {
       if (NegotiatedVersion < 3) throw new ScpException(1103, "Not supported for SFTP version " + NegotiatedVersion);
       DataArgs request = CreatePacket(19);
-      request.WriteString(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, GetEncodingName());
       DataArgs response = SendAndReceive(request, 104, 2, "Read link.");
       // STATUS 2 (no such file) is allowed through so it can become a clearer 1106 message.
       if (lastStatusCode == 2) {
@@ -1529,7 +1529,7 @@ namespace App.Connections {
       }
 
       response.ReadUInt32();
-      path = response.ReadString(((SessionState)this).GetEncodingName());
+      path = response.ReadString(GetEncodingName());
       return path;
     }
 
@@ -1541,7 +1541,7 @@ namespace App.Connections {
     private void DownloadAsync() {
       StringList transfers = new StringList();
       bool singleFile = false;
-      object sync = ((SessionState)this).StateLock;
+      object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         if (pendingTransfers.GetCount() <= 0) {
@@ -1580,7 +1580,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      sync = ((SessionState)this).StateLock;
+      sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -1650,7 +1650,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.WriteString(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, GetEncodingName());
                 if (NegotiatedVersion >= 4) {
                   request.WriteUInt32(65535);
                 }
@@ -1665,7 +1665,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.WriteString(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, GetEncodingName());
                 int flags = 0;
                 if (NegotiatedVersion >= 5) {
                   request.WriteUInt32(129);
@@ -1849,7 +1849,7 @@ namespace App.Connections {
       StringList transfers = new StringList();
       bool throwOnError = false;
       bool singleFile = false;
-      object sync = ((SessionState)this).StateLock;
+      object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         if (pendingTransfers.GetCount() > 0) {
@@ -1886,7 +1886,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      sync = ((SessionState)this).StateLock;
+      sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -2019,7 +2019,7 @@ namespace App.Connections {
       StringList transfers = new StringList();
       bool throwOnError = false;
       bool singleFile = false;
-      object sync = ((SessionState)this).StateLock;
+      object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         ClearPendingError();
@@ -2085,7 +2085,7 @@ namespace App.Connections {
       byte[] buffer = new byte[fileBufferSize];
       byte[] sentData = null;
       ScpException error = null;
-      sync = ((SessionState)this).StateLock;
+      sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         try {
@@ -2173,7 +2173,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(17);
-                request.WriteString(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, GetEncodingName());
                 if (NegotiatedVersion >= 4) {
                   request.WriteUInt32(65535);
                 }
@@ -2192,7 +2192,7 @@ namespace App.Connections {
                 }
 
                 DataArgs request = CreatePacket(3);
-                request.WriteString(path, ((SessionState)this).GetEncodingName());
+                request.WriteString(path, GetEncodingName());
                 int flags = 0;
                 if (this.currentAction == 4) {
                   if (NegotiatedVersion >= 5) {
@@ -2467,7 +2467,7 @@ namespace App.Connections {
       bool throwOnError = false;
       StringList pendingWrites = null;
       object sync;
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         ClearPendingError();
         if (pendingTransfers.GetCount() > 0) {
@@ -2542,7 +2542,7 @@ namespace App.Connections {
         throw new ScpException(32000, "Connection closed unexpectedly.");
       }
 
-      System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+      System.Threading.Monitor.Enter(sync = StateLock);
       try {
         try {
           byte[] buffer = new byte[fileBufferSize];
@@ -2727,7 +2727,7 @@ namespace App.Connections {
         // path of the transferred file.
         path = CombinePath(remotePath, transfer.GetRemotePath());
         packet = CreatePacket(9);
-        packet.WriteString(path, ((SessionState)this).GetEncodingName());
+        packet.WriteString(path, GetEncodingName());
 
         FileAttributes times = new FileAttributes();
         LocalPath local = new LocalPath(transfer.GetLocalPath());
@@ -2747,11 +2747,11 @@ namespace App.Connections {
     private void ThrowIfInterrupted() {
       if (checkInterrupt) {
         object sync;
-        System.Threading.Monitor.Enter(sync = ((SessionState)this).StateLock);
+        System.Threading.Monitor.Enter(sync = StateLock);
         try {
           // This waits on the lock with a zero timeout, giving other threads a chance to set the
           // interrupt flag before it is checked.
-          SessionLock.Wait(((SessionState)this).StateLock, 0);
+          SessionLock.Wait(StateLock, 0);
           if (interrupted) {
             throw new ScpException(301, "Interrupted.");
           }
@@ -2763,7 +2763,7 @@ namespace App.Connections {
 
     private string ResolvePath(string path) {
       DataArgs request = CreatePacket(16);
-      request.WriteString(path, ((SessionState)this).GetEncodingName());
+      request.WriteString(path, GetEncodingName());
       // The control byte is only appended for the values 2 and 3. Any other value sends a plain
       // REALPATH.
       if (realPathControlFlag == 2 || realPathControlFlag == 3) {
@@ -2777,7 +2777,7 @@ namespace App.Connections {
       }
 
       response.ReadUInt32();
-      path = response.ReadString(((SessionState)this).GetEncodingName());
+      path = response.ReadString(GetEncodingName());
       // The resolved path always ends with a separator, so CombinePath can append names directly.
       if (!path.EndsWith(KexUtil.SftpPathSeparator)) {
         path = path + KexUtil.SftpPathSeparator;
@@ -2799,7 +2799,7 @@ namespace App.Connections {
         }
 
         DataArgs request = CreatePacket(17);
-        request.WriteString(path, ((SessionState)this).GetEncodingName());
+        request.WriteString(path, GetEncodingName());
         // Version 4 and later need a flags word. 0 asks for no specific attributes, because only
         // existence matters here.
         if (NegotiatedVersion >= 4) {
@@ -3002,7 +3002,7 @@ namespace App.Connections {
           receivedPackets.Append((object) packet);
           lengthBytesRead = 0;
           readState = 0;
-          SessionLock.PulseAll(((SessionState)this).StateLock);
+          SessionLock.PulseAll(StateLock);
         }
       }
     }

@@ -277,20 +277,20 @@ namespace App.Connections
     //<CODE_LIVE>
 
     public void ConnectAs(string host, int port) {
-      lock(((SessionState)this).StateLock) {
+      lock(StateLock) {
         try {
           this.SetHost(host);
           this.SetPort(port);
           this.ChangeConnection(true);
         }
         finally {
-          ((PacketTypeHelper)this).WakeWaiters();
+          WakeWaiters();
         }
       }
     }
 
     public void ChangeConnection(bool newValue) {
-      lock(((SessionState)this).StateLock) {
+      lock(StateLock) {
         if (newValue) {
           if (IsConnected()) {
             String exceptionMessage = "Already connected. If you want to reconnect, close the current connection first.";
@@ -324,7 +324,7 @@ namespace App.Connections
       this.SetConnected(true, true);
       base.PerformConnect();
       this.AuthenticateUser("ssh-connection");
-      ((PacketTypeHelper)this).WakeWaiters();
+      WakeWaiters();
     }
 
     public void Disconnect() {
@@ -929,7 +929,7 @@ namespace App.Connections
 
     protected internal Hashtable ParseSignedHostKey(byte[] rhb) {
       Hashtable r = new Hashtable();
-      SessionLock.Set(r, "HostKey", (byte[])rhb);
+      SessionLock.Set(r, "HostKey", rhb);
       SessionLock.Set(r, "CAKey", SessionState.EmptyBytes);
       SessionLock.Set(r, "Result", "True"); 
       try {

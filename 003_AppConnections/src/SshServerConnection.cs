@@ -121,7 +121,7 @@ namespace App.Connections
 				SetConnectionState(true);
 				base.PerformHandshake();
 				// Service the requests from the client.
-				lock (((SessionBase)this).StateLock)
+				lock (StateLock)
 				{
 					AuthenticateClient();
 				}
@@ -888,7 +888,7 @@ namespace App.Connections
 					}
 					return;
 				}
-				lock (((SessionBase)this).StateLock)
+				lock (StateLock)
 				{
 					// Each chunk is limited by the remote maximum packet size minus 48 bytes for
 					// headers, and by the window space left. Example: a 32768-byte maximum and a

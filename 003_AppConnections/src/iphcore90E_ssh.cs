@@ -310,8 +310,8 @@ namespace App.Connections {
             if (owner is CommandEvents) {
                 events = (CommandEvents)owner;
             }
-            ((IProtocolChannel)this).SetBlocking(true);
-            ((IProtocolChannel)this).SetThrowErrors(true);
+            SetBlocking(true);
+            SetThrowErrors(true);
         }
 
         public override void SetEventTarget(object target) {
