@@ -64,8 +64,8 @@ namespace App.Connections.Tests {
       Sink sink = new Sink();
       ScpClient scp = Connect(new ScpClient(sink, null));
       scp.SetLocalFile(L("up.bin"));
-      scp.SetServerCaKey(R("copy.bin"));
-      scp.SendGroupKeyExchangeInit();
+      scp.SetRemoteFile(R("copy.bin"));
+      scp.StartUpload();
       Assert.Equal(data, File.ReadAllBytes(R("copy.bin")));
       Assert.Equal(new[] { "start 0 up.bin", "end 0 up.bin" }, sink.Log);
       Assert.True(sink.Progress > 100);
@@ -92,20 +92,20 @@ namespace App.Connections.Tests {
       Sink sink = new Sink();
       ScpClient scp = Connect(new ScpClient(sink, null));
       scp.SetLocalFile(L("dl"));
-      scp.SetServerCaKey(R("a*.txt"));
+      scp.SetRemoteFile(R("a*.txt"));
       scp.StartDownload();
       Assert.Equal(new[] { "a1.txt", "a2.txt" }, Directory.GetFiles(L("dl")).Select(Path.GetFileName).OrderBy(n => n));
       Assert.Equal("two", File.ReadAllText(Path.Combine(L("dl"), "a2.txt")));
 
       // With a wildcard the server's warning is an error event and the download ends normally.
       sink.Log.Clear();
-      scp.SetServerCaKey(R("none*.txt"));
+      scp.SetRemoteFile(R("none*.txt"));
       scp.StartDownload();
       Assert.Equal(new[] { "error 1104 scp: " + R("none*.txt") + ": No such file or directory" }, sink.Log);
 
       // A single file's failure ends the call.
       scp.SetLocalFile(L("none.txt"));
-      scp.SetServerCaKey(R("none.txt"));
+      scp.SetRemoteFile(R("none.txt"));
       ScpException e = Assert.Throws<ScpException>(() => scp.StartDownload());
       Assert.Equal(1104, e.GetCode());
       Assert.Equal("scp: " + R("none.txt") + ": No such file or directory", e.GetMessage());
@@ -114,7 +114,7 @@ namespace App.Connections.Tests {
       File.WriteAllBytes(R("big.bin"), data);
       scp.SetOverwrite(true);
       scp.SetLocalFile("/dev/full");
-      scp.SetServerCaKey(R("big.bin"));
+      scp.SetRemoteFile(R("big.bin"));
       Assert.Equal(304, Assert.Throws<ScpException>(() => scp.StartDownload()).GetCode());
       scp.Disconnect();
     }

@@ -31,7 +31,7 @@ namespace App.Connections.Tests {
     private SessionCommand Command(Sink sink, string password, params string[] options) {
       SessionCommand command = new SessionCommand(sink, null);
       foreach (string option in options) command.HandleOption(new OptionReader(option));
-      ((SshClient)command).SetUsername(sshd.User);
+      command.SetUsername(sshd.User);
       command.SetPassword(password);
       return command;
     }
@@ -63,7 +63,7 @@ namespace App.Connections.Tests {
       command.Execute("echo out; echo err >&2; exit 3");
       Assert.Equal("out\n", sink.Out.ToString());
       Assert.Equal("err\n", sink.Err.ToString());
-      Assert.Equal(3, command.GetAuthenticationType());
+      Assert.Equal(3, command.GetExitStatus());
       Assert.Equal(sshd.HostKeyFingerprint, sink.Fingerprint);
     }
 

@@ -30,7 +30,7 @@ namespace App.Connections.Example {
         command.WriteStdIn(input.ToArray());
       }
       command.Execute(rest[4]);
-      Console.WriteLine("exit status: " + command.GetAuthenticationType());
+      Console.WriteLine("exit status: " + command.GetExitStatus());
       return 0;
     }
 

@@ -21,9 +21,9 @@ namespace App.Connections.Example {
       ScpClient scp = new ScpClient(new TransferVerbs(), null);
       Program.Connect(scp, options, rest[1], rest[2], rest[3], rest[4]);
       scp.SetLocalFile(rest[5]);
-      scp.SetServerCaKey(rest[6]);
+      scp.SetRemoteFile(rest[6]);
       scp.SetOverwrite(true);
-      if (rest[0] == "put") scp.SendGroupKeyExchangeInit();
+      if (rest[0] == "put") scp.StartUpload();
       else scp.StartDownload();
       scp.Disconnect();
       return 0;

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace App.Connections {
   internal sealed class ScpClient : SshClient {
-    public ScpClient(object owner, object context) : base(owner, context) {
+    public ScpClient(object owner, object state) : base(owner, state) {
       if (owner is TransferEvents) {
         events = (TransferEvents)owner;
       }
@@ -30,7 +30,7 @@ namespace App.Connections {
       localFile = value;
     }
 
-    public string Reset() {
+    public string GetLocalFile() {
       return localFile;
     }
 
@@ -41,7 +41,7 @@ namespace App.Connections {
       remotePath = value;
     }
 
-    public void SetServerCaKey(string value) {
+    public void SetRemoteFile(string value) {
       remoteFile = value;
     }
 
@@ -49,14 +49,14 @@ namespace App.Connections {
       return remoteFile;
     }
 
-    public bool GetPassword() {
+    public bool GetOverwrite() {
       return overwrite;
     }
     public void SetOverwrite(bool value) {
       overwrite = value;
     }
 
-    public string GetHostKey() {
+    public string GetFileMode() {
       return fileMode;
     }
     public void SetFileMode(string value) {
@@ -68,7 +68,7 @@ namespace App.Connections {
       ExecuteAction(3);
     }
 
-    public void SendGroupKeyExchangeInit() {
+    public void StartUpload() {
       ExecuteAction(4);
     }
 
@@ -610,10 +610,10 @@ namespace App.Connections {
               bool close_data_stream = false;
               dataStream = downloadStream;
               if (dataStream == null) {
-                LocalPath thefile = new LocalPath(currentLocalPath);
+                LocalPath targetFile = new LocalPath(currentLocalPath);
                 // When overwrite is refused, the server is told with a warning status instead of
                 // an ack, so it skips this file's data.
-                if (!(overwrite) && (thefile.Exists())) {
+                if (!(overwrite) && (targetFile.Exists())) {
                   string msg = "Cannot download file: LocalFile exists and Overwrite is set to false.";
                   HandleError(new ScpException(1102, msg), currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode);
                   SendWarning(msg);
@@ -833,8 +833,8 @@ namespace App.Connections {
         lastModifiedTime = lastAccessedTime = 0;
         if (preserveFileTime) {
           if (new LocalPath(path).Exists()) {
-            LocalPath tf = new LocalPath(path);
-            lastModifiedTime = (int)(tf.GetLastWriteTime() / 1000);
+            LocalPath file = new LocalPath(path);
+            lastModifiedTime = (int)(file.GetLastWriteTime() / 1000);
             lastAccessedTime = lastModifiedTime;
           }
           else {
@@ -863,18 +863,18 @@ namespace App.Connections {
     /// <param name="args">The received data.</param>
     /// <returns>No explicit return value.</returns>
     protected internal override void OnChannelData(SshChannel source, DataArgs args) {
-      byte[] b = args.ReadStringBytes();
+      byte[] data = args.ReadStringBytes();
       if ((action == 3) && (receiving)) {
         try {
           // Only the bytes still owed for the current file are written; anything past fileSize in
           // this packet is dropped. With fileSize 1000, bytesReceived 900 and a 300-byte packet,
           // chunk_size is 100.
-          int chunk_size = (int)(Math.Min((fileSize - bytesReceived), b.Length));
+          int chunk_size = (int)(Math.Min((fileSize - bytesReceived), data.Length));
           bytesReceived += chunk_size;
           if (null != dataStream) {
-            dataStream.Write(b, 0, chunk_size);
+            dataStream.Write(data, 0, chunk_size);
           }
-          b = (CertificateEncoding.CopyBytes(b, 0, chunk_size));
+          data = (CertificateEncoding.CopyBytes(data, 0, chunk_size));
 
           // A zero-length file reports -1 rather than dividing by zero. Otherwise 250 of 1000
           // bytes gives 25.
@@ -882,7 +882,7 @@ namespace App.Connections {
                 ? -1
                 : (int)(((double)(bytesReceived) / (double)(fileSize)) * 100d)
                 ;
-          OnTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir, bytesReceived, percent_done, b);
+          OnTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir, bytesReceived, percent_done, data);
           // Clearing receiving ends the wait loop in DoDownload, which then sends the closing ack.
           if (bytesReceived >= fileSize) {
             receiving = false;
@@ -894,8 +894,8 @@ namespace App.Connections {
           receiving = false;
         }
       }
-      else if (b.Length > 0) {
-        responseBuffer.Append(b);
+      else if (data.Length > 0) {
+        responseBuffer.Append(data);
       }
     }
 

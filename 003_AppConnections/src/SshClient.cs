@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 
-//<CODE_CLASS_SSH_CLIENT>
 namespace App.Connections
 {
   internal class SshClient : PacketTypeHelper {
-    //<CODE_MEMBERS>
 
     private bool kerberosDelegation = true;
   
@@ -41,52 +39,43 @@ namespace App.Connections
 
     private IConnectionEvents connectionEvents = null;
 
-    //</CODE_MEMBERS>
 
-    public SshClient(Object eventarg1, Object eventarg) : 
-        base(eventarg1, null, eventarg) {
-      //<CODE_SETUP_SharedComponent>
-      if (eventarg1 is IConnectionEvents) {
-        this.connectionEvents = (IConnectionEvents)eventarg1;
+    public SshClient(Object owner, Object state) : 
+        base(owner, null, state) {
+      if (owner is IConnectionEvents) {
+        this.connectionEvents = (IConnectionEvents)owner;
       }
-      if (eventarg1 is IAuthEvents) {
-        this.authEvents = (IAuthEvents)eventarg1;
+      if (owner is IAuthEvents) {
+        this.authEvents = (IAuthEvents)owner;
       }
-      //</CODE_SETUP_SharedComponent>
 
-      //<CODE_SETUP_SSHClient>
       this.SetOwnVersion("SSH-2.0-IP*Works! SSH Client v9.0");
       this.PreferredGroupBits = 1024;
-      //</CODE_SETUP_SSHClient>
 
     }
 
-    public override void SetEventTarget(Object eventargs) {
-      //<CODE_GETTHISREFERENCE_SHARED_VIRTUAL>
-      if (eventargs is IConnectionEvents) {
-        this.connectionEvents = (IConnectionEvents)eventargs;
+    public override void SetEventTarget(Object target) {
+      if (target is IConnectionEvents) {
+        this.connectionEvents = (IConnectionEvents)target;
       }
 
-      if (eventargs is IAuthEvents) {
-        this.authEvents = (IAuthEvents)eventargs;
+      if (target is IAuthEvents) {
+        this.authEvents = (IAuthEvents)target;
       }
-      //</CODE_GETTHISREFERENCE_SHARED_VIRTUAL>
-      base.SetEventTarget(eventargs);
+      base.SetEventTarget(target);
     }
 
     public override void ClearEventTargets() { 
-      //<CODE_SHARED_DISPOSE_VIRTUAL>
       this.connectionEvents = null;
       this.authEvents = null;
-      //</CODE_SHARED_DISPOSE_VIRTUAL>
       base.ClearEventTargets();
     }
 
-    public CertificateEntry GetHostKey() {
+    public CertificateEntry GetTrustedHostKey() {
       return trustedHostKey;
     }
 
-    public bool IsHostKeyTrusted() {
+    public bool IsAnyHostKeyAccepted() {
       return acceptAnyHostKey;
     }
 
@@ -110,11 +99,11 @@ namespace App.Connections
       return serverCaKey;
     }
 
-    public void SetHostKey(CertificateEntry newValue) {
+    public void SetTrustedHostKey(CertificateEntry newValue) {
       trustedHostKey = newValue;
     }
 
-    public void SetHostKeyTrusted(bool newValue) {
+    public void SetAcceptAnyHostKey(bool newValue) {
       acceptAnyHostKey = newValue;
     }
 
@@ -138,21 +127,20 @@ namespace App.Connections
       serverCaKey = newValue;
 
       string[] supportedAlgs = GetHostKeyAlgorithms();
-      StringList al = new StringList();
-      if (!CertificateEncoding.IsNullOrEmpty(newValue)) al.Add("ssh-rsa-cert-v01@openssh.com");
+      StringList reordered = new StringList();
+      if (!CertificateEncoding.IsNullOrEmpty(newValue)) reordered.Add("ssh-rsa-cert-v01@openssh.com");
       for(int i = 0; i < supportedAlgs.Length; i ++) {
-        string sa = supportedAlgs[i];
-        if(!CertificateEncoding.EqualsIgnoreCase(sa, "ssh-rsa-cert-v01@openssh.com")) al.Add(supportedAlgs[i]);
+        string algorithm = supportedAlgs[i];
+        if(!CertificateEncoding.EqualsIgnoreCase(algorithm, "ssh-rsa-cert-v01@openssh.com")) reordered.Add(supportedAlgs[i]);
       }
 
-      supportedAlgs = new string[al.GetCount()];
-      for(int i = 0; i < al.GetCount(); ++i) supportedAlgs[i] = (string)al.GetItem(i);
+      supportedAlgs = new string[reordered.GetCount()];
+      for(int i = 0; i < reordered.GetCount(); ++i) supportedAlgs[i] = (string)reordered.GetItem(i);
 
       SetHostKeyAlgorithms(supportedAlgs);
     }
 
     protected internal override string HandleOption(OptionReader prop) {
-      //<CODE_SETTABLE_SharedComponent>
 
       if (prop.HasName("UseNone")) {
         if (prop.IsQuery()) {
@@ -165,7 +153,7 @@ namespace App.Connections
         if (prop.IsQuery()) {
           return "" + acceptAnyHostKey;
         } else {
-          SetHostKeyTrusted(prop.GetBoolean());
+          SetAcceptAnyHostKey(prop.GetBoolean());
         }
       }
       else if (prop.HasName("SSHAcceptServerHostKeyFingerPrint")) {
@@ -189,9 +177,7 @@ namespace App.Connections
           doNotRepeatAuthMethods = prop.GetBoolean();
         }
       }
-      //</CODE_SETTABLE_SharedComponent>
 
-      //<CODE_SETTABLE_SSHClient>
 
       else if (prop.HasName("ClientSSHVersion") || prop.HasName("ClientSSHVersionString")) {
         if (prop.IsQuery()) {
@@ -253,10 +239,10 @@ namespace App.Connections
         }
       }
       else if (prop.HasName("UpdateTerminalSize") && !prop.IsQuery()) {
-        string attrs = prop.GetValue();
-        string[] attrsa = CertificateEncoding.Split(attrs, ",");
-        if(attrsa.Length == 4)  {
-          UpdateTerminalSize(GetChannel(attrsa[0]), (int)CertificateEncoding.ParseLong(attrsa[1]), (int)CertificateEncoding.ParseLong(attrsa[2]), CompareIgnoreCase(attrsa[3], "true") == 0);
+        string sizeValue = prop.GetValue();
+        string[] sizeFields = CertificateEncoding.Split(sizeValue, ",");
+        if(sizeFields.Length == 4)  {
+          UpdateTerminalSize(GetChannel(sizeFields[0]), (int)CertificateEncoding.ParseLong(sizeFields[1]), (int)CertificateEncoding.ParseLong(sizeFields[2]), CompareIgnoreCase(sizeFields[3], "true") == 0);
         }
       }
       else if (prop.HasName("SignedSSHCert")) {
@@ -266,7 +252,6 @@ namespace App.Connections
           this.signedCert = prop.GetValue();
         }
       }
-      //</CODE_SETTABLE_SSHClient>
       else {
         return base.HandleOption(prop);
       }
@@ -274,7 +259,6 @@ namespace App.Connections
       return "";
     }
   
-    //<CODE_LIVE>
 
     public void ConnectAs(string host, int port) {
       lock(StateLock) {
@@ -289,9 +273,9 @@ namespace App.Connections
       }
     }
 
-    public void ChangeConnection(bool newValue) {
+    public void ChangeConnection(bool connect) {
       lock(StateLock) {
-        if (newValue) {
+        if (connect) {
           if (IsConnected()) {
             String exceptionMessage = "Already connected. If you want to reconnect, close the current connection first.";
             throw new ScpException(104, exceptionMessage);
@@ -335,93 +319,91 @@ namespace App.Connections
       this.CloseAndClearError();
     }
 
-    //</CODE_LIVE>
 
-    public string FormatValue(string shell) {
-      SshChannel c = OpenChannel(shell, null);
-      return "" + c.GetLocalNumber();
+    public string OpenChannelAndGetNumber(string channelType) {
+      SshChannel channel = OpenChannel(channelType, null);
+      return "" + channel.GetLocalNumber();
     }
 
-    public string FormatValueWith(string command, int pty, string term, int dpyWindow) {
-      SshChannel c = OpenExecChannel(command, pty, term, dpyWindow);
-      return "" + c.GetLocalNumber();
+    public string OpenExecChannelAndGetNumber(string command, int pty, string term, int dpyWindow) {
+      SshChannel channel = OpenExecChannel(command, pty, term, dpyWindow);
+      return "" + channel.GetLocalNumber();
     }
 
-    public void OpenTerminal(string host, string term, int row, int col, bool pixel, string modes) {
-      this.OpenPseudoTerminal(GetChannel(host), term, row, col, pixel, modes);
+    public void OpenTerminal(string channelNumber, string term, int row, int col, bool pixel, string modes) {
+      this.OpenPseudoTerminal(GetChannel(channelNumber), term, row, col, pixel, modes);
     }
 
-    public void RequestService(string host, string service, string subSystemName) {
-      this.StartChannelService(GetChannel(host), service, subSystemName);
+    public void RequestService(string channelNumber, string service, string subSystemName) {
+      this.StartChannelService(GetChannel(channelNumber), service, subSystemName);
     }
 
     protected internal override void UseDefaultPort() {
       this.SetDefaultPort(22);
     }
 
-    protected internal override string ChooseAlgorithms(string[] serverVersions, string[] clientVersions) {
-      return PacketTypeHelper.FindCommonAlgorithm(serverVersions, clientVersions);
+    protected internal override string ChooseAlgorithms(string[] serverAlgorithms, string[] clientAlgorithms) {
+      return PacketTypeHelper.FindCommonAlgorithm(serverAlgorithms, clientAlgorithms);
     }
 
-    //<CODE_CALLBACKS>
-    public override void SetClientPublicValue(BigNumber o) {
-      this.ClientPublicValue = o;
+    public override void SetClientPublicValue(BigNumber value) {
+      this.ClientPublicValue = value;
     }
 
-    public override void SetServerPublicValue(BigNumber o) {
-      this.ServerPublicValue = o;
+    public override void SetServerPublicValue(BigNumber value) {
+      this.ServerPublicValue = value;
     }
 
     public override void ComputeClientSharedSecret() {
       this.SharedSecret = this.ServerPublicValue.ModPow(this.SecretExponent, this.GroupPrime);
     }
 
-    public override void SetPeerServerVersion(string m) {
-      this.ServerVersionLine = m;
+    public override void SetPeerServerVersion(string version) {
+      this.ServerVersionLine = version;
     }
 
-    public override void SetVersionString(string m) {
-      this.ClientVersionLine = m;
+    public override void SetVersionString(string version) {
+      this.ClientVersionLine = version;
     }
 
     public override string GetVersionString() {
       return this.ClientVersionLine;
     }
 
-    public override void SetClientKeyInit(byte[] m) {
-      this.ClientKexInit = m;
+    public override void SetClientKeyInit(byte[] kexInit) {
+      this.ClientKexInit = kexInit;
     }
 
-    public override void SetServerKeyInit(byte[] m) {
-      this.ServerKexInit = m;
+    public override void SetServerKeyInit(byte[] kexInit) {
+      this.ServerKexInit = kexInit;
     }
 
-    protected internal override void StartKeyExchange(DataArgs m) {
-      base.StartKeyExchange(m);
+    protected internal override void StartKeyExchange(DataArgs packet) {
+      base.StartKeyExchange(packet);
       if (KexUtil.IsGroupExchange(KexAlgorithm)) { // group-exchange method.
         SendGroupKeyExchangeInit();
       }
       else { // normal method of exchange
         this.InitializeGroup14();
         this.OnStatus("Sending Diffie-Hellman key exchange initialization request.");
-        DataArgs i = PacketTypeHelper.CreateMessage(30);
-        i.WriteString(GetClientPublicValue().ToByteArray());
-        this.WritePacket(i, true);
+        DataArgs init = PacketTypeHelper.CreateMessage(30);
+        init.WriteString(GetClientPublicValue().ToByteArray());
+        this.WritePacket(init, true);
       }
     }
 
     protected internal void SendGroupKeyExchangeInit() {
       this.OnStatus("Sending Diffie-Hellman Group key exchange initialization request.");
-      DataArgs i = PacketTypeHelper.CreateMessage(34);
-      i.WriteUInt32(1024);
-      i.WriteUInt32(this.PreferredGroupBits);
-      i.WriteUInt32(8192);
-      this.WritePacket(i, true);
+      DataArgs request = PacketTypeHelper.CreateMessage(34);
+      request.WriteUInt32(1024);
+      request.WriteUInt32(this.PreferredGroupBits);
+      request.WriteUInt32(8192);
+      this.WritePacket(request, true);
     }
 
-    protected internal void ProcessGroupParameters(DataArgs m) { // process second group exchange message
-      this.GroupPrime = new BigNumber(1, m.ReadStringBytes());
-      this.GroupGenerator = new BigNumber(1, m.ReadStringBytes());
+    protected internal void ProcessGroupParameters(DataArgs message) { // process second group exchange message
+      this.GroupPrime = new BigNumber(1, message.ReadStringBytes());
+      this.GroupGenerator = new BigNumber(1, message.ReadStringBytes());
       int bitSize = this.GroupPrime.GetBitLength();
       try {
         if (KexAlgorithm.Equals(KexUtil.GroupExchangeSha256)) {
@@ -439,23 +421,23 @@ namespace App.Connections
       this.OnStatus("Sending Diffie-Hellman group exchange init message. " 
         + "Server selected safe prime with order of " + bitSize + " bits.");
     
-      DataArgs j = PacketTypeHelper.CreateMessage(32);
-      j.WriteString(this.ClientPublicValue.ToByteArray());
-      this.WritePacket(j, true);
+      DataArgs init = PacketTypeHelper.CreateMessage(32);
+      init.WriteString(this.ClientPublicValue.ToByteArray());
+      this.WritePacket(init, true);
     }
 
-    protected internal void VerifyKeyExchangeReply(DataArgs m) {
+    protected internal void VerifyKeyExchangeReply(DataArgs message) {
       this.OnStatus("Verifying server's Diffie-Hellman key exchange response.");
-      byte[] rhb = m.ReadStringBytes();
-      this.SetHostKeyBlob(rhb);
-      byte[] hostKey = rhb;
+      byte[] serverKeyBlob = message.ReadStringBytes();
+      this.SetHostKeyBlob(serverKeyBlob);
+      byte[] hostKey = serverKeyBlob;
       byte[] caKey = SessionState.EmptyBytes;
-      bool bAllowRejectedSignature = false;
+      bool certificateValid = false;
       if(CertificateEncoding.EqualsIgnoreCase(HostKeyAlgorithm, "ssh-rsa-cert-v01@openssh.com")) {
-        Hashtable cva = ParseSignedHostKey(rhb);
-        hostKey = (byte[])SessionLock.Get(cva, "HostKey");
-        caKey = (byte[])SessionLock.Get(cva, "CAKey");
-        bAllowRejectedSignature = CertificateEncoding.EqualsIgnoreCase("true", (string)SessionLock.Get(cva, "Result"));
+        Hashtable certInfo = ParseSignedHostKey(serverKeyBlob);
+        hostKey = (byte[])SessionLock.Get(certInfo, "HostKey");
+        caKey = (byte[])SessionLock.Get(certInfo, "CAKey");
+        certificateValid = CertificateEncoding.EqualsIgnoreCase("true", (string)SessionLock.Get(certInfo, "Result"));
       
       }
 
@@ -463,35 +445,35 @@ namespace App.Connections
         this.serverHostKey = new CertificateEntry(10, hostKey, "", "");
         bool[] accept = new bool[]{this.acceptAnyHostKey};
         if (this.trustedHostKey != null) {
-          PublicKey rhfCertHash = this.trustedHostKey.GetPublicKey();
-          PublicKey rhfServerCertHash = this.serverHostKey.GetPublicKey();
-          if (rhfCertHash != null && rhfServerCertHash != null) {
-            accept[0] = rhfCertHash.Equals(rhfServerCertHash);
+          PublicKey trustedKey = this.trustedHostKey.GetPublicKey();
+          PublicKey serverKey = this.serverHostKey.GetPublicKey();
+          if (trustedKey != null && serverKey != null) {
+            accept[0] = trustedKey.Equals(serverKey);
           }
         }
     
-        byte[] uHostKeyFp = CertificateEncoding.Encode(8, CertificateEncoding.Encode(6, hostKey));
-        String hostKeyFp = "";
+        byte[] fingerprintHex = CertificateEncoding.Encode(8, CertificateEncoding.Encode(6, hostKey));
+        String fingerprint = "";
         int i = 0;
-        while (i < uHostKeyFp.Length) {
-          hostKeyFp += (char)uHostKeyFp[i++];
-          hostKeyFp += (char)uHostKeyFp[i++];
-          if (i < uHostKeyFp.Length) {
-            hostKeyFp += ":";
+        while (i < fingerprintHex.Length) {
+          fingerprint += (char)fingerprintHex[i++];
+          fingerprint += (char)fingerprintHex[i++];
+          if (i < fingerprintHex.Length) {
+            fingerprint += ":";
           }
         }
-        if ((object) this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
+        if (this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
           String[] fprint_list = CertificateEncoding.Split(this.acceptedFingerprints, ",", true, false);
           for(i = 0; fprint_list != null && i < fprint_list.Length; ++i) {
-            accept[0] |= CertificateEncoding.EqualsIgnoreCase(hostKeyFp, fprint_list[i]);
+            accept[0] |= CertificateEncoding.EqualsIgnoreCase(fingerprint, fprint_list[i]);
           }
         }
     
         // check host CA key
-        if (!accept[0] && bAllowRejectedSignature != false && caKey.Length > 0 && !CertificateEncoding.IsNullOrEmpty(this.serverCaKey)) {
+        if (!accept[0] && certificateValid != false && caKey.Length > 0 && !CertificateEncoding.IsNullOrEmpty(this.serverCaKey)) {
           if (CertificateEncoding.BytesEqual(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
         }
-        this.VerifyServerAuthentication(rhb, hostKeyFp, HostKeyAlgorithm, accept);
+        this.VerifyServerAuthentication(serverKeyBlob, fingerprint, HostKeyAlgorithm, accept);
         if (!accept[0]) {
           String exceptionMessage = "Server's host key has been rejected by user.";
           throw new ScpException(1030, exceptionMessage);
@@ -518,8 +500,8 @@ namespace App.Connections
         }
       }
     
-      this.SetServerPublicValue(new BigNumber(1, m.ReadStringBytes()));
-      byte[] rawSig = m.ReadStringBytes();
+      this.SetServerPublicValue(new BigNumber(1, message.ReadStringBytes()));
+      byte[] rawSig = message.ReadStringBytes();
       this.ComputeExchangeHash();
       String serverSigAlgName = HostKeyAlgorithm.Equals("ssh-rsa-cert-v01@openssh.com") ? "ssh-rsa" : HostKeyAlgorithm;
       if (!this.VerifyRsaSignature(this.serverHostKey, serverSigAlgName, rawSig, this.GetExchangeHash())) {
@@ -550,57 +532,57 @@ namespace App.Connections
     protected internal void AuthenticateUser(string serviceName) {
       this.RequestServiceAndWait("ssh-userauth");
       this.OnStatus("Authenticating user for service \"" + serviceName + "\".");
-      DataArgs ui = PacketTypeHelper.CreateMessage(50);
-      ui.WriteString(this.userName, "UTF-8");
-      ui.WriteString(serviceName, "US-ASCII");
+      DataArgs request = PacketTypeHelper.CreateMessage(50);
+      request.WriteString(this.userName, "UTF-8");
+      request.WriteString(serviceName, "US-ASCII");
       if (useNone) {
-        ui.WriteString("none", "US-ASCII"); 
+        request.WriteString("none", "US-ASCII"); 
       }
       else {
-        ui.WriteString("");
-        ui.WriteBoolean(false);
+        request.WriteString("");
+        request.WriteBoolean(false);
       }
     
       this.OnStatus("Requesting user's authentication mechanism list from SSH host.");
-      DataArgs rb1 = this.SendAndWait(ui, new byte[]{52, 51});
+      DataArgs response = this.SendAndWait(request, new byte[]{52, 51});
       String authMechs = "";
-      if (PacketTypeHelper.GetMessageType(rb1) != 52) {
-        authMechs = rb1.ReadString();
+      if (PacketTypeHelper.GetMessageType(response) != 52) {
+        authMechs = response.ReadString();
       }
       bool[] bAlreadyTried = {true, false, false, false, false, false, false};
-      while (PacketTypeHelper.GetMessageType(rb1) != 52) {
+      while (PacketTypeHelper.GetMessageType(response) != 52) {
         string[] authList = CertificateEncoding.Split(authMechs, ",");
         string activeMechanism = "Anonymous";
     
-        ui = PacketTypeHelper.CreateMessage(50);
-        ui.WriteString(this.userName, "UTF-8");
-        ui.WriteString(serviceName, "US-ASCII");
+        request = PacketTypeHelper.CreateMessage(50);
+        request.WriteString(this.userName, "UTF-8");
+        request.WriteString(serviceName, "US-ASCII");
         if (this.GetAuthenticationType() == 6) {
           this.OnStatus("Attempting custom authentication.");
           while (true) {
-            string[] customMethods = {this.ToHex(rb1.ToArray())};
+            string[] customMethods = {this.ToHex(response.ToArray())};
             this.RequestCustomAuth(customMethods);
-            ui = new DataArgs();
-            ui.WriteUInt32(0);     
-            ui.WriteLowByte(0);
-            ui.WriteBytes(this.ParseHex(customMethods[0]));
-            rb1 = this.SendAndWait(ui, SessionState.EmptyBytes);
-            if (PacketTypeHelper.GetMessageType(rb1) == 52 || PacketTypeHelper.GetMessageType(rb1) == 51) break;
+            request = new DataArgs();
+            request.WriteUInt32(0);     
+            request.WriteLowByte(0);
+            request.WriteBytes(this.ParseHex(customMethods[0]));
+            response = this.SendAndWait(request, SessionState.EmptyBytes);
+            if (PacketTypeHelper.GetMessageType(response) == 52 || PacketTypeHelper.GetMessageType(response) == 51) break;
           }
         }
        
         else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && GetPrivateKeyState() != 0 && !bAlreadyTried[3]) {
           activeMechanism = "Public key";
           this.OnStatus("Attempting public key authentication.");
-          byte[] pbkey = SessionState.EmptyBytes;
+          byte[] publicKeyBlob = SessionState.EmptyBytes;
           string signAlgName = "";
           if (!CertificateEncoding.IsNullOrEmpty(this.signedCert)) {
             string[] out_signAlg = new String[1];
-            pbkey = ParseSignedCert(this.signedCert, out_signAlg);
+            publicKeyBlob = ParseSignedCert(this.signedCert, out_signAlg);
             signAlgName = out_signAlg[0];
-            if(pbkey.Length == 0) this.OnStatus("Failed to parse 'SignedSSHCert': \"" + signedCert + "\".");
+            if(publicKeyBlob.Length == 0) this.OnStatus("Failed to parse 'SignedSSHCert': \"" + signedCert + "\".");
           } else {
-            pbkey = this.GetPublicKeyBlob();
+            publicKeyBlob = this.GetPublicKeyBlob();
             if (GetPrivateKeyState() == 1) {
               signAlgName = "ssh-rsa";
             }
@@ -608,29 +590,29 @@ namespace App.Connections
               signAlgName = "ssh-dss";
             }
           }
-          ui.WriteString("publickey", "US-ASCII");
-          ui.WriteBoolean(false);
-          ui.WriteString(signAlgName);
-          ui.WriteString(pbkey);
-          rb1 = this.SendAndWait(ui, new byte[]{60, 51 , 52});
-          if (PacketTypeHelper.GetMessageType(rb1) == 60) {
+          request.WriteString("publickey", "US-ASCII");
+          request.WriteBoolean(false);
+          request.WriteString(signAlgName);
+          request.WriteString(publicKeyBlob);
+          response = this.SendAndWait(request, new byte[]{60, 51 , 52});
+          if (PacketTypeHelper.GetMessageType(response) == 60) {
             // Create the payload which will be sent along with 
             // SSH_MSG_USERAUTH_REQUEST in order to get a signature.
-            ui = PacketTypeHelper.CreateMessage(50);
-            ui.WriteString(this.userName, "UTF-8");
-            ui.WriteString(serviceName, "US-ASCII");
-            ui.WriteString("publickey", "US-ASCII");
-            ui.WriteBoolean(true);
-            ui.WriteString(signAlgName);
-            ui.WriteString(pbkey);
+            request = PacketTypeHelper.CreateMessage(50);
+            request.WriteString(this.userName, "UTF-8");
+            request.WriteString(serviceName, "US-ASCII");
+            request.WriteString("publickey", "US-ASCII");
+            request.WriteBoolean(true);
+            request.WriteString(signAlgName);
+            request.WriteString(publicKeyBlob);
     
-            DataArgs q = new DataArgs();
-            q.WriteString(this.GetSessionId());
-            q.WriteBytes(ui.GetBytes(5));
-            this.AppendSignature(ui, q.ToArray());
-            rb1 = this.SendAndWait(ui, new byte[]{52, 51});
-            if (PacketTypeHelper.GetMessageType(rb1) == 51 && this.allowRejectedSignature) {
-              rb1 = PacketTypeHelper.CreateMessage(52);
+            DataArgs signedData = new DataArgs();
+            signedData.WriteString(this.GetSessionId());
+            signedData.WriteBytes(request.GetBytes(5));
+            this.AppendSignature(request, signedData.ToArray());
+            response = this.SendAndWait(request, new byte[]{52, 51});
+            if (PacketTypeHelper.GetMessageType(response) == 51 && this.allowRejectedSignature) {
+              response = PacketTypeHelper.CreateMessage(52);
             }  
           }
           if (doNotRepeatAuthMethods) {
@@ -641,32 +623,32 @@ namespace App.Connections
         else if (SessionState.GssapiAvailable && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
           activeMechanism = "GSS-API with MIC";
           this.OnStatus("Attempting GSS-API with MIC authentication.");
-          ui.WriteString("gssapi-with-mic", "US-ASCII");
-          GssapiContext serverHash = new GssapiContext();
+          request.WriteString("gssapi-with-mic", "US-ASCII");
+          GssapiContext gssContext = new GssapiContext();
           try {
             String[] mechs = KexUtil.GetMechanismOids(this.GetGssapiMechanisms());
-            ui.WriteUInt32(mechs.Length);
+            request.WriteUInt32(mechs.Length);
             for (int i = 0; i < mechs.Length; i++) {
               GssBuffer mech = new GssBuffer();
               mech.SetOid(mechs[i]);
-              ui.WriteString(mech.GetEncoded());
+              request.WriteString(mech.GetEncoded());
             }
-            rb1 = this.SendAndWait(ui, new byte[]{60, 51});
-            if (PacketTypeHelper.GetMessageType(rb1) == 60) {
+            response = this.SendAndWait(request, new byte[]{60, 51});
+            if (PacketTypeHelper.GetMessageType(response) == 60) {
               bool validated = true;
               String realm = this.kerberosRealm;
-              serverHash.SetMechanism(KexUtil.DecodeOid(rb1.ReadStringBytes()));
-              validated = serverHash.IsKerberos();
-              bool useCustomTickets = ((object)this.GetPassword() != null && this.GetPassword().Length > 0);
+              gssContext.SetMechanism(KexUtil.DecodeOid(response.ReadStringBytes()));
+              validated = gssContext.IsKerberos();
+              bool useCustomTickets = (this.GetPassword() != null && this.GetPassword().Length > 0);
               if (validated && (realm == null || realm.Length == 0) && (base.GetServicePrincipalName() == null || base.GetServicePrincipalName().Length == 0 || useCustomTickets)) {
                 this.OnStatus("Looking up default Kerberos Realm.");
-                realm = serverHash.GetDefaultRealm(null);
+                realm = gssContext.GetDefaultRealm(null);
               }
               if (realm != null && realm.Length > 0) { 
                 this.OnStatus("Using Kerberos Realm '" + realm + "'.");
               }
               if (useCustomTickets) { 
-                serverHash.SetCredentials(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
+                gssContext.SetCredentials(this.GetUsername() + (validated ? "@" + realm : ""), null, this.GetPassword());
               }
               String host = base.GetServicePrincipalName();
               if (validated && (host == null || host.Length == 0)) {
@@ -675,44 +657,44 @@ namespace App.Connections
               if (validated) {
                 this.OnStatus("Acquiring client Kerberos credentials with service principal '" + host + "'.");
               }
-              DataArgs uip = new DataArgs();
-              uip.WriteString(this.GetSessionId());
-              uip.WriteByte(50);
-              uip.WriteString(this.userName, "UTF-8");
-              uip.WriteString(serviceName, "US-ASCII");
-              uip.WriteString("gssapi-with-mic");
-              serverHash.AcquireCredentials(host, false);
-              byte[] nextSequence = null, mic = null;
-              bool bMoreWork = true;
-              while (bMoreWork) { 
-                this.OnStatus("Calling InitializeSecurityContext." + ((nextSequence != null) ? " Server Token has " + nextSequence.Length + " bytes." : ""));
-                bMoreWork = serverHash.ProcessToken(host, kerberosDelegation, false, nextSequence, out mic);
-                if (bMoreWork) {
-                  ui = PacketTypeHelper.CreateMessage(61);
-                  ui.WriteString(mic);
-                  rb1 = this.SendAndWait(ui, new byte[]{61, 51});
-                  if (PacketTypeHelper.GetMessageType(rb1) != 61) {
+              DataArgs micData = new DataArgs();
+              micData.WriteString(this.GetSessionId());
+              micData.WriteByte(50);
+              micData.WriteString(this.userName, "UTF-8");
+              micData.WriteString(serviceName, "US-ASCII");
+              micData.WriteString("gssapi-with-mic");
+              gssContext.AcquireCredentials(host, false);
+              byte[] serverToken = null, outputToken = null;
+              bool continueNeeded = true;
+              while (continueNeeded) { 
+                this.OnStatus("Calling InitializeSecurityContext." + ((serverToken != null) ? " Server Token has " + serverToken.Length + " bytes." : ""));
+                continueNeeded = gssContext.ProcessToken(host, kerberosDelegation, false, serverToken, out outputToken);
+                if (continueNeeded) {
+                  request = PacketTypeHelper.CreateMessage(61);
+                  request.WriteString(outputToken);
+                  response = this.SendAndWait(request, new byte[]{61, 51});
+                  if (PacketTypeHelper.GetMessageType(response) != 61) {
                     this.OnStatus("GSSAPI-WITH-MIC authentication failed - invalid server response");
                     break;
                   }
-                  nextSequence = rb1.ReadStringBytes();
+                  serverToken = response.ReadStringBytes();
                 }
               }
-              if (mic != null && mic.Length > 0) {
-                ui = PacketTypeHelper.CreateMessage(61);
-                ui.WriteString(mic);
-                this.WritePacket(ui);
+              if (outputToken != null && outputToken.Length > 0) {
+                request = PacketTypeHelper.CreateMessage(61);
+                request.WriteString(outputToken);
+                this.WritePacket(request);
               }
-              this.OnStatus("Authenticating with username '" + serverHash.GetUserName() + "'.");
+              this.OnStatus("Authenticating with username '" + gssContext.GetUserName() + "'.");
               this.OnStatus("Signing GSSAPI MIC packet.");
-              byte[] mic1 = serverHash.GetMic(uip.ToArray());
-              ui = PacketTypeHelper.CreateMessage(66);
-              ui.WriteString(mic1);
-              rb1 = this.SendAndWait(ui, new byte[]{52, 51, 64});
+              byte[] signedMic = gssContext.GetMic(micData.ToArray());
+              request = PacketTypeHelper.CreateMessage(66);
+              request.WriteString(signedMic);
+              response = this.SendAndWait(request, new byte[]{52, 51, 64});
             }
           }
           finally {
-            serverHash.Close();
+            gssContext.Close();
           }
           if (doNotRepeatAuthMethods) {
             bAlreadyTried[5] = true;
@@ -720,16 +702,16 @@ namespace App.Connections
         }
         // Password authentication
         else if (CertificateEncoding.ContainsIgnoreCase(authList, "password") &&
-            (object)this.userPassword != null &&
+            this.userPassword != null &&
             this.userPassword.Length > 0 && 
             !bAlreadyTried[2]) {
           activeMechanism = "Password";
           this.OnStatus("Attempting password authentication.");
-          ui.WriteString("password", "US-ASCII");
-          ui.WriteBoolean(false);
-          ui.WriteString(this.userPassword, "UTF-8");
-          rb1 = this.SendAndWait(ui, new byte[]{52, 51, 60});
-          if (PacketTypeHelper.GetMessageType(rb1) == 60) {
+          request.WriteString("password", "US-ASCII");
+          request.WriteBoolean(false);
+          request.WriteString(this.userPassword, "UTF-8");
+          response = this.SendAndWait(request, new byte[]{52, 51, 60});
+          if (PacketTypeHelper.GetMessageType(response) == 60) {
             this.OnStatus("SSHHost has requested that the user change their password.");
     
             // The SSH Host has requested the user change their password.
@@ -740,16 +722,16 @@ namespace App.Connections
               password[0] = "";
             }
             this.OnStatus("Requesting new user password.");
-            ui = PacketTypeHelper.CreateMessage(50);
-            ui.WriteString(this.userName, "UTF-8");
-            ui.WriteString(serviceName, "US-ASCII");
-            ui.WriteString("password", "US-ASCII");
-            ui.WriteBoolean(true);
-            ui.WriteString(this.userPassword, "UTF-8");
-            ui.WriteString(password[0], "UTF-8");
+            request = PacketTypeHelper.CreateMessage(50);
+            request.WriteString(this.userName, "UTF-8");
+            request.WriteString(serviceName, "US-ASCII");
+            request.WriteString("password", "US-ASCII");
+            request.WriteBoolean(true);
+            request.WriteString(this.userPassword, "UTF-8");
+            request.WriteString(password[0], "UTF-8");
             
-            rb1 = this.SendAndWait(ui, new byte[]{52, 51});
-            if (PacketTypeHelper.GetMessageType(rb1) != 51) {
+            response = this.SendAndWait(request, new byte[]{52, 51});
+            if (PacketTypeHelper.GetMessageType(response) != 51) {
               this.userPassword = password[0];
             }
           }
@@ -762,34 +744,34 @@ namespace App.Connections
             !bAlreadyTried[4]) {
           activeMechanism = "Keyboard-Interactive";
           this.OnStatus("Attempting keyboard-interactive authentication.");
-          ui.WriteString("keyboard-interactive", "US-ASCII");
-          ui.WriteString("");
-          ui.WriteString("");
-          rb1 = this.SendAndWait(ui, new byte[]{52, 60, 51});
-          while (PacketTypeHelper.GetMessageType(rb1) == 60) {
-            String name = rb1.ReadString();
-            String instructions = rb1.ReadString();
-            rb1.ReadString();
-            int numPrompts = rb1.ReadUInt32();
+          request.WriteString("keyboard-interactive", "US-ASCII");
+          request.WriteString("");
+          request.WriteString("");
+          response = this.SendAndWait(request, new byte[]{52, 60, 51});
+          while (PacketTypeHelper.GetMessageType(response) == 60) {
+            String name = response.ReadString();
+            String instructions = response.ReadString();
+            response.ReadString();
+            int numPrompts = response.ReadUInt32();
             String[] password = {""}; 
-            ui = PacketTypeHelper.CreateMessage(61);
-            ui.WriteUInt32(numPrompts);
+            request = PacketTypeHelper.CreateMessage(61);
+            request.WriteUInt32(numPrompts);
             if (numPrompts == 0) {
               RequestKeyboardInteractive(name, instructions, "", password, false);
             } else {
               for (int i = 0; i < numPrompts; i++) {
-                String prompt = rb1.ReadString();
-                bool echo = rb1.ReadBoolean();
+                String prompt = response.ReadString();
+                bool echo = response.ReadBoolean();
                 RequestKeyboardInteractive(name, instructions, prompt, password, echo);
                 if (password[0] == null) {
                   // No event handler indicated, attempt empty string
                   password[0] = "";
                 }
-                ui.WriteString(password[0]);
+                request.WriteString(password[0]);
               }
             }      
               
-            rb1 = this.SendAndWait(ui, new byte[]{52, 60, 51});
+            response = this.SendAndWait(request, new byte[]{52, 60, 51});
           }
           if (doNotRepeatAuthMethods) {
             bAlreadyTried[4] = true;
@@ -803,10 +785,10 @@ namespace App.Connections
         }
 
         // Check to see if the authentication succeeded.
-        if (PacketTypeHelper.GetMessageType(rb1) == 51) {
-          authMechs = rb1.ReadString();
-          bool rbValidated = rb1.ReadBoolean();
-          if (!rbValidated) {
+        if (PacketTypeHelper.GetMessageType(response) == 51) {
+          authMechs = response.ReadString();
+          bool partialSuccess = response.ReadBoolean();
+          if (!partialSuccess) {
             String exceptionMessage = activeMechanism + " authentication failed. "
                 + "The following authentication methods are available for this user: "
                 + authMechs + ".";
@@ -821,117 +803,117 @@ namespace App.Connections
       this.OnStatus("Successfully authenticated user for service \"" + serviceName + "\".");
     }
 
-    protected internal void OpenPseudoTerminal(SshChannel c, string terminalType, int row, int col, bool pixel, string terminalModes) {
-      int channel = c.GetLocalNumber();
-      this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.WriteUInt32(c.GetRemoteNumber());
-      rh.WriteString("pty-req");
-      rh.WriteBoolean(true);
-      rh.WriteString(terminalType);
-      rh.WriteUInt32(pixel ? 0 : col);
-      rh.WriteUInt32(pixel ? 0 : row);
-      rh.WriteUInt32(pixel ? col : 0);
-      rh.WriteUInt32(pixel ? row : 0);
-      rh.WriteString(terminalModes);
-      DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
-      if (PacketTypeHelper.GetMessageType(ri) == 100) {
-        String exceptionMessage = "Could not open " + terminalType + " terminal for channel [" + channel + "].";
+    protected internal void OpenPseudoTerminal(SshChannel channel, string terminalType, int row, int col, bool pixel, string terminalModes) {
+      int channelNumber = channel.GetLocalNumber();
+      this.OnStatus("Attempting to open " + terminalType + " terminal for channel [" + channelNumber + "].");
+      DataArgs request = PacketTypeHelper.CreateMessage(98);
+      request.WriteUInt32(channel.GetRemoteNumber());
+      request.WriteString("pty-req");
+      request.WriteBoolean(true);
+      request.WriteString(terminalType);
+      request.WriteUInt32(pixel ? 0 : col);
+      request.WriteUInt32(pixel ? 0 : row);
+      request.WriteUInt32(pixel ? col : 0);
+      request.WriteUInt32(pixel ? row : 0);
+      request.WriteString(terminalModes);
+      DataArgs reply = this.SendAndWait(request, new byte[]{99, 100});
+      if (PacketTypeHelper.GetMessageType(reply) == 100) {
+        String exceptionMessage = "Could not open " + terminalType + " terminal for channel [" + channelNumber + "].";
         throw new ScpException(1033, exceptionMessage);
       }
-      this.OnStatus("Successfully opened " + terminalType + " terminal for channel [" + channel + "].");
+      this.OnStatus("Successfully opened " + terminalType + " terminal for channel [" + channelNumber + "].");
     }
 
-    protected internal void UpdateTerminalSize(SshChannel c, int row, int col, bool pixel) {
-      int channel = c.GetLocalNumber();
-      this.OnStatus("Attempting to update terminal size for channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.WriteUInt32(c.GetRemoteNumber());
-      rh.WriteString("window-change");
-      rh.WriteBoolean(false);
-      rh.WriteUInt32(pixel ? 0 : col);
-      rh.WriteUInt32(pixel ? 0 : row);
-      rh.WriteUInt32(pixel ? col : 0);
-      rh.WriteUInt32(pixel ? row : 0);
+    protected internal void UpdateTerminalSize(SshChannel channel, int row, int col, bool pixel) {
+      int channelNumber = channel.GetLocalNumber();
+      this.OnStatus("Attempting to update terminal size for channel [" + channelNumber + "].");
+      DataArgs request = PacketTypeHelper.CreateMessage(98);
+      request.WriteUInt32(channel.GetRemoteNumber());
+      request.WriteString("window-change");
+      request.WriteBoolean(false);
+      request.WriteUInt32(pixel ? 0 : col);
+      request.WriteUInt32(pixel ? 0 : row);
+      request.WriteUInt32(pixel ? col : 0);
+      request.WriteUInt32(pixel ? row : 0);
         
-      this.WritePacket(rh);
-      this.OnStatus("Successfully update terminal size for channel [" + channel + "].");
+      this.WritePacket(request);
+      this.OnStatus("Successfully update terminal size for channel [" + channelNumber + "].");
     }
 
-    protected internal void StartChannelService(SshChannel c, string service, string subSysName) {
+    protected internal void StartChannelService(SshChannel channel, string service, string subSysName) {
       string subService = "";
       if (CertificateEncoding.EqualsIgnoreCase(service, "subsystem") && subSysName != null && subSysName.Length > 0) {
         subService = subService + subSysName + " ";
       }
       subService += service;
       
-      int channel = c.GetLocalNumber();
-      this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channel + "].");
-      DataArgs rh = PacketTypeHelper.CreateMessage(98);
-      rh.WriteUInt32(c.GetRemoteNumber());
-      rh.WriteString(service);
-      rh.WriteBoolean(true);
+      int channelNumber = channel.GetLocalNumber();
+      this.OnStatus("Attempting to start service \"" + subService + "\" on channel [" + channelNumber + "].");
+      DataArgs request = PacketTypeHelper.CreateMessage(98);
+      request.WriteUInt32(channel.GetRemoteNumber());
+      request.WriteString(service);
+      request.WriteBoolean(true);
       if (subSysName != null && subSysName.Length > 0) {
-        rh.WriteString(subSysName, this.GetEncodingName());
+        request.WriteString(subSysName, this.GetEncodingName());
       }
 
-      DataArgs ri = this.SendAndWait(rh, new byte[]{99, 100});
-      if (PacketTypeHelper.GetMessageType(ri) == 100) {
+      DataArgs reply = this.SendAndWait(request, new byte[]{99, 100});
+      if (PacketTypeHelper.GetMessageType(reply) == 100) {
         String exceptionMessage = "Channel request failed: could not start \"" + subService + "\".";
         throw new ScpException(1033, exceptionMessage);
       }
-      this.OnStatus("Successfully started service \"" + subService + "\" on channel [" + channel + "].");
+      this.OnStatus("Successfully started service \"" + subService + "\" on channel [" + channelNumber + "].");
     }
 
-    protected internal override bool HandleMessage(DataArgs m) {
+    protected internal override bool HandleMessage(DataArgs message) {
       if (this.KexState != 4) {
-        return this.HandleKeyExchangeMessage(m);
+        return this.HandleKeyExchangeMessage(message);
       }
       else {
-        switch (PacketTypeHelper.GetMessageType(m)) {
+        switch (PacketTypeHelper.GetMessageType(message)) {
     
         case 53 : { // SSH_MSG_USERAUTH_BANNER
-            this.OnStatus("Userauth banner: " + m.ReadString("UTF-8"));
+            this.OnStatus("Userauth banner: " + message.ReadString("UTF-8"));
           }
           break;
         case 64 : { // SSH_MSG_USERAUTH_GSSAPI_ERROR
             //process and throw an exception with the error
-            string exceptionMessage = "(" + m.ReadUInt32() + "." + m.ReadUInt32() + ") " + m.ReadString("UTF-8");
+            string exceptionMessage = "(" + message.ReadUInt32() + "." + message.ReadUInt32() + ") " + message.ReadString("UTF-8");
             this.OnError(1032, exceptionMessage);
           }
           break;
         default : 
           {
-            return base.HandleMessage(m);
+            return base.HandleMessage(message);
           }
         }
         return true;
       }
     }
 
-    protected internal byte[] ParseSignedCert(string cert, string[] arrOut_signAlg) {
+    protected internal byte[] ParseSignedCert(string cert, string[] algorithmOut) {
       try {
         if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.EmptyBytes;
-        String[] infl = CertificateEncoding.Split(cert, " ", true, false);
-        if(infl.Length != 3) return SessionState.EmptyBytes;
-        if(arrOut_signAlg != null && arrOut_signAlg.Length > 0) arrOut_signAlg[0] = infl[0]; //send back the cert header
-        return CertificateEncoding.FromBase64(infl[1]);
+        String[] fields = CertificateEncoding.Split(cert, " ", true, false);
+        if(fields.Length != 3) return SessionState.EmptyBytes;
+        if(algorithmOut != null && algorithmOut.Length > 0) algorithmOut[0] = fields[0]; //send back the cert header
+        return CertificateEncoding.FromBase64(fields[1]);
       }
       catch (System.Exception) {
           return SessionState.EmptyBytes;
       }
     }
 
-    private string FormatTimestamp(long j) {
-      UnixTime calSSH = (new UnixTime("19700101000000+00:00")).AddSeconds((int)j);
-      return calSSH.Format("yyyy-MM-dd HH:mm:ss");
+    private string FormatTimestamp(long seconds) {
+      UnixTime time = (new UnixTime("19700101000000+00:00")).AddSeconds((int)seconds);
+      return time.Format("yyyy-MM-dd HH:mm:ss");
     }
 
-    protected internal Hashtable ParseSignedHostKey(byte[] rhb) {
-      Hashtable r = new Hashtable();
-      SessionLock.Set(r, "HostKey", rhb);
-      SessionLock.Set(r, "CAKey", SessionState.EmptyBytes);
-      SessionLock.Set(r, "Result", "True"); 
+    protected internal Hashtable ParseSignedHostKey(byte[] certBlob) {
+      Hashtable result = new Hashtable();
+      SessionLock.Set(result, "HostKey", certBlob);
+      SessionLock.Set(result, "CAKey", SessionState.EmptyBytes);
+      SessionLock.Set(result, "Result", "True"); 
       try {
         DataArgs reader;
         string certType;
@@ -954,7 +936,7 @@ namespace App.Connections
         byte[] caExponent;
         byte[] caModulus;
         byte[] signatureBlob;
-        reader = new DataArgs(rhb);
+        reader = new DataArgs(certBlob);
         certType = reader.ReadString();
         nonce = reader.ReadStringBytes();
         exponent = reader.ReadStringBytes();
@@ -979,7 +961,7 @@ namespace App.Connections
         if(now < validAfter || (ulong)now > (ulong)validBefore) {
           this.OnStatus("The server host key is expired." + "(valid after: " + FormatTimestamp(validAfter)
                   + "  valid before: " + FormatTimestamp(validBefore) + ").");
-          SessionLock.Set(r, "Result", "False"); 
+          SessionLock.Set(result, "Result", "False"); 
         }
         else {
           
@@ -996,7 +978,7 @@ namespace App.Connections
           signature = caKeyReader.ReadStringBytes();
           if (!CryptoHelper.VerifyRsaSignature(new System.Security.Cryptography.RSAParameters {Exponent = caExponent, Modulus = caModulus}, signature, signedData, CryptoHelper.GetSignatureHashName(signatureType))) {
             this.OnStatus("Failed to verify signed host key.");
-            SessionLock.Set(r, "Result", "False"); 
+            SessionLock.Set(result, "Result", "False"); 
           }
         }
         
@@ -1007,27 +989,27 @@ namespace App.Connections
         caKeyReader.WriteString(exponent);
         caKeyReader.WriteString(modulus);
       
-        SessionLock.Set(r, "HostKey", caKeyReader.ToArray());
-        SessionLock.Set(r, "CAKey", caKeyBlob);
+        SessionLock.Set(result, "HostKey", caKeyReader.ToArray());
+        SessionLock.Set(result, "CAKey", caKeyBlob);
 
       }
       catch (System.Exception e) {
         this.OnStatus("Failed to parse signed host key: " + ScpException.GetErrorText(e));
-        SessionLock.Set(r, "Result", "False"); 
+        SessionLock.Set(result, "Result", "False"); 
       }
     
-      return r;
+      return result;
     }
 
-    private bool HandleKeyExchangeMessage(DataArgs m) {
+    private bool HandleKeyExchangeMessage(DataArgs message) {
       if (KexUtil.IsGroupExchange(KexAlgorithm)) {
-        switch (PacketTypeHelper.GetMessageType(m)) {
+        switch (PacketTypeHelper.GetMessageType(message)) {
         case 31 : {
             if (this.KexState != 1) {
               String exceptionMessage = "Received unexpected message SSH_MSG_KEX_DH_GEX_GROUP from server.";
               throw new ScpException(13003, exceptionMessage);
             }
-            this.ProcessGroupParameters(m);
+            this.ProcessGroupParameters(message);
             this.KexState = 2;
           }
           break;
@@ -1037,31 +1019,31 @@ namespace App.Connections
                 "Received unexpected message SSH_MSG_KEX_DH_GEX_REPLY from server.";
               throw new ScpException(13003, exceptionMessage);
             }
-            this.VerifyKeyExchangeReply(m);
+            this.VerifyKeyExchangeReply(message);
             this.KexState = 3;
           }
           break;
         case 32 :
         default : 
           {
-            return base.HandleMessage(m);
+            return base.HandleMessage(message);
           }
         }
       }
       else {
-        switch (PacketTypeHelper.GetMessageType(m)) {
+        switch (PacketTypeHelper.GetMessageType(message)) {
         case 31 : {
             if (this.KexState != 1) {
               String exceptionMessage = 
                 "Received unexpected message SSH_MSG_KEXDH_REPLY from server.";
               throw new ScpException(13003, exceptionMessage);
             }
-            this.VerifyKeyExchangeReply(m);
+            this.VerifyKeyExchangeReply(message);
             this.KexState = 3;
             break;
           }
         default : {
-            return base.HandleMessage(m);
+            return base.HandleMessage(message);
           }
         }
       }
@@ -1075,9 +1057,9 @@ namespace App.Connections
       }
     }
   
-    public override void OnConnectionStatus(string message, int messageType, string logLevel, string logType) {
+    public override void OnConnectionStatus(string connectionEvent, int statusCode, string description, string detail) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireConnectionStatus(message, messageType, logLevel);
+        this.connectionEvents.FireConnectionStatus(connectionEvent, statusCode, description);
       }
     }
 
@@ -1102,39 +1084,39 @@ namespace App.Connections
       }
     }
   
-    protected internal override void OnChannelOpened(SshChannel c) {
+    protected internal override void OnChannelOpened(SshChannel channel) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelOpened("" + c.GetLocalNumber());
+        this.connectionEvents.FireSSHChannelOpened("" + channel.GetLocalNumber());
       }
     }
       
-    protected internal override void OnChannelClosed(SshChannel c) {
+    protected internal override void OnChannelClosed(SshChannel channel) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelClosed("" + c.GetLocalNumber());
+        this.connectionEvents.FireSSHChannelClosed("" + channel.GetLocalNumber());
       }
     }
       
-    protected internal override void OnChannelEof(SshChannel c) {
+    protected internal override void OnChannelEof(SshChannel channel) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelEOF("" + c.GetLocalNumber());
+        this.connectionEvents.FireSSHChannelEOF("" + channel.GetLocalNumber());
       }
     }
   
-    protected internal override void OnChannelData(SshChannel c, DataArgs rh) {
+    protected internal override void OnChannelData(SshChannel channel, DataArgs packet) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelData(c.GetId(), rh.ReadStringBytes());
+        this.connectionEvents.FireSSHChannelData(channel.GetId(), packet.ReadStringBytes());
       }
     }
   
-    protected internal override void OnChannelRequest(SshChannel c, string requestType, DataArgs rh, bool[] processed) {
+    protected internal override void OnChannelRequest(SshChannel channel, string requestType, DataArgs packet, bool[] processed) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequest(c.GetId(), requestType, rh.ToArray(), processed);
+        this.connectionEvents.FireSSHChannelRequest(channel.GetId(), requestType, packet.ToArray(), processed);
       }
     }
   
-    protected internal override void OnChannelRequested(SshChannel c, string requestType, DataArgs rh) {
+    protected internal override void OnChannelRequested(SshChannel channel, string requestType, DataArgs packet) {
       if (this.connectionEvents != null) {
-        this.connectionEvents.FireSSHChannelRequested(c.GetId(), requestType, rh.ToArray());
+        this.connectionEvents.FireSSHChannelRequested(channel.GetId(), requestType, packet.ToArray());
       }
     }
       
@@ -1166,6 +1148,5 @@ namespace App.Connections
         this.connectionEvents.FireSSHChannelOpenRequest(channelType, remoteChannel, info, accept);
       }
     }
-  } // SSH_CLIENT
-  //</CODE_CLASS_SSH_CLIENT>
+  }
 } // App.Connections

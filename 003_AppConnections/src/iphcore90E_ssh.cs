@@ -15,7 +15,7 @@ namespace App.Connections {
         public abstract void ReceiveStdout(byte[] data);
 
         protected internal string LineEnd = "\n";
-        protected internal string Output = "";
+        protected internal string Command = "";
 
         protected internal SshChannel Channel = null;
 
@@ -43,8 +43,8 @@ namespace App.Connections {
 
         public ChannelCommandBase(object owner, object state) : base(owner, state) {}
 
-        public string Disconnect() {
-            return this.Output;
+        public string GetCommand() {
+            return this.Command;
         }
 
         public void Send(string command) {
@@ -58,10 +58,10 @@ namespace App.Connections {
             if (enable) Transform = new DataTransform();
             else Transform = null;
         }
-        public string CommandEol() {
+        public string GetCommandEol() {
             return this.LineEnd;
         }
-        public void CommandEol(string value) {
+        public void SetCommandEol(string value) {
             this.LineEnd = (value != null) ? value : "";
         }
         /// <summary>
@@ -69,7 +69,7 @@ namespace App.Connections {
         /// zero opcode. For example, bytes encoding opcode 53 with value 1 give "53=1"; the default
         /// single zero byte gives an empty string.
         /// </summary>
-        public string SendGroupKeyExchangeInit() {
+        public string GetTerminalModes() {
             DataArgs reader = new DataArgs(EncodedTerminalModes);
             byte opcode;
 
@@ -87,7 +87,7 @@ namespace App.Connections {
         /// it with a zero opcode. A pair with opcode 0 ends parsing early, and a malformed number
         /// throws from Parse.
         /// </summary>
-        public void SetUsername(string value) {
+        public void SetTerminalModes(string value) {
             string[] pairs = CertificateEncoding.SplitNonEmpty(value, ",", true);
 
             DataArgs writer = new DataArgs();
@@ -105,7 +105,7 @@ namespace App.Connections {
         }
 
 
-        public int GetAuthenticationType() {
+        public int GetExitStatus() {
             return ExitStatus;
         }
 
@@ -158,15 +158,15 @@ namespace App.Connections {
         protected internal override string HandleOption(OptionReader option) {
             if (option.HasName("CommandEOL")) {
               if (option.IsQuery()) {
-                return CommandEol();
+                return GetCommandEol();
               }
-              CommandEol(option.GetValue());
+              SetCommandEol(option.GetValue());
             }
             else if (option.HasName("TerminalModes")) {
               if (option.IsQuery()) {
-                return SendGroupKeyExchangeInit();
+                return GetTerminalModes();
               }
-              SetUsername(option.GetValue());
+              SetTerminalModes(option.GetValue());
             }
             else if (option.HasName("EncodedTerminalModes")) {
               if (option.IsQuery()) {
@@ -208,8 +208,8 @@ namespace App.Connections {
         /// Clears the previous command text and closed state before a new command runs, so
         /// WaitForExit waits on the new channel.
         /// </summary>
-        public void Reset2() {
-            this.Output = "";
+        public void ResetCommandState() {
+            this.Command = "";
             Closed = false;
             ClearPendingError();
         }
@@ -352,13 +352,13 @@ namespace App.Connections {
                 bool restoreConnection = !IsConnected() && Timeout > 0;
                 if (command != null && command.Length > 0) {
                     try {
-                        this.Reset2();
+                        this.ResetCommandState();
                         // The command is sent with exactly one trailing CommandEOL; with the
                         // default "\n", "ls" is sent as "ls\n", while "ls\n" is sent unchanged.
-                        if (!command.EndsWith(this.CommandEol())) {
-                            command += this.CommandEol();
+                        if (!command.EndsWith(this.GetCommandEol())) {
+                            command += this.GetCommandEol();
                         }
-                        this.Output = command;
+                        this.Command = command;
 
                         if (!IsConnected()) {
                             this.ChangeConnection(true);
@@ -372,7 +372,7 @@ namespace App.Connections {
                             ((ChannelBase)this).Disconnect();
                         }
                         Channel = OpenChannel("session");
-                        this.StartChannelService(Channel, "exec", this.Output);
+                        this.StartChannelService(Channel, "exec", this.Command);
 
                         // Input queued by WriteStdIn before the channel existed is sent only now,
                         // after the exec request, so it reaches the running command.
