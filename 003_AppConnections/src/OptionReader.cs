@@ -2,7 +2,7 @@ using System;
 
 namespace App.Connections {
   /// <summary>
-  /// One configuration setting: "Name" asks for the current value (a query, q() true),
+  /// One configuration setting: "Name" asks for the current value (a query, IsQuery() true),
   /// "Name=Value" sets it. The value is kept as given (line ends such as "\r\n" are values).
   /// </summary>
   internal sealed class OptionReader {

@@ -16,7 +16,7 @@ namespace App.Connections {
     // Diffie-Hellman: ClientPublicValue = e (the client's own, or the peer's on a server), ServerPublicValue = f, SecretExponent = x/y, SharedSecret = K, GroupPrime = p, GroupGenerator = g.
     protected internal BigNumber ClientPublicValue, SecretExponent, GroupPrime, GroupGenerator, SharedSecret, ServerPublicValue;
     protected internal int PreferredGroupBits = 2048, MaxGroupBits = 8192, MinGroupBits = 1024, KexState, ChannelCounter;
-    protected internal bool OldGroupExchangeRequest, yz, FirstKexPacketFollows, KexInProgress;
+    protected internal bool OldGroupExchangeRequest, DeferNewKeys, FirstKexPacketFollows, KexInProgress;
     protected internal HashAlgorithm ExchangeHashAlgorithm;
     // V_C, V_S (version lines) and I_C, I_S (KEXINIT payloads) of the exchange hash.
     protected internal string ServerVersionLine, ClientVersionLine;

@@ -682,7 +682,7 @@ namespace App.Connections {
               }
             }
           } while (IsConnected() && channelOpen);
-          // A caller-supplied stream is only closed when kr is set.
+          // A caller-supplied stream is only closed when CloseCallerStreams is set.
           if ((downloadStream != null) && (CloseCallerStreams)) {
             try {
               downloadStream.Close();
@@ -725,7 +725,7 @@ namespace App.Connections {
     /// <summary>
     /// The first buffered byte is a status. 0 is a bare ack: it is consumed and an empty string
     /// returned. 1 is a warning (1104) and 2 an error (1103), each carrying text up to the
-    /// SessionState.fn terminator. Any other byte starts a header line ("T…", "C…", "D…", "E…"),
+    /// SessionState.ScpLineEnd terminator. Any other byte starts a header line ("T…", "C…", "D…", "E…"),
     /// returned without its terminator. With nonBlocking set, one pass is made even if the channel
     /// is closed, and "" is returned when nothing complete is buffered.
     /// </summary>

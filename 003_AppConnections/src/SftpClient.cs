@@ -1233,7 +1233,7 @@ namespace App.Connections {
         }
       }
 
-      // This waits until the channel reports a positive value for H() before the packet is handed
+      // This waits until the channel reports a positive value for GetRemoteWindow() before the packet is handed
       // back.
       while (sftpChannel.GetRemoteWindow() <= 0L) {
         DoEvents();

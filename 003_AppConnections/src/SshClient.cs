@@ -513,7 +513,7 @@ namespace App.Connections
     
       this.DeriveKeys();
     
-      if (!this.yz) {
+      if (!this.DeferNewKeys) {
         this.SendNewKeys(); // send new key to SSH host
       }
     }

@@ -217,8 +217,8 @@ namespace App.Connections
 			
 			LogMessage("Received Diffie-Hellman group exchange request ("+MinGroupBits+"<"+PreferredGroupBits+"<"+MaxGroupBits+").");
             
-			// Picks the first group in KexUtil.R whose size is at least the client's preferred
-			// size; R is assumed to be ordered from smallest to largest.
+			// Picks the first group in KexUtil.GroupSizes whose size is at least the client's preferred
+			// size; GroupSizes is assumed to be ordered from smallest to largest.
 			for (i = 0; i < KexUtil.GroupSizes.Length; i++)
 			{
 				if (KexUtil.GroupSizes[i] >= PreferredGroupBits)
@@ -262,7 +262,7 @@ namespace App.Connections
 			try
 			{
 				// The hash follows the negotiated exchange algorithm: SHA-256 when it matches
-				// KexUtil.l, otherwise SHA-1.
+				// KexUtil.GroupExchangeSha256, otherwise SHA-1.
 				if (KexAlgorithm.Equals(KexUtil.GroupExchangeSha256))
 				{
 					ExchangeHashAlgorithm = CryptoHelper.CreateHash("SHA256");
@@ -313,9 +313,9 @@ namespace App.Connections
                 
 				DeriveKeys();
 				
-				// New keys are sent here only when yz is not set; otherwise they are sent at some
+				// New keys are sent here only when DeferNewKeys is not set; otherwise they are sent at some
 				// other point in the exchange.
-				if (!yz)
+				if (!DeferNewKeys)
 				{
 					SendNewKeys();
 				}
@@ -876,7 +876,7 @@ namespace App.Connections
 		{
 			int sent = 0;
 			int chunk = 0;
-			// When the remote window is empty or the channel reports R(), the rest of the data is
+			// When the remote window is empty or the channel reports HasQueuedData(), the rest of the data is
 			// queued on the channel and the method returns without waiting.
 			while(sent < length)
 			{

@@ -152,7 +152,7 @@ namespace App.Connections {
         }
 
         /// <summary>
-        /// A query, where q() is true, returns the current value. Setting a value returns an empty
+        /// A query, where IsQuery() is true, returns the current value. Setting a value returns an empty
         /// string, and options this class does not handle go to the base class.
         /// </summary>
         protected internal override string HandleOption(OptionReader option) {
@@ -219,7 +219,7 @@ namespace App.Connections {
         */
         protected internal override void OnChannelClosed(SshChannel channel) {
             // Events for other channels sharing this connection are ignored. Setting Closed and
-            // then calling k on q lets WaitForExit stop looping.
+            // then calling PulseAll on StateLock lets WaitForExit stop looping.
             if (channel == Channel) {
                 Closed = true;
                 SessionLock.PulseAll(StateLock);
@@ -392,7 +392,7 @@ namespace App.Connections {
                         if (ex is ScpException && ((ScpException)ex).GetCode() == 301) {
                             message = ScpException.GetErrorText(ex);
                         }
-                        // Every failure is passed to l as error 1033; a 301 error keeps its own
+                        // Every failure is passed to ReportError as error 1033; a 301 error keeps its own
                         // text without the "Error executing command" prefix.
                         ReportError(new ScpException(ex, 1033, message));
                         return;
@@ -415,7 +415,7 @@ namespace App.Connections {
         */
         private void WaitForExit() {
             lock (StateLock){
-                // Each sH pass processes incoming events until OnChannelClosed sets Closed; if the
+                // Each DoEvents pass processes incoming events until OnChannelClosed sets Closed; if the
                 // connection drops first, the channel is dropped and error 1001 is thrown rather
                 // than looping forever.
                 while (!Closed) {
@@ -435,7 +435,7 @@ namespace App.Connections {
                     OnError(ex.GetCode(), ex.GetMessage());
                 }
                 finally {
-                    // The channel is cleared even when CX fails, so later writes through Write or
+                    // The channel is cleared even when Close fails, so later writes through Write or
                     // WriteStdIn are skipped or queued instead of going to a dead channel.
                     Channel = null;
                 }
