@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
@@ -73,14 +74,14 @@ namespace App.Connections {
             DataArgs reader = new DataArgs(EncodedTerminalModes);
             byte opcode;
 
-            TextAccumulator builder = new TextAccumulator();
+            StringBuilder builder = new StringBuilder();
             for (opcode = 0; (opcode = reader.ReadByte()) != 0;) {
-                if (builder.GetLength() > 0) {
+                if (builder.Length > 0) {
                   builder.Append(",");
                 }
                 builder.Append(opcode + "=" + reader.ReadUInt32());
             }
-            return builder.GetText();
+            return builder.ToString();
         }
         /// <summary>
         /// Parses "opcode=value" pairs, for example "53=1,128=9600", into the encoded form, ending

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 
 namespace App.Connections {
@@ -486,7 +487,7 @@ namespace App.Connections {
         // The first ack tells the server to start sending headers.
         WriteChannelData(channel, ackPacket);
         try {
-          StringList dir_traversal_list = new StringList();
+          ArrayList dir_traversal_list = new ArrayList();
           do {
             // Per-entry state is reset so a skipped or failed entry leaves nothing behind for the
             // next.
@@ -552,7 +553,7 @@ namespace App.Connections {
               currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
               OnEndTransfer(1, currentLocalPath, "", currentRemoteDir);
               // Leaving a directory drops the last name pushed by the matching "D" line.
-              dir_traversal_list.RemoveItemAt(dir_traversal_list.GetCount() - 1);
+              dir_traversal_list.RemoveAt(dir_traversal_list.Count - 1);
               WriteChannelData(channel, ackPacket);
             }
             else {
@@ -922,10 +923,10 @@ namespace App.Connections {
     /// For example, base "dl" with parts [a, b] and '\' gives "dl\a\b\", which always ends in a
     /// separator.
     /// </summary>
-    private static string BuildPath(string basePath, StringList parts, char separator) {
+    private static string BuildPath(string basePath, ArrayList parts, char separator) {
       basePath = AppendSeparator(basePath, separator);
-      for (int i = 0; i < parts.GetCount(); i++) {
-        basePath = basePath + ((string)(parts.GetItem(i))) + separator;
+      for (int i = 0; i < parts.Count; i++) {
+        basePath = basePath + ((string)(parts[i])) + separator;
       }
       return basePath;
     }

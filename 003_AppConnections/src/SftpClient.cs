@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Text;
 
 namespace App.Connections {
   internal sealed class SftpClient : SshClient {
@@ -53,7 +55,7 @@ namespace App.Connections {
 
     private int packetBytesRead = 0;
 
-    private StringList receivedPackets = new StringList();
+    private ArrayList receivedPackets = new ArrayList();
 
     private int readState = 0;
 
@@ -65,7 +67,7 @@ namespace App.Connections {
 
     private string fileTimeFormat = "";
 
-    private StringList directoryListing = new StringList();
+    private ArrayList directoryListing = new ArrayList();
 
     private bool overwrite = false;
 
@@ -89,7 +91,7 @@ namespace App.Connections {
 
     private int realTimeUploadAgeLimit = 1;
 
-    private StringList pendingTransfers = new StringList();
+    private ArrayList pendingTransfers = new ArrayList();
 
     private int simultaneousTransferLimit = 5;
 
@@ -149,7 +151,7 @@ namespace App.Connections {
       targetPath = path;
     }
 
-    public StringList GetDirectoryListing() {
+    public ArrayList GetDirectoryListing() {
       return this.directoryListing;
     }
 
@@ -479,8 +481,8 @@ namespace App.Connections {
     }
 
     public static string DescribePacket(DataArgs packet, bool outgoing, bool includeDump) {
-      TextAccumulator text = new TextAccumulator();
-      TextAccumulator ascii = new TextAccumulator();
+      StringBuilder text = new StringBuilder();
+      StringBuilder ascii = new StringBuilder();
       text.Append("[SFTP] ");
       text.Append(outgoing ? "Outgoing" : "Incoming");
       text.Append(" packet type ");
@@ -642,7 +644,7 @@ namespace App.Connections {
           text.Append("\r\n");
           text.Append(CertificateEncoding.FormatHex(position, 4, true));
           text.Append("  ");
-          ascii.SetLength(0);
+          ascii.Length = 0;
           for (int column = 0; column < 16; column++) {
             char shown;
             if (position < dataLength) {
@@ -662,11 +664,11 @@ namespace App.Connections {
             position++;
           }
 
-          text.Append("  ").Append(ascii.GetText());
+          text.Append("  ").Append(ascii.ToString());
         }
       }
 
-      return text.GetText();
+      return text.ToString();
     }
 
     private void LogPacket(DataArgs packet, bool outgoing) {
@@ -1153,7 +1155,7 @@ namespace App.Connections {
       try {
         this.waiting = true;
         try {
-          while (receivedPackets.GetCount() == 0) {
+          while (receivedPackets.Count == 0) {
             DoEvents();
             if (!IsConnected()) {
               message = "Encountered error while waiting for packet: server disconnected.";
@@ -1168,8 +1170,8 @@ namespace App.Connections {
         System.Threading.Monitor.Exit(sync);
       }
 
-      DataArgs response = (DataArgs) receivedPackets.GetItemAt(0);
-      receivedPackets.RemoveItemAt(0);
+      DataArgs response = (DataArgs) receivedPackets[0];
+      receivedPackets.RemoveAt(0);
       int packetType = PacketTypeHelper.GetMessageType(response);
       // VERSION (type 2) has no request id. Every other reply must echo the id of the request
       // being waited on, or the exchange fails with 1105.
@@ -1454,21 +1456,21 @@ namespace App.Connections {
       CloseHandle(handle);
     }
 
-    private void StartQueuedTransfers(StringList transfers) {
+    private void StartQueuedTransfers(ArrayList transfers) {
       object sync;
       System.Threading.Monitor.Enter(sync = StateLock);
       try {
         // Queued entries come in pairs: remote path, then local path. They are only started while
         // fewer than simultaneousTransferLimit transfers are active.
-        while (pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
+        while (pendingTransfers.Count >= 2 && transfers.Count < simultaneousTransferLimit) {
           if (!IsConnected()) {
             throw new ScpException(32000, "Connection closed unexpectedly.");
           }
 
-          string queuedRemote = (string) pendingTransfers.GetItem(0);
-          string queuedLocal = (string) pendingTransfers.GetItem(1);
-          pendingTransfers.RemoveItemAt(0);
-          pendingTransfers.RemoveItemAt(0);
+          string queuedRemote = (string) pendingTransfers[0];
+          string queuedLocal = (string) pendingTransfers[1];
+          pendingTransfers.RemoveAt(0);
+          pendingTransfers.RemoveAt(0);
           try {
             RemoteTransfer transfer = null;
             if (this.currentAction == 3) {
@@ -1539,12 +1541,12 @@ namespace App.Connections {
     /// for it, and 10 is done.
     /// </summary>
     private void DownloadAsync() {
-      StringList transfers = new StringList();
+      ArrayList transfers = new ArrayList();
       bool singleFile = false;
       object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
-        if (pendingTransfers.GetCount() <= 0) {
+        if (pendingTransfers.Count <= 0) {
           singleFile = true;
           RemoteTransfer first = new RemoteTransfer(remoteFile, null);
           first.SetOffset(startOffset);
@@ -1584,23 +1586,23 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync);
       try {
         try {
-          while (pendingTransfers.GetCount() > 0 || transfers.GetCount() > 0) {
-            if (pendingTransfers.GetCount() > 0) {
+          while (pendingTransfers.Count > 0 || transfers.Count > 0) {
+            if (pendingTransfers.Count > 0) {
               // After an interrupt, queued files are no longer started, and the loop ends once the
               // active ones have drained.
-              if (interrupted && transfers.GetCount() == 0) {
+              if (interrupted && transfers.Count == 0) {
                 break;
               }
 
-              while (!interrupted && pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
+              while (!interrupted && pendingTransfers.Count >= 2 && transfers.Count < simultaneousTransferLimit) {
                 if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
-                string queuedRemote = (string) pendingTransfers.GetItem(0);
-                string queuedLocal = (string) pendingTransfers.GetItem(1);
-                pendingTransfers.RemoveItemAt(0);
-                pendingTransfers.RemoveItemAt(0);
+                string queuedRemote = (string) pendingTransfers[0];
+                string queuedLocal = (string) pendingTransfers[1];
+                pendingTransfers.RemoveAt(0);
+                pendingTransfers.RemoveAt(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
                   queued.SetLocalPath(queuedLocal);
@@ -1618,12 +1620,12 @@ namespace App.Connections {
               }
             }
 
-            for (int index = 0; index < transfers.GetCount(); index++) {
+            for (int index = 0; index < transfers.Count; index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers[index];
               if (transfer.IsClosed()) {
                 transfer.State.SetStep(1);
                 continue;
@@ -1714,12 +1716,12 @@ namespace App.Connections {
               DoEvents();
               ScpException error = null;
               try {
-                if (receivedPackets.GetCount() > 0) {
+                if (receivedPackets.Count > 0) {
                   int responseId = requestId;
                   // The pending reply belongs to the transfer with the oldest outstanding request
                   // id. Replies arrive in request order, so the smallest id is matched first.
-                  for (int candidateIndex = 0; candidateIndex < transfers.GetCount(); candidateIndex++) {
-                    RemoteTransfer candidate = (RemoteTransfer) transfers.GetItem(candidateIndex);
+                  for (int candidateIndex = 0; candidateIndex < transfers.Count; candidateIndex++) {
+                    RemoteTransfer candidate = (RemoteTransfer) transfers[candidateIndex];
                     if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
                       responseId = candidate.State.GetOldestRequestId();
@@ -1818,18 +1820,18 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (position < transfers.GetCount()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
+            while (position < transfers.Count) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers[position];
               if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
-                transfers.RemoveItemAt(position);
+                transfers.RemoveAt(position);
               } else {
                 position = position + 1;
               }
             }
           }
         } finally {
-          for (int index = 0; index < transfers.GetCount(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+          for (int index = 0; index < transfers.Count; index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers[index];
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -1846,13 +1848,13 @@ namespace App.Connections {
     /// is sent.
     /// </summary>
     private void DownloadSync() {
-      StringList transfers = new StringList();
+      ArrayList transfers = new ArrayList();
       bool throwOnError = false;
       bool singleFile = false;
       object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
-        if (pendingTransfers.GetCount() > 0) {
+        if (pendingTransfers.Count > 0) {
           StartQueuedTransfers(transfers);
         } else {
           singleFile = true;
@@ -1892,14 +1894,14 @@ namespace App.Connections {
         try {
           while (true) {
             bool completed = false;
-            for (int index = 0; index < transfers.GetCount(); index++) {
+            for (int index = 0; index < transfers.Count; index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
               ProcessPendingInput();
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers[index];
               if (transfer.IsClosed()) {
                 completed = true;
                 continue;
@@ -1976,10 +1978,10 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (completed && position < transfers.GetCount()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
+            while (completed && position < transfers.Count) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers[position];
               if (transfer.IsClosed()) {
-                transfers.RemoveItemAt(position);
+                transfers.RemoveAt(position);
               } else {
                 position = position + 1;
               }
@@ -1990,17 +1992,17 @@ namespace App.Connections {
               StartQueuedTransfers(transfers);
             }
 
-            if (transfers.GetCount() <= 0) {
+            if (transfers.Count <= 0) {
               break;
             }
 
             // The caller only gets an exception while exactly one transfer is active. With more,
             // errors are reported through events.
-            throwOnError = throwOnError && transfers.GetCount() <= 1;
+            throwOnError = throwOnError && transfers.Count <= 1;
           }
         } finally {
-          for (int index = 0; index < transfers.GetCount(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+          for (int index = 0; index < transfers.Count; index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers[index];
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2016,14 +2018,14 @@ namespace App.Connections {
     /// (send set-times) and 9 (wait for it) between close and done when file times are preserved.
     /// </summary>
     private void UploadAsync() {
-      StringList transfers = new StringList();
+      ArrayList transfers = new ArrayList();
       bool throwOnError = false;
       bool singleFile = false;
       object sync = StateLock;
       System.Threading.Monitor.Enter(sync);
       try {
         ClearPendingError();
-        if (pendingTransfers.GetCount() <= 0) {
+        if (pendingTransfers.Count <= 0) {
           throwOnError = true;
           singleFile = true;
           long[] fileSize = new long[1];
@@ -2089,21 +2091,21 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync);
       try {
         try {
-          while (pendingTransfers.GetCount() > 0 || transfers.GetCount() > 0) {
-            if (pendingTransfers.GetCount() > 0) {
-              if (interrupted && transfers.GetCount() == 0) {
+          while (pendingTransfers.Count > 0 || transfers.Count > 0) {
+            if (pendingTransfers.Count > 0) {
+              if (interrupted && transfers.Count == 0) {
                 break;
               }
 
-              while (!interrupted && pendingTransfers.GetCount() >= 2 && transfers.GetCount() < simultaneousTransferLimit) {
+              while (!interrupted && pendingTransfers.Count >= 2 && transfers.Count < simultaneousTransferLimit) {
                 if (!IsConnected()) {
                   throw new ScpException(32000, "Connection closed unexpectedly.");
                 }
 
-                string queuedRemote = (string) pendingTransfers.GetItem(0);
-                string queuedLocal = (string) pendingTransfers.GetItem(1);
-                pendingTransfers.RemoveItemAt(0);
-                pendingTransfers.RemoveItemAt(0);
+                string queuedRemote = (string) pendingTransfers[0];
+                string queuedLocal = (string) pendingTransfers[1];
+                pendingTransfers.RemoveAt(0);
+                pendingTransfers.RemoveAt(0);
                 try {
                   RemoteTransfer queued = new RemoteTransfer(queuedRemote, null);
                   queued.SetLocalPath(queuedLocal);
@@ -2142,12 +2144,12 @@ namespace App.Connections {
               }
             }
 
-            for (int index = 0; index < transfers.GetCount(); index++) {
+            for (int index = 0; index < transfers.Count; index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers[index];
               if (transfer.IsClosed()) {
                 transfer.State.SetStep(1);
                 continue;
@@ -2315,10 +2317,10 @@ namespace App.Connections {
 
               DoEvents();
               try {
-                if (receivedPackets.GetCount() > 0) {
+                if (receivedPackets.Count > 0) {
                   int responseId = requestId;
-                  for (int candidateIndex = 0; candidateIndex < transfers.GetCount(); candidateIndex++) {
-                    RemoteTransfer candidate = (RemoteTransfer) transfers.GetItem(candidateIndex);
+                  for (int candidateIndex = 0; candidateIndex < transfers.Count; candidateIndex++) {
+                    RemoteTransfer candidate = (RemoteTransfer) transfers[candidateIndex];
                     if (candidate.State.GetOutstandingCount() > 0 && candidate.State.GetOldestRequestId() < responseId) {
                       transfer = candidate;
                       responseId = candidate.State.GetOldestRequestId();
@@ -2435,18 +2437,18 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (position < transfers.GetCount()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
+            while (position < transfers.Count) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers[position];
               if (transfer.IsClosed() || transfer.State.GetStep() == 10 || transfer.State.GetStep() == 1) {
-                transfers.RemoveItemAt(position);
+                transfers.RemoveAt(position);
               } else {
                 position = position + 1;
               }
             }
           }
         } finally {
-          for (int index = 0; index < transfers.GetCount(); index++) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+          for (int index = 0; index < transfers.Count; index++) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers[index];
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2463,17 +2465,17 @@ namespace App.Connections {
     /// while queued files wait for each reply.
     /// </summary>
     private void UploadSync() {
-      StringList transfers = new StringList();
+      ArrayList transfers = new ArrayList();
       bool throwOnError = false;
-      StringList pendingWrites = null;
+      ArrayList pendingWrites = null;
       object sync;
       System.Threading.Monitor.Enter(sync = StateLock);
       try {
         ClearPendingError();
-        if (pendingTransfers.GetCount() > 0) {
+        if (pendingTransfers.Count > 0) {
           StartQueuedTransfers(transfers);
         } else {
-          pendingWrites = new StringList();
+          pendingWrites = new ArrayList();
           throwOnError = true;
           long[] fileSize = new long[1];
           TransferStream source = null;
@@ -2548,14 +2550,14 @@ namespace App.Connections {
           byte[] buffer = new byte[fileBufferSize];
           while (true) {
             bool completed = false;
-            for (int index = 0; index < transfers.GetCount(); index++) {
+            for (int index = 0; index < transfers.Count; index++) {
               if (!IsConnected()) {
                 throw new ScpException(32000, "Connection closed unexpectedly.");
               }
 
               ThrowIfInterrupted();
               ProcessPendingInput();
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+              RemoteTransfer transfer = (RemoteTransfer) transfers[index];
               if (transfer.IsClosed()) {
                 completed = true;
                 continue;
@@ -2599,23 +2601,23 @@ namespace App.Connections {
                     SendAndReceive(request, 101, 0, "Write remote file");
                   } else {
                     SendPacket(request);
-                    pendingWrites.Append((object) requestId);
+                    pendingWrites.Add((object) requestId);
                     // When more than 200 writes are unacknowledged, the channel is pumped so
                     // replies can arrive before more are sent.
-                    if (pendingWrites.GetCount() > 200) ProcessPendingInput(0);
+                    if (pendingWrites.Count > 200) ProcessPendingInput(0);
                     // Replies are paired with pending ids in FIFO order. Only the first write
                     // error is kept, and the entry is always removed.
-                    while (receivedPackets.GetCount() > 0) {
+                    while (receivedPackets.Count > 0) {
                       try {
                         try {
-                          ReceiveResponse(101, 0, (int) pendingWrites.GetItemAt(0), "Write remote file");
+                          ReceiveResponse(101, 0, (int) pendingWrites[0], "Write remote file");
                         } catch (ScpException writeError) {
                           if (error == null) {
                             error = writeError;
                           }
                         }
                       } finally {
-                        pendingWrites.RemoveItemAt(0);
+                        pendingWrites.RemoveAt(0);
                       }
                     }
                   }
@@ -2642,17 +2644,17 @@ namespace App.Connections {
                 try {
                   // All outstanding write replies are drained before CLOSE, so no late status
                   // arrives for a closed handle.
-                  while (pendingWrites != null && pendingWrites.GetCount() > 0) {
+                  while (pendingWrites != null && pendingWrites.Count > 0) {
                     try {
                       try {
-                        ReceiveResponse(101, 0, (int) pendingWrites.GetItemAt(0), "Write remote file");
+                        ReceiveResponse(101, 0, (int) pendingWrites[0], "Write remote file");
                       } catch (ScpException writeError) {
                         if (error == null) {
                           error = writeError;
                         }
                       }
                     } finally {
-                      pendingWrites.RemoveItemAt(0);
+                      pendingWrites.RemoveAt(0);
                     }
                   }
 
@@ -2684,10 +2686,10 @@ namespace App.Connections {
             }
 
             int position = 0;
-            while (completed && position < transfers.GetCount()) {
-              RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(position);
+            while (completed && position < transfers.Count) {
+              RemoteTransfer transfer = (RemoteTransfer) transfers[position];
               if (transfer.IsClosed()) {
-                transfers.RemoveItemAt(position);
+                transfers.RemoveAt(position);
               } else {
                 position++;
               }
@@ -2700,13 +2702,13 @@ namespace App.Connections {
               StartQueuedTransfers(transfers);
             }
 
-            if (transfers.GetCount() <= 0) break;
-            throwOnError = throwOnError && !(transfers.GetCount() > 1);
+            if (transfers.Count <= 0) break;
+            throwOnError = throwOnError && !(transfers.Count > 1);
           }
         } finally {
           int index = 0;
-          while (index < transfers.GetCount()) {
-            RemoteTransfer transfer = (RemoteTransfer) transfers.GetItem(index);
+          while (index < transfers.Count) {
+            RemoteTransfer transfer = (RemoteTransfer) transfers[index];
             if (!transfer.IsClosed()) {
               transfer.Close();
             }
@@ -2999,7 +3001,7 @@ namespace App.Connections {
           // The packet is read once here, which moves past its type byte. Later reads then start
           // at the request id, the way ReceiveResponse expects.
           packet.ReadByte();
-          receivedPackets.Append((object) packet);
+          receivedPackets.Add((object) packet);
           lengthBytesRead = 0;
           readState = 0;
           SessionLock.PulseAll(StateLock);
@@ -3029,7 +3031,7 @@ namespace App.Connections {
         ++index;
       }
 
-      this.directoryListing.Append((object) entry);
+      this.directoryListing.Add((object) entry);
       if (listener == null) {
         return;
       }

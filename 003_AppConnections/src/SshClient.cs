@@ -127,15 +127,15 @@ namespace App.Connections
       serverCaKey = newValue;
 
       string[] supportedAlgs = GetHostKeyAlgorithms();
-      StringList reordered = new StringList();
+      ArrayList reordered = new ArrayList();
       if (!CertificateEncoding.IsNullOrEmpty(newValue)) reordered.Add("ssh-rsa-cert-v01@openssh.com");
       for(int i = 0; i < supportedAlgs.Length; i ++) {
         string algorithm = supportedAlgs[i];
         if(!CertificateEncoding.EqualsIgnoreCase(algorithm, "ssh-rsa-cert-v01@openssh.com")) reordered.Add(supportedAlgs[i]);
       }
 
-      supportedAlgs = new string[reordered.GetCount()];
-      for(int i = 0; i < reordered.GetCount(); ++i) supportedAlgs[i] = (string)reordered.GetItem(i);
+      supportedAlgs = new string[reordered.Count];
+      for(int i = 0; i < reordered.Count; ++i) supportedAlgs[i] = (string)reordered[i];
 
       SetHostKeyAlgorithms(supportedAlgs);
     }

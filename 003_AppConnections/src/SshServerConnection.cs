@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Threading;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -176,7 +177,7 @@ namespace App.Connections
 		{
 			return server.GetListenAddress();
 		}
-		public ObjectList GetAuthPrompts()
+		public ArrayList GetAuthPrompts()
 		{
 			return server.GetAuthPrompts();
 		}
@@ -552,12 +553,12 @@ namespace App.Connections
 							infoRequest.WriteString("", "UTF-8");
 							infoRequest.WriteString(this.GetHostAddress(), "UTF-8");
 							infoRequest.WriteString("");
-							ObjectList prompts = GetAuthPrompts();
-							infoRequest.WriteUInt32(prompts.GetCount());
+							ArrayList prompts = GetAuthPrompts();
+							infoRequest.WriteUInt32(prompts.Count);
 							int i;
-							for(i = 0; i < prompts.GetCount(); i++)
+							for(i = 0; i < prompts.Count; i++)
 							{
-								AuthPrompt prompt = (AuthPrompt)prompts.GetItem(i);
+								AuthPrompt prompt = (AuthPrompt)prompts[i];
 								infoRequest.WriteString(prompt.GetPrompt(), "UTF-8");
 								infoRequest.WriteBoolean(prompt.GetEcho());
 							}

@@ -12,7 +12,7 @@ namespace App.Connections {
     private CertificateEntry hostKey = null;
     private int maxAuthAttempts = 3;
     private string authMethods = "password,publickey";
-    private ObjectList authPrompts = new ObjectList();
+    private ArrayList authPrompts = new ArrayList();
     protected internal Hashtable channels = Hashtable.Synchronized(new Hashtable());
 
     public SshServerHost(HostEvents events) : base(events) {}
@@ -57,7 +57,7 @@ namespace App.Connections {
 
     // Called by the connections.
     internal string GetListenAddress() { return GetLocalHost(); }
-    internal ObjectList GetAuthPrompts() { return authPrompts; }
+    internal ArrayList GetAuthPrompts() { return authPrompts; }
     internal virtual void ReportServiceRequest(string connectionId, string service, bool[] accept) {
       SshServerConnection connection = GetConnection(connectionId) as SshServerConnection;
       if (connection != null && service == "ssh-userauth") connection.SendExtensionInfo();
