@@ -2287,7 +2287,7 @@ namespace App.Connections {
                     } else {
                       request.WriteString(buffer, 0, read);
                       sentData = new byte[read];
-                      ArrayCopy.Copy(buffer, 0, sentData, 0, read);
+                      Array.Copy(buffer, 0, sentData, 0, read);
                     }
 
                     SendPacket(request);
@@ -2593,7 +2593,7 @@ namespace App.Connections {
                   } else {
                     request.WriteString(buffer, 0, read);
                     sentData = new byte[read];
-                    ArrayCopy.Copy(buffer, 0, sentData, 0, read);
+                    Array.Copy(buffer, 0, sentData, 0, read);
                   }
 
                   lastStatusCode = 0;
@@ -2910,7 +2910,7 @@ namespace App.Connections {
       }
 
       byte[] converted = new byte[count + growth];
-      ArrayCopy.Copy(result.ToArray(), 0, converted, 0, converted.Length);
+      Array.Copy(result.ToArray(), 0, converted, 0, converted.Length);
       return converted;
     }
 

@@ -785,7 +785,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     private int CopyBytes(byte[] source, int sourceIndex, byte[] target, int targetIndex, int count) {
     count = Math.Min(source.Length - sourceIndex, count);
-    ArrayCopy.Copy(source, sourceIndex, target, targetIndex, count);
+    Array.Copy(source, sourceIndex, target, targetIndex, count);
     return count;
     }
 

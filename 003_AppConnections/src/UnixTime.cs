@@ -55,11 +55,6 @@ namespace App.Connections {
   }
 
   internal static class ArrayCopy {
-    /// <summary>Copies count items from source at sourceIndex to target at targetIndex.</summary>
-    internal static void Copy(Array source, int sourceIndex, Array target, int targetIndex, int count) {
-      Array.Copy(source, sourceIndex, target, targetIndex, count);
-    }
-
     /// <summary>Where pattern first starts in the first count bytes of data, or -1.</summary>
     internal static int IndexOf(byte[] data, int count, byte[] pattern) {
       for (int i = 0; i + pattern.Length <= count; i++) {
