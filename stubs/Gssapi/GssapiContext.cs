@@ -1,6 +1,6 @@
 // Stand-in for the Windows security package (SSPI) Kerberos/NTLM context that GSS-API sign-in
 // ("gssapi-with-mic") runs on. Neither the package nor a Kerberos server is available here, so
-// SessionState.c is false and no sign-in reaches these classes; the calls that need the package
+// SessionState.GssapiAvailable is false and no sign-in reaches these classes; the calls that need the package
 // report that it is missing.
 using System;
 using System.Collections.Generic;
