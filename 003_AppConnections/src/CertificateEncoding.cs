@@ -5,7 +5,7 @@ using System.Text;
 
 namespace App.Connections {
   /// <summary>
-  /// String and byte helpers (the server file calls this class StringUtil).
+  /// String and byte helpers.
   /// Text conversions: ToLatin1Bytes/FromLatin1Bytes map each char to one byte (ISO-8859-1), ToUtf8Bytes/FromUtf8Bytes/GetUtf8Bytes and ToBytes/ToText use UTF-8.
   /// </summary>
   internal static class CertificateEncoding {

@@ -125,7 +125,7 @@ namespace App.Connections {
     internal void SetPrivateKey(CertificateEntry key) { SigningKey = key; }
     internal void SetServerSide(bool server) { IsServerSide = server; }
 
-    // ---- small accessors the files call ----
+    // ---- small accessors ----
     /// <summary>A new outgoing packet: five header bytes, then the message type.</summary>
     internal static DataArgs CreateMessage(int type) {
       DataArgs packet = new DataArgs();

@@ -2,7 +2,7 @@ using System;
 
 namespace App.Connections {
   /// <summary>
-  /// The library's error: a numeric code and a message (the server file calls it SshException).
+  /// The library's error: a numeric code and a message.
   /// </summary>
   internal class ScpException : Exception {
     private readonly int code;

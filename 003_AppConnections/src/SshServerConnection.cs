@@ -3,11 +3,6 @@ using System.Collections;
 using System.Threading;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using SftpPacket = App.Connections.DataArgs;
-using SshException = App.Connections.ScpException;
-using SessionBase = App.Connections.SessionState;
-using StringUtil = App.Connections.CertificateEncoding;
-using HostKeyInfo = App.Connections.CertificateEntry;
 
 
 namespace App.Connections
@@ -109,7 +104,7 @@ namespace App.Connections
 		public override void SetTimeout(int value)
 		{
 			if (value <= 0)
-				throw new SshException(202, "Timeout must be a positive value.");
+				throw new ScpException(202, "Timeout must be a positive value.");
 			base.SetTimeout(value);
 		}
 		
@@ -131,13 +126,13 @@ namespace App.Connections
 			}
 			catch (Exception e)
 			{
-				message = "SSH handshake failed: "+SshException.GetErrorText(e);
+				message = "SSH handshake failed: "+ScpException.GetErrorText(e);
 				LogMessage(message);
 				try
 				{
 					SetConnected(false, false);
 				}
-				catch (SshException) { }
+				catch (ScpException) { }
 			}
 		}
 		
@@ -186,13 +181,13 @@ namespace App.Connections
 			return PacketTypeHelper.FindCommonAlgorithm(requested, supported);
 		}
 		
-		override protected internal void ProcessKeyExchangeInit(SftpPacket packet)
+		override protected internal void ProcessKeyExchangeInit(DataArgs packet)
 		{
 			base.ProcessKeyExchangeInit(packet);
 			if (!KexUtil.IsGroupExchange(KexAlgorithm))
 				InitializeGroup14();
 		}
-		protected internal void HandleGroupExchangeRequest(SftpPacket packet, bool oldRequest)
+		protected internal void HandleGroupExchangeRequest(DataArgs packet, bool oldRequest)
 		{
 			int groupIndex = -1;
 			int i, bits;
@@ -277,14 +272,14 @@ namespace App.Connections
 			}
 			catch (CryptographicException e)
 			{
-				throw new SshException(1006, "Cannot set diffie-hellman group: "+SshException.GetErrorText(e));
+				throw new ScpException(1006, "Cannot set diffie-hellman group: "+ScpException.GetErrorText(e));
 			}
 		}
-		protected internal void HandleDhKeyExchange(SftpPacket packet)
+		protected internal void HandleDhKeyExchange(DataArgs packet)
 		{
 			byte messageType;
 			byte[] hostKey;
-			SftpPacket reply;
+			DataArgs reply;
 			string message;
 			hostKey = GetPublicKeyBlob();
 			// 31 is the reply type for plain Diffie-Hellman; group exchange answers with 33
@@ -323,8 +318,8 @@ namespace App.Connections
 			}
 			catch (Exception e)
 			{
-				message = "Diffie-Hellman key exchange failed: "+SshException.GetErrorText(e);
-				throw new SshException(1000, message);
+				message = "Diffie-Hellman key exchange failed: "+ScpException.GetErrorText(e);
+				throw new ScpException(1000, message);
 			}
 		}
 		override protected internal void OnNewKeysReceived()
@@ -349,7 +344,7 @@ namespace App.Connections
 				id = (id+1)%100;
 				if(id == ChannelCounter)
 				{
-					throw new SshException(1020, "No channels available.");
+					throw new ScpException(1020, "No channels available.");
 				}
 			}
 			ChannelCounter = id;
@@ -361,7 +356,7 @@ namespace App.Connections
 			ChannelRegistry.Set(Channels, localId, channel);
 			return channel;
 		}
-		override protected internal void HandleChannelOpen(SftpPacket packet)
+		override protected internal void HandleChannelOpen(DataArgs packet)
 		{
 			// Same search as in CreateChannel. Here a full table does not throw; the open is
 			// refused with reason code 4, so the client gets an answer and the connection stays
@@ -428,14 +423,14 @@ namespace App.Connections
 			WritePacket(packet);
 		}
 		
-		private void HandleServiceRequest(SftpPacket packet)
+		private void HandleServiceRequest(DataArgs packet)
 		{
 			string service = packet.ReadString();
 			bool[] accept = new bool[1];			
 			server.ReportServiceRequest(ConnectionId, service, accept);
 			if(accept[0])
 			{
-				SftpPacket reply = PacketTypeHelper.CreateMessage(6);
+				DataArgs reply = PacketTypeHelper.CreateMessage(6);
 				reply.WriteString(service);
 				WritePacket(reply);
 			}
@@ -447,7 +442,7 @@ namespace App.Connections
 			int attempts = 0;
 			while(true)
 			{
-				SftpPacket request = WaitForMessage(50);
+				DataArgs request = WaitForMessage(50);
 				string user = request.ReadString();
 				string service = request.ReadString();
 				string method = request.ReadString().ToLower();
@@ -460,7 +455,7 @@ namespace App.Connections
 				// A "none" request is offered to the handler first. If it is not accepted, the
 				// failure reply lists the allowed methods, and the client's next request is
 				// processed in the same pass.
-				if (StringUtil.EqualsIgnoreCase(method, "none"))
+				if (CertificateEncoding.EqualsIgnoreCase(method, "none"))
 				{
 					CheckCredentials(user, service, method, "", success, partial, methods);
 					if (!success[0])
@@ -473,33 +468,33 @@ namespace App.Connections
 						method = request.ReadString();
 					}
 				}
-				if(!StringUtil.EqualsIgnoreCase(method, "none"))
+				if(!CertificateEncoding.EqualsIgnoreCase(method, "none"))
 				{
-					string[] allowed = StringUtil.Split(methods[0], ",");
+					string[] allowed = CertificateEncoding.Split(methods[0], ",");
 					bool hasSignature = false;
 					// A method the server does not allow is refused without calling the handler,
 					// and success stays false.
-					if(!StringUtil.ContainsIgnoreCase(allowed, method))
+					if(!CertificateEncoding.ContainsIgnoreCase(allowed, method))
 					{
 						// Its one failure reply is sent at the end of the pass.
 					}
 					else
 					{
-						if(StringUtil.EqualsIgnoreCase(method, "password"))
+						if(CertificateEncoding.EqualsIgnoreCase(method, "password"))
 						{
 							// For a password request this flag is read only to move past it; its
 							// value is never used.
 							hasSignature = request.ReadBoolean();
 							CheckCredentials(user, service, method, request.ReadString(), success, partial, methods);
 						}
-						else if(StringUtil.EqualsIgnoreCase(method, "publickey"))
+						else if(CertificateEncoding.EqualsIgnoreCase(method, "publickey"))
 						{
 							hasSignature = request.ReadBoolean();
 							string algorithm = request.ReadString();
 							byte[] keyBlob = request.ReadStringBytes();
 							// The key is passed to the handler as text converted from the client's
 							// key blob, not as the raw bytes.
-							string publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
+							string publicKey = CertificateEncoding.FromLatin1Bytes(CertificateEncoding.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
 							
 							CheckCredentials(user, service, method, publicKey, success, partial, methods);
 							if(success[0])
@@ -510,7 +505,7 @@ namespace App.Connections
 								if(!hasSignature)
 								{
 									// Get the full client request to sign against.
-									SftpPacket keyOk = PacketTypeHelper.CreateMessage(60);
+									DataArgs keyOk = PacketTypeHelper.CreateMessage(60);
 									keyOk.WriteString(algorithm);
 									keyOk.WriteString(keyBlob);
 									request = SendAndWait(keyOk, 50);
@@ -522,15 +517,15 @@ namespace App.Connections
 									keyBlob = request.ReadStringBytes();
 									// The signed request may name another user or key, so it is
 									// checked again from a refusal.
-									publicKey = StringUtil.FromLatin1Bytes(StringUtil.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
+									publicKey = CertificateEncoding.FromLatin1Bytes(CertificateEncoding.Armor(keyBlob, "SSH2 PUBLIC KEY", 4));
 									success[0] = false;
 									CheckCredentials(user, service, method, publicKey, success, partial, methods);
 								}
 							
 								if(hasSignature && success[0])
 								{
-									HostKeyInfo key = new HostKeyInfo(10, keyBlob, "", "*");
-									SftpPacket signedData = new SftpPacket();
+									CertificateEntry key = new CertificateEntry(10, keyBlob, "", "*");
+									DataArgs signedData = new DataArgs();
 									// The signed data is the session identifier followed by the
 									// request, up to the current read position. That position has
 									// to sit just before the signature, so the signature is read
@@ -547,9 +542,9 @@ namespace App.Connections
 								}
 							}
 						}
-						else if(StringUtil.EqualsIgnoreCase(method, "keyboard-interactive"))
+						else if(CertificateEncoding.EqualsIgnoreCase(method, "keyboard-interactive"))
 						{
-							SftpPacket infoRequest = PacketTypeHelper.CreateMessage(60);
+							DataArgs infoRequest = PacketTypeHelper.CreateMessage(60);
 							infoRequest.WriteString("", "UTF-8");
 							infoRequest.WriteString(this.GetHostAddress(), "UTF-8");
 							infoRequest.WriteString("");
@@ -582,7 +577,7 @@ namespace App.Connections
 								CheckCredentials(user, service, "keyboard-interactive", "", success, partial, methods);
 							}
 						}
-						else if(SessionBase.GssapiAvailable && StringUtil.EqualsIgnoreCase(method, "gssapi-with-mic"))
+						else if(SessionState.GssapiAvailable && CertificateEncoding.EqualsIgnoreCase(method, "gssapi-with-mic"))
 						{
 							AuthenticateGssapi(user, service, request, success, partial, methods);
 						}
@@ -601,14 +596,14 @@ namespace App.Connections
 				if(maxAuthAttempts > 0 && ++attempts >= maxAuthAttempts)
 				{
 					this.SendDisconnectAndClose(11, "The maximum number of authentication attempts has been reached.");
-					throw new SshException(1300, "Could not authenticate client.");
+					throw new ScpException(1300, "Could not authenticate client.");
 				}
 			}
 		}
 
 		private void AuthenticateGssapi(string user,
 			string service,
-			SftpPacket packet,
+			DataArgs packet,
 			bool[] success,
 			bool[] partial,
 			string[] methods)
@@ -620,7 +615,7 @@ namespace App.Connections
 			this.LogMessage("Starting GSSAPI authentication for user "+user+" using "+mechanism+".");
 				
 			// Build server response.
-			SftpPacket response = PacketTypeHelper.CreateMessage(60);
+			DataArgs response = PacketTypeHelper.CreateMessage(60);
 			string oid;
 			if(context.IsKerberos())
 			{
@@ -664,7 +659,7 @@ namespace App.Connections
 			}
 			
 			packet = WaitForMessage(66);
-			SftpPacket micData = new SftpPacket();
+			DataArgs micData = new DataArgs();
 			micData.WriteString(GetSessionId());
 			// The MIC covers the session identifier, message type 50, user name, service and
 			// method name, and this layout has to match what the client signed.
@@ -702,7 +697,7 @@ namespace App.Connections
 
 		private void SendAuthFailure(string[] methods, bool partialSuccess)
 		{
-			SftpPacket failure = PacketTypeHelper.CreateMessage(51);
+			DataArgs failure = PacketTypeHelper.CreateMessage(51);
 			failure.WriteString(methods[0]);
 			failure.WriteBoolean(partialSuccess);
 			WritePacket(failure);
@@ -715,8 +710,8 @@ namespace App.Connections
 			this.DelegateAuthentication(user, service, method, credential, success, partial, methods);
 			if(authBanner.Length > 0)
 			{
-				SftpPacket banner = PacketTypeHelper.CreateMessage(53);
-				banner.WriteString(StringUtil.GetUtf8Bytes(authBanner));
+				DataArgs banner = PacketTypeHelper.CreateMessage(53);
+				banner.WriteString(CertificateEncoding.GetUtf8Bytes(authBanner));
 				banner.WriteString("us-en");
 				authBanner = "";
 				WritePacket(banner);
@@ -734,7 +729,7 @@ namespace App.Connections
 			}
 		}
 
-		override protected internal bool HandleMessage(SftpPacket packet)
+		override protected internal bool HandleMessage(DataArgs packet)
 		{	
 			// State 4 means key exchange is finished; only then are service and global requests
 			// handled here.
@@ -758,7 +753,7 @@ namespace App.Connections
 			return HandleKeyExchangeMessage(packet);
 		}
 
-		private bool HandleKeyExchangeMessage(SftpPacket packet)
+		private bool HandleKeyExchangeMessage(DataArgs packet)
 		{
 			
 			// If we are currently a server then our first key exchange
@@ -780,7 +775,7 @@ namespace App.Connections
 						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST_OLD from client.";
-							throw new SshException(13003, message);
+							throw new ScpException(13003, message);
 						}
 
 						HandleGroupExchangeRequest(packet, true);
@@ -790,7 +785,7 @@ namespace App.Connections
 						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_REQUEST from client.";
-							throw new SshException(13003, message);
+							throw new ScpException(13003, message);
 						}
 						
 						HandleGroupExchangeRequest(packet, false);
@@ -800,7 +795,7 @@ namespace App.Connections
 						if (KexState != 2)
 						{
 							message = "Received unexpected message SSH_MSG_KEX_DH_GEX_INIT from client.";
-							throw new SshException(13003, message);
+							throw new ScpException(13003, message);
 						}
 						
 						HandleDhKeyExchange(packet);
@@ -818,7 +813,7 @@ namespace App.Connections
 						if (KexState != 1)
 						{
 							message = "Received unexpected message SSH_MSG_KEXDH_INIT from client.";
-							throw new SshException(13003, message);
+							throw new ScpException(13003, message);
 						}
 						LogMessage("Received Diffie-Hellman key exchange initialization request from client.");
 						
@@ -834,7 +829,7 @@ namespace App.Connections
 		}
 		
 		// Received a global request. (I.E. tcpip-forward)
-		protected internal void HandleGlobalRequest(SftpPacket packet)
+		protected internal void HandleGlobalRequest(DataArgs packet)
 		{
 			string requestName = packet.ReadString();
 			bool wantReply = packet.ReadBoolean();
@@ -849,7 +844,7 @@ namespace App.Connections
 				{
 					if(wantReply)
 					{
-						SftpPacket reply = PacketTypeHelper.CreateMessage(81);
+						DataArgs reply = PacketTypeHelper.CreateMessage(81);
 						reply.WriteUInt32(port[0]);
 						WritePacket(reply);
 					}
@@ -896,7 +891,7 @@ namespace App.Connections
 					// 10000-byte window give Math.Min(32720, 10000) = 10000.
 					chunk = Math.Min(length-sent, channel.GetRemoteMaxPacket()-48);
 					chunk = (int)Math.Min(chunk, channel.GetRemoteWindow());
-					SftpPacket data = PacketTypeHelper.CreateMessage(94);
+					DataArgs data = PacketTypeHelper.CreateMessage(94);
 					data.WriteUInt32(channel.GetRemoteNumber());
 					data.WriteString(buffer, offset+sent, chunk);
 				
@@ -935,17 +930,17 @@ namespace App.Connections
 		{
 			server.RemoveChannel(ConnectionId, channel);
 		}
-		override protected internal void NotifyChannelData(SshChannel channel, SftpPacket packet)
+		override protected internal void NotifyChannelData(SshChannel channel, DataArgs packet)
 		{
 			server.ReportChannelData(ConnectionId, channel.GetId(), packet.ReadStringBytes());
 		}
 
-		override protected internal void HandleChannelRequest(SshChannel channel, string requestType, SftpPacket packet, bool[] accept)
+		override protected internal void HandleChannelRequest(SshChannel channel, string requestType, DataArgs packet, bool[] accept)
 		{
 			server.ReportChannelRequest(ConnectionId, channel.GetId(), requestType, packet.ToArray(), accept);
 		}
 
-		override protected internal void NotifyChannelRequested(SshChannel channel, string name, SftpPacket packet)
+		override protected internal void NotifyChannelRequested(SshChannel channel, string name, DataArgs packet)
 		{
 			server.ReportChannelRequested(ConnectionId, channel.GetId(), name, packet.ToArray());
 		}
@@ -982,7 +977,7 @@ namespace App.Connections
 		/// </summary>
 		public object Clone()
 		{
-			throw new SshException(702, "Clone is not supported by SSHConnection.");
+			throw new ScpException(702, "Clone is not supported by SSHConnection.");
 		}
 	}
 }
