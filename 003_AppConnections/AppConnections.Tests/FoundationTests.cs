@@ -78,9 +78,9 @@ namespace App.Connections.Tests {
       byte[] raw = CertificateEncoding.ToLatin1Bytes(new string(all));
       Assert.Equal(256, raw.Length);
       Assert.Equal(new string(all), CertificateEncoding.FromLatin1Bytes(raw));
-      Assert.Equal(new byte[] { 0x61, 0xC3, 0xBC }, CertificateEncoding.ToBytes("a\u00FC"));
+      Assert.Equal(new byte[] { 0x61, 0xC3, 0xBC }, CertificateEncoding.ToUtf8Bytes("a\u00FC"));
       Assert.Equal("a\u00FC", CertificateEncoding.FromUtf8Bytes(CertificateEncoding.ToUtf8Bytes("a\u00FC")));
-      Assert.Equal("", CertificateEncoding.ToText(null));
+      Assert.Equal("", CertificateEncoding.FromUtf8Bytes(null));
       long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
       Assert.InRange(CertificateEncoding.GetUnixTimeSeconds(), now - 2, now + 2);
     }

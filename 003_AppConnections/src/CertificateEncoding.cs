@@ -6,7 +6,7 @@ using System.Text;
 namespace App.Connections {
   /// <summary>
   /// String and byte helpers.
-  /// Text conversions: ToLatin1Bytes/FromLatin1Bytes map each char to one byte (ISO-8859-1), ToUtf8Bytes/FromUtf8Bytes/GetUtf8Bytes and ToBytes/ToText use UTF-8.
+  /// Text conversions: ToLatin1Bytes/FromLatin1Bytes map each char to one byte (ISO-8859-1), ToUtf8Bytes/FromUtf8Bytes use UTF-8.
   /// </summary>
   internal static class CertificateEncoding {
     private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
@@ -135,19 +135,10 @@ namespace App.Connections {
     /// <summary>Bytes to text, one char per byte (ISO-8859-1).</summary>
     internal static string FromLatin1Bytes(byte[] data) { return data == null ? "" : Latin1.GetString(data); }
 
-    /// <summary>Text to UTF-8 bytes.</summary>
-    internal static byte[] ToUtf8Bytes(string text) { return ToBytes(text); }
-
-    /// <summary>UTF-8 bytes to text.</summary>
-    internal static string FromUtf8Bytes(byte[] data) { return ToText(data); }
-
-    /// <summary>Text to UTF-8 bytes.</summary>
-    internal static byte[] GetUtf8Bytes(string text) { return ToBytes(text); }
-
     /// <summary>Text to UTF-8 bytes; null gives none.</summary>
-    internal static byte[] ToBytes(string text) { return text == null ? new byte[0] : Encoding.UTF8.GetBytes(text); }
+    internal static byte[] ToUtf8Bytes(string text) { return text == null ? new byte[0] : Encoding.UTF8.GetBytes(text); }
 
     /// <summary>UTF-8 bytes to text; null gives "".</summary>
-    internal static string ToText(byte[] data) { return data == null ? "" : Encoding.UTF8.GetString(data); }
+    internal static string FromUtf8Bytes(byte[] data) { return data == null ? "" : Encoding.UTF8.GetString(data); }
   }
 }

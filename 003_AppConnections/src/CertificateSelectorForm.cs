@@ -1154,19 +1154,19 @@ namespace App.Connections
 						{
 							// if user cert store: choosing its store in the combo box opens and lists it
 							case 0:
-								UserStoreComboBox.SelectedItem = CertificateEncoding.ToText(value.GetStore());
+								UserStoreComboBox.SelectedItem = CertificateEncoding.FromUtf8Bytes(value.GetStore());
 								SelectCertificate(UserCertificatesList, value);
 								break;
 							// if system cert store
 							case 1:
-								SystemStoreComboBox.SelectedItem = CertificateEncoding.ToText(value.GetStore());
+								SystemStoreComboBox.SelectedItem = CertificateEncoding.FromUtf8Bytes(value.GetStore());
 								SelectCertificate(this.SystemCertificatesList, value);
 								break;
 							// if pfx file
 							case 2:
 								// A PFX store has to be opened and listed again before the saved
 								// entry can be matched by subject in the rebuilt list.
-								PfxFileTextBox.Text = CertificateEncoding.ToText(value.GetStore());
+								PfxFileTextBox.Text = CertificateEncoding.FromUtf8Bytes(value.GetStore());
 								PfxPasswordTextBox.Text = value.GetStorePassword();
 								SelectStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
 								ListCertificates(PfxCertificatesList);
@@ -1251,7 +1251,7 @@ namespace App.Connections
 			backend.SetStoreType(storeType);
 
 			backend.SetStorePassword(password);
-			backend.SetStore(CertificateEncoding.ToBytes(store));
+			backend.SetStore(CertificateEncoding.ToUtf8Bytes(store));
 		}
 
 		private void UserStoreComboBox_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -1423,10 +1423,10 @@ namespace App.Connections
 
 		private void ShowPemKey(CertificateEntry entry)
 		{
-			this.PemFileTextBox.Text = CertificateEncoding.ToText(entry.GetStore());
+			this.PemFileTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetStore());
 			PemPasswordTextBox.Text = entry.GetStorePassword();
 			PemKeyTextBox.Text = entry.GetKeyText();
-			string encoded = CertificateEncoding.ToText(entry.GetEncoded());
+			string encoded = CertificateEncoding.FromUtf8Bytes(entry.GetEncoded());
 			if(encoded.Length > 0)
 			{
 				PemKeyTextBox.Text += "\r\n" + encoded;
@@ -1437,10 +1437,10 @@ namespace App.Connections
 
 		private void ShowPpkKey(CertificateEntry entry)
 		{
-			this.PpkFileTextBox.Text = CertificateEncoding.ToText(entry.GetStore());
+			this.PpkFileTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetStore());
 			this.PpkPasswordTextBox.Text = entry.GetStorePassword();
 			PpkKeyTextBox.Text = entry.GetKeyText();
-			string encoded = CertificateEncoding.ToText(entry.GetEncoded());
+			string encoded = CertificateEncoding.FromUtf8Bytes(entry.GetEncoded());
 			if(encoded.Length > 0)
 			{
 				PpkKeyTextBox.Text += "\r\n" + encoded;
@@ -1464,7 +1464,7 @@ namespace App.Connections
 					}
 					else
 					{
-						ShowPublicKey(new CertificateEntry(CertificateEncoding.ToBytes(text)));
+						ShowPublicKey(new CertificateEntry(CertificateEncoding.ToUtf8Bytes(text)));
 					}
 				}
 				catch(System.Exception ex)
@@ -1483,13 +1483,13 @@ namespace App.Connections
 				// path is blanked.
 				if(entry.GetStoreType() == 8)
 				{
-					PublicKeyFileTextBox.Text = CertificateEncoding.ToText(entry.GetStore());
-					PublicKeyDataTextBox.Text = CertificateEncoding.ToText(entry.GetEncoded());
+					PublicKeyFileTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetStore());
+					PublicKeyDataTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetEncoded());
 				}
 				else
 				{
 					PublicKeyFileTextBox.Text = "";
-					PublicKeyDataTextBox.Text = CertificateEncoding.ToText(entry.GetStore());
+					PublicKeyDataTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetStore());
 				}
 
 				ClearButton.Enabled = OkButton.Enabled = true;
@@ -1520,7 +1520,7 @@ namespace App.Connections
 					{
 						// Pasted SSH text is stored as type 10 with the key bytes in place of a
 						// file, while a key opened from a file uses type 13 with a path.
-						ShowSshPublicKey(new CertificateEntry(10, CertificateEncoding.ToBytes(text), "", "*"));
+						ShowSshPublicKey(new CertificateEntry(10, CertificateEncoding.ToUtf8Bytes(text), "", "*"));
 					}
 				}
 				catch(System.Exception ex)
@@ -1534,7 +1534,7 @@ namespace App.Connections
 		{
 			if(entry != null)
 			{
-				SshKeyTextBox.Text = CertificateEncoding.ToText(entry.GetEncoded());
+				SshKeyTextBox.Text = CertificateEncoding.FromUtf8Bytes(entry.GetEncoded());
 				ClearButton.Enabled = OkButton.Enabled = true;
 			}
 			else

@@ -112,7 +112,7 @@ namespace App.Connections {
       }
       else if (prop.HasName("SSHPrivateKeyFile")) {
         // A PEM RSA private key file for public key authentication (a server's host key).
-        if (prop.IsQuery()) return SigningKey == null ? "" : CertificateEncoding.ToText(SigningKey.GetStore());
+        if (prop.IsQuery()) return SigningKey == null ? "" : CertificateEncoding.FromUtf8Bytes(SigningKey.GetStore());
         SetPrivateKey(new CertificateEntry(6, prop.GetValue(), "", "*"));
       }
       else if (prop.HasName("LogSSHPackets")) {

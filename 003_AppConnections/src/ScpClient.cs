@@ -821,7 +821,7 @@ namespace App.Connections {
     private string FormatTime(int seconds) {
       // The multiplication is done in long, since seconds * 1000 overflows int for current times.
       UnixTime time = new UnixTime((seconds * 1000L));
-      return (time.ToString("MM/dd/yyyy HH:mm:ss"));
+      return (time.Format("MM/dd/yyyy HH:mm:ss"));
     }
 
     /// <summary>

@@ -2840,7 +2840,7 @@ namespace App.Connections {
         } else {
           // Times in the past show the year, and future times show the clock, following ls-style
           // formatting.
-          if (fileTime.GetTime() < now.GetTime()) {
+          if (fileTime.GetMillis() < now.GetMillis()) {
             return fileTime.Format("MMM dd  yyyy");
           } else {
             return fileTime.Format("MMM dd HH:mm");

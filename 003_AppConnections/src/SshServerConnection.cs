@@ -711,7 +711,7 @@ namespace App.Connections
 			if(authBanner.Length > 0)
 			{
 				DataArgs banner = PacketTypeHelper.CreateMessage(53);
-				banner.WriteString(CertificateEncoding.GetUtf8Bytes(authBanner));
+				banner.WriteString(CertificateEncoding.ToUtf8Bytes(authBanner));
 				banner.WriteString("us-en");
 				authBanner = "";
 				WritePacket(banner);

@@ -30,11 +30,7 @@ namespace App.Connections {
 
     /// <summary>Milliseconds since 1970.</summary>
     internal long GetMillis() { return millis; }
-    /// <summary>Milliseconds since 1970.</summary>
-    internal long GetTime() { return millis; }
 
-    /// <summary>Moves this time by seconds; returns this.</summary>
-    internal UnixTime AddSeconds(int seconds) { return AddSeconds((long)seconds); }
     /// <summary>Moves this time by seconds; returns this.</summary>
     internal UnixTime AddSeconds(long seconds) { millis += seconds * 1000L; return this; }
 
@@ -43,8 +39,6 @@ namespace App.Connections {
 
     /// <summary>This time in the local zone formatted by a date pattern.</summary>
     internal string Format(string pattern) { return FormatDate((Epoch.AddMilliseconds(millis)).ToLocalTime(), pattern); }
-    /// <summary>This time in the local zone formatted by a date pattern.</summary>
-    internal string ToString(string pattern) { return Format(pattern); }
   }
 
   internal static class DateUtil {
