@@ -1009,11 +1009,11 @@ internal sealed class SftpSession : SshServerConnection  {
     WriteAttributes(path, false, attributes, status);
     }
     catch (Exception e) {
-    String s2 = "Could not create directory \"" +
+    String message = "Could not create directory \"" +
     path + "\": " +
     ScpException.GetErrorText(e);
     status[0] = 2;
-    LogError(2002, s2);
+    LogError(2002, message);
     }
     }
     }
@@ -1206,12 +1206,12 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
     catch (System.IO.IOException e) {
-    String s = "Can't read from file \"" +
+    String message = "Can't read from file \"" +
     fileHandle.GetPath() + "\": " +
     ScpException.GetErrorText(e);
-    LogError(305, s);
+    LogError(305, message);
     status[0] = 4;
-    SetLastErrorMessage(s);
+    SetLastErrorMessage(message);
     }
     }
     NotifyReadFile(base.GetConnectionId(), GetUserName(), handleId, offset, length, status);
@@ -1240,12 +1240,12 @@ internal sealed class SftpSession : SshServerConnection  {
         fileHandle.Write(payload, offset);
     }
     catch (System.IO.IOException e) {
-    String s = "Can't write to file \"" +
+    String message = "Can't write to file \"" +
     fileHandle.GetPath() + "\": " +
     ScpException.GetErrorText(e);
-    LogError(304, s);
+    LogError(304, message);
     status[0] = 4;
-    SetLastErrorMessage(s);
+    SetLastErrorMessage(message);
         }
     }
     NotifyWriteFile(base.GetConnectionId(), GetUserName(), handleId, offset, status);

@@ -41,9 +41,9 @@ namespace App.Connections {
     public void QueueData(byte[] data, int offset, int length) { queued.Write(data, offset, length); }
     /// <summary>Takes all queued data out of the queue.</summary>
     public byte[] TakeQueuedData() {
-      byte[] r = queued.ToArray();
+      byte[] data = queued.ToArray();
       queued.SetLength(0);
-      return r;
+      return data;
     }
 
     /// <summary>Sends data on the channel.</summary>
