@@ -86,36 +86,36 @@ namespace GSyncTest
 
         private string FormatICSDate(DateTime Value, bool IncludeTime = true)
         {
-            string functionReturnValue = null;
+            string result = null;
             // Formats a date value to the ICS standard
 
             if (DateTime.Compare(Value, Conversions.ToDate("1/1/1900")) != 0)
             {
-                functionReturnValue = Conversions.ToString(Value.Year);
+                result = Conversions.ToString(Value.Year);
                 if (Value.Month < 10)
-                    functionReturnValue += "0" + Conversions.ToString(Value.Month);
+                    result += "0" + Conversions.ToString(Value.Month);
                 else
-                    functionReturnValue += Conversions.ToString(Value.Month);
+                    result += Conversions.ToString(Value.Month);
                 if (Value.Day < 10)
-                    functionReturnValue += "0" + Conversions.ToString(Value.Day);
+                    result += "0" + Conversions.ToString(Value.Day);
                 else
-                    functionReturnValue += Conversions.ToString(Value.Day);
+                    result += Conversions.ToString(Value.Day);
                 if (IncludeTime)
                 {
-                    functionReturnValue += "T";
+                    result += "T";
                     if (Value.Hour < 10)
-                        functionReturnValue += "0" + Conversions.ToString(Value.Hour);
+                        result += "0" + Conversions.ToString(Value.Hour);
                     else
-                        functionReturnValue += Conversions.ToString(Value.Hour);
+                        result += Conversions.ToString(Value.Hour);
                     if (Value.Minute < 10)
-                        functionReturnValue += "0" + Conversions.ToString(Value.Minute);
+                        result += "0" + Conversions.ToString(Value.Minute);
                     else
-                        functionReturnValue += Conversions.ToString(Value.Minute);
-                    functionReturnValue += "00Z";
+                        result += Conversions.ToString(Value.Minute);
+                    result += "00Z";
                 }
             }
 
-            return functionReturnValue;
+            return result;
         }
 
         private void cmdGetEvents_Click(object sender, System.EventArgs e)
