@@ -207,7 +207,7 @@ namespace App.Connections {
     }
 
     /// <summary>Position of a byte sequence in the input buffer, or -1.</summary>
-    internal int IndexOfInput(byte[] pattern) { return ArrayCopy.IndexOf(InputBuffer, InputLength, pattern); }
+    internal int IndexOfInput(byte[] pattern) { return ByteSearch.IndexOf(InputBuffer, InputLength, pattern); }
 
     /// <summary>The event pump: handles buffered input, else waits a little for more.</summary>
     public void DoEvents() {

@@ -60,7 +60,7 @@ namespace App.Connections {
     /// The index where pattern first starts, or -1.
     /// </summary>
     internal int IndexOf(byte[] pattern) {
-      return ArrayCopy.IndexOf(data, count, pattern);
+      return ByteSearch.IndexOf(data, count, pattern);
     }
 
     internal byte[] ToArray() {

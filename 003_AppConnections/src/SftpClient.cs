@@ -143,8 +143,8 @@ namespace App.Connections {
       base.SetEventTarget(target);
     }
 
-    public void QueueAction(int action) {
-      PerformAction(action);
+    public void RunAction(int action) {
+      ExecuteAction(action);
     }
 
     public void SetTargetPath(string path) {
@@ -245,7 +245,7 @@ namespace App.Connections {
       System.Threading.Monitor.Enter(sync = StateLock);
       try {
         this.SetTargetPath(path);
-        PerformAction(11);
+        ExecuteAction(11);
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
@@ -270,43 +270,43 @@ namespace App.Connections {
     }
 
     public void ResumeUpload() {
-      PerformAction(5);
+      ExecuteAction(5);
     }
 
     public void DeleteFile(string path) {
       this.SetTargetPath(path);
-      PerformAction(6);
+      ExecuteAction(6);
     }
 
     public void Download() {
-      PerformAction(3);
+      ExecuteAction(3);
     }
 
     public override void CancelAction() {
-      PerformAction(0);
+      ExecuteAction(0);
     }
 
     public void ListRemoteDirectory() {
-      PerformAction(8);
+      ExecuteAction(8);
     }
 
     protected internal override void PerformConnect() {
-      PerformAction(1);
+      ExecuteAction(1);
     }
 
     public void MakeDirectory(string path) {
       this.SetTargetPath(path);
-      PerformAction(9);
+      ExecuteAction(9);
     }
 
     public void RemoveDirectory(string path) {
       this.SetTargetPath(path);
-      PerformAction(10);
+      ExecuteAction(10);
     }
 
     public void RenameFile(string newName) {
       this.SetTargetPath(newName);
-      PerformAction(7);
+      ExecuteAction(7);
     }
 
     public void SetDownloadStream(TransferStream stream) {
@@ -314,7 +314,7 @@ namespace App.Connections {
     }
 
     public void Upload() {
-      PerformAction(4);
+      ExecuteAction(4);
     }
 
     public void SetUploadStream(TransferStream stream) {
@@ -322,15 +322,15 @@ namespace App.Connections {
     }
 
     public void UpdateFileAttributes() {
-      QueueAction(12);
+      RunAction(12);
     }
 
     public void EnqueueTransfer(string localPath, string remotePathName) {
       object sync;
       System.Threading.Monitor.Enter(sync = StateLock);
       try {
-        pendingTransfers.Add((object) remotePathName);
-        pendingTransfers.Add((object) localPath);
+        pendingTransfers.Add(remotePathName);
+        pendingTransfers.Add(localPath);
       } finally {
         System.Threading.Monitor.Exit(sync);
       }
@@ -394,7 +394,7 @@ namespace App.Connections {
           return remotePath;
         }
 
-        ResetRemotePath(option.GetValue());
+        SetRemotePath(option.GetValue());
       } else if (option.HasName("LocalEOL")) {
         if (option.IsQuery()) {
           return "" + this.GetLocalEol();
@@ -679,7 +679,7 @@ namespace App.Connections {
       OnStatus(DescribePacket(packet, outgoing, false));
     }
 
-    private void ResetRemotePath(string path) {
+    private void SetRemotePath(string path) {
       remotePath = path;
     }
 
@@ -735,7 +735,7 @@ namespace App.Connections {
     /// Only one action runs at a time. Action 0 cancels instead of starting. Other actions throw
     /// 143 while one is in progress. Most of them connect first when there is no connection.
     /// </summary>
-    private void PerformAction(int action) {
+    private void ExecuteAction(int action) {
       int previousAction = this.currentAction;
       object sync;
       System.Threading.Monitor.Enter(sync = StateLock);
@@ -745,7 +745,7 @@ namespace App.Connections {
           return;
         }
 
-        // Because of this check, a nested QueueAction(1) can only run before currentAction is set.
+        // Because of this check, a nested RunAction(1) can only run before currentAction is set.
         if (this.currentAction != 0) {
           throw new ScpException(143, "Busy performing current action.");
         }
@@ -760,7 +760,7 @@ namespace App.Connections {
             // Actions 1, 2 and 11 skip the automatic connect. Connect is what performs it, and
             // change-directory must work offline, where it only combines paths.
             if (!IsConnected()) {
-              QueueAction(1);
+              RunAction(1);
             }
 
             break;
@@ -1508,7 +1508,7 @@ namespace App.Connections {
             }
 
             if (transfer != null) {
-              transfers.Add((object) transfer);
+              transfers.Add(transfer);
             }
           } catch (ScpException e) {
             RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
@@ -1569,7 +1569,7 @@ namespace App.Connections {
             throw e;
           }
 
-          transfers.Add((object) first);
+          transfers.Add(first);
           RaiseStartTransfer(1, first.GetLocalPath(), first.GetRemotePath());
           // The start offset only applies to the first file, so it is reset once used.
           startOffset = 0L;
@@ -1612,7 +1612,7 @@ namespace App.Connections {
                   queued.OpenOutputFile(queuedLocal, overwrite);
                   RaiseStartTransfer(1, queued.GetLocalPath(), queued.GetRemotePath());
                   if (queued != null) {
-                    transfers.Add((object) queued);
+                    transfers.Add(queued);
                   }
                 } catch (ScpException e) {
                   RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
@@ -1876,7 +1876,7 @@ namespace App.Connections {
             throw e;
           }
 
-          transfers.Add((object) first);
+          transfers.Add(first);
           RaiseStartTransfer(1, first.GetLocalPath(), first.GetRemotePath());
           startOffset = 0L;
         }
@@ -2073,7 +2073,7 @@ namespace App.Connections {
             throw e;
           }
 
-          transfers.Add((object) first);
+          transfers.Add(first);
           RaiseStartTransfer(0, first.GetLocalPath(), first.GetRemotePath());
         }
       } finally {
@@ -2136,7 +2136,7 @@ namespace App.Connections {
                   }
 
                   if (queued != null) {
-                    transfers.Add((object) queued);
+                    transfers.Add(queued);
                   }
                 } catch (ScpException e) {
                   RaiseError(e.GetCode(), e.GetMessage(), queuedLocal, queuedRemote);
@@ -2532,7 +2532,7 @@ namespace App.Connections {
             throw e;
           }
 
-          transfers.Add((object) first);
+          transfers.Add(first);
           RaiseStartTransfer(0, first.GetLocalPath(), first.GetRemotePath());
           startOffset = 0L;
         }
@@ -2601,7 +2601,7 @@ namespace App.Connections {
                     SendAndReceive(request, 101, 0, "Write remote file");
                   } else {
                     SendPacket(request);
-                    pendingWrites.Add((object) requestId);
+                    pendingWrites.Add(requestId);
                     // When more than 200 writes are unacknowledged, the channel is pumped so
                     // replies can arrive before more are sent.
                     if (pendingWrites.Count > 200) ProcessPendingInput(0);
@@ -2818,7 +2818,7 @@ namespace App.Connections {
 
     public FileAttributes GetAttributes() {
       if (attributes == null) {
-        QueueAction(13);
+        RunAction(13);
       }
 
       return attributes;
@@ -2979,8 +2979,8 @@ namespace App.Connections {
             throw new ScpException(1105, "Received invalid packet from server (packet length " + packetLength + ").");
           }
 
-          // The buffer only ever grows. SetFileBufferSize may have made it smaller than an
-          // accepted packet, for example 4096+256 < 32768, so it is kept at 32768 or more.
+          // The buffer only ever grows here. SetFileBufferSize sizes it to the chunk size plus 256
+          // bytes (at least 32768), which can be less than an accepted packet.
           if (packetLength > packetBuffer.Length) {
             packetBuffer = new byte[packetLength];
           }
@@ -3001,7 +3001,7 @@ namespace App.Connections {
           // The packet is read once here, which moves past its type byte. Later reads then start
           // at the request id, the way ReceiveResponse expects.
           packet.ReadByte();
-          receivedPackets.Add((object) packet);
+          receivedPackets.Add(packet);
           lengthBytesRead = 0;
           readState = 0;
           SessionLock.PulseAll(StateLock);
@@ -3031,7 +3031,7 @@ namespace App.Connections {
         ++index;
       }
 
-      this.directoryListing.Add((object) entry);
+      this.directoryListing.Add(entry);
       if (listener == null) {
         return;
       }

@@ -98,7 +98,7 @@ namespace App.Connections {
     }
 
     /// <summary>
-    /// The next directory name, or false when all were given.
+    /// Puts the next directory name in name[0]; false when all were given.
     /// </summary>
     internal bool ReadNextName(string[] name, FileAttributes attributes, bool followLinks) {
       if (next >= names.Length) return false;

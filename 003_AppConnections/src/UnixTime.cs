@@ -48,7 +48,7 @@ namespace App.Connections {
     }
   }
 
-  internal static class ArrayCopy {
+  internal static class ByteSearch {
     /// <summary>Where pattern first starts in the first count bytes of data, or -1.</summary>
     internal static int IndexOf(byte[] data, int count, byte[] pattern) {
       for (int i = 0; i + pattern.Length <= count; i++) {
