@@ -9,14 +9,14 @@ namespace App.Connections.Example {
         return 2;
       }
       bool ignoreCase = args[2] == "-i";
-      int at = ignoreCase ? 3 : 2;
+      int patternIndex = ignoreCase ? 3 : 2;
       if (args[1] == "replace") {
         // The static Replace has no flags, so "-i" is written into the pattern.
-        Console.WriteLine(RegexPattern.Replace(args[at + 1], (ignoreCase ? "(?i)" : "") + args[at], args[at + 2]));
+        Console.WriteLine(RegexPattern.Replace(args[patternIndex + 1], (ignoreCase ? "(?i)" : "") + args[patternIndex], args[patternIndex + 2]));
         return 0;
       }
-      RegexPattern pattern = new RegexPattern(args[at], ignoreCase ? 4 : 0);
-      bool found = pattern.IsMatch(args[at + 1]);
+      RegexPattern pattern = new RegexPattern(args[patternIndex], ignoreCase ? 4 : 0);
+      bool found = pattern.IsMatch(args[patternIndex + 1]);
       Console.WriteLine(found ? "match" : "no match");
       return found ? 0 : 1;
     }

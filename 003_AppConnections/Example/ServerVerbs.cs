@@ -56,12 +56,12 @@ namespace App.Connections.Example {
       if (user == this.user && method == "password") accept[0] = credential == password;
       if (user == this.user && method == "publickey") {
         // The key arrives as RFC 4716 text; its base64 body is the second field of an authorized_keys line.
-        StringBuilder b = new StringBuilder();
+        StringBuilder keyBase64 = new StringBuilder();
         foreach (string line in credential.Split('\n'))
-          if (!line.StartsWith("----")) b.Append(line.Trim());
-        foreach (string k in keys) {
-          string[] f = k.Split(' ');
-          if (f.Length > 1 && f[1] == b.ToString()) accept[0] = true;
+          if (!line.StartsWith("----")) keyBase64.Append(line.Trim());
+        foreach (string authorizedKey in keys) {
+          string[] fields = authorizedKey.Split(' ');
+          if (fields.Length > 1 && fields[1] == keyBase64.ToString()) accept[0] = true;
         }
       }
       if (method != "none") Console.WriteLine("[" + id + "] " + method + " login of " + user + ": " + (accept[0] ? "accepted" : "refused"));

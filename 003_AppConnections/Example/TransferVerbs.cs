@@ -41,19 +41,19 @@ namespace App.Connections.Example {
       }
       SftpClient sftp = new SftpClient(new TransferVerbs(), null);
       Program.Connect(sftp, options, rest[1], rest[2], rest[3], rest[4]);
-      string a = extra > 0 ? rest[5] : "", b = extra > 1 ? rest[6] : "", shown = null;
+      string firstArg = extra > 0 ? rest[5] : "", secondArg = extra > 1 ? rest[6] : "", shown = null;
       switch (verb) {
         case "ls":
-          if (a.Length > 0) sftp.ChangeDirectory(a);
-          sftp.SetRemoteFile(b);
+          if (firstArg.Length > 0) sftp.ChangeDirectory(firstArg);
+          sftp.SetRemoteFile(secondArg);
           Console.WriteLine("directory " + sftp.GetRemotePath());
           sftp.ListRemoteDirectory();
           break;
         case "put":
-          sftp.SetLocalFile(a);
-          sftp.SetRemoteFile(b);
+          sftp.SetLocalFile(firstArg);
+          sftp.SetRemoteFile(secondArg);
           sftp.SetOverwrite(true);
-          shown = b;
+          shown = secondArg;
           if (extra > 2) {
             sftp.SetStartOffset(long.Parse(rest[7]));
             sftp.ResumeUpload();
@@ -61,29 +61,29 @@ namespace App.Connections.Example {
           else sftp.Upload();
           break;
         case "get":
-          sftp.SetRemoteFile(a);
-          sftp.SetLocalFile(b);
+          sftp.SetRemoteFile(firstArg);
+          sftp.SetLocalFile(secondArg);
           sftp.SetOverwrite(true);
           sftp.Download();
-          shown = a;
+          shown = firstArg;
           break;
         case "mv":
-          sftp.SetRemoteFile(a);
-          sftp.RenameFile(b);
-          shown = b;
+          sftp.SetRemoteFile(firstArg);
+          sftp.RenameFile(secondArg);
+          shown = secondArg;
           break;
-        case "rm": sftp.DeleteFile(a); break;
-        case "mkdir": sftp.MakeDirectory(a); shown = a; break;
+        case "rm": sftp.DeleteFile(firstArg); break;
+        case "mkdir": sftp.MakeDirectory(firstArg); shown = firstArg; break;
         case "chmod":
           FileAttributes mode = new FileAttributes();
           mode.SetFlags(4);
-          mode.SetPermissions(Convert.ToInt32(a, 8));
-          sftp.SetRemoteFile(b);
+          mode.SetPermissions(Convert.ToInt32(firstArg, 8));
+          sftp.SetRemoteFile(secondArg);
           sftp.SetAttributes(mode);
           sftp.UpdateFileAttributes();
-          shown = b;
+          shown = secondArg;
           break;
-        case "rmdir": sftp.RemoveDirectory(a); break;
+        case "rmdir": sftp.RemoveDirectory(firstArg); break;
       }
       if (shown != null) {
         sftp.SetRemoteFile(shown);

@@ -4,8 +4,8 @@ using System.Security.Cryptography.X509Certificates;
 namespace App.Connections {
 	/// <summary>
 	/// Lists certificate stores and certificates for the selector dialog through ICertificateEvents.
-	/// The store is chosen by type (see CertificateEntry), name or path bytes, and password. Every
-	/// failure goes to FireError and is then thrown as an ScpException.
+	/// The store is chosen by type (see CertificateEntry), name or path bytes, and password. A failure
+	/// while listing certificates goes to FireError and is then thrown as an ScpException.
 	/// </summary>
 	internal class CertificateBackend {
 		private ICertificateEvents events;

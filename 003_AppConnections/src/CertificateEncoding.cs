@@ -127,7 +127,7 @@ namespace App.Connections {
     }
 
     /// <summary>The current time in seconds since 1970 (UTC).</summary>
-    internal static long GetUnixTimeSeconds() { return (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000000L; }
+    internal static long GetUnixTimeSeconds() { return (DateTime.UtcNow.Ticks - UnixTime.Epoch.Ticks) / TimeSpan.TicksPerSecond; }
 
     /// <summary>Text to bytes, one byte per char (ISO-8859-1).</summary>
     internal static byte[] ToLatin1Bytes(string text) { return text == null ? new byte[0] : Latin1.GetBytes(text); }

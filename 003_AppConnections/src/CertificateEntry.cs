@@ -81,7 +81,7 @@ namespace App.Connections {
 		/// <summary>The public key as one OpenSSH line, "ssh-rsa AAAA... comment".</summary>
 		private string GetSshLine() {
 			byte[] blob = GetSshPublicKey();
-			string line = KeyType(blob) + " " + Convert.ToBase64String(blob);
+			string line = GetKeyType(blob) + " " + Convert.ToBase64String(blob);
 			return comment.Length > 0 ? line + " " + comment : line;
 		}
 
@@ -210,7 +210,7 @@ namespace App.Connections {
 				for(int i = 0; i + 1 < parts.Length && blob == null; i++) {
 					if(!parts[i].StartsWith("ssh-") && !parts[i].StartsWith("ecdsa-")) continue;
 					blob = Convert.FromBase64String(parts[i + 1]);
-					if(KeyType(blob) != parts[i]) throw new ScpException(275, "SSH public key type does not match its data.");
+					if(GetKeyType(blob) != parts[i]) throw new ScpException(275, "SSH public key type does not match its data.");
 					comment = string.Join(" ", parts, i + 2, parts.Length - i - 2);
 				}
 			}
@@ -326,7 +326,7 @@ namespace App.Connections {
 			publicKey = OpenSshPublicKeyUtilities.ParsePublicKey(pub);
 			RsaKeyParameters rsa = publicKey as RsaKeyParameters;
 			if(rsa == null) throw new ScpException(277, "Unsupported PuTTY key type \"" + algorithm + "\" (RSA keys are read).");
-			byte[][] numbers = Strings(priv, 4);
+			byte[][] numbers = ReadSshStrings(priv, 4);
 			BigInteger d = new BigInteger(1, numbers[0]), p = new BigInteger(1, numbers[1]), q = new BigInteger(1, numbers[2]), iqmp = new BigInteger(1, numbers[3]);
 			privateKey = new RsaPrivateCrtKeyParameters(rsa.Modulus, rsa.Exponent, d, p, q, d.Mod(p.Subtract(BigInteger.One)), d.Mod(q.Subtract(BigInteger.One)), iqmp);
 		}
@@ -338,7 +338,7 @@ namespace App.Connections {
 		}
 
 		/// <summary>The first count SSH strings of key data.</summary>
-		private static byte[][] Strings(byte[] data, int count) {
+		private static byte[][] ReadSshStrings(byte[] data, int count) {
 			DataArgs reader = new DataArgs(data);
 			byte[][] values = new byte[count][];
 			try { for(int i = 0; i < count; i++) values[i] = reader.ReadStringBytes(); }
@@ -347,8 +347,8 @@ namespace App.Connections {
 		}
 
 		/// <summary>The key type name an SSH key blob starts with.</summary>
-		private static string KeyType(byte[] blob) {
-			return Encoding.ASCII.GetString(Strings(blob, 1)[0]);
+		private static string GetKeyType(byte[] blob) {
+			return Encoding.ASCII.GetString(ReadSshStrings(blob, 1)[0]);
 		}
 	}
 }

@@ -1051,7 +1051,7 @@ namespace App.Connections
 			if(Tabs.SelectedTab == this.SystemStoreTab)
 				LoadStoreList(1, SystemStoreComboBox);
 				else if(Tabs.SelectedTab == UserStoreTab)
-					ShowCurrentUser();
+					ShowCurrentUserStores();
 		}
 
 		void ICertificateEvents.FireCertChain(byte[] certEncoded, string certSubject, string certIssuer, string certSerialNumber, int trustStatus, int trustInfo)
@@ -1200,7 +1200,7 @@ namespace App.Connections
 			}
 		}
 
-		private void ShowCurrentUser()
+		private void ShowCurrentUserStores()
 		{
 			string domain = System.Environment.UserDomainName;
 			string user = System.Environment.UserName;
@@ -1585,13 +1585,13 @@ namespace App.Connections
 				if(dialog.ShowDialog(this) == DialogResult.OK)
 				{
 					this.userManager.ChangeUser(dialog.GetUserName(), dialog.GetPassword());
-					ShowCurrentUser();
+					ShowCurrentUserStores();
 				}
 			}
 			catch(System.Exception ex)
 			{
 				// Undoes a partial account switch after any failure, including a failure in
-				// ShowCurrentUser after the change itself succeeded.
+				// ShowCurrentUserStores after the change itself succeeded.
 				this.userManager.RevertUser();
 				MessageBox.Show(this, ex.Message, "Failed User Change", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}

@@ -4,7 +4,7 @@ using System.Text;
 namespace App.Connections {
   /// <summary>
   /// The SSH wire-format buffer (RFC 4251 types), also used for SFTP packets. Writers append at the
-  /// end, readers move a read position. Packets made by PacketTypeHelper.lo keep five header bytes
+  /// end, readers move a read position. Packets made by PacketTypeHelper.CreateMessage keep five header bytes
   /// (length, padding length) before the message type; received packets start at the type byte.
   /// </summary>
   internal class DataArgs {
@@ -39,10 +39,10 @@ namespace App.Connections {
     public void WriteBoolean(bool value) { WriteByte((byte)(value ? 1 : 0)); }
     public void WriteUInt32(int value) { EnsureCapacity(4); SetUInt32At(Length, value); Length += 4; }
     public void WriteUInt64(long value) { WriteUInt32((int)(value >> 32)); WriteUInt32((int)value); }
-    public void WriteBytes(byte[] raw) { WriteBytes(raw, 0, raw.Length, false); }
+    public void WriteBytes(byte[] raw) { WriteBytes(raw, 0, raw.Length); }
     public void WriteString(byte[] data) { WriteString(data, 0, data.Length); }
-    public void WriteString(byte[] data, int offset, int length) { WriteUInt32(length); WriteBytes(data, offset, length, false); }
-    private void WriteBytes(byte[] data, int offset, int length, bool unused) { EnsureCapacity(length); Buffer.BlockCopy(data, offset, Bytes, Length, length); Length += length; }
+    public void WriteString(byte[] data, int offset, int length) { WriteUInt32(length); WriteBytes(data, offset, length); }
+    private void WriteBytes(byte[] data, int offset, int length) { EnsureCapacity(length); Buffer.BlockCopy(data, offset, Bytes, Length, length); Length += length; }
     public void WriteString(string text) { WriteString(text, "UTF-8"); }
     public void WriteString(string text, string encoding) { WriteString(GetEncoding(encoding).GetBytes(text ?? "")); }
     /// <summary>Writes the 32-bit value at an absolute offset without moving anything.</summary>

@@ -1,7 +1,7 @@
 namespace App.Connections {
 	/// <summary>
 	/// Callbacks of CertificateBackend: one FireStoreList per store name, one FireCertList per
-	/// certificate, FireError for every failure before it is thrown.
+	/// certificate, FireError for a failure of ListCertificates before it is thrown.
 	/// </summary>
 	internal interface ICertificateEvents {
 		void FireCertChain(byte[] certEncoded, string certSubject, string certIssuer, string certSerialNumber, int trustStatus, int trustInfo);

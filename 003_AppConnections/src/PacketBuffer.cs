@@ -10,22 +10,18 @@ namespace App.Connections {
     private byte[] data = new byte[256];
     private int count = 0;
 
-    internal static bool BytesEqual(byte[] first, byte[] second) {
-      return CertificateEncoding.BytesEqual(first, second);
-    }
-
-    private void Grow(int extra) {
+    private void EnsureCapacity(int extra) {
       if (count + extra <= data.Length) return;
       Array.Resize(ref data, Math.Max(data.Length * 2, count + extra));
     }
 
     internal void Append(byte value) {
-      Grow(1);
+      EnsureCapacity(1);
       data[count++] = value;
     }
 
     internal void Append(byte[] bytes) {
-      Grow(bytes.Length);
+      EnsureCapacity(bytes.Length);
       Array.Copy(bytes, 0, data, count, bytes.Length);
       count += bytes.Length;
     }

@@ -430,7 +430,7 @@ namespace App.Connections {
           return CertificateEncoding.Join(ignoreEntries, ",");
         }
 
-        ignoreEntries = CertificateEncoding.Split(option.GetValue(), ",", true, false);
+        ignoreEntries = CertificateEncoding.SplitNonEmpty(option.GetValue(), ",", true);
       } else if (option.HasName("SimultaneousTransferLimit")) {
         if (option.IsQuery()) {
           return "" + simultaneousTransferLimit;
@@ -1251,7 +1251,7 @@ namespace App.Connections {
       }
 
       // The empty handle marks "nothing open", so no CLOSE is sent for it.
-      if (!PacketBuffer.BytesEqual(handle, SessionState.EmptyBytes)) {
+      if (!CertificateEncoding.BytesEqual(handle, SessionState.EmptyBytes)) {
         DataArgs request = CreatePacket(4);
         request.WriteString(handle);
         SendAndReceive(request, 101, 0, "Close file handle");

@@ -463,7 +463,7 @@ namespace App.Connections
           }
         }
         if (this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
-          String[] fprint_list = CertificateEncoding.Split(this.acceptedFingerprints, ",", true, false);
+          String[] fprint_list = CertificateEncoding.SplitNonEmpty(this.acceptedFingerprints, ",", true);
           for(i = 0; fprint_list != null && i < fprint_list.Length; ++i) {
             accept[0] |= CertificateEncoding.EqualsIgnoreCase(fingerprint, fprint_list[i]);
           }
@@ -894,7 +894,7 @@ namespace App.Connections
     protected internal byte[] ParseSignedCert(string cert, string[] algorithmOut) {
       try {
         if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.EmptyBytes;
-        String[] fields = CertificateEncoding.Split(cert, " ", true, false);
+        String[] fields = CertificateEncoding.SplitNonEmpty(cert, " ", true);
         if(fields.Length != 3) return SessionState.EmptyBytes;
         if(algorithmOut != null && algorithmOut.Length > 0) algorithmOut[0] = fields[0]; //send back the cert header
         return CertificateEncoding.FromBase64(fields[1]);
