@@ -92,7 +92,7 @@ namespace App.Connections.Tests {
       foreach (string option in options) sftp.HandleOption(new OptionReader(option));
       sftp.SetUsername("tester");
       sftp.SetPassword("secret");
-      sftp.ConnectAs("127.0.0.1", port);
+      sftp.Connect("127.0.0.1", port);
       return sftp;
     }
 

@@ -54,7 +54,7 @@ namespace App.Connections.Tests {
       foreach (string option in options) client.HandleOption(new OptionReader(option));
       client.SetUsername(sshd.User);
       client.SetPassword(sshd.Password);
-      client.ConnectAs("127.0.0.1", sshd.Port);
+      client.Connect("127.0.0.1", sshd.Port);
       return client;
     }
 

@@ -46,7 +46,7 @@ namespace App.Connections.Tests {
       Sink sink = new Sink { Answer = sshd.Password };
       SessionCommand command = method == "password" ? Command(sink, sshd.Password, Accept)
         : method == "publickey" ? Command(sink, "", Accept, "SSHPrivateKeyFile=" + sshd.KeyFile) : Command(sink, "", Accept);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       Assert.True(command.IsConnected());
       Assert.Equal(method == "keyboard-interactive" ? 1 : 0, sink.Prompts);
       command.Execute("whoami");
@@ -59,7 +59,7 @@ namespace App.Connections.Tests {
     public void ExecutesCommandWithOutputsAndExitStatus(string kex) {
       Sink sink = new Sink();
       SessionCommand command = Command(sink, sshd.Password, "SSHAcceptAnyServerHostKey=true", "SSHKeyExchangeAlgorithms=" + kex);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       command.Execute("echo out; echo err >&2; exit 3");
       Assert.Equal("out\n", sink.Out.ToString());
       Assert.Equal("err\n", sink.Err.ToString());
@@ -71,17 +71,17 @@ namespace App.Connections.Tests {
     public void HostCertificateSignedByTheAcceptedCaIsAccepted() {
       string ca = File.ReadAllText(sshd.CaKeyFile + ".pub").Trim();
       SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + ca);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       Assert.True(command.IsConnected());
       string other = File.ReadAllText(sshd.KeyFile + ".pub").Trim();
       command = Command(new Sink(), sshd.Password, "SSHAcceptServerCAKey=" + other);
-      Assert.Equal(1030, Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port)).GetCode());
+      Assert.Equal(1030, Assert.Throws<ScpException>(() => command.Connect("127.0.0.1", sshd.Port)).GetCode());
     }
 
     [Fact]
     public void CommandEndedBySignalReportsTheSignalName() {
       SessionCommand command = Command(new Sink(), sshd.Password, Accept);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       command.Execute("kill -TERM $$");
       Assert.Equal("TERM", command.GetExitSignal());
     }
@@ -90,7 +90,7 @@ namespace App.Connections.Tests {
     public void StdInReachesTheCommand() {
       Sink sink = new Sink();
       SessionCommand command = Command(sink, sshd.Password, Accept);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       command.WriteStdIn(Encoding.UTF8.GetBytes("line one\nline two\n"));
       command.Execute("cat");
       Assert.Equal("line one\nline two\n", sink.Out.ToString());
@@ -99,7 +99,7 @@ namespace App.Connections.Tests {
     [Fact]
     public void UnknownHostKeyIsRejected() {
       SessionCommand command = Command(new Sink(), sshd.Password, "SSHAcceptServerHostKeyFingerPrint=00:11:22:33:44:55:66:77:88:99:aa:bb:cc:dd:ee:ff");
-      ScpException e = Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port));
+      ScpException e = Assert.Throws<ScpException>(() => command.Connect("127.0.0.1", sshd.Port));
       Assert.Equal(1030, e.GetCode());
       Assert.False(command.IsConnected());
     }
@@ -107,7 +107,7 @@ namespace App.Connections.Tests {
     [Fact]
     public void WrongPasswordFailsWithTheServersMethods() {
       SessionCommand command = Command(new Sink(), "wrong", Accept);
-      ScpException e = Assert.Throws<ScpException>(() => command.ConnectAs("127.0.0.1", sshd.Port));
+      ScpException e = Assert.Throws<ScpException>(() => command.Connect("127.0.0.1", sshd.Port));
       Assert.Equal(1032, e.GetCode());
       Assert.Contains("publickey,password,keyboard-interactive", e.GetMessage());
     }
@@ -115,7 +115,7 @@ namespace App.Connections.Tests {
     [Fact]
     public void ServerGoneBeforeExitIsAnError() {
       SessionCommand command = Command(new Sink(), sshd.Password, Accept);
-      command.ConnectAs("127.0.0.1", sshd.Port);
+      command.Connect("127.0.0.1", sshd.Port);
       ScpException e = Assert.Throws<ScpException>(() => command.Execute("sleep 1; kill -9 $PPID; sleep 10"));
       Assert.Equal(1033, e.GetCode());
       Assert.Contains("server disconnected before the process exited", e.GetMessage());

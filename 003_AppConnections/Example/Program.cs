@@ -43,7 +43,7 @@ namespace App.Connections.Example {
       foreach (string option in options) client.HandleOption(new OptionReader(option));
       client.SetUsername(user);
       client.SetPassword(password);
-      client.ConnectAs(host, int.Parse(port));
+      client.Connect(host, int.Parse(port));
     }
   }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Runtime.Serialization.Formatters;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Security;
 
 namespace App.Connections {
     internal abstract class ChannelCommandBase : SshClient   {
@@ -216,7 +213,7 @@ namespace App.Connections {
         }
 
         /*
-        ** Notification that a channel event has occurred.
+        ** Notification that a channel has closed.
         */
         protected internal override void OnChannelClosed(SshChannel channel) {
             // Events for other channels sharing this connection are ignored. Setting Closed and
@@ -349,8 +346,8 @@ namespace App.Connections {
         public override void Execute(string command) {
             lock (StateLock){
                 // Remembered before connecting, so the finally block disconnects again only if
-                // this call opened the connection and id is positive.
-                bool restoreConnection = !IsConnected() && Timeout > 0;
+                // this call opened the connection and Timeout is positive.
+                bool disconnectWhenDone = !IsConnected() && Timeout > 0;
                 if (command != null && command.Length > 0) {
                     try {
                         this.ResetCommandState();
@@ -367,7 +364,7 @@ namespace App.Connections {
                         while (!IsConnected()) {
                             this.DoEvents();
                         }
-                        // When id is zero any existing connection state is torn down before the
+                        // When Timeout is zero any existing connection state is torn down before the
                         // session channel is opened.
                         if (Timeout == 0) {
                             ((ChannelBase)this).Disconnect();
@@ -381,7 +378,7 @@ namespace App.Connections {
 
                         Channel.SendEof();
 
-                        // When id is zero the call returns without waiting for the exit, and
+                        // When Timeout is zero the call returns without waiting for the exit, and
                         // ExitStatus and ExitSignal may still hold their reset or earlier values.
                         if (Timeout > 0) {
                             this.WaitForExit();
@@ -399,7 +396,7 @@ namespace App.Connections {
                         return;
                     }
                     finally {
-                        if (restoreConnection) {
+                        if (disconnectWhenDone) {
                           this.ChangeConnection(false);
                         }
                         if (Timeout > 0) {
@@ -412,7 +409,7 @@ namespace App.Connections {
         }
 
         /*
-        ** Wait for the execution to exit. Await its clearance.
+        ** Waits until the command's channel has closed, then closes the channel.
         */
         private void WaitForExit() {
             lock (StateLock){

@@ -59,7 +59,7 @@ namespace App.Connections {
       return 0;
     }
 
-    internal static HMAC Mac(string name, byte[] key) {
+    internal static HMAC CreateMac(string name, byte[] key) {
       if (name == "hmac-sha1") return new HMACSHA1(Fit(key, 20));
       if (name == "hmac-sha2-256") return new HMACSHA256(Fit(key, 32));
       if (name == "hmac-sha2-512") return new HMACSHA512(Fit(key, 64));
@@ -75,7 +75,7 @@ namespace App.Connections {
     /// <summary>AES in counter mode (RFC 4344): the counter block is encrypted and XORed into the data.</summary>
     internal sealed class Ctr {
       private readonly ICryptoTransform ecb;
-      private readonly byte[] counter, stream = new byte[16];
+      private readonly byte[] counter, keystream = new byte[16];
       private int used = 16;
 
       internal Ctr(string name, byte[] key, byte[] iv) {
@@ -89,11 +89,11 @@ namespace App.Connections {
       internal void Transform(byte[] data, int offset, int length) {
         for (int i = 0; i < length; i++) {
           if (used == 16) {
-            ecb.TransformBlock(counter, 0, 16, stream, 0);
+            ecb.TransformBlock(counter, 0, 16, keystream, 0);
             for (int j = 15; j >= 0 && ++counter[j] == 0; j--) {}
             used = 0;
           }
-          data[offset + i] ^= stream[used++];
+          data[offset + i] ^= keystream[used++];
         }
       }
     }

@@ -2,7 +2,7 @@ namespace App.Connections {
   /// <summary>Receives the connection events of an SSH client.</summary>
   internal interface IConnectionEvents {
     void FireConnected(int statusCode, string description);
-    void FireConnectionStatus(string message, int messageType, string logLevel);
+    void FireConnectionStatus(string connectionEvent, int statusCode, string description);
     void FireDisconnected(int statusCode, string description);
     void FireError(int errorCode, string description);
     void FireSSHChannelOpened(string channelId);

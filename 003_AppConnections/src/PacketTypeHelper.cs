@@ -59,15 +59,15 @@ namespace App.Connections {
     public virtual void ComputeSharedSecret() {}
     public virtual void SetPeerServerVersion(string version) {}
     public virtual void SetPeerClientVersion(string value) {}
-    public virtual void SetVersionString(string version) {}
-    public virtual void SetServerVersion(string value) {}
-    public virtual string GetVersionString() { return null; }
-    public virtual string GetServerVersion() { return null; }
-    public virtual void SetClientKeyInit(byte[] kexInit) {}
+    public virtual void SetOwnClientVersion(string version) {}
+    public virtual void SetOwnServerVersion(string value) {}
+    public virtual string GetOwnClientVersion() { return null; }
+    public virtual string GetOwnServerVersion() { return null; }
+    public virtual void SetOwnClientKexInit(byte[] kexInit) {}
     public virtual void SetOwnServerKexInit(byte[] value) {}
-    public virtual void SetServerKeyInit(byte[] kexInit) {}
+    public virtual void SetPeerServerKexInit(byte[] kexInit) {}
     public virtual void SetPeerClientKexInit(byte[] value) {}
-    protected internal virtual string ChooseAlgorithms(string[] serverAlgorithms, string[] clientAlgorithms) { return null; }
+    protected internal virtual string ChooseAlgorithm(string[] serverAlgorithms, string[] clientAlgorithms) { return null; }
     protected internal virtual string NegotiateAlgorithm(string[] supported, string[] requested) { return null; }
     protected internal virtual void StartKeyExchange(DataArgs packet) {}
     protected internal virtual void ProcessKeyExchangeInit(DataArgs packet) {}
@@ -102,22 +102,22 @@ namespace App.Connections {
     /// <summary>A window adjust from the peer: adds the bytes to the channel's send window.</summary>
     protected internal virtual void OnWindowAdjust(SshChannel channel, int length) { channel.AddRemoteWindow((uint)length); }
 
-    private void Status(string text) { OnStatus(text); LogMessage(text); }
+    private void ReportStatus(string text) { OnStatus(text); LogMessage(text); }
 
     // ---- options ----
-    protected internal virtual string HandleOption(OptionReader prop) {
-      if (prop.HasName("SSHKeyExchangeAlgorithms")) {
-        if (prop.IsQuery()) return string.Join(",", kexAlgorithms);
-        kexAlgorithms = CertificateEncoding.SplitNonEmpty(prop.GetValue(), ",", true);
+    protected internal virtual string HandleOption(OptionReader option) {
+      if (option.HasName("SSHKeyExchangeAlgorithms")) {
+        if (option.IsQuery()) return string.Join(",", kexAlgorithms);
+        kexAlgorithms = CertificateEncoding.SplitNonEmpty(option.GetValue(), ",", true);
       }
-      else if (prop.HasName("SSHPrivateKeyFile")) {
+      else if (option.HasName("SSHPrivateKeyFile")) {
         // A PEM RSA private key file for public key authentication (a server's host key).
-        if (prop.IsQuery()) return SigningKey == null ? "" : CertificateEncoding.FromUtf8Bytes(SigningKey.GetStore());
-        SetPrivateKey(new CertificateEntry(6, prop.GetValue(), "", "*"));
+        if (option.IsQuery()) return SigningKey == null ? "" : CertificateEncoding.FromUtf8Bytes(SigningKey.GetStore());
+        SetPrivateKey(new CertificateEntry(6, option.GetValue(), "", "*"));
       }
-      else if (prop.HasName("LogSSHPackets")) {
-        if (prop.IsQuery()) return "" + logPackets;
-        logPackets = prop.GetBoolean();
+      else if (option.HasName("LogSSHPackets")) {
+        if (option.IsQuery()) return "" + logPackets;
+        logPackets = option.GetBoolean();
       }
       return "";
     }
@@ -145,8 +145,8 @@ namespace App.Connections {
     /// <summary>Sets the own version line (the client's V_C or the server's V_S).</summary>
     public void SetOwnVersion(string version) {
       ownVersion = version;
-      SetVersionString(version);
-      SetServerVersion(version);
+      SetOwnClientVersion(version);
+      SetOwnServerVersion(version);
     }
     /// <summary>The own version line.</summary>
     public string GetOwnVersion() { return ownVersion; }
@@ -221,15 +221,15 @@ namespace App.Connections {
 
     /// <summary>Derives the keys of both directions (RFC 4253 section 7.2).</summary>
     public void DeriveKeys() {
-      ClientToServerIv = Derive('A', 16);
-      ServerToClientIv = Derive('B', 16);
-      ClientToServerKey = Derive('C', CryptoHelper.GetKeyLength(ClientToServerCipher));
-      ServerToClientKey = Derive('D', CryptoHelper.GetKeyLength(ServerToClientCipher));
-      ClientToServerMacKey = Derive('E', CryptoHelper.GetKeyLength(ClientToServerMac));
-      ServerToClientMacKey = Derive('F', CryptoHelper.GetKeyLength(ServerToClientMac));
+      ClientToServerIv = DeriveKey('A', 16);
+      ServerToClientIv = DeriveKey('B', 16);
+      ClientToServerKey = DeriveKey('C', CryptoHelper.GetKeyLength(ClientToServerCipher));
+      ServerToClientKey = DeriveKey('D', CryptoHelper.GetKeyLength(ServerToClientCipher));
+      ClientToServerMacKey = DeriveKey('E', CryptoHelper.GetKeyLength(ClientToServerMac));
+      ServerToClientMacKey = DeriveKey('F', CryptoHelper.GetKeyLength(ServerToClientMac));
     }
 
-    private byte[] Derive(char letter, int length) {
+    private byte[] DeriveKey(char letter, int length) {
       DataArgs hashInput = new DataArgs();
       hashInput.WriteString(SharedSecret.ToByteArray());
       hashInput.WriteBytes(exchangeHash);
@@ -254,14 +254,14 @@ namespace App.Connections {
     public void SetOutgoingCipher(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
       lock (sendLock) {
         sendCipher = new CryptoHelper.Ctr(cipher, key, iv);
-        sendMac = CryptoHelper.Mac(mac, macKey);
+        sendMac = CryptoHelper.CreateMac(mac, macKey);
       }
     }
 
     /// <summary>Switches incoming packets to the new cipher and MAC.</summary>
     public void SetIncomingCipher(string cipher, byte[] key, byte[] iv, string mac, byte[] macKey, string compression) {
       recvCipher = new CryptoHelper.Ctr(cipher, key, iv);
-      recvMac = CryptoHelper.Mac(mac, macKey);
+      recvMac = CryptoHelper.CreateMac(mac, macKey);
     }
 
     /// <summary>Signs data with the held key and adds the signature blob: a server signs H under the
@@ -292,7 +292,7 @@ namespace App.Connections {
       } while (!peer.StartsWith("SSH-"));
       SetLineMode(false);
       if (!peer.StartsWith("SSH-2.0-") && !peer.StartsWith("SSH-1.99-")) throw new ScpException(1034, "Unsupported protocol version: " + peer + ".");
-      Status("Remote host version: " + peer);
+      ReportStatus("Remote host version: " + peer);
       OnConnectionStatus("RemoteVersion", 0, peer, "");
       SetPeerServerVersion(peer);
       SetPeerClientVersion(peer);
@@ -315,15 +315,15 @@ namespace App.Connections {
       kexInit.WriteBoolean(false);
       kexInit.WriteUInt32(0);
       ownKexInit = kexInit.GetBytes(5);
-      SetClientKeyInit(ownKexInit);
+      SetOwnClientKexInit(ownKexInit);
       SetOwnServerKexInit(ownKexInit);
       KexInProgress = true;
       WritePacket(kexInit, true);
     }
 
-    private string Pick(string what, string[] own, string[] peer) {
+    private string PickAlgorithm(string what, string[] own, string[] peer) {
       string[] server = IsServerSide ? own : peer, client = IsServerSide ? peer : own;
-      string chosen = ChooseAlgorithms(server, client) ?? NegotiateAlgorithm(client, server) ?? FindCommonAlgorithm(server, client);
+      string chosen = ChooseAlgorithm(server, client) ?? NegotiateAlgorithm(client, server) ?? FindCommonAlgorithm(server, client);
       if (chosen == null) throw new ScpException(1034, "No common " + what + " algorithm. Server offers: " + string.Join(",", server) + ".");
       return chosen;
     }
@@ -334,23 +334,23 @@ namespace App.Connections {
         SendKexInit();
       }
       byte[] peerInit = message.ToArray();
-      SetServerKeyInit(peerInit);
+      SetPeerServerKexInit(peerInit);
       SetPeerClientKexInit(peerInit);
       message.ReadBytes(16);
       string[][] lists = new string[10][];
       for (int i = 0; i < 10; i++) lists[i] = CertificateEncoding.SplitNonEmpty(message.ReadString(), ",", true);
       FirstKexPacketFollows = message.ReadBoolean();
-      KexAlgorithm = Pick("key exchange", kexAlgorithms, lists[0]);
-      HostKeyAlgorithm = Pick("host key", hostKeyAlgorithms, lists[1]);
-      string encOut = Pick("cipher", Ciphers, lists[IsServerSide ? 3 : 2]), encIn = Pick("cipher", Ciphers, lists[IsServerSide ? 2 : 3]);
-      string macOut = Pick("MAC", Macs, lists[IsServerSide ? 5 : 4]), macIn = Pick("MAC", Macs, lists[IsServerSide ? 4 : 5]);
-      Pick("compression", None, lists[6]);
-      Pick("compression", None, lists[7]);
+      KexAlgorithm = PickAlgorithm("key exchange", kexAlgorithms, lists[0]);
+      HostKeyAlgorithm = PickAlgorithm("host key", hostKeyAlgorithms, lists[1]);
+      string encOut = PickAlgorithm("cipher", Ciphers, lists[IsServerSide ? 3 : 2]), encIn = PickAlgorithm("cipher", Ciphers, lists[IsServerSide ? 2 : 3]);
+      string macOut = PickAlgorithm("MAC", Macs, lists[IsServerSide ? 5 : 4]), macIn = PickAlgorithm("MAC", Macs, lists[IsServerSide ? 4 : 5]);
+      PickAlgorithm("compression", None, lists[6]);
+      PickAlgorithm("compression", None, lists[7]);
       ClientToServerCipher = IsServerSide ? encIn : encOut;
       ServerToClientCipher = IsServerSide ? encOut : encIn;
       ClientToServerMac = IsServerSide ? macIn : macOut;
       ServerToClientMac = IsServerSide ? macOut : macIn;
-      Status("Negotiated " + KexAlgorithm + ", " + HostKeyAlgorithm + ", " + ClientToServerCipher + "/" + ServerToClientCipher + ", " + ClientToServerMac + "/" + ServerToClientMac + ".");
+      ReportStatus("Negotiated " + KexAlgorithm + ", " + HostKeyAlgorithm + ", " + ClientToServerCipher + "/" + ServerToClientCipher + ", " + ClientToServerMac + "/" + ServerToClientMac + ".");
       KexState = 1;
       message.Position = 1;
       StartKeyExchange(message);
@@ -378,18 +378,18 @@ namespace App.Connections {
         packet[2] = (byte)((packet.Length - 4) >> 8); packet[3] = (byte)(packet.Length - 4);
         packet[4] = (byte)pad;
         byte[] mac = null;
-        if (sendMac != null) mac = Mac(sendMac, sendSeq, packet, packet.Length);
+        if (sendMac != null) mac = ComputeMac(sendMac, sendSeq, packet, packet.Length);
         if (sendCipher != null) sendCipher.Transform(packet, 0, packet.Length);
         sendSeq++;
         WriteRaw(packet, 0, packet.Length);
         if (mac != null) WriteRaw(mac, 0, mac.Length);
       }
-      if (logPackets) Status("Sent packet type " + GetMessageType(message) + ", " + (message.Length - 5) + " bytes.");
+      if (logPackets) ReportStatus("Sent packet type " + GetMessageType(message) + ", " + (message.Length - 5) + " bytes.");
     }
 
     public void WritePacket(DataArgs message) { WritePacket(message, false); }
 
-    private static byte[] Mac(HMAC mac, uint seq, byte[] packet, int length) {
+    private static byte[] ComputeMac(HMAC mac, uint seq, byte[] packet, int length) {
       byte[] sequence = { (byte)(seq >> 24), (byte)(seq >> 16), (byte)(seq >> 8), (byte)seq };
       mac.Initialize();
       mac.TransformBlock(sequence, 0, 4, null, 0);
@@ -398,7 +398,7 @@ namespace App.Connections {
     }
 
     /// <summary>Parses one packet from the input buffer, or null when it is not complete yet.</summary>
-    private DataArgs Parse() {
+    private DataArgs ParsePacket() {
       int block = recvCipher == null ? 8 : 16;
       if (firstBlock == null) {
         if (InputLength < block) return null;
@@ -416,12 +416,12 @@ namespace App.Connections {
       if (recvCipher != null) recvCipher.Transform(packet, block, rest);
       firstBlock = null;
       if (recvMac != null) {
-        if (!CertificateEncoding.BytesEqual(Mac(recvMac, recvSeq, packet, packet.Length), TakeInput(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
+        if (!CertificateEncoding.BytesEqual(ComputeMac(recvMac, recvSeq, packet, packet.Length), TakeInput(macLength))) throw new ScpException(1105, "Packet MAC check failed.");
       }
       recvSeq++;
       DataArgs message = new DataArgs(packet, 5, length - 1 - packet[4]);
       message.Position = 1;
-      if (logPackets) Status("Received packet type " + GetMessageType(message) + ", " + message.Length + " bytes.");
+      if (logPackets) ReportStatus("Received packet type " + GetMessageType(message) + ", " + message.Length + " bytes.");
       return message;
     }
 
@@ -429,7 +429,7 @@ namespace App.Connections {
     internal DataArgs WaitForPacket() {
       DateTime start = DateTime.Now;
       while (true) {
-        DataArgs message = Parse();
+        DataArgs message = ParsePacket();
         if (message != null) return message;
         if (ReadInput(200) < 0 || !IsConnected()) throw new ScpException(1001, "Encountered error while waiting for packet: server disconnected.");
         DateTime from = TimeoutStart > start ? TimeoutStart : start;
@@ -438,7 +438,7 @@ namespace App.Connections {
     }
 
     internal override bool DispatchInput() {
-      DataArgs message = Parse();
+      DataArgs message = ParsePacket();
       if (message == null) return false;
       Dispatch(message);
       return true;
@@ -476,7 +476,7 @@ namespace App.Connections {
 
     /// <summary>Requests a service and waits for its acceptance.</summary>
     public void RequestServiceAndWait(string service) {
-      Status("Requesting service \"" + service + "\".");
+      ReportStatus("Requesting service \"" + service + "\".");
       DataArgs request = CreateMessage(5);
       request.WriteString(service);
       SendAndWait(request, new byte[] { 6 });
@@ -538,12 +538,12 @@ namespace App.Connections {
         case 1: {
           int reason = message.ReadUInt32();
           string text = message.ReadString();
-          Status("Disconnect from peer: " + text);
+          ReportStatus("Disconnect from peer: " + text);
           CloseSocket(reason, text);
           return true;
         }
         case 2: case 4: case 7: return true;
-        case 3: Status("Peer did not implement packet " + message.ReadUInt32() + "."); return true;
+        case 3: ReportStatus("Peer did not implement packet " + message.ReadUInt32() + "."); return true;
         case 20: ReceiveKexInit(message); return true;
         case 21:
           ReceiveNewKeys();
@@ -670,7 +670,7 @@ namespace App.Connections {
     /// <summary>Opens a channel of the given type and waits for the peer's answer.</summary>
     public SshChannel OpenChannel(string channelType, byte[] extra) {
       SshChannel channel = CreateChannel(channelType);
-      Status("Opening \"" + channelType + "\" channel [" + channel.GetLocalNumber() + "].");
+      ReportStatus("Opening \"" + channelType + "\" channel [" + channel.GetLocalNumber() + "].");
       DataArgs open = CreateMessage(90);
       open.WriteString(channelType);
       open.WriteUInt32(channel.GetLocalNumber());

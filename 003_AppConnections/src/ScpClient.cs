@@ -340,12 +340,12 @@ namespace App.Connections {
         throw new ScpException(1103, ("SCP protocol error. " + (ack) + "."));
       }
       try {
-        long start_point = 0;
+        long bytesSent = 0;
         WaitResponseWindow();
         RestartTimeout(0);
         // The loop stops after size bytes, even if the source holds more, or when the source
         // reports a negative count.
-        while (start_point < size) {
+        while (bytesSent < size) {
           if (!IsConnected()) {
             string msg = "Encountered error while waiting for packet: server disconnected.";
             throw new ScpException(1001, msg);
@@ -360,17 +360,17 @@ namespace App.Connections {
           }
           WriteChannelData(channel, chunk_buffer, 0, qty_read);
           RestartTimeout(0);
-          start_point += qty_read;
+          bytesSent += qty_read;
           // With 1024-byte reads, this yields once every 256 chunks (256 KiB), matching the 262144
           // set in the constructor.
-          if (0 == start_point % 262144) DoEvents();
+          if (0 == bytesSent % 262144) DoEvents();
 
           byte[] data = (CertificateEncoding.CopyBytes(chunk_buffer, 0, qty_read));
           int percent_done = (0 == size)
                 ? -1
-                : (int)(((double)(start_point) / (double)(size)) * 100d)
+                : (int)(((double)(bytesSent) / (double)(size)) * 100d)
                 ;
-          OnTransfer(0, localPath, remoteName, remoteDir, start_point, percent_done, data);
+          OnTransfer(0, localPath, remoteName, remoteDir, bytesSent, percent_done, data);
         }
         OnEndTransfer(0, localPath, remoteName, remoteDir);
         WriteChannelData(channel, ackPacket);
@@ -402,12 +402,12 @@ namespace App.Connections {
           throw new ScpException(1101, msg);
         }
 
-        string tmp_remote_path = (AppendSeparator(remotePath, '/')) + (remoteFile);
-        bool uploading_from_disk = false;
-        string recursive_arg = ("-t" + (preserveFileTime ? "p" : "") + ((recursiveMode) ? "r " : " "));
+        string remoteTarget = (AppendSeparator(remotePath, '/')) + (remoteFile);
+        bool uploadAsDirectory = false;
+        string scpOptions = ("-t" + (preserveFileTime ? "p" : "") + ((recursiveMode) ? "r " : " "));
         try {
           if (uploadStream != null) {
-            StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
+            StartCommand(scpOptions + (QuotePath(remoteTarget)));
             try {
               long data_size = 0;
               try {
@@ -418,7 +418,7 @@ namespace App.Connections {
               catch (System.IO.IOException) {
               }
               UpdateFileTimes("", true);
-              SendFileData(uploadStream, "", GetFileName(tmp_remote_path), GetDirectory(tmp_remote_path), data_size);
+              SendFileData(uploadStream, "", GetFileName(remoteTarget), GetDirectory(remoteTarget), data_size);
             }
             finally {
               if (CloseCallerStreams) {
@@ -431,27 +431,27 @@ namespace App.Connections {
             }
           }
           else {
-            string local_path = "", remote_path = "*";
+            string localDir = "", mask = "*";
             if (HasWildcard(localFile)) {
-              uploading_from_disk = true;
-              local_path = GetDirectory(localFile);
-              remote_path = GetFileName(localFile);
+              uploadAsDirectory = true;
+              localDir = GetDirectory(localFile);
+              mask = GetFileName(localFile);
             }
             else {
               LocalPath file_item = new LocalPath(localFile);
               if (file_item.IsDirectory()) {
-                uploading_from_disk = true;
-                local_path = localFile;
+                uploadAsDirectory = true;
+                localDir = localFile;
               }
             }
-            if (uploading_from_disk) {
-              tmp_remote_path = GetDirectory(tmp_remote_path);
-              StartCommand(recursive_arg + (QuotePath(AppendSeparator(tmp_remote_path, '/'))));
-              UploadDirectory(remote_path, local_path, tmp_remote_path);
+            if (uploadAsDirectory) {
+              remoteTarget = GetDirectory(remoteTarget);
+              StartCommand(scpOptions + (QuotePath(AppendSeparator(remoteTarget, '/'))));
+              UploadDirectory(mask, localDir, remoteTarget);
             }
             else {
-              StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
-              UploadFile(localFile, tmp_remote_path);
+              StartCommand(scpOptions + (QuotePath(remoteTarget)));
+              UploadFile(localFile, remoteTarget);
             }
           }
         }
@@ -477,12 +477,12 @@ namespace App.Connections {
           throw new ScpException(1101, msg);
         }
 
-        string tmp_remote_path = ((AppendSeparator(remotePath, '/')) + (remoteFile));
+        string remoteTarget = ((AppendSeparator(remotePath, '/')) + (remoteFile));
         // A wildcard remote path can match several files, so it is handled like a recursive
         // transfer locally even though "r" is only sent when RecursiveMode is set.
-        bool recursive_mode = recursiveMode || HasWildcard(tmp_remote_path);
-        string recursive_arg = ("-f" + (preserveFileTime ? "p" : "") + (recursiveMode ? "r " : " "));
-        StartCommand(recursive_arg + (QuotePath(tmp_remote_path)));
+        bool multipleFiles = recursiveMode || HasWildcard(remoteTarget);
+        string scpOptions = ("-f" + (preserveFileTime ? "p" : "") + (recursiveMode ? "r " : " "));
+        StartCommand(scpOptions + (QuotePath(remoteTarget)));
         HandleError(PendingError, "", "", "", false);
         // The first ack tells the server to start sending headers.
         WriteChannelData(channel, ackPacket);
@@ -506,7 +506,7 @@ namespace App.Connections {
               catch (ScpException e) {
                 // Warnings (1104) are only reported, not thrown, when IgnoreWarning is on and
                 // several files are expected; otherwise HandleError throws.
-                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.GetCode()))));
+                HandleError(e, "", "", "", ((ignoreWarning) && (multipleFiles) && (1104 == (e.GetCode()))));
               }
             }
             if (!channelOpen) {
@@ -514,7 +514,7 @@ namespace App.Connections {
                 ReadResponse(true);
               }
               catch (ScpException e) {
-                HandleError(e, "", "", "", ((ignoreWarning) && (recursive_mode) && (1104 == (e.GetCode()))));
+                HandleError(e, "", "", "", ((ignoreWarning) && (multipleFiles) && (1104 == (e.GetCode()))));
               }
               break;
             }
@@ -549,7 +549,7 @@ namespace App.Connections {
               WriteChannelData(channel, ackPacket);
             }
             else if (line.StartsWith("E")) {
-              currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+              currentRemoteDir = BuildPath(GetDirectory(remoteTarget), dir_traversal_list, '/');
               currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
               OnEndTransfer(1, currentLocalPath, "", currentRemoteDir);
               // Leaving a directory drops the last name pushed by the matching "D" line.
@@ -575,7 +575,7 @@ namespace App.Connections {
               }
               if (line.StartsWith("D")) {
                 dir_traversal_list.Add(fname);
-                currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+                currentRemoteDir = BuildPath(GetDirectory(remoteTarget), dir_traversal_list, '/');
                 currentLocalPath = BuildPath(localFile, dir_traversal_list, localSeparator);
                 directoryMode = modes;
                 OnStartTransfer(1, currentLocalPath, "", currentRemoteDir, new string[] { modes });
@@ -585,17 +585,17 @@ namespace App.Connections {
                 continue;
               }
               else if (line.StartsWith("C")) {
-                currentRemoteDir = BuildPath(GetDirectory(tmp_remote_path), dir_traversal_list, '/');
+                currentRemoteDir = BuildPath(GetDirectory(remoteTarget), dir_traversal_list, '/');
                 currentRemoteFile = fname;
                 bool local_exists = false;
                 // For a single file, LocalFile is the target path unless it names an existing
                 // directory, in which case the remote name is appended inside it.
-                if (!(recursive_mode)) {
+                if (!(multipleFiles)) {
                   currentLocalPath = localFile;
                   local_exists = (new LocalPath(currentLocalPath)).IsDirectory();
                 }
 
-                if (recursive_mode || local_exists) {
+                if (multipleFiles || local_exists) {
                   currentLocalPath = (BuildPath(localFile, dir_traversal_list, localSeparator)) + (currentRemoteFile);
                 }
                 OnStartTransfer(1, currentLocalPath, currentRemoteFile, currentRemoteDir, new string[] { modes });
@@ -616,7 +616,7 @@ namespace App.Connections {
                 // an ack, so it skips this file's data.
                 if (!(overwrite) && (targetFile.Exists())) {
                   string msg = "Cannot download file: LocalFile exists and Overwrite is set to false.";
-                  HandleError(new ScpException(1102, msg), currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode);
+                  HandleError(new ScpException(1102, msg), currentLocalPath, currentRemoteFile, currentRemoteDir, multipleFiles);
                   SendWarning(msg);
                   continue;
                 }
@@ -627,7 +627,7 @@ namespace App.Connections {
                 }
                 catch (System.IO.IOException ie) {
                   string msg = ("Cannot create file: " + ScpException.GetErrorText(ie));
-                  HandleError(new ScpException(306, msg), "", "", "", recursive_mode);
+                  HandleError(new ScpException(306, msg), "", "", "", multipleFiles);
                   SendWarning(msg);
                   continue;
                 }
@@ -646,7 +646,7 @@ namespace App.Connections {
                       throw new ScpException(1001, msg);
                     }
                     CheckInterrupted();
-                    if (HandleError(PendingError, currentLocalPath, currentRemoteFile, currentRemoteDir, recursive_mode)) {
+                    if (HandleError(PendingError, currentLocalPath, currentRemoteFile, currentRemoteDir, multipleFiles)) {
                       break;
                     }
                   }
@@ -678,7 +678,7 @@ namespace App.Connections {
               UpdateFileTimes(currentLocalPath, false);
               // Error 201 ends the whole download here, and so does any stored error of a single
               // file; for several files the next header is read.
-              if ((PendingError) != null && ((PendingError.GetCode()) == 201 || !recursive_mode)) {
+              if ((PendingError) != null && ((PendingError.GetCode()) == 201 || !multipleFiles)) {
                 throw PendingError;
               }
             }
@@ -847,7 +847,7 @@ namespace App.Connections {
       else {
         try {
           if (preserveFileTime) {
-            long tmp_time = (lastModifiedTime * (long)1000);
+            long tmp_time = lastModifiedTime * 1000L;
             new LocalPath(path).SetLastWriteTime(tmp_time);
           }
         }
@@ -862,7 +862,6 @@ namespace App.Connections {
     /// </summary>
     /// <param name="source">The channel the data arrived on.</param>
     /// <param name="args">The received data.</param>
-    /// <returns>No explicit return value.</returns>
     protected internal override void OnChannelData(SshChannel source, DataArgs args) {
       byte[] data = args.ReadStringBytes();
       if ((action == 3) && (receiving)) {
@@ -998,7 +997,6 @@ namespace App.Connections {
     /// Called when the channel reaches the end of its data.
     /// </summary>
     /// <param name="source">The channel associated with the event.</param>
-    /// <returns>No explicit return value.</returns>
     protected internal override void OnChannelEof(SshChannel source) {
       // The previous command's channel may end after the next one has started.
       if (source == channel) channelOpen = false;

@@ -140,127 +140,127 @@ namespace App.Connections
       SetHostKeyAlgorithms(supportedAlgs);
     }
 
-    protected internal override string HandleOption(OptionReader prop) {
+    protected internal override string HandleOption(OptionReader option) {
 
-      if (prop.HasName("UseNone")) {
-        if (prop.IsQuery()) {
+      if (option.HasName("UseNone")) {
+        if (option.IsQuery()) {
           return "" + useNone;
         } else {
-          useNone = (prop.GetBoolean());
+          useNone = (option.GetBoolean());
         }
       }
-      else if (prop.HasName("AcceptAnyServerCert") || prop.HasName("SSHAcceptAnyServerHostKey")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("AcceptAnyServerCert") || option.HasName("SSHAcceptAnyServerHostKey")) {
+        if (option.IsQuery()) {
           return "" + acceptAnyHostKey;
         } else {
-          SetAcceptAnyHostKey(prop.GetBoolean());
+          SetAcceptAnyHostKey(option.GetBoolean());
         }
       }
-      else if (prop.HasName("SSHAcceptServerHostKeyFingerPrint")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("SSHAcceptServerHostKeyFingerPrint")) {
+        if (option.IsQuery()) {
           return acceptedFingerprints;
         } else {
-          acceptedFingerprints = prop.GetValue();
+          acceptedFingerprints = option.GetValue();
         }
       }
-      else if (prop.HasName("SSHAcceptServerCAKey")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("SSHAcceptServerCAKey")) {
+        if (option.IsQuery()) {
           return GetServerCaKey();
         } else {
-          SetServerCaKey(prop.GetValue());
+          SetServerCaKey(option.GetValue());
         }
       }
-      else if (prop.HasName("DoNotRepeatAuthMethods")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("DoNotRepeatAuthMethods")) {
+        if (option.IsQuery()) {
           return "" + doNotRepeatAuthMethods;
         } else {
-          doNotRepeatAuthMethods = prop.GetBoolean();
+          doNotRepeatAuthMethods = option.GetBoolean();
         }
       }
 
 
-      else if (prop.HasName("ClientSSHVersion") || prop.HasName("ClientSSHVersionString")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("ClientSSHVersion") || option.HasName("ClientSSHVersionString")) {
+        if (option.IsQuery()) {
           return base.GetOwnVersion();
         } else {
-          SetOwnVersion(prop.GetValue());
+          SetOwnVersion(option.GetValue());
         }
       }
-      else if (prop.HasName("KerberosRealm")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("KerberosRealm")) {
+        if (option.IsQuery()) {
           return kerberosRealm;
         } else {
-          kerberosRealm = prop.GetValueOrNull();
+          kerberosRealm = option.GetValueOrNull();
         }
       }
-      else if (prop.HasName("KerberosDelegation")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("KerberosDelegation")) {
+        if (option.IsQuery()) {
           return "" + kerberosDelegation;
         } else {
-          kerberosDelegation = prop.GetBoolean();
+          kerberosDelegation = option.GetBoolean();
         }
       }
-      else if (prop.HasName("GSSAPIMechanisms")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("GSSAPIMechanisms")) {
+        if (option.IsQuery()) {
           return "" + GetGssapiMechanisms();
         } else {
-          SetGssapiMechanisms(prop.GetInt32());
+          SetGssapiMechanisms(option.GetInt32());
         }
       }
-      else if (prop.HasName("KerberosCacheCredentials")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("KerberosCacheCredentials")) {
+        if (option.IsQuery()) {
           return "" + GssapiContext.GetCacheCredentials();
         } else {
-          GssapiContext.SetCacheCredentials(prop.GetBoolean());
+          GssapiContext.SetCacheCredentials(option.GetBoolean());
         }
       }
-      else if (prop.HasName("KerberosCacheExpiration")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("KerberosCacheExpiration")) {
+        if (option.IsQuery()) {
           return "" + GssapiContext.GetCacheExpiration();
         } else {
-          GssapiContext.SetCacheExpiration(prop.GetInt32());
+          GssapiContext.SetCacheExpiration(option.GetInt32());
         }
       }
-      else if (prop.HasName("KerberosReleaseCachedCredentials")) {
+      else if (option.HasName("KerberosReleaseCachedCredentials")) {
         GssapiContext.ReleaseCachedCredentials();
       }
-      else if (prop.HasName("PreferredDHGroupBits")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("PreferredDHGroupBits")) {
+        if (option.IsQuery()) {
           return "" + PreferredGroupBits;
         } else {
-          PreferredGroupBits = KexUtil.ClampGroupBits(prop.GetInt32());
+          PreferredGroupBits = KexUtil.ClampGroupBits(option.GetInt32());
         }
       }
-      else if (prop.HasName("AllowRejectedSignature")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("AllowRejectedSignature")) {
+        if (option.IsQuery()) {
           return "" + allowRejectedSignature;
         } else {
-          allowRejectedSignature = prop.GetBoolean();
+          allowRejectedSignature = option.GetBoolean();
         }
       }
-      else if (prop.HasName("UpdateTerminalSize") && !prop.IsQuery()) {
-        string sizeValue = prop.GetValue();
+      else if (option.HasName("UpdateTerminalSize") && !option.IsQuery()) {
+        string sizeValue = option.GetValue();
         string[] sizeFields = CertificateEncoding.Split(sizeValue, ",");
         if(sizeFields.Length == 4)  {
           UpdateTerminalSize(GetChannel(sizeFields[0]), (int)CertificateEncoding.ParseLong(sizeFields[1]), (int)CertificateEncoding.ParseLong(sizeFields[2]), CompareIgnoreCase(sizeFields[3], "true") == 0);
         }
       }
-      else if (prop.HasName("SignedSSHCert")) {
-        if (prop.IsQuery()) {
+      else if (option.HasName("SignedSSHCert")) {
+        if (option.IsQuery()) {
           return "" + this.signedCert;
         } else {
-          this.signedCert = prop.GetValue();
+          this.signedCert = option.GetValue();
         }
       }
       else {
-        return base.HandleOption(prop);
+        return base.HandleOption(option);
       }
   
       return "";
     }
   
 
-    public void ConnectAs(string host, int port) {
+    public void Connect(string host, int port) {
       lock(StateLock) {
         try {
           this.SetHost(host);
@@ -297,7 +297,7 @@ namespace App.Connections
           Channels.Clear();
           this.SetConnectionState(false);
         }
-      } // lock
+      }
     }
 
     protected internal override void PerformConnect() {
@@ -342,7 +342,7 @@ namespace App.Connections
       this.SetDefaultPort(22);
     }
 
-    protected internal override string ChooseAlgorithms(string[] serverAlgorithms, string[] clientAlgorithms) {
+    protected internal override string ChooseAlgorithm(string[] serverAlgorithms, string[] clientAlgorithms) {
       return PacketTypeHelper.FindCommonAlgorithm(serverAlgorithms, clientAlgorithms);
     }
 
@@ -362,19 +362,19 @@ namespace App.Connections
       this.ServerVersionLine = version;
     }
 
-    public override void SetVersionString(string version) {
+    public override void SetOwnClientVersion(string version) {
       this.ClientVersionLine = version;
     }
 
-    public override string GetVersionString() {
+    public override string GetOwnClientVersion() {
       return this.ClientVersionLine;
     }
 
-    public override void SetClientKeyInit(byte[] kexInit) {
+    public override void SetOwnClientKexInit(byte[] kexInit) {
       this.ClientKexInit = kexInit;
     }
 
-    public override void SetServerKeyInit(byte[] kexInit) {
+    public override void SetPeerServerKexInit(byte[] kexInit) {
       this.ServerKexInit = kexInit;
     }
 
@@ -463,15 +463,15 @@ namespace App.Connections
           }
         }
         if (this.acceptedFingerprints != null && this.acceptedFingerprints.Length > 0) {
-          String[] fprint_list = CertificateEncoding.SplitNonEmpty(this.acceptedFingerprints, ",", true);
-          for(i = 0; fprint_list != null && i < fprint_list.Length; ++i) {
-            accept[0] |= CertificateEncoding.EqualsIgnoreCase(fingerprint, fprint_list[i]);
+          String[] fingerprintList = CertificateEncoding.SplitNonEmpty(this.acceptedFingerprints, ",", true);
+          for(i = 0; fingerprintList != null && i < fingerprintList.Length; ++i) {
+            accept[0] |= CertificateEncoding.EqualsIgnoreCase(fingerprint, fingerprintList[i]);
           }
         }
     
         // check host CA key
         if (!accept[0] && certificateValid != false && caKey.Length > 0 && !CertificateEncoding.IsNullOrEmpty(this.serverCaKey)) {
-          if (CertificateEncoding.BytesEqual(caKey, ParseSignedCert(this.serverCaKey, null))) accept[0] = true;
+          if (CertificateEncoding.BytesEqual(caKey, ParseKeyLine(this.serverCaKey, null))) accept[0] = true;
         }
         this.VerifyServerAuthentication(serverKeyBlob, fingerprint, HostKeyAlgorithm, accept);
         if (!accept[0]) {
@@ -482,16 +482,16 @@ namespace App.Connections
       else {
         this.OnStatus("Verifying that server's host key matches original.");
           
-        CertificateEntry newCert = new CertificateEntry(10,hostKey, "", "");
-        PublicKey receivedHash = newCert.GetPublicKey();
-        PublicKey originalHash = this.serverHostKey.GetPublicKey();
-        bool identicalHash = false;
+        CertificateEntry receivedHostKey = new CertificateEntry(10,hostKey, "", "");
+        PublicKey receivedKey = receivedHostKey.GetPublicKey();
+        PublicKey originalKey = this.serverHostKey.GetPublicKey();
+        bool sameKey = false;
     
-        if (receivedHash != null && originalHash != null) {
-          identicalHash = receivedHash.Equals(originalHash);
+        if (receivedKey != null && originalKey != null) {
+          sameKey = receivedKey.Equals(originalKey);
         }
        
-        if (!identicalHash) {
+        if (!sameKey) {
           String exceptionMessage = "Server's host key was different during key renegotiation.";
           throw new ScpException(1030, exceptionMessage);
         }
@@ -549,7 +549,7 @@ namespace App.Connections
       if (PacketTypeHelper.GetMessageType(response) != 52) {
         authMechs = response.ReadString();
       }
-      bool[] bAlreadyTried = {true, false, false, false, false, false, false};
+      bool[] alreadyTried = {true, false, false, false, false, false, false};
       while (PacketTypeHelper.GetMessageType(response) != 52) {
         string[] authList = CertificateEncoding.Split(authMechs, ",");
         string activeMechanism = "Anonymous";
@@ -560,26 +560,26 @@ namespace App.Connections
         if (this.GetAuthenticationType() == 6) {
           this.OnStatus("Attempting custom authentication.");
           while (true) {
-            string[] customMethods = {this.ToHex(response.ToArray())};
-            this.RequestCustomAuth(customMethods);
+            string[] packet = {this.ToHex(response.ToArray())};
+            this.RequestCustomAuth(packet);
             request = new DataArgs();
             request.WriteUInt32(0);     
             request.WriteLowByte(0);
-            request.WriteBytes(this.ParseHex(customMethods[0]));
+            request.WriteBytes(this.ParseHex(packet[0]));
             response = this.SendAndWait(request, SessionState.EmptyBytes);
             if (PacketTypeHelper.GetMessageType(response) == 52 || PacketTypeHelper.GetMessageType(response) == 51) break;
           }
         }
        
-        else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && GetPrivateKeyState() != 0 && !bAlreadyTried[3]) {
+        else if (CertificateEncoding.ContainsIgnoreCase(authList, "publickey") && GetPrivateKeyState() != 0 && !alreadyTried[3]) {
           activeMechanism = "Public key";
           this.OnStatus("Attempting public key authentication.");
           byte[] publicKeyBlob = SessionState.EmptyBytes;
           string signAlgName = "";
           if (!CertificateEncoding.IsNullOrEmpty(this.signedCert)) {
-            string[] out_signAlg = new String[1];
-            publicKeyBlob = ParseSignedCert(this.signedCert, out_signAlg);
-            signAlgName = out_signAlg[0];
+            string[] certAlgorithm = new String[1];
+            publicKeyBlob = ParseKeyLine(this.signedCert, certAlgorithm);
+            signAlgName = certAlgorithm[0];
             if(publicKeyBlob.Length == 0) this.OnStatus("Failed to parse 'SignedSSHCert': \"" + signedCert + "\".");
           } else {
             publicKeyBlob = this.GetPublicKeyBlob();
@@ -616,11 +616,11 @@ namespace App.Connections
             }  
           }
           if (doNotRepeatAuthMethods) {
-            bAlreadyTried[3] = true;
+            alreadyTried[3] = true;
           }
         }
         // gssapi-with-mic auth
-        else if (SessionState.GssapiAvailable && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !bAlreadyTried[5]) {
+        else if (SessionState.GssapiAvailable && CertificateEncoding.ContainsIgnoreCase(authList, "gssapi-with-mic") && this.GetAuthenticationType() == 5 && !alreadyTried[5]) {
           activeMechanism = "GSS-API with MIC";
           this.OnStatus("Attempting GSS-API with MIC authentication.");
           request.WriteString("gssapi-with-mic", "US-ASCII");
@@ -697,14 +697,14 @@ namespace App.Connections
             gssContext.Close();
           }
           if (doNotRepeatAuthMethods) {
-            bAlreadyTried[5] = true;
+            alreadyTried[5] = true;
           }
         }
         // Password authentication
         else if (CertificateEncoding.ContainsIgnoreCase(authList, "password") &&
             this.userPassword != null &&
             this.userPassword.Length > 0 && 
-            !bAlreadyTried[2]) {
+            !alreadyTried[2]) {
           activeMechanism = "Password";
           this.OnStatus("Attempting password authentication.");
           request.WriteString("password", "US-ASCII");
@@ -715,11 +715,11 @@ namespace App.Connections
             this.OnStatus("SSHHost has requested that the user change their password.");
     
             // The SSH Host has requested the user change their password.
-            String[] password = {""}; 
-            RequestKeyboardInteractive("", "Please enter a new password.", "New password: ", password, true);
-            if (password[0] == null) {
+            String[] newPassword = {""}; 
+            RequestKeyboardInteractive("", "Please enter a new password.", "New password: ", newPassword, true);
+            if (newPassword[0] == null) {
               // No event handler indicated, attempt empty string
-              password[0] = "";
+              newPassword[0] = "";
             }
             this.OnStatus("Requesting new user password.");
             request = PacketTypeHelper.CreateMessage(50);
@@ -728,20 +728,20 @@ namespace App.Connections
             request.WriteString("password", "US-ASCII");
             request.WriteBoolean(true);
             request.WriteString(this.userPassword, "UTF-8");
-            request.WriteString(password[0], "UTF-8");
+            request.WriteString(newPassword[0], "UTF-8");
             
             response = this.SendAndWait(request, new byte[]{52, 51});
             if (PacketTypeHelper.GetMessageType(response) != 51) {
-              this.userPassword = password[0];
+              this.userPassword = newPassword[0];
             }
           }
           if (doNotRepeatAuthMethods) {
-            bAlreadyTried[2] = true;
+            alreadyTried[2] = true;
           }
         }
         // Keyboard-interactive auth.
         else if (CertificateEncoding.ContainsIgnoreCase(authList, "keyboard-interactive") &&
-            !bAlreadyTried[4]) {
+            !alreadyTried[4]) {
           activeMechanism = "Keyboard-Interactive";
           this.OnStatus("Attempting keyboard-interactive authentication.");
           request.WriteString("keyboard-interactive", "US-ASCII");
@@ -753,28 +753,28 @@ namespace App.Connections
             String instructions = response.ReadString();
             response.ReadString();
             int numPrompts = response.ReadUInt32();
-            String[] password = {""}; 
+            String[] answer = {""}; 
             request = PacketTypeHelper.CreateMessage(61);
             request.WriteUInt32(numPrompts);
             if (numPrompts == 0) {
-              RequestKeyboardInteractive(name, instructions, "", password, false);
+              RequestKeyboardInteractive(name, instructions, "", answer, false);
             } else {
               for (int i = 0; i < numPrompts; i++) {
                 String prompt = response.ReadString();
                 bool echo = response.ReadBoolean();
-                RequestKeyboardInteractive(name, instructions, prompt, password, echo);
-                if (password[0] == null) {
+                RequestKeyboardInteractive(name, instructions, prompt, answer, echo);
+                if (answer[0] == null) {
                   // No event handler indicated, attempt empty string
-                  password[0] = "";
+                  answer[0] = "";
                 }
-                request.WriteString(password[0]);
+                request.WriteString(answer[0]);
               }
             }      
               
             response = this.SendAndWait(request, new byte[]{52, 60, 51});
           }
           if (doNotRepeatAuthMethods) {
-            bAlreadyTried[4] = true;
+            alreadyTried[4] = true;
           }
         }
         else {
@@ -891,12 +891,12 @@ namespace App.Connections
       }
     }
 
-    protected internal byte[] ParseSignedCert(string cert, string[] algorithmOut) {
+    protected internal byte[] ParseKeyLine(string keyLine, string[] algorithmOut) {
       try {
-        if(CertificateEncoding.IsNullOrEmpty(cert)) return SessionState.EmptyBytes;
-        String[] fields = CertificateEncoding.SplitNonEmpty(cert, " ", true);
+        if(CertificateEncoding.IsNullOrEmpty(keyLine)) return SessionState.EmptyBytes;
+        String[] fields = CertificateEncoding.SplitNonEmpty(keyLine, " ", true);
         if(fields.Length != 3) return SessionState.EmptyBytes;
-        if(algorithmOut != null && algorithmOut.Length > 0) algorithmOut[0] = fields[0]; //send back the cert header
+        if(algorithmOut != null && algorithmOut.Length > 0) algorithmOut[0] = fields[0]; //send back the key type (first field)
         return CertificateEncoding.FromBase64(fields[1]);
       }
       catch (System.Exception) {
@@ -1050,7 +1050,6 @@ namespace App.Connections
       return true;
     }
 
-    // EXTERNAL INTERFACES AND SINGLE-CHANNEL CALL HANDLERS
     public override void OnConnected(int statusCode, String description) {
       if (this.connectionEvents != null) {
         this.connectionEvents.FireConnected(statusCode, description);
@@ -1070,9 +1069,9 @@ namespace App.Connections
     
       // clean up any active channels
       Hashtable channels = this.GetChannels();
-      IEnumerator en = SessionLock.GetKeySnapshot(channels);
-      while (en.MoveNext()) {
-        String channelKey = (String)en.Current;
+      IEnumerator channelKeys = SessionLock.GetKeySnapshot(channels);
+      while (channelKeys.MoveNext()) {
+        String channelKey = (String)channelKeys.Current;
         channels.Remove(channelKey);
       }
     
@@ -1120,9 +1119,9 @@ namespace App.Connections
       }
     }
       
-    protected internal virtual void RequestCustomAuth(string[] customMethods) {
+    protected internal virtual void RequestCustomAuth(string[] packet) {
       if (this.authEvents != null) {
-        this.authEvents.FireSSHCustomAuth(customMethods);
+        this.authEvents.FireSSHCustomAuth(packet);
       }
     }
   
@@ -1137,9 +1136,9 @@ namespace App.Connections
       }
     }
   
-    protected internal virtual void RequestKeyboardInteractive(string name, string instructions, string prompt, string[] password, bool echo) {
+    protected internal virtual void RequestKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echo) {
       if (this.authEvents != null) {
-        this.authEvents.FireSSHKeyboardInteractive(name, instructions, prompt, password, echo);
+        this.authEvents.FireSSHKeyboardInteractive(name, instructions, prompt, response, echo);
       }
     }
   

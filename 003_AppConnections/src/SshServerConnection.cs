@@ -152,11 +152,11 @@ namespace App.Connections
 		{
 			ClientVersionLine = value;
 		}
-		override public void SetServerVersion(string value)
+		override public void SetOwnServerVersion(string value)
 		{
 			ServerVersionLine = value;
 		}
-		override public string GetServerVersion()
+		override public string GetOwnServerVersion()
 		{
 			return ServerVersionLine;
 		}
