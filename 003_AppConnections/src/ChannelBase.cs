@@ -22,7 +22,7 @@ namespace App.Connections {
     /// <summary>The timeout in seconds; 0 lets calls return without waiting.</summary>
     protected internal int Timeout = 60;
     private bool connected, blocking = true, throwErrors, lineMode;
-    private byte[] eol = new byte[0];
+    private byte[] lineTerminator = new byte[0];
     internal byte[] InputBuffer = new byte[16384];
     internal int InputLength;
     private Thread pumpThread;
@@ -65,7 +65,7 @@ namespace App.Connections {
     }
     public int CompareIgnoreCase(string left, string right) { return string.Compare(left, right, StringComparison.OrdinalIgnoreCase); }
     /// <summary>Sets the line terminator for line mode.</summary>
-    public void SetLineTerminator(byte[] terminator) { eol = terminator ?? new byte[0]; }
+    public void SetLineTerminator(byte[] terminator) { lineTerminator = terminator ?? new byte[0]; }
     /// <summary>Line mode: buffered input is handed on line by line.</summary>
     public void SetLineMode(bool on) { lineMode = on; }
 
@@ -194,14 +194,14 @@ namespace App.Connections {
     /// <summary>Hands buffered input on; true when something was handled.</summary>
     internal virtual bool DispatchInput() {
       if (InputLength == 0) return false;
-      if (!lineMode || eol.Length == 0) {
+      if (!lineMode || lineTerminator.Length == 0) {
         FireDataIn(TakeInput(InputLength), false);
         return true;
       }
-      int at = IndexOfInput(eol);
+      int at = IndexOfInput(lineTerminator);
       if (at < 0) return false;
       byte[] line = TakeInput(at);
-      TakeInput(eol.Length);
+      TakeInput(lineTerminator.Length);
       FireDataIn(line, true);
       return true;
     }

@@ -5,20 +5,20 @@ using System.Net.Sockets;
 
 namespace App.Connections {
 	/// <summary>
-    /// The Sshserver Connection class.
+    /// One accepted socket of a ConnectionHost: what it reports goes to the host under its connection id.
 	/// </summary>
 	internal sealed class ClientConnection : ChannelBase, ICloneable {
 
 		private ConnectionHost host = null;
-		protected internal string connectionId = null;
+		protected internal string ConnectionId = null;
 
 		/// <summary>
-		/// The base receives null as its first argument; the owning host is kept in _parent
-		/// instead, and every override passes connectionId so the host can tell connections apart.
+		/// The base receives null as its first argument; the owning host is kept in host
+		/// instead, and every override passes ConnectionId so the host can tell connections apart.
 		/// </summary>
-		internal ClientConnection(ConnectionHost parent, Socket socket, object timeoutmanager, string connectionID) : base(null, socket, timeoutmanager) {
+		internal ClientConnection(ConnectionHost parent, Socket socket, object timeoutmanager, string connectionId) : base(null, socket, timeoutmanager) {
 			host = parent;
-			connectionId = connectionID;
+			ConnectionId = connectionId;
         }
 
 		public void Forward(TransferStream source) {
@@ -26,31 +26,31 @@ namespace App.Connections {
 		}
 
 		public string GetConnectionId() {
-			return connectionId;
+			return ConnectionId;
 		}
 
-		public string GetLabel() {
+		public string GetPeerName() {
 			return GetRemoteAddress();
 		}
 
 		public override void FireDisconnected(int code, string text) {
-			host.ReportDisconnected(connectionId, code, text);
+			host.ReportDisconnected(ConnectionId, code, text);
 		}
 
 		public override void Disconnect() {
-			host.CloseConnection((object)connectionId);
+			host.CloseConnection((object)ConnectionId);
 		}
 
 		public override void FireDataIn(byte[] data, bool eol) {
-			host.ReportDataIn(connectionId, data, eol);
+			host.ReportDataIn(ConnectionId, data, eol);
 		}
 
 		public override void FireError(int code, string text) {
-			host.ReportError(connectionId, code, text);
+			host.ReportError(ConnectionId, code, text);
 		}
 
 		public override void FireConnected(int code, string text) {
-			host.ReportConnected(connectionId, code, text);
+			host.ReportConnected(ConnectionId, code, text);
 		}
 
 		/// <summary>

@@ -29,7 +29,7 @@ internal sealed class SftpSession : SshServerConnection  {
     private string[] directoryNames = EmptyStrings;
     private string remoteRoot = "";
     private string userName = "";
-    private string errorText = "";
+    private string statusMessage = "";
     private bool directoryNamesSet = false;
     private bool clampToRoot = false;
     private bool followSymlinks = true;
@@ -72,7 +72,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     public void SetPayloadRange(byte[] value, int index, int count) {
-    if (!(value == null ? false : !(count == 0))) {
+    if (value == null || count == 0) {
     payload = SessionState.EmptyBytes;
     }
     else {
@@ -143,13 +143,13 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private string NextHandleId() {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     return "" + (handleCounter = handleCounter + 1);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
@@ -177,17 +177,17 @@ internal sealed class SftpSession : SshServerConnection  {
     maxNamesPerReply = value;
     }
 
-    public string GetErrorText() {
-    return errorText;
+    public string GetStatusMessage() {
+    return statusMessage;
     }
 
-    public void SetErrorText(string value) {
-    errorText = value;
+    public void SetStatusMessage(string value) {
+    statusMessage = value;
     }
 
     private void SendPacket(DataArgs packet) {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     while (sending) {
     DoEvents();
@@ -198,7 +198,7 @@ internal sealed class SftpSession : SshServerConnection  {
     sending = true;
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     try {
     packet.SetUInt32At(0, packet.GetLength() - 4);
@@ -206,25 +206,25 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     finally {
     LogPacket(packet, true);
-    Monitor.Enter(local = StateLock);
+    Monitor.Enter(lockObject = StateLock);
     try {
     sending = false;
     SessionLock.PulseAll(StateLock);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
     }
 
     protected internal SshChannel GetSftpChannel() {
-    if (!(SftpChannelId == null ? false : !(SftpChannelId.Length == 0))) {
+    if (SftpChannelId == null || SftpChannelId.Length == 0) {
     return null;
     }
     return host.FindChannel(SftpChannelId);
     }
 
-    protected internal byte ReadPacketType(DataArgs packet) {
+    protected internal byte GetPacketType(DataArgs packet) {
     return packet.GetByteAt(0);
     }
 
@@ -380,14 +380,14 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private void SendStatus(int requestId, int code) {
-    if (errorText.Length == 0) {
-    errorText = GetStatusText(code);
+    if (statusMessage.Length == 0) {
+    statusMessage = GetStatusText(code);
     }
     DataArgs reply = CreatePacket(101);
     reply.WriteUInt32(requestId);
     reply.WriteUInt32(code);
-    reply.WriteString(errorText, "UTF-8");
-    errorText = "";
+    reply.WriteString(statusMessage, "UTF-8");
+    statusMessage = "";
     reply.WriteString(languageTag);
     SendPacket(reply);
     }
@@ -435,22 +435,22 @@ internal sealed class SftpSession : SshServerConnection  {
 
     protected internal void DispatchPacket(DataArgs packet) {
     while (true) {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     if (!dispatching) {
     dispatching = true;
     break; }
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     DoEvents();
     }
     lastErrorMessage = "";
     try {
     LogPacket(packet, false);
-    switch (ReadPacketType(packet)) {
+    switch (GetPacketType(packet)) {
     case 1: {
         HandleInit(packet);
         break;
@@ -505,7 +505,7 @@ internal sealed class SftpSession : SshServerConnection  {
 
     case 9:
     case 10: {
-        HandleFileAttributes(packet);
+        HandleSetStat(packet);
         break;
     }
 
@@ -526,20 +526,20 @@ internal sealed class SftpSession : SshServerConnection  {
 
     default: {
         LogMessage("Received unsupported SFTP packet type: " +
-    ReadPacketType(packet) + ".");
+    GetPacketType(packet) + ".");
         SendStatus(packet.ReadUInt32(), 8);
         break;
     }
     }
     }
     finally {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     dispatching = false;
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
     }
@@ -553,7 +553,7 @@ internal sealed class SftpSession : SshServerConnection  {
     LogMessage("Negotiated SFTP protocol draft version: " + negotiatedVersion);
     packet = CreatePacket(2);
     packet.WriteUInt32(negotiatedVersion);
-    if (!(host == null ? true : !(negotiatedVersion > 3))) {
+    if (host != null && negotiatedVersion > 3) {
         packet.WriteString("newline");
         packet.WriteString(host.GetNewline());
     }
@@ -596,7 +596,7 @@ internal sealed class SftpSession : SshServerConnection  {
     string path = packet.ReadString("UTF-8");
     int[] status = new int[1];
     string[] handleId = new string[] { "" };
-    ListDirectory(path, handleId, status);
+    OpenDirectory(path, handleId, status);
     if (status[0] == 0) {
         DataArgs reply = CreatePacket(102);
         reply.WriteUInt32(requestId);
@@ -657,7 +657,7 @@ internal sealed class SftpSession : SshServerConnection  {
     if (negotiatedVersion > 3) {
     flags = packet.ReadUInt32();
     }
-    bool byHandle = ReadPacketType(packet) == 8;
+    bool byHandle = GetPacketType(packet) == 8;
     int[] status = new int[1];
     currentAttributes = new FileAttributes();
     ReadAttributes(path, byHandle, flags, currentAttributes, status);
@@ -671,10 +671,10 @@ internal sealed class SftpSession : SshServerConnection  {
     SendStatus(requestId, status[0]);
     }
 
-    protected internal void HandleFileAttributes(DataArgs packet) {
+    protected internal void HandleSetStat(DataArgs packet) {
     int requestId = packet.ReadUInt32();
     string path = packet.ReadString("UTF-8");
-    bool byHandle = ReadPacketType(packet) == 10;
+    bool byHandle = GetPacketType(packet) == 10;
     currentAttributes = new FileAttributes(packet, negotiatedVersion);
     int[] status = new int[1];
     WriteAttributes(path, byHandle, currentAttributes, status);
@@ -831,26 +831,26 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private void RegisterHandle(SftpFileHandle fileHandle) {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     fileHandle.SetId(NextHandleId());
     SessionLock.Set(handles, fileHandle.GetId(), fileHandle);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
     private void AddHandle(SftpFileHandle fileHandle, string id) {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     fileHandle.SetId(id);
     SessionLock.Set(handles, fileHandle.GetId(), fileHandle);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
@@ -863,8 +863,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     private void CloseAllHandles() {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     IEnumerator keys = SessionLock.GetKeySnapshot(handles);
     while (keys.MoveNext()) {
@@ -879,7 +879,7 @@ internal sealed class SftpSession : SshServerConnection  {
     handles.Clear();
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
@@ -1037,7 +1037,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    protected internal void ListDirectory(string path, string[] handleId, int[] status) {
+    protected internal void OpenDirectory(string path, string[] handleId, int[] status) {
     try {
     path = ResolveRemotePath(path);
     SetDirectoryNames(EmptyStrings);
@@ -1051,7 +1051,7 @@ internal sealed class SftpSession : SshServerConnection  {
         fileHandle.SetVirtual();
     }
     directoryNamesSet = false;
-    NotifyListDirectory(base.GetConnectionId(), GetUserName(), path, status);
+    NotifyOpenDirectory(base.GetConnectionId(), GetUserName(), path, status);
     if (status[0] == 0) {
     if (directoryNamesSet) {
         fileHandle.SetNames(GetDirectoryNames());
@@ -1068,21 +1068,21 @@ internal sealed class SftpSession : SshServerConnection  {
     LogError(e.GetCode(), e.GetMessage());
     }
     catch (Exception e2) {
-    String str2 = "Could not get directory listing: " +
+    String message = "Could not get directory listing: " +
     ScpException.GetErrorText(e2);
     status[0] = 4;
-    SetLastErrorMessage(str2);
-    LogError(-1, str2);
+    SetLastErrorMessage(message);
+    LogError(-1, message);
         }
     }
 
     protected internal void ReadDirectoryEntry(string handleId, string[] name, FileAttributes attributes, int[] status) {
     SftpFileHandle fileHandle;
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : fileHandle.IsDirectory())) {
+    if (fileHandle == null || !fileHandle.IsDirectory()) {
         status[0] = 9;
         return;
     }
@@ -1095,7 +1095,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
@@ -1133,11 +1133,11 @@ internal sealed class SftpSession : SshServerConnection  {
     LogError(e.GetCode(), e.GetMessage());
     }
     catch (Exception e2) {
-    String str2 = "Could not open file: " +
+    String message = "Could not open file: " +
     ScpException.GetErrorText(e2);
-    SetLastErrorMessage(str2);
+    SetLastErrorMessage(message);
     status[0] = 4;
-    LogError(-1, str2);
+    LogError(-1, message);
     }
     finally {
     if (status[0] != 0 && fileHandle != null) {
@@ -1155,8 +1155,8 @@ internal sealed class SftpSession : SshServerConnection  {
     }
 
     protected internal void CloseHandle(string handleId, int[] status) {
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     SftpFileHandle fileHandle = FindHandle(handleId);
     if (fileHandle == null) {
@@ -1172,17 +1172,17 @@ internal sealed class SftpSession : SshServerConnection  {
     NotifyClose(base.GetConnectionId(), GetUserName(), fileHandle.GetPath(), fileHandle.GetId(), status);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
     protected internal void ReadFile(string handleId, long offset, int length, int[] status) {
     SftpFileHandle fileHandle;
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : !fileHandle.IsDirectory())) {
+    if (fileHandle == null || fileHandle.IsDirectory()) {
         status[0] = 9;
         return;
     }
@@ -1217,17 +1217,17 @@ internal sealed class SftpSession : SshServerConnection  {
     NotifyReadFile(base.GetConnectionId(), GetUserName(), handleId, offset, length, status);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
     protected internal void WriteFile(string handleId, long offset, int[] status) {
     SftpFileHandle fileHandle;
-    object local;
-    Monitor.Enter(local = StateLock);
+    object lockObject;
+    Monitor.Enter(lockObject = StateLock);
     try {
     fileHandle = FindHandle(handleId);
-    if (!(fileHandle == null ? false : !fileHandle.IsDirectory())) {
+    if (fileHandle == null || fileHandle.IsDirectory()) {
         status[0] = 9;
         return;
     }
@@ -1251,7 +1251,7 @@ internal sealed class SftpSession : SshServerConnection  {
     NotifyWriteFile(base.GetConnectionId(), GetUserName(), handleId, offset, status);
     }
     finally {
-    Monitor.Exit(local);
+    Monitor.Exit(lockObject);
     }
     }
 
@@ -1328,7 +1328,7 @@ internal sealed class SftpSession : SshServerConnection  {
     }
     }
 
-    protected internal void NotifyListDirectory(string connectionId, string user, string path, int[] status) {
+    protected internal void NotifyOpenDirectory(string connectionId, string user, string path, int[] status) {
     if (host != null) {
     host.ReportOpenDirectory(connectionId, user, path, status);
     }

@@ -7,7 +7,7 @@ namespace App.Connections {
     internal readonly PacketTypeHelper Owner;
     internal readonly string ChannelType;
     private readonly string id;
-    private int local, remote, localWindow, localMax, remoteMax;
+    private int localNumber, remoteNumber, localWindow, localMaxPacket, remoteMaxPacket;
     private long remoteWindow;
     internal bool EofSent, CloseSent, Closed;
     private readonly MemoryStream queued = new MemoryStream();
@@ -19,17 +19,17 @@ namespace App.Connections {
     }
 
     /// <summary>Sets the local number, window and maximum packet size.</summary>
-    public void SetLocalParameters(int number, int window, int maxPacket) { local = number; localWindow = window; localMax = maxPacket; }
+    public void SetLocalParameters(int number, int window, int maxPacket) { localNumber = number; localWindow = window; localMaxPacket = maxPacket; }
     /// <summary>Sets the peer's number, window and maximum packet size.</summary>
-    public void SetRemoteParameters(int number, long window, int maxPacket) { remote = number; remoteWindow = window; remoteMax = maxPacket; }
+    public void SetRemoteParameters(int number, long window, int maxPacket) { remoteNumber = number; remoteWindow = window; remoteMaxPacket = maxPacket; }
 
     public string GetId() { return id; }
-    public int GetLocalNumber() { return local; }
-    public int GetRemoteNumber() { return remote; }
+    public int GetLocalNumber() { return localNumber; }
+    public int GetRemoteNumber() { return remoteNumber; }
     public int GetLocalWindow() { return localWindow; }
-    public int GetLocalMaxPacket() { return localMax; }
+    public int GetLocalMaxPacket() { return localMaxPacket; }
     public long GetRemoteWindow() { return remoteWindow; }
-    public int GetRemoteMaxPacket() { return remoteMax; }
+    public int GetRemoteMaxPacket() { return remoteMaxPacket; }
     internal void AddLocalWindow(int delta) { localWindow += delta; }
     internal void AddRemoteWindow(long delta) { remoteWindow += delta; }
 

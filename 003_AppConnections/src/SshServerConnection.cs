@@ -29,7 +29,7 @@ namespace App.Connections
 		}
 		
 		/// <summary>
-		/// Returns the ID of this SSHConnection.
+		/// Returns the ID of this connection.
 		/// </summary>
 		public string GetConnectionId()
 		{
@@ -37,7 +37,7 @@ namespace App.Connections
 		}
 		
 		/// <summary>
-		/// Returns the remote IP of this SSHConnection.
+		/// Returns the remote IP of this connection.
 		/// </summary>
 		public string GetPeerName()
 		{
@@ -99,7 +99,7 @@ namespace App.Connections
 		}
 		
 		/// <summary>
-		/// Sets the Timeout property in the SSHConnection.
+		/// Sets the timeout in seconds; a value of 0 or less is refused.
 		/// </summary>
 		public override void SetTimeout(int value)
 		{
@@ -168,7 +168,7 @@ namespace App.Connections
 		{
 			ClientKexInit = value;
 		}
-		public string GetHostAddress()
+		public string GetListenAddress()
 		{
 			return server.GetListenAddress();
 		}
@@ -546,7 +546,7 @@ namespace App.Connections
 						{
 							DataArgs infoRequest = PacketTypeHelper.CreateMessage(60);
 							infoRequest.WriteString("", "UTF-8");
-							infoRequest.WriteString(this.GetHostAddress(), "UTF-8");
+							infoRequest.WriteString(this.GetListenAddress(), "UTF-8");
 							infoRequest.WriteString("");
 							ArrayList prompts = GetAuthPrompts();
 							infoRequest.WriteUInt32(prompts.Count);
@@ -838,7 +838,7 @@ namespace App.Connections
 				string address = packet.ReadString();
 				int[] port = new int[]{packet.ReadUInt32()};
 				bool[] accept = new bool[1];
-				this.ProcessTcpipForward(address, port, accept);
+				this.NotifyTcpipForward(address, port, accept);
 			
 				if(accept[0])
 				{
@@ -855,7 +855,7 @@ namespace App.Connections
 			{
 				string address = packet.ReadString();
 				int port = packet.ReadUInt32();
-				this.CancelTcpipForward(address, port);
+				this.NotifyCancelForward(address, port);
 				if(wantReply)
 				{
 					WritePacket(PacketTypeHelper.CreateMessage(81));
@@ -960,12 +960,12 @@ namespace App.Connections
 			server.ReportChannelOpenRequest(ConnectionId, channelId, channelType, extraData, accept);
 		}
 
-		public virtual void ProcessTcpipForward(string address, int[] port, bool[] accept)
+		public virtual void NotifyTcpipForward(string address, int[] port, bool[] accept)
 		{
 			server.ReportTcpipForward(ConnectionId, address, port, accept);
 		}
 		
-		public virtual void CancelTcpipForward(string address, int port)
+		public virtual void NotifyCancelForward(string address, int port)
 		{
 			server.ReportCancelForward(ConnectionId, address, port);
 		}
@@ -973,7 +973,7 @@ namespace App.Connections
 		// ICloneable
 		
 		/// <summary>
-		/// This method is not supported by the SSHConnection.
+		/// Always throws: a connection cannot be cloned.
 		/// </summary>
 		public object Clone()
 		{
