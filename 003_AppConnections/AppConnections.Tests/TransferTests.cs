@@ -65,7 +65,7 @@ namespace App.Connections.Tests {
       ScpClient scp = Connect(new ScpClient(sink, null));
       scp.SetLocalFile(L("up.bin"));
       scp.SetRemoteFile(R("copy.bin"));
-      scp.StartUpload();
+      scp.Upload();
       Assert.Equal(data, File.ReadAllBytes(R("copy.bin")));
       Assert.Equal(new[] { "start 0 up.bin", "end 0 up.bin" }, sink.Log);
       Assert.True(sink.Progress > 100);
@@ -75,7 +75,7 @@ namespace App.Connections.Tests {
       sink.Log.Clear();
       sink.Progress = 0;
       scp.SetLocalFile(L("down.bin"));
-      scp.StartDownload();
+      scp.Download();
       scp.Disconnect();
       Assert.Equal(data, File.ReadAllBytes(L("down.bin")));
       Assert.Equal(new[] { "start 1 down.bin", "end 1 down.bin" }, sink.Log);
@@ -93,20 +93,20 @@ namespace App.Connections.Tests {
       ScpClient scp = Connect(new ScpClient(sink, null));
       scp.SetLocalFile(L("dl"));
       scp.SetRemoteFile(R("a*.txt"));
-      scp.StartDownload();
+      scp.Download();
       Assert.Equal(new[] { "a1.txt", "a2.txt" }, Directory.GetFiles(L("dl")).Select(Path.GetFileName).OrderBy(n => n));
       Assert.Equal("two", File.ReadAllText(Path.Combine(L("dl"), "a2.txt")));
 
       // With a wildcard the server's warning is an error event and the download ends normally.
       sink.Log.Clear();
       scp.SetRemoteFile(R("none*.txt"));
-      scp.StartDownload();
+      scp.Download();
       Assert.Equal(new[] { "error 1104 scp: " + R("none*.txt") + ": No such file or directory" }, sink.Log);
 
       // A single file's failure ends the call.
       scp.SetLocalFile(L("none.txt"));
       scp.SetRemoteFile(R("none.txt"));
-      ScpException e = Assert.Throws<ScpException>(() => scp.StartDownload());
+      ScpException e = Assert.Throws<ScpException>(() => scp.Download());
       Assert.Equal(1104, e.GetCode());
       Assert.Equal("scp: " + R("none.txt") + ": No such file or directory", e.GetMessage());
       Assert.False(File.Exists(L("none.txt")));
@@ -115,7 +115,7 @@ namespace App.Connections.Tests {
       scp.SetOverwrite(true);
       scp.SetLocalFile("/dev/full");
       scp.SetRemoteFile(R("big.bin"));
-      Assert.Equal(304, Assert.Throws<ScpException>(() => scp.StartDownload()).GetCode());
+      Assert.Equal(304, Assert.Throws<ScpException>(() => scp.Download()).GetCode());
       scp.Disconnect();
     }
 

@@ -23,8 +23,8 @@ namespace App.Connections.Example {
       scp.SetLocalFile(rest[5]);
       scp.SetRemoteFile(rest[6]);
       scp.SetOverwrite(true);
-      if (rest[0] == "put") scp.StartUpload();
-      else scp.StartDownload();
+      if (rest[0] == "put") scp.Upload();
+      else scp.Download();
       scp.Disconnect();
       return 0;
     }

@@ -65,11 +65,11 @@ namespace App.Connections {
       fileMode = (value != null) ? value : "";
     }
 
-    public void StartDownload() {
+    public void Download() {
       ExecuteAction(3);
     }
 
-    public void StartUpload() {
+    public void Upload() {
       ExecuteAction(4);
     }
 
